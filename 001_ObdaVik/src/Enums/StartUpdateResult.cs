@@ -1,0 +1,12 @@
+namespace ObdaVik.Enums
+{
+    /// <summary>
+    /// Outcome of asking the update service to begin an update.
+    /// </summary>
+    public enum StartUpdateResult
+    {
+        Started,
+        UpdateInProgress,
+        NoUpdateAvailable
+    }
+}

@@ -1,0 +1,17 @@
+using System.Windows.Controls;
+using System.Windows.Media.Animation;
+
+namespace MeldaRix.Client.Windows.Ui.Controls.Onboarding
+{
+	public partial class MockContextMenu : UserControl
+	{
+		/// <summary>
+		/// Only loads the named elements declared in the XAML; the code-behind adds no behaviour of
+		/// its own.
+		/// </summary>
+		public MockContextMenu()
+		{
+			this.InitializeComponent();
+		}
+	}
+}

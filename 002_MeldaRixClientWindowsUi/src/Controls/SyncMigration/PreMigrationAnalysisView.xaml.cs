@@ -1,0 +1,10 @@
+namespace MeldaRix.Client.Windows.Ui.Controls.SyncMigration
+{
+    public partial class PreMigrationAnalysisView
+    {
+        public PreMigrationAnalysisView()
+        {
+            InitializeComponent();
+        }
+    }
+}

@@ -1,0 +1,10 @@
+namespace MeldaRix.Client.Windows.Ui.Enums
+{
+    public enum DownloadFailureReason
+    {
+        PathTooLong,
+        RootFolderNotSelected,
+        NoDestinationSelected,
+        Unknown
+    }
+}

@@ -1,0 +1,9 @@
+namespace MeldaRix.Client.Windows.Ui.Enums
+{
+    public enum DroppableResolutionMode
+    {
+        None,
+        Simple,
+        Full
+    }
+}

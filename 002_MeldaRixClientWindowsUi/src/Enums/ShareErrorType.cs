@@ -1,0 +1,12 @@
+namespace MeldaRix.Client.Windows.Ui.Enums
+{
+    public enum ShareErrorType
+    {
+        None = 0,
+        UnsupportedFileTypesForViewOnly,
+        UnsupportedFileTypesForEdit,
+        DeleteFailed,
+        ModifyFailed,
+        Unknown,
+    }
+}

@@ -1,0 +1,7 @@
+namespace MeldaRix.Client.Windows.Ui.Helpers
+{
+    public interface IEnvironmentWrapper
+    {
+        string[] GetCommandLineArgs();
+    }
+}

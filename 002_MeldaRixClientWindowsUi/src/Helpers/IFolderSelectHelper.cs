@@ -1,0 +1,10 @@
+using System.Windows;
+
+namespace MeldaRix.Client.Windows.Ui.Helpers
+{
+
+    public interface IFolderSelectHelper
+    {
+        bool TrySelectFolder(out string selectedFolder);
+    }
+}

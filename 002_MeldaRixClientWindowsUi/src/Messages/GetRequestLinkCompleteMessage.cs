@@ -1,0 +1,19 @@
+using System;
+using System.Collections.Generic;
+using MeldaRix.Api.Client.Models;
+using MeldaRix.Client.Core.Messages;
+using MeldaRix.Client.Core.ViewModels;
+
+namespace MeldaRix.Client.Windows.Ui.Messages
+{
+    /// <summary>
+    /// Same payload as its base type; the separate type lets request-link and share-link
+    /// completions be handled apart.
+    /// </summary>
+    public class GetRequestLinkCompleteMessage : LinkGenerationCompleteMessage
+    {
+        public GetRequestLinkCompleteMessage(Uri uri, IEnumerable<Item> items) : base(uri, items)
+        {
+        }
+    }
+}

@@ -1,0 +1,9 @@
+namespace MeldaRix.Client.Windows.Ui.Messages
+{
+    public enum MeldaRixCopyState
+    {
+        Started,
+        Completed,
+        Failed
+    }
+}

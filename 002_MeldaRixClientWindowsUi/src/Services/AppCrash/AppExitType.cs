@@ -1,0 +1,9 @@
+namespace MeldaRix.Client.Windows.Ui.Services.AppCrash
+{
+    public enum AppExitType
+    {
+        UnobservedCrash,
+        ObservedCrash,
+        Normal
+    }
+}

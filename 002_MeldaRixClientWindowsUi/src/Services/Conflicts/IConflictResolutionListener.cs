@@ -1,0 +1,8 @@
+namespace MeldaRix.Client.Windows.Ui.Services.Conflicts
+{
+    public interface IConflictResolutionListener
+    {
+        void Start();
+        void Stop();
+    }
+}

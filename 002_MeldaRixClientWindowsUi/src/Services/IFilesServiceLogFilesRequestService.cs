@@ -1,0 +1,9 @@
+using System.Threading.Tasks;
+
+namespace MeldaRix.Client.Windows.Ui.Services
+{
+    public interface IFilesServiceLogFilesRequestService
+    {
+        Task RequestLogFilesCopy();
+    }
+}

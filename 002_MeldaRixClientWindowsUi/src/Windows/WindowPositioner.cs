@@ -1,0 +1,309 @@
+using MeldaRix.Api.Client.Logging;
+using MeldaRix.Client.Windows.Ui.Enums;
+using MeldaRix.Client.Windows.Ui.Services;
+using System;
+using System.Collections.Concurrent;
+using System.Collections.Generic;
+using System.IO.Abstractions;
+using System.Linq;
+using System.Reflection;
+using System.Windows;
+
+namespace MeldaRix.Client.Windows.Ui.Windows
+{
+    /// <summary>
+    /// Places windows from positions saved per window type in "&lt;TypeName&gt;.cfg", cached in
+    /// memory after the first read; all coordinates are in device-independent units.
+    /// </summary>
+    public static class WindowPositioner
+    {
+        /// <summary>
+        /// One entry per window type; a type with nothing saved is cached as NoPositionSaved so its
+        /// file is read only once.
+        /// </summary>
+        private static readonly ConcurrentDictionary<Type, WindowPositioner.WindowInfo> Windows = new ConcurrentDictionary<Type, WindowPositioner.WindowInfo>();
+        private static Point? dpi;
+
+        public static void Reposition(BaseWindow window, BaseWindow mainWindow = null)
+        {
+            if (window.RememberWindowPosition)
+            {
+                WindowPositioner.WindowInfo windowInfo = WindowPositioner.LoadWindowInfo(window.GetType());
+                if (!windowInfo.NoPositionSaved)
+                {
+                    window.Left = windowInfo.Area.X;
+                    window.Top = windowInfo.Area.Y;
+                    window.Width = windowInfo.Area.Width;
+                    window.Height = windowInfo.Area.Height;
+                    // A saved Minimized state is not reapplied, so the window opens in its default
+                    // state at the saved bounds instead of starting minimized.
+                    if (windowInfo.WindowState != WindowState.Minimized)
+                    {
+                        {
+                            window.WindowState = windowInfo.WindowState;
+                            return;
+                        }
+                    }
+                    else
+                        return;
+                }
+            }
+            WindowPositioner.RelativePlacement(window, mainWindow);
+        }
+
+        public static void RelativePlacement(BaseWindow window, BaseWindow target = null)
+        {
+            // The main window's saved info is used as the anchor when no explicit target is given.
+            WindowPositioner.WindowInfo windowInfo1 = WindowPositioner.LoadWindowInfo(WindowPositioner.MainWindowType);
+            WindowPositioner.WindowInfo currentInfo;
+            if (target == null)
+                currentInfo = windowInfo1;
+            else
+                currentInfo = new WindowPositioner.WindowInfo(WindowState.Normal, target.Left, target.Top, (double)target.Width, (double)target.Height);
+            // With nothing saved for the anchor there is no rectangle to place beside, so the
+            // window is centered on the screen holding the origin point.
+            if (currentInfo.NoPositionSaved || window.PlacementMode == WindowPlacementMode.Center)
+            {
+                Rect currentWorkingArea = WindowPositioner.GetCurrentWorkingArea(currentInfo, false);
+                window.Width = Math.Min(currentWorkingArea.Width, window.Width);
+                window.Height = Math.Min(currentWorkingArea.Height, window.Height);
+                window.Left = currentWorkingArea.X + (currentWorkingArea.Width - window.Width) / 2.0;
+                window.Top = currentWorkingArea.Y + (currentWorkingArea.Height - window.Height) / 2.0;
+            }
+            else
+            {
+                bool flag = false;
+                switch (window.PlacementMode)
+                {
+                    case WindowPlacementMode.Right:
+                    case WindowPlacementMode.RightNoCascade:
+                        // Placed 20 units right of the anchor's right edge, top-aligned, then
+                        // clamped into the working area of the screen it falls on.
+                        Rect restrictToWindowSize1 = new Rect(currentInfo.Area.Left + currentInfo.Area.Width + 20.0, currentInfo.Area.Top, window.Width, window.Height);
+                        restrictToWindowSize1 = WindowPositioner.RestrictToWindowSize(restrictToWindowSize1, WindowPositioner.GetCurrentWorkingArea(new WindowPositioner.WindowInfo(restrictToWindowSize1), false));
+                        window.Left = restrictToWindowSize1.Left;
+                        window.Top = restrictToWindowSize1.Top;
+                        window.Width = restrictToWindowSize1.Width;
+                        window.Height = restrictToWindowSize1.Height;
+                        // Only Right cascades; RightNoCascade keeps the exact spot even if another
+                        // window is there.
+                        flag = window.PlacementMode == WindowPlacementMode.Right;
+                        break;
+                    case WindowPlacementMode.RightOverlap:
+                        // Overlaps the anchor so the new window's right edge sits 70 units past
+                        // the anchor's right edge and 40 units lower.
+                        Rect restrictToWindowSize2 = new Rect(currentInfo.Area.Left + currentInfo.Area.Width - window.Width + 70.0, currentInfo.Area.Top + 40.0, window.Width, window.Height);
+                        restrictToWindowSize2 = WindowPositioner.RestrictToWindowSize(restrictToWindowSize2, WindowPositioner.GetCurrentWorkingArea(new WindowPositioner.WindowInfo(restrictToWindowSize2), false));
+                        window.Left = restrictToWindowSize2.Left;
+                        window.Top = restrictToWindowSize2.Top;
+                        window.Width = restrictToWindowSize2.Width;
+                        window.Height = restrictToWindowSize2.Height;
+                        flag = true;
+                        break;
+                    case WindowPlacementMode.CenterOfParent:
+                        window.Width = Math.Min(currentInfo.Area.Width, window.Width);
+                        window.Height = Math.Min(currentInfo.Area.Height, window.Height);
+                        window.Left = currentInfo.Area.X + (currentInfo.Area.Width - window.Width) / 2.0;
+                        window.Top = currentInfo.Area.Y + (currentInfo.Area.Height - window.Height) / 2.0;
+                        break;
+                }
+                if (!flag)
+                    return;
+                // Shift right, then down, by 30 units at most four times each, while any other
+                // window's left or top edge lies within 10 units, so cascaded windows don't land
+                // exactly on one another.
+                int num = 0;
+                // The window being placed is excluded, otherwise it would always collide with
+                // itself.
+                List<BaseWindow> list = WindowManager.GetAllWindows().Where<BaseWindow>((Func<BaseWindow, bool>)(i => i != window)).ToList<BaseWindow>();
+                // The count is checked after the overlap test, so at most four shifts happen even
+                // if every position still collides.
+                while (list.Any<BaseWindow>((Func<BaseWindow, bool>)(i => WindowPositioner.IsApproximately(i.Left, window.Left, 10.0))) && num++ < 4)
+                    window.Left += 30.0;
+                int num1 = 0;
+                for (; list.Any<BaseWindow>((Func<BaseWindow, bool>)(i => WindowPositioner.IsApproximately(i.Top, window.Top, 10.0))) && num1++ < 4; window.Top += 30.0)
+                    ;
+            }
+        }
+
+        /// <summary>
+        /// Saves the window's bounds and state to its type's file and updates the cache, so the
+        /// next Reposition uses them without reading the file again.
+        /// </summary>
+        public static void StorePosition(BaseWindow window, WindowState state)
+        {
+            IFileSystem instance1 = Ioc.ServiceLocator.GetInstance<IFileSystem>();
+            ILogger instance2 = Ioc.ServiceLocator.GetInstance<ILogger>();
+            (new SettingsProvider(window.GetType().Name + ".cfg", instance1, new Lazy<ILogger>((Func<ILogger>)(() => instance2)))
+            {
+                // These key names must match the ones read in LoadWindowInfo.
+                ["TopPosition"] = (object) window.Top,
+                ["LeftPosition"] = (object) window.Left,
+                ["WindowWidth"] = (object) window.Width,
+                ["WindowHeight"] = (object) window.Height,
+                ["WindowState"] = (object) (int) state
+            }).Save();
+            WindowPositioner.Windows[window.GetType()] = new WindowPositioner.WindowInfo(state, window.Left, window.Top, (double)window.Width, (double)window.Height);
+        }
+
+        private static WindowPositioner.WindowInfo LoadWindowInfo(Type windowType)
+        {
+            WindowPositioner.WindowInfo windowInfo;
+            WindowPositioner.Windows.TryGetValue(windowType, out windowInfo);
+            if (windowInfo != null)
+                return windowInfo;
+            IFileSystem instance1 = Ioc.ServiceLocator.GetInstance<IFileSystem>();
+            ILogger instance2 = Ioc.ServiceLocator.GetInstance<ILogger>();
+            SettingsProvider settingsProvider = new SettingsProvider(windowType.Name + ".cfg", instance1, new Lazy<ILogger>((Func<ILogger>)(() => instance2)));
+            WindowState state;
+            // A saved position is recognized only by the WindowState key; if another key is absent
+            // its value stays 0.
+            if (settingsProvider.TryGetValue<WindowState>("WindowState", out state))
+            {
+                double top;
+                settingsProvider.TryGetValue<double>("TopPosition", out top);
+                double left;
+                settingsProvider.TryGetValue<double>("LeftPosition", out left);
+                double width;
+                settingsProvider.TryGetValue<double>("WindowWidth", out width);
+                double height;
+                settingsProvider.TryGetValue<double>("WindowHeight", out height);
+                windowInfo = new WindowPositioner.WindowInfo(state, left, top, width, height);
+                // Saved bounds are clamped to the whole virtual screen rather than one monitor, so
+                // a window saved across two monitors keeps its size, while one saved on a monitor
+                // that is now gone is pulled back into view.
+                windowInfo.Area = WindowPositioner.RestrictToWindowSize(windowInfo.Area, WindowPositioner.GetCurrentWorkingArea(windowInfo, true));
+            }
+            else
+                windowInfo = new WindowPositioner.WindowInfo(true);
+            WindowPositioner.Windows[windowType] = windowInfo;
+            return windowInfo;
+        }
+
+        private static Rect RestrictToWindowSize(Rect rect, Rect workingArea)
+        {
+            rect.Width = WindowPositioner.Clamp(0.0, rect.Width, workingArea.Width);
+            rect.Height = WindowPositioner.Clamp(0.0, rect.Height, workingArea.Height);
+            // Clamping the right edge first and then subtracting the width keeps the whole
+            // rectangle inside; e.g. working area 0..1920, rect X 1800 width 400: right 2200
+            // clamps to 1920, X becomes 1520.
+            rect.X = Math.Max(workingArea.X, WindowPositioner.Clamp(workingArea.X, rect.Right, workingArea.Right) - rect.Width);
+            rect.Y = Math.Max(workingArea.Y, WindowPositioner.Clamp(workingArea.Y, rect.Bottom, workingArea.Bottom) - rect.Height);
+            return rect;
+        }
+
+        private static double Clamp(double min, double value, double max)
+        {
+            // When max is below min the bounds are swapped, so a working area with negative width
+            // or height still gives a defined result.
+            if (max < min)
+                return Math.Min(Math.Max(max, value), min);
+            return Math.Min(Math.Max(min, value), max);
+        }
+
+        private static Rect GetCurrentWorkingArea(WindowPositioner.WindowInfo currentInfo, bool useAllMonitors = false)
+        {
+            if (useAllMonitors)
+                return new Rect(SystemParameters.VirtualScreenLeft, SystemParameters.VirtualScreenTop, SystemParameters.VirtualScreenWidth, SystemParameters.VirtualScreenHeight);
+            // Windows Forms reports screens in physical pixels, so areas are divided by the DPI
+            // factor to match WPF units; e.g. 3840 pixels at 192 DPI gives 1920.
+            System.Drawing.Rectangle workingArea = (currentInfo.NoPositionSaved ? System.Windows.Forms.Screen.FromPoint(new System.Drawing.Point(0, 0)) : WindowPositioner.GetBestScreenForRectangle(currentInfo.Area)).WorkingArea;
+            return new Rect((double)workingArea.Left / WindowPositioner.DpiScaleFactor.X, (double)workingArea.Top / WindowPositioner.DpiScaleFactor.Y, (double)workingArea.Width / WindowPositioner.DpiScaleFactor.X, (double)workingArea.Height / WindowPositioner.DpiScaleFactor.Y);
+        }
+
+        private static System.Windows.Forms.Screen GetBestScreenForRectangle(Rect rect)
+        {
+            // Screen 0 is returned when the rectangle intersects no screen, since only an area
+            // larger than zero replaces the default.
+            int index1 = 0;
+            double num1 = 0.0;
+            for (int index2 = 0; index2 < System.Windows.Forms.Screen.AllScreens.Length; ++index2)
+            {
+                System.Drawing.Rectangle workingArea = System.Windows.Forms.Screen.AllScreens[index2].WorkingArea;
+                Rect rect1 = new Rect((double)workingArea.X, (double)workingArea.Y, (double)workingArea.Width, (double)workingArea.Height);
+                rect1.X = rect1.X / WindowPositioner.DpiScaleFactor.X;
+                rect1.Y = rect1.Y / WindowPositioner.DpiScaleFactor.Y;
+                rect1.Width = rect1.Width / WindowPositioner.DpiScaleFactor.X;
+                rect1.Height = rect1.Height / WindowPositioner.DpiScaleFactor.Y;
+                // The screen sharing the largest overlap area with the rectangle is chosen, so a
+                // window straddling two monitors goes to the one holding most of it.
+                Rect rect2 = System.Windows.Rect.Intersect(rect1, rect);
+                if (!rect2.IsEmpty)
+                {
+                    double num2 = rect2.Width * rect2.Height;
+                    if (num2 > num1)
+                    {
+                        num1 = num2;
+                        index1 = index2;
+                    }
+                }
+            }
+            return System.Windows.Forms.Screen.AllScreens[index1];
+        }
+
+        private static bool IsApproximately(double value1, double value2, double precision)
+        {
+            return Math.Abs(value1 - value2) < precision;
+        }
+
+        /// <summary>
+        /// System DPI divided by 96, read once through non-public SystemParameters properties and
+        /// cached; if either property isn't found, scaling falls back to 1:1.
+        /// </summary>
+        public static Point DpiScaleFactor
+        {
+            get
+            {
+                Point? nullable = WindowPositioner.dpi;
+                if (nullable.HasValue)
+                    return nullable.GetValueOrDefault();
+                PropertyInfo property1 = typeof(SystemParameters).GetProperty("DpiX", BindingFlags.Static | BindingFlags.NonPublic);
+                PropertyInfo property2 = typeof(SystemParameters).GetProperty("Dpi", BindingFlags.Static | BindingFlags.NonPublic);
+                if (property1 == (PropertyInfo)null || property2 == (PropertyInfo)null)
+                {
+                    ref Point? local = ref WindowPositioner.dpi;
+                    Point point1 = new Point(1.0, 1.0);
+                    Point? nullable1 = new Point?(point1);
+                    local = nullable1;
+                    return nullable1.GetValueOrDefault();
+                }
+                ref Point? local1 = ref WindowPositioner.dpi;
+                Point point2 = new Point((double)(int)property1.GetValue((object)null, (object[])null) / 96.0, (double)(int)property2.GetValue((object)null, (object[])null) / 96.0);
+                Point? nullable2 = new Point?(point2);
+                local1 = nullable2;
+                return nullable2.GetValueOrDefault();
+            }
+        }
+
+        /// <summary>
+        /// Type whose saved position is the default anchor for RelativePlacement; it must be set to
+        /// the real main window type for that anchor to be found.
+        /// </summary>
+        public static Type MainWindowType { get; set; } = typeof(BaseWindow);
+
+        private class WindowInfo
+        {
+            public WindowInfo(WindowState state, double x, double y, double width, double height)
+            {
+                this.WindowState = state;
+                this.Area = new Rect(x, y, width, height);
+            }
+
+            public WindowInfo(Rect rect)
+            {
+                this.Area = rect;
+            }
+
+            public WindowInfo(bool noPositionSaved)
+            {
+                this.NoPositionSaved = noPositionSaved;
+            }
+
+            public Rect Area { get; set; }
+
+            public WindowState WindowState { get; set; }
+
+            public bool NoPositionSaved { get; set; }
+        }
+    }
+}
