@@ -1,0 +1,49 @@
+using System;
+using System.IO;
+using System.IO.Abstractions;
+using System.Linq;
+using MeldaRix.Client.Windows.Ui.Logging;
+using Serilog.Events;
+using Serilog.Formatting.Display;
+using Serilog.Parsing;
+using Xunit;
+
+namespace MeldaRix.Client.Windows.Ui.Tests
+{
+    public class RollingLogFileWriterTests
+    {
+        private static LogEvent Event(string text) =>
+            new LogEvent(DateTimeOffset.Now, LogEventLevel.Information, null, new MessageTemplateParser().Parse(text), Enumerable.Empty<LogEventProperty>());
+
+        [Fact]
+        public void WritesEachBatchToTheApplicationsLogFile()
+        {
+            var fileSystem = new FileSystem();
+            var folder = fileSystem.Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString())).FullName;
+            using (var writer = new RollingLogFileWriter(folder, "CFWin", 1000, new MessageTemplateTextFormatter("{Message}"), fileSystem))
+            {
+                writer.WriteMessageToLogFile(new[] { Event("first"), Event("second") });
+            }
+
+            var file = fileSystem.Directory.GetFiles(folder).Single();
+            Assert.StartsWith("CFWin", Path.GetFileName(file));
+            Assert.Equal("firstsecond", fileSystem.File.ReadAllText(file));
+        }
+
+        [Fact]
+        public void StartsANewFileWhenTheNextMessageWouldPassTheLimit()
+        {
+            var fileSystem = new FileSystem();
+            var folder = fileSystem.Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString())).FullName;
+            using (var writer = new RollingLogFileWriter(folder, "CFWin", 10, new MessageTemplateTextFormatter("{Message}"), fileSystem))
+            {
+                writer.WriteMessageToLogFile(new[] { Event("12345678"), Event("abcdef") });
+            }
+
+            // The second message goes to a new file, never after the first one.
+            var contents = fileSystem.Directory.GetFiles(folder).Select(fileSystem.File.ReadAllText).ToList();
+            Assert.NotEmpty(contents);
+            Assert.DoesNotContain(contents, c => c.Contains("12345678abcdef"));
+        }
+    }
+}
