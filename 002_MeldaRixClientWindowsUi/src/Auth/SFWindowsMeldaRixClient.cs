@@ -25,7 +25,6 @@ using MeldaRix.Client.Windows.Cbfs.Extensions;
 using MeldaRix.Client.Windows.Cbfs.Permissions.HardQuota;
 using MeldaRix.Client.Windows.Cbfs.Services;
 using MeldaRix.Client.Windows.Ui.Services;
-using MeldaRix.Client.Windows.Ui.Startup;
 using GalaSoft.MvvmLight.Messaging;
 using MeldaRix.Api.Client.Models;
 using MeldaRix.Client.ApiWrapper;

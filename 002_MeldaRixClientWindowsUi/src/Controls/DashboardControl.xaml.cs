@@ -5,7 +5,6 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Data;
 using System.Windows.Input;
-using MeldaRix.Client.Windows.Ui.Services.Communications.Interfaces;
 using MeldaRix.Client.Windows.Ui.Services.SyncMigration;
 using MeldaRix.Client.Windows.Ui.ViewModels;
 namespace MeldaRix.Client.Windows.Ui.Controls

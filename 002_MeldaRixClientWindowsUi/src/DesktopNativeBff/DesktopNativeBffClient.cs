@@ -15,7 +15,6 @@ using System.Collections.Generic;
 using System.Net;
 using GalaSoft.MvvmLight;
 using Newtonsoft.Json;
-using MeldaRix.Client.Windows.Ui.Logger;
 using MeldaRix.Client.Services;
 using System.Security.Principal;
 using MeldaRix.Client.Windows.Cbfs.Auth.ObrotroFilesAuth.WebPop;

@@ -1,8 +1,6 @@
 using MeldaRix.Client.Core;
 using MeldaRix.Client.Windows.Models.App;
 using MeldaRix.Client.Windows.Ui.Resources;
-using MeldaRix.Client.Windows.Ui.Resources.Main;
-using MeldaRix.Client.Windows.Ui.Resources.Urls;
 using System;
 using System.Collections.Generic;
 using File = MeldaRix.Api.Client.Models.File;

@@ -12,7 +12,7 @@ namespace MeldaRix.Client.Windows.Ui.Services
     using MeldaRix.Api.Client.Logging;
     using Core;
     using Core.Extensions;
-    using Windows.Cbfs.GPO;
+    using MeldaRix.Client.Windows.Cbfs.GPO;
     using Client;
     using Client.Core.Services;
     using Client.Core.Services.Connection;

@@ -11,7 +11,6 @@ namespace MeldaRix.Client.Windows.Ui.ViewModels
     using MeldaRix.Client.Windows.Models.Types;
     using MeldaRix.Client.Windows.Ui.Helpers;
     using MeldaRix.Client.Windows.Ui.Resources;
-    using MeldaRix.Client.Windows.Ui.ViewModels.Actions;
     using GalaSoft.MvvmLight.CommandWpf;
     using GalaSoft.MvvmLight.Messaging;
 

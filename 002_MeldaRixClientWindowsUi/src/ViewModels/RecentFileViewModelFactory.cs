@@ -8,7 +8,6 @@ using MeldaRix.Client.Windows.Cbfs.Services;
 using MeldaRix.Client.Windows.Models.Converters;
 using MeldaRix.Client.Windows.Ui.ContextMenu;
 using MeldaRix.Client.Windows.Ui.Helpers;
-using MeldaRix.Client.Windows.Ui.Language;
 using GalaSoft.MvvmLight.Messaging;
 
 namespace MeldaRix.Client.Windows.Ui.ViewModels

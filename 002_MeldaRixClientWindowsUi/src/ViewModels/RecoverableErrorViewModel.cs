@@ -9,7 +9,6 @@ using MeldaRix.Client.Windows.Cbfs.RemoteAction;
 using MeldaRix.Client.Windows.Cbfs.RemoteAction.Actions;
 using MeldaRix.Client.Windows.Ui.ContextMenu;
 using MeldaRix.Client.Windows.Ui.Helpers;
-using MeldaRix.Client.Windows.Ui.Language;
 using MeldaRix.Client.Windows.Ui.Services.Conflicts;
 using System.Collections.Generic;
 using System.Threading.Tasks;

@@ -20,7 +20,6 @@ using MeldaRix.Client.Windows.Cbfs.Services;
 using MeldaRix.Client.Windows.Cbfs.Transfer;
 using MeldaRix.Client.Windows.Cbfs.Transfer.Messages;
 using MeldaRix.Client.Windows.Cbfs.Transfer.Models;
-using MeldaRix.Client.Windows.Ui.Configuration;
 using MeldaRix.Client.Windows.Ui.Helpers;
 using MeldaRix.Client.Windows.Ui.Messages;
 using MeldaRix.Client.Windows.Ui.Windows;

@@ -5,7 +5,6 @@ using MeldaRix.Client.ApiWrapper;
 using MeldaRix.Client.Services;
 using MeldaRix.Client.Windows.Cbfs.Auth.ObrotroFilesAuth;
 using MeldaRix.Client.Windows.Ui.Controls;
-using MeldaRix.Client.Windows.Ui.Services.Input;
 using MeldaRix.Client.Windows.Ui.Windows;
 using System;
 using System.ComponentModel;

@@ -12,7 +12,6 @@ using MeldaRix.Client.Windows.Cbfs.Security;
 using MeldaRix.Client.Windows.Ui.Auth;
 using MeldaRix.Client.Windows.Ui.Extensions;
 using MeldaRix.Client.Windows.Ui.Resources;
-using MeldaRix.Client.Windows.Ui.UserSettings;
 using MeldaRix.Client.Windows.Ui.Windows;
 using MeldaRix.Client.Windows.Ui.WebView2;
 using Obrotro.ContentCollaboration.Libraries.FluentFlags;

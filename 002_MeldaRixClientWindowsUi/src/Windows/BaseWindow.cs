@@ -17,7 +17,7 @@ using MeldaRix.Client.Core.Services.Analytics;
 using MeldaRix.Client.Windows.Ui.Dialogs;
 using MeldaRix.Client.Windows.Ui.Enums;
 using MeldaRix.Client.Windows.Ui.Resources;
-using MessageWindow = MeldaRix.Client.Windows.Ui.Dialogs.MessageWindow;
+using MessageWindow = MeldaRix.Client.Windows.Ui.Windows.MessageWindow;
 using Rectangle = System.Drawing.Rectangle;
 using Screen = System.Windows.Forms.Screen;
 

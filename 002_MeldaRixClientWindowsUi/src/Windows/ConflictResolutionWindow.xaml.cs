@@ -1,7 +1,7 @@
 using System;
 using MeldaRix.Client.Windows.Cbfs.RemoteAction;
 using MeldaRix.Client.Windows.Ui.ViewModels.ConflictResolution;
-using MessageWindow = MeldaRix.Client.Windows.Ui.Dialogs.MessageWindow;
+using MessageWindow = MeldaRix.Client.Windows.Ui.Windows.MessageWindow;
 
 namespace MeldaRix.Client.Windows.Ui.Windows
 {

@@ -10,11 +10,9 @@ using MeldaRix.Client.CustomerSettings;
 using MeldaRix.Client.Extensions;
 using MeldaRix.Client.Services;
 using MeldaRix.Client.Windows.Commands;
-using MeldaRix.Client.Windows.Ui.Commands;
 using MeldaRix.Client.Windows.Ui.Dialogs;
 using MeldaRix.Client.Windows.Ui.Resources;
 using MeldaRix.Client.Windows.Ui.Services;
-using MeldaRix.Client.Windows.Ui.Themes;
 using MeldaRix.Client.Windows.Ui.ViewModels;
 
 namespace MeldaRix.Client.Windows.Ui.Windows

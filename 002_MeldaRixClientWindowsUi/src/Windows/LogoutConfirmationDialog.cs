@@ -1,6 +1,6 @@
 using System.Windows;
 using Obrotro.ContentCollaboration.Libraries.FluentFlags;
-using Ioc = GalaSoft.MvvmLight.Ioc;
+using Ioc = MeldaRix.Client.Windows.Ui.Ioc;
 using MeldaRix.Client.Core;
 using MeldaRix.Client.Windows.Ui.Controls;
 using MeldaRix.Client.Windows.Ui.ViewModels;
@@ -9,7 +9,6 @@ using MeldaRix.Client.Windows.Ui.Resources;
 using System.Windows.Controls;
 using MeldaRix.Client.Core.Services.Analytics;
 using MeldaRix.Client.Core.Services.Logging.Serilog;
-using MeldaRix.Client.Windows.Ui.ServiceLocator;
 using AppResources = MeldaRix.Client.Windows.Ui.Resources.AppResources;
 
 namespace MeldaRix.Client.Windows.Ui.Windows

@@ -8,7 +8,6 @@ using MeldaRix.Api.Client.Logging;
 using MeldaRix.Client.Core;
 using MeldaRix.Client.Windows.Cbfs.RemoteAction;
 using Hardcodet.Wpf.TaskbarNotification;
-using MeldaRix.Client.Windows.Ui.Util;
 using System.Runtime.InteropServices;
 using System.Windows.Automation.Peers;
 using MeldaRix.Client.Windows.Cbfs.Services.KnownFolderRedirection;

@@ -2,7 +2,6 @@ using System.Windows;
 using System.Windows.Controls;
 using MeldaRix.Client.Core.Services.Analytics;
 using MeldaRix.Client.Services;
-using MeldaRix.Client.Windows.Ui.Framework;
 using MeldaRix.Client.Windows.Ui.Resources;
 using MeldaRix.Client.Windows.Ui.ViewModels;
 

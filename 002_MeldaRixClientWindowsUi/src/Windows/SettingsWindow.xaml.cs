@@ -14,9 +14,7 @@ using MeldaRix.Client.Windows.Cbfs.Messages;
 using MeldaRix.Client.Windows.Ui.Dialogs;
 using MeldaRix.Client.Windows.Ui.Resources;
 using MeldaRix.Client.Windows.Ui.Services;
-using MeldaRix.Client.Windows.Ui.Validation;
 using MeldaRix.Client.Windows.Ui.ViewModels;
-using MeldaRix.Client.Windows.Ui.ViewModels.ResetAppConfirmation;
 using MeldaRix.Pendo.Client;
 using Application = System.Windows.Forms.Application;
 

@@ -14,7 +14,6 @@ using MeldaRix.Client.Windows.Cbfs.Transfer.Services;
 using MeldaRix.Client.Windows.Models.App;
 using MeldaRix.Client.Windows.Ui.ContextMenu.Actions;
 using MeldaRix.Client.Windows.Ui.Services;
-using MeldaRix.Client.Windows.Ui.Services.Launch;
 using MeldaRix.Client.Windows.Ui.ViewModels;
 using System.Collections.Immutable;
 using System.IO.Abstractions;

@@ -16,7 +16,6 @@ using MeldaRix.Client.Windows.Ui.Helpers;
 using MeldaRix.Client.Windows.Ui.Resources;
 using MeldaRix.Client.Windows.Ui.Services;
 using MeldaRix.Client.Windows.Ui.ViewModels;
-using MeldaRix.Client.Windows.Ui.Views.SC.Selector;
 using Forms = System.Windows.Forms;
 
 namespace MeldaRix.Client.Windows.Ui.Controls.Share

@@ -21,7 +21,6 @@ using System.Collections.ObjectModel;
 using System.Linq;
 using System.Threading.Tasks;
 using MeldaRix.Client.Windows.Ui.Resources;
-using LabelHelper = MeldaRix.Client.Windows.Ui.Translations.Helpers.LabelHelper;
 using User = MeldaRix.Api.Client.Models.User;
 
 namespace MeldaRix.Client.Windows.Ui.ViewModels.Request.Unified

@@ -8,7 +8,6 @@ using MeldaRix.Client.Core.Services.Analytics;
 using MeldaRix.Client.Enums;
 using MeldaRix.Client.Services;
 using MeldaRix.Client.Windows.Ui.Controls.Request.Unified;
-using MeldaRix.Client.Windows.Ui.Services.Input;
 using MeldaRix.Client.Windows.Ui.ViewModels.Request;
 using MeldaRix.Client.Windows.Ui.ViewModels.Request.Unified;
 using System;

@@ -1,8 +1,6 @@
 using System;
 using System.Windows;
 using System.Windows.Controls;
-using MeldaRix.Client.Windows.Ui.Converters.Share.Unified;
-using MeldaRix.Client.Windows.Ui.Util;
 using MeldaRix.Client.Windows.Ui.ViewModels.Share.Unified;
 using MeldaRix.Client.Windows.Ui.ViewModels.Share.Unified.SubControl;
 using MeldaRix.Client.Windows.Ui.Windows.Share.Unified;

@@ -10,7 +10,6 @@ using MeldaRix.Client.Services.Analytics.Events;
 using MeldaRix.Client.Windows.Cbfs.Helpers;
 using MeldaRix.Client.Windows.Models.Extensions;
 using MeldaRix.Client.Windows.Ui.Messages;
-using MeldaRix.Client.Windows.Ui.Services.Analytics.Events;
 using MeldaRix.Client.Windows.Ui.Services.Share;
 using MeldaRix.Client.Windows.Ui.ViewModels.Share.Unified.SubControl;
 using GalaSoft.MvvmLight.Messaging;

@@ -11,7 +11,6 @@ using MeldaRix.Client.Core.Services;
 using MeldaRix.Client.Enums;
 using MeldaRix.Client.Services;
 using MeldaRix.Client.Windows.Ui.Extensions;
-using MeldaRix.Client.Windows.Ui.Extensions.ViewModels;
 using MeldaRix.Client.Windows.Ui.Services.Share;
 using MeldaRix.Client.Windows.Ui.ViewModels;
 using MeldaRix.Client.Windows.Util;
