@@ -1,10 +1,10 @@
-using Citrix.ContentCollaboration.Libraries.FluentFlags.MetricEmitter;
+using Obrotro.ContentCollaboration.Libraries.FluentFlags.MetricEmitter;
 using GalaSoft.MvvmLight.Ioc;
 using MeldaRix.Api.Client.Logging;
 using MeldaRix.Client.Windows.Cbfs.Exceptions;
 using System;
 using System.Collections.Generic;
-using Citrix.ContentCollaboration.Libraries.FluentFlags;
+using Obrotro.ContentCollaboration.Libraries.FluentFlags;
 using MeldaRix.Client.Windows.Cbfs.FeatureFlags;
 
 namespace MeldaRix.Client.Windows.Ui.FeatureFlags;

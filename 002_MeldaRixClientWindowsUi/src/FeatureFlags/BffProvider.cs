@@ -1,5 +1,5 @@
-using Citrix.ContentCollaboration.Libraries.FluentFlags;
-using Citrix.ContentCollaboration.Libraries.FluentFlags.MetricEmitter;
+using Obrotro.ContentCollaboration.Libraries.FluentFlags;
+using Obrotro.ContentCollaboration.Libraries.FluentFlags.MetricEmitter;
 using GalaSoft.MvvmLight.Ioc;
 using MeldaRix.Api.Client.Logging;
 using MeldaRix.Client.Windows.Cbfs.Helpers;

@@ -1,4 +1,4 @@
-using Citrix.ContentCollaboration.Libraries.FluentFlags;
+using Obrotro.ContentCollaboration.Libraries.FluentFlags;
 using GalaSoft.MvvmLight.Ioc;
 using MeldaRix.Client.Windows.Cbfs.FeatureFlags;
 using System.Runtime.Caching;

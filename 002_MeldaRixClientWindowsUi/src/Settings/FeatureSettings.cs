@@ -1,4 +1,4 @@
-using Citrix.ContentCollaboration.Libraries.FluentFlags;
+using Obrotro.ContentCollaboration.Libraries.FluentFlags;
 using Sanctuary.Framework;
 using System;
 using System.Collections.Generic;

@@ -1,6 +1,6 @@
 using System.Collections.Immutable;
 using AutoMapper;
-using Citrix.ContentCollaboration.Libraries.FluentFlags;
+using Obrotro.ContentCollaboration.Libraries.FluentFlags;
 using GalaSoft.MvvmLight.Messaging;
 using MeldaRix.Api.Client.Logging;
 using MeldaRix.Api.Client.Models;

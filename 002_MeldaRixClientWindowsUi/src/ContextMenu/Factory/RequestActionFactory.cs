@@ -1,4 +1,4 @@
-using Citrix.ContentCollaboration.Libraries.FluentFlags;
+using Obrotro.ContentCollaboration.Libraries.FluentFlags;
 using MeldaRix.Api.Client.Models;
 using MeldaRix.Client.Core.Services;
 using MeldaRix.Client.Windows.Cbfs.Permissions;

@@ -1,6 +1,6 @@
 namespace MeldaRix.Client.Windows.Ui.Services.Conflicts
 {
-    using Citrix.ContentCollaboration.Libraries.FluentFlags;
+    using Obrotro.ContentCollaboration.Libraries.FluentFlags;
 
     using GalaSoft.MvvmLight.Messaging;
 
