@@ -1,0 +1,22 @@
+// Stand-in for the product's database enums (MeldaRix.Client.Windows.Models.Database.Enums), which are not in this repo.
+namespace MeldaRix.Client.Windows.Models.Database.Enums
+{
+    /// <summary>
+    /// Where an action was started from.
+    /// </summary>
+    public enum ContainerType
+    {
+        Client = 0,
+        Explorer = 1
+    }
+
+    /// <summary>
+    /// Actions on resources of the Oakwood storage that are reported to analytics.
+    /// </summary>
+    public enum OakwoodActionType
+    {
+        ShowContextMenu = 0,
+        ContextMenuUpload = 1,
+        ContextMenuDownload = 2
+    }
+}
