@@ -3,8 +3,8 @@ namespace MeldaRix.Client.Windows.Models.Converters
 {
     /// <summary>
     /// Converts between the file-sharing service's items and the drive's local models. Its
-    /// conversions take and return the API SDK's types (Item, File, Folder, ItemInfo, ItemAction)
-    /// and the sync engine's LastKnownRemoteFile, so they are declared with those types.
+    /// conversions work on the API SDK's items and the sync engine's last-known records, which
+    /// live in those libraries.
     /// </summary>
     public interface IModelConverter
     {
