@@ -1,0 +1,137 @@
+// Stand-in for the product's shared client core library (MeldaRix.Client.Core.Services.Analytics), which is not in this repo.
+namespace MeldaRix.Client.Core.Services.Analytics
+{
+    /// <summary>The screen an analytics event belongs to.</summary>
+    public enum AnalyticsPage
+    {
+        None,
+        AddUser,
+        BetaFeatures,
+        ConflictResolution,
+        CreateWorkflow,
+        Details,
+        EditPermissions,
+        InitiatedWorkflows,
+        Login,
+        Note,
+        NotifyUsers,
+        RequestEmail,
+        RequestFilesCopyLink,
+        RequestLanding,
+        RequestOptions,
+        SelectiveSync,
+        Settings,
+        ShareAddMoreItems,
+        ShareBundle,
+        ShareEmail,
+        ShareLink,
+        ShareOptions,
+        ShareViewItems,
+        SyncMigration,
+        Tutorial,
+        VacuumDatabase
+    }
+
+    /// <summary>Names of the properties sent with analytics events.</summary>
+    public enum EventPropertyName
+    {
+        None,
+        ApiCP,
+        AppCP,
+        AppVersion,
+        Connection,
+        DeleteData,
+        DotNetVersion,
+        Environment,
+        EnvironmentVersion,
+        IncludeDBFiles,
+        IsCoEditEnabled,
+        Launch,
+        PlanTrack,
+        PlanType,
+        PlatformArchitecture,
+        Resolution,
+        Subdomain
+    }
+
+    /// <summary>The kind of connection an analytics session runs on.</summary>
+    public enum ConnectionMode
+    {
+        Offline,
+        Online,
+        WiFi,
+        Cellular,
+        WiFiCellular
+    }
+
+    /// <summary>What a share or request covers.</summary>
+    public enum MeldaRixType
+    {
+        Single,
+        SingleFile,
+        MultiFile,
+        Files,
+        Folders,
+        Bundle
+    }
+
+    /// <summary>Link actions on the share screens.</summary>
+    public enum LinkAction
+    {
+        CreateLink,
+        AddLink,
+        GetBundleLink
+    }
+
+    /// <summary>Tabs of the dashboard task list.</summary>
+    public enum TaskListTab
+    {
+        RecentFiles,
+        Queue,
+        Errors
+    }
+
+    /// <summary>Sync pause and resume.</summary>
+    public enum SyncingType
+    {
+        SyncPause,
+        SyncResume
+    }
+
+    /// <summary>Options on the settings screen.</summary>
+    public enum SettingOption
+    {
+        CoEditToggle,
+        FreeUpSpace,
+        HandleConflict,
+        LaunchOnStartUp,
+        LearnMore,
+        ResetApp,
+        SignOut
+    }
+
+    /// <summary>Where an OAuth token came from.</summary>
+    public enum OAuthTokenSource
+    {
+        Login,
+        Refresh
+    }
+
+    /// <summary>Entries of the help menu.</summary>
+    public enum HelpOption
+    {
+        Feedback,
+        MeldaRixHelp,
+        PrivacyPolicy,
+        SendLogs,
+        Support,
+        ThirdPartyNotice,
+        UserAgreement
+    }
+
+    /// <summary>Sends usage events.</summary>
+    public interface IAnalyticsService
+    {
+        void SetPendoEventSystemProperty(EventPropertyName eventPropertyName, string value);
+    }
+}

@@ -1,0 +1,156 @@
+// Stand-in for the product's shared client core library (MeldaRix.Client.Core), which is not in this repo.
+using System;
+using System.Threading;
+using System.Threading.Tasks;
+using MeldaRix.Client.Core.Services;
+
+namespace MeldaRix.Client.Core
+{
+    /// <summary>The application's OAuth client settings.</summary>
+    public class AppConfig
+    {
+        public string AppName { get; set; } = string.Empty;
+
+        public string OAuthClientId { get; set; } = string.Empty;
+
+        public string OAuthClientSecret { get; set; } = string.Empty;
+    }
+
+    /// <summary>
+    /// Base of the named breadcrumbs left in the reporting log. Each derived type holds static
+    /// instances made with <see cref="Create{T}"/>.
+    /// </summary>
+    public abstract class BreadcrumbBase
+    {
+        /// <summary>Format of a breadcrumb name: "{base}.{action}".</summary>
+        protected const string BreadcrumbFormat = "{0}.{1}";
+
+        public string Breadcrumb { get; private set; } = string.Empty;
+
+        protected static T Create<T>(string breadcrumb) where T : BreadcrumbBase, new()
+        {
+            return new T { Breadcrumb = breadcrumb };
+        }
+
+        public override string ToString()
+        {
+            return Breadcrumb;
+        }
+    }
+
+    /// <summary>Breadcrumbs for item actions.</summary>
+    public class ItemBreadcrumb : BreadcrumbBase
+    {
+        private const string Base = "ItemVM";
+
+        public static readonly ItemBreadcrumb ViewVersions = Create<ItemBreadcrumb>(string.Format(BreadcrumbFormat, Base, nameof(ViewVersions)));
+
+        public static readonly ItemBreadcrumb WorkflowStart = Create<ItemBreadcrumb>(string.Format(BreadcrumbFormat, Base, nameof(WorkflowStart)));
+    }
+
+    /// <summary>Operations reported through <see cref="Messages.IOperationMessage"/>.</summary>
+    public enum MeldaRixOperation
+    {
+        CheckOut,
+        CheckIn,
+        DiscardCheckOut,
+        EditNote
+    }
+
+    /// <summary>
+    /// Runs an action after a delay. With restart set, each call to <see cref="Run"/> cancels the
+    /// pending run and starts the delay again, so only the last call runs.
+    /// </summary>
+    public class DelayedTask
+    {
+        private readonly Func<Task> action;
+        private readonly int delayMilliseconds;
+        private readonly bool restart;
+        private readonly IUIDispatcherService dispatcherService;
+        private readonly object sync = new object();
+        private CancellationTokenSource? pending;
+
+        public DelayedTask(Func<Task> action, int delayMilliseconds, bool restart, IUIDispatcherService dispatcherService)
+        {
+            this.action = action ?? throw new ArgumentNullException(nameof(action));
+            this.delayMilliseconds = delayMilliseconds;
+            this.restart = restart;
+            this.dispatcherService = dispatcherService;
+        }
+
+        public DelayedTask(Action action, int delayMilliseconds, bool restart, IUIDispatcherService dispatcherService)
+            : this(ToFunc(action), delayMilliseconds, restart, dispatcherService)
+        {
+        }
+
+        /// <summary>Starts the delay; the action then runs on the UI thread.</summary>
+        public void Run()
+        {
+            CancellationTokenSource cts;
+            lock (sync)
+            {
+                if (pending != null)
+                {
+                    if (!restart)
+                    {
+                        return;
+                    }
+
+                    pending.Cancel();
+                }
+
+                cts = new CancellationTokenSource();
+                pending = cts;
+            }
+
+            Task.Delay(delayMilliseconds, cts.Token).ContinueWith(t =>
+            {
+                lock (sync)
+                {
+                    if (pending == cts)
+                    {
+                        pending = null;
+                    }
+                }
+
+                if (t.IsCanceled)
+                {
+                    return;
+                }
+
+                if (dispatcherService != null && dispatcherService.IsInitialized())
+                {
+                    dispatcherService.CheckBeginInvokeOnUI(() => action());
+                }
+                else
+                {
+                    action();
+                }
+            }, TaskScheduler.Default);
+        }
+
+        /// <summary>Cancels a pending run.</summary>
+        public void CancelExisting()
+        {
+            lock (sync)
+            {
+                pending?.Cancel();
+                pending = null;
+            }
+        }
+
+        private static Func<Task> ToFunc(Action action)
+        {
+            if (action == null)
+            {
+                throw new ArgumentNullException(nameof(action));
+            }
+
+            return () =>
+            {
+                action();
+                return Task.CompletedTask;
+            };
+        }
+    }
+}
