@@ -1,4 +1,5 @@
 // Stand-in for the product's shared client core library (MeldaRix.Client.Core.Diagnostics), which is not in this repo.
+#nullable enable
 using System;
 
 namespace MeldaRix.Client.Core.Diagnostics

@@ -1,4 +1,5 @@
 // Stand-in for the product's shared client core library (MeldaRix.Client.Core.Exceptions), which is not in this repo.
+#nullable enable
 using System;
 
 namespace MeldaRix.Client.Core.Exceptions
@@ -12,6 +13,18 @@ namespace MeldaRix.Client.Core.Exceptions
         }
 
         public UserDisplayableException(string message, Exception innerException)
+            : base(message, innerException)
+        {
+        }
+    }
+}
+
+namespace MeldaRix.Client.Core.Exceptions
+{
+    /// <summary>An action against the account failed; the cause is the inner exception.</summary>
+    public class ActionExecuteException : UserDisplayableException
+    {
+        public ActionExecuteException(string message, Exception innerException)
             : base(message, innerException)
         {
         }

@@ -1,4 +1,5 @@
 // Stand-in for the product's shared client core library (MeldaRix.Client.Core.Services.Analytics), which is not in this repo.
+#nullable enable
 namespace MeldaRix.Client.Core.Services.Analytics
 {
     /// <summary>The screen an analytics event belongs to.</summary>

@@ -1,4 +1,5 @@
 // Stand-in for the product's shared client core library (MeldaRix.Client.Core), which is not in this repo.
+#nullable enable
 using System;
 using System.Threading;
 using System.Threading.Tasks;
@@ -46,6 +47,42 @@ namespace MeldaRix.Client.Core
         public static readonly ItemBreadcrumb ViewVersions = Create<ItemBreadcrumb>(string.Format(BreadcrumbFormat, Base, nameof(ViewVersions)));
 
         public static readonly ItemBreadcrumb WorkflowStart = Create<ItemBreadcrumb>(string.Format(BreadcrumbFormat, Base, nameof(WorkflowStart)));
+    }
+
+    /// <summary>Helpers over item addresses.</summary>
+    public static class CoreUtils
+    {
+        /// <summary>The provider of the account's own storage.</summary>
+        public const string MeldaRixProvider = "sf";
+
+        /// <summary>
+        /// The storage provider named by the first path segment of an item address
+        /// (e.g. "sf" in https://host/sf/v3/Items(id)); the account's own provider when the
+        /// address names none.
+        /// </summary>
+        public static string GetProvider(Uri? url)
+        {
+            if (url == null || !url.IsAbsoluteUri)
+            {
+                return MeldaRixProvider;
+            }
+
+            var segments = url.AbsolutePath.Split(new[] { '/' }, StringSplitOptions.RemoveEmptyEntries);
+            return segments.Length > 1 && segments[1].StartsWith("v", StringComparison.OrdinalIgnoreCase)
+                ? segments[0].ToLowerInvariant()
+                : MeldaRixProvider;
+        }
+
+        /// <summary>Whether the address belongs to a connector rather than the account's own storage.</summary>
+        public static bool IsConnectorItem(Uri? url)
+        {
+            return !IsMeldaRixProvider(url);
+        }
+
+        public static bool IsMeldaRixProvider(Uri? url)
+        {
+            return GetProvider(url) == MeldaRixProvider;
+        }
     }
 
     /// <summary>Operations reported through <see cref="Messages.IOperationMessage"/>.</summary>
