@@ -1,0 +1,193 @@
+// Stand-in for the product's shared client core library (MeldaRix.Client.Core), which is not in this repo.
+#nullable enable
+using System;
+using System.Threading;
+using System.Threading.Tasks;
+using MeldaRix.Client.Core.Services;
+
+namespace MeldaRix.Client.Core
+{
+    /// <summary>The application's OAuth client settings.</summary>
+    public class AppConfig
+    {
+        public string AppName { get; set; } = string.Empty;
+
+        public string OAuthClientId { get; set; } = string.Empty;
+
+        public string OAuthClientSecret { get; set; } = string.Empty;
+    }
+
+    /// <summary>
+    /// Base of the named breadcrumbs left in the reporting log. Each derived type holds static
+    /// instances made with <see cref="Create{T}"/>.
+    /// </summary>
+    public abstract class BreadcrumbBase
+    {
+        /// <summary>Format of a breadcrumb name: "{base}.{action}".</summary>
+        protected const string BreadcrumbFormat = "{0}.{1}";
+
+        public string Breadcrumb { get; private set; } = string.Empty;
+
+        protected static T Create<T>(string breadcrumb) where T : BreadcrumbBase, new()
+        {
+            return new T { Breadcrumb = breadcrumb };
+        }
+
+        public override string ToString()
+        {
+            return Breadcrumb;
+        }
+    }
+
+    /// <summary>Breadcrumbs for item actions.</summary>
+    public class ItemBreadcrumb : BreadcrumbBase
+    {
+        private const string Base = "ItemVM";
+
+        public static readonly ItemBreadcrumb ViewVersions = Create<ItemBreadcrumb>(string.Format(BreadcrumbFormat, Base, nameof(ViewVersions)));
+
+        public static readonly ItemBreadcrumb WorkflowStart = Create<ItemBreadcrumb>(string.Format(BreadcrumbFormat, Base, nameof(WorkflowStart)));
+    }
+
+    /// <summary>Helpers over item addresses.</summary>
+    public static class CoreUtils
+    {
+        /// <summary>The provider of the account's own storage.</summary>
+        public const string MeldaRixProvider = "sf";
+
+        /// <summary>
+        /// The storage provider named by the first path segment of an item address
+        /// (e.g. "sf" in https://host/sf/v3/Items(id)); the account's own provider when the
+        /// address names none.
+        /// </summary>
+        public static string GetProvider(Uri? url)
+        {
+            if (url == null || !url.IsAbsoluteUri)
+            {
+                return MeldaRixProvider;
+            }
+
+            var segments = url.AbsolutePath.Split(new[] { '/' }, StringSplitOptions.RemoveEmptyEntries);
+            return segments.Length > 1 && segments[1].StartsWith("v", StringComparison.OrdinalIgnoreCase)
+                ? segments[0].ToLowerInvariant()
+                : MeldaRixProvider;
+        }
+
+        /// <summary>Whether the address belongs to a connector rather than the account's own storage.</summary>
+        public static bool IsConnectorItem(Uri? url)
+        {
+            return !IsMeldaRixProvider(url);
+        }
+
+        public static bool IsMeldaRixProvider(Uri? url)
+        {
+            return GetProvider(url) == MeldaRixProvider;
+        }
+    }
+
+    /// <summary>Operations reported through <see cref="Messages.IOperationMessage"/>.</summary>
+    public enum MeldaRixOperation
+    {
+        CheckOut,
+        CheckIn,
+        DiscardCheckOut,
+        EditNote
+    }
+
+    /// <summary>
+    /// Runs an action after a delay. With restart set, each call to <see cref="Run"/> cancels the
+    /// pending run and starts the delay again, so only the last call runs.
+    /// </summary>
+    public class DelayedTask
+    {
+        private readonly Func<Task> action;
+        private readonly int delayMilliseconds;
+        private readonly bool restart;
+        private readonly IUIDispatcherService dispatcherService;
+        private readonly object sync = new object();
+        private CancellationTokenSource? pending;
+
+        public DelayedTask(Func<Task> action, int delayMilliseconds, bool restart, IUIDispatcherService dispatcherService)
+        {
+            this.action = action ?? throw new ArgumentNullException(nameof(action));
+            this.delayMilliseconds = delayMilliseconds;
+            this.restart = restart;
+            this.dispatcherService = dispatcherService;
+        }
+
+        public DelayedTask(Action action, int delayMilliseconds, bool restart, IUIDispatcherService dispatcherService)
+            : this(ToFunc(action), delayMilliseconds, restart, dispatcherService)
+        {
+        }
+
+        /// <summary>Starts the delay; the action then runs on the UI thread.</summary>
+        public void Run()
+        {
+            CancellationTokenSource cts;
+            lock (sync)
+            {
+                if (pending != null)
+                {
+                    if (!restart)
+                    {
+                        return;
+                    }
+
+                    pending.Cancel();
+                }
+
+                cts = new CancellationTokenSource();
+                pending = cts;
+            }
+
+            Task.Delay(delayMilliseconds, cts.Token).ContinueWith(t =>
+            {
+                lock (sync)
+                {
+                    if (pending == cts)
+                    {
+                        pending = null;
+                    }
+                }
+
+                if (t.IsCanceled)
+                {
+                    return;
+                }
+
+                if (dispatcherService != null && dispatcherService.IsInitialized())
+                {
+                    dispatcherService.CheckBeginInvokeOnUI(() => action());
+                }
+                else
+                {
+                    action();
+                }
+            }, TaskScheduler.Default);
+        }
+
+        /// <summary>Cancels a pending run.</summary>
+        public void CancelExisting()
+        {
+            lock (sync)
+            {
+                pending?.Cancel();
+                pending = null;
+            }
+        }
+
+        private static Func<Task> ToFunc(Action action)
+        {
+            if (action == null)
+            {
+                throw new ArgumentNullException(nameof(action));
+            }
+
+            return () =>
+            {
+                action();
+                return Task.CompletedTask;
+            };
+        }
+    }
+}
