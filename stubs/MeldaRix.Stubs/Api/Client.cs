@@ -1,0 +1,671 @@
+// Stand-in for the product's API SDK (MeldaRix.Api.Client), which is not in this repo.
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Net;
+using System.Threading;
+using System.Threading.Tasks;
+using MeldaRix.Api.Client.Credentials;
+using MeldaRix.Api.Client.Entities;
+using MeldaRix.Api.Client.Logging;
+using MeldaRix.Api.Client.Models;
+using MeldaRix.Api.Client.Requests;
+using MeldaRix.Api.Client.Requests.Executors;
+using MeldaRix.Api.Client.Transfers;
+using MeldaRix.Api.Client.Transfers.Uploaders;
+
+namespace MeldaRix.Api.Client
+{
+    public class ClientCapability
+    {
+        public ClientCapability(string name)
+        {
+            Name = name;
+        }
+
+        public string Name { get; }
+
+        public override string ToString() => Name;
+
+        public override bool Equals(object obj) => obj is ClientCapability other && string.Equals(Name, other.Name, StringComparison.OrdinalIgnoreCase);
+
+        public override int GetHashCode() => (Name ?? string.Empty).ToLowerInvariant().GetHashCode();
+    }
+
+    /// <summary>
+    /// Settings of an API client: its logger, headers, capabilities and timeout.
+    /// </summary>
+    public class Configuration
+    {
+        public ILogger Logger { get; set; } = new DefaultLoggingProvider();
+
+        public IDictionary<string, IEnumerable<ClientCapability>> ClientCapabilities { get; set; }
+
+        public IDictionary<string, string> DefaultHeaders { get; set; } = new Dictionary<string, string>();
+
+        public IWebProxy ProxyConfiguration { get; set; }
+
+        public int HttpTimeout { get; set; } = 100000;
+
+        public string ToolName { get; set; } = "MeldaRix.Api.Client";
+
+        public string ToolVersion { get; set; } = "1.0";
+
+        public static Configuration Default() => new Configuration();
+    }
+
+    public interface IMeldaRixClient
+    {
+        Uri BaseUri { get; set; }
+
+        Configuration Configuration { get; set; }
+
+        IItemsEntity Items { get; }
+
+        ISharesEntity Shares { get; }
+
+        IUsersEntity Users { get; }
+
+        IAccessControlsEntity AccessControls { get; }
+
+        IAccountsEntity Accounts { get; }
+
+        IWorkflowsEntity Workflows { get; }
+
+        IEncryptedEmailsEntity EncryptedEmails { get; }
+
+        void SetConfiguration(Configuration configuration);
+
+        Task ExecuteAsync(IQuery query, CancellationToken token = default(CancellationToken));
+
+        Task<T> ExecuteAsync<T>(IQuery<T> query, CancellationToken token = default(CancellationToken))
+            where T : class;
+
+        void AddCredentials(Uri uri, string authenticationType, NetworkCredential credential);
+
+        NetworkCredential GetCredential(Uri uri, string authenticationType);
+
+        void ClearCredentialsAndCookies();
+
+        string GetProvider(Uri uri);
+
+        FileUploader GetFileUploader(UploadSpecificationRequest uploadSpecificationRequest, Stream stream, FileUploaderConfig config = null);
+
+        void RegisterRequestExecutor(IRequestExecutor requestExecutor);
+
+        void RegisterType<TNew, TReplace>()
+            where TReplace : ODataObject;
+    }
+
+    public interface IInternalMeldaRixClient : IMeldaRixClient
+    {
+        Task<T> ExecuteAsync<T>(Func<T> call, CancellationToken token = default(CancellationToken));
+    }
+
+    /// <summary>
+    /// The API client. It keeps its items, shares, users, access controls and account in an
+    /// in-memory store that its queries read and change; it opens no connection.
+    /// </summary>
+    public class InternalMeldaRixClient : IInternalMeldaRixClient
+    {
+        private readonly Dictionary<string, NetworkCredential> credentials = new Dictionary<string, NetworkCredential>(StringComparer.OrdinalIgnoreCase);
+        private readonly Dictionary<Type, Type> registeredTypes = new Dictionary<Type, Type>();
+        private IRequestExecutor requestExecutor;
+
+        public InternalMeldaRixClient(string baseUri, Configuration configuration = null)
+        {
+            BaseUri = new Uri(baseUri.EndsWith("/") ? baseUri : baseUri + "/");
+            Configuration = configuration ?? Configuration.Default();
+            Store = new MeldaRixStore(this);
+            Items = new ItemsEntity(this);
+            Shares = new SharesEntity(this);
+            Users = new UsersEntity(this);
+            AccessControls = new AccessControlsEntity(this);
+            Accounts = new AccountsEntity(this);
+            Workflows = new WorkflowsEntity(this);
+            EncryptedEmails = new EncryptedEmailsEntity(this);
+            UploadSpecificationFactory = new UploadSpecificationFactory(this);
+        }
+
+        public Uri BaseUri { get; set; }
+
+        public Configuration Configuration { get; set; }
+
+        public MeldaRixStore Store { get; }
+
+        public IItemsEntity Items { get; }
+
+        public ISharesEntity Shares { get; }
+
+        public IUsersEntity Users { get; }
+
+        public IAccessControlsEntity AccessControls { get; }
+
+        public IAccountsEntity Accounts { get; }
+
+        public IWorkflowsEntity Workflows { get; }
+
+        public IEncryptedEmailsEntity EncryptedEmails { get; }
+
+        protected UploadSpecificationFactory UploadSpecificationFactory { get; }
+
+        public IRequestExecutor RequestExecutor => requestExecutor;
+
+        public virtual void SetConfiguration(Configuration configuration)
+        {
+            Configuration = configuration ?? Configuration.Default();
+        }
+
+        public virtual Task ExecuteAsync(IQuery query, CancellationToken token = default(CancellationToken))
+        {
+            token.ThrowIfCancellationRequested();
+            if (query is QueryBase queryBase)
+            {
+                Configuration.Logger?.Trace($"[MeldaRixClient] {queryBase}");
+                queryBase.EvaluateUntyped();
+            }
+
+            return Task.CompletedTask;
+        }
+
+        public virtual Task<T> ExecuteAsync<T>(IQuery<T> query, CancellationToken token = default(CancellationToken))
+            where T : class
+        {
+            token.ThrowIfCancellationRequested();
+            if (query is QueryBase queryBase)
+            {
+                Configuration.Logger?.Trace($"[MeldaRixClient] {queryBase}");
+                return Task.FromResult((T)queryBase.EvaluateUntyped());
+            }
+
+            return Task.FromResult<T>(null);
+        }
+
+        public virtual Task<T> ExecuteAsync<T>(Func<T> call, CancellationToken token = default(CancellationToken))
+        {
+            token.ThrowIfCancellationRequested();
+            return Task.FromResult(call());
+        }
+
+        public virtual Task<Stream> ExecuteAsync(IQuery<Stream> query, CancellationToken token = default(CancellationToken))
+        {
+            return ExecuteAsync<Stream>(query, token);
+        }
+
+        public void AddCredentials(Uri uri, string authenticationType, NetworkCredential credential)
+        {
+            lock (credentials)
+            {
+                credentials[CredentialKey(uri, authenticationType)] = credential;
+                credentials[CredentialKey(uri, string.Empty)] = credential;
+            }
+        }
+
+        public NetworkCredential GetCredential(Uri uri, string authenticationType)
+        {
+            lock (credentials)
+            {
+                return credentials.TryGetValue(CredentialKey(uri, authenticationType), out var credential) ? credential : null;
+            }
+        }
+
+        public void ClearCredentialsAndCookies()
+        {
+            lock (credentials)
+            {
+                credentials.Clear();
+            }
+        }
+
+        public string GetProvider(Uri uri)
+        {
+            if (uri == null)
+            {
+                return "sf";
+            }
+
+            var segments = uri.AbsolutePath.Split(new[] { '/' }, StringSplitOptions.RemoveEmptyEntries);
+            return segments.Length > 0 ? segments[0] : "sf";
+        }
+
+        public FileUploader GetFileUploader(UploadSpecificationRequest uploadSpecificationRequest, Stream stream, FileUploaderConfig config = null)
+        {
+            return new FileUploader(this, uploadSpecificationRequest, stream, config);
+        }
+
+        public void RegisterRequestExecutor(IRequestExecutor requestExecutor)
+        {
+            this.requestExecutor = requestExecutor;
+        }
+
+        public void RegisterType<TNew, TReplace>()
+            where TReplace : ODataObject
+        {
+            registeredTypes[typeof(TReplace)] = typeof(TNew);
+        }
+
+        public Type GetRegisteredType(Type type) => registeredTypes.TryGetValue(type, out var registered) ? registered : type;
+
+        private static string CredentialKey(Uri uri, string authenticationType)
+            => (uri == null ? string.Empty : uri.GetLeftPart(UriPartial.Authority)) + "|" + (authenticationType ?? string.Empty);
+    }
+
+    /// <summary>
+    /// The plain client for callers that need no changes to how requests run.
+    /// </summary>
+    public class MeldaRixClient : InternalMeldaRixClient
+    {
+        public MeldaRixClient(string baseUri, Configuration configuration = null)
+            : base(baseUri, configuration)
+        {
+        }
+    }
+
+    /// <summary>
+    /// Gives an upload specification for a request, checked against the client's store.
+    /// </summary>
+    public class UploadSpecificationFactory
+    {
+        private readonly InternalMeldaRixClient client;
+
+        public UploadSpecificationFactory(InternalMeldaRixClient client)
+        {
+            this.client = client;
+        }
+
+        public Task<UploadSpecification> Get(UploadSpecificationRequest request, object expirationDays = null, string correlationId = null, CancellationToken cancellationToken = default(CancellationToken))
+        {
+            cancellationToken.ThrowIfCancellationRequested();
+            var parent = client.Store.FindItem(request.Parent) as Folder;
+            if (parent == null)
+            {
+                throw new Exceptions.ODataException(HttpStatusCode.NotFound, ExceptionReason.NotFound, "The upload folder does not exist.");
+            }
+
+            var spec = new UploadSpecification
+            {
+                Id = correlationId ?? Guid.NewGuid().ToString("N"),
+                Method = new SafeEnum<UploadMethod>(request.Method),
+                PrepareUri = parent.GetObjectUri(),
+                ChunkUri = parent.GetObjectUri(),
+                FinishUri = parent.GetObjectUri()
+            };
+            return Task.FromResult(spec);
+        }
+    }
+
+    /// <summary>
+    /// The data an API client works on: items with their contents, shares, users, access controls,
+    /// workflows, encrypted emails and the account.
+    /// </summary>
+    public class MeldaRixStore
+    {
+        private readonly InternalMeldaRixClient client;
+        private readonly object sync = new object();
+        private readonly Dictionary<string, Item> items = new Dictionary<string, Item>(StringComparer.OrdinalIgnoreCase);
+        private readonly Dictionary<string, byte[]> contents = new Dictionary<string, byte[]>(StringComparer.OrdinalIgnoreCase);
+        private readonly Dictionary<string, Share> shares = new Dictionary<string, Share>(StringComparer.OrdinalIgnoreCase);
+        private readonly Dictionary<string, User> users = new Dictionary<string, User>(StringComparer.OrdinalIgnoreCase);
+        private readonly Dictionary<string, AccessControl> accessControls = new Dictionary<string, AccessControl>(StringComparer.OrdinalIgnoreCase);
+        private readonly Dictionary<string, EncryptedEmail> encryptedEmails = new Dictionary<string, EncryptedEmail>(StringComparer.OrdinalIgnoreCase);
+        private readonly Dictionary<string, Workflow> workflows = new Dictionary<string, Workflow>(StringComparer.OrdinalIgnoreCase);
+        private readonly List<string> recentFileIds = new List<string>();
+
+        public MeldaRixStore(InternalMeldaRixClient client)
+        {
+            this.client = client;
+            Account = new Account
+            {
+                Id = "account",
+                Preferences = new AccountPreferences { Id = "preferences" },
+                MobileSecuritySettings = new MobileSecuritySettings { Id = "mobilesecurity", PinLockType = new SafeEnum<PinLockType>(PinLockType.NoPinLock) },
+                DiskSpace = new DiskSpace { Id = "diskspace", Max = 10L * 1024 * 1024 * 1024, Used = 0, Free = 10L * 1024 * 1024 * 1024 }
+            };
+            var root = new Folder
+            {
+                Id = "top",
+                Name = "Home",
+                FileName = "Home",
+                Path = "/",
+                StreamID = "top",
+                CreationDate = DateTime.UtcNow,
+                Children = new List<Item>(),
+                Info = new ItemInfo { IsAccountRoot = true, CanView = true, CanDownload = true, CanUpload = true, CanAddFolder = true, CanSend = true, CanManagePermissions = true, CanDeleteChildItems = true }
+            };
+            Add(root);
+        }
+
+        public Account Account { get; }
+
+        public Uri UriFor(string entity, string id) => new Uri(client.BaseUri, $"{entity}({id})");
+
+        public static string IdFromUri(Uri uri)
+        {
+            if (uri == null)
+            {
+                return null;
+            }
+
+            var text = Uri.UnescapeDataString(uri.ToString());
+            var open = text.LastIndexOf('(');
+            var close = text.IndexOf(')', open + 1);
+            if (open >= 0 && close > open)
+            {
+                var id = text.Substring(open + 1, close - open - 1);
+                if (id.StartsWith("id=", StringComparison.OrdinalIgnoreCase))
+                {
+                    id = id.Substring(3);
+                }
+
+                return id.Trim('\'');
+            }
+
+            return text.TrimEnd('/').Split('/').Last();
+        }
+
+        public Item Add(Item item, Folder parent = null)
+        {
+            lock (sync)
+            {
+                if (string.IsNullOrEmpty(item.Id))
+                {
+                    item.Id = Guid.NewGuid().ToString("N");
+                }
+
+                if (string.IsNullOrEmpty(item.StreamID))
+                {
+                    item.StreamID = item.Id;
+                }
+
+                item.url = UriFor("Items", item.Id);
+                items[item.Id] = item;
+                if (parent != null)
+                {
+                    item.Parent = parent;
+                    item.Path = (parent.Path ?? "/").TrimEnd('/') + "/" + parent.Id;
+                    var children = parent.Children?.ToList() ?? new List<Item>();
+                    children.RemoveAll(c => c.Id == item.Id);
+                    children.Add(item);
+                    parent.Children = children;
+                    parent.FileCount = children.Count;
+                }
+
+                return item;
+            }
+        }
+
+        public Item FindItem(Uri uri) => FindItem(IdFromUri(uri));
+
+        public Item FindItem(string id)
+        {
+            lock (sync)
+            {
+                if (id == null)
+                {
+                    return null;
+                }
+
+                if (items.TryGetValue(id, out var item))
+                {
+                    return item;
+                }
+
+                return items.Values.FirstOrDefault(i => string.Equals(i.StreamID, id, StringComparison.OrdinalIgnoreCase));
+            }
+        }
+
+        public Item GetItem(Uri uri)
+        {
+            var item = FindItem(uri);
+            if (item == null)
+            {
+                throw new Exceptions.ODataException(HttpStatusCode.NotFound, ExceptionReason.NotFound, "The item does not exist.");
+            }
+
+            return item;
+        }
+
+        public IEnumerable<Item> VersionsOf(Uri streamUri)
+        {
+            var id = IdFromUri(streamUri);
+            lock (sync)
+            {
+                var first = FindItem(id);
+                var stream = first?.StreamID ?? id;
+                return items.Values.Where(i => string.Equals(i.StreamID, stream, StringComparison.OrdinalIgnoreCase)).ToList();
+            }
+        }
+
+        public Models.File AddUploadedFile(UploadSpecificationRequest request, byte[] data)
+        {
+            var parent = FindItem(request.Parent) as Folder;
+            if (parent == null)
+            {
+                throw new Exceptions.ODataException(HttpStatusCode.NotFound, ExceptionReason.NotFound, "The upload folder does not exist.");
+            }
+
+            lock (sync)
+            {
+                var existing = parent.Children?.OfType<Models.File>().FirstOrDefault(f => string.Equals(f.FileName, request.FileName, StringComparison.OrdinalIgnoreCase));
+                var file = new Models.File
+                {
+                    Name = request.Title ?? request.FileName,
+                    FileName = request.FileName,
+                    Description = request.Details,
+                    FileSizeBytes = data.LongLength,
+                    CreationDate = DateTime.UtcNow,
+                    ClientCreatedDate = request.ClientCreatedDate,
+                    ClientModifiedDate = request.ClientModifiedDate,
+                    StreamID = existing?.StreamID,
+                    Version = (existing?.Version ?? 0) + 1,
+                    Info = new ItemInfo { CanView = true, CanDownload = true }
+                };
+                if (existing != null && !request.Overwrite)
+                {
+                    var children = parent.Children.ToList();
+                    children.Remove(existing);
+                    parent.Children = children;
+                }
+
+                Add(file, parent);
+                contents[file.Id] = data;
+                recentFileIds.Remove(file.Id);
+                recentFileIds.Insert(0, file.Id);
+                var space = Account.DiskSpace;
+                space.Used = (space.Used ?? 0) + data.LongLength;
+                space.Free = (space.Max ?? 0) - space.Used;
+                return file;
+            }
+        }
+
+        public byte[] GetContent(string id)
+        {
+            lock (sync)
+            {
+                return contents.TryGetValue(id, out var data) ? data : new byte[0];
+            }
+        }
+
+        public IEnumerable<Item> Recents()
+        {
+            lock (sync)
+            {
+                return recentFileIds.Select(id => items.TryGetValue(id, out var item) ? item : null).Where(i => i != null).ToList();
+            }
+        }
+
+        public Share AddShare(Share share)
+        {
+            lock (sync)
+            {
+                if (string.IsNullOrEmpty(share.Id))
+                {
+                    share.Id = "s" + Guid.NewGuid().ToString("N").Substring(0, 16);
+                }
+
+                share.url = UriFor("Shares", share.Id);
+                share.Uri = share.Uri ?? new Uri(client.BaseUri, "d-" + share.Id);
+                share.CreationDate = share.CreationDate ?? DateTime.UtcNow;
+                shares[share.Id] = share;
+                return share;
+            }
+        }
+
+        public Share GetShare(Uri uri)
+        {
+            lock (sync)
+            {
+                var id = IdFromUri(uri);
+                if (id != null && shares.TryGetValue(id, out var share))
+                {
+                    return share;
+                }
+            }
+
+            throw new Exceptions.ODataException(HttpStatusCode.NotFound, ExceptionReason.NotFound, "The share does not exist.");
+        }
+
+        public bool RemoveShare(Uri uri)
+        {
+            lock (sync)
+            {
+                var id = IdFromUri(uri);
+                return id != null && shares.Remove(id);
+            }
+        }
+
+        public IEnumerable<Share> SharesOf(Item item, bool includeExpired)
+        {
+            lock (sync)
+            {
+                return shares.Values
+                    .Where(s => s.Items != null && s.Items.Any(i => i.Id == item.Id || (i.StreamID != null && i.StreamID == item.StreamID)))
+                    .Where(s => includeExpired || s.ExpirationDate == null || s.ExpirationDate > DateTime.UtcNow)
+                    .ToList();
+            }
+        }
+
+        public User AddUser(User user)
+        {
+            lock (sync)
+            {
+                if (string.IsNullOrEmpty(user.Id))
+                {
+                    user.Id = Guid.NewGuid().ToString("N");
+                }
+
+                user.url = UriFor("Users", user.Id);
+                users[user.Id] = user;
+                return user;
+            }
+        }
+
+        public User GetUser(string id)
+        {
+            lock (sync)
+            {
+                if (id != null && users.TryGetValue(id, out var user))
+                {
+                    return user;
+                }
+
+                var byEmail = users.Values.FirstOrDefault(u => string.Equals(u.Email, id, StringComparison.OrdinalIgnoreCase));
+                if (byEmail != null)
+                {
+                    return byEmail;
+                }
+            }
+
+            throw new Exceptions.ODataException(HttpStatusCode.NotFound, ExceptionReason.NotFound, "The user does not exist.");
+        }
+
+        public AccessControl AddAccessControl(AccessControl accessControl)
+        {
+            lock (sync)
+            {
+                if (string.IsNullOrEmpty(accessControl.Id))
+                {
+                    accessControl.Id = (accessControl.Item?.Id ?? string.Empty) + "_" + (accessControl.Principal?.Id ?? Guid.NewGuid().ToString("N"));
+                }
+
+                accessControl.url = UriFor("AccessControls", accessControl.Id);
+                accessControls[accessControl.Id] = accessControl;
+                return accessControl;
+            }
+        }
+
+        public AccessControl GetAccessControl(Uri uri)
+        {
+            lock (sync)
+            {
+                var id = IdFromUri(uri);
+                if (id != null && accessControls.TryGetValue(id, out var accessControl))
+                {
+                    return accessControl;
+                }
+            }
+
+            throw new Exceptions.ODataException(HttpStatusCode.NotFound, ExceptionReason.NotFound, "The access control does not exist.");
+        }
+
+        public IEnumerable<AccessControl> AccessControlsOf(Uri itemUri)
+        {
+            var id = IdFromUri(itemUri);
+            lock (sync)
+            {
+                return accessControls.Values.Where(a => a.Item != null && (a.Item.Id == id || a.Item.StreamID == id)).ToList();
+            }
+        }
+
+        public EncryptedEmail AddEncryptedEmail(EncryptedEmail email)
+        {
+            lock (sync)
+            {
+                email.Id = email.Id ?? Guid.NewGuid().ToString("N");
+                email.url = UriFor("EncryptedEmails", email.Id);
+                encryptedEmails[email.Id] = email;
+                return email;
+            }
+        }
+
+        public EncryptedEmail GetEncryptedEmail(Uri uri)
+        {
+            lock (sync)
+            {
+                var id = IdFromUri(uri);
+                if (id != null && encryptedEmails.TryGetValue(id, out var email))
+                {
+                    return email;
+                }
+            }
+
+            throw new Exceptions.ODataException(HttpStatusCode.NotFound, ExceptionReason.NotFound, "The encrypted email does not exist.");
+        }
+
+        public Workflow AddWorkflow(Workflow workflow)
+        {
+            lock (sync)
+            {
+                workflow.Id = workflow.Id ?? Guid.NewGuid().ToString("N");
+                workflow.url = UriFor("Workflows", workflow.Id);
+                workflows[workflow.Id] = workflow;
+                return workflow;
+            }
+        }
+
+        public Workflow GetWorkflow(Uri uri)
+        {
+            lock (sync)
+            {
+                var id = IdFromUri(uri);
+                if (id != null && workflows.TryGetValue(id, out var workflow))
+                {
+                    return workflow;
+                }
+            }
+
+            throw new Exceptions.ODataException(HttpStatusCode.NotFound, ExceptionReason.NotFound, "The workflow does not exist.");
+        }
+    }
+}

@@ -1,0 +1,363 @@
+// Stand-in for the product's API SDK (MeldaRix.Api.Client.Entities), which is not in this repo.
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Net;
+using MeldaRix.Api.Client.Exceptions;
+using MeldaRix.Api.Client.Models;
+using MeldaRix.Api.Client.Requests;
+
+namespace MeldaRix.Api.Client.Entities
+{
+    public enum ItemAlias
+    {
+        Root,
+        Home,
+        Favorites,
+        AllShared,
+        Connectors,
+        Box,
+        Top
+    }
+
+    public interface IItemsEntity
+    {
+        Uri GetAlias(ItemAlias alias);
+
+        Uri GetAlias(string alias);
+
+        Uri GetEntityUriFromId(string id);
+
+        IQuery<Item> Get(Uri url);
+
+        IQuery<ODataFeed<Item>> GetRecents();
+
+        IQuery<ODataFeed<Item>> Stream(Uri url, bool includeDeleted = false);
+
+        IQuery<Stream> Download(Uri url, bool redirect = true);
+    }
+
+    public interface ISharesEntity
+    {
+        IQuery<Share> Get(Uri url);
+
+        IQuery<Share> Create(Share share, bool notify = false, bool direct = false, bool notifyOnUpload = false, bool saveShareOptions = true);
+
+        IQuery<Share> Update(Uri url, Share share, bool appendItemsToFeed = false, bool notify = false, bool saveShareOptions = true);
+
+        IQuery Delete(Uri url);
+
+        IQuery<ODataFeed<Share>> GetSharesForItemByStreamId(Uri url, bool includeExpired = false);
+
+        IQuery<ODataFeed<ShareAccessRight>> GetAccessRights(ShareActionType shareActionType);
+
+        IQuery CreateSend(ShareSendParams parameters);
+
+        IQuery<Share> CreateRequest(ShareRequestParams parameters);
+    }
+
+    public interface IUsersEntity
+    {
+        IQuery<User> Get(string id = null);
+    }
+
+    public interface IAccessControlsEntity
+    {
+        Uri GetEntityUriFromId(string id);
+
+        IQuery<AccessControl> Get(Uri url);
+
+        IQuery<ODataFeed<AccessControl>> GetByItem(Uri url);
+    }
+
+    public interface IAccountsEntity
+    {
+        IQuery<Account> Get();
+
+        IQuery<AccountPreferences> GetPreferences();
+
+        IQuery<DiskSpace> GetDiskSpace();
+    }
+
+    public interface IWorkflowsEntity
+    {
+        IQuery<WorkflowLink> GetLink(Uri url);
+    }
+
+    public interface IEncryptedEmailsEntity
+    {
+        IQuery<EncryptedEmail> Create(EncryptedEmailCreateParams parameters);
+
+        IQuery Send(Uri url, EncryptedEmailSendParams parameters);
+    }
+
+    public abstract class EntityBase
+    {
+        protected EntityBase(InternalMeldaRixClient client, string entity)
+        {
+            Client = client;
+            Entity = entity;
+        }
+
+        protected InternalMeldaRixClient Client { get; }
+
+        protected MeldaRixStore Store => Client.Store;
+
+        protected string Entity { get; }
+
+        public Uri GetEntityUriFromId(string id) => Store.UriFor(Entity, id);
+
+        protected Query<T> NewQuery<T>(string action, Func<Query<T>, T> resolve, string method = "GET", Uri id = null)
+            where T : class
+        {
+            var query = new Query<T>(Client, resolve) { Entity = Entity, Action = action, HttpMethod = method };
+            if (id != null)
+            {
+                query.Ids.Add(new ODataParameter("id", MeldaRixStore.IdFromUri(id)));
+            }
+
+            return query;
+        }
+
+        protected static ODataFeed<T> Page<T>(IEnumerable<T> values, QueryBase query)
+        {
+            var list = values.ToList();
+            var count = list.Count;
+            IEnumerable<T> page = list;
+            if (query.SkipValue.HasValue)
+            {
+                page = page.Skip(query.SkipValue.Value);
+            }
+
+            if (query.TopValue.HasValue)
+            {
+                page = page.Take(query.TopValue.Value);
+            }
+
+            return new ODataFeed<T>(page) { count = count };
+        }
+    }
+
+    public class ItemsEntity : EntityBase, IItemsEntity
+    {
+        public ItemsEntity(InternalMeldaRixClient client)
+            : base(client, "Items")
+        {
+        }
+
+        public Uri GetAlias(ItemAlias alias) => GetAlias(alias.ToString().ToLowerInvariant());
+
+        public Uri GetAlias(string alias) => Store.UriFor(Entity, alias);
+
+        public IQuery<Item> Get(Uri url) => NewQuery<Item>(null, q => Store.GetItem(url), id: url);
+
+        public IQuery<ODataFeed<Item>> GetRecents() => NewQuery<ODataFeed<Item>>("Recents", q => Page(Store.Recents(), q));
+
+        public IQuery<ODataFeed<Item>> Stream(Uri url, bool includeDeleted = false)
+        {
+            return NewQuery<ODataFeed<Item>>("Stream", q =>
+            {
+                IEnumerable<Item> versions = Store.VersionsOf(url);
+                if (!includeDeleted)
+                {
+                    versions = versions.Where(v => v.HasPendingDeletion != true);
+                }
+
+                if (q.OrderByValue != null && q.OrderByValue.StartsWith("CreationDate", StringComparison.OrdinalIgnoreCase))
+                {
+                    versions = q.OrderByValue.EndsWith("desc", StringComparison.OrdinalIgnoreCase)
+                        ? versions.OrderByDescending(v => v.CreationDate)
+                        : versions.OrderBy(v => v.CreationDate);
+                }
+
+                return Page(versions, q);
+            }, id: url);
+        }
+
+        public IQuery<Stream> Download(Uri url, bool redirect = true)
+            => NewQuery<Stream>("Download", q => new MemoryStream(Store.GetContent(Store.GetItem(url).Id), false), id: url);
+    }
+
+    public class SharesEntity : EntityBase, ISharesEntity
+    {
+        public SharesEntity(InternalMeldaRixClient client)
+            : base(client, "Shares")
+        {
+        }
+
+        public IQuery<Share> Get(Uri url) => NewQuery<Share>(null, q => Store.GetShare(url), id: url);
+
+        public IQuery<Share> Create(Share share, bool notify = false, bool direct = false, bool notifyOnUpload = false, bool saveShareOptions = true)
+            => NewQuery<Share>(null, q => Store.AddShare(share), "POST");
+
+        public IQuery<Share> Update(Uri url, Share share, bool appendItemsToFeed = false, bool notify = false, bool saveShareOptions = true)
+        {
+            return NewQuery<Share>(null, q =>
+            {
+                var existing = Store.GetShare(url);
+                if (share.Items != null)
+                {
+                    var items = appendItemsToFeed ? (existing.Items ?? Enumerable.Empty<Item>()).Concat(share.Items) : share.Items;
+                    existing.Items = items.GroupBy(i => i.Id).Select(g => g.First()).ToList();
+                }
+
+                existing.Title = share.Title ?? existing.Title;
+                existing.ExpirationDate = share.ExpirationDate ?? existing.ExpirationDate;
+                existing.RequireLogin = share.RequireLogin ?? existing.RequireLogin;
+                existing.RequireUserInfo = share.RequireUserInfo ?? existing.RequireUserInfo;
+                existing.MaxDownloads = share.MaxDownloads ?? existing.MaxDownloads;
+                existing.IsViewOnly = share.IsViewOnly ?? existing.IsViewOnly;
+                return existing;
+            }, "PATCH", url);
+        }
+
+        public IQuery Delete(Uri url)
+        {
+            return NewQuery<Share>(null, q =>
+            {
+                var share = Store.GetShare(url);
+                Store.RemoveShare(url);
+                return share;
+            }, "DELETE", url);
+        }
+
+        public IQuery<ODataFeed<Share>> GetSharesForItemByStreamId(Uri url, bool includeExpired = false)
+            => NewQuery<ODataFeed<Share>>("Shares", q => Page(Store.SharesOf(Store.GetItem(url), includeExpired), q), id: url);
+
+        public IQuery<ODataFeed<ShareAccessRight>> GetAccessRights(ShareActionType shareActionType)
+        {
+            return NewQuery<ODataFeed<ShareAccessRight>>("AccessRights", q =>
+            {
+                var rights = new List<ShareAccessRight>
+                {
+                    new ShareAccessRight { Id = "FullControl", AccessRightType = ShareAccessRightType.FullControl, DisplayText = "Download", IsEditable = false, IsViewOnly = false, IsWatermarked = false, RequiresLogin = false, RequiresStreamIds = false },
+                    new ShareAccessRight { Id = "ViewOnline", AccessRightType = ShareAccessRightType.ViewOnline, DisplayText = "View only", IsEditable = false, IsViewOnly = true, IsWatermarked = false, RequiresLogin = false, RequiresStreamIds = true }
+                };
+                if (Store.Account.Preferences?.ViewOnlyWatermark == true)
+                {
+                    rights.Add(new ShareAccessRight { Id = "ViewWatermarked", AccessRightType = ShareAccessRightType.ViewWatermarked, DisplayText = "View only with watermark", IsEditable = false, IsViewOnly = true, IsWatermarked = true, RequiresLogin = shareActionType == ShareActionType.Email, RequiresStreamIds = true });
+                }
+
+                return Page(rights, q);
+            });
+        }
+
+        public IQuery CreateSend(ShareSendParams parameters)
+        {
+            return NewQuery<Share>("Send", q => Store.AddShare(new Share
+            {
+                ShareType = ShareType.Send,
+                Title = parameters.Subject,
+                Items = (parameters.Items ?? Enumerable.Empty<string>()).Select(id => Store.FindItem(id)).Where(i => i != null).ToList(),
+                RequireLogin = parameters.RequireLogin,
+                MaxDownloads = parameters.MaxDownloads,
+                IsViewOnly = parameters.IsViewOnly,
+                ExpirationDate = parameters.ExpirationDays > 0 ? DateTime.UtcNow.AddDays(parameters.ExpirationDays) : (DateTime?)null
+            }), "POST");
+        }
+
+        public IQuery<Share> CreateRequest(ShareRequestParams parameters)
+        {
+            return NewQuery<Share>("Request", q =>
+            {
+                var folder = Store.GetItem(parameters.FolderId) as Folder;
+                if (folder == null)
+                {
+                    throw new ODataException(HttpStatusCode.BadRequest, ExceptionReason.BadRequest, "A request needs a folder.");
+                }
+
+                return Store.AddShare(new Share
+                {
+                    ShareType = ShareType.Request,
+                    Title = parameters.Subject,
+                    Parent = folder,
+                    RequireLogin = parameters.RequireLogin,
+                    ExpirationDate = parameters.ExpirationDays > 0 ? DateTime.UtcNow.AddDays(parameters.ExpirationDays) : (DateTime?)null
+                });
+            }, "POST");
+        }
+    }
+
+    public class UsersEntity : EntityBase, IUsersEntity
+    {
+        public UsersEntity(InternalMeldaRixClient client)
+            : base(client, "Users")
+        {
+        }
+
+        public IQuery<User> Get(string id = null) => NewQuery<User>(null, q => Store.GetUser(id));
+    }
+
+    public class AccessControlsEntity : EntityBase, IAccessControlsEntity
+    {
+        public AccessControlsEntity(InternalMeldaRixClient client)
+            : base(client, "AccessControls")
+        {
+        }
+
+        public IQuery<AccessControl> Get(Uri url) => NewQuery<AccessControl>(null, q => Store.GetAccessControl(url), id: url);
+
+        public IQuery<ODataFeed<AccessControl>> GetByItem(Uri url) => NewQuery<ODataFeed<AccessControl>>("AccessControls", q => Page(Store.AccessControlsOf(url), q), id: url);
+    }
+
+    public class AccountsEntity : EntityBase, IAccountsEntity
+    {
+        public AccountsEntity(InternalMeldaRixClient client)
+            : base(client, "Accounts")
+        {
+        }
+
+        public IQuery<Account> Get() => NewQuery<Account>(null, q => Store.Account);
+
+        public IQuery<AccountPreferences> GetPreferences() => NewQuery<AccountPreferences>("Preferences", q => Store.Account.Preferences);
+
+        public IQuery<DiskSpace> GetDiskSpace() => NewQuery<DiskSpace>("DiskSpace", q => Store.Account.DiskSpace);
+    }
+
+    public class WorkflowsEntity : EntityBase, IWorkflowsEntity
+    {
+        public WorkflowsEntity(InternalMeldaRixClient client)
+            : base(client, "Workflows")
+        {
+        }
+
+        public IQuery<WorkflowLink> GetLink(Uri url)
+        {
+            return NewQuery<WorkflowLink>("Link", q =>
+            {
+                var workflow = Store.GetWorkflow(url);
+                return new WorkflowLink { Id = workflow.Id, Link = workflow.Link ?? workflow.GetObjectUri().ToString() };
+            }, id: url);
+        }
+    }
+
+    public class EncryptedEmailsEntity : EntityBase, IEncryptedEmailsEntity
+    {
+        public EncryptedEmailsEntity(InternalMeldaRixClient client)
+            : base(client, "EncryptedEmails")
+        {
+        }
+
+        public IQuery<EncryptedEmail> Create(EncryptedEmailCreateParams parameters)
+        {
+            return NewQuery<EncryptedEmail>(null, q => Store.AddEncryptedEmail(new EncryptedEmail
+            {
+                Subject = parameters.Subject,
+                Message = parameters.Message,
+                To = parameters.To?.ToList()
+            }), "POST");
+        }
+
+        public IQuery Send(Uri url, EncryptedEmailSendParams parameters)
+        {
+            return NewQuery<EncryptedEmail>("Send", q =>
+            {
+                var email = Store.GetEncryptedEmail(url);
+                email.Breadcrumb = parameters.Breadcrumb;
+                email.IsSent = true;
+                return email;
+            }, "POST", url);
+        }
+    }
+}

@@ -1,0 +1,692 @@
+// Stand-in for the product's API SDK (MeldaRix.Api.Client.Models), which is not in this repo.
+using System;
+using System.Collections.Generic;
+using System.Linq;
+
+namespace MeldaRix.Api.Client.Models
+{
+    /// <summary>
+    /// An enum value as the API sends it: the raw text is kept, and Enum holds the parsed value
+    /// when the text names one.
+    /// </summary>
+    public class SafeEnum<TEnum>
+        where TEnum : struct
+    {
+        public SafeEnum()
+        {
+        }
+
+        public SafeEnum(TEnum value)
+        {
+            Value = value.ToString();
+        }
+
+        public string Value { get; set; }
+
+        public TEnum? Enum
+        {
+            get
+            {
+                if (Value != null && System.Enum.TryParse(Value, true, out TEnum parsed))
+                {
+                    return parsed;
+                }
+
+                return null;
+            }
+            set
+            {
+                Value = value?.ToString();
+            }
+        }
+
+        public static implicit operator SafeEnum<TEnum>(TEnum value) => new SafeEnum<TEnum>(value);
+
+        public static implicit operator TEnum(SafeEnum<TEnum> value) => value?.Enum ?? default(TEnum);
+
+        public static implicit operator TEnum?(SafeEnum<TEnum> value) => value?.Enum;
+
+        public override string ToString() => Value;
+
+        public override bool Equals(object obj)
+        {
+            if (obj is SafeEnum<TEnum> other)
+            {
+                return string.Equals(Value, other.Value, StringComparison.OrdinalIgnoreCase);
+            }
+
+            if (obj is TEnum e)
+            {
+                return Enum.HasValue && Enum.Value.Equals(e);
+            }
+
+            return false;
+        }
+
+        public override int GetHashCode() => (Value ?? string.Empty).ToLowerInvariant().GetHashCode();
+    }
+
+    public abstract class ODataObject
+    {
+        public string Id { get; set; }
+
+        public Uri url { get; set; }
+
+        private string type;
+
+        public string __type
+        {
+            get => type ?? "MeldaRix.Api.Client.Models." + GetType().Name;
+            set => type = value;
+        }
+
+        public string MetadataUrl { get; set; }
+
+        public IDictionary<string, object> Properties { get; set; } = new Dictionary<string, object>();
+
+        /// <summary>
+        /// The address of this object: its url, or one built from its id.
+        /// </summary>
+        public Uri GetObjectUri(bool useStreamId = false)
+        {
+            if (useStreamId && this is Item item && !string.IsNullOrEmpty(item.StreamID))
+            {
+                return new Uri($"https://meldarix.local/sf/v3/{GetType().Name}s({item.StreamID})");
+            }
+
+            if (url != null)
+            {
+                return url;
+            }
+
+            return Id == null ? null : new Uri($"https://meldarix.local/sf/v3/{EntityName}({Id})");
+        }
+
+        protected virtual string EntityName => "Items";
+
+        public ODataObject ShallowCopy() => (ODataObject)MemberwiseClone();
+    }
+
+    public class ODataFeed<T> : ODataObject
+    {
+        public ODataFeed()
+        {
+        }
+
+        public ODataFeed(IEnumerable<T> feed)
+        {
+            Feed = feed?.ToList() ?? new List<T>();
+            count = Feed.Count();
+        }
+
+        public IEnumerable<T> Feed { get; set; } = new List<T>();
+
+        public int count { get; set; }
+
+        public string nextLink { get; set; }
+    }
+
+    public class ItemInfo : ODataObject
+    {
+        public bool? HasVroot { get; set; }
+
+        public bool? IsSystemRoot { get; set; }
+
+        public bool? IsAccountRoot { get; set; }
+
+        public bool? IsVRoot { get; set; }
+
+        public bool? IsMyFolders { get; set; }
+
+        public bool? IsAHomeFolder { get; set; }
+
+        public bool? IsMyHomeFolder { get; set; }
+
+        public bool? IsAStartFolder { get; set; }
+
+        public bool? IsSharedFolder { get; set; }
+
+        public bool? IsPassthrough { get; set; }
+
+        public bool? CanAddFolder { get; set; }
+
+        public bool? CanAddNode { get; set; }
+
+        public bool? CanView { get; set; }
+
+        public bool? CanDownload { get; set; }
+
+        public bool? CanUpload { get; set; }
+
+        public bool? CanSend { get; set; }
+
+        public bool? CanDeleteCurrentItem { get; set; }
+
+        public bool? CanDeleteChildItems { get; set; }
+
+        public bool? CanManagePermissions { get; set; }
+
+        public bool? CanEditFolderOpts { get; set; }
+
+        public bool? CanCreateOfficeDocuments { get; set; }
+
+        public bool? CanShare { get; set; }
+
+        public bool? CanEdit { get; set; }
+    }
+
+    public enum ZoneType
+    {
+        CitrixManaged,
+        StorageZone,
+        NetworkShare,
+        External,
+        Private,
+        Public
+    }
+
+    public class Zone : ODataObject
+    {
+        public string Name { get; set; }
+
+        public SafeEnum<ZoneType> ZoneType { get; set; }
+
+        protected override string EntityName => "Zones";
+    }
+
+    public class Redirection : ODataObject
+    {
+        public string Root { get; set; }
+
+        public Uri Uri { get; set; }
+
+        public Uri FolderTypeID { get; set; }
+
+        public bool? Available { get; set; }
+
+        public Zone Zone { get; set; }
+    }
+
+    public class Item : ODataObject
+    {
+        public string Name { get; set; }
+
+        public string FileName { get; set; }
+
+        public string Description { get; set; }
+
+        public string Hash { get; set; }
+
+        public string StreamID { get; set; }
+
+        public string Path { get; set; }
+
+        public string ParentPath { get; set; }
+
+        public DateTime? CreationDate { get; set; }
+
+        public DateTime? ClientCreatedDate { get; set; }
+
+        public DateTime? ClientModifiedDate { get; set; }
+
+        public DateTime? ProgenyEditDate { get; set; }
+
+        public DateTime? LastWriteDate { get; set; }
+
+        public DateTime? ExpirationDate { get; set; }
+
+        public long? FileSizeBytes { get; set; }
+
+        public int? FileSizeInKB { get; set; }
+
+        public string CreatorNameShort { get; set; }
+
+        public string CreatorFirstName { get; set; }
+
+        public string CreatorLastName { get; set; }
+
+        public bool? IsHidden { get; set; }
+
+        public bool? HasPendingDeletion { get; set; }
+
+        public bool? Favorite { get; set; }
+
+        public bool? Virtual { get; set; }
+
+        public User Creator { get; set; }
+
+        public User Owner { get; set; }
+
+        public Item Parent { get; set; }
+
+        public Zone Zone { get; set; }
+
+        public ItemInfo Info { get; set; }
+
+        public IEnumerable<Metadata> Metadata { get; set; }
+    }
+
+    public class Folder : Item
+    {
+        public int? FileCount { get; set; }
+
+        public IEnumerable<Item> Children { get; set; }
+
+        public bool? HasRemoteChildren { get; set; }
+
+        public Redirection Redirection { get; set; }
+    }
+
+    public class File : Item
+    {
+        public bool? HasPreview { get; set; }
+
+        public int? Version { get; set; }
+
+        public User LockedBy { get; set; }
+
+        public FileLock FileLockInfo { get; set; }
+
+        public bool? HasPendingAsyncOp { get; set; }
+    }
+
+    public class Link : Item
+    {
+        public Uri Uri { get; set; }
+    }
+
+    public class Note : Item
+    {
+    }
+
+    public class Symlink : Item
+    {
+        public Uri Link { get; set; }
+    }
+
+    public class Metadata : ODataObject
+    {
+        public string Name { get; set; }
+
+        public string Value { get; set; }
+
+        public bool? IsPublic { get; set; }
+    }
+
+    public class FileLock : ODataObject
+    {
+        public DateTime? LockedAt { get; set; }
+
+        public User LockedBy { get; set; }
+
+        public DateTime? ExpiresAt { get; set; }
+    }
+
+    public class Principal : ODataObject
+    {
+        public string Name { get; set; }
+
+        public string Email { get; set; }
+
+        public string Username { get; set; }
+
+        public string Domain { get; set; }
+
+        protected override string EntityName => "Principals";
+    }
+
+    public class User : Principal
+    {
+        public string FirstName { get; set; }
+
+        public string LastName { get; set; }
+
+        public string FullName { get; set; }
+
+        public string Company { get; set; }
+
+        public bool? IsEmployee { get; set; }
+
+        public bool? IsAdministrator { get; set; }
+
+        public bool? IsConfirmed { get; set; }
+
+        public Account Account { get; set; }
+
+        protected override string EntityName => "Users";
+
+        public override string ToString() => FullName ?? Name ?? Email ?? Id;
+    }
+
+    public class AccountUser : User
+    {
+    }
+
+    public class Group : Principal
+    {
+        public IEnumerable<Contact> Contacts { get; set; }
+    }
+
+    public class Contact : Principal
+    {
+        public string FirstName { get; set; }
+
+        public string LastName { get; set; }
+
+        public string Company { get; set; }
+
+        public bool? IsConfirmed { get; set; }
+
+        public bool? IsDistributionGroup { get; set; }
+
+        public int? Count { get; set; }
+
+        public string Type { get; set; }
+    }
+
+    public class AccessControl : ODataObject
+    {
+        public Item Item { get; set; }
+
+        public Principal Principal { get; set; }
+
+        public bool? CanUpload { get; set; }
+
+        public bool? CanDownload { get; set; }
+
+        public bool? CanView { get; set; }
+
+        public bool? CanDelete { get; set; }
+
+        public bool? CanManagePermissions { get; set; }
+
+        public bool? NotifyOnUpload { get; set; }
+
+        public bool? NotifyOnDownload { get; set; }
+
+        public bool? IsOwner { get; set; }
+
+        protected override string EntityName => "AccessControls";
+    }
+
+    public class AccountPreferences : ODataObject
+    {
+        public bool? EnableFileLocking { get; set; }
+
+        public bool? EnableViewOnly { get; set; }
+
+        public bool? ViewOnlyWatermark { get; set; }
+    }
+
+    public class MobileSecuritySettings : ODataObject
+    {
+        public bool? PinLockEnabled { get; set; }
+
+        public SafeEnum<PinLockType> PinLockType { get; set; }
+
+        public int? PinLockTimeoutMinutes { get; set; }
+    }
+
+    public enum PinLockType
+    {
+        NoPinLock,
+        Simple,
+        Complex,
+        Windows
+    }
+
+    public class DiskSpace : ODataObject
+    {
+        public long? Max { get; set; }
+
+        public long? Used { get; set; }
+
+        public long? Free { get; set; }
+    }
+
+    public class Account : ODataObject
+    {
+        public string CompanyName { get; set; }
+
+        public string Subdomain { get; set; }
+
+        public AccountPreferences Preferences { get; set; }
+
+        public MobileSecuritySettings MobileSecuritySettings { get; set; }
+
+        public DiskSpace DiskSpace { get; set; }
+
+        protected override string EntityName => "Accounts";
+    }
+
+    public enum ShareType
+    {
+        Send,
+        Request
+    }
+
+    public class Share : ODataObject
+    {
+        public string Title { get; set; }
+
+        public SafeEnum<ShareType> ShareType { get; set; }
+
+        public IEnumerable<Item> Items { get; set; }
+
+        public Uri Uri { get; set; }
+
+        public DateTime? CreationDate { get; set; }
+
+        public DateTime? ExpirationDate { get; set; }
+
+        public bool? RequireLogin { get; set; }
+
+        public bool? RequireUserInfo { get; set; }
+
+        public int? MaxDownloads { get; set; }
+
+        public int? TotalDownloads { get; set; }
+
+        public bool? IsViewOnly { get; set; }
+
+        public Folder Parent { get; set; }
+
+        public User Creator { get; set; }
+
+        protected override string EntityName => "Shares";
+    }
+
+    public enum ExceptionReason
+    {
+        Unknown,
+        NotFound,
+        NotAllowed,
+        NotAuthorized,
+        Forbidden,
+        BadRequest,
+        Conflict,
+        InternalServerError,
+        UnsupportedVosFileType,
+        UnsupportedVosWithImgFileType
+    }
+
+    public enum UploadMethod
+    {
+        Standard,
+        Streamed,
+        Threaded,
+        CloudNativeStandard,
+        CloudNativeMultiPart
+    }
+
+    public class UploadSpecification : ODataObject
+    {
+        public SafeEnum<UploadMethod> Method { get; set; }
+
+        public Uri PrepareUri { get; set; }
+
+        public Uri ChunkUri { get; set; }
+
+        public Uri FinishUri { get; set; }
+
+        public bool IsResume { get; set; }
+
+        public long ResumeOffset { get; set; }
+    }
+
+    public enum ShareActionType
+    {
+        Email,
+        Link
+    }
+
+    public enum ShareAccessLevel
+    {
+        Anonymous,
+        RequireUserInfo,
+        RequireLoginEmployeesAndClients,
+        RequireLoginEmployeesOnly,
+        Download,
+        Preview
+    }
+
+    [Flags]
+    public enum ShareAccessLevels
+    {
+        None = 0,
+        Anonymous = 1,
+        RequireUserInfo = 2,
+        RequireLoginEmployeesAndClients = 4,
+        RequireLoginEmployeesOnly = 8
+    }
+
+    public enum ShareAccessRightType
+    {
+        FullControl,
+        DownloadWatermarked,
+        ViewOnline,
+        ViewWatermarked,
+        EditOnline
+    }
+
+    public class ShareAccessRight : ODataObject
+    {
+        public SafeEnum<ShareAccessRightType> AccessRightType { get; set; }
+
+        public string DisplayText { get; set; }
+
+        public bool? IsEditable { get; set; }
+
+        public bool? IsViewOnly { get; set; }
+
+        public bool? IsWatermarked { get; set; }
+
+        public bool? RequiresLogin { get; set; }
+
+        public bool? RequiresStreamIds { get; set; }
+    }
+
+    public class ShareSendParams
+    {
+        public IEnumerable<string> Items { get; set; }
+
+        public IEnumerable<string> Emails { get; set; }
+
+        public string Subject { get; set; }
+
+        public string Body { get; set; }
+
+        public bool CcSender { get; set; }
+
+        public bool NotifyOnDownload { get; set; }
+
+        public bool RequireLogin { get; set; }
+
+        public int MaxDownloads { get; set; } = -1;
+
+        public int ExpirationDays { get; set; } = -1;
+
+        public bool IsViewOnly { get; set; }
+
+        public ShareAccessRight ShareAccessRight { get; set; }
+    }
+
+    public class ShareRequestParams
+    {
+        public Uri FolderId { get; set; }
+
+        public IEnumerable<string> Emails { get; set; }
+
+        public string Subject { get; set; }
+
+        public string Body { get; set; }
+
+        public bool CcSender { get; set; }
+
+        public bool NotifyOnUpload { get; set; }
+
+        public bool RequireLogin { get; set; }
+
+        public int ExpirationDays { get; set; } = -1;
+    }
+
+    public class EncryptedEmail : ODataObject
+    {
+        public string Subject { get; set; }
+
+        public string Message { get; set; }
+
+        public IEnumerable<string> To { get; set; }
+
+        public string Breadcrumb { get; set; }
+
+        public bool IsSent { get; set; }
+
+        protected override string EntityName => "EncryptedEmails";
+    }
+
+    public class EncryptedEmailCreateParams
+    {
+        public string Subject { get; set; }
+
+        public string Message { get; set; }
+
+        public IEnumerable<string> To { get; set; }
+
+        public bool NotifyOnRead { get; set; }
+
+        public int ExpirationDays { get; set; } = -1;
+    }
+
+    public class EncryptedEmailSendParams
+    {
+        public IEnumerable<string> Items { get; set; }
+
+        public string Breadcrumb { get; set; }
+    }
+
+    public enum WorkflowType
+    {
+        Approval,
+        Feedback,
+        RequestList
+    }
+
+    public class Workflow : ODataObject
+    {
+        public string Name { get; set; }
+
+        public SafeEnum<WorkflowType> WorkflowType { get; set; }
+
+        public IEnumerable<Principal> Participants { get; set; }
+
+        public string Link { get; set; }
+
+        protected override string EntityName => "Workflows";
+    }
+
+    public class WorkflowLink : ODataObject
+    {
+        public string Link { get; set; }
+    }
+}

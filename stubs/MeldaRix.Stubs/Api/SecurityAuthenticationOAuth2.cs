@@ -1,0 +1,304 @@
+// Stand-in for the product's API SDK (MeldaRix.Api.Client.Security.Authentication.OAuth2), which is not in this repo.
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Threading;
+using System.Threading.Tasks;
+using MeldaRix.Api.Client.Exceptions;
+
+namespace MeldaRix.Api.Client.Security.Authentication.OAuth2
+{
+    public interface IOAuthResponse
+    {
+        IDictionary<string, string> Properties { get; }
+
+        void Fill(IDictionary<string, string> values);
+    }
+
+    public abstract class OAuthResponseBase : IOAuthResponse
+    {
+        public IDictionary<string, string> Properties { get; set; } = new Dictionary<string, string>();
+
+        public string ApplicationControlPlane { get; set; }
+
+        public string ApiControlPlane { get; set; }
+
+        public string Subdomain { get; set; }
+
+        public virtual void Fill(IDictionary<string, string> values)
+        {
+            foreach (var pair in values)
+            {
+                switch (pair.Key)
+                {
+                    case "appcp":
+                        ApplicationControlPlane = pair.Value;
+                        break;
+                    case "apicp":
+                        ApiControlPlane = pair.Value;
+                        break;
+                    case "subdomain":
+                        Subdomain = pair.Value;
+                        break;
+                    default:
+                        Properties[pair.Key] = pair.Value;
+                        break;
+                }
+            }
+        }
+
+        public Uri GetUri()
+        {
+            if (string.IsNullOrEmpty(Subdomain) || string.IsNullOrEmpty(ApiControlPlane))
+            {
+                return null;
+            }
+
+            return new Uri($"https://{Subdomain}.{ApiControlPlane}/sf/v3/");
+        }
+    }
+
+    public class OAuthToken : OAuthResponseBase
+    {
+        public string AccessToken { get; set; }
+
+        public string RefreshToken { get; set; }
+
+        public string TokenType { get; set; }
+
+        public long ExpiresIn { get; set; }
+
+        public override void Fill(IDictionary<string, string> values)
+        {
+            var rest = new Dictionary<string, string>();
+            foreach (var pair in values)
+            {
+                switch (pair.Key)
+                {
+                    case "access_token":
+                        AccessToken = pair.Value;
+                        break;
+                    case "refresh_token":
+                        RefreshToken = pair.Value;
+                        break;
+                    case "token_type":
+                        TokenType = pair.Value;
+                        break;
+                    case "expires_in":
+                        long.TryParse(pair.Value, out var seconds);
+                        ExpiresIn = seconds;
+                        break;
+                    default:
+                        rest[pair.Key] = pair.Value;
+                        break;
+                }
+            }
+
+            base.Fill(rest);
+        }
+    }
+
+    public class OAuthAuthorizationCode : OAuthResponseBase
+    {
+        public string Code { get; set; }
+
+        public string State { get; set; }
+
+        public string DeviceId { get; set; }
+
+        public override void Fill(IDictionary<string, string> values)
+        {
+            var rest = new Dictionary<string, string>();
+            foreach (var pair in values)
+            {
+                switch (pair.Key)
+                {
+                    case "code":
+                        Code = pair.Value;
+                        break;
+                    case "state":
+                        State = pair.Value;
+                        break;
+                    case "deviceId":
+                    case "device_id":
+                        DeviceId = pair.Value;
+                        break;
+                    default:
+                        rest[pair.Key] = pair.Value;
+                        break;
+                }
+            }
+
+            base.Fill(rest);
+        }
+    }
+
+    public class OAuthError : OAuthResponseBase
+    {
+        public string Error { get; set; }
+
+        public string ErrorDescription { get; set; }
+
+        public override void Fill(IDictionary<string, string> values)
+        {
+            var rest = new Dictionary<string, string>();
+            foreach (var pair in values)
+            {
+                if (pair.Key == "error")
+                {
+                    Error = pair.Value;
+                }
+                else if (pair.Key == "error_description")
+                {
+                    ErrorDescription = pair.Value;
+                }
+                else
+                {
+                    rest[pair.Key] = pair.Value;
+                }
+            }
+
+            base.Fill(rest);
+        }
+    }
+
+    /// <summary>
+    /// Reads the OAuth response that the sign-in page passes on the completion URL.
+    /// </summary>
+    public class OAuth2AuthenticationHelper
+    {
+        private readonly Uri completionUri;
+
+        public OAuth2AuthenticationHelper(Uri completionUri)
+        {
+            this.completionUri = completionUri;
+        }
+
+        public OAuth2AuthenticationHelper(string completionUrl)
+            : this(new Uri(completionUrl))
+        {
+        }
+
+        public bool IsComplete(Uri navigationUri, out IOAuthResponse response)
+        {
+            response = null;
+            if (navigationUri == null || completionUri == null)
+            {
+                return false;
+            }
+
+            if (!string.Equals(navigationUri.GetLeftPart(UriPartial.Path), completionUri.GetLeftPart(UriPartial.Path), StringComparison.OrdinalIgnoreCase))
+            {
+                return false;
+            }
+
+            var values = ParseQuery(navigationUri.Query);
+            foreach (var pair in ParseQuery(navigationUri.Fragment))
+            {
+                values[pair.Key] = pair.Value;
+            }
+
+            OAuthResponseBase result;
+            if (values.ContainsKey("error"))
+            {
+                result = new OAuthError();
+            }
+            else if (values.ContainsKey("code"))
+            {
+                result = new OAuthAuthorizationCode();
+            }
+            else if (values.ContainsKey("access_token"))
+            {
+                result = new OAuthToken();
+            }
+            else
+            {
+                return false;
+            }
+
+            result.Fill(values);
+            response = result;
+            return true;
+        }
+
+        private static Dictionary<string, string> ParseQuery(string query)
+        {
+            var values = new Dictionary<string, string>();
+            if (string.IsNullOrEmpty(query))
+            {
+                return values;
+            }
+
+            foreach (var part in query.TrimStart('?', '#').Split(new[] { '&' }, StringSplitOptions.RemoveEmptyEntries))
+            {
+                var index = part.IndexOf('=');
+                var key = Uri.UnescapeDataString(index < 0 ? part : part.Substring(0, index));
+                var value = index < 0 ? string.Empty : Uri.UnescapeDataString(part.Substring(index + 1).Replace('+', ' '));
+                values[key] = value;
+            }
+
+            return values;
+        }
+    }
+
+    public interface IOAuthService
+    {
+        string ClientId { get; set; }
+
+        string ClientSecret { get; set; }
+
+        string GetAuthorizationUrl(string domain, string responseType, string clientId, string redirectUrl, string state, Dictionary<string, string> additionalQueryStringParams = null, string subdomain = "secure");
+
+        Task<OAuthToken> ExchangeAuthorizationCodeAsync(OAuthAuthorizationCode code, CancellationToken cancellationToken = default(CancellationToken));
+
+        Task<OAuthToken> RefreshOAuthTokenAsync(OAuthToken token, CancellationToken cancellationToken = default(CancellationToken));
+    }
+
+    /// <summary>
+    /// Builds authorization URLs. The token server is not reached from here, so exchanging a code
+    /// or refreshing a token is refused.
+    /// </summary>
+    public class OAuthService : IOAuthService
+    {
+        private readonly IMeldaRixClient client;
+
+        public OAuthService(IMeldaRixClient client, string clientId, string clientSecret)
+        {
+            this.client = client;
+            ClientId = clientId;
+            ClientSecret = clientSecret;
+        }
+
+        public string ClientId { get; set; }
+
+        public string ClientSecret { get; set; }
+
+        public string GetAuthorizationUrl(string domain, string responseType, string clientId, string redirectUrl, string state, Dictionary<string, string> additionalQueryStringParams = null, string subdomain = "secure")
+        {
+            var query = new List<string>
+            {
+                "response_type=" + Uri.EscapeDataString(responseType ?? string.Empty),
+                "client_id=" + Uri.EscapeDataString(clientId ?? string.Empty),
+                "redirect_uri=" + Uri.EscapeDataString(redirectUrl ?? string.Empty),
+                "state=" + Uri.EscapeDataString(state ?? string.Empty)
+            };
+            if (additionalQueryStringParams != null)
+            {
+                query.AddRange(additionalQueryStringParams.Select(p => Uri.EscapeDataString(p.Key) + "=" + Uri.EscapeDataString(p.Value ?? string.Empty)));
+            }
+
+            return $"https://{subdomain}.{domain}/oauth/authorize?{string.Join("&", query)}";
+        }
+
+        public Task<OAuthToken> ExchangeAuthorizationCodeAsync(OAuthAuthorizationCode code, CancellationToken cancellationToken = default(CancellationToken))
+        {
+            // The sign-in server is not part of this program: a code is never accepted here.
+            return Task.FromException<OAuthToken>(new OAuthErrorException { Error = new OAuthError { Error = "invalid_grant", ErrorDescription = "The authorization code was not accepted." } });
+        }
+
+        public Task<OAuthToken> RefreshOAuthTokenAsync(OAuthToken token, CancellationToken cancellationToken = default(CancellationToken))
+        {
+            return Task.FromException<OAuthToken>(new OAuthErrorException { Error = new OAuthError { Error = "invalid_grant", ErrorDescription = "The refresh token was not accepted." } });
+        }
+    }
+}
