@@ -52,6 +52,8 @@ namespace MeldaRix.Api.Client
 
         public string ToolVersion { get; set; } = "1.0";
 
+        public string UserAgent { get; set; } = "MeldaRix.Api.Client/1.0";
+
         public static Configuration Default() => new Configuration();
     }
 

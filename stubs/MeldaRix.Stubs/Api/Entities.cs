@@ -345,7 +345,7 @@ namespace MeldaRix.Api.Client.Entities
             {
                 Subject = parameters.Subject,
                 Message = parameters.Message,
-                To = parameters.To?.ToList()
+                To = (parameters.ToRecipients?.Select(r => r.Email) ?? parameters.To ?? Enumerable.Empty<string>()).ToList()
             }), "POST");
         }
 

@@ -28,7 +28,10 @@ namespace MeldaRix.Api.Client.Exceptions
             Code = code;
             ExceptionReason = new SafeEnum<ExceptionReason>(reason);
             ODataExceptionMessage = new ODataExceptionMessage { Message = message };
+            HttpResponse = new ODataHttpResponse { HttpStatusCode = (int)code, ReasonPhrase = code.ToString() };
         }
+
+        public ODataHttpResponse HttpResponse { get; set; }
 
         public HttpStatusCode Code { get; set; }
 

@@ -40,6 +40,8 @@ namespace MeldaRix.Api.Client.Models
             }
         }
 
+        public static SafeEnum<TEnum> Create(TEnum value) => new SafeEnum<TEnum>(value);
+
         public static implicit operator SafeEnum<TEnum>(TEnum value) => new SafeEnum<TEnum>(value);
 
         public static implicit operator TEnum(SafeEnum<TEnum> value) => value?.Enum ?? default(TEnum);
@@ -87,6 +89,23 @@ namespace MeldaRix.Api.Client.Models
         /// <summary>
         /// The address of this object: its url, or one built from its id.
         /// </summary>
+        public void AddProperty(string key, object value)
+        {
+            Properties[key] = value;
+        }
+
+        public bool TryGetProperty<T>(string key, out T value)
+        {
+            if (Properties.TryGetValue(key, out var stored) && stored is T typed)
+            {
+                value = typed;
+                return true;
+            }
+
+            value = default(T);
+            return false;
+        }
+
         public Uri GetObjectUri(bool useStreamId = false)
         {
             if (useStreamId && this is Item item && !string.IsNullOrEmpty(item.StreamID))
@@ -105,6 +124,16 @@ namespace MeldaRix.Api.Client.Models
         protected virtual string EntityName => "Items";
 
         public ODataObject ShallowCopy() => (ODataObject)MemberwiseClone();
+    }
+
+    /// <summary>
+    /// The HTTP side of an API error answer.
+    /// </summary>
+    public class ODataHttpResponse
+    {
+        public int HttpStatusCode { get; set; }
+
+        public string ReasonPhrase { get; set; }
     }
 
     public class ODataFeed<T> : ODataObject
@@ -177,7 +206,7 @@ namespace MeldaRix.Api.Client.Models
 
     public enum ZoneType
     {
-        CitrixManaged,
+        ObrotroManaged,
         StorageZone,
         NetworkShare,
         External,
@@ -220,6 +249,10 @@ namespace MeldaRix.Api.Client.Models
         public string StreamID { get; set; }
 
         public string Path { get; set; }
+
+        public string SemanticPath { get; set; }
+
+        public int? ExpirationDays { get; set; }
 
         public string ParentPath { get; set; }
 
@@ -268,6 +301,8 @@ namespace MeldaRix.Api.Client.Models
 
     public class Folder : Item
     {
+        public string id => Id;
+
         public int? FileCount { get; set; }
 
         public IEnumerable<Item> Children { get; set; }
@@ -288,6 +323,24 @@ namespace MeldaRix.Api.Client.Models
         public FileLock FileLockInfo { get; set; }
 
         public bool? HasPendingAsyncOp { get; set; }
+
+        public SafeEnum<FileVirusStatus> VirusStatus { get; set; }
+
+        public ESignatureDocument ESignatureDocument { get; set; }
+    }
+
+    public enum FileVirusStatus
+    {
+        None,
+        Clean,
+        Infected,
+        NotScanned,
+        Pending
+    }
+
+    public class ESignatureDocument : ODataObject
+    {
+        public string Status { get; set; }
     }
 
     public class Link : Item
@@ -320,6 +373,12 @@ namespace MeldaRix.Api.Client.Models
         public User LockedBy { get; set; }
 
         public DateTime? ExpiresAt { get; set; }
+
+        public DateTime? ExpirationDate { get; set; }
+
+        public int? ExpirationTimeInMinutes { get; set; }
+
+        public Principal Owner { get; set; }
     }
 
     public class Principal : ODataObject
@@ -351,11 +410,23 @@ namespace MeldaRix.Api.Client.Models
 
         public bool? IsConfirmed { get; set; }
 
+        public string FullNameShort { get; set; }
+
+        public List<SafeEnum<UserRole>> Roles { get; set; }
+
         public Account Account { get; set; }
 
         protected override string EntityName => "Users";
 
         public override string ToString() => FullName ?? Name ?? Email ?? Id;
+    }
+
+    public enum UserRole
+    {
+        Employee,
+        Client,
+        Administrator,
+        Super
     }
 
     public class AccountUser : User
@@ -416,6 +487,33 @@ namespace MeldaRix.Api.Client.Models
         public bool? EnableViewOnly { get; set; }
 
         public bool? ViewOnlyWatermark { get; set; }
+
+        public bool? EnableDocumentApprovalWorkflow { get; set; }
+
+        public bool? EnableObrotroFilesBetaFeatures { get; set; }
+
+        public int? ExpirationDays { get; set; }
+
+        public bool? IsArchiveAccount { get; set; }
+
+        public bool? IsFINRA { get; set; }
+
+        public int? ShareIDMaxExpirationDays { get; set; }
+
+        public int? RequestIDMaxExpirationDays { get; set; }
+
+        public bool? RequireLoginOnDownload { get; set; }
+
+        public bool? RequireLoginOnUpload { get; set; }
+
+        public SharePreferences SharePreferences { get; set; }
+    }
+
+    public class SharePreferences : ODataObject
+    {
+        public ShareAccessLevel? DefaultRequestLinkAccessLevel { get; set; }
+
+        public ShareAccessLevel? DefaultShareLinkAccessLevel { get; set; }
     }
 
     public class MobileSecuritySettings : ODataObject
@@ -425,6 +523,16 @@ namespace MeldaRix.Api.Client.Models
         public SafeEnum<PinLockType> PinLockType { get; set; }
 
         public int? PinLockTimeoutMinutes { get; set; }
+
+        public bool? EnableAutoLogin { get; set; }
+
+        public bool? EnableOfflineCache { get; set; }
+
+        public bool? EnableOpenExternal { get; set; }
+
+        public bool? RestrictModifiedDevices { get; set; }
+
+        public int? PoisonPillInterval { get; set; }
     }
 
     public enum PinLockType
@@ -442,6 +550,8 @@ namespace MeldaRix.Api.Client.Models
         public long? Used { get; set; }
 
         public long? Free { get; set; }
+
+        public bool? EnforceStorageUsage { get; set; }
     }
 
     public class Account : ODataObject
@@ -456,7 +566,38 @@ namespace MeldaRix.Api.Client.Models
 
         public DiskSpace DiskSpace { get; set; }
 
+        public bool? IsFreeTrial { get; set; }
+
+        public string PlanTrack { get; set; }
+
+        public List<ToolInformation> ToolInformation { get; set; } = new List<ToolInformation>();
+
         protected override string EntityName => "Accounts";
+    }
+
+    public class ToolInformation : ODataObject
+    {
+        public string ToolName { get; set; }
+
+        public string Version { get; set; }
+    }
+
+    public enum ShareSubType
+    {
+        Link,
+        Email
+    }
+
+    public class ShareSettings : ODataObject
+    {
+        public bool? NotifyOnUse { get; set; }
+
+        public bool? NotifyOnUpload { get; set; }
+    }
+
+    public class ShareAttributes : ODataObject
+    {
+        public bool? IsPersistentLink { get; set; }
     }
 
     public enum ShareType
@@ -493,6 +634,28 @@ namespace MeldaRix.Api.Client.Models
 
         public User Creator { get; set; }
 
+        public SafeEnum<ShareSubType> ShareSubType { get; set; }
+
+        public SafeEnum<ShareAccessLevel> ShareAccessLevel { get; set; }
+
+        public ShareAccessRight ShareAccessRight { get; set; }
+
+        public ShareSettings Settings { get; set; }
+
+        public ShareAttributes Attributes { get; set; }
+
+        public bool? UsesStreamIDs { get; set; }
+
+        public bool? ViewOnly { get; set; }
+
+        public bool? EmailRecipient { get; set; }
+
+        public string PersistentLinkTargetID { get; set; }
+
+        public DateTimeOffset? PersistentLinkTargetCreationDate { get; set; }
+
+        public List<AccessControl> AccessControlList { get; set; }
+
         protected override string EntityName => "Shares";
     }
 
@@ -507,7 +670,8 @@ namespace MeldaRix.Api.Client.Models
         Conflict,
         InternalServerError,
         UnsupportedVosFileType,
-        UnsupportedVosWithImgFileType
+        UnsupportedVosWithImgFileType,
+        FileUploadConflict
     }
 
     public enum UploadMethod
@@ -608,6 +772,12 @@ namespace MeldaRix.Api.Client.Models
 
         public bool IsViewOnly { get; set; }
 
+        public bool RequireUserInfo { get; set; }
+
+        public bool SendAnon { get; set; }
+
+        public bool UsesStreamIDs { get; set; }
+
         public ShareAccessRight ShareAccessRight { get; set; }
     }
 
@@ -653,14 +823,24 @@ namespace MeldaRix.Api.Client.Models
 
         public IEnumerable<string> To { get; set; }
 
-        public bool NotifyOnRead { get; set; }
+        public bool? NotifyOnUse { get; set; }
 
-        public int ExpirationDays { get; set; } = -1;
+        public int? ExpirationDays { get; set; }
+
+        public bool SendSeparateActivation { get; set; }
+
+        public bool? RequireLogin { get; set; }
+
+        public bool? RequireUserInfo { get; set; }
+
+        public IEnumerable<Principal> ToRecipients { get; set; }
     }
 
     public class EncryptedEmailSendParams
     {
-        public IEnumerable<string> Items { get; set; }
+        public Item Message { get; set; }
+
+        public IEnumerable<Item> Attachments { get; set; }
 
         public string Breadcrumb { get; set; }
     }
