@@ -335,7 +335,8 @@ namespace MeldaRix.Api.Client.Models
         Clean,
         Infected,
         NotScanned,
-        Pending
+        Pending,
+        VirusWarning
     }
 
     public class ESignatureDocument : ODataObject
@@ -426,7 +427,8 @@ namespace MeldaRix.Api.Client.Models
         Employee,
         Client,
         Administrator,
-        Super
+        Super,
+        CanUseFileBox
     }
 
     public class AccountUser : User
@@ -593,6 +595,10 @@ namespace MeldaRix.Api.Client.Models
         public bool? NotifyOnUse { get; set; }
 
         public bool? NotifyOnUpload { get; set; }
+
+        public bool? NotifyOnDownload { get; set; }
+
+        public bool? NotifyOnComment { get; set; }
     }
 
     public class ShareAttributes : ODataObject
