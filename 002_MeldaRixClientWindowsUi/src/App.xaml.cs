@@ -11,7 +11,7 @@ using MeldaRix.Client.Services;
 using MeldaRix.Client.ViewModels;
 using MeldaRix.Client.ViewModels.Services;
 using MeldaRix.Client.Windows.Cbfs.AppLifecycle;
-using MeldaRix.Client.Windows.Cbfs.Auth.CitrixFilesAuth;
+using MeldaRix.Client.Windows.Cbfs.Auth.ObrotroFilesAuth;
 using MeldaRix.Client.Windows.Cbfs.Conflict;
 using MeldaRix.Client.Windows.Cbfs.GPO;
 using MeldaRix.Client.Windows.Cbfs.Helpers;

@@ -1,0 +1,286 @@
+// Stand-in for the product's sync engine and drive (MeldaRix.Client.Windows.Cbfs.Auth and its sub-namespaces), which is not in this repo.
+using System;
+using System.Collections.Generic;
+using System.Threading;
+using System.Threading.Tasks;
+
+namespace MeldaRix.Client.Windows.Cbfs.Auth
+{
+    /// <summary>Keeps the device id of this installation.</summary>
+    public interface IAuthRegistryWrapper
+    {
+        string? GetDeviceId();
+
+        void SetDeviceId(string deviceId);
+    }
+
+    /// <summary>Keeps the device id in memory for the running process.</summary>
+    public class AuthRegistryWrapper : IAuthRegistryWrapper
+    {
+        private string? deviceId;
+
+        public string? GetDeviceId() => deviceId;
+
+        public void SetDeviceId(string deviceId) => this.deviceId = deviceId;
+    }
+}
+
+namespace MeldaRix.Client.Windows.Cbfs.Auth.ConnectorAuth
+{
+    /// <summary>Starts the sign-in to a connector folder.</summary>
+    public interface IConnectorAuthInitiator
+    {
+#if MELDARIX_ALL_STUBS
+        Task InitiateConnectorAuth(MeldaRix.Client.Windows.Models.Types.InternalPath folderPath);
+#endif
+    }
+}
+
+namespace MeldaRix.Client.Windows.Cbfs.Auth.ConnectorAuth.SSO
+{
+    /// <summary>Signs in to connectors through single sign-on.</summary>
+    public interface IConnectorSsoAuthService
+    {
+        void Load();
+
+        void Unload();
+
+        Task AuthenticateConnectorsForVda();
+    }
+}
+
+namespace MeldaRix.Client.Windows.Cbfs.Auth.Logout
+{
+    public enum LogoutReason
+    {
+        User,
+        NoCache,
+        TokenRevoke,
+        RemoteWipe,
+        UserInitiatedWithPreserveCache,
+        UserInitiatedWithClearCache,
+        UserInitiatedResetApp,
+        ConfirmedOption3,
+        ConfirmedOption4,
+    }
+
+    public static class LogoutReasonExtensions
+    {
+        /// <summary>Whether the app restarts after a logout for this reason.</summary>
+        public static bool RequiresAppRestart(this LogoutReason reason) =>
+            reason == LogoutReason.UserInitiatedResetApp || reason == LogoutReason.RemoteWipe;
+
+        /// <summary>Whether the login window follows a logout for this reason.</summary>
+        public static bool ShouldBeFollowedByRelogin(this LogoutReason reason) =>
+            reason != LogoutReason.RemoteWipe && reason != LogoutReason.UserInitiatedResetApp;
+
+        /// <summary>Whether the local cache is deleted on a logout for this reason.</summary>
+        public static bool ClearsCache(this LogoutReason reason) =>
+            reason == LogoutReason.NoCache || reason == LogoutReason.UserInitiatedWithClearCache
+            || reason == LogoutReason.UserInitiatedResetApp || reason == LogoutReason.RemoteWipe
+            || reason == LogoutReason.ConfirmedOption3;
+    }
+
+    /// <summary>A step run on logout.</summary>
+    public interface ILogoutAction
+    {
+        Task Execute();
+    }
+
+    public interface ILogoutActionFactory
+    {
+        ILogoutAction GetLogoutAction(LogoutReason logoutReason);
+    }
+}
+
+namespace MeldaRix.Client.Windows.Cbfs.Auth.ObrotroFilesAuth
+{
+    using MeldaRix.Client.Windows.Cbfs.Auth.Logout;
+
+    public class CreateSessionFinishedEventArgs : EventArgs
+    {
+        public CreateSessionFinishedEventArgs(bool isSessionCreated, bool shouldRetry = false)
+        {
+            IsSessionCreated = isSessionCreated;
+            ShouldRetry = shouldRetry;
+        }
+
+        public bool IsSessionCreated { get; }
+
+        public bool ShouldRetry { get; }
+    }
+
+    /// <summary>Creates and deletes the user's session.</summary>
+    public interface ILoginService
+    {
+        event EventHandler<CreateSessionFinishedEventArgs> CreateSessionFinished;
+
+        event EventHandler<bool> DeleteSessionFinished;
+
+        event EventHandler LogInNewUserStarted;
+
+        Task<(bool IsSessionCreated, bool IsOidcToken)> CreateSession(bool silent);
+
+        Task DeleteSession(LogoutReason logoutReason);
+    }
+
+    /// <summary>The product's own client credentials (id, secret and the two hosts).</summary>
+    public class MeldaRixCredentials
+    {
+        public MeldaRixCredentials(string clientId, string clientSecret, string apiHost, string authHost)
+        {
+            ClientId = clientId;
+            ClientSecret = clientSecret;
+            ApiHost = apiHost;
+            AuthHost = authHost;
+        }
+
+        public string ClientId { get; }
+
+        public string ClientSecret { get; }
+
+        public string ApiHost { get; }
+
+        public string AuthHost { get; }
+    }
+
+    public interface IMeldaRixCredentialsProvider
+    {
+        bool TryGetCredentials(out MeldaRixCredentials meldaRixCredentials);
+    }
+
+    /// <summary>Hands the OAuth token to the API clients.</summary>
+    public interface ICredentialsForSFClients
+    {
+        bool UseBff { get; }
+
+#if MELDARIX_ALL_STUBS
+        void AddOAuthCredentials(MeldaRix.Api.Client.IMeldaRixClient meldaRixClient, MeldaRix.Api.Client.IMeldaRixClient bffClient, MeldaRix.Api.Client.Security.Authentication.OAuth2.OAuthToken token);
+#endif
+    }
+}
+
+namespace MeldaRix.Client.Windows.Cbfs.Auth.ObrotroFilesAuth.OIDCAnonymousToken
+{
+    using MeldaRix.Client.Windows.Cbfs.SFHttpClient;
+
+    /// <summary>Gets an anonymous token for a service token.</summary>
+    public interface IOIDCAnonymousTokenClient
+    {
+#if MELDARIX_ALL_STUBS
+        Task<MeldaRix.Api.Client.Security.Authentication.OAuth2.OAuthToken> GetAnonymousToken(MeldaRix.Api.Client.Security.Authentication.OAuth2.OAuthToken oldToken, ISFHttpClientFactory httpClientFactory, CancellationToken cancellationToken = default);
+#endif
+    }
+}
+
+namespace MeldaRix.Client.Windows.Cbfs.Auth.ObrotroFilesAuth.WebPop
+{
+    /// <summary>Asks the UI to show the web sign-in page.</summary>
+    public class StartWebPopAuthMessage
+    {
+    }
+}
+
+namespace MeldaRix.Client.Windows.Cbfs.Auth.ObrotroFilesAuth.WebPop.OIDCWebPopAuth
+{
+    public enum ResultType
+    {
+        Success,
+        UserCancel,
+        Timeout,
+        AuthParametersError,
+        CodeError,
+        TokenError,
+        HttpError,
+        UnknownError,
+    }
+
+    /// <summary>The authorization code returned by the sign-in page.</summary>
+    public class OIDCAuthCodeParameters
+    {
+        public OIDCAuthCodeParameters(string authCode)
+        {
+            AuthCode = authCode;
+        }
+
+        public string AuthCode { get; }
+    }
+
+    public class AuthParameters
+    {
+        public AuthParameters(string tld, string clientId)
+        {
+            Tld = tld;
+            ClientId = clientId;
+        }
+
+        public string Tld { get; }
+
+        public string ClientId { get; }
+
+        public string GrantType { get; set; } = "authorization_code";
+
+        public string? RedirectUri { get; set; }
+
+        public string? Scopes { get; set; }
+
+        public string? CodeVerifier { get; set; }
+
+        public string? ExpectedState { get; set; }
+
+        public string? Subdomain { get; set; }
+    }
+
+    public class TokenResponse
+    {
+        public string? AccessToken { get; set; }
+
+        public string? RefreshToken { get; set; }
+
+        public string? TokenType { get; set; }
+
+        public int? ExpiresIn { get; set; }
+
+        public string? IdToken { get; set; }
+    }
+
+    public class UserInformation
+    {
+        public string? Subject { get; set; }
+
+        public string? Email { get; set; }
+
+        public string? Name { get; set; }
+
+        public string? Subdomain { get; set; }
+    }
+
+    public class AuthenticationResponse
+    {
+        public ResultType Result { get; set; }
+
+        public TokenResponse? TokenResponse { get; set; }
+
+        public UserInformation? UserInformation { get; set; }
+    }
+
+    /// <summary>The OpenID Connect sign-in client.</summary>
+    public interface IOIDCAuthClient
+    {
+        AuthParameters AuthParameters { get; }
+
+        Task<AuthenticationResponse> Authenticate(string authCode, CancellationToken ct = default);
+
+        string GetAuthCodeUri(string redirectUri);
+
+        string GetRedirectUri(int? port);
+
+        string GetCodeFromResponse(string url);
+
+#if MELDARIX_ALL_STUBS
+        void InitAuthParameters(MeldaRix.Api.Client.Security.Authentication.OAuth2.SFEnvironment environment);
+
+        Task<MeldaRix.Api.Client.Security.Authentication.OAuth2.OAuthToken> RefreshToken(MeldaRix.Api.Client.Security.Authentication.OAuth2.OAuthToken oldAuthToken, CancellationToken ct = default);
+#endif
+    }
+}

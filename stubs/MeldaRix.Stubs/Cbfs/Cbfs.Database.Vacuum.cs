@@ -1,0 +1,11 @@
+// Stand-in for the product's sync engine and drive (MeldaRix.Client.Windows.Cbfs.Database.Vacuum), which is not in this repo.
+using System;
+using System.Collections.Generic;
+using System.Threading.Tasks;
+
+namespace MeldaRix.Client.Windows.Cbfs.Database.Vacuum
+{
+    public interface IDbVacuumService
+    {
+    }
+}

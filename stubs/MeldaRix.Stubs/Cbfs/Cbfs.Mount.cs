@@ -1,0 +1,15 @@
+// Stand-in for the product's sync engine and drive (MeldaRix.Client.Windows.Cbfs.Mount), which is not in this repo.
+using System;
+using System.Collections.Generic;
+using System.Threading.Tasks;
+
+namespace MeldaRix.Client.Windows.Cbfs.Mount
+{
+    public interface IMountPointService
+    {
+    }
+
+    public class MountPoint
+    {
+    }
+}

@@ -1,0 +1,19 @@
+// Stand-in for the product's sync engine and drive (MeldaRix.Client.Windows.Cbfs.RemoteAction.Actions), which is not in this repo.
+using System;
+using System.Collections.Generic;
+using System.Threading.Tasks;
+
+namespace MeldaRix.Client.Windows.Cbfs.RemoteAction.Actions
+{
+    public class UploadFile
+    {
+    }
+
+    public class RenameItem
+    {
+    }
+
+    public interface ICreateFolderAction
+    {
+    }
+}

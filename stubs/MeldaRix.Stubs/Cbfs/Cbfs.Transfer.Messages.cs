@@ -1,0 +1,19 @@
+// Stand-in for the product's sync engine and drive (MeldaRix.Client.Windows.Cbfs.Transfer.Messages), which is not in this repo.
+using System;
+using System.Collections.Generic;
+using System.Threading.Tasks;
+
+namespace MeldaRix.Client.Windows.Cbfs.Transfer.Messages
+{
+    public class TransferStatusMessage
+    {
+    }
+
+    public class QueueItemCompleteMessage
+    {
+    }
+
+    public class TransferMessageAggregatorOptions
+    {
+    }
+}
