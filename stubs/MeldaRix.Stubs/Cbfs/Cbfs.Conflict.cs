@@ -1,38 +1,132 @@
 // Stand-in for the product's sync engine and drive (MeldaRix.Client.Windows.Cbfs.Conflict), which is not in this repo.
 using System;
-using System.Collections.Generic;
+using System.Collections.Concurrent;
+using System.Collections.Immutable;
+using System.Linq;
 using System.Threading.Tasks;
+using MeldaRix.Client.Windows.Cbfs.RemoteAction;
+using MeldaRix.Client.Windows.Cbfs.RemoteAction.Actions;
 
 namespace MeldaRix.Client.Windows.Cbfs.Conflict
 {
+    public class ConflictedActionCollectionChangedEventArgs : EventArgs
+    {
+        public ConflictedActionCollectionChangedEventArgs(ImmutableArray<IRemoteAction> added, ImmutableArray<IRemoteAction> removed)
+        {
+            Added = added;
+            Removed = removed;
+        }
+
+        public ImmutableArray<IRemoteAction> Added { get; }
+
+        public ImmutableArray<IRemoteAction> Removed { get; }
+    }
+
+    /// <summary>A change on the server that met a local change.</summary>
+    public class ConflictDetectionEventArgs : EventArgs
+    {
+        public string? CreatorShortName { get; set; }
+#if MELDARIX_ALL_STUBS
+
+        public MeldaRix.Client.Windows.Models.Enums.FileConflictType ConflictType { get; set; }
+
+        public MeldaRix.Client.Windows.Models.Types.MountPointPath FilePath { get; set; }
+#endif
+    }
+
+    /// <summary>A file whose upload met a server change.</summary>
+    public class ConflictedFile
+    {
+        public ConflictedFile(string id, Task itemTask)
+        {
+            Id = id;
+            ItemTask = itemTask;
+        }
+
+        public string Id { get; }
+
+        public Task ItemTask { get; }
+#if MELDARIX_ALL_STUBS
+
+        public MeldaRix.Client.Windows.Models.Enums.FileConflictType ConflictType { get; set; }
+#endif
+    }
+
     public interface IConflictDetectionService
     {
+        event EventHandler<ConflictedActionCollectionChangedEventArgs> ConflictedActionCollectionChanged;
+
+        event EventHandler<ConflictDetectionEventArgs> FileConflictDetected;
+
+        ImmutableArray<IRemoteAction> ConflictedActions { get; }
+
+        bool TryGetConflictedAction(string localId, out IRemoteAction remoteAction);
+
+        bool TryGetCurrentConflictedFile(string id, out ConflictedFile conflictedFile);
+    }
+
+    /// <summary>Keeps the conflicted actions in memory and raises the change events.</summary>
+    public class ConflictDetectionService : IConflictDetectionService
+    {
+        private readonly ConcurrentDictionary<string, IRemoteAction> conflicted = new ConcurrentDictionary<string, IRemoteAction>();
+        private readonly ConcurrentDictionary<string, ConflictedFile> conflictedFiles = new ConcurrentDictionary<string, ConflictedFile>();
+
+        public event EventHandler<ConflictedActionCollectionChangedEventArgs>? ConflictedActionCollectionChanged;
+
+        public event EventHandler<ConflictDetectionEventArgs>? FileConflictDetected;
+
+        public ImmutableArray<IRemoteAction> ConflictedActions => conflicted.Values.ToImmutableArray();
+
+        public void AddConflict(string localId, IRemoteAction action, ConflictedFile? file = null)
+        {
+            conflicted[localId] = action;
+            if (file != null)
+            {
+                conflictedFiles[file.Id] = file;
+            }
+
+            ConflictedActionCollectionChanged?.Invoke(this, new ConflictedActionCollectionChangedEventArgs(ImmutableArray.Create(action), ImmutableArray<IRemoteAction>.Empty));
+        }
+
+        public void RemoveConflict(string localId)
+        {
+            if (conflicted.TryRemove(localId, out var action))
+            {
+                conflictedFiles.TryRemove(action.Id, out _);
+                ConflictedActionCollectionChanged?.Invoke(this, new ConflictedActionCollectionChangedEventArgs(ImmutableArray<IRemoteAction>.Empty, ImmutableArray.Create(action)));
+            }
+        }
+
+        public void ReportServerChange(ConflictDetectionEventArgs args) => FileConflictDetected?.Invoke(this, args);
+
+        public bool TryGetConflictedAction(string localId, out IRemoteAction remoteAction) => conflicted.TryGetValue(localId, out remoteAction);
+
+        public bool TryGetCurrentConflictedFile(string id, out ConflictedFile conflictedFile) => conflictedFiles.TryGetValue(id, out conflictedFile);
     }
 
     public interface IAutoConflictResolutionService
     {
+        bool TryResolve(UploadFile uploadFile);
+
+        bool TryResolveConflictWithSelf(UploadFile uploadFile);
+#if MELDARIX_ALL_STUBS
+
+        MeldaRix.Client.Windows.Models.Enums.FileConflictResolutionType ConfiguredResolutionType { get; set; }
+#endif
     }
 
     public interface IConflictResolutionService
     {
+        Task SaveACopy(UploadFile uploadFile);
+
+        Task Overwrite(UploadFile uploadFile);
+
+        Task Discard(IRemoteAction conflictedAction);
+
+        Task<string> Rename(IRemoteAction conflictedAction);
     }
 
-    public class ConflictedActionCollectionChangedEventArgs
-    {
-    }
-
-    public class ConflictDetectionEventArgs
-    {
-    }
-
-    public enum FileConflictType
-    {
-    }
-
-    public enum FileConflictResolutionType
-    {
-    }
-
+    /// <summary>Stores the conflicted files.</summary>
     public interface IConflictedFilesDatabase
     {
     }
