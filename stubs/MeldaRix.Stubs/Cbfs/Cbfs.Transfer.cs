@@ -1,15 +1,259 @@
-// Stand-in for the product's sync engine and drive (MeldaRix.Client.Windows.Cbfs.Transfer), which is not in this repo.
+// Stand-in for the product's sync engine and drive (MeldaRix.Client.Windows.Cbfs.Transfer and its sub-namespaces), which is not in this repo.
 using System;
 using System.Collections.Generic;
-using System.Threading.Tasks;
+using System.Linq;
+using MeldaRix.Client.Windows.Cbfs.Transfer.Models;
 
 namespace MeldaRix.Client.Windows.Cbfs.Transfer
 {
     public enum TransferStatus
     {
+        Init,
+        Registered,
+        Added,
+        Active,
+        RetryLater,
+        RetryNow,
+        Complete,
+        Failed,
+        Removed,
     }
 
+    /// <summary>Settings of the transfer queue.</summary>
     public class TransferConfig
     {
+        public int RetryCooldownSeconds { get; set; } = 30;
+
+        public int MaxConcurrentTransfers { get; set; } = 4;
+    }
+}
+
+namespace MeldaRix.Client.Windows.Cbfs.Transfer.Models
+{
+    public enum TransferType
+    {
+        Upload,
+        SyncDownload,
+        ExternalDownload,
+        ExternalUpload,
+    }
+
+    public static class TransferTypeExtensions
+    {
+        public static bool IsUpload(this TransferType type) => type == TransferType.Upload || type == TransferType.ExternalUpload;
+    }
+
+    /// <summary>One entry of the transfer queue; a folder transfer has child entries.</summary>
+    public class TransferQueueItem
+    {
+        public TransferQueueItem(TransferType type, TransferQueueItem? parent = null)
+        {
+            Id = Guid.NewGuid().ToString("N");
+            Type = type;
+            Parent = parent;
+        }
+
+        public string Id { get; }
+
+        public TransferType Type { get; }
+
+        public TransferQueueItem? Parent { get; }
+
+        public long? FileSizeBytes { get; set; }
+
+        public string? ODataExceptionReason { get; set; }
+
+        public bool IsTop() => Parent == null;
+    }
+
+    /// <summary>A queued transfer and its progress.</summary>
+    public class TransferQueueItemTask
+    {
+        public TransferQueueItemTask(TransferQueueItem transferQueueItem)
+        {
+            TransferQueueItem = transferQueueItem;
+        }
+
+        public TransferQueueItem TransferQueueItem { get; }
+
+        public string Id => TransferQueueItem.Id;
+
+        public TransferStatus Status { get; set; } = TransferStatus.Added;
+    }
+
+    public class UploadQueueItem : TransferQueueItem
+    {
+        public UploadQueueItem(TransferQueueItem? parent = null)
+            : base(TransferType.Upload, parent)
+        {
+        }
+#if MELDARIX_ALL_STUBS
+
+        public MeldaRix.Client.Windows.Models.Types.MountPointPath? DestinationLocalPath { get; set; }
+
+        public MeldaRix.Client.Windows.Models.App.IFileSystemItemBase FileToUpload { get; set; }
+#endif
+    }
+
+    public class ExternalUploadQueueItem : TransferQueueItem
+    {
+        public ExternalUploadQueueItem(string pathToUpload, string destinationUrl, TransferQueueItem? parent = null)
+            : base(TransferType.ExternalUpload, parent)
+        {
+            PathToUpload = pathToUpload;
+            DestinationUrl = destinationUrl;
+        }
+
+        public string PathToUpload { get; }
+
+        public string DestinationUrl { get; }
+#if MELDARIX_ALL_STUBS
+
+        public MeldaRix.Api.Client.Models.Item? UploadedFile { get; set; }
+
+        public MeldaRix.Client.Windows.Models.Types.MountPointPath? DestinationLocalPath { get; set; }
+
+        public MeldaRix.Client.Windows.Models.App.IFileSystemItemBase FileToUpload { get; set; }
+#endif
+    }
+
+    public class ExternalDownloadQueueItem : TransferQueueItem
+    {
+        public ExternalDownloadQueueItem(string rootId, TransferQueueItem? parent = null)
+            : base(TransferType.ExternalDownload, parent)
+        {
+            RootId = rootId;
+        }
+
+        public string RootId { get; }
+#if MELDARIX_ALL_STUBS
+
+        public MeldaRix.Client.Windows.Models.Types.MountPointPath DestinationPath { get; set; }
+
+        public MeldaRix.Client.Windows.Models.App.IFileSystemItemBase FileToDownload { get; set; }
+
+        public MeldaRix.Client.Windows.Models.App.IFileSystemItemBase RootItem { get; set; }
+#endif
+    }
+}
+
+namespace MeldaRix.Client.Windows.Cbfs.Transfer.Messages
+{
+    using MeldaRix.Client.Windows.Cbfs.Transfer;
+
+    /// <summary>The state of one transfer entry.</summary>
+    public class TransferStatusMessage
+    {
+        public TransferStatusMessage(TransferQueueItem transferQueueItem, TransferStatus transferStatus, string? errorMessage = null)
+        {
+            TransferQueueItem = transferQueueItem;
+            TransferStatus = transferStatus;
+            ErrorMessage = errorMessage;
+        }
+
+        public string Id => TransferQueueItem.Id;
+
+        public TransferQueueItem TransferQueueItem { get; }
+
+        public TransferType TransferType => TransferQueueItem.Type;
+
+        public TransferStatus TransferStatus { get; }
+
+        public string? ErrorMessage { get; }
+#if MELDARIX_ALL_STUBS
+
+        public MeldaRix.Api.Client.Transfers.TransferProgress? TransferProgress { get; set; }
+#endif
+    }
+
+    /// <summary>A top-level transfer finished; it carries the state of each entry.</summary>
+    public class QueueItemCompleteMessage
+    {
+        public QueueItemCompleteMessage(IEnumerable<TransferStatusMessage> children, TransferStatus status)
+        {
+            Children = children.ToList();
+            Status = status;
+        }
+
+        public List<TransferStatusMessage> Children { get; }
+
+        public TransferStatus Status { get; }
+
+        public TransferType Type => Children.Count > 0 ? Children[0].TransferType : TransferType.Upload;
+
+        public bool MovedToRecoveryFolder { get; set; }
+    }
+
+    /// <summary>How transfer messages are batched.</summary>
+    public class TransferMessageAggregatorOptions
+    {
+        public TimeSpan Delay { get; set; } = TimeSpan.FromSeconds(1);
+
+        public int BatchLimit { get; set; } = 100;
+    }
+}
+
+namespace MeldaRix.Client.Windows.Cbfs.Transfer.Database
+{
+    /// <summary>Stores the state of pending uploads.</summary>
+    public interface IPendingUploadStateDatabase
+    {
+    }
+}
+
+namespace MeldaRix.Client.Windows.Cbfs.Transfer.Services
+{
+    /// <summary>The queue of uploads and downloads that the user starts.</summary>
+    public interface ITransferQueue
+    {
+        void Cancel(TransferQueueItemTask task);
+
+        void CancelAll();
+#if MELDARIX_ALL_STUBS
+
+        TransferQueueItemTask EnqueueExternalUpload(MeldaRix.Client.Windows.Models.Types.MountPointPath path, string destinationUrl);
+
+        TransferQueueItemTask EnqueueExternalDownload(MeldaRix.Client.Windows.Models.App.FileSystemFile file, MeldaRix.Client.Windows.Models.Types.MountPointPath destination, MeldaRix.Client.Windows.Models.App.IFileSystemItem rootItem, string rootId);
+
+        TransferQueueItemTask EnqueueExternalOakwoodDownload(MeldaRix.Client.Windows.Models.App.FileSystemOakwoodFile file, MeldaRix.Client.Windows.Models.Types.MountPointPath destination, MeldaRix.Client.Windows.Models.App.FileSystemOakwoodItem rootItem, string rootId);
+#endif
+    }
+
+    /// <summary>The sync transfers; they can be paused.</summary>
+    public interface ISyncTransferQueue
+    {
+        event EventHandler<bool> SyncStatusChanged;
+
+        bool IsPaused { get; }
+
+        void Pause();
+
+        void Resume();
+    }
+
+    /// <summary>A sync queue that keeps its paused state and raises the change.</summary>
+    public class SyncTransferQueue : ISyncTransferQueue
+    {
+        public event EventHandler<bool>? SyncStatusChanged;
+
+        public bool IsPaused { get; private set; }
+
+        public void Pause()
+        {
+            if (!IsPaused)
+            {
+                IsPaused = true;
+                SyncStatusChanged?.Invoke(this, false);
+            }
+        }
+
+        public void Resume()
+        {
+            if (IsPaused)
+            {
+                IsPaused = false;
+                SyncStatusChanged?.Invoke(this, true);
+            }
+        }
     }
 }
