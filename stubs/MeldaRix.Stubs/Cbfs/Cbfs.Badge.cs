@@ -1,15 +1,20 @@
 // Stand-in for the product's sync engine and drive (MeldaRix.Client.Windows.Cbfs.Badge), which is not in this repo.
-using System;
-using System.Collections.Generic;
-using System.Threading.Tasks;
-
 namespace MeldaRix.Client.Windows.Cbfs.Badge
 {
-    public interface IBadgeService
-    {
-    }
-
+    /// <summary>The overlay badges that Explorer shows on the drive's items.</summary>
     public enum Badges
     {
+        None,
+        Synced,
+        Syncing,
+        Error,
+        CheckedOut,
+    }
+
+    public interface IBadgeService
+    {
+#if MELDARIX_ALL_STUBS
+        Badges GetBadge(MeldaRix.Client.Windows.Models.Types.MountPointPath localPath);
+#endif
     }
 }
