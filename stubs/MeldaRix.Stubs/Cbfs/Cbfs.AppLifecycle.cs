@@ -1,23 +1,73 @@
 // Stand-in for the product's sync engine and drive (MeldaRix.Client.Windows.Cbfs.AppLifecycle), which is not in this repo.
 using System;
-using System.Collections.Generic;
-using System.Threading.Tasks;
+using System.ComponentModel;
 
 namespace MeldaRix.Client.Windows.Cbfs.AppLifecycle
 {
+    public class ExceptionEventArgs : EventArgs
+    {
+        public ExceptionEventArgs(Exception exception)
+        {
+            Exception = exception;
+        }
+
+        public Exception Exception { get; }
+
+        public bool Handled { get; set; }
+    }
+
+    /// <summary>The Windows session is ending; a handler may ask to cancel.</summary>
+    public class SessionCancelEventArgs : CancelEventArgs
+    {
+    }
+
+    /// <summary>The app's lifecycle events.</summary>
     public interface IAppEventNotifier
     {
+        event EventHandler ApplicationActivated;
+
+        event EventHandler ApplicationClosing;
+
+        event EventHandler ApplicationDeactivated;
+
+        event EventHandler ApplicationLaunching;
+
+        event EventHandler<ExceptionEventArgs> ApplicationUnhandledException;
+
+        event EventHandler<SessionCancelEventArgs> SessionIsEnding;
     }
 
-    public class SessionCancelEventArgs
+    /// <summary>The app: it follows the lifecycle events and calls the overrides.</summary>
+    public abstract class ClientApp
     {
-    }
+        protected ClientApp(IAppEventNotifier notifier)
+        {
+            Notifier = notifier;
+            notifier.ApplicationClosing += (sender, args) => OnApplicationClosing();
+            notifier.SessionIsEnding += (sender, args) => OnSessionClosing(args);
+        }
+#if MELDARIX_ALL_STUBS
 
-    public class ExceptionEventArgs
-    {
-    }
+        protected ClientApp(IAppEventNotifier notifier, MeldaRix.Client.Core.Services.IReportingService reportingService, MeldaRix.Client.Core.Services.IConnectionService connectionService)
+            : this(notifier)
+        {
+            ReportingService = reportingService;
+            ConnectionService = connectionService;
+        }
 
-    public class ClientApp
-    {
+        protected MeldaRix.Client.Core.Services.IReportingService ReportingService { get; }
+
+        protected MeldaRix.Client.Core.Services.IConnectionService ConnectionService { get; }
+#endif
+
+        protected IAppEventNotifier Notifier { get; }
+
+        protected virtual void OnApplicationClosing()
+        {
+        }
+
+        protected virtual void OnSessionClosing(SessionCancelEventArgs e)
+        {
+        }
     }
 }

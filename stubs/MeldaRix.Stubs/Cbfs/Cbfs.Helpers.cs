@@ -1,43 +1,166 @@
 // Stand-in for the product's sync engine and drive (MeldaRix.Client.Windows.Cbfs.Helpers), which is not in this repo.
 using System;
 using System.Collections.Generic;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
 using System.Threading.Tasks;
 
 namespace MeldaRix.Client.Windows.Cbfs.Helpers
 {
+    /// <summary>The app's settings in the user's registry hive.</summary>
     public interface IMeldaRixRegistryWrapper
     {
+        void SetIEBrowserEmulation(string exeName, int version);
+
+        void SetLaunchOnStartup(bool launchOnStartup);
+
+        string? GetDefaultEmailClient();
     }
 
+    /// <summary>Keeps the registry settings in memory for the running process.</summary>
+    public class MeldaRixRegistryWrapper : IMeldaRixRegistryWrapper
+    {
+        private readonly Dictionary<string, int> browserEmulation = new Dictionary<string, int>();
+
+        public bool LaunchOnStartup { get; private set; }
+
+        public string? DefaultEmailClient { get; set; }
+
+        public void SetIEBrowserEmulation(string exeName, int version) => browserEmulation[exeName] = version;
+
+        public void SetLaunchOnStartup(bool launchOnStartup) => LaunchOnStartup = launchOnStartup;
+
+        public string? GetDefaultEmailClient() => DefaultEmailClient;
+    }
+
+    /// <summary>Facts about the machine and the configured environment.</summary>
     public interface IEnvironmentHelper
     {
+        string GetOSName();
+
+        string? GetVdaVersion();
+
+        string GetEnvironment();
     }
 
+    public class EnvironmentHelper : IEnvironmentHelper
+    {
+        private readonly string environmentName;
+
+        public EnvironmentHelper(string environmentName)
+        {
+            this.environmentName = environmentName;
+        }
+
+        public string GetOSName() => Environment.OSVersion.Platform + " " + Environment.OSVersion.VersionString;
+
+        public string? GetVdaVersion() => Environment.GetEnvironmentVariable("VDA_VERSION");
+
+        public string GetEnvironment() => environmentName;
+    }
+
+    /// <summary>Process and Explorer helpers.</summary>
     public interface IProcessHelper
     {
+        void SelectFileInExplorer(string path);
+
+        void RestartExplorer();
+
+        bool IsProcessRunning(string processName, bool currentUserOnly);
+
+        void KillProcess(string processName, bool currentUserOnly);
     }
 
+    public class ProcessHelper : IProcessHelper
+    {
+        public void SelectFileInExplorer(string path)
+        {
+            Process.Start(new ProcessStartInfo("explorer.exe", "/select,\"" + path + "\"") { UseShellExecute = true });
+        }
+
+        public void RestartExplorer()
+        {
+            KillProcess("explorer", true);
+        }
+
+        public bool IsProcessRunning(string processName, bool currentUserOnly) => Process.GetProcessesByName(processName).Any();
+
+        public void KillProcess(string processName, bool currentUserOnly)
+        {
+            foreach (Process process in Process.GetProcessesByName(processName))
+            {
+                try
+                {
+                    process.Kill();
+                }
+                catch (InvalidOperationException)
+                {
+                    // The process has already exited.
+                }
+            }
+        }
+    }
+
+    /// <summary>Paths under the Favorites folder of the drive.</summary>
     public interface IPathHelper
     {
+        Task<(bool Success, string Path)> TryGetNonFavoritePath(string localId);
+#if MELDARIX_ALL_STUBS
+
+        bool IsPathRootedInFavorites(MeldaRix.Client.Windows.Models.Types.InternalPath path);
+#endif
     }
 
+    /// <summary>Disk helpers.</summary>
     public interface IFileSystemHelper
     {
+        bool TryGetDiskSpace(string path, out ulong freeBytesAvailable, out ulong totalBytes);
     }
 
+    public class FileSystemHelper : IFileSystemHelper
+    {
+        public bool TryGetDiskSpace(string path, out ulong freeBytesAvailable, out ulong totalBytes)
+        {
+            try
+            {
+                var drive = new DriveInfo(Path.GetPathRoot(Path.GetFullPath(path))!);
+                freeBytesAvailable = (ulong)drive.AvailableFreeSpace;
+                totalBytes = (ulong)drive.TotalSize;
+                return true;
+            }
+            catch (Exception e) when (e is IOException || e is ArgumentException || e is UnauthorizedAccessException)
+            {
+                freeBytesAvailable = 0;
+                totalBytes = 0;
+                return false;
+            }
+        }
+    }
+
+    /// <summary>Reads registry values.</summary>
     public interface IRegistryHelper
     {
+        object? GetValue(string keyPath, string valueName);
     }
 
+    /// <summary>Office integration settings.</summary>
     public interface IOfficeSettingsProvider
     {
+        string WOPIServiceId { get; }
     }
 
+    /// <summary>The folder where files that could not be uploaded are kept.</summary>
     public interface IFileRecoveryHelper
     {
+        void DeleteRecoveryFolder();
     }
 
+    /// <summary>Explorer settings in the registry.</summary>
     public interface IExplorerRegistryWrapper
     {
+        bool IsExplorerRestartRequired();
+
+        void SetRestartCountForUser();
     }
 }

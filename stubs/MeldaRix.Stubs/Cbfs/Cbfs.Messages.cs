@@ -1,51 +1,122 @@
 // Stand-in for the product's sync engine and drive (MeldaRix.Client.Windows.Cbfs.Messages), which is not in this repo.
 using System;
-using System.Collections.Generic;
-using System.Threading.Tasks;
 
 namespace MeldaRix.Client.Windows.Cbfs.Messages
 {
-    public class DriveMountedMessage
-    {
-    }
-
-    public class DriveMountFailureMessage
-    {
-    }
-
     public enum DriveMountFailure
     {
-    }
-
-    public class MoveFailedNotificationMessage
-    {
-    }
-
-    public class RenameFailedNotificationMessage
-    {
-    }
-
-    public class DeleteFailedNotificationMessage
-    {
-    }
-
-    public class SpaceFreedNotificationMessage
-    {
-    }
-
-    public class LogoutMessage
-    {
-    }
-
-    public class CredentialStatusMessage
-    {
-    }
-
-    public class ConnectorAuthMessage
-    {
+        Unknown,
+        Forced,
+        AccessDenied,
+        DriveLetterInUse,
     }
 
     public enum ConnectorAuthResult
     {
+        Skipped,
+        Success,
+        Failed,
+    }
+
+    /// <summary>The drive is mounted.</summary>
+    public class DriveMountedMessage
+    {
+    }
+
+    /// <summary>The drive could not be mounted.</summary>
+    public class DriveMountFailureMessage
+    {
+        public DriveMountFailureMessage(DriveMountFailure failureReason, string mountPoint)
+        {
+            FailureReason = failureReason;
+            MountPoint = mountPoint;
+        }
+
+        public DriveMountFailure FailureReason { get; }
+
+        public string MountPoint { get; }
+    }
+
+    /// <summary>A change on the drive could not be sent to the server.</summary>
+    public abstract class OperationFailedNotificationMessage
+    {
+        protected OperationFailedNotificationMessage(string itemName, string? reason)
+        {
+            ItemName = itemName;
+            Reason = reason;
+        }
+
+        public string ItemName { get; }
+
+        public string? Reason { get; }
+    }
+
+    public class MoveFailedNotificationMessage : OperationFailedNotificationMessage
+    {
+        public MoveFailedNotificationMessage(string itemName, string? reason = null)
+            : base(itemName, reason)
+        {
+        }
+    }
+
+    public class RenameFailedNotificationMessage : OperationFailedNotificationMessage
+    {
+        public RenameFailedNotificationMessage(string itemName, string? reason = null)
+            : base(itemName, reason)
+        {
+        }
+    }
+
+    public class DeleteFailedNotificationMessage : OperationFailedNotificationMessage
+    {
+        public DeleteFailedNotificationMessage(string itemName, string? reason = null)
+            : base(itemName, reason)
+        {
+        }
+    }
+
+    /// <summary>Space on disk was freed (cache cleared or databases compacted).</summary>
+    public class SpaceFreedNotificationMessage
+    {
+        public long BytesFreed { get; set; }
+    }
+
+    /// <summary>The user asked to log out.</summary>
+    public class LogoutMessage
+    {
+    }
+
+    /// <summary>The state of stored credentials of a resource.</summary>
+    public class CredentialStatusMessage
+    {
+        public CredentialStatusMessage(CredentialStatus status, Uri? resourceUri)
+        {
+            Status = status;
+            ResourceUri = resourceUri;
+        }
+
+        public CredentialStatus Status { get; }
+
+        public Uri? ResourceUri { get; }
+    }
+
+    public enum CredentialStatus
+    {
+        Valid,
+        Failed,
+    }
+
+    /// <summary>A connector folder asks the user to sign in.</summary>
+    public class ConnectorAuthMessage
+    {
+        public ConnectorAuthMessage(ConnectorAuth.ConnectorAuthParams connectorAuthParams, bool forceAuth)
+        {
+            ConnectorAuthParams = connectorAuthParams;
+            ForceAuth = forceAuth;
+        }
+
+        public ConnectorAuth.ConnectorAuthParams ConnectorAuthParams { get; }
+
+        public bool ForceAuth { get; }
     }
 }
