@@ -1,27 +1,51 @@
-// Stand-in for the product's sync engine and drive (MeldaRix.Client.Windows.Cbfs.Configuration), which is not in this repo.
+// Stand-in for the product's sync engine and drive (MeldaRix.Client.Windows.Cbfs.Configuration and .Configuration.Cache), which is not in this repo.
 using System;
 using System.Collections.Generic;
-using System.Threading.Tasks;
 
 namespace MeldaRix.Client.Windows.Cbfs.Configuration
 {
+    /// <summary>Where the content and metadata caches live.</summary>
     public interface ICacheRootPathProvider
     {
+        string ContentCacheRootPath { get; }
+
+        string MetadataCacheRootPath { get; }
     }
 
+    /// <summary>Where files that could not be uploaded are kept.</summary>
     public class FileRecoveryOptions
     {
+        public string RecoveryPath { get; set; } = string.Empty;
     }
 
+    /// <summary>How exceptions are sampled and kept before they are reported.</summary>
     public class ErrorReportingOptions
     {
+        public int SamplingPercentage { get; set; } = 100;
+
+        public int MaxExceptionsInDb { get; set; } = 500;
+
+        public List<Type> BlackListedExceptions { get; set; } = new List<Type>();
     }
 
-    public class SentryErrorReportingOptions
+    /// <summary>Where the error reports are sent.</summary>
+    public class SentryErrorReportingOptions : ErrorReportingOptions
     {
+        public string? SentryDataSourceName { get; set; }
     }
 
+    /// <summary>Upload sizes.</summary>
     public interface IFileUploaderSettings
     {
+        long CloudNativeStandardUploadThreshold { get; }
+    }
+}
+
+namespace MeldaRix.Client.Windows.Cbfs.Configuration.Cache
+{
+    /// <summary>Where the content cache lives.</summary>
+    public interface IContentCachePathProvider
+    {
+        string CachePath { get; }
     }
 }

@@ -1,14 +1,17 @@
 // Stand-in for the product's sync engine and drive (MeldaRix.Client.Windows.Cbfs.Explorer), which is not in this repo.
 using System;
-using System.Collections.Generic;
-using System.Threading.Tasks;
 
 namespace MeldaRix.Client.Windows.Cbfs.Explorer
 {
+    /// <summary>Tells Explorer that items of the drive changed.</summary>
     public interface IFileSystemNotifier
     {
+#if MELDARIX_ALL_STUBS
+        void NotifyFileContentChange(MeldaRix.Client.Windows.Models.Types.InternalPath path);
+#endif
     }
 
+    /// <summary>Tells Explorer to refresh its views.</summary>
     public interface IExplorerNotifier
     {
     }

@@ -1,15 +1,117 @@
-// Stand-in for the product's sync engine and drive (MeldaRix.Client.Windows.Cbfs.Permissions), which is not in this repo.
+// Stand-in for the product's sync engine and drive (MeldaRix.Client.Windows.Cbfs.Permissions and .Permissions.HardQuota), which is not in this repo.
 using System;
 using System.Collections.Generic;
 using System.Threading.Tasks;
+#if MELDARIX_ALL_STUBS
+using MeldaRix.Api.Client.Models;
+using MeldaRix.Client.Windows.Models.App;
+#endif
 
 namespace MeldaRix.Client.Windows.Cbfs.Permissions
 {
+    /// <summary>What the user may do with items of the drive.</summary>
     public interface IPermissionService
     {
+#if MELDARIX_ALL_STUBS
+        bool CanSync(IEnumerable<Item> items, Folder? parent);
+
+        bool CanDelete(Item item);
+
+        bool CanDownload(IEnumerable<Item> items, Folder? parent = null);
+
+        bool CanDownload(IEnumerable<FileSystemOakwoodItem> items);
+
+        bool CanUpload(Folder folder);
+
+        bool CanUpload(FileSystemOakwoodItem folder);
+
+        bool CanViewDetails(Item item);
+
+        bool CanManageFolderPermissions(Folder folder);
+
+        bool CanOpenItemInWeb(Item item);
+
+        bool CanSignInToConnector(Folder folder);
+
+        bool CanRefreshContent(Folder folder);
+
+        bool CanToggleFavorites(Item item);
+
+        bool CanInitiateWorkflow(File file, Folder? parent);
+
+        Task<bool> CanSendForSignatureAsync(Item item, Folder? parent);
+
+        Task<bool> CanCheckOutAsync(File file, Folder? parent);
+
+        Task<bool> CanCheckInAsync(File file, Folder? parent);
+
+        Task<bool> CanDiscardCheckOutAsync(File file);
+
+        Task<bool> CanShareAsync(IEnumerable<Item> items, Folder? parent);
+
+        Task<bool> CanShareLinkAsync(IEnumerable<Item> items, Folder? parent);
+
+        Task<bool> CanShareEmailAsync(IEnumerable<Item> items, Folder? parent);
+
+        Task<bool> CanRequestFilesAsync(Folder folder);
+#endif
     }
 
+    /// <summary>Features the account has turned on.</summary>
     public interface IFeaturePermissionService
     {
+        bool IsSyncEnabled { get; }
+    }
+}
+
+namespace MeldaRix.Client.Windows.Cbfs.Permissions.HardQuota
+{
+    public enum HardQuotaStatus
+    {
+        UnderQuota,
+        OverQuota,
+    }
+
+    /// <summary>Whether the account is over its storage quota.</summary>
+    public interface IHardQuotaService
+    {
+        event EventHandler<HardQuotaStatus> QuotaStatusChanged;
+
+        bool UserIsOverQuota { get; set; }
+    }
+
+    /// <summary>Keeps the over-quota flag and raises the change.</summary>
+    public class HardQuotaService : IHardQuotaService
+    {
+        private bool userIsOverQuota;
+
+        public event EventHandler<HardQuotaStatus>? QuotaStatusChanged;
+
+        public bool UserIsOverQuota
+        {
+            get => userIsOverQuota;
+            set
+            {
+                if (userIsOverQuota != value)
+                {
+                    userIsOverQuota = value;
+                    QuotaStatusChanged?.Invoke(this, value ? HardQuotaStatus.OverQuota : HardQuotaStatus.UnderQuota);
+                }
+            }
+        }
+    }
+
+    /// <summary>Decides from the user's account whether the hard quota is exceeded.</summary>
+    public interface IUserOverQuotaDecider
+    {
+#if MELDARIX_ALL_STUBS
+        bool HardQuotaExceeded(User user);
+#endif
+    }
+
+    /// <summary>Decides whether a server error means the storage is full.</summary>
+    public interface IStorageExceededExceptionDecider
+    {
+        bool IsStorageExceeded(Exception exception);
     }
 }

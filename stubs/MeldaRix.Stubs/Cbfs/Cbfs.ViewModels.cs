@@ -1,11 +1,62 @@
 // Stand-in for the product's sync engine and drive (MeldaRix.Client.Windows.Cbfs.ViewModels), which is not in this repo.
-using System;
-using System.Collections.Generic;
-using System.Threading.Tasks;
+using System.IO;
 
 namespace MeldaRix.Client.Windows.Cbfs.ViewModels
 {
+    /// <summary>The drive's settings shown on the settings page.</summary>
     public interface IFuseSettingsViewModel
     {
+        string CurrentMountPoint { get; }
+
+        void Load();
+
+        void UpdateLocalUserProperties();
+
+        void ResetDefaultForUser();
+
+        void DeleteCacheOnExit();
+    }
+
+    /// <summary>Drive settings over a local folder: the mount point is a local directory.</summary>
+    public class FuseSettingsViewModel : IFuseSettingsViewModel
+    {
+        private readonly string defaultMountPoint;
+        private bool deleteCacheOnExit;
+
+        public FuseSettingsViewModel(string defaultMountPoint, string cacheFolder)
+        {
+            this.defaultMountPoint = defaultMountPoint;
+            CurrentMountPoint = defaultMountPoint;
+            CacheFolder = cacheFolder;
+        }
+
+        public string CurrentMountPoint { get; set; }
+
+        public string CacheFolder { get; }
+
+        public void Load()
+        {
+            Directory.CreateDirectory(CurrentMountPoint);
+        }
+
+        public void UpdateLocalUserProperties()
+        {
+            Directory.CreateDirectory(CurrentMountPoint);
+        }
+
+        public void ResetDefaultForUser()
+        {
+            CurrentMountPoint = defaultMountPoint;
+            deleteCacheOnExit = false;
+        }
+
+        public void DeleteCacheOnExit()
+        {
+            deleteCacheOnExit = true;
+            if (deleteCacheOnExit && Directory.Exists(CacheFolder))
+            {
+                Directory.Delete(CacheFolder, true);
+            }
+        }
     }
 }
