@@ -28,59 +28,15 @@ namespace MeldaRix.Client.Windows.Cbfs.Database
 
         void Uninitialize();
 
-        void Create();
+        Task Create();
 
-        void Flush();
+        Task Flush();
 
-        void Delete();
-    }
+        Task Delete();
+#if MELDARIX_ALL_STUBS
 
-    /// <summary>A database kept in one file; the base keeps its path and state.</summary>
-    public abstract class BaseDatabase
-    {
-        protected BaseDatabase(string name)
-        {
-            Name = name;
-        }
-
-        public string Name { get; }
-
-        public string? Path { get; private set; }
-
-        public bool IsInitialized { get; private set; }
-
-        public virtual void Initialize(string path)
-        {
-            Path = path;
-            IsInitialized = true;
-        }
-
-        public virtual void Uninitialize()
-        {
-            IsInitialized = false;
-        }
-
-        public virtual void Create()
-        {
-            if (Path != null && !File.Exists(Path))
-            {
-                Directory.CreateDirectory(System.IO.Path.GetDirectoryName(System.IO.Path.GetFullPath(Path))!);
-                File.WriteAllBytes(Path, new byte[0]);
-            }
-        }
-
-        public virtual void Flush()
-        {
-        }
-
-        public virtual void Delete()
-        {
-            IsInitialized = false;
-            if (Path != null && File.Exists(Path))
-            {
-                File.Delete(Path);
-            }
-        }
+        global::SQLite.SQLiteAsyncConnection GetAsyncConnection();
+#endif
     }
 
     /// <summary>Where the database files live.</summary>
