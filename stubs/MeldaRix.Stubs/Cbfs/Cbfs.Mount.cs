@@ -88,5 +88,19 @@ namespace MeldaRix.Client.Windows.Cbfs.Mount
         {
             mountPoints.Clear();
         }
+#if MELDARIX_ALL_STUBS
+
+        public bool TryGetMountPointPath(string localPath, out MeldaRix.Client.Windows.Models.Types.MountPointPath mountPointPath)
+        {
+            if (!string.IsNullOrEmpty(localPath) && mountPoints.Exists(mp => mp.Contains(localPath)))
+            {
+                mountPointPath = new MeldaRix.Client.Windows.Models.Types.MountPointPath(localPath);
+                return true;
+            }
+
+            mountPointPath = default!;
+            return false;
+        }
+#endif
     }
 }
