@@ -8,6 +8,8 @@ namespace MeldaRix.Client.Windows.Cbfs.Local
     public interface ILocalItemService
     {
         void ClearCache();
+
+        void Update(ScopedUpdates.ScopedUpdate update);
 #if MELDARIX_ALL_STUBS
 
         Task LoadCacheFromDisk(MeldaRix.Client.Windows.Models.App.FileSystemFolder remoteTop);
