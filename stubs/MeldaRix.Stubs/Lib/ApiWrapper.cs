@@ -1,9 +1,16 @@
 // Stand-in for the product's API wrapper (MeldaRix.Client.ApiWrapper), which is not in this repo.
-using System;
-
 namespace MeldaRix.Client.ApiWrapper
 {
+    /// <summary>
+    /// The API client of the Windows client (accounts, items, shares, share access).
+    /// </summary>
     public interface ISfWindowsMeldaRixClient
+#if MELDARIX_FULL_STUBS
+        : MeldaRix.Api.Client.IMeldaRixClient
+#endif
     {
+#if MELDARIX_FULL_STUBS
+        System.Threading.Tasks.Task<MeldaRix.Api.Client.Models.Account> GetAccount();
+#endif
     }
 }

@@ -5,8 +5,14 @@ using MeldaRix.Client.Services;
 
 namespace MeldaRix.Client.ViewModels
 {
+    /// <summary>
+    /// Base of the client's view models: the app services, the messenger, the UI dispatcher and the
+    /// signed-in identity, plus a busy flag.
+    /// </summary>
     public abstract class SFViewModelBase : ViewModelBase
     {
+        private bool isBusy;
+
         protected SFViewModelBase(IAppService appService, IMessenger messenger, object dispatcherService, IIdentityService identityService)
             : base(messenger)
         {
@@ -15,10 +21,19 @@ namespace MeldaRix.Client.ViewModels
             IdentityService = identityService;
         }
 
-        protected IAppService AppService { get; }
+        public IAppService AppService { get; }
 
+        public IIdentityService IdentityService { get; }
+
+        /// <summary>
+        /// The UI dispatcher service (MeldaRix.Client.Core.Services.IUIDispatcherService).
+        /// </summary>
         protected object DispatcherService { get; }
 
-        protected IIdentityService IdentityService { get; }
+        public bool IsBusy
+        {
+            get => isBusy;
+            set => Set(ref isBusy, value);
+        }
     }
 }
