@@ -11,39 +11,7 @@ namespace MeldaRix.Client.Sync.Services
     {
         Task<ILocalUser> GetLastLoggedInUserAsync();
 
-        Task UpdateUserAsync(ILocalUser user);
-    }
-
-    /// <summary>
-    /// Keeps the local users in memory; the last one updated is the last logged in.
-    /// </summary>
-    public class LocalUserService : ILocalUserService
-    {
-        private readonly List<ILocalUser> users = new List<ILocalUser>();
-
-        public Task<ILocalUser> GetLastLoggedInUserAsync()
-        {
-            lock (users)
-            {
-                return Task.FromResult(users.OrderByDescending(u => u.LastLogin ?? DateTime.MinValue).FirstOrDefault());
-            }
-        }
-
-        public Task UpdateUserAsync(ILocalUser user)
-        {
-            if (user == null)
-            {
-                throw new ArgumentNullException(nameof(user));
-            }
-
-            lock (users)
-            {
-                users.RemoveAll(u => string.Equals(u.Id, user.Id, StringComparison.OrdinalIgnoreCase));
-                users.Add(user);
-            }
-
-            return Task.CompletedTask;
-        }
+        Task<ILocalUser> UpdateUserAsync(ILocalUser user);
     }
 
     /// <summary>

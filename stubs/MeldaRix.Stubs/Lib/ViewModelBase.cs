@@ -30,7 +30,7 @@ namespace MeldaRix.Client.ViewModels
         /// </summary>
         protected object DispatcherService { get; }
 
-        public bool IsBusy
+        public virtual bool IsBusy
         {
             get => isBusy;
             set => Set(ref isBusy, value);
