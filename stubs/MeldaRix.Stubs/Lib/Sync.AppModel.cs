@@ -1,6 +1,5 @@
 // Stand-in for the product's sync app model (MeldaRix.Client.Sync.AppModel), which is not in this repo.
 using System;
-using System.Threading.Tasks;
 
 namespace MeldaRix.Client.Sync.AppModel
 {
@@ -56,32 +55,8 @@ namespace MeldaRix.Client.Sync.AppModel
         MeldaRix.Api.Client.Models.Account Account { get; set; }
         MeldaRix.Api.Client.Models.ShareAccessLevel? Send_ShareAccessLevel { get; set; }
         MeldaRix.Api.Client.Models.ShareAccessRight? Send_ShareAccessRight { get; set; }
-        PinLockType AdminPinLockType { get; set; }
-        PinLockType PinLockType { get; set; }
-#endif
-    }
-
-    /// <summary>
-    /// One of the client's databases, kept in a file that it creates, flushes and deletes.
-    /// </summary>
-    public interface IDatabase
-    {
-        string Name { get; }
-
-        bool IsInitialized { get; }
-
-        void Initialize(string databasePath);
-
-        void Uninitialize();
-
-        Task Create();
-
-        Task Flush();
-
-        Task Delete();
-
-#if MELDARIX_FULL_STUBS
-        SQLite.SQLiteAsyncConnection GetAsyncConnection();
+        MeldaRix.Api.Client.Models.PinLockType AdminPinLockType { get; set; }
+        MeldaRix.Api.Client.Models.PinLockType PinLockType { get; set; }
 #endif
     }
 }
