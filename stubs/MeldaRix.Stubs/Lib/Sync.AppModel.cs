@@ -127,4 +127,18 @@ namespace MeldaRix.Client.Sync.AppModel
     {
         public bool? CanUseFileBox { get; set; }
     }
+
+    /// <summary>
+    /// A file of the account that also has a copy on this computer.
+    /// </summary>
+    public class LocalFile
+#if MELDARIX_FULL_STUBS
+        : MeldaRix.Api.Client.Models.File
+#endif
+    {
+        /// <summary>
+        /// The path of the local copy, when there is one.
+        /// </summary>
+        public string LocalFilePath { get; set; }
+    }
 }
