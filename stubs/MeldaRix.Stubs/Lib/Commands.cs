@@ -18,6 +18,8 @@ namespace MeldaRix.Client.Commands
 
         public event EventHandler CanExecuteChanged;
 
+        public bool CanExecute() => CanExecute(null);
+
         public bool CanExecute(object parameter) => canExecute == null || canExecute();
 
         public void Execute(object parameter)
@@ -43,6 +45,8 @@ namespace MeldaRix.Client.Commands
         }
 
         public event EventHandler CanExecuteChanged;
+
+        public bool CanExecute() => CanExecute(null);
 
         public bool CanExecute(object parameter) => canExecute == null || canExecute(Cast(parameter));
 
@@ -74,6 +78,8 @@ namespace MeldaRix.Client.Commands
         public event EventHandler CanExecuteChanged;
 
         public bool IsExecuting => isExecuting;
+
+        public bool CanExecute() => CanExecute(null);
 
         public bool CanExecute(object parameter) => !isExecuting && (canExecute == null || canExecute());
 
@@ -117,6 +123,8 @@ namespace MeldaRix.Client.Commands
         public event EventHandler CanExecuteChanged;
 
         public bool IsExecuting => isExecuting;
+
+        public bool CanExecute() => CanExecute(null);
 
         public bool CanExecute(object parameter) => !isExecuting && (canExecute == null || canExecute(Cast(parameter)));
 
