@@ -30,6 +30,8 @@ namespace MeldaRix.Client.Commands
             }
         }
 
+        public void Execute() => Execute(null);
+
         public void RaiseCanExecuteChanged() => CanExecuteChanged?.Invoke(this, EventArgs.Empty);
     }
 
@@ -104,6 +106,8 @@ namespace MeldaRix.Client.Commands
                 RaiseCanExecuteChanged();
             }
         }
+
+        public void Execute() => Execute(null);
 
         public void RaiseCanExecuteChanged() => CanExecuteChanged?.Invoke(this, EventArgs.Empty);
     }

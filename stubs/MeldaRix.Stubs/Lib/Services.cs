@@ -87,4 +87,14 @@ namespace MeldaRix.Client.Services
 
         MeldaRix.Client.ViewModels.AccessControlViewModel GetAccessControlViewModel(string id);
     }
+
+    /// <summary>
+    /// A one-shot mark that the next logout keeps the user's settings.
+    /// </summary>
+    public interface IPopupLogoutMarker
+    {
+        void MarkPreserveSettings();
+
+        bool ConsumePreserveSettings();
+    }
 }

@@ -20,4 +20,16 @@ namespace MeldaRix.Client.Sync.Services
     public interface ICredentialStorageProvider
     {
     }
+
+    /// <summary>
+    /// Protects data for the current Windows user and makes random bytes.
+    /// </summary>
+    public interface ICryptoService
+    {
+        byte[] Unprotect(byte[] encryptedData, byte[] optionalEntropy);
+
+        object Protect(byte[] userData, byte[] optionalEntropy);
+
+        void GetRandomBytes(byte[] data);
+    }
 }

@@ -12,5 +12,26 @@ namespace MeldaRix.Client.ViewModels.Services
 #if MELDARIX_FULL_STUBS
         Task<IEnumerable<MeldaRix.Api.Client.Models.Contact>> GetAllContactsAsync(string contactFilter, int skip, int top);
 #endif
+
+        /// <summary>
+        /// The contacts of one address book whose name or e-mail contains the filter.
+        /// </summary>
+        Task<IEnumerable<ContactViewModel>> GetMeldaRixContactsAsync(AddressListType addressListType, string filter);
+    }
+
+    /// <summary>
+    /// An item whose note (description) can be shown and edited.
+    /// </summary>
+    public interface INoteProvider
+    {
+#if MELDARIX_FULL_STUBS
+        MeldaRix.Api.Client.Models.Item Item { get; }
+#endif
+
+        string Description { get; set; }
+
+        MeldaRix.Client.Commands.RelayCommand EditDescriptionCommand { get; }
+
+        Task LoadAsync();
     }
 }
