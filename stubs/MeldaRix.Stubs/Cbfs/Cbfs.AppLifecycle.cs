@@ -46,7 +46,6 @@ namespace MeldaRix.Client.Windows.Cbfs.AppLifecycle
             notifier.ApplicationClosing += (sender, args) => OnApplicationClosing();
             notifier.SessionIsEnding += (sender, args) => OnSessionClosing(args);
         }
-#if MELDARIX_ALL_STUBS
 
         protected ClientApp(IAppEventNotifier notifier, MeldaRix.Client.Core.Services.IReportingService reportingService, MeldaRix.Client.Core.Services.IConnectionService connectionService)
             : this(notifier)
@@ -58,7 +57,6 @@ namespace MeldaRix.Client.Windows.Cbfs.AppLifecycle
         protected MeldaRix.Client.Core.Services.IReportingService ReportingService { get; }
 
         protected MeldaRix.Client.Core.Services.IConnectionService ConnectionService { get; }
-#endif
 
         protected IAppEventNotifier Notifier { get; }
 

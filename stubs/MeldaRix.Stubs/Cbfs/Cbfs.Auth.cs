@@ -30,9 +30,7 @@ namespace MeldaRix.Client.Windows.Cbfs.Auth.ConnectorAuth
     /// <summary>Starts the sign-in to a connector folder.</summary>
     public interface IConnectorAuthInitiator
     {
-#if MELDARIX_ALL_STUBS
         Task InitiateConnectorAuth(MeldaRix.Client.Windows.Models.Types.InternalPath folderPath);
-#endif
     }
 }
 
@@ -154,9 +152,7 @@ namespace MeldaRix.Client.Windows.Cbfs.Auth.ObrotroFilesAuth
     {
         bool UseBff { get; }
 
-#if MELDARIX_ALL_STUBS
         void AddOAuthCredentials(MeldaRix.Api.Client.IMeldaRixClient meldaRixClient, MeldaRix.Api.Client.IMeldaRixClient bffClient, MeldaRix.Api.Client.Security.Authentication.OAuth2.OAuthToken token);
-#endif
     }
 }
 
@@ -167,9 +163,7 @@ namespace MeldaRix.Client.Windows.Cbfs.Auth.ObrotroFilesAuth.OIDCAnonymousToken
     /// <summary>Gets an anonymous token for a service token.</summary>
     public interface IOIDCAnonymousTokenClient
     {
-#if MELDARIX_ALL_STUBS
         Task<MeldaRix.Api.Client.Security.Authentication.OAuth2.OAuthToken> GetAnonymousToken(MeldaRix.Api.Client.Security.Authentication.OAuth2.OAuthToken oldToken, ISFHttpClientFactory httpClientFactory, CancellationToken cancellationToken = default);
-#endif
     }
 }
 
@@ -277,10 +271,8 @@ namespace MeldaRix.Client.Windows.Cbfs.Auth.ObrotroFilesAuth.WebPop.OIDCWebPopAu
 
         string GetCodeFromResponse(string url);
 
-#if MELDARIX_ALL_STUBS
         void InitAuthParameters(MeldaRix.Api.Client.Security.Authentication.OAuth2.SFEnvironment environment);
 
         Task<MeldaRix.Api.Client.Security.Authentication.OAuth2.OAuthToken> RefreshToken(MeldaRix.Api.Client.Security.Authentication.OAuth2.OAuthToken oldAuthToken, CancellationToken ct = default);
-#endif
     }
 }

@@ -13,8 +13,6 @@ namespace MeldaRix.Client.Windows.Cbfs.Badge
 
     public interface IBadgeService
     {
-#if MELDARIX_ALL_STUBS
         Badges GetBadge(MeldaRix.Client.Windows.Models.Types.MountPointPath localPath);
-#endif
     }
 }

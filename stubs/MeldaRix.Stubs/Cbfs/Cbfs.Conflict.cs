@@ -26,12 +26,10 @@ namespace MeldaRix.Client.Windows.Cbfs.Conflict
     public class ConflictDetectionEventArgs : EventArgs
     {
         public string? CreatorShortName { get; set; }
-#if MELDARIX_ALL_STUBS
 
         public MeldaRix.Client.Windows.Models.Enums.FileConflictType ConflictType { get; set; }
 
         public MeldaRix.Client.Windows.Models.Types.MountPointPath FilePath { get; set; }
-#endif
     }
 
     /// <summary>A file whose upload met a server change.</summary>
@@ -46,10 +44,8 @@ namespace MeldaRix.Client.Windows.Cbfs.Conflict
         public string Id { get; }
 
         public Task ItemTask { get; }
-#if MELDARIX_ALL_STUBS
 
         public MeldaRix.Client.Windows.Models.Enums.FileConflictType ConflictType { get; set; }
-#endif
     }
 
     public interface IConflictDetectionService
@@ -109,10 +105,8 @@ namespace MeldaRix.Client.Windows.Cbfs.Conflict
         bool TryResolve(UploadFile uploadFile);
 
         bool TryResolveConflictWithSelf(UploadFile uploadFile);
-#if MELDARIX_ALL_STUBS
 
         MeldaRix.Client.Windows.Models.Enums.FileConflictResolutionType ConfiguredResolutionType { get; set; }
-#endif
     }
 
     public interface IConflictResolutionService

@@ -33,10 +33,8 @@ namespace MeldaRix.Client.Windows.Cbfs.Database
         Task Flush();
 
         Task Delete();
-#if MELDARIX_ALL_STUBS
 
         global::SQLite.SQLiteAsyncConnection GetAsyncConnection();
-#endif
     }
 
     /// <summary>Where the database files live.</summary>

@@ -12,12 +12,10 @@ namespace MeldaRix.Client.Windows.Cbfs.DesktopNativeBff
         Task<TResult> ExecuteQuery<TResult>(HttpMethod method, string url, bool needAnonToken, Dictionary<string, string> parameters = default!, CancellationToken ct = default);
 
         Task LogoutAsync(CancellationToken ct = default);
-#if MELDARIX_ALL_STUBS
 
         void SetToken(MeldaRix.Api.Client.Security.Authentication.OAuth2.OAuthToken newToken);
 
         Task<MeldaRix.Api.Client.Security.Authentication.OAuth2.OAuthToken> GetTokenAsync();
-#endif
     }
 
     /// <summary>Asks the back end whether a client version has reached its end of life.</summary>
@@ -29,8 +27,6 @@ namespace MeldaRix.Client.Windows.Cbfs.DesktopNativeBff
     /// <summary>Reads the user's projects.</summary>
     public interface IProjectsClient
     {
-#if MELDARIX_ALL_STUBS
         Task<IEnumerable<MeldaRix.Client.Windows.Models.Projects.Project>> GetProjects();
-#endif
     }
 }

@@ -9,9 +9,7 @@ namespace MeldaRix.Client.Windows.Cbfs.Diff
         Task LoadCacheFromDisk();
 
         void ClearCache();
-#if MELDARIX_ALL_STUBS
 
         void EnqueueAddOrUpdate<T>(MeldaRix.Client.Windows.Models.Types.InternalPath path, T item) where T : class;
-#endif
     }
 }

@@ -6,9 +6,7 @@ namespace MeldaRix.Client.Windows.Cbfs.Explorer
     /// <summary>Tells Explorer that items of the drive changed.</summary>
     public interface IFileSystemNotifier
     {
-#if MELDARIX_ALL_STUBS
         void NotifyFileContentChange(MeldaRix.Client.Windows.Models.Types.InternalPath path);
-#endif
     }
 
     /// <summary>Tells Explorer to refresh its views.</summary>

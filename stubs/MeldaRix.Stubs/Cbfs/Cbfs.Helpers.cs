@@ -106,10 +106,8 @@ namespace MeldaRix.Client.Windows.Cbfs.Helpers
     public interface IPathHelper
     {
         Task<(bool Success, string Path)> TryGetNonFavoritePath(string localId);
-#if MELDARIX_ALL_STUBS
 
         bool IsPathRootedInFavorites(MeldaRix.Client.Windows.Models.Types.InternalPath path);
-#endif
     }
 
     /// <summary>Disk helpers.</summary>

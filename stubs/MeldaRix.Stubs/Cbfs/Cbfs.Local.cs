@@ -10,7 +10,6 @@ namespace MeldaRix.Client.Windows.Cbfs.Local
         void ClearCache();
 
         void Update(ScopedUpdates.ScopedUpdate update);
-#if MELDARIX_ALL_STUBS
 
         Task LoadCacheFromDisk(MeldaRix.Client.Windows.Models.App.FileSystemFolder remoteTop);
 
@@ -19,16 +18,13 @@ namespace MeldaRix.Client.Windows.Cbfs.Local
         T? Get<T>(MeldaRix.Client.Windows.Models.Types.InternalPath path) where T : class, MeldaRix.Client.Windows.Models.App.IFileSystemItem;
 
         bool TryGetPathSyncRule(MeldaRix.Client.Windows.Models.Types.InternalPath path, out MeldaRix.Client.Windows.Models.App.PathSyncRule pathSyncRule);
-#endif
     }
 
     /// <summary>Finds the local path of a server item.</summary>
     public interface ILocalPathFinder
     {
-#if MELDARIX_ALL_STUBS
         Task<MeldaRix.Client.Windows.Models.Types.InternalPath> Resolve(Uri itemUri);
 
         Task<MeldaRix.Client.Windows.Models.Types.InternalPath> Resolve(MeldaRix.Api.Client.Models.Item item);
-#endif
     }
 }

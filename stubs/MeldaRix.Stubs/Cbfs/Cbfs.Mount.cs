@@ -22,7 +22,6 @@ namespace MeldaRix.Client.Windows.Cbfs.Mount
             return full.Equals(LocalDirectory, StringComparison.OrdinalIgnoreCase)
                 || full.StartsWith(LocalDirectory.TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase);
         }
-#if MELDARIX_ALL_STUBS
 
         public MeldaRix.Client.Windows.Models.Types.InternalPath InternalPath { get; set; }
 
@@ -53,7 +52,6 @@ namespace MeldaRix.Client.Windows.Cbfs.Mount
             mountPointPath = new MeldaRix.Client.Windows.Models.Types.MountPointPath(Path.Combine(LocalDirectory, path.Substring(root.Length).TrimStart('\\', '/')));
             return true;
         }
-#endif
     }
 
     /// <summary>The drive's mount points.</summary>
@@ -62,10 +60,8 @@ namespace MeldaRix.Client.Windows.Cbfs.Mount
         IEnumerable<MountPoint> GetMountPoints();
 
         void PrepareForExit();
-#if MELDARIX_ALL_STUBS
 
         bool TryGetMountPointPath(string localPath, out MeldaRix.Client.Windows.Models.Types.MountPointPath mountPointPath);
-#endif
     }
 
     /// <summary>Mount points over local directories.</summary>
@@ -88,7 +84,6 @@ namespace MeldaRix.Client.Windows.Cbfs.Mount
         {
             mountPoints.Clear();
         }
-#if MELDARIX_ALL_STUBS
 
         public bool TryGetMountPointPath(string localPath, out MeldaRix.Client.Windows.Models.Types.MountPointPath mountPointPath)
         {
@@ -101,6 +96,5 @@ namespace MeldaRix.Client.Windows.Cbfs.Mount
             mountPointPath = default!;
             return false;
         }
-#endif
     }
 }

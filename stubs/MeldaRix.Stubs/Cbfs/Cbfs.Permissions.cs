@@ -2,17 +2,14 @@
 using System;
 using System.Collections.Generic;
 using System.Threading.Tasks;
-#if MELDARIX_ALL_STUBS
 using MeldaRix.Api.Client.Models;
 using MeldaRix.Client.Windows.Models.App;
-#endif
 
 namespace MeldaRix.Client.Windows.Cbfs.Permissions
 {
     /// <summary>What the user may do with items of the drive.</summary>
     public interface IPermissionService
     {
-#if MELDARIX_ALL_STUBS
         bool CanSync(IEnumerable<Item> items, Folder? parent);
 
         bool CanDelete(Item item);
@@ -54,7 +51,6 @@ namespace MeldaRix.Client.Windows.Cbfs.Permissions
         Task<bool> CanShareEmailAsync(IEnumerable<Item> items, Folder? parent);
 
         Task<bool> CanRequestFilesAsync(Folder folder);
-#endif
     }
 
     /// <summary>Features the account has turned on.</summary>
@@ -104,9 +100,7 @@ namespace MeldaRix.Client.Windows.Cbfs.Permissions.HardQuota
     /// <summary>Decides from the user's account whether the hard quota is exceeded.</summary>
     public interface IUserOverQuotaDecider
     {
-#if MELDARIX_ALL_STUBS
         bool HardQuotaExceeded(User user);
-#endif
     }
 
     /// <summary>Decides whether a server error means the storage is full.</summary>

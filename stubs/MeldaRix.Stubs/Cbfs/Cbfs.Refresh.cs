@@ -49,19 +49,15 @@ namespace MeldaRix.Client.Windows.Cbfs.Refresh
         public RefreshContext? Context { get; set; }
 
         public InProgress IfRefreshInProgress { get; set; } = InProgress.Wait;
-#if MELDARIX_ALL_STUBS
 
         public List<MeldaRix.Client.Windows.Models.Types.InternalPath> NotifyExplorerPaths { get; set; } = new List<MeldaRix.Client.Windows.Models.Types.InternalPath>();
-#endif
     }
 
     /// <summary>Reloads folders of the drive from the server.</summary>
     public interface IRefreshService
     {
-#if MELDARIX_ALL_STUBS
         Task Refresh(MeldaRix.Client.Windows.Models.App.FileSystemFolder folder, RefreshBehavior behavior);
 
         Task RefreshSingleChild(MeldaRix.Client.Windows.Models.App.FileSystemFolder parent, MeldaRix.Api.Client.Models.Item child, RefreshBehavior behavior);
-#endif
     }
 }

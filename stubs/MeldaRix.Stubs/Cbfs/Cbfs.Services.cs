@@ -7,11 +7,9 @@ using System.Threading;
 using System.Threading.Tasks;
 using MeldaRix.Client.Windows.Cbfs.Enums;
 using MeldaRix.Client.Windows.Cbfs.Refresh;
-#if MELDARIX_ALL_STUBS
 using MeldaRix.Api.Client.Models;
 using MeldaRix.Client.Windows.Models.App;
 using MeldaRix.Client.Windows.Models.Types;
-#endif
 
 namespace MeldaRix.Client.Windows.Cbfs.Services
 {
@@ -21,28 +19,24 @@ namespace MeldaRix.Client.Windows.Cbfs.Services
         Task LoadConnectorRootFolder(string connectorFolderId, Uri hostUri);
 
         Task RefreshFolderById(RefreshContext refreshContext, string folderId);
-#if MELDARIX_ALL_STUBS
 
         Task RefreshFolderByPath(RefreshContext refreshContext, MountPointPath folderPath);
 
         Task<(bool Success, T Item)> TryGetItem<T>(MountPointPath path) where T : class, IFileSystemItemBase;
 
         Task<IEnumerable<IFileSystemItemBase>> GetItems(IEnumerable<MountPointPath> paths);
-#endif
     }
 
     /// <summary>Files open on the drive.</summary>
     public interface IRunningFiles
     {
         bool IsFileOpenLocally(string localId);
-#if MELDARIX_ALL_STUBS
 
         event EventHandler<MountPointPath> FileOpen;
 
         event EventHandler<MountPointPath> FileClosed;
 
         IReadOnlyCollection<MountPointPath> GetCurrentOpenFiles();
-#endif
     }
 
     /// <summary>Whether this client version has reached its end of life.</summary>
@@ -60,7 +54,6 @@ namespace MeldaRix.Client.Windows.Cbfs.Services
     /// <summary>Looks up the drive's items by path.</summary>
     public interface IItemService
     {
-#if MELDARIX_ALL_STUBS
         Task<IFileSystemItemBase?> GetAsync(InternalPath path);
 
         Task<T?> GetAsync<T>(InternalPath path) where T : class, IFileSystemItemBase;
@@ -70,27 +63,22 @@ namespace MeldaRix.Client.Windows.Cbfs.Services
         IEnumerable<MountPointPath> GetLocalPaths(string itemId);
 
         (bool Found, IFileSystemItemBase Info) GetLocalFolderWithoutNameOrPath(MeldaRix.Client.Windows.Models.Types.MeldaRixId id);
-#endif
     }
 
     /// <summary>Item and folder actions shared with the other clients.</summary>
     public interface IActionService
     {
-#if MELDARIX_ALL_STUBS
         MeldaRix.Client.Core.Actions.IFolderActions FolderActions { get; }
-#endif
     }
 
     /// <summary>Reads items from the server.</summary>
     public interface IRemoteItemService
     {
-#if MELDARIX_ALL_STUBS
         Folder GetTop();
 
         Task<Item> GetItemWithSemanticPath(Uri semanticPath);
 
         Task<Item> GetForViewDetails(Item item, MeldaRix.Client.Services.Capabilities.ItemCapabilities capabilities, CancellationToken ct);
-#endif
     }
 
     public enum DatabaseInsertResult
@@ -169,13 +157,11 @@ namespace MeldaRix.Client.Windows.Cbfs.Services
     /// <summary>The dummy items the drive shows while it loads.</summary>
     public interface IDummyItemsService
     {
-#if MELDARIX_ALL_STUBS
         FileSystemFile GetDummyConnectorFile();
 
         FileSystemFile GetRefreshInProgressFile();
 
         bool IsDummyConnectorItemPath(InternalPath path);
-#endif
     }
 
     public class AppStatesEventArgs : EventArgs

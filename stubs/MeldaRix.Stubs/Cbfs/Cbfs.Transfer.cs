@@ -87,12 +87,10 @@ namespace MeldaRix.Client.Windows.Cbfs.Transfer.Models
             : base(TransferType.Upload, parent)
         {
         }
-#if MELDARIX_ALL_STUBS
 
         public MeldaRix.Client.Windows.Models.Types.MountPointPath? DestinationLocalPath { get; set; }
 
         public MeldaRix.Client.Windows.Models.App.IFileSystemItemBase FileToUpload { get; set; }
-#endif
     }
 
     public class ExternalUploadQueueItem : TransferQueueItem
@@ -107,14 +105,12 @@ namespace MeldaRix.Client.Windows.Cbfs.Transfer.Models
         public string PathToUpload { get; }
 
         public string DestinationUrl { get; }
-#if MELDARIX_ALL_STUBS
 
         public MeldaRix.Api.Client.Models.Item? UploadedFile { get; set; }
 
         public MeldaRix.Client.Windows.Models.Types.MountPointPath? DestinationLocalPath { get; set; }
 
         public MeldaRix.Client.Windows.Models.App.IFileSystemItemBase FileToUpload { get; set; }
-#endif
     }
 
     public class ExternalDownloadQueueItem : TransferQueueItem
@@ -126,14 +122,12 @@ namespace MeldaRix.Client.Windows.Cbfs.Transfer.Models
         }
 
         public string RootId { get; }
-#if MELDARIX_ALL_STUBS
 
         public MeldaRix.Client.Windows.Models.Types.MountPointPath DestinationPath { get; set; }
 
         public MeldaRix.Client.Windows.Models.App.IFileSystemItemBase FileToDownload { get; set; }
 
         public MeldaRix.Client.Windows.Models.App.IFileSystemItemBase RootItem { get; set; }
-#endif
     }
 }
 
@@ -160,10 +154,8 @@ namespace MeldaRix.Client.Windows.Cbfs.Transfer.Messages
         public TransferStatus TransferStatus { get; }
 
         public string? ErrorMessage { get; }
-#if MELDARIX_ALL_STUBS
 
         public MeldaRix.Api.Client.Transfers.TransferProgress? TransferProgress { get; set; }
-#endif
     }
 
     /// <summary>A top-level transfer finished; it carries the state of each entry.</summary>
@@ -209,14 +201,12 @@ namespace MeldaRix.Client.Windows.Cbfs.Transfer.Services
         void Cancel(TransferQueueItemTask task);
 
         void CancelAll();
-#if MELDARIX_ALL_STUBS
 
         TransferQueueItemTask EnqueueExternalUpload(MeldaRix.Client.Windows.Models.Types.MountPointPath path, string destinationUrl);
 
         TransferQueueItemTask EnqueueExternalDownload(MeldaRix.Client.Windows.Models.App.FileSystemFile file, MeldaRix.Client.Windows.Models.Types.MountPointPath destination, MeldaRix.Client.Windows.Models.App.IFileSystemItem rootItem, string rootId);
 
         TransferQueueItemTask EnqueueExternalOakwoodDownload(MeldaRix.Client.Windows.Models.App.FileSystemOakwoodFile file, MeldaRix.Client.Windows.Models.Types.MountPointPath destination, MeldaRix.Client.Windows.Models.App.FileSystemOakwoodItem rootItem, string rootId);
-#endif
     }
 
     /// <summary>The sync transfers; they can be paused.</summary>
