@@ -876,3 +876,18 @@ namespace MeldaRix.Api.Client.Models
         public string Link { get; set; }
     }
 }
+
+namespace MeldaRix.Api.Client.Models
+{
+    public enum CapabilityName
+    {
+        SendByStream,
+        RequestByStream,
+        SharingEnabled
+    }
+
+    public class Capability
+    {
+        public CapabilityName Name { get; set; }
+    }
+}

@@ -302,3 +302,55 @@ namespace MeldaRix.Api.Client.Security.Authentication.OAuth2
         }
     }
 }
+
+namespace MeldaRix.Api.Client.Security.Authentication.OAuth2
+{
+    public enum SFEnvironmentType
+    {
+        Production,
+        Test,
+        Personal,
+        Local
+    }
+
+    /// <summary>A service environment: its type and the host names its calls go to.</summary>
+    public class SFEnvironment
+    {
+        public static readonly System.Collections.Generic.List<SFEnvironment> Environments = new System.Collections.Generic.List<SFEnvironment>
+        {
+            new SFEnvironment("Production", SFEnvironmentType.Production, "meldarix.example"),
+            new SFEnvironment("Test", SFEnvironmentType.Test, "meldarixtest.example"),
+            new SFEnvironment("Local", SFEnvironmentType.Local, "localhost"),
+        };
+
+        public SFEnvironment(string name, SFEnvironmentType type, string domain)
+        {
+            Name = name;
+            Type = type;
+            V3HostName = domain;
+            BFFHostName = "bff." + domain;
+            ApiControlPlane = domain;
+        }
+
+        public static SFEnvironment CurrentEnvironment { get; set; } = Environments[0];
+
+        public static string Subdomain { get; set; }
+
+        public static bool IsEuAppControlPlane => CurrentEnvironment.ApiControlPlane.EndsWith(".eu", System.StringComparison.OrdinalIgnoreCase);
+
+        public string Name { get; }
+
+        public SFEnvironmentType Type { get; }
+
+        public string V3HostName { get; set; }
+
+        public string BFFHostName { get; set; }
+
+        public string ApiControlPlane { get; set; }
+
+        public static SFEnvironment GetEnvironmentByName(string name)
+        {
+            return Environments.Find(e => string.Equals(e.Name, name, System.StringComparison.OrdinalIgnoreCase)) ?? Environments[0];
+        }
+    }
+}

@@ -47,7 +47,7 @@ namespace MeldaRix.Client.Windows.Cbfs.AppLifecycle
             notifier.SessionIsEnding += (sender, args) => OnSessionClosing(args);
         }
 
-        protected ClientApp(IAppEventNotifier notifier, MeldaRix.Client.Core.Services.IReportingService reportingService, MeldaRix.Client.Core.Services.IConnectionService connectionService)
+        protected ClientApp(IAppEventNotifier notifier, MeldaRix.Client.Core.Services.IReportingService reportingService, MeldaRix.Client.Core.Services.Connection.IConnectionService connectionService)
             : this(notifier)
         {
             ReportingService = reportingService;
@@ -56,7 +56,7 @@ namespace MeldaRix.Client.Windows.Cbfs.AppLifecycle
 
         protected MeldaRix.Client.Core.Services.IReportingService ReportingService { get; }
 
-        protected MeldaRix.Client.Core.Services.IConnectionService ConnectionService { get; }
+        protected MeldaRix.Client.Core.Services.Connection.IConnectionService ConnectionService { get; }
 
         protected IAppEventNotifier Notifier { get; }
 

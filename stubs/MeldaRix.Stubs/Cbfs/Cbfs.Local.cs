@@ -17,7 +17,7 @@ namespace MeldaRix.Client.Windows.Cbfs.Local
 
         T? Get<T>(MeldaRix.Client.Windows.Models.Types.InternalPath path) where T : class, MeldaRix.Client.Windows.Models.App.IFileSystemItem;
 
-        bool TryGetPathSyncRule(MeldaRix.Client.Windows.Models.Types.InternalPath path, out MeldaRix.Client.Windows.Models.App.PathSyncRule pathSyncRule);
+        bool TryGetPathSyncRule(MeldaRix.Client.Windows.Models.Types.InternalPath path, out MeldaRix.Client.Windows.Models.Types.PathSyncRule pathSyncRule);
     }
 
     /// <summary>Finds the local path of a server item.</summary>

@@ -78,7 +78,7 @@ namespace MeldaRix.Client.Windows.Cbfs.Services
 
         Task<Item> GetItemWithSemanticPath(Uri semanticPath);
 
-        Task<Item> GetForViewDetails(Item item, MeldaRix.Client.Services.Capabilities.ItemCapabilities capabilities, CancellationToken ct);
+        Task<Item> GetForViewDetails(Item item, MeldaRix.Client.Services.Capabilities.IItemCapabilities capabilities, CancellationToken ct);
     }
 
     public enum DatabaseInsertResult

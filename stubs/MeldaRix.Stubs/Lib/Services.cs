@@ -16,7 +16,7 @@ namespace MeldaRix.Client.Services
         MeldaRix.Api.Client.Logging.ILogger LoggingService { get; }
         MeldaRix.Api.Client.IMeldaRixClient MeldaRixClient { get; }
         MeldaRix.Client.Core.Services.IReportingService ReportingService { get; }
-        MeldaRix.Client.Windows.Ui.Services.IUserConnectionService UserConnectionService { get; }
+        MeldaRix.Client.Core.Services.Connection.IUserConnectionService UserConnectionService { get; }
     }
 
     /// <summary>

@@ -296,3 +296,21 @@ namespace MeldaRix.Client.Windows.Models.Types
         Folder = 2
     }
 }
+
+namespace MeldaRix.Client.Windows.Models.Types
+{
+    /// <summary>A server item id.</summary>
+    public sealed class MeldaRixId
+    {
+        public MeldaRixId(string value)
+        {
+            Value = value;
+        }
+
+        public string Value { get; }
+
+        public static explicit operator MeldaRixId(string value) => new MeldaRixId(value);
+
+        public override string ToString() => Value;
+    }
+}
