@@ -1,5 +1,4 @@
 using MeldaRix.Client.Core.Extensions;
-using MeldaRix.Client.Core.Services.Analytics;
 using MeldaRix.Client.Windows.Cbfs.Helpers;
 using MeldaRix.Client.Windows.NetSparkle;
 using MeldaRix.Client.Windows.NetSparkle.StaticCode;
