@@ -7,7 +7,7 @@ namespace MeldaRix.Client.Windows.NetSparkle.StaticCode
 {
     public static class NativeMethods
     {
-        [DllImport("kernel32.dll", CharSet = CharSet.Auto, SetLastError = true)]
+        [DllImport("kernel32", CharSet = CharSet.Auto, SetLastError = true)]
         public static extern int GetShortPathName(string lpszLongPath, StringBuilder lpszShortPath, int cchBuffer);
     }
 }

@@ -23,6 +23,7 @@ namespace ObdaVik.Services
     public class ServiceIpcServer : IServiceIpcServer
     {
         private const string LogPrefix = "[ServiceIpcServer]";
+        private static readonly bool OnWindows = Environment.OSVersion.Platform == PlatformID.Win32NT;
         private readonly ILogger logger;
         private readonly ICommandFactory commandFactory;
         private readonly string pipeName;
@@ -40,16 +41,15 @@ namespace ObdaVik.Services
             while (!ct.IsCancellationRequested)
             {
                 var pipe = CreatePipe();
-                try
-                {
-                    await pipe.WaitForConnectionAsync(ct);
-                }
-                catch (OperationCanceledException)
+                var connection = pipe.WaitForConnectionAsync(ct);
+                await Task.WhenAny(connection, Task.Delay(Timeout.Infinite, ct));
+                if (ct.IsCancellationRequested)
                 {
                     pipe.Dispose();
                     break;
                 }
 
+                await connection;
                 HandleClient(pipe).Forget();
             }
 
@@ -58,10 +58,15 @@ namespace ObdaVik.Services
 
         private NamedPipeServerStream CreatePipe()
         {
-            // Signed-in users may connect to the service, which runs as LocalSystem.
-            var security = new PipeSecurity();
-            security.AddAccessRule(new PipeAccessRule(new SecurityIdentifier(WellKnownSidType.AuthenticatedUserSid, null), PipeAccessRights.ReadWrite, AccessControlType.Allow));
-            security.AddAccessRule(new PipeAccessRule(new SecurityIdentifier(WellKnownSidType.LocalSystemSid, null), PipeAccessRights.FullControl, AccessControlType.Allow));
+            // Signed-in users may connect to the service, which runs as LocalSystem. Pipes off Windows take no ACL and cannot be drained.
+            PipeSecurity security = null;
+            if (OnWindows)
+            {
+                security = new PipeSecurity();
+                security.AddAccessRule(new PipeAccessRule(new SecurityIdentifier(WellKnownSidType.AuthenticatedUserSid, null), PipeAccessRights.ReadWrite, AccessControlType.Allow));
+                security.AddAccessRule(new PipeAccessRule(new SecurityIdentifier(WellKnownSidType.LocalSystemSid, null), PipeAccessRights.FullControl, AccessControlType.Allow));
+            }
+
             return new NamedPipeServerStream(pipeName, PipeDirection.InOut, NamedPipeServerStream.MaxAllowedServerInstances, PipeTransmissionMode.Byte, PipeOptions.Asynchronous, 0, 0, security);
         }
 
@@ -93,7 +98,10 @@ namespace ObdaVik.Services
                 try
                 {
                     writer.WriteLine(ServicePipe.ResponsePrefix + JsonConvert.SerializeObject(response, ServicePipe.JsonSettings));
-                    pipe.WaitForPipeDrain();
+                    if (OnWindows)
+                    {
+                        pipe.WaitForPipeDrain();
+                    }
                 }
                 catch (Exception e)
                 {
@@ -102,7 +110,7 @@ namespace ObdaVik.Services
             }
         }
 
-        [DllImport("kernel32.dll", SetLastError = true)]
+        [DllImport("kernel32", SetLastError = true)]
         private static extern bool GetNamedPipeClientSessionId(SafePipeHandle pipe, out uint clientSessionId);
     }
 }
