@@ -3,7 +3,7 @@ using System.Threading.Tasks;
 
 namespace MeldaRix.Client.Core.Extensions
 {
-    public static class TaskExtensions
+    public static partial class TaskExtensions
     {
         /// <summary>
         /// Lets a task run on without awaiting it; its exception is observed so it does not surface later.
