@@ -336,7 +336,25 @@ namespace MeldaRix.Api.Client
                 Info = new ItemInfo { IsAccountRoot = true, CanView = true, CanDownload = true, CanUpload = true, CanAddFolder = true, CanSend = true, CanManagePermissions = true, CanDeleteChildItems = true }
             };
             Add(root);
+            CurrentUser = AddUser(new User
+            {
+                Id = "me",
+                Name = Environment.UserName,
+                FullName = Environment.UserName,
+                FirstName = Environment.UserName,
+                Email = Environment.UserName + "@meldarix.example",
+                Username = Environment.UserName,
+                IsEmployee = true,
+                IsConfirmed = true,
+                Roles = new List<SafeEnum<UserRole>> { UserRole.Employee },
+                Account = Account
+            });
+            root.Owner = CurrentUser;
+            root.Creator = CurrentUser;
         }
+
+        /// <summary>The user the store's tokens are issued to.</summary>
+        public User CurrentUser { get; }
 
         public Account Account { get; }
 
@@ -537,6 +555,14 @@ namespace MeldaRix.Api.Client
             }
         }
 
+        public IEnumerable<Share> PersistentShares()
+        {
+            lock (sync)
+            {
+                return shares.Values.Where(s => s.Attributes?.IsPersistentLink == true).ToList();
+            }
+        }
+
         public IEnumerable<Share> SharesOf(Item item, bool includeExpired)
         {
             lock (sync)
@@ -567,6 +593,11 @@ namespace MeldaRix.Api.Client
         {
             lock (sync)
             {
+                if (id == null)
+                {
+                    return CurrentUser;
+                }
+
                 if (id != null && users.TryGetValue(id, out var user))
                 {
                     return user;

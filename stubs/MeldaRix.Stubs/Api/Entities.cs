@@ -4,12 +4,14 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Net;
+using MeldaRix.Api.Client.Enums;
 using MeldaRix.Api.Client.Exceptions;
 using MeldaRix.Api.Client.Models;
 using MeldaRix.Api.Client.Requests;
 
-namespace MeldaRix.Api.Client.Entities
+namespace MeldaRix.Api.Client.Enums
 {
+    /// <summary>The fixed names of the system folders, usable in place of an item id.</summary>
     public enum ItemAlias
     {
         Root,
@@ -20,7 +22,10 @@ namespace MeldaRix.Api.Client.Entities
         Box,
         Top
     }
+}
 
+namespace MeldaRix.Api.Client.Entities
+{
     public interface IItemsEntity
     {
         Uri GetAlias(ItemAlias alias);
@@ -52,7 +57,7 @@ namespace MeldaRix.Api.Client.Entities
 
         IQuery<ODataFeed<ShareAccessRight>> GetAccessRights(ShareActionType shareActionType);
 
-        IQuery CreateSend(ShareSendParams parameters);
+        IQuery<Share> CreateSend(ShareSendParams parameters);
 
         IQuery<Share> CreateRequest(ShareRequestParams parameters);
     }
@@ -189,7 +194,28 @@ namespace MeldaRix.Api.Client.Entities
         public IQuery<Share> Get(Uri url) => NewQuery<Share>(null, q => Store.GetShare(url), id: url);
 
         public IQuery<Share> Create(Share share, bool notify = false, bool direct = false, bool notifyOnUpload = false, bool saveShareOptions = true)
-            => NewQuery<Share>(null, q => Store.AddShare(share), "POST");
+        {
+            return NewQuery<Share>(null, q =>
+            {
+                // A permanent link is one per set of items: a second one with other settings is refused.
+                if (share.Attributes?.IsPersistentLink == true && share.Items != null)
+                {
+                    var ids = new HashSet<string>(share.Items.Select(i => i.StreamID ?? i.Id));
+                    var existing = Store.PersistentShares().FirstOrDefault(s => s.Items != null && new HashSet<string>(s.Items.Select(i => i.StreamID ?? i.Id)).SetEquals(ids));
+                    if (existing != null)
+                    {
+                        if (existing.ShareAccessLevel?.Value == share.ShareAccessLevel?.Value && existing.ShareAccessRight?.Id == share.ShareAccessRight?.Id)
+                        {
+                            return existing;
+                        }
+
+                        throw new TooManyObjectsException("These items already have a permanent share with other settings.");
+                    }
+                }
+
+                return Store.AddShare(share);
+            }, "POST");
+        }
 
         public IQuery<Share> Update(Uri url, Share share, bool appendItemsToFeed = false, bool notify = false, bool saveShareOptions = true)
         {
@@ -243,7 +269,7 @@ namespace MeldaRix.Api.Client.Entities
             });
         }
 
-        public IQuery CreateSend(ShareSendParams parameters)
+        public IQuery<Share> CreateSend(ShareSendParams parameters)
         {
             return NewQuery<Share>("Send", q => Store.AddShare(new Share
             {
@@ -327,7 +353,7 @@ namespace MeldaRix.Api.Client.Entities
             return NewQuery<WorkflowLink>("Link", q =>
             {
                 var workflow = Store.GetWorkflow(url);
-                return new WorkflowLink { Id = workflow.Id, Link = workflow.Link ?? workflow.GetObjectUri().ToString() };
+                return new WorkflowLink { Id = workflow.Id, Link = workflow.Link ?? workflow.GetObjectUri(true).ToString() };
             }, id: url);
         }
     }

@@ -42,6 +42,24 @@ namespace MeldaRix.Api.Client.Exceptions
         public override string Message => ODataExceptionMessage?.Message ?? base.Message;
     }
 
+    /// <summary>The call would need more objects than the API allows, e.g. a second permanent share for the same items.</summary>
+    public class TooManyObjectsException : ODataException
+    {
+        public TooManyObjectsException(string message)
+            : base(HttpStatusCode.Conflict, Models.ExceptionReason.Conflict, message)
+        {
+        }
+    }
+
+    /// <summary>The storage zone holding the item cannot be reached.</summary>
+    public class ZoneUnavailableException : ODataException
+    {
+        public ZoneUnavailableException(string message)
+            : base(HttpStatusCode.ServiceUnavailable, Models.ExceptionReason.Unknown, message)
+        {
+        }
+    }
+
     public class WebAuthenticationException : Exception
     {
         public WebAuthenticationException(string message)

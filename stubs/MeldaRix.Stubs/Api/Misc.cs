@@ -19,6 +19,32 @@ namespace MeldaRix.Api.Client.Credentials
 
         public OAuthToken OAuthToken { get; set; }
     }
+
+    /// <summary>A credential for one address and authentication type.</summary>
+    public class SFNetworkCredential : NetworkCredential
+    {
+        public SFNetworkCredential(Uri resourceUri, string authenticationType, string userName, string password)
+            : base(userName, password)
+        {
+            ResourceUri = resourceUri;
+            AuthenticationType = authenticationType;
+        }
+
+        public Uri ResourceUri { get; }
+
+        public string AuthenticationType { get; }
+    }
+
+    /// <summary>Tells that a credential was added for an address.</summary>
+    public class SFNetworkCredentialsAddedEventArgs : EventArgs
+    {
+        public SFNetworkCredentialsAddedEventArgs(SFNetworkCredential credential)
+        {
+            Credential = credential;
+        }
+
+        public SFNetworkCredential Credential { get; }
+    }
 }
 
 namespace MeldaRix.Api.Client.Requests.Executors

@@ -106,19 +106,18 @@ namespace MeldaRix.Api.Client.Models
             return false;
         }
 
-        public Uri GetObjectUri(bool useStreamId = false)
+        /// <summary>
+        /// The address of this object. An object read without its url gets one built from its id
+        /// when autoGenerateOdataId is set.
+        /// </summary>
+        public Uri GetObjectUri(bool autoGenerateOdataId = false)
         {
-            if (useStreamId && this is Item item && !string.IsNullOrEmpty(item.StreamID))
-            {
-                return new Uri($"https://meldarix.local/sf/v3/{GetType().Name}s({item.StreamID})");
-            }
-
             if (url != null)
             {
                 return url;
             }
 
-            return Id == null ? null : new Uri($"https://meldarix.local/sf/v3/{EntityName}({Id})");
+            return autoGenerateOdataId && Id != null ? new Uri($"https://meldarix.local/sf/v3/{EntityName}({Id})") : null;
         }
 
         protected virtual string EntityName => "Items";
@@ -282,7 +281,8 @@ namespace MeldaRix.Api.Client.Models
 
         public bool? HasPendingDeletion { get; set; }
 
-        public bool? Favorite { get; set; }
+        /// <summary>The item's entry in the user's favorites; null when it is not a favorite.</summary>
+        public Favorite Favorite { get; set; }
 
         public bool? Virtual { get; set; }
 
@@ -353,9 +353,18 @@ namespace MeldaRix.Api.Client.Models
     {
     }
 
-    public class Symlink : Item
+    /// <summary>A folder that stands for another location; Link is the address it points to.</summary>
+    public class SymbolicLink : Folder
     {
         public Uri Link { get; set; }
+    }
+
+    /// <summary>An entry in the user's favorites.</summary>
+    public class Favorite : ODataObject
+    {
+        public Item Item { get; set; }
+
+        protected override string EntityName => "Favorites";
     }
 
     public class Metadata : ODataObject
@@ -508,6 +517,10 @@ namespace MeldaRix.Api.Client.Models
 
         public bool? RequireLoginOnUpload { get; set; }
 
+        public bool? EnableDLP { get; set; }
+
+        public bool? EnableEncryptedEmailForOutlookPlugin { get; set; }
+
         public SharePreferences SharePreferences { get; set; }
     }
 
@@ -516,6 +529,12 @@ namespace MeldaRix.Api.Client.Models
         public ShareAccessLevel? DefaultRequestLinkAccessLevel { get; set; }
 
         public ShareAccessLevel? DefaultShareLinkAccessLevel { get; set; }
+
+        /// <summary>The access levels the account allows on links for sent items.</summary>
+        public SafeEnum<ShareAccessLevels> SendShareLinkShareAccessLevels { get; set; } = new SafeEnum<ShareAccessLevels>();
+
+        /// <summary>The access levels the account allows on links for requests.</summary>
+        public SafeEnum<ShareAccessLevels> RequestShareLinkShareAccessLevels { get; set; } = new SafeEnum<ShareAccessLevels>();
     }
 
     public class MobileSecuritySettings : ODataObject
@@ -864,11 +883,38 @@ namespace MeldaRix.Api.Client.Models
 
         public SafeEnum<WorkflowType> WorkflowType { get; set; }
 
-        public IEnumerable<Principal> Participants { get; set; }
+        public IEnumerable<WorkflowParticipant> Participants { get; set; }
+
+        public WorkflowStatus Status { get; set; }
 
         public string Link { get; set; }
 
         protected override string EntityName => "Workflows";
+    }
+
+    public enum WorkflowStatus
+    {
+        InProgress,
+        RequestedChange,
+        Completed,
+        Rejected,
+        Cancelled
+    }
+
+    public enum WorkflowRole
+    {
+        Active,
+        Passive
+    }
+
+    /// <summary>A person taking part in a workflow, with the role and the state of their answer.</summary>
+    public class WorkflowParticipant : ODataObject
+    {
+        public Principal Principal { get; set; }
+
+        public WorkflowRole Role { get; set; }
+
+        public WorkflowStatus Status { get; set; }
     }
 
     public class WorkflowLink : ODataObject
@@ -889,5 +935,109 @@ namespace MeldaRix.Api.Client.Models
     public class Capability
     {
         public CapabilityName Name { get; set; }
+    }
+}
+
+namespace MeldaRix.Api.Client.Models
+{
+    /// <summary>
+    /// What an item is, read from its id, address, name and lock: the system folders are known by
+    /// their alias ids (top, favorites, box, connectors), connector items by their provider.
+    /// </summary>
+    public static class ItemModelExtensions
+    {
+        private static readonly string[] EditOnlineExtensions = { ".docx", ".doc", ".xlsx", ".xls", ".pptx", ".ppt", ".odt", ".ods", ".odp", ".txt", ".rtf", ".csv" };
+
+        private static readonly string[] ViewOnlyExtensions = { ".docx", ".doc", ".xlsx", ".xls", ".pptx", ".ppt", ".odt", ".ods", ".odp", ".pdf", ".txt", ".rtf", ".csv", ".png", ".jpg", ".jpeg", ".gif", ".bmp", ".tif", ".tiff" };
+
+        private static readonly string[] GoogleNativeExtensions = { ".gdoc", ".gsheet", ".gslides", ".gdraw", ".gform", ".gtable", ".gmap", ".gsite", ".gjam" };
+
+        public static bool IsTop(this Item item) => HasAliasId(item, "top");
+
+        public static bool IsFavorites(this Item item) => HasAliasId(item, "favorites");
+
+        public static bool IsFileBox(this Item item) => HasAliasId(item, "box");
+
+        public static bool IsConnectorRoot(this Item item) => HasAliasId(item, "connectors");
+
+        /// <summary>A folder directly under the connectors root: one connector's group of locations.</summary>
+        public static bool IsConnectorGroup(this Item item) => item is Folder && item.Parent.IsConnectorRoot();
+
+        public static bool IsPersonalFolder(this Item item)
+        {
+            return item is Folder && (item.Info?.IsMyFolders == true || item.Info?.IsMyHomeFolder == true || HasAliasId(item, "home"));
+        }
+
+        /// <summary>Whether the item lives in a connector rather than the account's own storage.</summary>
+        public static bool IsConnectorItem(this Item item)
+        {
+            return item != null && !item.IsMeldaRixProvider();
+        }
+
+        public static bool IsMeldaRixProvider(this Item item)
+        {
+            return item != null && global::MeldaRix.Api.Client.Extensions.ItemExtensions.GetProvider(item) == "sf";
+        }
+
+        public static bool IsGoogleNativeFileToConvertFileName(this Item item)
+        {
+            return HasExtension(item, GoogleNativeExtensions);
+        }
+
+        public static bool IsEditOnlineEnable(this Item item)
+        {
+            return item is File && HasExtension(item, EditOnlineExtensions);
+        }
+
+        public static bool IsViewOnlyEnable(this Item item)
+        {
+            return item is File && HasExtension(item, ViewOnlyExtensions);
+        }
+
+        public static bool IsCheckedOut(this File file)
+        {
+            return file != null && (file.LockedBy != null || file.FileLockInfo != null);
+        }
+
+        /// <summary>The id of the user holding the file's lock; null when it is not locked.</summary>
+        public static string GetLockOwnerId(this File file)
+        {
+            return file?.FileLockInfo?.Owner?.Id ?? file?.FileLockInfo?.LockedBy?.Id ?? file?.LockedBy?.Id;
+        }
+
+        /// <summary>When the item was created on the user's machine, or on the server when that is unknown.</summary>
+        public static DateTimeOffset LocalCreatedDate(this Item item)
+        {
+            var created = item?.ClientCreatedDate ?? item?.CreationDate ?? DateTime.MinValue;
+            if (created.Kind == DateTimeKind.Unspecified)
+            {
+                created = DateTime.SpecifyKind(created, DateTimeKind.Utc);
+            }
+
+            return created == DateTime.MinValue ? DateTimeOffset.MinValue : new DateTimeOffset(created.ToUniversalTime());
+        }
+
+        private static bool HasAliasId(Item item, string alias)
+        {
+            if (item == null)
+            {
+                return false;
+            }
+
+            var id = item.Id ?? (item.url == null ? null : global::MeldaRix.Api.Client.MeldaRixStore.IdFromUri(item.url));
+            return string.Equals(id, alias, StringComparison.OrdinalIgnoreCase);
+        }
+
+        private static bool HasExtension(Item item, string[] extensions)
+        {
+            var name = item?.FileName ?? item?.Name;
+            if (string.IsNullOrEmpty(name))
+            {
+                return false;
+            }
+
+            var extension = System.IO.Path.GetExtension(name);
+            return extensions.Any(e => string.Equals(e, extension, StringComparison.OrdinalIgnoreCase));
+        }
     }
 }

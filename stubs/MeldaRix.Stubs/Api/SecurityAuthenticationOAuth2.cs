@@ -255,8 +255,9 @@ namespace MeldaRix.Api.Client.Security.Authentication.OAuth2
     }
 
     /// <summary>
-    /// Builds authorization URLs. The token server is not reached from here, so exchanging a code
-    /// or refreshing a token is refused.
+    /// Builds authorization URLs and hands out tokens. Tokens are issued by the client's own
+    /// in-memory store for its signed-in user: a code from the sign-in page or a refresh token is
+    /// exchanged for a fresh access token; an empty code or refresh token is refused.
     /// </summary>
     public class OAuthService : IOAuthService
     {
@@ -292,13 +293,51 @@ namespace MeldaRix.Api.Client.Security.Authentication.OAuth2
 
         public Task<OAuthToken> ExchangeAuthorizationCodeAsync(OAuthAuthorizationCode code, CancellationToken cancellationToken = default(CancellationToken))
         {
-            // The sign-in server is not part of this program: a code is never accepted here.
-            return Task.FromException<OAuthToken>(new OAuthErrorException { Error = new OAuthError { Error = "invalid_grant", ErrorDescription = "The authorization code was not accepted." } });
+            if (string.IsNullOrEmpty(code?.Code))
+            {
+                return Task.FromException<OAuthToken>(new OAuthErrorException { Error = new OAuthError { Error = "invalid_grant", ErrorDescription = "The authorization code is missing." } });
+            }
+
+            return Task.FromResult(IssueToken(code));
         }
 
         public Task<OAuthToken> RefreshOAuthTokenAsync(OAuthToken token, CancellationToken cancellationToken = default(CancellationToken))
         {
-            return Task.FromException<OAuthToken>(new OAuthErrorException { Error = new OAuthError { Error = "invalid_grant", ErrorDescription = "The refresh token was not accepted." } });
+            if (string.IsNullOrEmpty(token?.RefreshToken))
+            {
+                return Task.FromException<OAuthToken>(new OAuthErrorException { Error = new OAuthError { Error = "invalid_grant", ErrorDescription = "The refresh token is missing." } });
+            }
+
+            return Task.FromResult(IssueToken(token));
+        }
+
+        private OAuthToken IssueToken(OAuthResponseBase grant)
+        {
+            var store = (client as InternalMeldaRixClient)?.Store;
+            var user = store?.CurrentUser;
+            var host = client?.BaseUri?.Host ?? SFEnvironment.CurrentEnvironment.V3HostName;
+            var firstDot = host.IndexOf('.');
+            var token = new OAuthToken
+            {
+                AccessToken = NewSecret(),
+                RefreshToken = NewSecret(),
+                TokenType = "bearer",
+                ExpiresIn = 8 * 60 * 60,
+                Subdomain = grant.Subdomain ?? store?.Account.Subdomain ?? (firstDot > 0 ? host.Substring(0, firstDot) : host),
+                ApiControlPlane = grant.ApiControlPlane ?? (firstDot > 0 ? host.Substring(firstDot + 1) : SFEnvironment.CurrentEnvironment.ApiControlPlane),
+                ApplicationControlPlane = grant.ApplicationControlPlane ?? SFEnvironment.CurrentEnvironment.AppControlPlane
+            };
+            if (user != null)
+            {
+                token.Properties["user_id"] = user.Id;
+            }
+
+            return token;
+        }
+
+        private static string NewSecret()
+        {
+            return Guid.NewGuid().ToString("N") + Guid.NewGuid().ToString("N");
         }
     }
 }
@@ -330,13 +369,18 @@ namespace MeldaRix.Api.Client.Security.Authentication.OAuth2
             V3HostName = domain;
             BFFHostName = "bff." + domain;
             ApiControlPlane = domain;
+            AppControlPlane = domain;
         }
 
         public static SFEnvironment CurrentEnvironment { get; set; } = Environments[0];
 
         public static string Subdomain { get; set; }
 
-        public static bool IsEuAppControlPlane => CurrentEnvironment.ApiControlPlane.EndsWith(".eu", System.StringComparison.OrdinalIgnoreCase);
+        /// <summary>Whether an application control plane is one of the EU ones.</summary>
+        public static bool IsEuAppControlPlane(string appControlPlane)
+        {
+            return !string.IsNullOrEmpty(appControlPlane) && appControlPlane.EndsWith(".eu", System.StringComparison.OrdinalIgnoreCase);
+        }
 
         public string Name { get; }
 
@@ -348,9 +392,78 @@ namespace MeldaRix.Api.Client.Security.Authentication.OAuth2
 
         public string ApiControlPlane { get; set; }
 
+        public string AppControlPlane { get; set; }
+
         public static SFEnvironment GetEnvironmentByName(string name)
         {
             return Environments.Find(e => string.Equals(e.Name, name, System.StringComparison.OrdinalIgnoreCase)) ?? Environments[0];
+        }
+    }
+
+    /// <summary>
+    /// The sign-in settings of each environment: the client ids the program signs in with, the
+    /// identity provider's domain and scopes, and the desktop BFF address. Nothing here is a
+    /// secret of a real service.
+    /// </summary>
+    public static class OAuthHelper
+    {
+        private const string OAuthClientIdPrefix = "meldarix-windows";
+
+        public static string GetOAuthClientId(SFEnvironmentType environmentType)
+        {
+            return OAuthClientIdPrefix + "-" + environmentType.ToString().ToLowerInvariant();
+        }
+
+        public static string GetOAuthClientSecret(SFEnvironmentType environmentType)
+        {
+            return Sign(GetOAuthClientId(environmentType));
+        }
+
+        public static string GetOIDCOAuthClientId()
+        {
+            return OAuthClientIdPrefix + "-oidc";
+        }
+
+        public static string GetOIDCOAuthServiceClientId()
+        {
+            return OAuthClientIdPrefix + "-oidc-service";
+        }
+
+        public static string GetOIDCOAuthServiceClientSecret(SFEnvironmentType environmentType)
+        {
+            return Sign(GetOIDCOAuthServiceClientId() + "-" + environmentType.ToString().ToLowerInvariant());
+        }
+
+        public static string GetOIDCOAuthScopes()
+        {
+            return "openid profile email offline_access";
+        }
+
+        /// <summary>The second-level domain of the environment's identity provider, e.g. "meldarix" for auth.meldarix.io.</summary>
+        public static string GetOIDCOAuthTld(SFEnvironmentType environmentType)
+        {
+            switch (environmentType)
+            {
+                case SFEnvironmentType.Production:
+                    return "meldarix-example";
+                default:
+                    return "meldarix-example-" + environmentType.ToString().ToLowerInvariant();
+            }
+        }
+
+        public static string GetDesktopNativeBffBaseUrl(SFEnvironmentType environmentType)
+        {
+            var environment = SFEnvironment.Environments.Find(e => e.Type == environmentType) ?? SFEnvironment.CurrentEnvironment;
+            return "https://" + environment.BFFHostName;
+        }
+
+        private static string Sign(string value)
+        {
+            using (var sha = System.Security.Cryptography.SHA256.Create())
+            {
+                var hash = sha.ComputeHash(System.Text.Encoding.UTF8.GetBytes(value));
+                return System.Convert.ToBase64String(hash).TrimEnd('=').Replace('+', '-').Replace('/', '_');
+            }
         }
     }
 }

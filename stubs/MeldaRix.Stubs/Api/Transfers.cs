@@ -9,7 +9,7 @@ namespace MeldaRix.Api.Client.Transfers
 {
     public struct TransferProgress
     {
-        public TransferProgress(long bytesTransferred, long? totalBytes, string transferId, bool complete = false)
+        public TransferProgress(long bytesTransferred, long totalBytes, string transferId, bool complete = false)
         {
             BytesTransferred = bytesTransferred;
             TotalBytes = totalBytes;
@@ -19,9 +19,9 @@ namespace MeldaRix.Api.Client.Transfers
 
         public long BytesTransferred { get; set; }
 
-        public long? BytesRemaining => TotalBytes.HasValue ? TotalBytes.Value - BytesTransferred : (long?)null;
+        public long BytesRemaining => TotalBytes - BytesTransferred;
 
-        public long? TotalBytes { get; set; }
+        public long TotalBytes { get; set; }
 
         public string TransferId { get; set; }
 
