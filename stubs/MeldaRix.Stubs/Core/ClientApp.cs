@@ -1,72 +1,57 @@
 // Stand-in for the product's shared client core library (MeldaRix.Client.Core.ClientApp), which is not in this repo.
 #nullable enable
 using System;
-using System.Reflection;
 using System.Threading;
-using System.Threading.Tasks;
 using MeldaRix.Client.Core.Services;
 using MeldaRix.Client.Core.Services.Connection;
+using MeldaRix.Client.Windows.Cbfs.AppLifecycle;
 
 namespace MeldaRix.Client.Core
 {
     /// <summary>
-    /// Base of the running client: holds the reporting and connection services and runs the
-    /// closing work once, whether the application closes by itself or through <see cref="Exit"/>.
+    /// Base of the running client: holds the reporting and connection services and follows the
+    /// application's lifecycle events. The closing work runs once, whether the application closes
+    /// or the Windows session ends.
     /// </summary>
     public abstract class ClientApp
     {
         protected readonly IReportingService reportingService;
         private int closed;
 
-        /// <param name="appEventNotifier">
-        /// The application's lifecycle notifier; its ApplicationClosing event runs
-        /// <see cref="OnApplicationClosing"/>.
-        /// </param>
-        protected ClientApp(object appEventNotifier, IReportingService reportingService, IConnectionService connectionService)
+        protected ClientApp(IAppEventNotifier appEventNotifier, IReportingService reportingService, IConnectionService connectionService)
         {
+            AppEventNotifier = appEventNotifier ?? throw new ArgumentNullException(nameof(appEventNotifier));
             this.reportingService = reportingService ?? throw new ArgumentNullException(nameof(reportingService));
             ConnectionService = connectionService ?? throw new ArgumentNullException(nameof(connectionService));
-            AppEventNotifier = appEventNotifier;
 
-            var closingEvent = appEventNotifier?.GetType().GetEvent("ApplicationClosing", BindingFlags.Public | BindingFlags.Instance);
-            if (closingEvent != null && closingEvent.EventHandlerType == typeof(EventHandler))
+            appEventNotifier.ApplicationClosing += (sender, args) =>
             {
-                closingEvent.AddEventHandler(appEventNotifier, new EventHandler((s, e) => RunClosing()));
-            }
+                if (Interlocked.Exchange(ref closed, 1) == 0)
+                {
+                    OnApplicationClosing();
+                }
+            };
+            appEventNotifier.SessionIsEnding += (sender, args) =>
+            {
+                if (Interlocked.Exchange(ref closed, 1) == 0)
+                {
+                    OnSessionClosing(args);
+                }
+            };
         }
 
-        protected object AppEventNotifier { get; }
+        protected IAppEventNotifier AppEventNotifier { get; }
 
         protected IConnectionService ConnectionService { get; }
 
-        /// <summary>Whether the application may exit now.</summary>
-        protected virtual bool CanExit()
+        /// <summary>Closing work when the application closes.</summary>
+        protected virtual void OnApplicationClosing()
         {
-            return true;
         }
 
-        /// <summary>Command handler that exits the application.</summary>
-        protected Task ExecuteExitCommand()
+        /// <summary>Closing work when the Windows session ends.</summary>
+        protected virtual void OnSessionClosing(SessionCancelEventArgs e)
         {
-            return Exit();
-        }
-
-        /// <summary>Runs the closing work and ends the process.</summary>
-        protected virtual async Task Exit()
-        {
-            await Task.Run(RunClosing).ConfigureAwait(false);
-            Environment.Exit(0);
-        }
-
-        /// <summary>Closing work of the application; runs once.</summary>
-        protected abstract void OnApplicationClosing();
-
-        private void RunClosing()
-        {
-            if (Interlocked.Exchange(ref closed, 1) == 0)
-            {
-                OnApplicationClosing();
-            }
         }
     }
 }
