@@ -1,6 +1,8 @@
 // Stand-in for the product's shared client core library (MeldaRix.Client.Core.Messages), which is not in this repo.
 #nullable enable
 using System;
+using System.Collections.Generic;
+using System.Linq;
 
 namespace MeldaRix.Client.Core.Messages
 {
@@ -28,25 +30,18 @@ namespace MeldaRix.Client.Core.Messages
         public string? Details { get; }
     }
 
-    /// <summary>Asks for a page to be opened in the browser.</summary>
-    public class OpenInWebMessage
-    {
-        public OpenInWebMessage(Uri uri)
-        {
-            Uri = uri;
-        }
-
-        public Uri Uri { get; }
-    }
-
     /// <summary>A share or request link was made.</summary>
     public class LinkGenerationCompleteMessage
     {
-        public LinkGenerationCompleteMessage(Uri uri)
+        public LinkGenerationCompleteMessage(Uri uri, IEnumerable<MeldaRix.Api.Client.Models.Item>? items = null)
         {
             Uri = uri;
+            Items = items?.ToList() ?? new List<MeldaRix.Api.Client.Models.Item>();
         }
 
         public Uri Uri { get; }
+
+        /// <summary>The items the link covers.</summary>
+        public IList<MeldaRix.Api.Client.Models.Item> Items { get; }
     }
 }

@@ -133,6 +133,14 @@ namespace MeldaRix.Client.Core.Services.Analytics
     /// <summary>Sends usage events.</summary>
     public interface IAnalyticsService
     {
+        /// <summary>The catalogue of events the client sends.</summary>
+        MeldaRix.Client.Services.Analytics.IAnalyticsEvents Events { get; }
+
+        void SendTrackEvent(MeldaRix.Pendo.Client.Models.TrackEvent @event);
+
         void SetPendoEventSystemProperty(EventPropertyName eventPropertyName, string value);
+
+        /// <summary>Starts a new analytics session for the signed-in user.</summary>
+        void NewSession(MeldaRix.Client.Sync.AppModel.ILocalUser localUser, ConnectionMode connectionMode);
     }
 }

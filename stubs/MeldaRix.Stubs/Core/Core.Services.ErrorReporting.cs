@@ -6,7 +6,7 @@ using System.Collections.Generic;
 namespace MeldaRix.Client.Core.Services.ErrorReporting
 {
     /// <summary>Sends handled exceptions to the error reporting backend.</summary>
-    public interface IErrorReportingService
+    public interface IErrorReportingService : IDisposable
     {
         int? NumExceptionsInDb { get; }
 

@@ -30,7 +30,7 @@ namespace MeldaRix.Client.Core.Services
     }
 
     /// <summary>Breadcrumbs, handled exceptions and log upload.</summary>
-    public interface IReportingService
+    public interface IReportingService : IDisposable
     {
         string RequestId { get; }
 

@@ -15,6 +15,9 @@ namespace MeldaRix.Client.Core
         public string OAuthClientId { get; set; } = string.Empty;
 
         public string OAuthClientSecret { get; set; } = string.Empty;
+
+        /// <summary>Whether the expiration chosen for a file box share is kept as the user's default.</summary>
+        public static bool SaveFileBoxExpirationOptions { get; set; }
     }
 
     /// <summary>
@@ -37,6 +40,12 @@ namespace MeldaRix.Client.Core
         {
             return Breadcrumb;
         }
+
+        /// <summary>The failure of the action this breadcrumb names, wrapping the exception that caused it.</summary>
+        public Exception ToException(Exception innerException)
+        {
+            return new Exceptions.ActionExecuteException(Breadcrumb, innerException);
+        }
     }
 
     /// <summary>Breadcrumbs for item actions.</summary>
@@ -47,6 +56,40 @@ namespace MeldaRix.Client.Core
         public static readonly ItemBreadcrumb ViewVersions = Create<ItemBreadcrumb>(string.Format(BreadcrumbFormat, Base, nameof(ViewVersions)));
 
         public static readonly ItemBreadcrumb WorkflowStart = Create<ItemBreadcrumb>(string.Format(BreadcrumbFormat, Base, nameof(WorkflowStart)));
+    }
+
+    /// <summary>Breadcrumbs for folder actions.</summary>
+    public class FolderBreadcrumb : BreadcrumbBase
+    {
+        private const string Base = "FolderVM";
+
+        public static readonly FolderBreadcrumb Load = Create<FolderBreadcrumb>(string.Format(BreadcrumbFormat, Base, nameof(Load)));
+    }
+
+    /// <summary>Breadcrumbs for the share screens.</summary>
+    public class ShareBaseBreadcrumb : BreadcrumbBase
+    {
+        private const string Base = "ShareVM";
+
+        public static readonly ShareBaseBreadcrumb FilterContacts = Create<ShareBaseBreadcrumb>(string.Format(BreadcrumbFormat, Base, nameof(FilterContacts)));
+    }
+
+    /// <summary>Breadcrumbs for sending items.</summary>
+    public class SendItemsBreadcrumb : BreadcrumbBase
+    {
+        private const string Base = "SendItems";
+
+        public static readonly SendItemsBreadcrumb ViaMeldaRix = Create<SendItemsBreadcrumb>(string.Format(BreadcrumbFormat, Base, nameof(ViaMeldaRix)));
+
+        public static readonly SendItemsBreadcrumb EncryptedEmail = Create<SendItemsBreadcrumb>(string.Format(BreadcrumbFormat, Base, nameof(EncryptedEmail)));
+    }
+
+    /// <summary>Breadcrumbs for requesting items.</summary>
+    public class RequestItemsBreadcrumb : BreadcrumbBase
+    {
+        private const string Base = "RequestItems";
+
+        public static readonly RequestItemsBreadcrumb ViaMeldaRix = Create<RequestItemsBreadcrumb>(string.Format(BreadcrumbFormat, Base, nameof(ViaMeldaRix)));
     }
 
     /// <summary>Helpers over item addresses.</summary>
@@ -82,6 +125,42 @@ namespace MeldaRix.Client.Core
         public static bool IsMeldaRixProvider(Uri? url)
         {
             return GetProvider(url) == MeldaRixProvider;
+        }
+
+        /// <summary>
+        /// Whether the file is checked out (locked) by the signed-in user; null when it is not
+        /// known (no file or no user).
+        /// </summary>
+        public static bool? IsCheckedOutByCurrentUser(MeldaRix.Api.Client.Models.File? file, MeldaRix.Api.Client.IMeldaRixClient? client, MeldaRix.Api.Client.Models.User? currentUser)
+        {
+            if (file == null || currentUser == null)
+            {
+                return null;
+            }
+
+            var lockedBy = file.FileLockInfo?.LockedBy ?? file.LockedBy;
+            if (lockedBy == null)
+            {
+                return false;
+            }
+
+            if (!string.IsNullOrEmpty(lockedBy.Id) && !string.IsNullOrEmpty(currentUser.Id))
+            {
+                return string.Equals(lockedBy.Id, currentUser.Id, StringComparison.OrdinalIgnoreCase);
+            }
+
+            return !string.IsNullOrEmpty(lockedBy.Email) && string.Equals(lockedBy.Email, currentUser.Email, StringComparison.OrdinalIgnoreCase);
+        }
+
+        /// <summary>The message that tells the application whether the client's credentials for an address still work.</summary>
+        public static MeldaRix.Client.Windows.Cbfs.Messages.CredentialStatusMessage CreateCredentialStatusMessage(
+            MeldaRix.Api.Client.IMeldaRixClient client,
+            MeldaRix.Api.Client.Models.User user,
+            Uri? resourceUri,
+            MeldaRix.Client.Windows.Cbfs.Messages.CredentialStatus status,
+            Exception? exception)
+        {
+            return new MeldaRix.Client.Windows.Cbfs.Messages.CredentialStatusMessage(status, resourceUri);
         }
     }
 
@@ -189,5 +268,13 @@ namespace MeldaRix.Client.Core
                 return Task.CompletedTask;
             };
         }
+    }
+}
+
+namespace MeldaRix.Client.Core.AppModel
+{
+    /// <summary>The file entity the client reads from the API in place of the SDK's file.</summary>
+    public class AppFile : MeldaRix.Api.Client.Models.File
+    {
     }
 }
