@@ -1,5 +1,6 @@
 // Stand-in for the product's API SDK (MeldaRix.Api.Client.Security.Authentication.OAuth2), which is not in this repo.
 using System;
+using MeldaRix.Client;
 using System.Collections.Generic;
 using System.Linq;
 using System.Threading;
@@ -342,7 +343,7 @@ namespace MeldaRix.Api.Client.Security.Authentication.OAuth2
     }
 }
 
-namespace MeldaRix.Api.Client.Security.Authentication.OAuth2
+namespace MeldaRix.Client
 {
     public enum SFEnvironmentType
     {

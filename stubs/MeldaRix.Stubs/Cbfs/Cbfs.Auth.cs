@@ -271,7 +271,7 @@ namespace MeldaRix.Client.Windows.Cbfs.Auth.ObrotroFilesAuth.WebPop.OIDCWebPopAu
 
         string GetCodeFromResponse(string url);
 
-        void InitAuthParameters(MeldaRix.Api.Client.Security.Authentication.OAuth2.SFEnvironment environment);
+        void InitAuthParameters(MeldaRix.Client.SFEnvironment environment);
 
         Task<MeldaRix.Api.Client.Security.Authentication.OAuth2.OAuthToken> RefreshToken(MeldaRix.Api.Client.Security.Authentication.OAuth2.OAuthToken oldAuthToken, CancellationToken ct = default);
     }

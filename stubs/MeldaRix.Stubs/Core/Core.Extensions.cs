@@ -265,51 +265,6 @@ namespace MeldaRix.Client.Core.Extensions
             return uri != null && CoreUtils.IsMeldaRixProvider(uri);
         }
 
-        /// <summary>Whether the item is the top of the account's tree.</summary>
-        public static bool IsTop(this Item item)
-        {
-            return item != null && (string.Equals(item.Id, "top", StringComparison.OrdinalIgnoreCase) || item.Parent == null && item is Folder && item.Path == "/");
-        }
-
-        /// <summary>
-        /// Whether the item is a Google native document (Docs, Sheets, Slides...) that has to be
-        /// converted to an Office file when it is downloaded.
-        /// </summary>
-        public static bool IsGoogleNativeFileToConvertFileName(this Item item)
-        {
-            var name = item?.FileName ?? item?.Name;
-            if (string.IsNullOrEmpty(name))
-            {
-                return false;
-            }
-
-            var extension = Path.GetExtension(name).ToLowerInvariant();
-            return extension == ".gdoc" || extension == ".gsheet" || extension == ".gslides" || extension == ".gdraw" || extension == ".gform";
-        }
-
-        /// <summary>Whether a share of the item may let recipients edit it online.</summary>
-        public static bool IsEditOnlineEnable(this Item item)
-        {
-            return item is File && item.Info?.CanEdit != false && !item.IsGoogleNativeFileToConvertFileName();
-        }
-
-        /// <summary>Whether a share of the item may be limited to viewing online.</summary>
-        public static bool IsViewOnlyEnable(this Item item)
-        {
-            return item is File && item.Info?.CanView != false;
-        }
-
-        /// <summary>When the item was created, in local time (its client time when known).</summary>
-        public static DateTimeOffset LocalCreatedDate(this Item item)
-        {
-            var created = item.ClientCreatedDate ?? item.CreationDate ?? DateTime.MinValue;
-            if (created.Kind == DateTimeKind.Unspecified)
-            {
-                created = DateTime.SpecifyKind(created, DateTimeKind.Utc);
-            }
-
-            return new DateTimeOffset(created.ToUniversalTime()).ToLocalTime();
-        }
     }
 
     /// <summary>Helpers over addresses and paths.</summary>
