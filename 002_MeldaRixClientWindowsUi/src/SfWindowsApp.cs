@@ -44,6 +44,10 @@ using MeldaRix.Client.Windows.Ui.Services.SyncMigration;
 using MeldaRix.Client.Windows.Ui.ViewModels;
 using MeldaRix.Client.Windows.Ui.Windows;
 using MeldaRix.Client.Windows.Ui.Resources;
+using ClientApp = MeldaRix.Client.Core.ClientApp;
+using IAppStateService = MeldaRix.Client.Windows.Cbfs.Services.IAppStateService;
+using IRemoteWipeService = MeldaRix.Client.Services.IRemoteWipeService;
+using RemoteWipeService = MeldaRix.Client.Services.RemoteWipeService;
 
 namespace MeldaRix.Client.Windows.Ui;
 

@@ -9,7 +9,6 @@ using System.Threading;
 using System.Threading.Tasks;
 using MeldaRix.Api.Client;
 using MeldaRix.Api.Client.Exceptions;
-using MeldaRix.Api.Client.Fluent;
 using MeldaRix.Api.Client.Requests;
 using MeldaRix.Api.Client.Requests.Executors;
 using MeldaRix.Api.Client.Security.Authentication;

@@ -34,6 +34,7 @@ using System.Collections.Generic;
 using System.Collections.Immutable;
 using System.Linq;
 using System.Threading.Tasks;
+using IActionService = MeldaRix.Client.Core.Actions.IActionService;
 
 namespace MeldaRix.Client.Windows.Ui.ContextMenu
 {

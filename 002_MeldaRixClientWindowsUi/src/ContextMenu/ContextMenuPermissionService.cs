@@ -14,12 +14,12 @@ using MeldaRix.Client.Windows.Cbfs.Helpers;
 using MeldaRix.Client.Windows.Cbfs.Local;
 using MeldaRix.Client.Windows.Cbfs.Permissions;
 using MeldaRix.Client.Windows.Cbfs.RemoteAction;
-using MeldaRix.Client.Windows.Models;
 using MeldaRix.Client.Windows.Models.App;
 using MeldaRix.Client.Windows.Models.Database.Enums;
 using MeldaRix.Client.Windows.Models.Extensions;
 using MeldaRix.Client.Windows.Models.Types;
 using MeldaRix.Client.Windows.Ui.Enums;
+using OakwoodActionType = MeldaRix.Client.Services.Analytics.Events.OakwoodActionType;
 
 namespace MeldaRix.Client.Windows.Ui.ContextMenu
 {

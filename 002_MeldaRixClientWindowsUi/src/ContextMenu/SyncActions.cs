@@ -2,6 +2,7 @@ using MeldaRix.Client.Windows.Cbfs.Sync;
 using MeldaRix.Client.Windows.Models.Enums;
 using MeldaRix.Client.Windows.Models.Types;
 using MeldaRix.Client.Windows.Ui.Enums;
+using SyncReason = MeldaRix.Client.Windows.Models.Enums.SyncReason;
 
 namespace MeldaRix.Client.Windows.Ui.ContextMenu
 {

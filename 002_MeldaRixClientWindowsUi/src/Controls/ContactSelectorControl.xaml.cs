@@ -20,9 +20,7 @@ using System.Windows.Controls;
 using System.Windows.Media;
 using System.Windows.Media.Effects;
 using MeldaRix.Client.Core.Extensions;
-using MeldaRix.Client.Core.SafePath;
 using MeldaRix.Client.Windows.Ui.Services;
-using MeldaRix.Client.Windows.Util.Theme;
 
 namespace MeldaRix.Client.Windows.Ui.Controls
 {

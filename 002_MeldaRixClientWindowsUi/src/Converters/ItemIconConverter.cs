@@ -4,7 +4,6 @@ using System.Globalization;
 using System.Windows.Data;
 using MeldaRix.Api.Client.Models;
 using MeldaRix.Client.Core;
-using MeldaRix.Client.Core.Cache;
 using MeldaRix.Client.Windows.Ui.Helpers;
 using MeldaRix.Client.Windows.Ui.Resources;
 using MeldaRix.Client.Windows.Models.App;

@@ -5,6 +5,7 @@ using System;
 using System.Collections.Generic;
 using System.Net.Http;
 using System.Threading.Tasks;
+using IProjectsClient = MeldaRix.Client.Windows.Models.Projects.IProjectsClient;
 
 namespace MeldaRix.Client.Windows.Ui.DesktopNativeBff
 {

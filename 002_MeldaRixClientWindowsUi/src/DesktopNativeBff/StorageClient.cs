@@ -19,6 +19,7 @@ using MeldaRix.Client.Windows.Ui.Resources;
 using MeldaRixDesktopBffSDK.Api;
 using MeldaRixDesktopBffSDK.Client;
 using MeldaRixDesktopBffSDK.Model;
+using OakwoodItem = MeldaRix.Client.Windows.Cbfs.OakwoodItem;
 
 namespace MeldaRix.Client.Windows.Ui.DesktopNativeBff
 {

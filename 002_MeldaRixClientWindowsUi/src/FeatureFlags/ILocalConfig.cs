@@ -1,7 +1,5 @@
 #region
 
-using MeldaRix.Client.Windows.Utils.FeatureFlags;
-using MeldaRix.Client.Windows.Utils.FeatureFlags.Evaluators;
 
 #endregion
 

@@ -1,5 +1,4 @@
 using System.IO.Compression;
-using MeldaRix.Client.Windows.Cbfs.Services.Zipping;
 
 namespace MeldaRix.Client.Windows.Ui.Helpers
 {

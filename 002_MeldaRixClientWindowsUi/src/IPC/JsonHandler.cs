@@ -9,7 +9,6 @@ using MeldaRix.Client.Windows.Models.Types;
 using MeldaRix.Client.Windows.Ui.ContextMenu;
 using MeldaRix.Client.Windows.Ui.Enums;
 using MeldaRix.Client.Windows.Ui.Services;
-using MeldaRix.Client.Windows.Util;
 using Newtonsoft.Json.Linq;
 
 namespace MeldaRix.Client.Windows.Ui.IPC

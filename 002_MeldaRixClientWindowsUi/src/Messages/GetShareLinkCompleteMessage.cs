@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using MeldaRix.Api.Client.Models;
 using MeldaRix.Client.Core.Messages;
-using MeldaRix.Client.Core.ViewModels;
 
 namespace MeldaRix.Client.Windows.Ui.Messages
 {

@@ -11,7 +11,6 @@ using MeldaRix.Client.Windows.Cbfs.Helpers;
 using MeldaRix.Client.Windows.Cbfs.Mount;
 using MeldaRix.Client.Windows.Cbfs.Services;
 using MeldaRix.Client.Windows.Cbfs.Services.KnownFolderRedirection;
-using MeldaRix.Client.Windows.Cbfs.Services.NetApp;
 using MeldaRix.Client.Windows.Cbfs.Transfer.Services;
 using MeldaRix.Client.Windows.Cbfs.ViewModels;
 using MeldaRix.Client.Windows.Ui.ContextMenu;
@@ -22,6 +21,7 @@ using MeldaRix.Client.Windows.Ui.Windows;
 using System;
 using System.Threading.Tasks;
 using ILogger = MeldaRix.Api.Client.Logging.ILogger;
+using IAppStateService = MeldaRix.Client.Windows.Cbfs.Services.IAppStateService;
 
 namespace MeldaRix.Client.Windows.Ui.Services
 {

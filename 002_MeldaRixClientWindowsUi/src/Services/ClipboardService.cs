@@ -1,6 +1,5 @@
 using MeldaRix.Client.Core.Extensions;
 using MeldaRix.Client.Core.Services;
-using MeldaRix.Client.Windows.UI;
 using System;
 using System.Threading.Tasks;
 using ILogger = MeldaRix.Api.Client.Logging.ILogger;

@@ -45,6 +45,10 @@ using MeldaRix.Client.Windows.Ui.ViewModels;
 using MeldaRix.Client.Windows.Ui.Views;
 using MeldaRix.Client.Windows.Ui.Windows;
 using AggregateMessage = MeldaRix.Client.Windows.Ui.Messages.AggregateMessage;
+using ConnectorAuthMessage = MeldaRix.Client.Windows.Cbfs.Messages.ConnectorAuthMessage;
+using OpenInWebMessage = MeldaRix.Client.Core.Messages.OpenInWebMessage;
+using SpaceFreedNotificationMessage = MeldaRix.Client.Windows.Cbfs.Messages.SpaceFreedNotificationMessage;
+using StartWebPopAuthMessage = MeldaRix.Client.Windows.Cbfs.Auth.ObrotroFilesAuth.WebPop.StartWebPopAuthMessage;
 
 namespace MeldaRix.Client.Windows.Ui.Services
 {

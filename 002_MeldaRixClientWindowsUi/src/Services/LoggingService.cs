@@ -8,6 +8,7 @@ using Serilog.Events;
 using System;
 using System.IO;
 using System.IO.Abstractions;
+using ILogger = MeldaRix.Api.Client.Logging.ILogger;
 
 namespace MeldaRix.Client.Windows.Ui.Services
 {

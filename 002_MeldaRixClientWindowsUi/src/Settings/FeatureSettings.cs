@@ -1,5 +1,3 @@
-using Obrotro.ContentCollaboration.Libraries.FluentFlags;
-using Sanctuary.Framework;
 using System;
 using System.Collections.Generic;
 using System.Collections.Immutable;

@@ -1,5 +1,4 @@
 using Obrotro.ContentCollaboration.Libraries.FluentFlags;
-using Sanctuary.Framework;
 using MeldaRix.Client.Windows.Cbfs.Configuration;
 
 namespace MeldaRix.Client.Windows.Ui.Settings

@@ -1,6 +1,7 @@
 using MeldaRix.Client.Windows.Cbfs.Helpers;
 using MeldaRix.Client.Windows.COM.Settings;
 using Microsoft.Win32;
+using IOfficeSettingsProvider = MeldaRix.Client.Windows.COM.Settings.IOfficeSettingsProvider;
 
 namespace MeldaRix.Client.Windows.Ui.Settings
 {

@@ -12,6 +12,8 @@ using MeldaRix.Client.Sync.AppModel;
 using MeldaRix.Client.Windows.Cbfs.Database;
 using SQLite;
 using System.IO.Abstractions;
+using IHashHelper = MeldaRix.Client.SQLite.Helpers.IHashHelper;
+using PinLockType = MeldaRix.Api.Client.Models.PinLockType;
 
 namespace MeldaRix.Client.Windows.Ui.Users
 {

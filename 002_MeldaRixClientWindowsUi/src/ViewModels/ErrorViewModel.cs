@@ -6,6 +6,7 @@ using MeldaRix.Client.Windows.Cbfs.RemoteAction;
 using MeldaRix.Api.Client.Logging;
 using MeldaRix.Client.Windows.Ui.Helpers;
 using MeldaRix.Client.Windows.Models.Types;
+using ItemType = MeldaRix.Client.Windows.Cbfs.RemoteAction.ItemType;
 
 namespace MeldaRix.Client.Windows.Ui.ViewModels
 {

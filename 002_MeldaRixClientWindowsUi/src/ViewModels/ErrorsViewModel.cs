@@ -8,7 +8,6 @@ using MeldaRix.Api.Client.Logging;
 using MeldaRix.Client.Commands;
 using MeldaRix.Client.Core.Services;
 using MeldaRix.Client.Services;
-using MeldaRix.Client.Windows.Cbfs.Configuration.SyncState;
 using MeldaRix.Client.Windows.Cbfs.Permissions;
 using MeldaRix.Client.Windows.Cbfs.RemoteAction;
 using MeldaRix.Client.Windows.Cbfs.RemoteAction.Actions;

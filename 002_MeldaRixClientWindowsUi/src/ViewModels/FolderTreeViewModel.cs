@@ -16,14 +16,13 @@ using MeldaRix.Client.Windows.Models.Types;
 using System.Collections.Generic;
 using System.Linq;
 using MeldaRix.Client.Core.Services;
-using MeldaRix.Client.Windows.Common.Constants;
-using MeldaRix.Client.Windows.Main;
 using MeldaRix.Client.Windows.Models.App;
 using MeldaRix.Client.Windows.Models.Enums;
 using MeldaRix.Client.Windows.Models.Extensions;
 using MeldaRix.Client.ViewModels;
 using MeldaRix.Client.Windows.Cbfs.Helpers;
 using MeldaRix.Client.Windows.Cbfs.Services;
+using SyncReason = MeldaRix.Client.Windows.Cbfs.Sync.SyncReason;
 
 namespace MeldaRix.Client.Windows.Ui.ViewModels
 {

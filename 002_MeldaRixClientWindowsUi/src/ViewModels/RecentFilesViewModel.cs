@@ -14,7 +14,6 @@ using MeldaRix.Client.Windows.Cbfs;
 using MeldaRix.Client.Windows.Cbfs.Helpers;
 using MeldaRix.Client.Windows.Cbfs.Mount;
 using MeldaRix.Client.Windows.Cbfs.Services;
-using MeldaRix.Client.Windows.Models;
 using MeldaRix.Client.Windows.Models.App;
 using MeldaRix.Client.Windows.Models.Converters;
 using MeldaRix.Client.Windows.Models.Types;

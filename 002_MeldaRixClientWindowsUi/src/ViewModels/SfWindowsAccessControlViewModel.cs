@@ -1,7 +1,6 @@
 using AutoNotifier;
 using GalaSoft.MvvmLight.Ioc;
 using GalaSoft.MvvmLight.Messaging;
-using MeldaRix.Api.Client.Messages;
 using MeldaRix.Client.Core.Services;
 using MeldaRix.Client.Services;
 using MeldaRix.Client.ViewModels;

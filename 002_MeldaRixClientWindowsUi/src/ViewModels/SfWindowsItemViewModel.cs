@@ -39,6 +39,7 @@ using MeldaRix.Client.Windows.Models.Types;
 using AppResources = MeldaRix.Client.Windows.Ui.Resources.AppResources;
 using File = MeldaRix.Api.Client.Models.File;
 using SFFile = MeldaRix.Api.Client.Models.File;
+using IActionService = MeldaRix.Client.Core.Actions.IActionService;
 
 namespace MeldaRix.Client.Windows.Ui.ViewModels
 {

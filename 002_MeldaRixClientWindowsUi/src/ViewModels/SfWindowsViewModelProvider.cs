@@ -19,6 +19,7 @@ using MeldaRix.Api.Client.Logging;
 using MeldaRix.Client.Services.Capabilities;
 using MeldaRix.Client.Core.Actions;
 using GalaSoft.MvvmLight.Messaging;
+using IActionService = MeldaRix.Client.Core.Actions.IActionService;
 
 namespace MeldaRix.Client.Windows.Ui.ViewModels;
 

@@ -3,7 +3,6 @@ using GalaSoft.MvvmLight.Messaging;
 using MeldaRix.Api.Client.Logging;
 using MeldaRix.Api.Client.Models;
 using MeldaRix.Client.Commands;
-using MeldaRix.Client.Core.Constants;
 using MeldaRix.Client.Core.Diagnostics;
 using MeldaRix.Client.Core.Models.Helpers;
 using MeldaRix.Client.Core.Services;

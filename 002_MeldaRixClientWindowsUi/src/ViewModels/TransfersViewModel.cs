@@ -11,10 +11,6 @@ using MeldaRix.Client.DependencyInjection;
 using MeldaRix.Client.Services;
 using MeldaRix.Client.ViewModels;
 using MeldaRix.Client.Windows.Cbfs.Configuration;
-using MeldaRix.Client.Windows.Cbfs.Connectivity;
-using MeldaRix.Client.Windows.Cbfs.Debug;
-using MeldaRix.Client.Windows.Cbfs.Events.Commands;
-using MeldaRix.Client.Windows.Cbfs.Events.Messages;
 using MeldaRix.Client.Windows.Cbfs.Helpers;
 using MeldaRix.Client.Windows.Cbfs.Services;
 using MeldaRix.Client.Windows.Cbfs.Transfer;
@@ -23,19 +19,12 @@ using MeldaRix.Client.Windows.Cbfs.Transfer.Models;
 using MeldaRix.Client.Windows.Ui.Helpers;
 using MeldaRix.Client.Windows.Ui.Messages;
 using MeldaRix.Client.Windows.Ui.Windows;
-using MeldaRix.Client.Windows.Util;
-using MeldaRix.Client.Windows.Util.Messages;
 using System.IO.Abstractions;
 using System;
 using AutoNotifier;
 using MeldaRix.Client.Core.Extensions;
 using MeldaRix.Client.Models;
-using MeldaRix.Client.Windows.Core;
-using MeldaRix.Client.Windows.Core.Animation;
-using MeldaRix.Client.Windows.Core.Model;
-using MeldaRix.Client.Windows.Cbfs.Transfer.Models.Collections;
 using MeldaRix.Client.Windows.Models.App;
-using MeldaRix.Client.Windows.Cbfs.Services.CBFS.Commands;
 
 
 namespace MeldaRix.Client.Windows.Ui.ViewModels

@@ -24,12 +24,12 @@ using MeldaRix.Client.Windows.Cbfs;
 using MeldaRix.Client.Windows.Cbfs.Local;
 using MeldaRix.Client.Windows.Cbfs.Permissions;
 using MeldaRix.Client.Windows.Cbfs.Refresh;
-using MeldaRix.Client.Windows.Cbfs.Transfer.Downloads;
 using MeldaRix.Client.Windows.Cbfs.Services;
 using MeldaRix.Client.Windows.Models.App;
 using MeldaRix.Client.Windows.Ui.Resources;
 using MeldaRix.Client.Windows.Ui.Helpers;
 using MeldaRix.Client.Windows.Ui.Messages;
+using OakwoodItem = MeldaRix.Client.Windows.Cbfs.OakwoodItem;
 
 namespace MeldaRix.Client.Windows.Ui.ViewModels
 {

@@ -8,7 +8,6 @@ using MeldaRix.Client.Windows.Cbfs.Auth.ObrotroFilesAuth.WebPop;
 using MeldaRix.Client.Windows.Cbfs.Auth.ObrotroFilesAuth.WebPop.OIDCWebPopAuth;
 using MeldaRix.Client.Windows.Cbfs.GPO;
 using MeldaRix.Client.Windows.Cbfs.Helpers;
-using MeldaRix.Client.Windows.Cbfs.Security;
 using MeldaRix.Client.Windows.Ui.Auth;
 using MeldaRix.Client.Windows.Ui.Extensions;
 using MeldaRix.Client.Windows.Ui.Resources;

@@ -8,7 +8,6 @@ using MeldaRix.Client.Windows.Ui.Enums;
 using MeldaRix.Client.Windows.Ui.Resources;
 using System.Windows.Controls;
 using MeldaRix.Client.Core.Services.Analytics;
-using MeldaRix.Client.Core.Services.Logging.Serilog;
 using AppResources = MeldaRix.Client.Windows.Ui.Resources.AppResources;
 
 namespace MeldaRix.Client.Windows.Ui.Windows

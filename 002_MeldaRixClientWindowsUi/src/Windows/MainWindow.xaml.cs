@@ -3,7 +3,6 @@ using System.Threading;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Interop;
-using Obrotro.ContentCollaboration.Libraries.NativeCore.Utils;
 using MeldaRix.Api.Client.Logging;
 using MeldaRix.Client.Core;
 using MeldaRix.Client.Windows.Cbfs.RemoteAction;

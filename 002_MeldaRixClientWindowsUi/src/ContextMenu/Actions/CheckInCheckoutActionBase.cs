@@ -12,8 +12,6 @@ using MeldaRix.Client.Windows.Cbfs.Local;
 using MeldaRix.Client.Windows.Cbfs.Local.ScopedUpdates;
 using MeldaRix.Client.Windows.Cbfs.Permissions;
 using MeldaRix.Client.Windows.Cbfs.Refresh;
-using MeldaRix.Client.Windows.Core;
-using MeldaRix.Client.Windows.Models;
 using MeldaRix.Client.Windows.Models.App;
 using MeldaRix.Client.Windows.Models.Extensions;
 using MeldaRix.Client.Windows.Models.Converters;

@@ -9,14 +9,12 @@ namespace MeldaRix.Client.Windows.Ui.ContextMenu.Actions
     using MeldaRix.Client.Core.Services;
     using MeldaRix.Client.Windows.Cbfs.Extensions;
     using MeldaRix.Client.Windows.Cbfs.Helpers;
-    using MeldaRix.Client.Windows.Cbfs.Models;
     using MeldaRix.Client.Windows.Cbfs.Mount;
     using MeldaRix.Client.Windows.Cbfs.Permissions;
     using MeldaRix.Client.Windows.Cbfs.Services;
     using MeldaRix.Client.Windows.Models.App;
     using MeldaRix.Client.Windows.Models.Types;
     using MeldaRix.Client.Windows.Ui.Helpers;
-    using MeldaRix.MvvmUi.Wpf;
 
     /// <summary>
     /// Opens Explorer at the location of an item outside favourites, trying local paths first and

@@ -8,6 +8,7 @@ using MeldaRix.Client.Windows.Models.App;
 using MeldaRix.Client.Windows.Models.Enums;
 using MeldaRix.Client.Windows.Models.Types;
 using MeldaRix.Client.Windows.Ui.Resources;
+using SyncReason = MeldaRix.Client.Windows.Models.Enums.SyncReason;
 
 namespace MeldaRix.Client.Windows.Ui.ContextMenu.Actions
 {

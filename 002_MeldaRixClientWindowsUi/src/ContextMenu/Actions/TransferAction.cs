@@ -16,6 +16,7 @@ using MeldaRix.Client.Windows.Cbfs.Services;
 using MeldaRix.Client.Windows.Models.App;
 using MeldaRix.Client.Windows.Models.Types;
 using MeldaRix.Client.Windows.Ui.Messages;
+using IActionService = MeldaRix.Client.Core.Actions.IActionService;
 
 namespace MeldaRix.Client.Windows.Ui.ContextMenu.Actions
 {

@@ -17,6 +17,7 @@ using MeldaRix.Client.Windows.Ui.Helpers;
 using MeldaRix.Client.Windows.Ui.Messages;
 using MeldaRix.Client.Windows.Ui.Resources;
 using MeldaRix.Client.Windows.Ui.Services;
+using IActionService = MeldaRix.Client.Core.Actions.IActionService;
 
 namespace MeldaRix.Client.Windows.Ui.ContextMenu.Actions
 {

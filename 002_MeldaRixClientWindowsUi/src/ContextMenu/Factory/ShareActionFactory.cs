@@ -1,7 +1,5 @@
 using Obrotro.ContentCollaboration.Libraries.FluentFlags;
 using MeldaRix.Api.Client.Models;
-using MeldaRix.Api.Client.Models.Enums;
-using MeldaRix.Api.Infrastructure.Utilities;
 using MeldaRix.Client.Core.Services;
 using MeldaRix.Client.Services;
 using MeldaRix.Client.Windows.Cbfs.Permissions;

@@ -6,6 +6,7 @@ using MeldaRix.Client.Windows.Models.App;
 using MeldaRix.Client.Windows.Models.Enums;
 using MeldaRix.Client.Windows.Ui.ContextMenu.Actions;
 using System.Collections.Immutable;
+using SyncReason = MeldaRix.Client.Windows.Models.Enums.SyncReason;
 
 namespace MeldaRix.Client.Windows.Ui.ContextMenu.Factory
 {

@@ -3,9 +3,7 @@ using MeldaRix.Api.Client.Logging;
 using MeldaRix.Client.Commands.Factory;
 using MeldaRix.Client.Core.Actions;
 using MeldaRix.Client.Core.Services;
-using MeldaRix.Client.Windows.Cbfs.Connection;
 using MeldaRix.Client.Windows.Cbfs.Explorer;
-using MeldaRix.Client.Windows.Cbfs.MediaStream;
 using MeldaRix.Client.Windows.Cbfs.Mount;
 using MeldaRix.Client.Windows.Cbfs.Permissions;
 using MeldaRix.Client.Windows.Cbfs.Services;
@@ -18,6 +16,7 @@ using MeldaRix.Client.Windows.Ui.ViewModels;
 using System.Collections.Immutable;
 using System.IO.Abstractions;
 using MeldaRix.Client.Windows.Ui.Helpers;
+using IActionService = MeldaRix.Client.Core.Actions.IActionService;
 
 namespace MeldaRix.Client.Windows.Ui.ContextMenu.Factory
 {

@@ -3,6 +3,7 @@ using MeldaRix.Client.Services.Analytics;
 using MeldaRix.Client.Services.Analytics.Events;
 using MeldaRix.Client.Windows.Models.Database.Enums;
 using MeldaRix.Pendo.Client.Models;
+using OakwoodActionType = MeldaRix.Client.Services.Analytics.Events.OakwoodActionType;
 
 namespace MeldaRix.Client.Windows.Ui.Services.Analytics
 {

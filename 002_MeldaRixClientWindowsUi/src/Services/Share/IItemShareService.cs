@@ -2,7 +2,6 @@ using System.Collections.Generic;
 using System.Threading.Tasks;
 using MeldaRix.Api.Client;
 using MeldaRix.Api.Client.Models;
-using MeldaRix.Api.Client.Responses;
 using MeldaRix.Client.Enums;
 using MeldaRix.Client.Services;
 

@@ -8,6 +8,7 @@ using MeldaRix.Client.Windows.Cbfs.RemoteAction;
 using MeldaRix.Client.Windows.Cbfs.RemoteAction.Actions;
 using MeldaRix.Client.Windows.Models.Types;
 using System;
+using ItemType = MeldaRix.Client.Windows.Cbfs.RemoteAction.ItemType;
 
 namespace MeldaRix.Client.Windows.Ui.ViewModels.ConflictResolution;
 

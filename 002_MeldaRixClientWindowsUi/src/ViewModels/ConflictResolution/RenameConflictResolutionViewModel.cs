@@ -10,6 +10,7 @@ using MeldaRix.Client.Windows.Cbfs.RemoteAction;
 using MeldaRix.Client.Windows.Cbfs.RemoteAction.Actions;
 using MeldaRix.Client.Windows.Models.Types;
 using MeldaRix.Client.Core.Services;
+using ItemType = MeldaRix.Client.Windows.Cbfs.RemoteAction.ItemType;
 
 namespace MeldaRix.Client.Windows.Ui.ViewModels.ConflictResolution
 {

@@ -1,6 +1,5 @@
 using System.Windows;
 using System.Windows.Controls;
-using MeldaRix.Api.Client.Utils;
 using MeldaRix.Client.Windows.Ui.ViewModels.Request.Unified;
 using MeldaRix.Client.Windows.Ui.Windows;
 

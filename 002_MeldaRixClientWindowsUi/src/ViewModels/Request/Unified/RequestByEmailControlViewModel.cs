@@ -22,6 +22,7 @@ using System.Linq;
 using System.Threading.Tasks;
 using MeldaRix.Client.Windows.Ui.Resources;
 using User = MeldaRix.Api.Client.Models.User;
+using AccessLevelWarnings = MeldaRix.Client.Windows.Ui.ViewModels.Request.Unified.SubControl.AccessLevelWarnings;
 
 namespace MeldaRix.Client.Windows.Ui.ViewModels.Request.Unified
 {

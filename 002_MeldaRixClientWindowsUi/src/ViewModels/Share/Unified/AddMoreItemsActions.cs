@@ -25,6 +25,8 @@ using MeldaRix.Client.Windows.Cbfs.Transfer.Services;
 using MeldaRix.Client.Windows.Models.Extensions;
 using MeldaRix.Client.Windows.Models.Types;
 using MeldaRix.Client.Sync.AppModel;
+using IActionService = MeldaRix.Client.Core.Actions.IActionService;
+using File = MeldaRix.Api.Client.Models.File;
 
 namespace MeldaRix.Client.Windows.Ui.ViewModels.Share.Unified
 {

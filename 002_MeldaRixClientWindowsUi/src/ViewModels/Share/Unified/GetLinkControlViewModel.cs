@@ -19,6 +19,7 @@ using MeldaRix.Client.Windows.Ui.Windows;
 using GalaSoft.MvvmLight.Messaging;
 using MeldaRix.Client.Enums;
 using MeldaRix.Client.Windows.Util.Clock;
+using IActionService = MeldaRix.Client.Core.Actions.IActionService;
 
 namespace MeldaRix.Client.Windows.Ui.ViewModels.Share.Unified
 {

@@ -28,7 +28,6 @@ using MeldaRix.Client.Core.Exceptions;
 using MeldaRix.Client.Core.Extensions;
 using MeldaRix.Client.Core.Services;
 using MeldaRix.Client.Core.Services.Connection;
-using MeldaRix.Client.Core.Services.Sync;
 using MeldaRix.Client.Sync;
 using MeldaRix.Client.Sync.AppModel;
 using MeldaRix.Client.Windows.Ui.Extensions;

@@ -15,6 +15,7 @@ using MeldaRix.Client.Windows.Ui.ViewModels.Share.Unified.SubControl;
 using System;
 using System.Collections.Generic;
 using System.Threading.Tasks;
+using IActionService = MeldaRix.Client.Core.Actions.IActionService;
 
 namespace MeldaRix.Client.Windows.Ui.ViewModels.Share.Unified
 {

@@ -1,4 +1,3 @@
-using MeldaRix.Api.Client.Core;
 using MeldaRix.Api.Client.Extensions;
 using MeldaRix.Api.Client.Models;
 using MeldaRix.Client.Commands;
@@ -6,11 +5,9 @@ using MeldaRix.Client.Core;
 using MeldaRix.Client.Core.Actions;
 using MeldaRix.Client.Core.Diagnostics;
 using MeldaRix.Client.Core.Exceptions;
-using MeldaRix.Client.Core.KnowledgeBase;
 using MeldaRix.Client.Core.Models;
 using MeldaRix.Client.Core.Services;
 using MeldaRix.Client.Core.Services.Analytics;
-using MeldaRix.Client.Core.Services.Capabilities;
 using MeldaRix.Client.Enums;
 using MeldaRix.Client.Services;
 using MeldaRix.Client.Services.Analytics;
@@ -36,6 +33,7 @@ using System.Runtime.CompilerServices;
 using System.Threading.Tasks;
 using MeldaRix.Api.Client.Logging;
 using MeldaRix.Client.IdentityService;
+using IActionService = MeldaRix.Client.Core.Actions.IActionService;
 
 namespace MeldaRix.Client.Windows.Ui.ViewModels.Share.Unified
 {

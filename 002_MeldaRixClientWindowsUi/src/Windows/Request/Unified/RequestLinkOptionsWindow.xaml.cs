@@ -1,4 +1,3 @@
-using ECMAClient.UICommandRouter.Interface;
 using GalaSoft.MvvmLight.Ioc;
 using GalaSoft.MvvmLight.Messaging;
 using MeldaRix.Client.Core.Services;

@@ -13,7 +13,6 @@ using MeldaRix.Client.Services;
 using MeldaRix.Client.Windows.Ui.Extensions;
 using MeldaRix.Client.Windows.Ui.Services.Share;
 using MeldaRix.Client.Windows.Ui.ViewModels;
-using MeldaRix.Client.Windows.Util;
 
 namespace MeldaRix.Client.Windows.Ui.ViewModels.Share.Unified.SubControl
 {
