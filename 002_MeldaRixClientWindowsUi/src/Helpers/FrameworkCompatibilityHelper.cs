@@ -1,5 +1,6 @@
 using System;
 using MeldaRix.Api.Client.Logging;
+using MeldaRix.Client.Windows.Models.Compatibility;
 
 namespace MeldaRix.Client.Windows.Ui.Helpers
 {

@@ -1,5 +1,6 @@
 using GalaSoft.MvvmLight.Messaging;
 using MeldaRix.Api.Client.Converters;
+using MeldaRix.Api.Client.Enums;
 using MeldaRix.Api.Client.Extensions;
 using MeldaRix.Api.Client.Models;
 using MeldaRix.Client.Commands;

@@ -20,6 +20,7 @@ using MeldaRix.Client.Windows.Cbfs.Services;
 using MeldaRix.Client.Windows.Cbfs.Transfer.Models;
 using MeldaRix.Client.Windows.Cbfs.Transfer.Services;
 using MeldaRix.Client.Windows.Models.App;
+using MeldaRix.Client.Windows.Models.Exceptions;
 using MeldaRix.Client.Windows.Models.Types;
 using MeldaRix.Client.Windows.Ui.Helpers;
 using MeldaRix.Client.Windows.Ui.Messages;

@@ -3,6 +3,7 @@ using MeldaRix.Client.Core.Services;
 using MeldaRix.Api.Client.Models;
 using MeldaRix.Api.Client.Extensions;
 using MeldaRix.Api.Client.Converters;
+using MeldaRix.Api.Client.Enums;
 using MeldaRix.Api.Client.Entities;
 using System.Web;
 
