@@ -98,7 +98,7 @@ namespace MeldaRix.Client.Windows.Ui.Helpers
 					}
 					else
 					{
-						DragDrop.DoDragDrop(Target, Target.SelectedItems, DragDropEffects.Copy);
+						System.Windows.DragDrop.DoDragDrop(Target, Target.SelectedItems, DragDropEffects.Copy);
 					}
 				}
 			}

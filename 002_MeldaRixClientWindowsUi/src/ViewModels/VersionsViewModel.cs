@@ -604,7 +604,7 @@ namespace MeldaRix.Client.Windows.Ui.ViewModels
             return new FileSystemOakwoodFile
             {
                 Rid = oakwoodItem.Rid,
-                Name = new Windows.Models.Types.FileName(oakwoodItem.Name),
+                Name = new MeldaRix.Client.Windows.Models.Types.FileName(oakwoodItem.Name),
                 LastWriteDate = oakwoodItem.LastModifiedDate?.ToLocalTime(),
                 IsVersioned = oakwoodItem.IsVersioned,
                 CreationDate = oakwoodItem.CreatedDate?.ToLocalTime(),
