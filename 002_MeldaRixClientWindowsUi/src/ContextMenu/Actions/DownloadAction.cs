@@ -27,6 +27,7 @@ using MeldaRix.Client.Windows.Ui.Messages;
 using MeldaRix.Client.Windows.Ui.Resources;
 using MeldaRix.Client.Windows.Ui.Services;
 using MeldaRix.Client.Windows.Ui.Windows;
+using IActionService = MeldaRix.Client.Core.Actions.IActionService;
 
 // ReSharper disable InconsistentNaming
 
