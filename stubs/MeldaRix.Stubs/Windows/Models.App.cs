@@ -1,17 +1,36 @@
 // Stand-in for the product's shared Windows app models (MeldaRix.Client.Windows.Models.App), which are not in this repo.
 using System;
+using MeldaRix.Client.Windows.Models.Database.Enums;
 using MeldaRix.Client.Windows.Models.Types;
+using ApiFile = MeldaRix.Api.Client.Models.File;
+using ApiFolder = MeldaRix.Api.Client.Models.Folder;
+using ApiItem = MeldaRix.Api.Client.Models.Item;
 
 namespace MeldaRix.Client.Windows.Models.App
 {
     /// <summary>
-    /// What every file or folder shown by the drive has: its name and where it sits.
+    /// What every file or folder shown by the drive has: its name, where it sits in the drive and
+    /// its local number.
     /// </summary>
     public interface IFileSystemItemBase
     {
         FileName Name { get; }
 
+        FileName FileName { get; }
+
         InternalPath ParentPath { get; }
+
+        /// <summary>
+        /// The item's own path inside the drive (its parent path and its name).
+        /// </summary>
+        InternalPath LocalPath { get; }
+
+        LocalId LocalId { get; }
+
+        /// <summary>
+        /// False for an item that so far exists only on the local disk.
+        /// </summary>
+        bool ExistsInRemote { get; }
 
         DateTime? CreationDate { get; }
 
@@ -37,9 +56,11 @@ namespace MeldaRix.Client.Windows.Models.App
     {
         string Id { get; }
 
-        LocalId? LocalId { get; }
+        Uri url { get; }
 
-        MountPointPath LocalPath { get; }
+        bool? Favorite { get; }
+
+        ApiItem Parent { get; }
     }
 
     /// <summary>
@@ -48,45 +69,89 @@ namespace MeldaRix.Client.Windows.Models.App
     public interface IFileSystemOakwoodItem : IFileSystemItemBase
     {
         string Rid { get; }
+
+        string Etag { get; }
     }
 
     /// <summary>
-    /// Common state of a local file or folder of the file-sharing service.
+    /// A file of the file-sharing service as the drive holds it: the service's file with the
+    /// drive's typed name, paths and local number. The typed names and paths read and write the
+    /// service model's own fields.
     /// </summary>
-    public abstract class FileSystemItem : IFileSystemItem
+    public class FileSystemFile : ApiFile, IFileSystemItem, IFileSystemFileBase
     {
-        public string Id { get; set; }
+        public new FileName Name
+        {
+            get => new FileName(base.Name);
+            set => base.Name = value.Value;
+        }
 
-        public FileName Name { get; set; }
+        public new FileName FileName
+        {
+            get => new FileName(base.FileName ?? base.Name);
+            set => base.FileName = value.Value;
+        }
 
-        public FileName FileName { get; set; }
+        public new InternalPath ParentPath
+        {
+            get => new InternalPath(base.ParentPath);
+            set => base.ParentPath = value.Value;
+        }
 
-        public string Description { get; set; }
+        public InternalPath LocalPath => this.ParentPath.GetChildPath(this.Name);
 
-        public InternalPath ParentPath { get; set; }
+        public LocalId LocalId { get; set; }
 
-        public InternalPath Path => this.ParentPath.GetChildPath(this.Name);
+        public bool ExistsInRemote => !string.IsNullOrEmpty(this.Id);
 
-        public LocalId? LocalId { get; set; }
-
-        public MountPointPath LocalPath { get; set; }
-
-        public DateTime? CreationDate { get; set; }
-
-        public DateTime? LastWriteDate { get; set; }
-
-        public long? FileSizeBytes { get; set; }
-
-        public string Hash { get; set; }
-    }
-
-    public class FileSystemFile : FileSystemItem, IFileSystemFileBase
-    {
         public bool? HasMultipleVersions { get; set; }
+
+        /// <summary>
+        /// Forgets the check-out lock after a check-in or a discarded check-out.
+        /// </summary>
+        public void ClearCheckOutInfo()
+        {
+            this.LockedBy = null;
+            this.FileLockInfo = null;
+        }
     }
 
-    public class FileSystemFolder : FileSystemItem, IFileSystemFolderBase
+    /// <summary>
+    /// A folder of the file-sharing service as the drive holds it.
+    /// </summary>
+    public class FileSystemFolder : ApiFolder, IFileSystemItem, IFileSystemFolderBase
     {
+        public new FileName Name
+        {
+            get => new FileName(base.Name);
+            set => base.Name = value.Value;
+        }
+
+        public new FileName FileName
+        {
+            get => new FileName(base.FileName ?? base.Name);
+            set => base.FileName = value.Value;
+        }
+
+        public new InternalPath ParentPath
+        {
+            get => new InternalPath(base.ParentPath);
+            set => base.ParentPath = value.Value;
+        }
+
+        public InternalPath LocalPath => this.ParentPath.GetChildPath(this.Name);
+
+        public LocalId LocalId { get; set; }
+
+        public bool ExistsInRemote => !string.IsNullOrEmpty(this.Id);
+
+        /// <summary>
+        /// The folder's address at the service: its url, or one built from its id.
+        /// </summary>
+        public Uri GetUrl()
+        {
+            return this.url ?? this.GetObjectUri();
+        }
     }
 
     /// <summary>
@@ -96,11 +161,23 @@ namespace MeldaRix.Client.Windows.Models.App
     {
         public string Rid { get; set; }
 
+        public string Etag { get; set; }
+
         public FileName Name { get; set; }
+
+        public FileName FileName
+        {
+            get => this.Name;
+            set => this.Name = value;
+        }
 
         public InternalPath ParentPath { get; set; }
 
-        public InternalPath Path => this.ParentPath.GetChildPath(this.Name);
+        public InternalPath LocalPath => this.ParentPath.GetChildPath(this.Name);
+
+        public LocalId LocalId { get; set; }
+
+        public bool ExistsInRemote => !string.IsNullOrEmpty(this.Rid);
 
         public DateTime? CreationDate { get; set; }
 
@@ -109,6 +186,11 @@ namespace MeldaRix.Client.Windows.Models.App
         public long? FileSizeBytes { get; set; }
 
         public string Hash { get; set; }
+
+        /// <summary>
+        /// The storage's virus scan state; -1 marks a virus warning.
+        /// </summary>
+        public int VirusStatus { get; set; }
     }
 
     public class FileSystemOakwoodFile : FileSystemOakwoodItem, IFileSystemFileBase
@@ -118,6 +200,30 @@ namespace MeldaRix.Client.Windows.Models.App
 
     public class FileSystemOakwoodFolder : FileSystemOakwoodItem, IFileSystemFolderBase
     {
+        /// <summary>
+        /// Which kind of container the folder belongs to.
+        /// </summary>
+        public ContainerType ContainerType { get; set; }
+
+        /// <summary>
+        /// Set for the root folder of a container.
+        /// </summary>
+        public bool IsContainerRoot { get; set; }
+
+        /// <summary>
+        /// Set for a container made before the current storage layout.
+        /// </summary>
+        public bool IsLegacy { get; set; }
+
+        public bool IsTopLevelContainerFolder()
+        {
+            return this.IsContainerRoot;
+        }
+
+        public bool IsLegacyContainer()
+        {
+            return this.IsLegacy;
+        }
     }
 
     /// <summary>
@@ -126,6 +232,8 @@ namespace MeldaRix.Client.Windows.Models.App
     public class OakwoodItem
     {
         public string Rid { get; set; }
+
+        public string Etag { get; set; }
 
         public string Name { get; set; }
 

@@ -9,14 +9,4 @@ namespace MeldaRix.Client.Windows.Models.Database.Enums
         Client = 0,
         Explorer = 1
     }
-
-    /// <summary>
-    /// Actions on resources of the Oakwood storage that are reported to analytics.
-    /// </summary>
-    public enum OakwoodActionType
-    {
-        ShowContextMenu = 0,
-        ContextMenuUpload = 1,
-        ContextMenuDownload = 2
-    }
 }

@@ -1,6 +1,26 @@
 // Stand-in for the product's shared Windows model enums (MeldaRix.Client.Windows.Models.Enums), which are not in this repo.
+using System;
+
 namespace MeldaRix.Client.Windows.Models.Enums
 {
+    /// <summary>
+    /// What the user may do with an item (the permission bits of the service's item info).
+    /// </summary>
+    [Flags]
+    public enum ItemAction
+    {
+        None = 0,
+        CanAddFolder = 1 << 0,
+        CanAddNote = 1 << 1,
+        CanView = 1 << 2,
+        CanDownload = 1 << 3,
+        CanUpload = 1 << 4,
+        CanSend = 1 << 5,
+        CanDeleteCurrentItem = 1 << 6,
+        CanDeleteChildItems = 1 << 7,
+        CanManagePermissions = 1 << 8
+    }
+
     /// <summary>
     /// Why an item is (or is not) kept on the local disk.
     /// </summary>

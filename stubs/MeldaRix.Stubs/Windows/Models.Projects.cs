@@ -1,7 +1,4 @@
 // Stand-in for the product's project models (MeldaRix.Client.Windows.Models.Projects), which are not in this repo.
-using System.Collections.Generic;
-using System.Threading.Tasks;
-
 namespace MeldaRix.Client.Windows.Models.Projects
 {
     /// <summary>
@@ -12,13 +9,5 @@ namespace MeldaRix.Client.Windows.Models.Projects
         public string Id { get; set; }
 
         public string Name { get; set; }
-    }
-
-    /// <summary>
-    /// Lists the user's projects.
-    /// </summary>
-    public interface IProjectsClient
-    {
-        Task<IEnumerable<Project>> GetProjects();
     }
 }

@@ -21,6 +21,11 @@ namespace MeldaRix.Client.Windows.Models.Types
 
         public string Value => this.value ?? string.Empty;
 
+        public static implicit operator FileName(string value)
+        {
+            return new FileName(value);
+        }
+
         public bool Equals(FileName other)
         {
             return string.Equals(this.Value, other.Value, StringComparison.OrdinalIgnoreCase);
@@ -153,9 +158,12 @@ namespace MeldaRix.Client.Windows.Models.Types
 
     /// <summary>
     /// A full local path under a mount point of the drive (for example "M:\Folder\File.txt").
+    /// The default value holds no path.
     /// </summary>
-    public sealed class MountPointPath : IEquatable<MountPointPath>
+    public readonly struct MountPointPath : IEquatable<MountPointPath>
     {
+        private readonly string value;
+
         public MountPointPath(string value)
         {
             if (!IsValidMountPointPath(value))
@@ -164,10 +172,10 @@ namespace MeldaRix.Client.Windows.Models.Types
             }
 
             var trimmed = value.TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar);
-            this.Value = trimmed.EndsWith(":", StringComparison.Ordinal) ? trimmed + Path.DirectorySeparatorChar : trimmed;
+            this.value = trimmed.EndsWith(":", StringComparison.Ordinal) ? trimmed + Path.DirectorySeparatorChar : trimmed;
         }
 
-        public string Value { get; }
+        public string Value => this.value ?? string.Empty;
 
         /// <summary>
         /// A mount point path is a rooted path with no invalid characters.
@@ -190,15 +198,15 @@ namespace MeldaRix.Client.Windows.Models.Types
         /// <summary>
         /// The containing folder; a mount point root has none and gives null.
         /// </summary>
-        public MountPointPath GetParentPath()
+        public MountPointPath? GetParentPath()
         {
-            var parent = Path.GetDirectoryName(this.Value);
-            return parent == null ? null : new MountPointPath(parent);
+            var parent = this.Value.Length == 0 ? null : Path.GetDirectoryName(this.Value);
+            return parent == null ? (MountPointPath?)null : new MountPointPath(parent);
         }
 
         public bool Equals(MountPointPath other)
         {
-            return other is not null && string.Equals(this.Value, other.Value, StringComparison.OrdinalIgnoreCase);
+            return string.Equals(this.Value, other.Value, StringComparison.OrdinalIgnoreCase);
         }
 
         public override bool Equals(object obj)
@@ -218,12 +226,12 @@ namespace MeldaRix.Client.Windows.Models.Types
 
         public static bool operator ==(MountPointPath left, MountPointPath right)
         {
-            return left is null ? right is null : left.Equals(right);
+            return left.Equals(right);
         }
 
         public static bool operator !=(MountPointPath left, MountPointPath right)
         {
-            return !(left == right);
+            return !left.Equals(right);
         }
     }
 
@@ -275,25 +283,15 @@ namespace MeldaRix.Client.Windows.Models.Types
     /// </summary>
     public sealed class PathSyncRule
     {
-        public PathSyncRule(MountPointPath path, SyncReason reason)
+        public PathSyncRule(InternalPath path, SyncReason reason)
         {
             this.Path = path;
             this.Reason = reason;
         }
 
-        public MountPointPath Path { get; }
+        public InternalPath Path { get; }
 
         public SyncReason Reason { get; }
-    }
-
-    /// <summary>
-    /// Whether an item is a file or a folder.
-    /// </summary>
-    public enum ItemType
-    {
-        None = 0,
-        File = 1,
-        Folder = 2
     }
 }
 
@@ -309,7 +307,7 @@ namespace MeldaRix.Client.Windows.Models.Types
 
         public string Value { get; }
 
-        public static explicit operator MeldaRixId(string value) => new MeldaRixId(value);
+        public static implicit operator MeldaRixId(string value) => new MeldaRixId(value);
 
         public override string ToString() => Value;
     }

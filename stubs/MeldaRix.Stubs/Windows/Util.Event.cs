@@ -6,20 +6,6 @@ using System.Threading.Tasks;
 namespace MeldaRix.Client.Windows.Util.Event
 {
     /// <summary>
-    /// Something that publishes changes of a value to subscribed handlers.
-    /// </summary>
-    public interface IChannelEventPublisher<T>
-    {
-        void Subscribe(Action<T> handler);
-
-        void Subscribe(Func<T, Task> handler);
-
-        void Unsubscribe(Action<T> handler);
-
-        void Unsubscribe(Func<T, Task> handler);
-    }
-
-    /// <summary>
     /// The sending end of a channel: every published value goes to each attached receiver.
     /// </summary>
     public class ChannelEventSource<T>
@@ -122,66 +108,6 @@ namespace MeldaRix.Client.Windows.Util.Event
                 handler(value);
                 return Task.CompletedTask;
             };
-        }
-    }
-
-    /// <summary>
-    /// Keeps one receiver per subscribed handler, so that a handler can be unsubscribed again.
-    /// </summary>
-    public class ChannelEventSubscriptionManager<T>
-    {
-        private readonly Dictionary<Delegate, ChannelEventReceiver<T>> subscriptions = new Dictionary<Delegate, ChannelEventReceiver<T>>();
-
-        public void Subscribe(Action<T> handler, Func<Action<T>, ChannelEventReceiver<T>> createReceiver)
-        {
-            this.Add(handler, () => createReceiver(handler));
-        }
-
-        public void Subscribe(Func<T, Task> handler, Func<Func<T, Task>, ChannelEventReceiver<T>> createReceiver)
-        {
-            this.Add(handler, () => createReceiver(handler));
-        }
-
-        public void Unsubscribe(Action<T> handler)
-        {
-            this.Remove(handler);
-        }
-
-        public void Unsubscribe(Func<T, Task> handler)
-        {
-            this.Remove(handler);
-        }
-
-        private void Add(Delegate handler, Func<ChannelEventReceiver<T>> createReceiver)
-        {
-            if (handler == null)
-            {
-                throw new ArgumentNullException(nameof(handler));
-            }
-
-            lock (this.subscriptions)
-            {
-                if (!this.subscriptions.ContainsKey(handler))
-                {
-                    this.subscriptions.Add(handler, createReceiver());
-                }
-            }
-        }
-
-        private void Remove(Delegate handler)
-        {
-            ChannelEventReceiver<T> receiver;
-            lock (this.subscriptions)
-            {
-                if (handler == null || !this.subscriptions.TryGetValue(handler, out receiver))
-                {
-                    return;
-                }
-
-                this.subscriptions.Remove(handler);
-            }
-
-            receiver.Dispose();
         }
     }
 }
