@@ -1,6 +1,7 @@
 // Stand-in for the product's shared Windows app models (MeldaRix.Client.Windows.Models.App), which are not in this repo.
 using System;
 using MeldaRix.Client.Windows.Models.Database.Enums;
+using MeldaRix.Client.Windows.Models.Enums;
 using MeldaRix.Client.Windows.Models.Types;
 using ApiFile = MeldaRix.Api.Client.Models.File;
 using ApiFolder = MeldaRix.Api.Client.Models.Folder;
@@ -144,6 +145,11 @@ namespace MeldaRix.Client.Windows.Models.App
         public LocalId LocalId { get; set; }
 
         public bool ExistsInRemote => !string.IsNullOrEmpty(this.Id);
+
+        /// <summary>
+        /// How much of the folder the last crawl found synced.
+        /// </summary>
+        public SyncState LastCrawlSyncState { get; set; }
 
         /// <summary>
         /// The folder's address at the service: its url, or one built from its id.
