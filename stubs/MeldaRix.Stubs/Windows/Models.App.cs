@@ -59,7 +59,7 @@ namespace MeldaRix.Client.Windows.Models.App
 
         Uri url { get; }
 
-        bool? Favorite { get; }
+        MeldaRix.Api.Client.Models.Favorite Favorite { get; }
 
         ApiItem Parent { get; }
     }
