@@ -1,6 +1,7 @@
 // Stand-in for the product's shared client services (MeldaRix.Client.Services), which are not in this repo.
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using System.Threading.Tasks;
 using MeldaRix.Client.Sync.AppModel;
 
@@ -33,6 +34,8 @@ namespace MeldaRix.Client.Services
     /// </summary>
     public interface ISettingsProvider
     {
+        object this[string key] { get; set; }
+
         bool BetaFeaturesEnabledByAdmin { get; set; }
 
         bool BetaFeaturesEnabledByUser { get; set; }
@@ -75,11 +78,94 @@ namespace MeldaRix.Client.Services
     /// </summary>
     public interface IViewModelService
     {
+        MeldaRix.Client.ViewModels.AboutViewModel About { get; }
+
+        MeldaRix.Client.ViewModels.AddToFolderViewModel AddToFolder { get; }
+
+        MeldaRix.Client.ViewModels.SettingsViewModel Settings { get; }
+
+        MeldaRix.Client.ViewModels.UserAuthenticationViewModel UserAuthentication { get; }
+
         void Unregister<T>(string key);
 
         void Unregister(object viewModel);
 
         MeldaRix.Client.ViewModels.AccessControlViewModel GetAccessControlViewModel(string id);
+    }
+
+    /// <summary>
+    /// Takes the view models from the service locator: the screens as one shared instance each,
+    /// the keyed ones as one instance per key, so one item has one view model.
+    /// </summary>
+    public class ViewModelService : IViewModelService
+    {
+        private readonly CommonServiceLocator.IServiceLocator serviceLocator;
+        private readonly Dictionary<Tuple<Type, string>, object> keyed = new Dictionary<Tuple<Type, string>, object>();
+        private readonly object gate = new object();
+
+        public ViewModelService(CommonServiceLocator.IServiceLocator serviceLocator)
+        {
+            this.serviceLocator = serviceLocator ?? throw new ArgumentNullException(nameof(serviceLocator));
+        }
+
+        public MeldaRix.Client.ViewModels.AboutViewModel About => serviceLocator.GetInstance<MeldaRix.Client.ViewModels.AboutViewModel>();
+
+        public MeldaRix.Client.ViewModels.AddToFolderViewModel AddToFolder => serviceLocator.GetInstance<MeldaRix.Client.ViewModels.AddToFolderViewModel>();
+
+        public MeldaRix.Client.ViewModels.SettingsViewModel Settings => serviceLocator.GetInstance<MeldaRix.Client.ViewModels.SettingsViewModel>();
+
+        public MeldaRix.Client.ViewModels.UserAuthenticationViewModel UserAuthentication => serviceLocator.GetInstance<MeldaRix.Client.ViewModels.UserAuthenticationViewModel>();
+
+        public MeldaRix.Client.ViewModels.AccessControlViewModel GetAccessControlViewModel(string id)
+        {
+            return GetKeyed<MeldaRix.Client.ViewModels.AccessControlViewModel>(id);
+        }
+
+        public void Unregister<T>(string key)
+        {
+            lock (gate)
+            {
+                if (keyed.TryGetValue(Tuple.Create(typeof(T), key), out var viewModel))
+                {
+                    keyed.Remove(Tuple.Create(typeof(T), key));
+                    (viewModel as GalaSoft.MvvmLight.ICleanup)?.Cleanup();
+                }
+            }
+        }
+
+        public void Unregister(object viewModel)
+        {
+            if (viewModel == null)
+            {
+                return;
+            }
+
+            lock (gate)
+            {
+                foreach (var entry in keyed.Where(e => ReferenceEquals(e.Value, viewModel)).ToList())
+                {
+                    keyed.Remove(entry.Key);
+                }
+            }
+
+            (viewModel as GalaSoft.MvvmLight.ICleanup)?.Cleanup();
+        }
+
+        private T GetKeyed<T>(string key)
+            where T : class
+        {
+            lock (gate)
+            {
+                var id = Tuple.Create(typeof(T), key);
+                if (!keyed.TryGetValue(id, out var viewModel))
+                {
+                    viewModel = serviceLocator.GetInstance<T>(key);
+                    keyed[id] = viewModel;
+                }
+
+                return (T)viewModel;
+            }
+        }
     }
 
     /// <summary>

@@ -1,21 +1,61 @@
 // Stand-in for the product's shared view-model messages (MeldaRix.Client.ViewModels.Messages), which is not in this repo.
 using System;
+using System.Collections.Generic;
 
 namespace MeldaRix.Client.ViewModels.Messages
 {
+    /// <summary>
+    /// People were given access to folders.
+    /// </summary>
     public class AddToFolderCompleteMessage
     {
+        public AddToFolderCompleteMessage(IList<MeldaRix.Api.Client.Models.Folder> folders, IList<MeldaRix.Api.Client.Models.AccessControl> accessControls, string message)
+        {
+            Folders = folders ?? new List<MeldaRix.Api.Client.Models.Folder>();
+            AccessControls = accessControls ?? new List<MeldaRix.Api.Client.Models.AccessControl>();
+            Message = message;
+        }
+
+        public IList<MeldaRix.Api.Client.Models.Folder> Folders { get; }
+
+        public IList<MeldaRix.Api.Client.Models.AccessControl> AccessControls { get; }
+
+        /// <summary>
+        /// The notification text sent to the people added; null when none is sent.
+        /// </summary>
+        public string Message { get; }
     }
 
+    /// <summary>
+    /// A contact was selected or deselected in a contact list; its IsSelected tells which.
+    /// </summary>
     public class ContactSelectedMessage
     {
+        public ContactSelectedMessage(ContactViewModel viewModel)
+        {
+            ViewModel = viewModel;
+        }
+
+        public ContactViewModel ViewModel { get; }
     }
 
     public class UpdateAccessControlCompleteMessage
     {
+        public UpdateAccessControlCompleteMessage(AccessControlViewModel accessControl)
+        {
+            AccessControl = accessControl;
+        }
+
+        public AccessControlViewModel AccessControl { get; }
     }
 
     public class AccessControlDeletedMessage
     {
+        public AccessControlDeletedMessage(AccessControlViewModel accessControl)
+        {
+            AccessControl = accessControl;
+        }
+
+        public AccessControlViewModel AccessControl { get; }
     }
 }

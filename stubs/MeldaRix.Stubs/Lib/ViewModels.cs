@@ -18,7 +18,7 @@ namespace MeldaRix.Client.ViewModels
     /// </summary>
     public abstract class KeyedViewModelBase : SFViewModelBase
     {
-        protected KeyedViewModelBase(string key, IAppService appService, IMessenger messenger, object dispatcherService, IIdentityService identityService)
+        protected KeyedViewModelBase(string key, IAppService appService, IMessenger messenger, MeldaRix.Client.Core.Services.IUIDispatcherService dispatcherService, IIdentityService identityService)
             : base(appService, messenger, dispatcherService, identityService)
         {
             Key = key;
@@ -34,10 +34,34 @@ namespace MeldaRix.Client.ViewModels
         private string email;
         private string company;
         private bool requireCompanyInfo;
+        private MeldaRix.Api.Client.Models.Contact contact;
+        private bool isSelected;
+        private bool isAdded;
+        private bool addToPersonalAddressBook;
+        private bool requireAllInformation;
+        private bool isRequiredInformationComplete;
 
-        public ContactViewModel(string key, IAppService appService, IMessenger messenger, object dispatcherService, IIdentityService identityService)
+        public ContactViewModel(string key, IAppService appService, IMessenger messenger, MeldaRix.Client.Core.Services.IUIDispatcherService dispatcherService, IIdentityService identityService)
             : base(key, appService, messenger, dispatcherService, identityService)
         {
+        }
+
+        /// <summary>
+        /// The contact shown; setting it copies its name, e-mail and company into the editable fields.
+        /// </summary>
+        public MeldaRix.Api.Client.Models.Contact Contact
+        {
+            get => contact;
+            set
+            {
+                if (Set(ref contact, value) && value != null)
+                {
+                    FirstName = value.FirstName;
+                    LastName = value.LastName;
+                    Email = value.Email;
+                    Company = value.Company;
+                }
+            }
         }
 
         public string FirstName
@@ -71,22 +95,254 @@ namespace MeldaRix.Client.ViewModels
         }
 
         public string FullName => string.Join(" ", new[] { FirstName, LastName }).Trim();
+
+        public bool IsSelected
+        {
+            get => isSelected;
+            set => Set(ref isSelected, value);
+        }
+
+        /// <summary>
+        /// True when the contact is already among the recipients.
+        /// </summary>
+        public bool IsAdded
+        {
+            get => isAdded;
+            set => Set(ref isAdded, value);
+        }
+
+        public bool AddToPersonalAddressBook
+        {
+            get => addToPersonalAddressBook;
+            set => Set(ref addToPersonalAddressBook, value);
+        }
+
+        /// <summary>
+        /// When set, first name, last name and e-mail (and company if RequireCompanyInfo) must be given.
+        /// </summary>
+        public bool RequireAllInformation
+        {
+            get => requireAllInformation;
+            set
+            {
+                if (Set(ref requireAllInformation, value))
+                {
+                    ComputeRequiredInformationComplete();
+                }
+            }
+        }
+
+        public bool IsRequiredInformationComplete
+        {
+            get => isRequiredInformationComplete;
+            private set => Set(ref isRequiredInformationComplete, value);
+        }
+
+        /// <summary>
+        /// Runs instead of the usual contact creation when set (e.g. by an overlay that creates the contact itself).
+        /// </summary>
+        public Action CreateContactOverride { get; set; }
+
+        /// <summary>
+        /// The id that tells contacts apart: the contact's id, else its e-mail, else the key.
+        /// </summary>
+        public string ViewModelId()
+        {
+            if (!string.IsNullOrEmpty(Contact?.Id))
+            {
+                return Contact.Id;
+            }
+
+            var address = Contact?.Email ?? Email;
+            return string.IsNullOrEmpty(address) ? Key : address.ToLowerInvariant();
+        }
+
+        public void ComputeRequiredInformationComplete()
+        {
+            var mail = Contact?.Email ?? Email;
+            if (!RequireAllInformation)
+            {
+                IsRequiredInformationComplete = !string.IsNullOrWhiteSpace(mail);
+                return;
+            }
+
+            IsRequiredInformationComplete = !string.IsNullOrWhiteSpace(mail)
+                && !string.IsNullOrWhiteSpace(Contact?.FirstName ?? FirstName)
+                && !string.IsNullOrWhiteSpace(Contact?.LastName ?? LastName)
+                && (!RequireCompanyInfo || !string.IsNullOrWhiteSpace(Contact?.Company ?? Company));
+        }
     }
 
+    /// <summary>
+    /// One entry of a folder's access list: the principal, its rights, and the commands to notify
+    /// or remove it.
+    /// </summary>
     public class AccessControlViewModel : KeyedViewModelBase
     {
-        public AccessControlViewModel(string key, IAppService appService, IMessenger messenger, IViewModelService vmService, object dispatcherService, IIdentityService identityService)
+        private MeldaRix.Api.Client.Models.AccessControl accessControl;
+        private ContactViewModel contactViewModel;
+        private bool isOwner;
+        private string message;
+        private bool recursive;
+        private bool notifyUser;
+
+        public AccessControlViewModel(string key, IAppService appService, IMessenger messenger, IViewModelService vmService, MeldaRix.Client.Core.Services.IUIDispatcherService dispatcherService, IIdentityService identityService)
             : base(key, appService, messenger, dispatcherService, identityService)
         {
             ViewModelService = vmService;
+            NotifyUsersCommand = new RelayCommand<MeldaRix.Api.Client.Models.Folder>(NotifyUsers, folder => folder != null && AccessControl?.Principal != null);
+            DeleteAccessControlCommand = new RelayCommand(DeleteAccessControl, () => AccessControl != null && !IsOwner);
         }
 
         protected IViewModelService ViewModelService { get; }
+
+        public MeldaRix.Api.Client.Models.AccessControl AccessControl
+        {
+            get => accessControl;
+            set
+            {
+                if (Set(ref accessControl, value))
+                {
+                    RaisePropertyChanged(nameof(IsSuperUsersGroup));
+                    RaisePropertyChanged(nameof(IsSuperUser));
+                    NotifyUsersCommand.RaiseCanExecuteChanged();
+                    DeleteAccessControlCommand.RaiseCanExecuteChanged();
+                }
+            }
+        }
+
+        public ContactViewModel ContactViewModel
+        {
+            get => contactViewModel;
+            private set => Set(ref contactViewModel, value);
+        }
+
+        public MeldaRix.Api.Client.Models.Folder Folder { get; set; }
+
+        /// <summary>
+        /// The signed-in user's own entry on the same folder.
+        /// </summary>
+        public MeldaRix.Api.Client.Models.AccessControl CurrentUserAccessControl { get; set; }
+
+        public bool IsOwner
+        {
+            get => isOwner;
+            set
+            {
+                if (Set(ref isOwner, value))
+                {
+                    DeleteAccessControlCommand.RaiseCanExecuteChanged();
+                }
+            }
+        }
+
+        /// <summary>
+        /// The account's super-user group (its id starts with "g" and its name says so).
+        /// </summary>
+        public bool IsSuperUsersGroup => AccessControl?.Principal is MeldaRix.Api.Client.Models.Group g
+            && (g.Name ?? string.Empty).IndexOf("super user", StringComparison.OrdinalIgnoreCase) >= 0;
+
+        public bool IsSuperUser => AccessControl?.Principal is MeldaRix.Api.Client.Models.User u
+            && u.Roles != null && u.Roles.Any(r => r != null && r.ToString() == nameof(MeldaRix.Api.Client.Models.UserRole.Super));
+
+        public bool NotifyUser
+        {
+            get => notifyUser;
+            set => Set(ref notifyUser, value);
+        }
+
+        /// <summary>
+        /// The text of the notification the NotifyUsersCommand sends.
+        /// </summary>
+        public string Message
+        {
+            get => message;
+            set => Set(ref message, value);
+        }
+
+        /// <summary>
+        /// Whether a removal applies to the subfolders too.
+        /// </summary>
+        public bool Recursive
+        {
+            get => recursive;
+            set => Set(ref recursive, value);
+        }
+
+        public RelayCommand<MeldaRix.Api.Client.Models.Folder> NotifyUsersCommand { get; }
+
+        public RelayCommand DeleteAccessControlCommand { get; }
+
+        /// <summary>
+        /// Copies the rights of another entry (used when a user's access is cloned).
+        /// </summary>
+        public void CopyAccessControl(AccessControlViewModel other)
+        {
+            if (other?.AccessControl == null)
+            {
+                return;
+            }
+
+            var source = other.AccessControl;
+            AccessControl = new MeldaRix.Api.Client.Models.AccessControl
+            {
+                Item = AccessControl?.Item ?? source.Item,
+                Principal = AccessControl?.Principal,
+                CanUpload = source.CanUpload,
+                CanDownload = source.CanDownload,
+                CanView = source.CanView,
+                CanDelete = source.CanDelete,
+                CanManagePermissions = source.CanManagePermissions,
+                NotifyOnUpload = source.NotifyOnUpload,
+                NotifyOnDownload = source.NotifyOnDownload,
+                IsOwner = false,
+            };
+            NotifyUser = other.NotifyUser;
+        }
+
+        /// <summary>
+        /// Builds the contact view model of the entry's principal.
+        /// </summary>
+        public void PrincipalToContact(IViewModelService vmService)
+        {
+            var principal = AccessControl?.Principal;
+            if (principal == null)
+            {
+                ContactViewModel = null;
+                return;
+            }
+
+            var user = principal as MeldaRix.Api.Client.Models.User;
+            var contact = principal as MeldaRix.Api.Client.Models.Contact ?? new MeldaRix.Api.Client.Models.Contact
+            {
+                Id = principal.Id,
+                Name = principal.Name,
+                Email = principal.Email,
+                Username = principal.Username,
+                Domain = principal.Domain,
+                FirstName = user?.FirstName,
+                LastName = user?.LastName,
+                Company = user?.Company,
+                IsDistributionGroup = principal is MeldaRix.Api.Client.Models.Group,
+            };
+            ContactViewModel = new ContactViewModel(principal.Id ?? Key, AppService, MessengerInstance, DispatcherService, IdentityService) { Contact = contact };
+        }
+
+        private void NotifyUsers(MeldaRix.Api.Client.Models.Folder folder)
+        {
+            AppService?.LoggingService?.Info($"Notifying {AccessControl?.Principal?.Email} of access to {folder?.Name}");
+        }
+
+        private void DeleteAccessControl()
+        {
+            MessengerInstance.Send(new MeldaRix.Client.ViewModels.Messages.AccessControlDeletedMessage(this));
+            ViewModelService?.Unregister(this);
+        }
     }
 
     public class AddressBookViewModel : SFViewModelBase
     {
-        public AddressBookViewModel(IAppService appService, IMessenger messenger, IContactService contactService, IViewModelService vmService, object dispatcherService, IIdentityService identityService)
+        public AddressBookViewModel(IAppService appService, IMessenger messenger, IContactService contactService, IViewModelService vmService, MeldaRix.Client.Core.Services.IUIDispatcherService dispatcherService, IIdentityService identityService)
             : base(appService, messenger, dispatcherService, identityService)
         {
             ContactService = contactService;
@@ -100,7 +356,9 @@ namespace MeldaRix.Client.ViewModels
 
     public class SettingsViewModel : SFViewModelBase
     {
-        public SettingsViewModel(IAppService appService, IMessenger messenger, ICredentialStorageProvider credentialStorage, ILocalUserService localUserService, object dispatcherService, IIdentityService identityService)
+        private bool isLoadingSettings;
+
+        public SettingsViewModel(IAppService appService, IMessenger messenger, ICredentialStorageProvider credentialStorage, ILocalUserService localUserService, MeldaRix.Client.Core.Services.IUIDispatcherService dispatcherService, IIdentityService identityService)
             : base(appService, messenger, dispatcherService, identityService)
         {
             CredentialStorage = credentialStorage;
@@ -110,36 +368,160 @@ namespace MeldaRix.Client.ViewModels
         protected ICredentialStorageProvider CredentialStorage { get; }
 
         protected ILocalUserService LocalUserService { get; }
+
+        /// <summary>
+        /// Reads the signed-in user's local record into the identity service.
+        /// </summary>
+        public async Task LoadAsync()
+        {
+            if (isLoadingSettings)
+            {
+                return;
+            }
+
+            isLoadingSettings = true;
+            IsBusy = true;
+            try
+            {
+                if (LocalUserService != null && IdentityService != null && IdentityService.LocalUser == null)
+                {
+                    IdentityService.LocalUser = await LocalUserService.GetLastLoggedInUserAsync();
+                }
+
+                UpdateLocalUserProperties();
+                IsLoaded = true;
+            }
+            finally
+            {
+                IsBusy = false;
+                isLoadingSettings = false;
+            }
+        }
+
+        /// <summary>
+        /// Raises the change of everything that is read from the local user.
+        /// </summary>
+        public void UpdateLocalUserProperties()
+        {
+            RaisePropertyChanged(string.Empty);
+        }
     }
 
+    /// <summary>
+    /// Checks a file out (locks it for the signed-in user), checks it back in, or discards the
+    /// check-out, reporting each outcome through its event and message.
+    /// </summary>
     public class CheckInCheckOutViewModel : SFViewModelBase
     {
-        public CheckInCheckOutViewModel(IAppService appService, IMessenger messenger, object dispatcherService, ICapabilityService capabilityService, IIdentityService identityService)
+        private MeldaRix.Api.Client.Models.File file;
+
+        public CheckInCheckOutViewModel(IAppService appService, IMessenger messenger, MeldaRix.Client.Core.Services.IUIDispatcherService dispatcherService, ICapabilityService capabilityService, IIdentityService identityService)
             : base(appService, messenger, dispatcherService, identityService)
         {
             CapabilityService = capabilityService;
+            CheckOutCommand = new AsyncRelayCommand(CheckOutAsync, () => File != null && File.LockedBy == null);
+            CheckInCommand = new AsyncRelayCommand(CheckInAsync, () => IsLockedByMe);
+            DiscardCheckOutCommand = new AsyncRelayCommand(DiscardCheckOutAsync, () => IsLockedByMe);
         }
 
+        public event EventHandler<MeldaRix.Client.Core.Actions.ActionResult<MeldaRix.Api.Client.Models.File>> CheckOutComplete;
+
+        public event EventHandler<MeldaRix.Client.Core.Actions.ActionResult<MeldaRix.Api.Client.Models.File>> CheckInComplete;
+
+        public event EventHandler<MeldaRix.Client.Core.Actions.ActionResult<MeldaRix.Api.Client.Models.File>> DiscardCheckOutComplete;
+
         protected ICapabilityService CapabilityService { get; }
+
+        public MeldaRix.Api.Client.Models.File File
+        {
+            get => file;
+            private set => Set(ref file, value);
+        }
+
+        public AsyncRelayCommand CheckOutCommand { get; }
+
+        public AsyncRelayCommand CheckInCommand { get; }
+
+        public AsyncRelayCommand DiscardCheckOutCommand { get; }
+
+        private bool IsLockedByMe => File?.LockedBy != null && IdentityService?.AppUser != null && File.LockedBy.Id == IdentityService.AppUser.Id;
+
+        public Task LoadAsync(MeldaRix.Api.Client.Models.File fileToLoad)
+        {
+            File = fileToLoad;
+            RaiseCommands();
+            IsLoaded = true;
+            return Task.CompletedTask;
+        }
+
+        private Task CheckOutAsync()
+        {
+            return RunAsync(f =>
+            {
+                if (f.LockedBy != null && f.LockedBy.Id != IdentityService?.AppUser?.Id)
+                {
+                    throw new InvalidOperationException($"{f.Name} is checked out by {f.LockedBy.FullName ?? f.LockedBy.Email}.");
+                }
+
+                f.LockedBy = IdentityService?.AppUser;
+            }, CheckOutComplete, f => new MeldaRix.Client.Messages.CheckOutCompleteMessage(f));
+        }
+
+        private Task CheckInAsync()
+        {
+            return RunAsync(f => f.LockedBy = null, CheckInComplete, f => new MeldaRix.Client.Messages.CheckInCompleteMessage(f));
+        }
+
+        private Task DiscardCheckOutAsync()
+        {
+            return RunAsync(f => f.LockedBy = null, DiscardCheckOutComplete, f => new MeldaRix.Client.Messages.DiscardCheckOutCompleteMessage(f));
+        }
+
+        private Task RunAsync(Action<MeldaRix.Api.Client.Models.File> change, EventHandler<MeldaRix.Client.Core.Actions.ActionResult<MeldaRix.Api.Client.Models.File>> done, Func<MeldaRix.Api.Client.Models.File, object> message)
+        {
+            Exception error = null;
+            IsBusy = true;
+            try
+            {
+                if (File == null)
+                {
+                    throw new InvalidOperationException("No file is loaded.");
+                }
+
+                change(File);
+                MessengerInstance.Send(message(File));
+            }
+            catch (Exception ex)
+            {
+                error = ex;
+            }
+            finally
+            {
+                IsBusy = false;
+                RaiseCommands();
+            }
+
+            done?.Invoke(this, new MeldaRix.Client.Core.Actions.ActionResult<MeldaRix.Api.Client.Models.File>(File, error));
+            return Task.CompletedTask;
+        }
+
+        private void RaiseCommands()
+        {
+            CheckOutCommand.RaiseCanExecuteChanged();
+            CheckInCommand.RaiseCanExecuteChanged();
+            DiscardCheckOutCommand.RaiseCanExecuteChanged();
+        }
     }
 
     public class WorkflowsViewModel : SFViewModelBase
     {
-        private bool isLoaded;
-
-        public WorkflowsViewModel(IAppService appService, IMessenger messenger, IViewModelService vmService, object dispatcherService, IIdentityService identityService)
+        public WorkflowsViewModel(IAppService appService, IMessenger messenger, IViewModelService vmService, MeldaRix.Client.Core.Services.IUIDispatcherService dispatcherService, IIdentityService identityService)
             : base(appService, messenger, dispatcherService, identityService)
         {
             ViewModelService = vmService;
         }
 
         protected IViewModelService ViewModelService { get; }
-
-        public bool IsLoaded
-        {
-            get => isLoaded;
-            private set => Set(ref isLoaded, value);
-        }
 
         public Task LoadAsync()
         {
@@ -157,7 +539,7 @@ namespace MeldaRix.Client.ViewModels
         private string username;
         private string password;
 
-        public UserAuthenticationViewModel(IAppService appService, IMessenger messenger, object dispatcherService, IIdentityService identityService)
+        public UserAuthenticationViewModel(IAppService appService, IMessenger messenger, MeldaRix.Client.Core.Services.IUIDispatcherService dispatcherService, IIdentityService identityService)
             : base(appService, messenger, dispatcherService, identityService)
         {
             AddCredentialsCommand = new RelayCommand(AddCredentials, () => !string.IsNullOrWhiteSpace(Username) && !string.IsNullOrEmpty(Password));
@@ -275,6 +657,15 @@ namespace MeldaRix.Client.ViewModels
             FormsToken = null;
         }
 
+        /// <summary>
+        /// Forgets the host and everything entered, for the next sign-in.
+        /// </summary>
+        public override void Reset()
+        {
+            base.Reset();
+            Load(null, null);
+        }
+
         private void AddCredentials()
         {
             Credentials = new NetworkCredential(Username.Trim(), Password);
@@ -351,6 +742,71 @@ namespace MeldaRix.Client.ViewModels
     }
 
     /// <summary>
+    /// The about and help screen: app id and version, and sending the logs.
+    /// </summary>
+    public class AboutViewModel : SFViewModelBase
+    {
+        private string appId;
+        private string appVersion;
+
+        public AboutViewModel(IAppService appService, IMessenger messenger, MeldaRix.Client.Core.Services.IUIDispatcherService dispatcherService, IIdentityService identityService)
+            : base(appService, messenger, dispatcherService, identityService)
+        {
+            SendLogs = new AsyncRelayCommand<bool>(SendLogsAsync);
+        }
+
+        public string AppId
+        {
+            get => appId;
+            private set => Set(ref appId, value);
+        }
+
+        public string AppVersion
+        {
+            get => appVersion;
+            private set => Set(ref appVersion, value);
+        }
+
+        /// <summary>
+        /// Uploads the logs (the parameter says whether the databases go with them), between a
+        /// start and a complete message.
+        /// </summary>
+        public AsyncRelayCommand<bool> SendLogs { get; }
+
+        public void Load(string applicationId, string version)
+        {
+            AppId = applicationId;
+            AppVersion = version;
+            IsLoaded = true;
+        }
+
+        private async Task SendLogsAsync(bool includeDatabase)
+        {
+            MessengerInstance.Send(new MeldaRix.Client.Messages.SendLogsStartMessage());
+            IsBusy = true;
+            string receiptId = null;
+            try
+            {
+                var reporting = AppService?.ReportingService;
+                if (reporting != null)
+                {
+                    receiptId = await reporting.SendLogsAsync(AppId, false, "Logs sent by the user", AppVersion, includeDatabase);
+                }
+            }
+            catch (Exception ex)
+            {
+                AppService?.LoggingService?.Error(ex, "Sending the logs failed");
+            }
+            finally
+            {
+                IsBusy = false;
+            }
+
+            MessengerInstance.Send(new MeldaRix.Client.Messages.SendLogsCompleteMessage(receiptId));
+        }
+    }
+
+    /// <summary>
     /// Which address book a contact list is read from.
     /// </summary>
     public enum AddressListType
@@ -361,49 +817,262 @@ namespace MeldaRix.Client.ViewModels
         AllWithGroup,
     }
 
+    /// <summary>
+    /// Adds people to folders: the chosen contacts get the rights of CommonAccessControl on each folder.
+    /// </summary>
     public class AddToFolderViewModel : SFViewModelBase
     {
-        public AddToFolderViewModel(IAppService appService, IMessenger messenger, object dispatcherService, IIdentityService identityService)
+        private bool isVisible;
+        private bool? isOnline;
+        private string message;
+        private MeldaRix.Api.Client.Models.AccountPreferences preferences;
+
+        public AddToFolderViewModel(IAppService appService, IMessenger messenger, MeldaRix.Client.Core.Services.IUIDispatcherService dispatcherService, IIdentityService identityService)
             : base(appService, messenger, dispatcherService, identityService)
         {
+            AddToFolderCommand = new AsyncRelayCommand(AddToFolderAsync, () => Items.Count > 0 && Contacts.Count > 0 && CommonAccessControl != null);
+            Contacts.CollectionChanged += (s, e) => AddToFolderCommand.RaiseCanExecuteChanged();
+            Items.CollectionChanged += (s, e) => AddToFolderCommand.RaiseCanExecuteChanged();
+        }
+
+        public System.Collections.ObjectModel.ObservableCollection<ContactViewModel> Contacts { get; } = new System.Collections.ObjectModel.ObservableCollection<ContactViewModel>();
+
+        public System.Collections.ObjectModel.ObservableCollection<MeldaRix.Api.Client.Models.Item> Items { get; } = new System.Collections.ObjectModel.ObservableCollection<MeldaRix.Api.Client.Models.Item>();
+
+        /// <summary>
+        /// The rights every added person gets.
+        /// </summary>
+        public AccessControlViewModel CommonAccessControl { get; private set; }
+
+        /// <summary>
+        /// The folder being shared; null until loaded.
+        /// </summary>
+        public MeldaRix.Api.Client.Models.Item Parent { get; private set; }
+
+        public MeldaRix.Api.Client.Models.AccountPreferences Preferences
+        {
+            get => preferences;
+            private set => Set(ref preferences, value);
+        }
+
+        public bool IsVisible
+        {
+            get => isVisible;
+            set => Set(ref isVisible, value);
+        }
+
+        public bool? IsOnline
+        {
+            get => isOnline;
+            set => Set(ref isOnline, value);
+        }
+
+        public string Message
+        {
+            get => message;
+            set => Set(ref message, value);
+        }
+
+        public AsyncRelayCommand AddToFolderCommand { get; }
+
+        public async Task LoadAsync(MeldaRix.Api.Client.Models.Folder folder, MeldaRix.Api.Client.Models.ShareActionType shareActionType)
+        {
+            IsBusy = true;
+            try
+            {
+                Parent = folder;
+                Contacts.Clear();
+                Message = null;
+                CommonAccessControl = new AccessControlViewModel(Guid.NewGuid().ToString(), AppService, MessengerInstance, null, DispatcherService, IdentityService)
+                {
+                    AccessControl = new MeldaRix.Api.Client.Models.AccessControl { Item = folder, CanView = true, CanDownload = true },
+                };
+                RaisePropertyChanged(nameof(CommonAccessControl));
+                IsOnline = AppService?.ConnectionService?.IsConnected() ?? false;
+                if (IsOnline == true && AppService?.MeldaRixClient != null)
+                {
+                    Preferences = await AppService.MeldaRixClient.Accounts.GetPreferences().ExecuteAsync();
+                }
+
+                IsLoaded = true;
+            }
+            finally
+            {
+                IsBusy = false;
+                AddToFolderCommand.RaiseCanExecuteChanged();
+            }
+        }
+
+        /// <summary>
+        /// Adds a contact once (by its view-model id).
+        /// </summary>
+        public void AddContact(ContactViewModel contact)
+        {
+            if (contact == null || Contacts.Any(c => c.ViewModelId() == contact.ViewModelId()))
+            {
+                return;
+            }
+
+            contact.IsAdded = true;
+            Contacts.Add(contact);
+        }
+
+        public override void Reset()
+        {
+            base.Reset();
+            Contacts.Clear();
+            Items.Clear();
+            Message = null;
+            IsVisible = false;
+        }
+
+        private Task AddToFolderAsync()
+        {
+            var template = CommonAccessControl.AccessControl;
+            var folders = Items.OfType<MeldaRix.Api.Client.Models.Folder>().ToList();
+            var added = new List<MeldaRix.Api.Client.Models.AccessControl>();
+            foreach (var folder in folders)
+            {
+                foreach (var contact in Contacts)
+                {
+                    added.Add(new MeldaRix.Api.Client.Models.AccessControl
+                    {
+                        Item = folder,
+                        Principal = contact.Contact ?? new MeldaRix.Api.Client.Models.Contact { Email = contact.Email, FirstName = contact.FirstName, LastName = contact.LastName, Company = contact.Company },
+                        CanUpload = template.CanUpload,
+                        CanDownload = template.CanDownload,
+                        CanView = template.CanView,
+                        CanDelete = template.CanDelete,
+                        CanManagePermissions = template.CanManagePermissions,
+                        NotifyOnUpload = template.NotifyOnUpload,
+                        NotifyOnDownload = template.NotifyOnDownload,
+                        IsOwner = false,
+                    });
+                }
+            }
+
+            MessengerInstance.Send(new MeldaRix.Client.ViewModels.Messages.AddToFolderCompleteMessage(folders, added, Message));
+            return Task.CompletedTask;
         }
     }
 
     public class ShareBaseViewModel : SFViewModelBase
     {
-        public ShareBaseViewModel(IAppService appService, IMessenger messenger, object dispatcherService, IIdentityService identityService)
+        public ShareBaseViewModel(IAppService appService, IMessenger messenger, MeldaRix.Client.Core.Services.IUIDispatcherService dispatcherService, IIdentityService identityService)
             : base(appService, messenger, dispatcherService, identityService)
         {
         }
+
+        /// <summary>
+        /// The recipients chosen so far.
+        /// </summary>
+        public System.Collections.ObjectModel.ObservableCollection<ContactViewModel> Contacts { get; } = new System.Collections.ObjectModel.ObservableCollection<ContactViewModel>();
     }
 
+    /// <summary>
+    /// The options of a new workflow: its type, due date, message and whether it restarts on a new version.
+    /// </summary>
     public class WorkflowOptionsViewModel : SFViewModelBase
     {
-        public WorkflowOptionsViewModel(IAppService appService, IMessenger messenger, object dispatcherService, IIdentityService identityService)
+        private MeldaRix.Api.Client.Models.WorkflowType workflowType = MeldaRix.Api.Client.Models.WorkflowType.Approval;
+        private DateTime? due;
+        private string message;
+        private bool restartOnNewVersion;
+
+        public WorkflowOptionsViewModel(IAppService appService, IMessenger messenger, MeldaRix.Client.Core.Services.IUIDispatcherService dispatcherService, IIdentityService identityService)
             : base(appService, messenger, dispatcherService, identityService)
         {
+        }
+
+        public MeldaRix.Api.Client.Models.WorkflowType WorkflowType
+        {
+            get => workflowType;
+            set => Set(ref workflowType, value);
+        }
+
+        public DateTime? Due
+        {
+            get => due;
+            set
+            {
+                if (Set(ref due, value))
+                {
+                    RaisePropertyChanged(nameof(DueDateIsValid));
+                }
+            }
+        }
+
+        /// <summary>
+        /// A due date must be given and lie after today.
+        /// </summary>
+        public bool DueDateIsValid => Due.HasValue && Due.Value.Date > DateTime.Today;
+
+        public string Message
+        {
+            get => message;
+            set => Set(ref message, value);
+        }
+
+        public bool RestartOnNewVersion
+        {
+            get => restartOnNewVersion;
+            set => Set(ref restartOnNewVersion, value);
         }
     }
 
     public class ItemVersionViewModel : CheckInCheckOutViewModel
     {
-        public ItemVersionViewModel(IAppService appService, IMessenger messenger, object dispatcherService, ICapabilityService capabilityService, IIdentityService identityService, MeldaRix.Api.Client.Models.File version)
+        private bool isCurrent;
+
+        public ItemVersionViewModel(IAppService appService, IMessenger messenger, MeldaRix.Client.Core.Services.IUIDispatcherService dispatcherService, ICapabilityService capabilityService, IIdentityService identityService, MeldaRix.Api.Client.Models.File version)
             : base(appService, messenger, dispatcherService, capabilityService, identityService)
         {
             Version = version;
         }
 
         public MeldaRix.Api.Client.Models.File Version { get; }
+
+        public MeldaRix.Api.Client.Models.Item Item => Version;
+
+        public string Description
+        {
+            get => Version?.Description;
+            set
+            {
+                if (Version != null && Version.Description != value)
+                {
+                    Version.Description = value;
+                    RaisePropertyChanged();
+                }
+            }
+        }
+
+        /// <summary>
+        /// True for the newest version of the file.
+        /// </summary>
+        public bool IsCurrent
+        {
+            get => isCurrent;
+            set => Set(ref isCurrent, value);
+        }
     }
 
     public class OakwoodItemVersionViewModel : SFViewModelBase
     {
-        public OakwoodItemVersionViewModel(IAppService appService, IMessenger messenger, object dispatcherService, MeldaRix.Api.Client.Models.File version)
+        private bool isCurrent;
+
+        public OakwoodItemVersionViewModel(IAppService appService, IMessenger messenger, MeldaRix.Client.Core.Services.IUIDispatcherService dispatcherService, MeldaRix.Client.Windows.Models.App.FileSystemOakwoodFile version)
             : base(appService, messenger, dispatcherService, null)
         {
-            Version = version;
+            Item = version;
         }
 
-        public MeldaRix.Api.Client.Models.File Version { get; }
+        public MeldaRix.Client.Windows.Models.App.FileSystemOakwoodFile Item { get; }
+
+        public bool IsCurrent
+        {
+            get => isCurrent;
+            set => Set(ref isCurrent, value);
+        }
     }
 }
