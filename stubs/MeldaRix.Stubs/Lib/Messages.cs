@@ -21,51 +21,8 @@ namespace MeldaRix.Client.Messages
         public string ReceiptId { get; }
     }
 
-    public class CheckInCompleteMessage
-    {
-        public CheckInCompleteMessage(MeldaRix.Api.Client.Models.File file)
-        {
-            File = file;
-        }
-
-        public MeldaRix.Api.Client.Models.File File { get; }
-    }
-
-    public class CheckOutCompleteMessage
-    {
-        public CheckOutCompleteMessage(MeldaRix.Api.Client.Models.File file)
-        {
-            File = file;
-        }
-
-        public MeldaRix.Api.Client.Models.File File { get; }
-    }
-
-    public class DiscardCheckOutCompleteMessage
-    {
-        public DiscardCheckOutCompleteMessage(MeldaRix.Api.Client.Models.File file)
-        {
-            File = file;
-        }
-
-        public MeldaRix.Api.Client.Models.File File { get; }
-    }
-
     public class ConnectorAuthMessage
     {
-    }
-
-    /// <summary>
-    /// Asks for a web page of the account to be opened in the browser.
-    /// </summary>
-    public class OpenInWebMessage
-    {
-        public OpenInWebMessage(Uri uri)
-        {
-            Uri = uri;
-        }
-
-        public Uri Uri { get; }
     }
 
     public class OpenLinkMessage
@@ -82,41 +39,8 @@ namespace MeldaRix.Client.Messages
     {
     }
 
-    /// <summary>
-    /// Items were shared by e-mail.
-    /// </summary>
-    public class SendItemsCompleteMessage
-    {
-        public SendItemsCompleteMessage(IList<MeldaRix.Api.Client.Models.Item> items, bool success)
-        {
-            Items = items ?? new List<MeldaRix.Api.Client.Models.Item>();
-            Success = success;
-        }
-
-        public IList<MeldaRix.Api.Client.Models.Item> Items { get; }
-
-        public bool Success { get; }
-    }
-
-    public class SpaceFreedNotificationMessage
-    {
-    }
-
     public class StartWebPopAuthMessage
     {
-    }
-
-    /// <summary>
-    /// An item was added to or removed from the favourites; its Favorite tells which.
-    /// </summary>
-    public class ToggleFavoriteMessage
-    {
-        public ToggleFavoriteMessage(MeldaRix.Api.Client.Models.Item item)
-        {
-            Item = item;
-        }
-
-        public MeldaRix.Api.Client.Models.Item Item { get; }
     }
 
     public class UploadFileCompleteMessage

@@ -33,7 +33,7 @@ namespace MeldaRix.Client.ViewModels
 
         public IIdentityService IdentityService { get; }
 
-        protected IUIDispatcherService DispatcherService { get; }
+        public IUIDispatcherService DispatcherService { get; }
 
         /// <summary>
         /// The app's analytics service; null when the view model has no app service.

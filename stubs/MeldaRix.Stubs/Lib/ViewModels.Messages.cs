@@ -58,4 +58,96 @@ namespace MeldaRix.Client.ViewModels.Messages
 
         public AccessControlViewModel AccessControl { get; }
     }
+
+    public class CheckInCompleteMessage
+    {
+        public CheckInCompleteMessage(MeldaRix.Api.Client.Models.File file)
+        {
+            File = file;
+        }
+
+        public MeldaRix.Api.Client.Models.File File { get; }
+    }
+
+    public class CheckOutCompleteMessage
+    {
+        public CheckOutCompleteMessage(MeldaRix.Api.Client.Models.File file)
+        {
+            File = file;
+        }
+
+        public MeldaRix.Api.Client.Models.File File { get; }
+    }
+
+    public class DiscardCheckOutCompleteMessage
+    {
+        public DiscardCheckOutCompleteMessage(MeldaRix.Api.Client.Models.File file)
+        {
+            File = file;
+        }
+
+        public MeldaRix.Api.Client.Models.File File { get; }
+    }
+
+    /// <summary>
+    /// Asks for a web page of the account to be opened in the browser.
+    /// </summary>
+    public class OpenInWebMessage
+    {
+        public OpenInWebMessage(Uri uri)
+        {
+            Uri = uri;
+        }
+
+        public Uri Uri { get; }
+    }
+
+    /// <summary>
+    /// Items were shared by e-mail.
+    /// </summary>
+    public class SendItemsCompleteMessage
+    {
+        public SendItemsCompleteMessage(IList<MeldaRix.Api.Client.Models.Item> items, bool success)
+        {
+            Items = items ?? new List<MeldaRix.Api.Client.Models.Item>();
+            Success = success;
+        }
+
+        public IList<MeldaRix.Api.Client.Models.Item> Items { get; }
+
+        public bool Success { get; }
+    }
+
+    /// <summary>
+    /// An encrypted e-mail was created (null when creating it failed).
+    /// </summary>
+    public class CreateEncryptedEmailCompleteMessage
+    {
+        public CreateEncryptedEmailCompleteMessage(MeldaRix.Api.Client.Models.EncryptedEmail encryptedEmail)
+        {
+            EncryptedEmail = encryptedEmail;
+        }
+
+        public MeldaRix.Api.Client.Models.EncryptedEmail EncryptedEmail { get; }
+    }
+
+    /// <summary>
+    /// An encrypted e-mail was sent.
+    /// </summary>
+    public class SendEncryptedEmailCompleteMessage
+    {
+    }
+
+    /// <summary>
+    /// Asks for the permissions of the given access list to be edited.
+    /// </summary>
+    public class EditAccessControlsMessage
+    {
+        public EditAccessControlsMessage(IList<AccessControlViewModel> accessControls)
+        {
+            AccessControls = accessControls ?? new List<AccessControlViewModel>();
+        }
+
+        public IList<AccessControlViewModel> AccessControls { get; }
+    }
 }

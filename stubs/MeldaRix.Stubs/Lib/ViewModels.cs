@@ -464,17 +464,17 @@ namespace MeldaRix.Client.ViewModels
                 }
 
                 f.LockedBy = IdentityService?.AppUser;
-            }, CheckOutComplete, f => new MeldaRix.Client.Messages.CheckOutCompleteMessage(f));
+            }, CheckOutComplete, f => new MeldaRix.Client.ViewModels.Messages.CheckOutCompleteMessage(f));
         }
 
         private Task CheckInAsync()
         {
-            return RunAsync(f => f.LockedBy = null, CheckInComplete, f => new MeldaRix.Client.Messages.CheckInCompleteMessage(f));
+            return RunAsync(f => f.LockedBy = null, CheckInComplete, f => new MeldaRix.Client.ViewModels.Messages.CheckInCompleteMessage(f));
         }
 
         private Task DiscardCheckOutAsync()
         {
-            return RunAsync(f => f.LockedBy = null, DiscardCheckOutComplete, f => new MeldaRix.Client.Messages.DiscardCheckOutCompleteMessage(f));
+            return RunAsync(f => f.LockedBy = null, DiscardCheckOutComplete, f => new MeldaRix.Client.ViewModels.Messages.DiscardCheckOutCompleteMessage(f));
         }
 
         private Task RunAsync(Action<MeldaRix.Api.Client.Models.File> change, EventHandler<MeldaRix.Client.Core.Actions.ActionResult<MeldaRix.Api.Client.Models.File>> done, Func<MeldaRix.Api.Client.Models.File, object> message)
