@@ -1,5 +1,6 @@
 // Stand-in for the product's shared client messages (MeldaRix.Client.Messages), which is not in this repo.
 using System;
+using System.Collections.Generic;
 
 namespace MeldaRix.Client.Messages
 {
@@ -9,41 +10,32 @@ namespace MeldaRix.Client.Messages
 
     public class SendLogsCompleteMessage
     {
-    }
+        public SendLogsCompleteMessage(string receiptId)
+        {
+            ReceiptId = receiptId;
+        }
 
-    public class CheckInCompleteMessage
-    {
-    }
-
-    public class CheckOutCompleteMessage
-    {
-    }
-
-    public class DiscardCheckOutCompleteMessage
-    {
+        /// <summary>
+        /// The id under which the uploaded logs were received.
+        /// </summary>
+        public string ReceiptId { get; }
     }
 
     public class ConnectorAuthMessage
     {
     }
 
-    public class OpenInWebMessage
-    {
-    }
-
     public class OpenLinkMessage
     {
+        public OpenLinkMessage(MeldaRix.Api.Client.Models.WorkflowLink link)
+        {
+            Link = link;
+        }
+
+        public MeldaRix.Api.Client.Models.WorkflowLink Link { get; }
     }
 
     public class RequestFileCompleteMessage
-    {
-    }
-
-    public class SendItemsCompleteMessage
-    {
-    }
-
-    public class SpaceFreedNotificationMessage
     {
     }
 
@@ -51,11 +43,13 @@ namespace MeldaRix.Client.Messages
     {
     }
 
-    public class ToggleFavoriteMessage
-    {
-    }
-
     public class UploadFileCompleteMessage
     {
+        public UploadFileCompleteMessage(string filePath)
+        {
+            FilePath = filePath;
+        }
+
+        public string FilePath { get; }
     }
 }
