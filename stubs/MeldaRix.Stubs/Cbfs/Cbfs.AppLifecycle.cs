@@ -36,36 +36,4 @@ namespace MeldaRix.Client.Windows.Cbfs.AppLifecycle
 
         event EventHandler<SessionCancelEventArgs> SessionIsEnding;
     }
-
-    /// <summary>The app: it follows the lifecycle events and calls the overrides.</summary>
-    public abstract class ClientApp
-    {
-        protected ClientApp(IAppEventNotifier notifier)
-        {
-            Notifier = notifier;
-            notifier.ApplicationClosing += (sender, args) => OnApplicationClosing();
-            notifier.SessionIsEnding += (sender, args) => OnSessionClosing(args);
-        }
-
-        protected ClientApp(IAppEventNotifier notifier, MeldaRix.Client.Core.Services.IReportingService reportingService, MeldaRix.Client.Core.Services.Connection.IConnectionService connectionService)
-            : this(notifier)
-        {
-            ReportingService = reportingService;
-            ConnectionService = connectionService;
-        }
-
-        protected MeldaRix.Client.Core.Services.IReportingService ReportingService { get; }
-
-        protected MeldaRix.Client.Core.Services.Connection.IConnectionService ConnectionService { get; }
-
-        protected IAppEventNotifier Notifier { get; }
-
-        protected virtual void OnApplicationClosing()
-        {
-        }
-
-        protected virtual void OnSessionClosing(SessionCancelEventArgs e)
-        {
-        }
-    }
 }

@@ -5,7 +5,15 @@ using System.Threading.Tasks;
 
 namespace MeldaRix.Client.Windows.Cbfs.CNS.Cache
 {
-    public interface IDeltaTokenDatabase
+    public interface IDeltaTokenDatabase : MeldaRix.Client.Windows.Cbfs.Database.IDatabase
     {
+    }
+
+    public class DeltaTokenDatabase : MeldaRix.Client.Windows.Cbfs.Database.FileDatabase, IDeltaTokenDatabase
+    {
+        public DeltaTokenDatabase(System.IO.Abstractions.IFileSystem fileSystem)
+            : base(fileSystem, "deltatokens.db")
+        {
+        }
     }
 }

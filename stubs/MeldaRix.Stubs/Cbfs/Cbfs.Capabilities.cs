@@ -5,7 +5,15 @@ using System.Threading.Tasks;
 
 namespace MeldaRix.Client.Windows.Cbfs.Capabilities
 {
-    public interface ICapabilityDatabase
+    public interface ICapabilityDatabase : MeldaRix.Client.Windows.Cbfs.Database.IDatabase
     {
+    }
+
+    public class CapabilityDatabase : MeldaRix.Client.Windows.Cbfs.Database.FileDatabase, ICapabilityDatabase
+    {
+        public CapabilityDatabase(System.IO.Abstractions.IFileSystem fileSystem)
+            : base(fileSystem, "capabilities.db")
+        {
+        }
     }
 }

@@ -18,18 +18,8 @@ namespace MeldaRix.Client.Windows.Cbfs.Configuration
         public string RecoveryPath { get; set; } = string.Empty;
     }
 
-    /// <summary>How exceptions are sampled and kept before they are reported.</summary>
-    public class ErrorReportingOptions
-    {
-        public int SamplingPercentage { get; set; } = 100;
-
-        public int MaxExceptionsInDb { get; set; } = 500;
-
-        public List<Type> BlackListedExceptions { get; set; } = new List<Type>();
-    }
-
     /// <summary>Where the error reports are sent.</summary>
-    public class SentryErrorReportingOptions : ErrorReportingOptions
+    public class SentryErrorReportingOptions : MeldaRix.Client.Core.Services.ErrorReporting.ErrorReportingOptions
     {
         public string? SentryDataSourceName { get; set; }
     }

@@ -121,7 +121,15 @@ namespace MeldaRix.Client.Windows.Cbfs.Conflict
     }
 
     /// <summary>Stores the conflicted files.</summary>
-    public interface IConflictedFilesDatabase
+    public interface IConflictedFilesDatabase : MeldaRix.Client.Windows.Cbfs.Database.IDatabase
     {
+    }
+
+    public class ConflictedFilesDatabase : MeldaRix.Client.Windows.Cbfs.Database.FileDatabase, IConflictedFilesDatabase
+    {
+        public ConflictedFilesDatabase(System.IO.Abstractions.IFileSystem fileSystem)
+            : base(fileSystem, "conflictedfiles.db")
+        {
+        }
     }
 }

@@ -26,7 +26,15 @@ namespace MeldaRix.Client.Windows.Cbfs.Content.Cache
     }
 
     /// <summary>Stores the contents that must not be evicted.</summary>
-    public interface INonDisposableContentDatabase
+    public interface INonDisposableContentDatabase : MeldaRix.Client.Windows.Cbfs.Database.IDatabase
     {
+    }
+
+    public class NonDisposableContentDatabase : MeldaRix.Client.Windows.Cbfs.Database.FileDatabase, INonDisposableContentDatabase
+    {
+        public NonDisposableContentDatabase(System.IO.Abstractions.IFileSystem fileSystem)
+            : base(fileSystem, "nondisposablecontent.db")
+        {
+        }
     }
 }

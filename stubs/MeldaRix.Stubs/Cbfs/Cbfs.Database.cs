@@ -10,17 +10,13 @@ using System.Threading.Tasks;
 
 namespace MeldaRix.Client.Windows.Cbfs.Database
 {
-    public enum PinLockType
-    {
-        None,
-        Pin,
-        Enum,
-    }
 
     /// <summary>A database file of the app.</summary>
     public interface IDatabase
     {
         string Name { get; }
+
+        string FilePath { get; }
 
         bool IsInitialized { get; }
 
@@ -35,6 +31,27 @@ namespace MeldaRix.Client.Windows.Cbfs.Database
         Task Delete();
 
         global::SQLite.SQLiteAsyncConnection GetAsyncConnection();
+    }
+
+    /// <summary>
+    /// A database of the drive kept in one SQLite file under the user's database folder, with the
+    /// tables of the given row types. Flush has nothing to write back: every change is written at once.
+    /// </summary>
+    public class FileDatabase : MeldaRix.Client.SQLite.DatabaseModel.BaseDatabase, IDatabase
+    {
+        private readonly string name;
+
+        public FileDatabase(System.IO.Abstractions.IFileSystem fileSystem, string name, params Type[] tableTypes)
+            : base(fileSystem, tableTypes)
+        {
+            this.name = name;
+        }
+
+        public override string Name => name;
+
+        public override Task Flush() => Task.CompletedTask;
+
+        public override Task Delete() => DeleteDatabaseFile();
     }
 
     /// <summary>Where the database files live.</summary>
@@ -55,27 +72,6 @@ namespace MeldaRix.Client.Windows.Cbfs.Database
         Task DeleteDatabases();
 
         string GetCurrentUserDatabasePath();
-    }
-
-    /// <summary>Hashes and checks the values kept in the global database.</summary>
-    public interface IHashHelper
-    {
-        string ComputeHash(params string[] values);
-
-        bool VerifyHash(string hash, params string[] values);
-    }
-
-    /// <summary>SHA-256 over the joined values.</summary>
-    public class HashHelper : IHashHelper
-    {
-        public string ComputeHash(params string[] values)
-        {
-            using var sha = SHA256.Create();
-            byte[] bytes = sha.ComputeHash(Encoding.UTF8.GetBytes(string.Join("\u001f", values)));
-            return Convert.ToBase64String(bytes);
-        }
-
-        public bool VerifyHash(string hash, params string[] values) => string.Equals(hash, ComputeHash(values), StringComparison.Ordinal);
     }
 }
 

@@ -5,7 +5,15 @@ using System.Threading.Tasks;
 
 namespace MeldaRix.Client.Windows.Cbfs.Diff.RemoteItems
 {
-    public interface IRemoteItemDatabase
+    public interface IRemoteItemDatabase : MeldaRix.Client.Windows.Cbfs.Database.IDatabase
     {
+    }
+
+    public class RemoteItemDatabase : MeldaRix.Client.Windows.Cbfs.Database.FileDatabase, IRemoteItemDatabase
+    {
+        public RemoteItemDatabase(System.IO.Abstractions.IFileSystem fileSystem)
+            : base(fileSystem, "remoteitems.db")
+        {
+        }
     }
 }

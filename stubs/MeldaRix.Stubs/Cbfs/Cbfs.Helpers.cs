@@ -142,12 +142,6 @@ namespace MeldaRix.Client.Windows.Cbfs.Helpers
         object? GetValue(string keyPath, string valueName);
     }
 
-    /// <summary>Office integration settings.</summary>
-    public interface IOfficeSettingsProvider
-    {
-        string WOPIServiceId { get; }
-    }
-
     /// <summary>The folder where files that could not be uploaded are kept.</summary>
     public interface IFileRecoveryHelper
     {

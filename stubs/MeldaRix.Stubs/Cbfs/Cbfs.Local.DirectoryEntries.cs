@@ -5,7 +5,15 @@ using System.Threading.Tasks;
 
 namespace MeldaRix.Client.Windows.Cbfs.Local.DirectoryEntries
 {
-    public interface IDirectoryEntryDatabase
+    public interface IDirectoryEntryDatabase : MeldaRix.Client.Windows.Cbfs.Database.IDatabase
     {
+    }
+
+    public class DirectoryEntryDatabase : MeldaRix.Client.Windows.Cbfs.Database.FileDatabase, IDirectoryEntryDatabase
+    {
+        public DirectoryEntryDatabase(System.IO.Abstractions.IFileSystem fileSystem)
+            : base(fileSystem, "directoryentries.db")
+        {
+        }
     }
 }

@@ -5,7 +5,15 @@ using System.Threading.Tasks;
 
 namespace MeldaRix.Client.Windows.Cbfs.Local.Items
 {
-    public interface ILocalItemDatabase
+    public interface ILocalItemDatabase : MeldaRix.Client.Windows.Cbfs.Database.IDatabase
     {
+    }
+
+    public class LocalItemDatabase : MeldaRix.Client.Windows.Cbfs.Database.FileDatabase, ILocalItemDatabase
+    {
+        public LocalItemDatabase(System.IO.Abstractions.IFileSystem fileSystem)
+            : base(fileSystem, "localitems.db")
+        {
+        }
     }
 }

@@ -226,8 +226,16 @@ namespace MeldaRix.Client.Windows.Cbfs.RemoteAction
     }
 
     /// <summary>Stores the pending remote actions.</summary>
-    public interface IPendingActionDatabase
+    public interface IPendingActionDatabase : MeldaRix.Client.Windows.Cbfs.Database.IDatabase
     {
+    }
+
+    public class PendingActionDatabase : MeldaRix.Client.Windows.Cbfs.Database.FileDatabase, IPendingActionDatabase
+    {
+        public PendingActionDatabase(System.IO.Abstractions.IFileSystem fileSystem)
+            : base(fileSystem, "pendingactions.db")
+        {
+        }
     }
 }
 

@@ -56,6 +56,8 @@ namespace MeldaRix.Client.Windows.Cbfs.Services
     {
         Task<IFileSystemItemBase?> GetAsync(InternalPath path);
 
+        Task<IFileSystemItemBase?> GetAsync(MountPointPath path);
+
         Task<T?> GetAsync<T>(InternalPath path) where T : class, IFileSystemItemBase;
 
         Task<(bool Success, IEnumerable<IFileSystemItemBase> Children)> TryGetChildren(InternalPath folderPath);
@@ -63,12 +65,6 @@ namespace MeldaRix.Client.Windows.Cbfs.Services
         IEnumerable<MountPointPath> GetLocalPaths(string itemId);
 
         (bool Found, IFileSystemItemBase Info) GetLocalFolderWithoutNameOrPath(MeldaRix.Client.Windows.Models.Types.MeldaRixId id);
-    }
-
-    /// <summary>Item and folder actions shared with the other clients.</summary>
-    public interface IActionService
-    {
-        MeldaRix.Client.Core.Actions.IFolderActions FolderActions { get; }
     }
 
     /// <summary>Reads items from the server.</summary>
@@ -88,25 +84,27 @@ namespace MeldaRix.Client.Windows.Cbfs.Services
     }
 
     /// <summary>Keeps reported exceptions until they are sent.</summary>
-    public interface IExceptionDatabase
+    public interface IExceptionDatabase : MeldaRix.Client.Windows.Cbfs.Database.IDatabase
     {
-        bool IsInitialized { get; }
-
         Task<int> GetCount();
 
-        DatabaseInsertResult Insert(Exception exception);
+        Task<DatabaseInsertResult> Insert(Exception exception);
 
         Task DeleteExceptions(int count);
     }
 
-    /// <summary>Keeps reported exceptions in memory.</summary>
-    public class ExceptionDatabase : IExceptionDatabase
+    /// <summary>Keeps reported exceptions in memory while its database is open; an exception
+    /// already kept (same type, message and stack) is skipped.</summary>
+    public class ExceptionDatabase : MeldaRix.Client.Windows.Cbfs.Database.FileDatabase, IExceptionDatabase
     {
         private readonly object gate = new object();
         private readonly List<Exception> exceptions = new List<Exception>();
         private readonly HashSet<string> seen = new HashSet<string>();
 
-        public bool IsInitialized => true;
+        public ExceptionDatabase(System.IO.Abstractions.IFileSystem fileSystem)
+            : base(fileSystem, "exceptions.db")
+        {
+        }
 
         public Task<int> GetCount()
         {
@@ -116,18 +114,18 @@ namespace MeldaRix.Client.Windows.Cbfs.Services
             }
         }
 
-        public DatabaseInsertResult Insert(Exception exception)
+        public Task<DatabaseInsertResult> Insert(Exception exception)
         {
             string key = exception.GetType().FullName + "|" + exception.Message + "|" + exception.StackTrace;
             lock (gate)
             {
                 if (!seen.Add(key))
                 {
-                    return DatabaseInsertResult.Skipped;
+                    return Task.FromResult(DatabaseInsertResult.Skipped);
                 }
 
                 exceptions.Add(exception);
-                return DatabaseInsertResult.Inserted;
+                return Task.FromResult(DatabaseInsertResult.Inserted);
             }
         }
 
@@ -140,18 +138,6 @@ namespace MeldaRix.Client.Windows.Cbfs.Services
 
             return Task.CompletedTask;
         }
-    }
-
-    /// <summary>Starts and stops the services of a signed-in user.</summary>
-    public interface IAppStateService
-    {
-        void StartServices();
-
-        void ClearServices();
-
-        Task StopServices();
-
-        void CloseAllOpenWindows();
     }
 
     /// <summary>The dummy items the drive shows while it loads.</summary>
@@ -227,75 +213,12 @@ namespace MeldaRix.Client.Windows.Cbfs.Services
         }
     }
 
-    /// <summary>Wipes the local data when the server asks for it.</summary>
-    public interface IRemoteWipeService
-    {
-        event EventHandler<RemoteWipeService.RemoteWipeStartedEventArgs> RemoteWipeStarted;
-
-        event EventHandler RemoteWipeFinished;
-
-        Task CheckAndPerformRemoteWipeIfNeeded();
-
-        Task<bool> PerformRemoteWipe();
-    }
-
-    /// <summary>Deletes the local data folders on a wipe request.</summary>
-    public class RemoteWipeService : IRemoteWipeService
-    {
-        private readonly IEnumerable<string> dataFolders;
-        private int wipeRequested;
-
-        public RemoteWipeService(IEnumerable<string> dataFolders)
-        {
-            this.dataFolders = dataFolders.ToList();
-        }
-
-        public event EventHandler<RemoteWipeStartedEventArgs>? RemoteWipeStarted;
-
-        public event EventHandler? RemoteWipeFinished;
-
-        /// <summary>Marks that the server asked for a wipe; the next check performs it.</summary>
-        public void RequestWipe() => Interlocked.Exchange(ref wipeRequested, 1);
-
-        public async Task CheckAndPerformRemoteWipeIfNeeded()
-        {
-            if (Volatile.Read(ref wipeRequested) == 1)
-            {
-                await PerformRemoteWipe().ConfigureAwait(false);
-            }
-        }
-
-        public Task<bool> PerformRemoteWipe()
-        {
-            if (Interlocked.Exchange(ref wipeRequested, 0) != 1)
-            {
-                return Task.FromResult(false);
-            }
-
-            RemoteWipeStarted?.Invoke(this, new RemoteWipeStartedEventArgs());
-            foreach (string folder in dataFolders)
-            {
-                if (System.IO.Directory.Exists(folder))
-                {
-                    System.IO.Directory.Delete(folder, true);
-                }
-            }
-
-            RemoteWipeFinished?.Invoke(this, EventArgs.Empty);
-            return Task.FromResult(true);
-        }
-
-        public class RemoteWipeStartedEventArgs : EventArgs
-        {
-        }
-    }
-
     /// <summary>Versions of files in the storage service.</summary>
     public interface IOakwoodResourceService
     {
-        Task<List<OakwoodItem>> GetFileVersions(OakwoodItem item, int skip, int take);
+        Task<List<MeldaRix.Client.Windows.Models.App.OakwoodItem>> GetFileVersions(MeldaRix.Client.Windows.Models.App.OakwoodItem item, int skip, int take);
 
-        Task DeleteItemVersions(List<OakwoodItem> versions);
+        Task DeleteItemVersions(List<MeldaRix.Client.Windows.Models.App.OakwoodItem> versions);
     }
 
     /// <summary>Searches the user's items.</summary>

@@ -1,74 +1,119 @@
 // Stand-in for the product's sync engine and drive (MeldaRix.Client.Windows.Cbfs.Sync), which is not in this repo.
 using System;
 using System.Collections.Generic;
+using System.Collections.Immutable;
 using System.Linq;
 using System.Threading.Tasks;
+using MeldaRix.Client.Windows.Models.App;
+using MeldaRix.Client.Windows.Models.Enums;
+using MeldaRix.Client.Windows.Models.Types;
 
 namespace MeldaRix.Client.Windows.Cbfs.Sync
 {
-    public enum SyncReason
-    {
-        Cloud,
-        Sync,
-        Unsynchronized,
-    }
-
-    /// <summary>A folder kept offline, and why.</summary>
+    /// <summary>A folder or file kept offline (Sync) or left in the cloud (Cloud), by local path.</summary>
     public class SyncRoot
     {
-        public SyncRoot(string localPath, string localId, SyncReason reason)
+        public SyncRoot(MountPointPath path, LocalId? id, SyncReason syncReason)
         {
-            LocalPath = localPath;
-            LocalId = localId;
-            Reason = reason;
+            Path = path;
+            Id = id;
+            SyncReason = syncReason;
         }
 
-        public string LocalPath { get; }
+        public MountPointPath Path { get; }
 
-        public string LocalId { get; }
+        public LocalId? Id { get; }
 
-        public SyncReason Reason { get; }
+        public SyncReason SyncReason { get; }
     }
 
-    /// <summary>The set of folders kept offline.</summary>
+    /// <summary>The set of sync roots; later roots refine earlier ones.</summary>
     public class SyncRootSet
     {
         public SyncRootSet(IEnumerable<SyncRoot> roots)
         {
-            Array = roots.ToArray();
+            Array = roots.ToImmutableArray();
         }
 
-        public SyncRoot[] Array { get; }
+        public ImmutableArray<SyncRoot> Array { get; }
 
-        /// <summary>The set after the folder at the path is given the reason.</summary>
-        public IEnumerable<SyncRoot> Recalculate(string localPath, string localId, SyncReason reason)
+        /// <summary>The roots after the item at the path is given the reason: its old root goes,
+        /// and roots below it go too, as the new reason covers them.</summary>
+        public IEnumerable<SyncRoot> Recalculate(MountPointPath path, LocalId? id, SyncReason syncReason)
         {
-            var roots = Array.Where(r => !string.Equals(r.LocalPath, localPath, StringComparison.OrdinalIgnoreCase)).ToList();
-            if (reason != SyncReason.Cloud)
-            {
-                roots.Add(new SyncRoot(localPath, localId, reason));
-            }
-
+            string prefix = path.Value.TrimEnd('\\', '/') + System.IO.Path.DirectorySeparatorChar;
+            var roots = Array
+                .Where(r => r.Path != path && !r.Path.Value.StartsWith(prefix, StringComparison.OrdinalIgnoreCase))
+                .ToList();
+            roots.Add(new SyncRoot(path, id, syncReason));
             return roots;
         }
     }
 
+    /// <summary>Keeps the sync roots and syncs or unsyncs items.</summary>
     public interface ISyncService
     {
-        SyncRootSet SyncRoots { get; }
+        ImmutableArray<SyncRoot> SyncRoots { get; }
 
         bool TryApplySyncRoots(SyncRootSet syncRoots);
+
+        void SyncItem(IFileSystemItem item);
+
+        void UnsyncItem(IFileSystemItem item);
     }
 
-    /// <summary>Keeps the offline folders in memory.</summary>
+    /// <summary>Keeps the sync roots in memory; syncing an item sets its root's reason.</summary>
     public class SyncService : ISyncService
     {
-        public SyncRootSet SyncRoots { get; private set; } = new SyncRootSet(Enumerable.Empty<SyncRoot>());
+        private readonly object gate = new object();
+        private SyncRootSet roots = new SyncRootSet(Enumerable.Empty<SyncRoot>());
+
+        public event EventHandler? SyncRootsChanged;
+
+        public ImmutableArray<SyncRoot> SyncRoots
+        {
+            get
+            {
+                lock (gate)
+                {
+                    return roots.Array;
+                }
+            }
+        }
 
         public bool TryApplySyncRoots(SyncRootSet syncRoots)
         {
-            SyncRoots = syncRoots;
+            if (syncRoots == null)
+            {
+                return false;
+            }
+
+            lock (gate)
+            {
+                roots = syncRoots;
+            }
+
+            SyncRootsChanged?.Invoke(this, EventArgs.Empty);
             return true;
+        }
+
+        public void SyncItem(IFileSystemItem item) => SetReason(item, SyncReason.Sync);
+
+        public void UnsyncItem(IFileSystemItem item) => SetReason(item, SyncReason.Cloud);
+
+        private void SetReason(IFileSystemItem item, SyncReason reason)
+        {
+            if (item?.LocalPath == null)
+            {
+                return;
+            }
+
+            lock (gate)
+            {
+                roots = new SyncRootSet(roots.Recalculate(item.LocalPath, item.LocalId, reason));
+            }
+
+            SyncRootsChanged?.Invoke(this, EventArgs.Empty);
         }
     }
 
@@ -79,6 +124,6 @@ namespace MeldaRix.Client.Windows.Cbfs.Sync
 
         Task<bool> IsGpoManagedFolderAsync(string folderId);
 
-        bool IsGpoSyncRule(SyncRoot rule);
+        bool IsGpoSyncRule(PathSyncRule rule);
     }
 }

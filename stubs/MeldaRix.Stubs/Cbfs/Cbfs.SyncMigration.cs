@@ -157,8 +157,16 @@ namespace MeldaRix.Client.Windows.Cbfs.SyncMigration
 
 namespace MeldaRix.Client.Windows.Cbfs.SyncMigration.Database
 {
-    public interface ISyncMigrationDatabase
+    public interface ISyncMigrationDatabase : MeldaRix.Client.Windows.Cbfs.Database.IDatabase
     {
+    }
+
+    public class SyncMigrationDatabase : MeldaRix.Client.Windows.Cbfs.Database.FileDatabase, ISyncMigrationDatabase
+    {
+        public SyncMigrationDatabase(System.IO.Abstractions.IFileSystem fileSystem)
+            : base(fileSystem, "syncmigration.db")
+        {
+        }
     }
 }
 

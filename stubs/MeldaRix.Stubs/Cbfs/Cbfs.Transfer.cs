@@ -188,8 +188,16 @@ namespace MeldaRix.Client.Windows.Cbfs.Transfer.Messages
 namespace MeldaRix.Client.Windows.Cbfs.Transfer.Database
 {
     /// <summary>Stores the state of pending uploads.</summary>
-    public interface IPendingUploadStateDatabase
+    public interface IPendingUploadStateDatabase : MeldaRix.Client.Windows.Cbfs.Database.IDatabase
     {
+    }
+
+    public class PendingUploadStateDatabase : MeldaRix.Client.Windows.Cbfs.Database.FileDatabase, IPendingUploadStateDatabase
+    {
+        public PendingUploadStateDatabase(System.IO.Abstractions.IFileSystem fileSystem)
+            : base(fileSystem, "pendinguploads.db")
+        {
+        }
     }
 }
 

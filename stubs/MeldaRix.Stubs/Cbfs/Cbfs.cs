@@ -41,28 +41,6 @@ namespace MeldaRix.Client.Windows.Cbfs
         DriverType DriverType { get; }
     }
 
-    /// <summary>A version or item of the storage service (name, ids, dates, hash).</summary>
-    public class OakwoodItem
-    {
-        public string Rid { get; set; } = string.Empty;
-
-        public string Name { get; set; } = string.Empty;
-
-        public string? Etag { get; set; }
-
-        public string? LocalPath { get; set; }
-
-        public DateTime? CreatedDate { get; set; }
-
-        public DateTime? LastModifiedDate { get; set; }
-
-        public bool IsVersioned { get; set; }
-
-        public long? FileSizeBytes { get; set; }
-
-        public string? FileHash { get; set; }
-    }
-
     /// <summary>The drive: mounts a root folder and serves it.</summary>
     public interface IFilesystemProvider
     {
