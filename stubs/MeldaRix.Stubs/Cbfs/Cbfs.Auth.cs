@@ -82,7 +82,7 @@ namespace MeldaRix.Client.Windows.Cbfs.Auth.Logout
     /// <summary>A step run on logout.</summary>
     public interface ILogoutAction
     {
-        Task Execute();
+        Task ExecuteAsync();
     }
 
     public interface ILogoutActionFactory
@@ -213,6 +213,10 @@ namespace MeldaRix.Client.Windows.Cbfs.Auth.ObrotroFilesAuth.WebPop.OIDCWebPopAu
         public string ClientId { get; }
 
         public string GrantType { get; set; } = "authorization_code";
+
+        public string GrantTypeForAuth { get; set; } = "authorization_code";
+
+        public string GrantTypeForRefreshToken { get; set; } = "refresh_token";
 
         public string? RedirectUri { get; set; }
 

@@ -5,7 +5,23 @@ using System.Threading.Tasks;
 
 namespace MeldaRix.Client.Windows.Cbfs.CNS
 {
+    /// <summary>Receives the change notifications of the server while started.</summary>
     public interface ICnsEventReceiver
     {
+        bool IsStarted { get; }
+
+        void Start();
+
+        void Stop();
+    }
+
+    /// <summary>Keeps whether notifications are being received.</summary>
+    public class CnsEventReceiver : ICnsEventReceiver
+    {
+        public bool IsStarted { get; private set; }
+
+        public void Start() => IsStarted = true;
+
+        public void Stop() => IsStarted = false;
     }
 }

@@ -22,6 +22,10 @@ namespace MeldaRix.Client.Windows.Cbfs.Configuration
     public class SentryErrorReportingOptions : MeldaRix.Client.Core.Services.ErrorReporting.ErrorReportingOptions
     {
         public string? SentryDataSourceName { get; set; }
+
+        public string? Environment { get; set; }
+
+        public string? SentryUserId { get; set; }
     }
 
     /// <summary>Upload sizes.</summary>

@@ -7,10 +7,14 @@ namespace MeldaRix.Client.Windows.Cbfs.Explorer
     public interface IFileSystemNotifier
     {
         void NotifyFileContentChange(MeldaRix.Client.Windows.Models.Types.InternalPath path);
+
+        void NotifyFolderContentChange(MeldaRix.Client.Windows.Models.Types.InternalPath path);
     }
 
     /// <summary>Tells Explorer to refresh its views.</summary>
     public interface IExplorerNotifier
     {
+        /// <summary>Tells Explorer that file associations (context menu entries, handlers) changed.</summary>
+        void NotifyAssociationChange();
     }
 }

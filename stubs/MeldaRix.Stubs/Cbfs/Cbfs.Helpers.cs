@@ -21,15 +21,20 @@ namespace MeldaRix.Client.Windows.Cbfs.Helpers
     /// <summary>Keeps the registry settings in memory for the running process.</summary>
     public class MeldaRixRegistryWrapper : IMeldaRixRegistryWrapper
     {
+        private static bool launchOnStartup;
+
         private readonly Dictionary<string, int> browserEmulation = new Dictionary<string, int>();
 
-        public bool LaunchOnStartup { get; private set; }
+        public bool LaunchOnStartup => launchOnStartup;
+
+        /// <summary>Whether the app is set to start with Windows (the last value set in this process).</summary>
+        public static bool ShouldLaunchOnStartup() => launchOnStartup;
 
         public string? DefaultEmailClient { get; set; }
 
         public void SetIEBrowserEmulation(string exeName, int version) => browserEmulation[exeName] = version;
 
-        public void SetLaunchOnStartup(bool launchOnStartup) => LaunchOnStartup = launchOnStartup;
+        public void SetLaunchOnStartup(bool launchOnStartup) => MeldaRixRegistryWrapper.launchOnStartup = launchOnStartup;
 
         public string? GetDefaultEmailClient() => DefaultEmailClient;
     }
@@ -42,6 +47,8 @@ namespace MeldaRix.Client.Windows.Cbfs.Helpers
         string? GetVdaVersion();
 
         string GetEnvironment();
+
+        Version GetWindowsVersion();
     }
 
     public class EnvironmentHelper : IEnvironmentHelper
@@ -58,6 +65,8 @@ namespace MeldaRix.Client.Windows.Cbfs.Helpers
         public string? GetVdaVersion() => Environment.GetEnvironmentVariable("VDA_VERSION");
 
         public string GetEnvironment() => environmentName;
+
+        public Version GetWindowsVersion() => Environment.OSVersion.Version;
     }
 
     /// <summary>Process and Explorer helpers.</summary>
@@ -140,6 +149,10 @@ namespace MeldaRix.Client.Windows.Cbfs.Helpers
     public interface IRegistryHelper
     {
         object? GetValue(string keyPath, string valueName);
+
+        Microsoft.Win32.RegistryKey? OpenSubKey(Microsoft.Win32.RegistryKey root, string subKeyPath);
+
+        bool TryGetValue<T>(Microsoft.Win32.RegistryKey key, string valueName, out T value);
     }
 
     /// <summary>The folder where files that could not be uploaded are kept.</summary>

@@ -49,6 +49,9 @@ namespace MeldaRix.Client.Windows.Cbfs.Messages
         public string ItemName { get; }
 
         public string? Reason { get; }
+
+        /// <summary>Whether the local copy was moved to the recovery folder.</summary>
+        public bool MovedToRecoveryFolder { get; set; }
     }
 
     public class MoveFailedNotificationMessage : OperationFailedNotificationMessage
@@ -79,31 +82,6 @@ namespace MeldaRix.Client.Windows.Cbfs.Messages
     public class SpaceFreedNotificationMessage
     {
         public long BytesFreed { get; set; }
-    }
-
-    /// <summary>The user asked to log out.</summary>
-    public class LogoutMessage
-    {
-    }
-
-    /// <summary>The state of stored credentials of a resource.</summary>
-    public class CredentialStatusMessage
-    {
-        public CredentialStatusMessage(CredentialStatus status, Uri? resourceUri)
-        {
-            Status = status;
-            ResourceUri = resourceUri;
-        }
-
-        public CredentialStatus Status { get; }
-
-        public Uri? ResourceUri { get; }
-    }
-
-    public enum CredentialStatus
-    {
-        Valid,
-        Failed,
     }
 
     /// <summary>A connector folder asks the user to sign in.</summary>

@@ -62,6 +62,10 @@ namespace MeldaRix.Client.Windows.Cbfs.Mount
         void PrepareForExit();
 
         bool TryGetMountPointPath(string localPath, out MeldaRix.Client.Windows.Models.Types.MountPointPath mountPointPath);
+
+        bool TryGetMountPointPath(MeldaRix.Client.Windows.Models.Types.InternalPath internalPath, out MeldaRix.Client.Windows.Models.Types.MountPointPath mountPointPath);
+
+        bool TryGetInternalPath(MeldaRix.Client.Windows.Models.Types.MountPointPath mountPointPath, out MeldaRix.Client.Windows.Models.Types.InternalPath internalPath);
     }
 
     /// <summary>Mount points over local directories.</summary>
@@ -94,6 +98,34 @@ namespace MeldaRix.Client.Windows.Cbfs.Mount
             }
 
             mountPointPath = default!;
+            return false;
+        }
+
+        public bool TryGetMountPointPath(MeldaRix.Client.Windows.Models.Types.InternalPath internalPath, out MeldaRix.Client.Windows.Models.Types.MountPointPath mountPointPath)
+        {
+            foreach (MountPoint mountPoint in mountPoints)
+            {
+                if (mountPoint.TryGetMountPointPath(internalPath, out mountPointPath))
+                {
+                    return true;
+                }
+            }
+
+            mountPointPath = default!;
+            return false;
+        }
+
+        public bool TryGetInternalPath(MeldaRix.Client.Windows.Models.Types.MountPointPath mountPointPath, out MeldaRix.Client.Windows.Models.Types.InternalPath internalPath)
+        {
+            foreach (MountPoint mountPoint in mountPoints)
+            {
+                if (mountPoint.TryGetInternalPath(mountPointPath, out internalPath))
+                {
+                    return true;
+                }
+            }
+
+            internalPath = default;
             return false;
         }
     }

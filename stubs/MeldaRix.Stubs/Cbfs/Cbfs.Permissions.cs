@@ -51,6 +51,24 @@ namespace MeldaRix.Client.Windows.Cbfs.Permissions
         Task<bool> CanShareEmailAsync(IEnumerable<Item> items, Folder? parent);
 
         Task<bool> CanRequestFilesAsync(Folder folder);
+
+        Task<bool> CanRequestFilesLinkAsync(Folder folder);
+
+        Task<bool> CanRequestFilesEmailAsync(Folder folder);
+
+        bool CanAddPeopleToFolder(Folder folder);
+
+        Task<bool> CanEditNotes(Item item);
+
+        /// <summary>Whether the account's storage zone supports locking the file.</summary>
+        Task<bool> GetSupportsFileLock(Item item);
+
+        /// <summary>Whether the account's storage zone supports checking the file out.</summary>
+        Task<bool> GetSupportsCheckOut(Item item);
+
+        bool CanRead(FileSystemFile file, Folder? parent);
+
+        bool CanRead(FileSystemOakwoodFile file, FileSystemOakwoodFolder? parent);
     }
 
     /// <summary>Features the account has turned on.</summary>

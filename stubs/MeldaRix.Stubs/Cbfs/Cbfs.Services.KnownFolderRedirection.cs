@@ -10,6 +10,9 @@ namespace MeldaRix.Client.Windows.Cbfs.Services.KnownFolderRedirection
         Task RedirectConfiguredFolders();
 
         void RestoreConfiguredFoldersToPreviousPaths();
+
+        /// <summary>Raised with true when a restore of the folders starts and false when it ends.</summary>
+        event EventHandler<bool> RestoreFoldersStateChange;
     }
 
     /// <summary>Backs up the known folders and cleans old backups.</summary>

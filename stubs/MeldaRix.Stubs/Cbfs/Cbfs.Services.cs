@@ -75,6 +75,8 @@ namespace MeldaRix.Client.Windows.Cbfs.Services
         Task<Item> GetItemWithSemanticPath(Uri semanticPath);
 
         Task<Item> GetForViewDetails(Item item, MeldaRix.Client.Services.Capabilities.IItemCapabilities capabilities, CancellationToken ct);
+
+        Task<User> GetFolderOwner(Folder folder);
     }
 
     public enum DatabaseInsertResult
@@ -224,16 +226,25 @@ namespace MeldaRix.Client.Windows.Cbfs.Services
     /// <summary>Searches the user's items.</summary>
     public interface IItemSearcher
     {
+        /// <summary>The first item of the drive whose id starts with the prefix.</summary>
+        Task<(bool Success, IFileSystemItem Item)> TryGetItemStartingWithId(string idPrefix);
     }
 
     /// <summary>Reacts to the connection going on- and offline.</summary>
     public interface IConnectionChangeHandler
     {
         event EventHandler<bool> ConnectionStateChanged;
+
+        bool IsOnline { get; }
     }
 
     /// <summary>Asks the service for an app update.</summary>
     public interface IAppUpdateRequestService
     {
+        /// <summary>Whether updates are installed by the service (auto-update on) rather than by the user.</summary>
+        bool ShouldRequestServiceForUpdate { get; }
+
+        /// <summary>Asks the service to download and install the update; progress is reported in percent.</summary>
+        Task RequestUpdate(Version? canaryVersion, Action<int> progress);
     }
 }

@@ -144,14 +144,24 @@ namespace MeldaRix.Client.Windows.Cbfs.SyncMigration
     public interface ISyncItemInfoProvider
     {
         bool Initialize(CancellationToken cancellationToken, bool freshAnalysis);
+
+        long FilesToMigrateCount { get; }
+
+        long FilesToMigrateSizeBytes { get; }
     }
 
+    /// <summary>Follows the items that are being migrated while started.</summary>
     public interface ISyncMigrationItemService
     {
+        void Initialize();
+
+        void Uninitialize();
     }
 
+    /// <summary>Decides whether the installed sync client may be migrated.</summary>
     public interface IEligibilityValidatorService
     {
+        MeldaRix.Client.Windows.Cbfs.SyncMigration.Enum.EligibilityResult CheckMigrationEligibility(Version minimumVersion, Version? maximumVersion);
     }
 }
 
@@ -172,6 +182,15 @@ namespace MeldaRix.Client.Windows.Cbfs.SyncMigration.Database
 
 namespace MeldaRix.Client.Windows.Cbfs.SyncMigration.Enum
 {
+    public enum EligibilityResult
+    {
+        Eligible,
+        NotInstalled,
+        VersionTooOld,
+        VersionTooNew,
+        AlreadyMigrated,
+    }
+
     public enum SyncMigrationState
     {
         NotSet,

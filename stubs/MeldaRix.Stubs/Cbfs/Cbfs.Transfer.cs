@@ -63,12 +63,22 @@ namespace MeldaRix.Client.Windows.Cbfs.Transfer.Models
 
         public string? ODataExceptionReason { get; set; }
 
+        /// <summary>The item transferred.</summary>
+        public MeldaRix.Client.Windows.Models.App.IFileSystemItemBase? Item { get; set; }
+
+        /// <summary>How many tries failed so far.</summary>
+        public int FailedAttempts { get; set; }
+
         public bool IsTop() => Parent == null;
     }
 
-    /// <summary>A queued transfer and its progress.</summary>
+    /// <summary>A queued transfer and its progress; awaiting it waits until it completes, fails or is removed.</summary>
     public class TransferQueueItemTask
     {
+        private readonly System.Threading.Tasks.TaskCompletionSource<TransferStatus> finished =
+            new System.Threading.Tasks.TaskCompletionSource<TransferStatus>(System.Threading.Tasks.TaskCreationOptions.RunContinuationsAsynchronously);
+        private TransferStatus status = TransferStatus.Added;
+
         public TransferQueueItemTask(TransferQueueItem transferQueueItem)
         {
             TransferQueueItem = transferQueueItem;
@@ -78,7 +88,20 @@ namespace MeldaRix.Client.Windows.Cbfs.Transfer.Models
 
         public string Id => TransferQueueItem.Id;
 
-        public TransferStatus Status { get; set; } = TransferStatus.Added;
+        public TransferStatus Status
+        {
+            get => status;
+            set
+            {
+                status = value;
+                if (value == TransferStatus.Complete || value == TransferStatus.Failed || value == TransferStatus.Removed)
+                {
+                    finished.TrySetResult(value);
+                }
+            }
+        }
+
+        public System.Runtime.CompilerServices.TaskAwaiter<TransferStatus> GetAwaiter() => finished.Task.GetAwaiter();
     }
 
     public class UploadQueueItem : TransferQueueItem
@@ -90,7 +113,11 @@ namespace MeldaRix.Client.Windows.Cbfs.Transfer.Models
 
         public MeldaRix.Client.Windows.Models.Types.MountPointPath? DestinationLocalPath { get; set; }
 
-        public MeldaRix.Client.Windows.Models.App.IFileSystemItemBase FileToUpload { get; set; }
+        public MeldaRix.Client.Windows.Models.App.IFileSystemItemBase FileToUpload
+        {
+            get => Item!;
+            set => Item = value;
+        }
     }
 
     public class ExternalUploadQueueItem : TransferQueueItem
@@ -150,6 +177,8 @@ namespace MeldaRix.Client.Windows.Cbfs.Transfer.Messages
         public TransferQueueItem TransferQueueItem { get; }
 
         public TransferType TransferType => TransferQueueItem.Type;
+
+        public MeldaRix.Client.Windows.Models.App.IFileSystemItemBase? Item => TransferQueueItem.Item;
 
         public TransferStatus TransferStatus { get; }
 

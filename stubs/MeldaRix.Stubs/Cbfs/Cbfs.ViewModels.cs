@@ -15,6 +15,10 @@ namespace MeldaRix.Client.Windows.Cbfs.ViewModels
         void ResetDefaultForUser();
 
         void DeleteCacheOnExit();
+
+        void Save();
+
+        void RevertDriveSelection();
     }
 
     /// <summary>Drive settings over a local folder: the mount point is a local directory.</summary>
@@ -32,11 +36,29 @@ namespace MeldaRix.Client.Windows.Cbfs.ViewModels
 
         public string CurrentMountPoint { get; set; }
 
+        /// <summary>The mount point last saved; a revert goes back to it.</summary>
+        public string SavedMountPoint { get; private set; } = string.Empty;
+
         public string CacheFolder { get; }
 
         public void Load()
         {
             Directory.CreateDirectory(CurrentMountPoint);
+            SavedMountPoint = CurrentMountPoint;
+        }
+
+        public void Save()
+        {
+            Directory.CreateDirectory(CurrentMountPoint);
+            SavedMountPoint = CurrentMountPoint;
+        }
+
+        public void RevertDriveSelection()
+        {
+            if (!string.IsNullOrEmpty(SavedMountPoint))
+            {
+                CurrentMountPoint = SavedMountPoint;
+            }
         }
 
         public void UpdateLocalUserProperties()
