@@ -152,7 +152,7 @@ namespace MeldaRix.Client.Windows.Cbfs.Auth.ObrotroFilesAuth
     {
         bool UseBff { get; }
 
-        void AddOAuthCredentials(MeldaRix.Api.Client.IMeldaRixClient meldaRixClient, MeldaRix.Api.Client.IMeldaRixClient bffClient, MeldaRix.Api.Client.Security.Authentication.OAuth2.OAuthToken token);
+        void AddOAuthCredentials(MeldaRix.Api.Client.IMeldaRixClient meldaRixClient, MeldaRix.Client.Windows.Cbfs.DesktopNativeBff.IDesktopNativeBffClient bffClient, MeldaRix.Api.Client.Security.Authentication.OAuth2.OAuthToken token);
     }
 }
 
@@ -169,6 +169,32 @@ namespace MeldaRix.Client.Windows.Cbfs.Auth.ObrotroFilesAuth.OIDCAnonymousToken
 
 namespace MeldaRix.Client.Windows.Cbfs.Auth.ObrotroFilesAuth.WebPop
 {
+    /// <summary>The web sign-in page finished: with a v3 authorization code, OIDC code parameters, or neither (cancelled).</summary>
+    public class FinishWebPopAuthMessage
+    {
+        public FinishWebPopAuthMessage(MeldaRix.Api.Client.Security.Authentication.OAuth2.OAuthAuthorizationCode? authorizationCode, MeldaRix.Client.Windows.Cbfs.Auth.ObrotroFilesAuth.WebPop.OIDCWebPopAuth.OIDCAuthCodeParameters? authCodeParameters)
+        {
+            AuthorizationCode = authorizationCode;
+            AuthCodeParameters = authCodeParameters;
+        }
+
+        public MeldaRix.Api.Client.Security.Authentication.OAuth2.OAuthAuthorizationCode? AuthorizationCode { get; }
+
+        public MeldaRix.Client.Windows.Cbfs.Auth.ObrotroFilesAuth.WebPop.OIDCWebPopAuth.OIDCAuthCodeParameters? AuthCodeParameters { get; }
+
+        public bool IsCancelled => AuthorizationCode == null && AuthCodeParameters == null;
+    }
+
+    /// <summary>Gets the token of a web sign-in (the v3 page or the OIDC page, as the feature flag picks).</summary>
+    public interface IWebPopAuthTokenProvider
+    {
+    }
+
+    /// <summary>Token provider of the v3 sign-in page.</summary>
+    public class WebPopAuthTokenProvider : IWebPopAuthTokenProvider
+    {
+    }
+
     /// <summary>Asks the UI to show the web sign-in page.</summary>
     public class StartWebPopAuthMessage
     {
@@ -177,6 +203,11 @@ namespace MeldaRix.Client.Windows.Cbfs.Auth.ObrotroFilesAuth.WebPop
 
 namespace MeldaRix.Client.Windows.Cbfs.Auth.ObrotroFilesAuth.WebPop.OIDCWebPopAuth
 {
+    /// <summary>Token provider of the OIDC sign-in page.</summary>
+    public class OIDCWebPopAuthTokenProvider : MeldaRix.Client.Windows.Cbfs.Auth.ObrotroFilesAuth.WebPop.IWebPopAuthTokenProvider
+    {
+    }
+
     public enum ResultType
     {
         Success,

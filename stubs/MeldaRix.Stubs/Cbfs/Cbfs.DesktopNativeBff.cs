@@ -29,4 +29,9 @@ namespace MeldaRix.Client.Windows.Cbfs.DesktopNativeBff
     {
         Task<IEnumerable<MeldaRix.Client.Windows.Models.Projects.Project>> GetProjects();
     }
+
+    /// <summary>Calls the storage service through the desktop back end (the client's StorageClient implements it).</summary>
+    public interface IStorageClient
+    {
+    }
 }

@@ -42,6 +42,22 @@ namespace MeldaRix.Client.Windows.Cbfs.GPO
         public string MountPointPath { get; }
     }
 
+    /// <summary>A known folder (Desktop, Documents...) that group policy redirects into the drive.</summary>
+    public class GpoFolderRedirection
+    {
+        public GpoFolderRedirection(string folderName, string targetPath)
+        {
+            FolderName = folderName;
+            TargetPath = targetPath;
+        }
+
+        public string FolderName { get; }
+
+        public string TargetPath { get; }
+
+        public bool IsDesktopFolder => string.Equals(FolderName, "Desktop", System.StringComparison.OrdinalIgnoreCase);
+    }
+
     /// <summary>Settings set by group policy.</summary>
     public interface IGpoService
     {

@@ -168,4 +168,62 @@ namespace MeldaRix.Client.Windows.Cbfs.Helpers
 
         void SetRestartCountForUser();
     }
+
+    /// <summary>Moves the content cache from its former location when needed.</summary>
+    public interface IContentCacheMigrationHelper
+    {
+        Task RunMigrationIfNeeded();
+    }
+
+    /// <summary>Moves the old cache folder to the new one when only the old one exists.</summary>
+    public class ContentCacheMigrationHelper : IContentCacheMigrationHelper
+    {
+        private readonly string oldCachePath;
+        private readonly string newCachePath;
+
+        public ContentCacheMigrationHelper(string oldCachePath, string newCachePath)
+        {
+            this.oldCachePath = oldCachePath;
+            this.newCachePath = newCachePath;
+        }
+
+        public Task RunMigrationIfNeeded()
+        {
+            return Task.Run(() =>
+            {
+                if (Directory.Exists(oldCachePath) && !Directory.Exists(newCachePath))
+                {
+                    string? parent = Path.GetDirectoryName(newCachePath);
+                    if (!string.IsNullOrEmpty(parent))
+                    {
+                        Directory.CreateDirectory(parent);
+                    }
+
+                    Directory.Move(oldCachePath, newCachePath);
+                }
+            });
+        }
+    }
+
+    /// <summary>Reads facts from the resource ids (rids) of the storage service.</summary>
+    public static class OakwoodRidHelper
+    {
+        /// <summary>The container named by the rid's first segment (before ':' or '/'); Client when it names none.</summary>
+        public static MeldaRix.Client.Windows.Models.Database.Enums.ContainerType GetContainerType(string rid)
+        {
+            string first = (rid ?? string.Empty).Split(new[] { ':', '/' }, 2)[0];
+            return Enum.TryParse(first, true, out MeldaRix.Client.Windows.Models.Database.Enums.ContainerType type)
+                ? type
+                : MeldaRix.Client.Windows.Models.Database.Enums.ContainerType.Client;
+        }
+    }
+
+    /// <summary>Turns the server's semantic paths ("/Folder/Sub/File") into paths of the drive.</summary>
+    public static class SemanticPathHelper
+    {
+        public static MeldaRix.Client.Windows.Models.Types.InternalPath GetInternalPath(string semanticPath)
+        {
+            return new MeldaRix.Client.Windows.Models.Types.InternalPath(semanticPath ?? string.Empty);
+        }
+    }
 }

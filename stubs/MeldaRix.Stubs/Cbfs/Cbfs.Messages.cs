@@ -84,6 +84,17 @@ namespace MeldaRix.Client.Windows.Cbfs.Messages
         public long BytesFreed { get; set; }
     }
 
+    /// <summary>The connector sign-in window closed with this result.</summary>
+    public class ConnectorAuthCompleteMessage
+    {
+        public ConnectorAuthCompleteMessage(ConnectorAuthResult result)
+        {
+            Result = result;
+        }
+
+        public ConnectorAuthResult Result { get; }
+    }
+
     /// <summary>A connector folder asks the user to sign in.</summary>
     public class ConnectorAuthMessage
     {

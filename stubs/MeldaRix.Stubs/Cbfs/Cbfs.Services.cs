@@ -247,4 +247,27 @@ namespace MeldaRix.Client.Windows.Cbfs.Services
         /// <summary>Asks the service to download and install the update; progress is reported in percent.</summary>
         Task RequestUpdate(Version? canaryVersion, Action<int> progress);
     }
+
+    /// <summary>The user's local storage folders (temporary files and the like).</summary>
+    public interface ILocalStorageService
+    {
+        System.IO.DirectoryInfo GetTemporaryFolderForUser(User user);
+    }
+
+    /// <summary>Keeps each user's temporary folder under a root folder, creating it on first use.</summary>
+    public class LocalStorageService : ILocalStorageService
+    {
+        private readonly string rootFolder;
+
+        public LocalStorageService(string rootFolder)
+        {
+            this.rootFolder = rootFolder;
+        }
+
+        public System.IO.DirectoryInfo GetTemporaryFolderForUser(User user)
+        {
+            string userFolder = string.IsNullOrEmpty(user?.Id) ? "Default" : user!.Id;
+            return System.IO.Directory.CreateDirectory(System.IO.Path.Combine(rootFolder, userFolder, "Temp"));
+        }
+    }
 }

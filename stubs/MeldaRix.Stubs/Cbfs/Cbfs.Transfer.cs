@@ -156,6 +156,34 @@ namespace MeldaRix.Client.Windows.Cbfs.Transfer.Models
 
         public MeldaRix.Client.Windows.Models.App.IFileSystemItemBase RootItem { get; set; }
     }
+
+    /// <summary>A download of a storage-service (Oakwood) file into a local folder outside the drive.</summary>
+    public class OakwoodExternalDownloadQueueItem : TransferQueueItem
+    {
+        public OakwoodExternalDownloadQueueItem(MeldaRix.Client.Windows.Models.App.FileSystemOakwoodFile file, MeldaRix.Client.Windows.Models.Types.MountPointPath destinationPath, MeldaRix.Client.Windows.Models.App.FileSystemOakwoodItem rootItem, string rootId, TransferQueueItem? parent = null)
+            : base(TransferType.ExternalDownload, parent)
+        {
+            Item = file;
+            DestinationPath = destinationPath;
+            RootItem = rootItem;
+            RootId = rootId;
+        }
+
+        public string RootId { get; }
+
+        public MeldaRix.Client.Windows.Models.Types.MountPointPath DestinationPath { get; }
+
+        public MeldaRix.Client.Windows.Models.App.IFileSystemItemBase RootItem { get; }
+    }
+}
+
+namespace MeldaRix.Client.Windows.Cbfs.Transfer.Downloads
+{
+    /// <summary>Writes the content of a file of the drive or of the storage service to a stream.</summary>
+    public interface IDownloader
+    {
+        System.Threading.Tasks.Task Download(MeldaRix.Client.Windows.Models.App.IFileSystemItemBase item, System.IO.Stream destination);
+    }
 }
 
 namespace MeldaRix.Client.Windows.Cbfs.Transfer.Messages
