@@ -37,6 +37,15 @@ namespace MeldaRix.Client.Windows.Cbfs.Services.NameMigration
             }
         }
 
+        /// <summary>Writes the messages kept by a <see cref="LoggerStub"/> (used before the app's logger existed) to the logger.</summary>
+        public void LogQueuedMessages(ILogger realLogger)
+        {
+            if (logger is LoggerStub stub && realLogger != null)
+            {
+                stub.ReplayTo(realLogger);
+            }
+        }
+
         private void MigrateUnder(string root, string[] folderNames)
         {
             if (string.IsNullOrEmpty(root))
