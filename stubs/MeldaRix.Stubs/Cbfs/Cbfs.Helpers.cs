@@ -21,15 +21,20 @@ namespace MeldaRix.Client.Windows.Cbfs.Helpers
     /// <summary>Keeps the registry settings in memory for the running process.</summary>
     public class MeldaRixRegistryWrapper : IMeldaRixRegistryWrapper
     {
+        private static bool launchOnStartup;
+
         private readonly Dictionary<string, int> browserEmulation = new Dictionary<string, int>();
 
-        public bool LaunchOnStartup { get; private set; }
+        public bool LaunchOnStartup => launchOnStartup;
+
+        /// <summary>Whether the app is set to start with Windows (the last value set in this process).</summary>
+        public static bool ShouldLaunchOnStartup() => launchOnStartup;
 
         public string? DefaultEmailClient { get; set; }
 
         public void SetIEBrowserEmulation(string exeName, int version) => browserEmulation[exeName] = version;
 
-        public void SetLaunchOnStartup(bool launchOnStartup) => LaunchOnStartup = launchOnStartup;
+        public void SetLaunchOnStartup(bool launchOnStartup) => MeldaRixRegistryWrapper.launchOnStartup = launchOnStartup;
 
         public string? GetDefaultEmailClient() => DefaultEmailClient;
     }
@@ -42,6 +47,8 @@ namespace MeldaRix.Client.Windows.Cbfs.Helpers
         string? GetVdaVersion();
 
         string GetEnvironment();
+
+        Version GetWindowsVersion();
     }
 
     public class EnvironmentHelper : IEnvironmentHelper
@@ -58,6 +65,8 @@ namespace MeldaRix.Client.Windows.Cbfs.Helpers
         public string? GetVdaVersion() => Environment.GetEnvironmentVariable("VDA_VERSION");
 
         public string GetEnvironment() => environmentName;
+
+        public Version GetWindowsVersion() => Environment.OSVersion.Version;
     }
 
     /// <summary>Process and Explorer helpers.</summary>
@@ -140,12 +149,10 @@ namespace MeldaRix.Client.Windows.Cbfs.Helpers
     public interface IRegistryHelper
     {
         object? GetValue(string keyPath, string valueName);
-    }
 
-    /// <summary>Office integration settings.</summary>
-    public interface IOfficeSettingsProvider
-    {
-        string WOPIServiceId { get; }
+        Microsoft.Win32.RegistryKey? OpenSubKey(Microsoft.Win32.RegistryKey root, string subKeyPath);
+
+        bool TryGetValue<T>(Microsoft.Win32.RegistryKey key, string valueName, out T value);
     }
 
     /// <summary>The folder where files that could not be uploaded are kept.</summary>
@@ -160,5 +167,63 @@ namespace MeldaRix.Client.Windows.Cbfs.Helpers
         bool IsExplorerRestartRequired();
 
         void SetRestartCountForUser();
+    }
+
+    /// <summary>Moves the content cache from its former location when needed.</summary>
+    public interface IContentCacheMigrationHelper
+    {
+        Task RunMigrationIfNeeded();
+    }
+
+    /// <summary>Moves the old cache folder to the new one when only the old one exists.</summary>
+    public class ContentCacheMigrationHelper : IContentCacheMigrationHelper
+    {
+        private readonly string oldCachePath;
+        private readonly string newCachePath;
+
+        public ContentCacheMigrationHelper(string oldCachePath, string newCachePath)
+        {
+            this.oldCachePath = oldCachePath;
+            this.newCachePath = newCachePath;
+        }
+
+        public Task RunMigrationIfNeeded()
+        {
+            return Task.Run(() =>
+            {
+                if (Directory.Exists(oldCachePath) && !Directory.Exists(newCachePath))
+                {
+                    string? parent = Path.GetDirectoryName(newCachePath);
+                    if (!string.IsNullOrEmpty(parent))
+                    {
+                        Directory.CreateDirectory(parent);
+                    }
+
+                    Directory.Move(oldCachePath, newCachePath);
+                }
+            });
+        }
+    }
+
+    /// <summary>Reads facts from the resource ids (rids) of the storage service.</summary>
+    public static class OakwoodRidHelper
+    {
+        /// <summary>The container named by the rid's first segment (before ':' or '/'); Client when it names none.</summary>
+        public static MeldaRix.Client.Windows.Models.Database.Enums.ContainerType GetContainerType(string rid)
+        {
+            string first = (rid ?? string.Empty).Split(new[] { ':', '/' }, 2)[0];
+            return Enum.TryParse(first, true, out MeldaRix.Client.Windows.Models.Database.Enums.ContainerType type)
+                ? type
+                : MeldaRix.Client.Windows.Models.Database.Enums.ContainerType.Client;
+        }
+    }
+
+    /// <summary>Turns the server's semantic paths ("/Folder/Sub/File") into paths of the drive.</summary>
+    public static class SemanticPathHelper
+    {
+        public static MeldaRix.Client.Windows.Models.Types.InternalPath GetInternalPath(string semanticPath)
+        {
+            return new MeldaRix.Client.Windows.Models.Types.InternalPath(semanticPath ?? string.Empty);
+        }
     }
 }

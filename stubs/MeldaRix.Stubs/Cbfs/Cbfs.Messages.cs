@@ -49,6 +49,9 @@ namespace MeldaRix.Client.Windows.Cbfs.Messages
         public string ItemName { get; }
 
         public string? Reason { get; }
+
+        /// <summary>Whether the local copy was moved to the recovery folder.</summary>
+        public bool MovedToRecoveryFolder { get; set; }
     }
 
     public class MoveFailedNotificationMessage : OperationFailedNotificationMessage
@@ -81,29 +84,15 @@ namespace MeldaRix.Client.Windows.Cbfs.Messages
         public long BytesFreed { get; set; }
     }
 
-    /// <summary>The user asked to log out.</summary>
-    public class LogoutMessage
+    /// <summary>The connector sign-in window closed with this result.</summary>
+    public class ConnectorAuthCompleteMessage
     {
-    }
-
-    /// <summary>The state of stored credentials of a resource.</summary>
-    public class CredentialStatusMessage
-    {
-        public CredentialStatusMessage(CredentialStatus status, Uri? resourceUri)
+        public ConnectorAuthCompleteMessage(ConnectorAuthResult result)
         {
-            Status = status;
-            ResourceUri = resourceUri;
+            Result = result;
         }
 
-        public CredentialStatus Status { get; }
-
-        public Uri? ResourceUri { get; }
-    }
-
-    public enum CredentialStatus
-    {
-        Valid,
-        Failed,
+        public ConnectorAuthResult Result { get; }
     }
 
     /// <summary>A connector folder asks the user to sign in.</summary>

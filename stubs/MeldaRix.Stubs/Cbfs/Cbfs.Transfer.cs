@@ -63,12 +63,22 @@ namespace MeldaRix.Client.Windows.Cbfs.Transfer.Models
 
         public string? ODataExceptionReason { get; set; }
 
+        /// <summary>The item transferred.</summary>
+        public MeldaRix.Client.Windows.Models.App.IFileSystemItemBase? Item { get; set; }
+
+        /// <summary>How many tries failed so far.</summary>
+        public int FailedAttempts { get; set; }
+
         public bool IsTop() => Parent == null;
     }
 
-    /// <summary>A queued transfer and its progress.</summary>
+    /// <summary>A queued transfer and its progress; awaiting it waits until it completes, fails or is removed.</summary>
     public class TransferQueueItemTask
     {
+        private readonly System.Threading.Tasks.TaskCompletionSource<TransferStatus> finished =
+            new System.Threading.Tasks.TaskCompletionSource<TransferStatus>(System.Threading.Tasks.TaskCreationOptions.RunContinuationsAsynchronously);
+        private TransferStatus status = TransferStatus.Added;
+
         public TransferQueueItemTask(TransferQueueItem transferQueueItem)
         {
             TransferQueueItem = transferQueueItem;
@@ -78,7 +88,20 @@ namespace MeldaRix.Client.Windows.Cbfs.Transfer.Models
 
         public string Id => TransferQueueItem.Id;
 
-        public TransferStatus Status { get; set; } = TransferStatus.Added;
+        public TransferStatus Status
+        {
+            get => status;
+            set
+            {
+                status = value;
+                if (value == TransferStatus.Complete || value == TransferStatus.Failed || value == TransferStatus.Removed)
+                {
+                    finished.TrySetResult(value);
+                }
+            }
+        }
+
+        public System.Runtime.CompilerServices.TaskAwaiter<TransferStatus> GetAwaiter() => finished.Task.GetAwaiter();
     }
 
     public class UploadQueueItem : TransferQueueItem
@@ -90,7 +113,11 @@ namespace MeldaRix.Client.Windows.Cbfs.Transfer.Models
 
         public MeldaRix.Client.Windows.Models.Types.MountPointPath? DestinationLocalPath { get; set; }
 
-        public MeldaRix.Client.Windows.Models.App.IFileSystemItemBase FileToUpload { get; set; }
+        public MeldaRix.Client.Windows.Models.App.IFileSystemItemBase FileToUpload
+        {
+            get => Item!;
+            set => Item = value;
+        }
     }
 
     public class ExternalUploadQueueItem : TransferQueueItem
@@ -129,6 +156,34 @@ namespace MeldaRix.Client.Windows.Cbfs.Transfer.Models
 
         public MeldaRix.Client.Windows.Models.App.IFileSystemItemBase RootItem { get; set; }
     }
+
+    /// <summary>A download of a storage-service (Oakwood) file into a local folder outside the drive.</summary>
+    public class OakwoodExternalDownloadQueueItem : TransferQueueItem
+    {
+        public OakwoodExternalDownloadQueueItem(MeldaRix.Client.Windows.Models.App.FileSystemOakwoodFile file, MeldaRix.Client.Windows.Models.Types.MountPointPath destinationPath, MeldaRix.Client.Windows.Models.App.FileSystemOakwoodItem rootItem, string rootId, TransferQueueItem? parent = null)
+            : base(TransferType.ExternalDownload, parent)
+        {
+            Item = file;
+            DestinationPath = destinationPath;
+            RootItem = rootItem;
+            RootId = rootId;
+        }
+
+        public string RootId { get; }
+
+        public MeldaRix.Client.Windows.Models.Types.MountPointPath DestinationPath { get; }
+
+        public MeldaRix.Client.Windows.Models.App.IFileSystemItemBase RootItem { get; }
+    }
+}
+
+namespace MeldaRix.Client.Windows.Cbfs.Transfer.Downloads
+{
+    /// <summary>Writes the content of a file of the drive or of the storage service to a stream.</summary>
+    public interface IDownloader
+    {
+        System.Threading.Tasks.Task Download(MeldaRix.Client.Windows.Models.App.IFileSystemItemBase item, System.IO.Stream destination);
+    }
 }
 
 namespace MeldaRix.Client.Windows.Cbfs.Transfer.Messages
@@ -150,6 +205,8 @@ namespace MeldaRix.Client.Windows.Cbfs.Transfer.Messages
         public TransferQueueItem TransferQueueItem { get; }
 
         public TransferType TransferType => TransferQueueItem.Type;
+
+        public MeldaRix.Client.Windows.Models.App.IFileSystemItemBase? Item => TransferQueueItem.Item;
 
         public TransferStatus TransferStatus { get; }
 
@@ -188,8 +245,16 @@ namespace MeldaRix.Client.Windows.Cbfs.Transfer.Messages
 namespace MeldaRix.Client.Windows.Cbfs.Transfer.Database
 {
     /// <summary>Stores the state of pending uploads.</summary>
-    public interface IPendingUploadStateDatabase
+    public interface IPendingUploadStateDatabase : MeldaRix.Client.Windows.Cbfs.Database.IDatabase
     {
+    }
+
+    public class PendingUploadStateDatabase : MeldaRix.Client.Windows.Cbfs.Database.FileDatabase, IPendingUploadStateDatabase
+    {
+        public PendingUploadStateDatabase(System.IO.Abstractions.IFileSystem fileSystem)
+            : base(fileSystem, "pendinguploads.db")
+        {
+        }
     }
 }
 
