@@ -57,16 +57,6 @@ namespace MeldaRix.Client.Windows.Cbfs.Extensions
         public const string V3BasePath = "/sf/v3/";
         public const string BffBasePath = "/bff/v3/";
 
-        public static Uri ReplaceHost(this Uri uri, string host)
-        {
-            if (uri == null || string.IsNullOrEmpty(host))
-            {
-                return uri!;
-            }
-
-            return new UriBuilder(uri) { Host = host }.Uri;
-        }
-
         public static Uri ReplaceV3BaseUriToBFFBaseUri(this Uri uri) => ReplacePath(uri, V3BasePath, BffBasePath);
 
         public static Uri ReplaceBFFBaseUriToV3BaseUri(this Uri uri) => ReplacePath(uri, BffBasePath, V3BasePath);
@@ -94,48 +84,14 @@ namespace MeldaRix.Client.Windows.Cbfs.Extensions
         public static bool IsOfType<T>(this Exception exception)
             where T : Exception
         {
-            return exception.GetExceptionIfOfType<T>() != null;
+            return MeldaRix.Client.Core.Extensions.ExceptionExtensions.GetExceptionIfOfType<T>(exception) != null;
         }
 
-        public static T? GetExceptionIfOfType<T>(this Exception exception)
-            where T : Exception
-        {
-            for (var current = exception; current != null; current = current.InnerException)
-            {
-                if (current is T match)
-                {
-                    return match;
-                }
-
-                if (current is AggregateException aggregate)
-                {
-                    foreach (var inner in aggregate.InnerExceptions)
-                    {
-                        var found = inner.GetExceptionIfOfType<T>();
-                        if (found != null)
-                        {
-                            return found;
-                        }
-                    }
-                }
-            }
-
-            return null;
-        }
     }
 
     /// <summary>Kinds of the drive's items: v3 (file-sharing service) items and storage-service (Oakwood) items.</summary>
     public static class FileSystemItemExtensions
     {
-        public static bool IsOakwoodItem(this IFileSystemItemBase item) => item is IFileSystemOakwoodItem;
-
-        public static bool IsOakwoodItem(this IFileSystemItemBase item, out IFileSystemOakwoodItem oakwoodItem)
-        {
-            oakwoodItem = (item as IFileSystemOakwoodItem)!;
-            return oakwoodItem != null;
-        }
-
-        public static bool IsV3Item(this IFileSystemItemBase item) => item is IFileSystemItem;
 
         /// <summary>A folder right below the root: a storage container.</summary>
         public static bool IsTopLevelContainerFolder(this FileSystemOakwoodFolder folder) => folder != null && folder.ParentPath.IsRoot;

@@ -13,14 +13,14 @@ namespace MeldaRix.Client.Windows.Cbfs.Sync
     /// <summary>A folder or file kept offline (Sync) or left in the cloud (Cloud), by local path.</summary>
     public class SyncRoot
     {
-        public SyncRoot(MountPointPath path, LocalId? id, SyncReason syncReason)
+        public SyncRoot(InternalPath path, LocalId? id, SyncReason syncReason)
         {
             Path = path;
             Id = id;
             SyncReason = syncReason;
         }
 
-        public MountPointPath Path { get; }
+        public InternalPath Path { get; }
 
         public LocalId? Id { get; }
 
@@ -39,7 +39,7 @@ namespace MeldaRix.Client.Windows.Cbfs.Sync
 
         /// <summary>The roots after the item at the path is given the reason: its old root goes,
         /// and roots below it go too, as the new reason covers them.</summary>
-        public IEnumerable<SyncRoot> Recalculate(MountPointPath path, LocalId? id, SyncReason syncReason)
+        public IEnumerable<SyncRoot> Recalculate(InternalPath path, LocalId? id, SyncReason syncReason)
         {
             string prefix = path.Value.TrimEnd('\\', '/') + System.IO.Path.DirectorySeparatorChar;
             var roots = Array

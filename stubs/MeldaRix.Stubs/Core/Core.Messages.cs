@@ -44,4 +44,24 @@ namespace MeldaRix.Client.Core.Messages
         /// <summary>The items the link covers.</summary>
         public IList<MeldaRix.Api.Client.Models.Item> Items { get; }
     }
+
+    /// <summary>Tells the application whether the client's credentials for an address still work.</summary>
+    public class CredentialStatusMessage
+    {
+        public CredentialStatusMessage(CredentialStatus status, Uri? resourceUri)
+        {
+            Status = status;
+            ResourceUri = resourceUri;
+        }
+
+        public CredentialStatus Status { get; }
+
+        public Uri? ResourceUri { get; }
+    }
+
+    public enum CredentialStatus
+    {
+        Valid,
+        Failed,
+    }
 }

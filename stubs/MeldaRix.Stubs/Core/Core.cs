@@ -153,14 +153,14 @@ namespace MeldaRix.Client.Core
         }
 
         /// <summary>The message that tells the application whether the client's credentials for an address still work.</summary>
-        public static MeldaRix.Client.Windows.Cbfs.Messages.CredentialStatusMessage CreateCredentialStatusMessage(
+        public static MeldaRix.Client.Core.Messages.CredentialStatusMessage CreateCredentialStatusMessage(
             MeldaRix.Api.Client.IMeldaRixClient client,
             MeldaRix.Api.Client.Models.User user,
             Uri? resourceUri,
-            MeldaRix.Client.Windows.Cbfs.Messages.CredentialStatus status,
+            MeldaRix.Client.Core.Messages.CredentialStatus status,
             Exception? exception)
         {
-            return new MeldaRix.Client.Windows.Cbfs.Messages.CredentialStatusMessage(status, resourceUri);
+            return new MeldaRix.Client.Core.Messages.CredentialStatusMessage(status, resourceUri);
         }
     }
 

@@ -33,52 +33,9 @@ namespace MeldaRix.Client.Windows.Models.Extensions
         public const string ConnectorsId = "connectors";
         private const string ConnectorGroupIdPrefix = "c-";
 
-        public static bool IsFavorites(this Item item)
-        {
-            return HasId(item, FavoritesId);
-        }
-
         public static bool IsAllShared(this Item item)
         {
             return HasId(item, AllSharedId);
-        }
-
-        public static bool IsFileBox(this Item item)
-        {
-            return HasId(item, FileBoxId);
-        }
-
-        /// <summary>
-        /// The folder of the user's personal folders (or one marked as the user's own folders).
-        /// </summary>
-        public static bool IsPersonalFolder(this Item item)
-        {
-            return HasId(item, PersonalFoldersId) || item?.Info?.IsMyFolders == true;
-        }
-
-        /// <summary>
-        /// The folder that lists the connectors, or a group of connectors of one kind.
-        /// </summary>
-        public static bool IsConnectorGroup(this Item item)
-        {
-            return item?.Id != null
-                && (HasId(item, ConnectorsId) || item.Id.StartsWith(ConnectorGroupIdPrefix, StringComparison.OrdinalIgnoreCase));
-        }
-
-        /// <summary>
-        /// An item that lives in a connected storage rather than in the account's own storage.
-        /// </summary>
-        public static bool IsConnectorItem(this Item item)
-        {
-            return item != null && MeldaRix.Client.Core.CoreUtils.IsConnectorItem(item.url ?? item.GetObjectUri());
-        }
-
-        /// <summary>
-        /// A file that someone has checked out (locked for editing).
-        /// </summary>
-        public static bool IsCheckedOut(this File file)
-        {
-            return file != null && (file.LockedBy != null || file.FileLockInfo != null);
         }
 
         private static bool HasId(Item item, string id)

@@ -11,10 +11,6 @@ namespace MeldaRix.Client.Windows.Util.Extensions
 {
     public static class CollectionExtensions
     {
-        public static bool IsEmpty<T>(this IEnumerable<T> source)
-        {
-            return source == null || !source.Any();
-        }
 
         /// <summary>
         /// Adds the item only when the condition holds.
@@ -58,29 +54,7 @@ namespace MeldaRix.Client.Windows.Util.Extensions
 
     public static class TaskWaitExtensions
     {
-        /// <summary>
-        /// Waits for the task at most the given time. The result is the task itself (await it for
-        /// its outcome); when the time runs out first, the wait throws a TimeoutException.
-        /// </summary>
-        public static async Task<Task> WaitUntil(this Task task, TimeSpan timeout)
-        {
-            var finished = await Task.WhenAny(task, Task.Delay(timeout)).ConfigureAwait(false);
-            if (finished != task)
-            {
-                throw new TimeoutException($"The task did not finish within {timeout}.");
-            }
 
-            return task;
-        }
-
-        /// <summary>
-        /// A task that ends with the given task and its outcome; the caller's continuation runs
-        /// on the thread pool rather than inline on the finishing thread.
-        /// </summary>
-        public static async Task ContinueAsync(this Task task)
-        {
-            await task.ConfigureAwait(false);
-        }
     }
 
     public static class EnumExtensions
