@@ -235,6 +235,11 @@ namespace MeldaRix.Client.Windows.Ui
         public static bool ShowEnvironmentSwitcher { get; set; } = false;
 
         /// <summary>
+        /// Whether Office files open for co-editing in the browser; read from settings at start-up.
+        /// </summary>
+        public static bool IsWopiCoEditingEnabled { get; set; }
+
+        /// <summary>
         /// Are we saving the Proxy Credentials
         /// Disabled until it can be finished out
         /// Keep this code path so we know how to do this in the future!

@@ -1,7 +1,7 @@
 using System;
 using System.Globalization;
 using System.Windows.Data;
-using MeldaRix.Client.Windows.Cbfs;
+using RemoteAction = MeldaRix.Client.Windows.Cbfs.RemoteAction;
 using MeldaRix.Client.Windows.Models.Types;
 using MeldaRix.Client.Windows.Ui.Helpers;
 using MeldaRix.Client.Windows.Ui.Resources;

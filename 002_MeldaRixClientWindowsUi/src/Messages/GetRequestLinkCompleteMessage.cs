@@ -11,7 +11,7 @@ namespace MeldaRix.Client.Windows.Ui.Messages
     /// </summary>
     public class GetRequestLinkCompleteMessage : LinkGenerationCompleteMessage
     {
-        public GetRequestLinkCompleteMessage(Uri uri, IEnumerable<Item> items) : base(uri, items)
+        public GetRequestLinkCompleteMessage(Uri uri, IEnumerable<Item> items = null) : base(uri, items)
         {
         }
     }

@@ -749,7 +749,7 @@ namespace MeldaRix.Client.Windows.Ui.ViewModels
 
         private void ExecuteOpenHelpWindowCommand()
         {
-            WindowManager.Show<HelpWindow>(null);
+            WindowManager.Show<HelpWindow>();
             MessengerInstance.Send(new CloseDashboardMessage());
         }
 
@@ -778,7 +778,7 @@ namespace MeldaRix.Client.Windows.Ui.ViewModels
         {
             AnalyticsService.SendTrackEvent(AnalyticsService.Events.Dashboard.ViewWorkflows);
 
-            WindowManager.Show<WorkflowsWindow>(null);
+            WindowManager.Show<WorkflowsWindow>();
             MessengerInstance.Send(new CloseDashboardMessage());
         }
 

@@ -71,7 +71,7 @@ namespace MeldaRix.Client.Windows.Ui.Windows
 			messenger.Send(new FinishWebPopAuthMessage(authorizationCode, null));
 		}
 
-		public void Login(OIDCWebPopAuth.OIDCAuthCodeParameters authCodeParameters)
+		public void Login(MeldaRix.Client.Windows.Cbfs.Auth.ObrotroFilesAuth.WebPop.OIDCWebPopAuth.OIDCAuthCodeParameters authCodeParameters)
 		{
 			uiDispatcherService.CheckBeginInvokeOnUI(() => VisualStateManager.GoToElementState(LayoutRoot, Normal.Name, true));
 
