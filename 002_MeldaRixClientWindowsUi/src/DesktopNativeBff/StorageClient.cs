@@ -19,7 +19,6 @@ using MeldaRix.Client.Windows.Ui.Resources;
 using MeldaRixDesktopBffSDK.Api;
 using MeldaRixDesktopBffSDK.Client;
 using MeldaRixDesktopBffSDK.Model;
-using OakwoodItem = MeldaRix.Client.Windows.Cbfs.OakwoodItem;
 
 namespace MeldaRix.Client.Windows.Ui.DesktopNativeBff
 {

@@ -10,7 +10,7 @@ namespace MeldaRix.Client.Windows.Ui.Extensions
         /// Disables right-click context menu, keyboard shortcuts, and DevTools for WebView2 controls.
         /// This is a convenience wrapper around WebView2 settings APIs.
         /// </summary>
-        public static void DisableUserInput(this WebView2 webView2)
+        public static void DisableUserInput(this Microsoft.Web.WebView2.Wpf.WebView2 webView2)
         {
             if (webView2 == null)
                 throw new ArgumentNullException(nameof(webView2));

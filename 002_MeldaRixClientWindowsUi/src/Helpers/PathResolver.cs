@@ -19,7 +19,6 @@ using File = MeldaRix.Api.Client.Models.File;
 using IFilesystemProvider = MeldaRix.Client.Windows.Cbfs.IFilesystemProvider;
 using IRemoteItemService = MeldaRix.Client.Windows.Cbfs.Services.IRemoteItemService;
 using Item = MeldaRix.Api.Client.Models.Item;
-using MeldaRix.Client.Windows.Models.App.QueryOptions;
 
 namespace MeldaRix.Client.Windows.Ui.Helpers
 {

@@ -4,7 +4,6 @@ using GalaSoft.MvvmLight.Messaging;
 using MeldaRix.Client.Commands;
 using MeldaRix.Client.Core.Services;
 using MeldaRix.Client.Services;
-using MeldaRix.Client.Services.Messages;
 using MeldaRix.Client.ViewModels;
 using MeldaRix.Client.Windows.Ui;
 using MeldaRix.Client.Windows.Ui.Messages;

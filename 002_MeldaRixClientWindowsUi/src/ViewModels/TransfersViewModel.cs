@@ -7,7 +7,6 @@ using GalaSoft.MvvmLight.Messaging;
 using MeldaRix.Client.Commands;
 using MeldaRix.Client.Core.Diagnostics;
 using MeldaRix.Client.Core.Services;
-using MeldaRix.Client.DependencyInjection;
 using MeldaRix.Client.Services;
 using MeldaRix.Client.ViewModels;
 using MeldaRix.Client.Windows.Cbfs.Configuration;
@@ -23,7 +22,6 @@ using System.IO.Abstractions;
 using System;
 using AutoNotifier;
 using MeldaRix.Client.Core.Extensions;
-using MeldaRix.Client.Models;
 using MeldaRix.Client.Windows.Models.App;
 
 

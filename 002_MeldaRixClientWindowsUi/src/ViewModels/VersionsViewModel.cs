@@ -29,7 +29,6 @@ using MeldaRix.Client.Windows.Models.App;
 using MeldaRix.Client.Windows.Ui.Resources;
 using MeldaRix.Client.Windows.Ui.Helpers;
 using MeldaRix.Client.Windows.Ui.Messages;
-using OakwoodItem = MeldaRix.Client.Windows.Cbfs.OakwoodItem;
 
 namespace MeldaRix.Client.Windows.Ui.ViewModels
 {

@@ -3,7 +3,6 @@ using AutoMapper;
 using GalaSoft.MvvmLight.Messaging;
 using MeldaRix.Api.Client.Logging;
 using MeldaRix.Api.Client.Models;
-using MeldaRix.Client.Commands.Factory;
 using MeldaRix.Client.Core.Services;
 using MeldaRix.Client.Services;
 using MeldaRix.Client.Windows.Cbfs.Conflict;

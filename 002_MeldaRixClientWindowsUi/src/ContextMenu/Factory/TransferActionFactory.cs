@@ -1,6 +1,5 @@
 using GalaSoft.MvvmLight.Messaging;
 using MeldaRix.Api.Client.Logging;
-using MeldaRix.Client.Commands.Factory;
 using MeldaRix.Client.Core.Actions;
 using MeldaRix.Client.Core.Services;
 using MeldaRix.Client.Windows.Cbfs.Explorer;

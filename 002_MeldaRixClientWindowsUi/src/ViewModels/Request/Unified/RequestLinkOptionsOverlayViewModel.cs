@@ -122,14 +122,14 @@ namespace MeldaRix.Client.Windows.Ui.ViewModels.Request.Unified
 		/// <summary>
 		/// Load the edit options view model first
 		/// </summary>
-		public void Load(Folder folder, SendType sendType, ShareActionType shareActionType, ShareOptions userShareOptions, Share existingShare = null)
+		public void Load(Folder folder, SendType sendType, ShareActionType shareActionType, ShareOptions userShareOptions, Api.Client.Models.Share existingShare = null)
 		{
 			Folder = folder;
 			// The options are adjusted for the folder before the child loads, so the editor shows
 			// the overridden values.
 			itemShareService.OverrideShareOptionsIfNeeded(userShareOptions, Folder, null, sendType, shareActionType);
 			saveExpirationOptions = itemShareService.ShouldSaveExpirationOptions(Folder, null, sendType);
-			LinkOptionsViewModel.Load(Folder, null, sendType, shareActionType, UIAction.Edit, userShareOptions, existingShare: existingShare);
+			LinkOptionsViewModel.Load(Folder, null, sendType, shareActionType, UIAction.Edit, userShareOptions, isPersistent: false, existingShare: existingShare);
 
 			IsLoaded = true;
 		}
@@ -141,7 +141,7 @@ namespace MeldaRix.Client.Windows.Ui.ViewModels.Request.Unified
 		private async Task HandleSaveCommand()
 		{
 			var latestShareOptions = LinkOptionsViewModel.GetCurrentShareOptions();
-			await itemShareService.SaveOptions(latestShareOptions, saveExpirationOptions);
+			await itemShareService.SaveOptions(latestShareOptions, saveExpirationOptions, isRequest: true);
 			SendOptionsAnalytics(latestShareOptions);
 			Close(latestShareOptions);
 		}

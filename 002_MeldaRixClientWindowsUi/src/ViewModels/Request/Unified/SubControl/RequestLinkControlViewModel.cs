@@ -78,7 +78,7 @@ public class RequestLinkControlViewModel : LinkViewModelBase
     private Folder folder;
     private SendType sendType;
 
-    private Share share;
+    private Api.Client.Models.Share share;
     private ShareOptions currentShareOptions;
     private ShareActionType shareActionType;
 
@@ -107,7 +107,7 @@ public class RequestLinkControlViewModel : LinkViewModelBase
         }
     }
 
-    public virtual Share Share
+    public virtual Api.Client.Models.Share Share
     {
         get => share;
         private set

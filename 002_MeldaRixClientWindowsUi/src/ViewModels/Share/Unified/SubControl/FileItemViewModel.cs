@@ -1,7 +1,6 @@
 using MeldaRix.Api.Client.Models;
 using MeldaRix.Client.Commands;
 using MeldaRix.Client.Core.Services;
-using MeldaRix.Client.Models;
 using MeldaRix.Client.ViewModels;
 using System;
 using System.Collections.Generic;

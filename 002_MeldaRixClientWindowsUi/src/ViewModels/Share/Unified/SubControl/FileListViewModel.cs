@@ -5,7 +5,6 @@ using MeldaRix.Client.Core.Actions;
 using MeldaRix.Client.Core.Extensions;
 using MeldaRix.Client.Core.Services;
 using MeldaRix.Client.Enums;
-using MeldaRix.Client.Json.Connectors;
 using MeldaRix.Client.Services;
 using MeldaRix.Client.Services.Capabilities;
 using MeldaRix.Client.Windows.Cbfs.Services;

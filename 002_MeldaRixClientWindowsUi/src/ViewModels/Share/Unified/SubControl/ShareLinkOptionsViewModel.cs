@@ -4,7 +4,6 @@ using System.Collections.Generic;
 using System.Linq;
 using GalaSoft.MvvmLight.Messaging;
 using MeldaRix.Api.Client.Models;
-using MeldaRix.Client.Authorization.Models;
 using MeldaRix.Client.Core.Extensions;
 using MeldaRix.Client.Core.Models;
 using MeldaRix.Client.Core.Services;
