@@ -570,7 +570,7 @@ namespace MeldaRix.Client.Windows.Ui.ContextMenu
 
 		private async Task<ContextMenuAction> GetRequestActions(Folder folder)
 		{
-			return await permissionService.CanRequestFilesAsync(folder) ? ContextMenuAction.RequestFiles : ContextMenuAction.Unspecified;
+			return await permissionService.CanRequestFilesAsync(folder) ? ContextMenuAction.Request : ContextMenuAction.Unspecified;
 		}
 
 		private bool IncludeGoogleNativeLinkFile(List<Item> items)

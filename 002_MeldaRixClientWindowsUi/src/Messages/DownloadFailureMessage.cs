@@ -12,7 +12,7 @@ namespace MeldaRix.Client.Windows.Ui.Messages
 
         public readonly Exception Exception;
 
-        public DownloadFailureMessage(DownloadFailureReason reason, Exception ex)
+        public DownloadFailureMessage(DownloadFailureReason reason, Exception ex = null)
         {
             Reason = reason;
             Exception = ex;

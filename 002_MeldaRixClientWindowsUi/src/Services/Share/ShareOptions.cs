@@ -22,7 +22,7 @@ namespace MeldaRix.Client.Windows.Ui.Services.Share
         private const int DefaultMaxDownloads = -1;
         private const bool DefaultLinkToLatest = true;
         private const bool DefaultEncryptEmail = false;
-        private const ShareAccessLevel DefaultShareAccessLevel = ShareAccessLevel.RequireLoginEmployeesAndClients;
+        private const ShareAccessLevel DefaultShareAccessLevel = Api.Client.Models.ShareAccessLevel.RequireLoginEmployeesAndClients;
 
         public bool? RequireRecipientLogin { get; set; }
         public bool? SendMeACopy { get; set; }

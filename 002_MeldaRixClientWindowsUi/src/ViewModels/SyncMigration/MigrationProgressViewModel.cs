@@ -213,7 +213,7 @@ namespace MeldaRix.Client.Windows.Ui.ViewModels.SyncMigration
 					var uninstallSyncResult = await syncUninstaller.Uninstall(cancellationToken);
 
 					// Sync uninstall did not complete, consider it as successful migration anyway
-					migrationResult = uninstallSyncResult == Cbfs.SyncMigration.UninstallResult.Succeeded ? MigrationResult.Succeeded : MigrationResult.SyncUninstallError;	
+					migrationResult = uninstallSyncResult == Cbfs.SyncMigration.UninstallResult.Succeeded ? MigrationResult.Success : MigrationResult.SyncUninstallError;	
 				}
 
 
@@ -229,7 +229,7 @@ namespace MeldaRix.Client.Windows.Ui.ViewModels.SyncMigration
 			}
 
 			// Only logging branches here; the result itself is passed on unchanged.
-			if (migrationResult == MigrationResult.Succeeded)
+			if (migrationResult == MigrationResult.Success)
 			{
 				this.logger.Info($"{LogTag} *** SYNC MIGRATION SUCCESSFUL ***");
 			}

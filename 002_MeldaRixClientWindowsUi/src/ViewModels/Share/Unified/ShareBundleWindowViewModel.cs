@@ -1,6 +1,7 @@
 using GalaSoft.MvvmLight.Messaging;
 using MeldaRix.Api.Client.Logging;
 using MeldaRix.Api.Client.Models;
+using MeldaRix.Client.Core.Services;
 using MeldaRix.Client.Enums;
 using MeldaRix.Client.Services;
 using MeldaRix.Client.Services.Capabilities;
