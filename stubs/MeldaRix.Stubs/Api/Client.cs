@@ -220,7 +220,10 @@ namespace MeldaRix.Api.Client
             }
         }
 
-        public string GetProvider(Uri uri)
+        string IMeldaRixClient.GetProvider(Uri uri) => GetProvider(uri);
+
+        /// <summary>The storage provider named by the first segment of an address ("sf" for the account's own storage).</summary>
+        public static string GetProvider(Uri uri)
         {
             if (uri == null)
             {

@@ -38,7 +38,7 @@ namespace MeldaRix.Api.Client.Entities
 
         IQuery<ODataFeed<Item>> GetRecents();
 
-        IQuery<ODataFeed<Item>> Stream(Uri url, bool includeDeleted = false);
+        IQuery<ODataFeed<Models.File>> Stream(Uri url, bool includeDeleted = false);
 
         IQuery<Stream> Download(Uri url, bool redirect = true);
     }
@@ -159,11 +159,11 @@ namespace MeldaRix.Api.Client.Entities
 
         public IQuery<ODataFeed<Item>> GetRecents() => NewQuery<ODataFeed<Item>>("Recents", q => Page(Store.Recents(), q));
 
-        public IQuery<ODataFeed<Item>> Stream(Uri url, bool includeDeleted = false)
+        public IQuery<ODataFeed<Models.File>> Stream(Uri url, bool includeDeleted = false)
         {
-            return NewQuery<ODataFeed<Item>>("Stream", q =>
+            return NewQuery<ODataFeed<Models.File>>("Stream", q =>
             {
-                IEnumerable<Item> versions = Store.VersionsOf(url);
+                IEnumerable<Models.File> versions = Store.VersionsOf(url).OfType<Models.File>();
                 if (!includeDeleted)
                 {
                     versions = versions.Where(v => v.HasPendingDeletion != true);

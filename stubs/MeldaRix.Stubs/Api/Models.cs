@@ -459,11 +459,17 @@ namespace MeldaRix.Api.Client.Models
 
         public bool? IsConfirmed { get; set; }
 
-        public bool? IsDistributionGroup { get; set; }
-
         public int? Count { get; set; }
 
+        /// <summary>The kind of contact: a person, a group or a distribution group.</summary>
         public string Type { get; set; }
+
+        /// <summary>Marks the contact as a distribution group; read it with <see cref="ItemModelExtensions.IsDistributionGroup"/>.</summary>
+        internal bool? IsDistributionGroup
+        {
+            get => ItemModelExtensions.IsDistributionGroup(this);
+            set => Type = value == true ? ItemModelExtensions.DistributionGroupType : (ItemModelExtensions.IsDistributionGroup(this) ? null : Type);
+        }
     }
 
     public class AccessControl : ODataObject
@@ -520,6 +526,8 @@ namespace MeldaRix.Api.Client.Models
         public bool? EnableDLP { get; set; }
 
         public bool? EnableEncryptedEmailForOutlookPlugin { get; set; }
+
+        public bool? RequireCompanyNameWithUserInfo { get; set; }
 
         public SharePreferences SharePreferences { get; set; }
     }
@@ -952,7 +960,21 @@ namespace MeldaRix.Api.Client.Models
 
         private static readonly string[] GoogleNativeExtensions = { ".gdoc", ".gsheet", ".gslides", ".gdraw", ".gform", ".gtable", ".gmap", ".gsite", ".gjam" };
 
+        internal const string DistributionGroupType = "DistributionGroup";
+
         public static bool IsTop(this Item item) => HasAliasId(item, "top");
+
+        /// <summary>Whether the contact is a mail distribution group rather than a person or a group of the account.</summary>
+        public static bool IsDistributionGroup(this Contact contact)
+        {
+            return contact != null && string.Equals(contact.Type, DistributionGroupType, StringComparison.OrdinalIgnoreCase);
+        }
+
+        /// <summary>Whether the user holds the account's super-user role.</summary>
+        public static bool IsSuperUser(this User user)
+        {
+            return user?.Roles != null && user.Roles.Any(r => r != null && r.ToString() == nameof(UserRole.Super));
+        }
 
         public static bool IsFavorites(this Item item) => HasAliasId(item, "favorites");
 

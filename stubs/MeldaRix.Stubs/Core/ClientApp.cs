@@ -16,13 +16,14 @@ namespace MeldaRix.Client.Core
     public abstract class ClientApp
     {
         protected readonly IReportingService reportingService;
+        protected readonly IConnectionService connectionService;
         private int closed;
 
         protected ClientApp(IAppEventNotifier appEventNotifier, IReportingService reportingService, IConnectionService connectionService)
         {
             AppEventNotifier = appEventNotifier ?? throw new ArgumentNullException(nameof(appEventNotifier));
             this.reportingService = reportingService ?? throw new ArgumentNullException(nameof(reportingService));
-            ConnectionService = connectionService ?? throw new ArgumentNullException(nameof(connectionService));
+            this.connectionService = connectionService ?? throw new ArgumentNullException(nameof(connectionService));
 
             appEventNotifier.ApplicationClosing += (sender, args) =>
             {
@@ -41,8 +42,6 @@ namespace MeldaRix.Client.Core
         }
 
         protected IAppEventNotifier AppEventNotifier { get; }
-
-        protected IConnectionService ConnectionService { get; }
 
         /// <summary>Closing work when the application closes.</summary>
         protected virtual void OnApplicationClosing()

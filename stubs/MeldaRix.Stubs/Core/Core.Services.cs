@@ -46,7 +46,7 @@ namespace MeldaRix.Client.Core.Services
 
         void SetUsername(string username);
 
-        void HandledException(Exception exception, bool isFatal, Dictionary<string, string>? extraLogData = null);
+        void HandledException(Exception exception, bool isFatal = false, Dictionary<string, string>? extraLogData = null);
 
         Task<Stream> GetCompressedLogsAsync(bool includeDatabase);
 

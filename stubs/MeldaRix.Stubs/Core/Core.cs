@@ -127,6 +127,23 @@ namespace MeldaRix.Client.Core
             return GetProvider(url) == MeldaRixProvider;
         }
 
+        /// <summary>The storage provider of an item, read from its address.</summary>
+        public static string GetProvider(MeldaRix.Api.Client.Models.Item? item)
+        {
+            return GetProvider(item?.url);
+        }
+
+        /// <summary>Whether the item lives in a connector rather than the account's own storage.</summary>
+        public static bool IsConnectorItem(MeldaRix.Api.Client.Models.Item? item)
+        {
+            return item != null && IsConnectorItem(item.url);
+        }
+
+        public static bool IsMeldaRixProvider(MeldaRix.Api.Client.Models.Item? item)
+        {
+            return item != null && IsMeldaRixProvider(item.url);
+        }
+
         /// <summary>
         /// Whether the file is checked out (locked) by the signed-in user; null when it is not
         /// known (no file or no user).
@@ -267,6 +284,77 @@ namespace MeldaRix.Client.Core
                 action();
                 return Task.CompletedTask;
             };
+        }
+    }
+
+    /// <summary>Keeps settings that must not be stored in clear text (e.g. proxy credentials).</summary>
+    public interface IEncryptionProvider
+    {
+        void ProtectSettings<T>(string key, T value);
+
+        /// <summary>The value stored under the key; the type's default when there is none.</summary>
+        T UnprotectSettings<T>(string key);
+    }
+
+    /// <summary>
+    /// Keeps protected settings in a file of the user's application data, each value encrypted
+    /// for the current Windows user (DPAPI).
+    /// </summary>
+    public class EncryptionProvider : IEncryptionProvider
+    {
+        private static readonly byte[] Entropy = System.Text.Encoding.UTF8.GetBytes("MeldaRix.Client.Core.EncryptionProvider");
+        private readonly string filePath;
+        private readonly object sync = new object();
+
+        public EncryptionProvider()
+            : this(System.IO.Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "MeldaRix", "protected-settings.json"))
+        {
+        }
+
+        public EncryptionProvider(string filePath)
+        {
+            this.filePath = filePath ?? throw new ArgumentNullException(nameof(filePath));
+        }
+
+        public void ProtectSettings<T>(string key, T value)
+        {
+            var clear = System.Text.Encoding.UTF8.GetBytes(Newtonsoft.Json.JsonConvert.SerializeObject(value));
+            var cipher = System.Security.Cryptography.ProtectedData.Protect(clear, Entropy, System.Security.Cryptography.DataProtectionScope.CurrentUser);
+            lock (sync)
+            {
+                var values = Load();
+                values[key] = Convert.ToBase64String(cipher);
+                System.IO.Directory.CreateDirectory(System.IO.Path.GetDirectoryName(filePath)!);
+                System.IO.File.WriteAllText(filePath, Newtonsoft.Json.JsonConvert.SerializeObject(values));
+            }
+        }
+
+        public T UnprotectSettings<T>(string key)
+        {
+            string? stored;
+            lock (sync)
+            {
+                Load().TryGetValue(key, out stored);
+            }
+
+            if (string.IsNullOrEmpty(stored))
+            {
+                return default!;
+            }
+
+            var clear = System.Security.Cryptography.ProtectedData.Unprotect(Convert.FromBase64String(stored), Entropy, System.Security.Cryptography.DataProtectionScope.CurrentUser);
+            return Newtonsoft.Json.JsonConvert.DeserializeObject<T>(System.Text.Encoding.UTF8.GetString(clear))!;
+        }
+
+        private System.Collections.Generic.Dictionary<string, string> Load()
+        {
+            if (!System.IO.File.Exists(filePath))
+            {
+                return new System.Collections.Generic.Dictionary<string, string>();
+            }
+
+            return Newtonsoft.Json.JsonConvert.DeserializeObject<System.Collections.Generic.Dictionary<string, string>>(System.IO.File.ReadAllText(filePath))
+                ?? new System.Collections.Generic.Dictionary<string, string>();
         }
     }
 }
