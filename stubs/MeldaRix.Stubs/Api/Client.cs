@@ -418,6 +418,113 @@ namespace MeldaRix.Api.Client
             }
         }
 
+        /// <summary>
+        /// Copies the item (and, for a folder, everything under it) into the destination folder.
+        /// An item of the same name there is replaced when overwrite is set; otherwise the copy
+        /// gets a numbered name.
+        /// </summary>
+        public Item Copy(Item source, Folder destination, bool overwrite)
+        {
+            lock (sync)
+            {
+                var name = source.FileName ?? source.Name;
+                var existing = destination.Children?.FirstOrDefault(c => string.Equals(c.FileName ?? c.Name, name, StringComparison.OrdinalIgnoreCase));
+                if (existing != null && !ReferenceEquals(existing, source))
+                {
+                    if (overwrite)
+                    {
+                        Remove(existing);
+                    }
+                    else
+                    {
+                        name = FreeName(destination, name);
+                    }
+                }
+                else if (existing != null)
+                {
+                    name = FreeName(destination, name);
+                }
+
+                var copy = (Item)Activator.CreateInstance(source.GetType());
+                foreach (var property in source.GetType().GetProperties())
+                {
+                    if (property.CanRead && property.CanWrite && property.GetIndexParameters().Length == 0
+                        && property.Name != nameof(Item.Id) && property.Name != nameof(Item.url) && property.Name != nameof(Item.Parent)
+                        && property.Name != nameof(Item.StreamID) && property.Name != nameof(Folder.Children) && property.Name != nameof(Item.Favorite))
+                    {
+                        property.SetValue(copy, property.GetValue(source));
+                    }
+                }
+
+                copy.FileName = name;
+                copy.Name = source.Name == (source.FileName ?? source.Name) ? name : source.Name;
+                copy.CreationDate = DateTime.UtcNow;
+                copy.Creator = CurrentUser;
+                copy.Owner = CurrentUser;
+                Add(copy, destination);
+                if (contents.TryGetValue(source.Id ?? string.Empty, out var data))
+                {
+                    contents[copy.Id] = data;
+                }
+
+                if (source is Folder sourceFolder && copy is Folder copyFolder)
+                {
+                    copyFolder.Children = new List<Item>();
+                    foreach (var child in sourceFolder.Children?.ToList() ?? new List<Item>())
+                    {
+                        Copy(child, copyFolder, overwrite);
+                    }
+                }
+
+                return copy;
+            }
+        }
+
+        /// <summary>Deletes the item, and everything under it, from the store and from its parent.</summary>
+        public bool Remove(Item item)
+        {
+            lock (sync)
+            {
+                if (item?.Id == null || !items.Remove(item.Id))
+                {
+                    return false;
+                }
+
+                contents.Remove(item.Id);
+                recentFileIds.Remove(item.Id);
+                if (item.Parent is Folder parent && parent.Children != null)
+                {
+                    var children = parent.Children.Where(c => !string.Equals(c.Id, item.Id, StringComparison.OrdinalIgnoreCase)).ToList();
+                    parent.Children = children;
+                    parent.FileCount = children.Count;
+                }
+
+                if (item is Folder folder)
+                {
+                    foreach (var child in folder.Children?.ToList() ?? new List<Item>())
+                    {
+                        Remove(child);
+                    }
+                }
+
+                return true;
+            }
+        }
+
+        private static string FreeName(Folder folder, string name)
+        {
+            var stem = System.IO.Path.GetFileNameWithoutExtension(name);
+            var extension = System.IO.Path.GetExtension(name);
+            for (var n = 1; ; n++)
+            {
+                var candidate = $"{stem} ({n}){extension}";
+                if (folder.Children == null || !folder.Children.Any(c => string.Equals(c.FileName ?? c.Name, candidate, StringComparison.OrdinalIgnoreCase)))
+                {
+                    return candidate;
+                }
+            }
+        }
+
         public Item FindItem(Uri uri) => FindItem(IdFromUri(uri));
 
         public Item FindItem(string id)
