@@ -96,4 +96,37 @@ namespace MeldaRix.Api.Client.Logging
             System.Diagnostics.Trace.WriteLine(line);
         }
     }
+
+    /// <summary>Measures how long an operation takes (for timing entries in the log).</summary>
+    public interface IStopwatch
+    {
+        long ElapsedMilliseconds { get; }
+
+        bool IsRunning { get; }
+
+        System.TimeSpan Elapsed { get; }
+
+        void Start();
+
+        void Stop();
+
+        void Reset();
+
+        void Restart();
+    }
+
+    /// <summary>
+    /// Makes ids that tie the log lines of one request together: a random prefix fixed for the
+    /// process, then a running number.
+    /// </summary>
+    public static class CorrelationIdGenerator
+    {
+        private static readonly string Prefix = System.Guid.NewGuid().ToString("N").Substring(0, 8);
+        private static long counter;
+
+        public static string GetNextId()
+        {
+            return Prefix + "-" + System.Threading.Interlocked.Increment(ref counter).ToString(System.Globalization.CultureInfo.InvariantCulture);
+        }
+    }
 }

@@ -287,6 +287,33 @@ namespace MeldaRix.Client.Core
         }
     }
 
+    /// <summary>The client capabilities the application announces for one storage provider.</summary>
+    public class ProviderCapabilities
+    {
+        public ProviderCapabilities(string provider, params MeldaRix.Api.Client.ClientCapability[] capabilities)
+        {
+            Provider = provider ?? throw new ArgumentNullException(nameof(provider));
+            Capabilities = new System.Collections.Generic.List<MeldaRix.Api.Client.ClientCapability>(capabilities ?? new MeldaRix.Api.Client.ClientCapability[0]);
+        }
+
+        public string Provider { get; }
+
+        public System.Collections.Generic.List<MeldaRix.Api.Client.ClientCapability> Capabilities { get; }
+    }
+
+    /// <summary>
+    /// The capabilities the client announces by default: for the account's own storage ("sf")
+    /// and for connectors reached through the proxy service ("proxyservice").
+    /// </summary>
+    public class DefaultClientCapabilities : System.Collections.Generic.List<ProviderCapabilities>
+    {
+        public DefaultClientCapabilities()
+        {
+            Add(new ProviderCapabilities("sf", new MeldaRix.Api.Client.ClientCapability("HardLock")));
+            Add(new ProviderCapabilities("proxyservice", new MeldaRix.Api.Client.ClientCapability("HardLock")));
+        }
+    }
+
     /// <summary>Keeps settings that must not be stored in clear text (e.g. proxy credentials).</summary>
     public interface IEncryptionProvider
     {
