@@ -45,7 +45,7 @@ using MeldaRix.Client.Windows.Ui.ViewModels;
 using MeldaRix.Client.Windows.Ui.Windows;
 using MeldaRix.Client.Windows.Ui.Resources;
 using ClientApp = MeldaRix.Client.Core.ClientApp;
-using IAppStateService = MeldaRix.Client.Windows.Cbfs.Services.IAppStateService;
+using IAppStateService = MeldaRix.Client.Services.IAppStateService;
 using IRemoteWipeService = MeldaRix.Client.Services.IRemoteWipeService;
 using RemoteWipeService = MeldaRix.Client.Services.RemoteWipeService;
 

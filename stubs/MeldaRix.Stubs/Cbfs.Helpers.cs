@@ -52,19 +52,12 @@ namespace MeldaRix.Client.Windows.Cbfs.Helpers
         }
     }
 
-    public enum DotNetVersion
-    {
-        [Name("Unknown")]
-        Unknown,
-        [Name(".NET Framework 4.7.2")]
-        Net472,
-        [Name(".NET Framework 4.8")]
-        Net48
-    }
-
     public interface IVersionHelper
     {
-        DotNetVersion DotNetVersion { get; }
+        VersionHelper.DotNetVersionNumber DotNetVersion { get; }
+
+        /// <summary>The version of the running operating system.</summary>
+        Version GetOSVersion();
     }
 
     /// <summary>
@@ -72,16 +65,31 @@ namespace MeldaRix.Client.Windows.Cbfs.Helpers
     /// </summary>
     public class VersionHelper : IVersionHelper
     {
-        public DotNetVersion DotNetVersion
+        public enum DotNetVersionNumber
+        {
+            [Name("Unknown")]
+            Unknown,
+            [Name(".NET Framework 4.7.2")]
+            Net472,
+            [Name(".NET Framework 4.8")]
+            Net48
+        }
+
+        public DotNetVersionNumber DotNetVersion
         {
             get
             {
                 using (var key = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\Microsoft\NET Framework Setup\NDP\v4\Full"))
                 {
                     var release = Convert.ToInt32(key?.GetValue("Release") ?? 0);
-                    return release >= 528040 ? DotNetVersion.Net48 : release >= 461808 ? DotNetVersion.Net472 : DotNetVersion.Unknown;
+                    return release >= 528040 ? DotNetVersionNumber.Net48 : release >= 461808 ? DotNetVersionNumber.Net472 : DotNetVersionNumber.Unknown;
                 }
             }
+        }
+
+        public Version GetOSVersion()
+        {
+            return Environment.OSVersion.Version;
         }
     }
 

@@ -5,7 +5,7 @@ using System;
 using System.Collections.Generic;
 using System.Net.Http;
 using System.Threading.Tasks;
-using IProjectsClient = MeldaRix.Client.Windows.Models.Projects.IProjectsClient;
+using IProjectsClient = MeldaRix.Client.Windows.Cbfs.DesktopNativeBff.IProjectsClient;
 
 namespace MeldaRix.Client.Windows.Ui.DesktopNativeBff
 {

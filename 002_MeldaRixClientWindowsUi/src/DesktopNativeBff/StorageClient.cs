@@ -19,7 +19,7 @@ using MeldaRix.Client.Windows.Ui.Resources;
 using MeldaRixDesktopBffSDK.Api;
 using MeldaRixDesktopBffSDK.Client;
 using MeldaRixDesktopBffSDK.Model;
-using OakwoodItem = MeldaRix.Client.Windows.Cbfs.OakwoodItem;
+using OakwoodItem = MeldaRix.Client.Windows.Models.App.OakwoodItem;
 
 namespace MeldaRix.Client.Windows.Ui.DesktopNativeBff
 {

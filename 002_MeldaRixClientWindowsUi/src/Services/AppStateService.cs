@@ -21,7 +21,7 @@ using MeldaRix.Client.Windows.Ui.Windows;
 using System;
 using System.Threading.Tasks;
 using ILogger = MeldaRix.Api.Client.Logging.ILogger;
-using IAppStateService = MeldaRix.Client.Windows.Cbfs.Services.IAppStateService;
+using IAppStateService = MeldaRix.Client.Services.IAppStateService;
 
 namespace MeldaRix.Client.Windows.Ui.Services
 {

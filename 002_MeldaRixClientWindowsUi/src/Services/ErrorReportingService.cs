@@ -7,7 +7,7 @@ using MeldaRix.Client.Core.Services.ErrorReporting;
 using MeldaRix.Client.Windows.Cbfs.Configuration;
 using MeldaRix.Client.Windows.Cbfs.Exceptions;
 using MeldaRix.Client.Windows.Cbfs.Services;
-using ErrorReportingOptions = MeldaRix.Client.Windows.Cbfs.Configuration.ErrorReportingOptions;
+using ErrorReportingOptions = MeldaRix.Client.Core.Services.ErrorReporting.ErrorReportingOptions;
 
 namespace MeldaRix.Client.Windows.Ui.Services;
 

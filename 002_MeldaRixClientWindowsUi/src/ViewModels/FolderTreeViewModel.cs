@@ -22,7 +22,7 @@ using MeldaRix.Client.Windows.Models.Extensions;
 using MeldaRix.Client.ViewModels;
 using MeldaRix.Client.Windows.Cbfs.Helpers;
 using MeldaRix.Client.Windows.Cbfs.Services;
-using SyncReason = MeldaRix.Client.Windows.Cbfs.Sync.SyncReason;
+using SyncReason = MeldaRix.Client.Windows.Models.Enums.SyncReason;
 
 namespace MeldaRix.Client.Windows.Ui.ViewModels
 {

@@ -12,7 +12,7 @@ using MeldaRix.Client.Commands;
 using System.Collections.Immutable;
 using MeldaRix.Client.Windows.Util.Extensions;
 using MeldaRix.Client.ViewModels;
-using SyncReason = MeldaRix.Client.Windows.Cbfs.Sync.SyncReason;
+using SyncReason = MeldaRix.Client.Windows.Models.Enums.SyncReason;
 
 namespace MeldaRix.Client.Windows.Ui.ViewModels;
 

@@ -29,7 +29,7 @@ using MeldaRix.Client.Windows.Models.App;
 using MeldaRix.Client.Windows.Ui.Resources;
 using MeldaRix.Client.Windows.Ui.Helpers;
 using MeldaRix.Client.Windows.Ui.Messages;
-using OakwoodItem = MeldaRix.Client.Windows.Cbfs.OakwoodItem;
+using OakwoodItem = MeldaRix.Client.Windows.Models.App.OakwoodItem;
 
 namespace MeldaRix.Client.Windows.Ui.ViewModels
 {

@@ -39,7 +39,7 @@ namespace MeldaRix.Client.Windows.Cbfs.Auth.ConnectorAuth.SSO
     /// <summary>Signs in to connectors through single sign-on.</summary>
     public interface IConnectorSsoAuthService
     {
-        void Load();
+        Task Load();
 
         void Unload();
 

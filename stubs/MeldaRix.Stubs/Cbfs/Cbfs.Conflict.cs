@@ -6,6 +6,7 @@ using System.Linq;
 using System.Threading.Tasks;
 using MeldaRix.Client.Windows.Cbfs.RemoteAction;
 using MeldaRix.Client.Windows.Cbfs.RemoteAction.Actions;
+using MeldaRix.Client.Windows.Models.Types;
 
 namespace MeldaRix.Client.Windows.Cbfs.Conflict
 {
@@ -35,13 +36,13 @@ namespace MeldaRix.Client.Windows.Cbfs.Conflict
     /// <summary>A file whose upload met a server change.</summary>
     public class ConflictedFile
     {
-        public ConflictedFile(string id, Task itemTask)
+        public ConflictedFile(LocalId id, Task itemTask)
         {
             Id = id;
             ItemTask = itemTask;
         }
 
-        public string Id { get; }
+        public LocalId Id { get; }
 
         public Task ItemTask { get; }
 
@@ -56,16 +57,16 @@ namespace MeldaRix.Client.Windows.Cbfs.Conflict
 
         ImmutableArray<IRemoteAction> ConflictedActions { get; }
 
-        bool TryGetConflictedAction(string localId, out IRemoteAction remoteAction);
+        bool TryGetConflictedAction(LocalId localId, out IRemoteAction remoteAction);
 
-        bool TryGetCurrentConflictedFile(string id, out ConflictedFile conflictedFile);
+        bool TryGetCurrentConflictedFile(LocalId id, out ConflictedFile conflictedFile);
     }
 
     /// <summary>Keeps the conflicted actions in memory and raises the change events.</summary>
     public class ConflictDetectionService : IConflictDetectionService
     {
-        private readonly ConcurrentDictionary<string, IRemoteAction> conflicted = new ConcurrentDictionary<string, IRemoteAction>();
-        private readonly ConcurrentDictionary<string, ConflictedFile> conflictedFiles = new ConcurrentDictionary<string, ConflictedFile>();
+        private readonly ConcurrentDictionary<LocalId, IRemoteAction> conflicted = new ConcurrentDictionary<LocalId, IRemoteAction>();
+        private readonly ConcurrentDictionary<LocalId, ConflictedFile> conflictedFiles = new ConcurrentDictionary<LocalId, ConflictedFile>();
 
         public event EventHandler<ConflictedActionCollectionChangedEventArgs>? ConflictedActionCollectionChanged;
 
@@ -73,7 +74,7 @@ namespace MeldaRix.Client.Windows.Cbfs.Conflict
 
         public ImmutableArray<IRemoteAction> ConflictedActions => conflicted.Values.ToImmutableArray();
 
-        public void AddConflict(string localId, IRemoteAction action, ConflictedFile? file = null)
+        public void AddConflict(LocalId localId, IRemoteAction action, ConflictedFile? file = null)
         {
             conflicted[localId] = action;
             if (file != null)
@@ -84,7 +85,7 @@ namespace MeldaRix.Client.Windows.Cbfs.Conflict
             ConflictedActionCollectionChanged?.Invoke(this, new ConflictedActionCollectionChangedEventArgs(ImmutableArray.Create(action), ImmutableArray<IRemoteAction>.Empty));
         }
 
-        public void RemoveConflict(string localId)
+        public void RemoveConflict(LocalId localId)
         {
             if (conflicted.TryRemove(localId, out var action))
             {
@@ -95,9 +96,9 @@ namespace MeldaRix.Client.Windows.Cbfs.Conflict
 
         public void ReportServerChange(ConflictDetectionEventArgs args) => FileConflictDetected?.Invoke(this, args);
 
-        public bool TryGetConflictedAction(string localId, out IRemoteAction remoteAction) => conflicted.TryGetValue(localId, out remoteAction);
+        public bool TryGetConflictedAction(LocalId localId, out IRemoteAction remoteAction) => conflicted.TryGetValue(localId, out remoteAction);
 
-        public bool TryGetCurrentConflictedFile(string id, out ConflictedFile conflictedFile) => conflictedFiles.TryGetValue(id, out conflictedFile);
+        public bool TryGetCurrentConflictedFile(LocalId id, out ConflictedFile conflictedFile) => conflictedFiles.TryGetValue(id, out conflictedFile);
     }
 
     public interface IAutoConflictResolutionService

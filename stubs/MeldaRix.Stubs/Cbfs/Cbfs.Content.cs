@@ -9,7 +9,7 @@ namespace MeldaRix.Client.Windows.Cbfs.Content
     {
         long TotalBytesUsed { get; }
 
-        void Load();
+        Task Load();
 
         Task<long> ClearDisposable();
 

@@ -9,7 +9,7 @@ namespace MeldaRix.Client.Windows.Cbfs.DesktopNativeBff
     /// <summary>Calls the desktop back end.</summary>
     public interface IDesktopNativeBffClient
     {
-        Task<TResult> ExecuteQuery<TResult>(HttpMethod method, string url, bool needAnonToken, Dictionary<string, string> parameters = default!, CancellationToken ct = default);
+        Task<TResult> ExecuteQuery<TResult>(HttpMethod method, string url, bool needAnonToken = false, Dictionary<string, string> parameters = default!, CancellationToken ct = default);
 
         Task LogoutAsync(CancellationToken ct = default);
 

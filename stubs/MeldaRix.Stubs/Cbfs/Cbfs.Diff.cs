@@ -8,7 +8,7 @@ namespace MeldaRix.Client.Windows.Cbfs.Diff
     {
         Task LoadCacheFromDisk();
 
-        void ClearCache();
+        Task ClearCache();
 
         void EnqueueAddOrUpdate<T>(MeldaRix.Client.Windows.Models.Types.InternalPath path, T item) where T : class;
 

@@ -114,9 +114,10 @@ namespace MeldaRix.Client.Windows.Cbfs.Helpers
     /// <summary>Paths under the Favorites folder of the drive.</summary>
     public interface IPathHelper
     {
-        Task<(bool Success, string Path)> TryGetNonFavoritePath(string localId);
+        /// <summary>The path of the item outside the Favorites folder, for an item seen under Favorites.</summary>
+        Task<(bool Success, MeldaRix.Client.Windows.Models.Types.InternalPath Path)> TryGetNonFavoritePath(MeldaRix.Client.Windows.Models.Types.LocalId localId);
 
-        bool IsPathRootedInFavorites(MeldaRix.Client.Windows.Models.Types.InternalPath path);
+        Task<bool> IsPathRootedInFavorites(MeldaRix.Client.Windows.Models.Types.InternalPath path);
     }
 
     /// <summary>Disk helpers.</summary>

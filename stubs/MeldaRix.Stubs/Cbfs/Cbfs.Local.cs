@@ -7,7 +7,7 @@ namespace MeldaRix.Client.Windows.Cbfs.Local
     /// <summary>The drive's local view of its items.</summary>
     public interface ILocalItemService
     {
-        void ClearCache();
+        Task ClearCache();
 
         void Update(ScopedUpdates.ScopedUpdate update);
 
@@ -26,5 +26,7 @@ namespace MeldaRix.Client.Windows.Cbfs.Local
         Task<MeldaRix.Client.Windows.Models.Types.InternalPath> Resolve(Uri itemUri);
 
         Task<MeldaRix.Client.Windows.Models.Types.InternalPath> Resolve(MeldaRix.Api.Client.Models.Item item);
+
+        Task<MeldaRix.Client.Windows.Models.Types.InternalPath> Resolve(MeldaRix.Client.Windows.Models.App.IFileSystemItemBase item);
     }
 }

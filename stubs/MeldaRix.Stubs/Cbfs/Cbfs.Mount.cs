@@ -59,7 +59,7 @@ namespace MeldaRix.Client.Windows.Cbfs.Mount
     {
         IEnumerable<MountPoint> GetMountPoints();
 
-        void PrepareForExit();
+        System.Threading.Tasks.Task PrepareForExit();
 
         bool TryGetMountPointPath(string localPath, out MeldaRix.Client.Windows.Models.Types.MountPointPath mountPointPath);
 
@@ -84,9 +84,10 @@ namespace MeldaRix.Client.Windows.Cbfs.Mount
 
         public IEnumerable<MountPoint> GetMountPoints() => mountPoints.AsReadOnly();
 
-        public void PrepareForExit()
+        public System.Threading.Tasks.Task PrepareForExit()
         {
             mountPoints.Clear();
+            return System.Threading.Tasks.Task.CompletedTask;
         }
 
         public bool TryGetMountPointPath(string localPath, out MeldaRix.Client.Windows.Models.Types.MountPointPath mountPointPath)

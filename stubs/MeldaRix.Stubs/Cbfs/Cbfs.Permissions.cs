@@ -10,17 +10,19 @@ namespace MeldaRix.Client.Windows.Cbfs.Permissions
     /// <summary>What the user may do with items of the drive.</summary>
     public interface IPermissionService
     {
-        bool CanSync(IEnumerable<Item> items, Folder? parent);
+        bool CanSync(IEnumerable<Item> items, Item? parent);
 
-        bool CanDelete(Item item);
+        bool CanDelete(Item item, Folder? parent);
+
+        bool CanDelete(FileSystemOakwoodItem item);
 
         bool CanDownload(IEnumerable<Item> items, Folder? parent = null);
 
         bool CanDownload(IEnumerable<FileSystemOakwoodItem> items);
 
-        bool CanUpload(Folder folder);
+        Task<bool> CanUpload(Folder folder);
 
-        bool CanUpload(FileSystemOakwoodItem folder);
+        Task<bool> CanUpload(FileSystemOakwoodItem folder);
 
         bool CanViewDetails(Item item);
 
@@ -32,9 +34,9 @@ namespace MeldaRix.Client.Windows.Cbfs.Permissions
 
         bool CanRefreshContent(Folder folder);
 
-        bool CanToggleFavorites(Item item);
+        Task<bool> CanToggleFavorites(Item item);
 
-        bool CanInitiateWorkflow(File file, Folder? parent);
+        Task<bool> CanInitiateWorkflow(File file, Folder? parent);
 
         Task<bool> CanSendForSignatureAsync(Item item, Folder? parent);
 

@@ -40,7 +40,8 @@ namespace MeldaRix.Client.Windows.Cbfs.RemoteAction
     /// <summary>A change made on the drive that waits to be sent to the server.</summary>
     public interface IRemoteAction
     {
-        string Id { get; }
+        /// <summary>The drive's local id of the item the action is about.</summary>
+        MeldaRix.Client.Windows.Models.Types.LocalId Id { get; }
 
         RemoteActionStatus Status { get; }
 
@@ -54,14 +55,17 @@ namespace MeldaRix.Client.Windows.Cbfs.RemoteAction
     /// <summary>A remote action over one local path.</summary>
     public abstract class RemoteActionBase : IRemoteAction
     {
-        protected RemoteActionBase(string path, ItemType itemType)
+        private static int lastId;
+
+        /// <summary>An action about the item with the given local id; a new id is taken when none is given.</summary>
+        protected RemoteActionBase(string path, ItemType itemType, MeldaRix.Client.Windows.Models.Types.LocalId? id = null)
         {
-            Id = Guid.NewGuid().ToString("N");
+            Id = id ?? new MeldaRix.Client.Windows.Models.Types.LocalId((uint)System.Threading.Interlocked.Increment(ref lastId));
             Path = path;
             ItemType = itemType;
         }
 
-        public string Id { get; protected set; }
+        public MeldaRix.Client.Windows.Models.Types.LocalId Id { get; protected set; }
 
         public string Path { get; }
 

@@ -22,6 +22,8 @@ namespace MeldaRix.Client.Windows.Cbfs.Services
 
         Task RefreshFolderByPath(RefreshContext refreshContext, MountPointPath folderPath);
 
+        Task RefreshFolderByPath(RefreshContext refreshContext, InternalPath folderPath);
+
         Task<(bool Success, T Item)> TryGetItem<T>(MountPointPath path) where T : class, IFileSystemItemBase;
 
         Task<IEnumerable<IFileSystemItemBase>> GetItems(IEnumerable<MountPointPath> paths);
@@ -30,7 +32,7 @@ namespace MeldaRix.Client.Windows.Cbfs.Services
     /// <summary>Files open on the drive.</summary>
     public interface IRunningFiles
     {
-        bool IsFileOpenLocally(string localId);
+        bool IsFileOpenLocally(LocalId localId);
 
         event EventHandler<MountPointPath> FileOpen;
 
@@ -62,9 +64,11 @@ namespace MeldaRix.Client.Windows.Cbfs.Services
 
         Task<(bool Success, IEnumerable<IFileSystemItemBase> Children)> TryGetChildren(InternalPath folderPath);
 
-        IEnumerable<MountPointPath> GetLocalPaths(string itemId);
+        /// <summary>Every path of the drive where the server item shows (it can show under Favorites too).</summary>
+        IReadOnlyCollection<InternalPath> GetLocalPaths(string itemId);
 
-        (bool Found, IFileSystemItemBase Info) GetLocalFolderWithoutNameOrPath(MeldaRix.Client.Windows.Models.Types.MeldaRixId id);
+        /// <summary>The folder the drive holds for the server id, read from its local record.</summary>
+        FileSystemFolder GetLocalFolderWithoutNameOrPath(MeldaRix.Client.Windows.Models.Types.MeldaRixId id);
     }
 
     /// <summary>Reads items from the server.</summary>
@@ -218,7 +222,7 @@ namespace MeldaRix.Client.Windows.Cbfs.Services
     /// <summary>Versions of files in the storage service.</summary>
     public interface IOakwoodResourceService
     {
-        Task<List<MeldaRix.Client.Windows.Models.App.OakwoodItem>> GetFileVersions(MeldaRix.Client.Windows.Models.App.OakwoodItem item, int skip, int take);
+        Task<List<MeldaRix.Client.Windows.Models.App.OakwoodItem>> GetFileVersions(IFileSystemOakwoodItem item, int skip, int take);
 
         Task DeleteItemVersions(List<MeldaRix.Client.Windows.Models.App.OakwoodItem> versions);
     }

@@ -61,7 +61,7 @@ namespace MeldaRix.Client.Windows.Cbfs.Transfer.Models
 
         public long? FileSizeBytes { get; set; }
 
-        public string? ODataExceptionReason { get; set; }
+        public MeldaRix.Api.Client.Models.ExceptionReason? ODataExceptionReason { get; set; }
 
         /// <summary>The item transferred.</summary>
         public MeldaRix.Client.Windows.Models.App.IFileSystemItemBase? Item { get; set; }
@@ -122,20 +122,21 @@ namespace MeldaRix.Client.Windows.Cbfs.Transfer.Models
 
     public class ExternalUploadQueueItem : TransferQueueItem
     {
-        public ExternalUploadQueueItem(string pathToUpload, string destinationUrl, TransferQueueItem? parent = null)
+        public ExternalUploadQueueItem(MeldaRix.Client.Windows.Models.Types.MountPointPath pathToUpload, Uri destinationUrl, TransferQueueItem? parent = null)
             : base(TransferType.ExternalUpload, parent)
         {
             PathToUpload = pathToUpload;
             DestinationUrl = destinationUrl;
         }
 
-        public string PathToUpload { get; }
+        public MeldaRix.Client.Windows.Models.Types.MountPointPath PathToUpload { get; }
 
-        public string DestinationUrl { get; }
+        public Uri DestinationUrl { get; }
 
-        public MeldaRix.Api.Client.Models.Item? UploadedFile { get; set; }
+        public MeldaRix.Api.Client.Models.File? UploadedFile { get; set; }
 
-        public MeldaRix.Client.Windows.Models.Types.MountPointPath? DestinationLocalPath { get; set; }
+        /// <summary>Where the uploaded file lands on the drive, when the destination folder is one of the drive's.</summary>
+        public MeldaRix.Client.Windows.Models.Types.InternalPath? DestinationLocalPath { get; set; }
 
         public MeldaRix.Client.Windows.Models.App.IFileSystemItemBase FileToUpload { get; set; }
     }
@@ -212,7 +213,7 @@ namespace MeldaRix.Client.Windows.Cbfs.Transfer.Messages
 
         public string? ErrorMessage { get; }
 
-        public MeldaRix.Api.Client.Transfers.TransferProgress? TransferProgress { get; set; }
+        public MeldaRix.Api.Client.Transfers.TransferProgress TransferProgress { get; set; }
     }
 
     /// <summary>A top-level transfer finished; it carries the state of each entry.</summary>
@@ -267,7 +268,7 @@ namespace MeldaRix.Client.Windows.Cbfs.Transfer.Services
 
         void CancelAll();
 
-        TransferQueueItemTask EnqueueExternalUpload(MeldaRix.Client.Windows.Models.Types.MountPointPath path, string destinationUrl);
+        TransferQueueItemTask EnqueueExternalUpload(MeldaRix.Client.Windows.Models.Types.MountPointPath path, Uri destinationUrl);
 
         TransferQueueItemTask EnqueueExternalDownload(MeldaRix.Client.Windows.Models.App.FileSystemFile file, MeldaRix.Client.Windows.Models.Types.MountPointPath destination, MeldaRix.Client.Windows.Models.App.IFileSystemItem rootItem, string rootId);
 
