@@ -478,7 +478,7 @@ public class SfWindowsApp : ClientApp, ISfWindowsApp
         Logger.Info($"{LogTag} Admin has disabled BetaFeatures. Unmount the drive");
         // The forced mount-failure message is sent before unmounting, so listeners learn why the
         // drive is going away.
-        Messenger.Send(new DriveMountFailureMessage(DriveMountFailure.Forced, GetMountPointOrDefault()));
+        Messenger.Send(new DriveMountFailureMessage(DriveMountFailureReason.Forced, GetMountPointOrDefault()));
         await Unmount();
     }
 
@@ -703,14 +703,14 @@ public class SfWindowsApp : ClientApp, ISfWindowsApp
         reportingService.HandledException(new Exception(logMessage, e));
     }
 
-    private DriveMountFailure GetDriveMountFailureReason(Exception e)
+    private DriveMountFailureReason GetDriveMountFailureReason(Exception e)
     {
         if (e is DriveMountException driveMountException)
         {
             return driveMountException.FailureReason;
         }
 
-        return DriveMountFailure.Unknown;
+        return DriveMountFailureReason.Unknown;
     }
 
     /// <summary>

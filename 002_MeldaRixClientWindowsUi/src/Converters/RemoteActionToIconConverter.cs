@@ -5,6 +5,7 @@ using MeldaRix.Client.Windows.Cbfs;
 using MeldaRix.Client.Windows.Models.Types;
 using MeldaRix.Client.Windows.Ui.Helpers;
 using MeldaRix.Client.Windows.Ui.Resources;
+using RemoteAction = MeldaRix.Client.Windows.Cbfs.RemoteAction;
 
 namespace MeldaRix.Client.Windows.Ui.Converters
 {

@@ -701,7 +701,7 @@ namespace MeldaRix.Client.Windows.Ui.ViewModels
             {
                 // A Forced failure turns off remounting for the life of this view model. Nothing
                 // shown here sets AllowDriveRemount back to true.
-                if (msg.FailureReason == DriveMountFailure.Forced)
+                if (msg.FailureReason == DriveMountFailureReason.Forced)
                 {
                     this.AllowDriveRemount = false;
                 }

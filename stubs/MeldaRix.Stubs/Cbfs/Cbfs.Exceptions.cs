@@ -34,13 +34,13 @@ namespace MeldaRix.Client.Windows.Cbfs.Exceptions
     /// <summary>The drive could not be mounted.</summary>
     public class DriveMountException : Exception
     {
-        public DriveMountException(string message, MeldaRix.Client.Windows.Cbfs.Messages.DriveMountFailure failureReason, Exception? innerException = null)
+        public DriveMountException(string message, MeldaRix.Client.Windows.Cbfs.Messages.DriveMountFailureReason failureReason, Exception? innerException = null)
             : base(message, innerException)
         {
             FailureReason = failureReason;
         }
 
-        public MeldaRix.Client.Windows.Cbfs.Messages.DriveMountFailure FailureReason { get; }
+        public MeldaRix.Client.Windows.Cbfs.Messages.DriveMountFailureReason FailureReason { get; }
     }
 
     /// <summary>The OIDC token at hand cannot be used for the call.</summary>

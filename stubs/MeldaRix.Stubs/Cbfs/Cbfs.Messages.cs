@@ -3,7 +3,7 @@ using System;
 
 namespace MeldaRix.Client.Windows.Cbfs.Messages
 {
-    public enum DriveMountFailure
+    public enum DriveMountFailureReason
     {
         Unknown,
         Forced,
@@ -26,13 +26,13 @@ namespace MeldaRix.Client.Windows.Cbfs.Messages
     /// <summary>The drive could not be mounted.</summary>
     public class DriveMountFailureMessage
     {
-        public DriveMountFailureMessage(DriveMountFailure failureReason, string mountPoint)
+        public DriveMountFailureMessage(DriveMountFailureReason failureReason, string mountPoint)
         {
             FailureReason = failureReason;
             MountPoint = mountPoint;
         }
 
-        public DriveMountFailure FailureReason { get; }
+        public DriveMountFailureReason FailureReason { get; }
 
         public string MountPoint { get; }
     }

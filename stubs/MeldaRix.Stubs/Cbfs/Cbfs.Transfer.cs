@@ -178,15 +178,6 @@ namespace MeldaRix.Client.Windows.Cbfs.Transfer.Models
     }
 }
 
-namespace MeldaRix.Client.Windows.Cbfs.Transfer.Downloads
-{
-    /// <summary>Writes the content of a file of the drive or of the storage service to a stream.</summary>
-    public interface IDownloader
-    {
-        System.Threading.Tasks.Task Download(MeldaRix.Client.Windows.Models.App.IFileSystemItemBase item, System.IO.Stream destination);
-    }
-}
-
 namespace MeldaRix.Client.Windows.Cbfs.Transfer.Messages
 {
     using MeldaRix.Client.Windows.Cbfs.Transfer;

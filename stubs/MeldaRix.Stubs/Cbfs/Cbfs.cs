@@ -35,6 +35,12 @@ namespace MeldaRix.Client.Windows.Cbfs
         public static string EnsDeviceId { get; set; } = Guid.NewGuid().ToString("N");
     }
 
+    /// <summary>Writes the content of a file of the drive or of the storage service to a stream.</summary>
+    public interface IDownloader
+    {
+        Task Download(MeldaRix.Client.Windows.Models.App.IFileSystemItemBase item, Stream destination);
+    }
+
     /// <summary>Which file-system driver backs the drive.</summary>
     public interface IDriverSettingsProvider
     {
