@@ -15,7 +15,7 @@ namespace MeldaRix.Client.Services
         MeldaRix.Client.Core.Services.Analytics.IAnalyticsService AnalyticsService { get; }
         MeldaRix.Client.Core.Services.Connection.IConnectionService ConnectionService { get; }
         MeldaRix.Api.Client.Logging.ILogger LoggingService { get; }
-        MeldaRix.Api.Client.IMeldaRixClient MeldaRixClient { get; }
+        MeldaRix.Client.ApiWrapper.ISfWindowsMeldaRixClient MeldaRixClient { get; }
         MeldaRix.Client.Core.Services.IReportingService ReportingService { get; }
         MeldaRix.Client.Core.Services.Connection.IUserConnectionService UserConnectionService { get; }
     }

@@ -19,6 +19,32 @@ namespace MeldaRix.Client.Sync.Services
     /// </summary>
     public interface ICredentialStorageProvider
     {
+        /// <summary>
+        /// Saves the OAuth token under the given id, replacing the one saved before.
+        /// </summary>
+        void StoreOAuthToken(MeldaRix.Api.Client.Security.Authentication.OAuth2.OAuthToken token, string id);
+    }
+
+    /// <summary>
+    /// Keeps the saved OAuth tokens of this session in memory, by id.
+    /// </summary>
+    public class CredentialStorageProvider : ICredentialStorageProvider
+    {
+        private readonly Dictionary<string, MeldaRix.Api.Client.Security.Authentication.OAuth2.OAuthToken> tokens =
+            new Dictionary<string, MeldaRix.Api.Client.Security.Authentication.OAuth2.OAuthToken>(StringComparer.OrdinalIgnoreCase);
+
+        public void StoreOAuthToken(MeldaRix.Api.Client.Security.Authentication.OAuth2.OAuthToken token, string id)
+        {
+            if (id == null)
+            {
+                throw new ArgumentNullException(nameof(id));
+            }
+
+            lock (tokens)
+            {
+                tokens[id] = token;
+            }
+        }
     }
 
     /// <summary>

@@ -47,6 +47,26 @@ namespace MeldaRix.Client.ViewModels
         }
 
         /// <summary>
+        /// This contact as a participant of a new workflow, with the given role; the participant
+        /// has not answered yet.
+        /// </summary>
+        public MeldaRix.Api.Client.Models.WorkflowParticipant ToWorkflowParticipant(MeldaRix.Api.Client.Models.WorkflowRole role)
+        {
+            var principal = Contact ?? new MeldaRix.Api.Client.Models.Contact
+            {
+                FirstName = FirstName,
+                LastName = LastName,
+                Email = Email,
+            };
+            return new MeldaRix.Api.Client.Models.WorkflowParticipant
+            {
+                Principal = principal,
+                Role = role,
+                Status = MeldaRix.Api.Client.Models.WorkflowStatus.InProgress,
+            };
+        }
+
+        /// <summary>
         /// The contact shown; setting it copies its name, e-mail and company into the editable fields.
         /// </summary>
         public MeldaRix.Api.Client.Models.Contact Contact
@@ -349,9 +369,73 @@ namespace MeldaRix.Client.ViewModels
             ViewModelService = vmService;
         }
 
+        private System.Collections.ObjectModel.ObservableCollection<ContactViewModel> currentCollection = new System.Collections.ObjectModel.ObservableCollection<ContactViewModel>();
+
         protected IContactService ContactService { get; }
 
         protected IViewModelService ViewModelService { get; }
+
+        public System.Collections.ObjectModel.ObservableCollection<ContactViewModel> PersonalContacts { get; } = new System.Collections.ObjectModel.ObservableCollection<ContactViewModel>();
+
+        public System.Collections.ObjectModel.ObservableCollection<ContactViewModel> SharedContacts { get; } = new System.Collections.ObjectModel.ObservableCollection<ContactViewModel>();
+
+        public System.Collections.ObjectModel.ObservableCollection<ContactViewModel> DistributionGroups { get; } = new System.Collections.ObjectModel.ObservableCollection<ContactViewModel>();
+
+        /// <summary>
+        /// The address book list shown now (one of the three lists, or a search result).
+        /// </summary>
+        public System.Collections.ObjectModel.ObservableCollection<ContactViewModel> CurrentCollection
+        {
+            get => currentCollection;
+            set => Set(ref currentCollection, value);
+        }
+
+        /// <summary>
+        /// The contacts matching the last filter.
+        /// </summary>
+        public System.Collections.ObjectModel.ObservableCollection<ContactViewModel> FilterResults { get; } = new System.Collections.ObjectModel.ObservableCollection<ContactViewModel>();
+
+        protected Task ExecuteLoadPersonalContactsAsync(System.Threading.CancellationToken cancellationToken)
+        {
+            return LoadAsync(AddressListType.Personal, PersonalContacts, cancellationToken);
+        }
+
+        protected Task ExecuteLoadSharedContactsAsync(System.Threading.CancellationToken cancellationToken)
+        {
+            return LoadAsync(AddressListType.Shared, SharedContacts, cancellationToken);
+        }
+
+        protected Task ExecuteLoadDistributionGroupsAsync(System.Threading.CancellationToken cancellationToken)
+        {
+            return LoadAsync(AddressListType.Group, DistributionGroups, cancellationToken);
+        }
+
+        public override void Reset()
+        {
+            base.Reset();
+            PersonalContacts.Clear();
+            SharedContacts.Clear();
+            DistributionGroups.Clear();
+        }
+
+        private async Task LoadAsync(AddressListType type, ICollection<ContactViewModel> target, System.Threading.CancellationToken cancellationToken)
+        {
+            var service = ContactService ?? (CommonServiceLocator.ServiceLocator.IsLocationProviderSet ? CommonServiceLocator.ServiceLocator.Current.GetInstance<IContactService>() : null);
+            if (service == null)
+            {
+                return;
+            }
+
+            var contacts = (await service.GetMeldaRixContactsAsync(type, string.Empty)).ToList();
+            cancellationToken.ThrowIfCancellationRequested();
+            target.Clear();
+            foreach (var contact in contacts)
+            {
+                target.Add(contact);
+            }
+
+            IsLoaded = true;
+        }
     }
 
     public class SettingsViewModel : SFViewModelBase
@@ -513,21 +597,170 @@ namespace MeldaRix.Client.ViewModels
         }
     }
 
+    /// <summary>
+    /// The workflows (approvals and feedback requests) the user started or takes part in, loaded
+    /// page by page and sorted by a column.
+    /// </summary>
     public class WorkflowsViewModel : SFViewModelBase
     {
+        private const int PageSize = 50;
+
+        private bool showInitiated = true;
+        private bool hasMorePages;
+        private string sortField = "LastStatusUpdate";
+        private bool sortAscending;
+
         public WorkflowsViewModel(IAppService appService, IMessenger messenger, IViewModelService vmService, MeldaRix.Client.Core.Services.IUIDispatcherService dispatcherService, IIdentityService identityService)
             : base(appService, messenger, dispatcherService, identityService)
         {
             ViewModelService = vmService;
+            LoadInitiatedCommand = new AsyncRelayCommand(() => LoadFirstPageAsync(true));
+            LoadSharedCommand = new AsyncRelayCommand(() => LoadFirstPageAsync(false));
         }
 
         protected IViewModelService ViewModelService { get; }
 
+        public System.Collections.ObjectModel.ObservableCollection<WorkflowViewModel> Workflows { get; } = new System.Collections.ObjectModel.ObservableCollection<WorkflowViewModel>();
+
+        public System.Collections.ObjectModel.ObservableCollection<WorkflowViewModel> SelectedWorkflows { get; } = new System.Collections.ObjectModel.ObservableCollection<WorkflowViewModel>();
+
+        /// <summary>Loads the workflows the user started.</summary>
+        public AsyncRelayCommand LoadInitiatedCommand { get; }
+
+        /// <summary>Loads the workflows the user was asked to take part in.</summary>
+        public AsyncRelayCommand LoadSharedCommand { get; }
+
+        /// <summary>The column the list is sorted by: "LastStatusUpdate" or "Due" (or another column tag).</summary>
+        public string SortField
+        {
+            get => sortField;
+            private set => Set(ref sortField, value);
+        }
+
+        public bool SortAscending
+        {
+            get => sortAscending;
+            private set => Set(ref sortAscending, value);
+        }
+
         public Task LoadAsync()
         {
-            IsLoaded = true;
-            return Task.CompletedTask;
+            return LoadFirstPageAsync(showInitiated);
         }
+
+        /// <summary>
+        /// Appends the next page, if the last load found more.
+        /// </summary>
+        public async Task GetNextPage()
+        {
+            if (!hasMorePages || IsBusy)
+            {
+                return;
+            }
+
+            await LoadPageAsync(Workflows.Count);
+        }
+
+        /// <summary>
+        /// Sorts by a column: the same column again flips the direction, a new column starts ascending.
+        /// </summary>
+        public Task SortAsync(string field)
+        {
+            if (string.Equals(SortField, field, StringComparison.OrdinalIgnoreCase))
+            {
+                SortAscending = !SortAscending;
+            }
+            else
+            {
+                SortField = field;
+                SortAscending = true;
+            }
+
+            return LoadFirstPageAsync(showInitiated);
+        }
+
+        public override void Reset()
+        {
+            base.Reset();
+            Workflows.Clear();
+            SelectedWorkflows.Clear();
+            hasMorePages = false;
+        }
+
+        /// <summary>
+        /// One page of workflows, sorted as asked. The API client offers no workflow listing, so
+        /// only the workflows already known to this view model are kept.
+        /// </summary>
+        protected virtual Task<IReadOnlyList<MeldaRix.Api.Client.Models.Workflow>> GetWorkflowsAsync(bool initiated, int skip, int top, string orderBy, bool ascending)
+        {
+            IReadOnlyList<MeldaRix.Api.Client.Models.Workflow> page = Workflows.Select(w => w.Workflow)
+                .Skip(skip)
+                .Take(top)
+                .ToList();
+            return Task.FromResult(page);
+        }
+
+        private Task LoadFirstPageAsync(bool initiated)
+        {
+            showInitiated = initiated;
+            return LoadPageAsync(0);
+        }
+
+        private async Task LoadPageAsync(int skip)
+        {
+            IsBusy = true;
+            try
+            {
+                var page = await GetWorkflowsAsync(showInitiated, skip, PageSize, SortField, SortAscending);
+                var models = page.Select(w => new WorkflowViewModel(w, AppService, MessengerInstance, DispatcherService, IdentityService));
+                models = SortField == "Due"
+                    ? (SortAscending ? models.OrderBy(w => w.DueDate) : models.OrderByDescending(w => w.DueDate))
+                    : (SortAscending ? models.OrderBy(w => w.LastStatusUpdate) : models.OrderByDescending(w => w.LastStatusUpdate));
+                var list = models.ToList();
+                if (skip == 0)
+                {
+                    Workflows.Clear();
+                    SelectedWorkflows.Clear();
+                }
+
+                foreach (var model in list)
+                {
+                    Workflows.Add(model);
+                }
+
+                hasMorePages = list.Count == PageSize;
+                IsLoaded = true;
+            }
+            finally
+            {
+                IsBusy = false;
+            }
+        }
+    }
+
+    /// <summary>
+    /// One workflow in the list: its file, state and due date.
+    /// </summary>
+    public class WorkflowViewModel : SFViewModelBase
+    {
+        public WorkflowViewModel(MeldaRix.Api.Client.Models.Workflow workflow, IAppService appService, IMessenger messenger, MeldaRix.Client.Core.Services.IUIDispatcherService dispatcherService, IIdentityService identityService)
+            : base(appService, messenger, dispatcherService, identityService)
+        {
+            Workflow = workflow ?? throw new ArgumentNullException(nameof(workflow));
+        }
+
+        public MeldaRix.Api.Client.Models.Workflow Workflow { get; }
+
+        public MeldaRix.Api.Client.Models.WorkflowStatus Status => Workflow.Status;
+
+        /// <summary>The name of the file under workflow.</summary>
+        public string FileName => Workflow.Name;
+
+        /// <summary>When the participants have to answer; null when the workflow has no due date.</summary>
+        public DateTime? DueDate { get; set; }
+
+        /// <summary>When the workflow's state last changed.</summary>
+        public DateTime? LastStatusUpdate { get; set; }
     }
 
     /// <summary>
@@ -822,7 +1055,6 @@ namespace MeldaRix.Client.ViewModels
     /// </summary>
     public class AddToFolderViewModel : SFViewModelBase
     {
-        private bool isVisible;
         private bool? isOnline;
         private string message;
         private MeldaRix.Api.Client.Models.AccountPreferences preferences;
@@ -853,12 +1085,6 @@ namespace MeldaRix.Client.ViewModels
         {
             get => preferences;
             private set => Set(ref preferences, value);
-        }
-
-        public bool IsVisible
-        {
-            get => isVisible;
-            set => Set(ref isVisible, value);
         }
 
         public bool? IsOnline

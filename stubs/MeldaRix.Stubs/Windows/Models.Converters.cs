@@ -28,6 +28,11 @@ namespace MeldaRix.Client.Windows.Models.Converters
         /// The drive's model of a service folder that sits under the given path.
         /// </summary>
         FileSystemFolder ToFileSystemFolder(Item item, InternalPath parentPath);
+
+        /// <summary>
+        /// The record of a service file as the drive last saw it (name, hash, size, date, lock owner).
+        /// </summary>
+        MeldaRix.Client.Windows.Cbfs.Diff.LastKnownRemoteFile ToLastKnownRemoteFile(File file);
     }
 
     public class ModelConverter : IModelConverter
@@ -104,6 +109,24 @@ namespace MeldaRix.Client.Windows.Models.Converters
 
             this.logger?.Debug($"[ModelConverter] Converted folder {item.Id} under '{parentPath}'");
             return folder;
+        }
+
+        public MeldaRix.Client.Windows.Cbfs.Diff.LastKnownRemoteFile ToLastKnownRemoteFile(File file)
+        {
+            if (file == null)
+            {
+                return null;
+            }
+
+            return new MeldaRix.Client.Windows.Cbfs.Diff.LastKnownRemoteFile
+            {
+                Id = file.Id ?? string.Empty,
+                Name = file.FileName ?? file.Name,
+                Hash = file.Hash,
+                FileSizeBytes = file.FileSizeBytes,
+                LastModified = file.ClientModifiedDate ?? file.LastWriteDate ?? file.CreationDate,
+                LockOwnerId = file.GetLockOwnerId(),
+            };
         }
 
         private static void CopyItem(Item source, Item target)
