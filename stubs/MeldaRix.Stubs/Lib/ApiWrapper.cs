@@ -10,7 +10,7 @@ namespace MeldaRix.Client.ApiWrapper
     /// The API client of the Windows client (accounts, items, shares, share access).
     /// </summary>
     public interface ISfWindowsMeldaRixClient
-        : MeldaRix.Api.Client.IMeldaRixClient
+        : MeldaRix.Api.Client.IInternalMeldaRixClient
     {
         /// <summary>
         /// The account's share-access search index (who can be found when sharing).

@@ -49,7 +49,7 @@ namespace MeldaRix.Client.Services.Analytics.Events
 
     public interface IDashboardEvents
     {
-        TrackEvent Help(HelpOption helpOption, EventPropertyName eventPropertyName, object value);
+        TrackEvent Help(HelpOption helpOption, EventPropertyName eventPropertyName = default, object value = null);
         TrackEvent Settings(SettingOption settingOption, EventPropertyName eventPropertyName, object value);
         TrackEvent Syncing(SyncingType type);
         TrackEvent TaskListTabToggle(TaskListTab tab);

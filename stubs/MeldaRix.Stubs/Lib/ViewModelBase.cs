@@ -58,6 +58,11 @@ namespace MeldaRix.Client.ViewModels
         }
 
         /// <summary>
+        /// The app's API client; null when the view model has no app service.
+        /// </summary>
+        protected MeldaRix.Client.ApiWrapper.ISfWindowsMeldaRixClient MeldaRixClient => AppService?.MeldaRixClient;
+
+        /// <summary>
         /// The app's analytics service; null when the view model has no app service.
         /// </summary>
         protected IAnalyticsService AnalyticsService => AppService?.AnalyticsService;

@@ -9,7 +9,7 @@ namespace MeldaRix.Client.ViewModels.Services
     /// </summary>
     public interface IContactService
     {
-        Task<IEnumerable<MeldaRix.Api.Client.Models.Contact>> GetAllContactsAsync(string contactFilter, int skip, int top);
+        Task<IEnumerable<ContactViewModel>> GetAllContactsAsync(string contactFilter, int skip = 0, int top = 50);
 
         /// <summary>
         /// The contacts of one address book whose name or e-mail contains the filter.

@@ -483,6 +483,28 @@ namespace MeldaRix.Client.ViewModels
         }
 
         /// <summary>
+        /// Writes the signed-in user's local record (with the settings kept in it) back to the
+        /// local user store.
+        /// </summary>
+        public async Task SaveSettingsAsync()
+        {
+            if (LocalUserService == null || IdentityService?.LocalUser == null)
+            {
+                return;
+            }
+
+            IsBusy = true;
+            try
+            {
+                IdentityService.LocalUser = await LocalUserService.UpdateUserAsync(IdentityService.LocalUser);
+            }
+            finally
+            {
+                IsBusy = false;
+            }
+        }
+
+        /// <summary>
         /// Raises the change of everything that is read from the local user.
         /// </summary>
         public void UpdateLocalUserProperties()

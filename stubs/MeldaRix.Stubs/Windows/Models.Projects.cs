@@ -1,4 +1,7 @@
 // Stand-in for the product's project models (MeldaRix.Client.Windows.Models.Projects), which are not in this repo.
+using System.Collections.Generic;
+using System.Threading.Tasks;
+
 namespace MeldaRix.Client.Windows.Models.Projects
 {
     /// <summary>
@@ -9,5 +12,13 @@ namespace MeldaRix.Client.Windows.Models.Projects
         public string Id { get; set; }
 
         public string Name { get; set; }
+    }
+
+    /// <summary>
+    /// Reads the user's projects from the desktop backend.
+    /// </summary>
+    public interface IProjectsClient
+    {
+        Task<IEnumerable<Project>> GetProjects();
     }
 }
