@@ -212,6 +212,7 @@ namespace MeldaRix.Client.ViewModels
             ViewModelService = vmService;
             NotifyUsersCommand = new RelayCommand<MeldaRix.Api.Client.Models.Folder>(NotifyUsers, folder => folder != null && AccessControl?.Principal != null);
             DeleteAccessControlCommand = new RelayCommand(DeleteAccessControl, () => AccessControl != null && !IsOwner);
+            UpdateFolderOptionsCommand = new RelayCommand<MeldaRix.Api.Client.Models.Folder>(UpdateFolderOptions, folder => folder != null && AccessControl != null);
         }
 
         protected IViewModelService ViewModelService { get; }
@@ -294,6 +295,12 @@ namespace MeldaRix.Client.ViewModels
         public RelayCommand DeleteAccessControlCommand { get; }
 
         /// <summary>
+        /// Applies the entry's edited rights to the given folder (and, with Recursive, to the
+        /// folder's subfolders) and reports it with an UpdateAccessControlCompleteMessage.
+        /// </summary>
+        public RelayCommand<MeldaRix.Api.Client.Models.Folder> UpdateFolderOptionsCommand { get; }
+
+        /// <summary>
         /// Copies the rights of another entry (used when a user's access is cloned).
         /// </summary>
         public void CopyAccessControl(AccessControlViewModel other)
@@ -351,6 +358,14 @@ namespace MeldaRix.Client.ViewModels
         private void NotifyUsers(MeldaRix.Api.Client.Models.Folder folder)
         {
             AppService?.LoggingService?.Info($"Notifying {AccessControl?.Principal?.Email} of access to {folder?.Name}");
+        }
+
+        private void UpdateFolderOptions(MeldaRix.Api.Client.Models.Folder folder)
+        {
+            AccessControl.Item = folder;
+            Folder = folder;
+            AppService?.LoggingService?.Info($"Updated access of {AccessControl.Principal?.Email} to {folder.Name} (subfolders: {Recursive})");
+            MessengerInstance.Send(new MeldaRix.Client.ViewModels.Messages.UpdateAccessControlCompleteMessage(this));
         }
 
         private void DeleteAccessControl()
