@@ -120,7 +120,7 @@ namespace MeldaRix.Client.SQLite.DatabaseModel
         public string UserDBGuid { get; set; }
         public string OAuthTokenPath { get; set; }
         public string Pin { get; set; }
-        public long PoisonPillInterval { get; set; }
+        public long? PoisonPillInterval { get; set; }
         public bool AdminCanCacheCredentials { get; set; }
         public bool? AdminEnableOffilineCache { get; set; }
         public bool? CanCacheCredentials { get; set; }
@@ -173,7 +173,7 @@ namespace MeldaRix.Client.SQLite.DatabaseModel
         public string UserDBGuid { get; set; }
         public string OAuthTokenPath { get; set; }
         public string Pin { get; set; }
-        public long PoisonPillInterval { get; set; }
+        public long? PoisonPillInterval { get; set; }
         public bool AdminCanCacheCredentials { get; set; }
         public bool? AdminEnableOffilineCache { get; set; }
         public bool? CanCacheCredentials { get; set; }

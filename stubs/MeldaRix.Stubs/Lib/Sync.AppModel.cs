@@ -18,7 +18,7 @@ namespace MeldaRix.Client.Sync.AppModel
         string UserDBGuid { get; set; }
         string OAuthTokenPath { get; set; }
         string Pin { get; set; }
-        long PoisonPillInterval { get; set; }
+        long? PoisonPillInterval { get; set; }
         bool AdminCanCacheCredentials { get; set; }
         bool? AdminEnableOffilineCache { get; set; }
         bool? CanCacheCredentials { get; set; }

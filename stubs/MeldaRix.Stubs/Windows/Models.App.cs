@@ -33,9 +33,9 @@ namespace MeldaRix.Client.Windows.Models.App
         /// </summary>
         bool ExistsInRemote { get; }
 
-        DateTime? CreationDate { get; }
+        DateTime? CreationDate { get; set; }
 
-        DateTime? LastWriteDate { get; }
+        DateTime? LastWriteDate { get; set; }
 
         long? FileSizeBytes { get; }
 

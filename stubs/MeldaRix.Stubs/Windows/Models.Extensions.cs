@@ -65,5 +65,13 @@ namespace MeldaRix.Client.Windows.Models.Extensions
         {
             return item is IFileSystemItem;
         }
+
+        /// <summary>
+        /// Whether the drive's folder is the user's personal folders root, as the service marks it.
+        /// </summary>
+        public static bool IsPersonalFolder(this FileSystemFolder folder)
+        {
+            return folder != null && ItemModelExtensions.IsPersonalFolder(folder);
+        }
     }
 }
