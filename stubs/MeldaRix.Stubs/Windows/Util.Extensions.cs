@@ -24,6 +24,14 @@ namespace MeldaRix.Client.Windows.Util.Extensions
         }
 
         /// <summary>
+        /// True when the collection holds no item.
+        /// </summary>
+        public static bool IsEmpty<T>(this ICollection<T> collection)
+        {
+            return collection.Count == 0;
+        }
+
+        /// <summary>
         /// Replaces the whole content of the list with the given items.
         /// </summary>
         public static void ReplaceWithRange(this IList list, IEnumerable items)
