@@ -65,17 +65,6 @@ namespace MeldaRix.Client.Core.Messages
         Failed,
     }
 
-    /// <summary>An item was added to, or removed from, the favorites.</summary>
-    public class ToggleFavoriteMessage
-    {
-        public ToggleFavoriteMessage(MeldaRix.Api.Client.Models.Item item)
-        {
-            Item = item;
-        }
-
-        public MeldaRix.Api.Client.Models.Item Item { get; }
-    }
-
     /// <summary>The user asked to sign out.</summary>
     public class LogoutMessage
     {
