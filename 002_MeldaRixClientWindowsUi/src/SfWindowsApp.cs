@@ -787,6 +787,34 @@ public class SfWindowsApp : ClientApp, ISfWindowsApp
         SendDriveMountGA();
     }
 
+    /// <summary>
+    /// Reports the group policies in force once the drive is mounted.
+    /// </summary>
+    private void SendDriveMountGA()
+    {
+        var gpoEvents = AnalyticsService.Events.Gpo;
+        if (GpoService.Account != null)
+        {
+            AnalyticsService.SendTrackEvent(gpoEvents.Account);
+        }
+        if (GpoService.CacheSizeInMB != null)
+        {
+            AnalyticsService.SendTrackEvent(gpoEvents.CacheSize);
+        }
+        if (!string.IsNullOrEmpty(GpoService.CacheLocation))
+        {
+            AnalyticsService.SendTrackEvent(gpoEvents.CacheLocation);
+        }
+        if (GpoService.ClearCacheOnLogout is bool clearCacheOnLogout)
+        {
+            AnalyticsService.SendTrackEvent(gpoEvents.ClearCacheOnLogout(clearCacheOnLogout));
+        }
+        if (GpoService.MountPoints.Count > 0)
+        {
+            AnalyticsService.SendTrackEvent(gpoEvents.MountPoints);
+        }
+    }
+
     private void OnSessionCreated(object sender, CreateSessionFinishedEventArgs eventArgs)
     {
         isAuthenticating = false;

@@ -46,6 +46,8 @@ namespace MeldaRix.Client.Windows.Ui.Auth
         private readonly IAccountStorageEnforcementService accountStorageEnforcementService;
         private static readonly string LogTag = "[SFWindowsMeldaRixClient]";
 
+        public IShareAccessEntity ShareAccess { get; } = new ShareAccessEntity();
+
         public SFWindowsMeldaRixClient(IMeldaRixClientConfigurationFactory configurationFactory, ITokenRefresher tokenRefresher, ICurrentTokenWrapper currentTokenWrapper, IApiCallHeaders headers, IMessenger messenger, DefaultClientCapabilities defaultClientCapabilities, IHardQuotaService hardQuotaService, IStorageExceededExceptionDecider storageExceededExceptionDecider, IConnectionService connectionService, IRequestExecutor requestExecutor, IEndOfLifeClientService endOfLifeClientService, IAccountStorageEnforcementService accountStorageEnforcementService) : base("https://g.sf-api.com/sf/v3", configurationFactory.GetConfiguration())
         {
             // Keys are matched case-insensitively, so "SF" and "sf" select the same provider

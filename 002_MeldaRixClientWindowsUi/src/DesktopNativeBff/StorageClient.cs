@@ -5,7 +5,6 @@ using System.Threading.Tasks;
 using Newtonsoft.Json;
 using MeldaRix.Api.Client.Models;
 using MeldaRix.Api.Client.Security.Authentication.OAuth2;
-using MeldaRix.Client.Auth;
 using MeldaRix.Client.Core.Services;
 using MeldaRix.Client.Services;
 using MeldaRix.Client.Windows.Cbfs;

@@ -8,5 +8,8 @@ namespace MeldaRix.Client.Windows.Ui.Enums
         DeleteFailed,
         ModifyFailed,
         Unknown,
+        APermanentShareAlreadyHasTheseItems,
+        PermanentShareUpdation,
+        Cancelled,
     }
 }

@@ -13,7 +13,6 @@ using MeldaRix.Client.Windows.Cbfs.Auth;
 using MeldaRix.Client.Windows.Cbfs.Extensions;
 using MeldaRix.Client.Windows.Ui.Exceptions;
 using MeldaRix.Client.Windows.Ui.Helpers;
-using MeldaRix.MvvmLight;
 using MeldaRix.Client.Services;
 
 namespace MeldaRix.Client.Windows.Ui.Services

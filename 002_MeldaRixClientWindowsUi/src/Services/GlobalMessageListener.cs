@@ -978,8 +978,7 @@ namespace MeldaRix.Client.Windows.Ui.Services
                      this.uiDispatcherService,
                      this.logger,
                      this.LoginViewFactory,
-                     this.endOfLifeClientService),
-                 useAsyncShow: false
+                     this.endOfLifeClientService)
              );
         }
          

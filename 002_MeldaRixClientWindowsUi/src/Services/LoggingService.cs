@@ -40,8 +40,8 @@ namespace MeldaRix.Client.Windows.Ui.Services
                 .WriteTo.QueuedRollingFileLogEventSink(
                     logSettings.Path,
                     logSettings.LogFileNamePrefix,
-                    numberOfLogLinesToFlushAt: 10000,
-                    fileSizeLimitBytes: logSettings.MaxFileLogSizeMB * 1024 * 1024, // MB -> Bytes                
+                    capacity: 10000,
+                    maxFileSize: logSettings.MaxFileLogSizeMB * 1024 * 1024, // MB -> Bytes                
                     outputTemplate: "{Timestamp:yyyy-MM-dd'T'HH:mm:ss.fff}|{FormattedLevel}|{CorrelationId}|{RequestId}{FormattedMessage}{NewLine}{Exception}",
                     fileSystem: fileSystem
                  )

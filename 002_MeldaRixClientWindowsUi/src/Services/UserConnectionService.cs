@@ -3,6 +3,8 @@ using System.Security.Policy;
 using System.Threading.Tasks;
 using MeldaRix.Client.Core.Services;
 using MeldaRix.Client.Core.Services.Connection;
+using MeldaRix.Client.Helpers;
+using MeldaRix.Client.Interfaces.Request;
 using MeldaRix.Client.Windows.Cbfs.Auth.ObrotroFilesAuth;
 using MeldaRix.Client.Windows.Util.Event;
 using MeldaRix.Api.Client.Logging;

@@ -10,7 +10,6 @@ using MeldaRix.Client.Commands;
 using MeldaRix.Client.Core;
 using MeldaRix.Client.Core.Diagnostics;
 using MeldaRix.Client.Core.Services;
-using MeldaRix.Client.Extensions;
 using MeldaRix.Client.Services;
 using MeldaRix.Client.Services.Capabilities;
 using MeldaRix.Client.ViewModels;

@@ -18,6 +18,9 @@ namespace MeldaRix.Client.Windows.Ui.ViewModels
     /// </summary>
     public interface IRecentFileViewModelFactory
     {
+        /// <summary>
+        /// Builds one view model for each item.
+        /// </summary>
         RecentFileViewModel GetViewModel(Item item);
     }
 

@@ -3,7 +3,6 @@ using MeldaRix.Api.Client.Security.Authentication.OAuth2;
 using MeldaRix.Client.Core;
 using MeldaRix.Client.Core.Services.Analytics;
 using MeldaRix.Client.Services;
-using MeldaRix.Client.MeldaRixService;
 using MeldaRix.Client.Windows.Cbfs.Auth.ObrotroFilesAuth.WebPop;
 using MeldaRix.Client.Windows.Cbfs.Auth.ObrotroFilesAuth.WebPop.OIDCWebPopAuth;
 using MeldaRix.Client.Windows.Cbfs.GPO;

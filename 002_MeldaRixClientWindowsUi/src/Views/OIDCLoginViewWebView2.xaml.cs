@@ -127,7 +127,7 @@ namespace MeldaRix.Client.Windows.Ui.Views
             var dataPath = webView2Service.DataPath;
 
             //Creating a CoreWebView2Environment that will be be used by the WebView2 control that is created.
-            var e = await CoreWebView2Environment.CreateAsync(browserExecutableFolder: null, userDataFolder: dataPath, environmentOptions: webView2EnvOptions);
+            var e = await CoreWebView2Environment.CreateAsync(browserExecutableFolder: null, userDataFolder: dataPath, options: webView2EnvOptions);
             await Browser.EnsureCoreWebView2Async(e);
 
             Browser.CoreWebView2.ProcessFailed -= CoreWebView2_ProcessFailed;

@@ -1,11 +1,8 @@
 using System.ComponentModel;
 using System.Windows;
 using System.Windows.Controls;
-using MeldaRix.Client.Connectors.CloudFileSystem;
 using MeldaRix.Client.Core.Extensions;
 using MeldaRix.Client.Core.Services.Analytics;
-using MeldaRix.Client.CustomerSettings;
-using MeldaRix.Client.Extensions;
 using MeldaRix.Client.Services;
 using MeldaRix.Client.Windows.Ui.Dialogs;
 using MeldaRix.Client.Windows.Ui.Resources;

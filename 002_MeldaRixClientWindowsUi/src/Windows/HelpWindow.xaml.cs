@@ -8,7 +8,6 @@ using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Controls;
 using MeldaRix.Client.Commands;
-using MeldaRix.Client.Connectors.CloudFileSystem;
 using MeldaRix.Client.Core;
 using MeldaRix.Client.Core.Services.Analytics;
 using MeldaRix.Client.Messages;

@@ -5,7 +5,6 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Documents;
 using System.Windows.Input;
-using AutoNotifier.Helpers;
 using MeldaRix.Client.Core.Actions;
 using MeldaRix.Client.Core.Extensions;
 using MeldaRix.Client.Core.Services;

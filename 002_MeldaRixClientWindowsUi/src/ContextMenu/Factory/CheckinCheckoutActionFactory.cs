@@ -108,7 +108,7 @@ namespace MeldaRix.Client.Windows.Ui.ContextMenu.Factory
                 refreshService,
                 dispatcherService,
                 logger,
-                silent: false);
+                silentCheckOut: false);
         }
 
         /// <summary>
@@ -130,7 +130,7 @@ namespace MeldaRix.Client.Windows.Ui.ContextMenu.Factory
                 refreshService,
                 dispatcherService,
                 logger,
-                silent: true);
+                silentCheckOut: true);
         }
 
         /// <summary>

@@ -97,13 +97,13 @@ namespace MeldaRix.Client.Windows.Ui.Controls.Share
         private void AddressBookButton_Click(object sender, RoutedEventArgs e)
         {
             WindowManager.Show(() => new AddressBookWindow(ViewModel.Contacts, true)
-                , parent: this.GetVisualParent<BaseWindow>());
+                , relativeWindow: this.GetVisualParent<BaseWindow>());
         }
 
         private void CcAddressBookButton_Click(object sender, RoutedEventArgs e)
         {
             WindowManager.Show(() => new AddressBookWindow(ViewModel.CcContacts, true)
-                , parent: this.GetVisualParent<BaseWindow>());
+                , relativeWindow: this.GetVisualParent<BaseWindow>());
         }
 
         /// <summary>
@@ -113,7 +113,7 @@ namespace MeldaRix.Client.Windows.Ui.Controls.Share
         private void EditType_Click(object sender, RoutedEventArgs e)
         {
             var dialog = WindowManager.ShowDialog(() => new WorkflowTypeWindow(ViewModel.WorkflowOptions.WorkflowType)
-                , parent: this.GetVisualParent<BaseWindow>());
+                , relativeWindow: this.GetVisualParent<BaseWindow>());
 
             ViewModel.WorkflowOptions.WorkflowType = dialog.Result;
 

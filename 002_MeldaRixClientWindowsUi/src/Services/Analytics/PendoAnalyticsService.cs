@@ -7,7 +7,6 @@ using MeldaRix.Api.Client.Models;
 using MeldaRix.Client.Core.Extensions;
 using MeldaRix.Client.Core.Services;
 using MeldaRix.Client.Core.Services.Analytics;
-using MeldaRix.Client.Extensions;
 using MeldaRix.Client.Pendo;
 using MeldaRix.Client.Services.Analytics;
 using MeldaRix.Client.Sync;

@@ -39,6 +39,7 @@ namespace MeldaRix.Client.Windows.Ui.Services.Share
         public List<ShareExpiration> ShareExpireOptions { get; }
         public List<ShareAccessRight> ShareAccessRights { get; }
         public bool SupportsSendByStream { get; set; }
+        public ShareSubType? ShareSubType { get; set; }
 
 
         public ShareOptions()

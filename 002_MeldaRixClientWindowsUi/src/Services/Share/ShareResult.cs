@@ -11,6 +11,7 @@ namespace MeldaRix.Client.Windows.Ui.Services.Share;
 public struct ShareResult
 {
     public static readonly ShareResult Success = new(ShareErrorType.None, null);
+    public static readonly ShareResult Cancelled = new(ShareErrorType.Cancelled, null);
     public static ShareResult UnknownError(Exception ex) => new(ShareErrorType.Unknown, ex);
     public ShareErrorType ErrorType { get; }
     public Exception Exception { get; }

@@ -3,14 +3,12 @@ using MeldaRix.Client.Commands;
 using MeldaRix.Client.Core;
 using MeldaRix.Client.Core.Actions;
 using MeldaRix.Client.Core.Services;
-using MeldaRix.Client.Model.Common;
 using MeldaRix.Client.Services;
 using MeldaRix.Client.Services.Capabilities;
 using MeldaRix.Client.Sync.AppModel;
 using MeldaRix.Client.Sync.Services;
 using MeldaRix.Client.ViewModels;
 using MeldaRix.Client.ViewModels.Services;
-using MeldaRix.Client.ViewModels.Temp;
 using MeldaRix.Client.Windows.Ui.Services.Share;
 using MeldaRix.Client.Windows.Ui.ViewModels.Request.Unified.SubControl;
 using MeldaRix.Client.Windows.Ui.ViewModels.Share.Unified.SubControl;
@@ -434,7 +432,7 @@ namespace MeldaRix.Client.Windows.Ui.ViewModels.Request.Unified
             // The remembered subject and message are stored before the shared options are saved.
             await this.MakeDefaultForUserAsync();
 
-            await itemShareService.SaveOptions(CurrentOptions, saveToLocal: true, saveToServer: true);
+            await itemShareService.SaveOptions(CurrentOptions, saveExpirationOptions: true, isRequest: true);
 
             this.SendAnalytics(this.CurrentOptions);
 

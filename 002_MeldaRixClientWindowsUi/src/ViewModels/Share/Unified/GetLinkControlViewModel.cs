@@ -412,7 +412,7 @@ namespace MeldaRix.Client.Windows.Ui.ViewModels.Share.Unified
 
             // Shares are looked up only for the first item, so with several items selected, links
             // that exist only on the other items are not listed.
-            var existingShares = await itemShareService.GetSharesForItemByStreamId(itemsToShare.First());
+            var existingShares = await itemShareService.GetSharesForItemByStreamId(itemsToShare.First(), includeExpired: false);
             // A failed lookup is treated like "no links" and shows the create control; the failure
             // itself is not shown here.
             if (existingShares.shareResult.IsSuccess)
@@ -550,7 +550,7 @@ namespace MeldaRix.Client.Windows.Ui.ViewModels.Share.Unified
 
             // The new control is not added to the list yet; it is added only if its options window
             // closes with changes and without a link error.
-            await linkControlViewModel.Load(ItemsToShare, parentFolder, sendType, shareActionType, isNewLink: true, false);
+            await linkControlViewModel.Load(ItemsToShare, parentFolder, sendType, shareActionType, isPersistent: true, false);
             // Subscribe before opening the options window so the close event cannot be missed; the
             // handler unsubscribes itself.
             linkControlViewModel.OptionsWindowClosed += LinkControlViewModel_OptionsWindowClosed;

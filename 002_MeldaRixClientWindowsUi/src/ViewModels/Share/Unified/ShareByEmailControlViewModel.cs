@@ -13,7 +13,6 @@ using MeldaRix.Client.Services;
 using MeldaRix.Client.Services.Analytics;
 using MeldaRix.Client.Services.Capabilities;
 using MeldaRix.Client.Sync.AppModel;
-using MeldaRix.Client.Sync.Internal;
 using MeldaRix.Client.Sync.Services;
 using MeldaRix.Client.ViewModels;
 using MeldaRix.Client.ViewModels.Services;
@@ -32,7 +31,6 @@ using System.Linq;
 using System.Runtime.CompilerServices;
 using System.Threading.Tasks;
 using MeldaRix.Api.Client.Logging;
-using MeldaRix.Client.IdentityService;
 using IActionService = MeldaRix.Client.Core.Actions.IActionService;
 
 namespace MeldaRix.Client.Windows.Ui.ViewModels.Share.Unified

@@ -46,7 +46,7 @@ namespace MeldaRix.Client.Windows.Ui.Windows.Share.Unified
 		/// </summary>
 		protected async Task ShowEmailDialog(SendType sendType, Folder parentFolder, IList<Item> itemsToShare)
 		{
-			ShareEmailWindow shareEmailWindow = new ShareEmailWindow(resendOnly: true);
+			ShareEmailWindow shareEmailWindow = new ShareEmailWindow(isDialog: true);
 			await shareEmailWindow.Load(sendType, parentFolder, itemsToShare);
 			shareEmailWindow.Owner = this;
 			shareEmailWindow.ShowDialog();

@@ -5,7 +5,6 @@ using MeldaRix.Client.Core.Extensions;
 using MeldaRix.Client.Core.Services;
 using MeldaRix.Client.Core.Services.Analytics;
 using MeldaRix.Client.Enums;
-using MeldaRix.Client.Extensions;
 using MeldaRix.Client.Services;
 using MeldaRix.Client.Windows.Ui.Services.Share;
 using MeldaRix.Client.Windows.Ui.Windows.Share.Unified;
@@ -188,12 +187,11 @@ namespace MeldaRix.Client.Windows.Ui.ViewModels.Share.Unified.SubControl
             // The stored Link options are fetched first, and then they may be overridden for this
             // item, folder and send type before the warning is worked out from them.
             currentShareOptions = await itemShareService.GetCurrentOptions(ShareActionType.Link, true);
-            itemShareService.OverrideShareOptionsIfNeeded(currentShareOptions: currentShareOptions,
-                                                                 parentFolder: parentFolder,
-                                                                        items: new List<Api.Client.Models.Item> { itemToShare },
+            itemShareService.OverrideShareOptionsIfNeeded(shareOptions: currentShareOptions,
+                                                                 parent: parentFolder,
+                                                                 itemsToShare: new List<Api.Client.Models.Item> { itemToShare },
                                                                      sendType: sendType,
-                                                              shareActionType: shareActionType,
-                                                    validateConnectorCreation: false);
+                                                              shareActionType: shareActionType);
             UpdateAccessLevelWarning();
             IsBusy = false;
             IsLoaded = true;
@@ -294,8 +292,7 @@ namespace MeldaRix.Client.Windows.Ui.ViewModels.Share.Unified.SubControl
             var createResult = await itemShareService.CreateShare(parentFolder,
                                                                  new List<Api.Client.Models.Item> { itemToShare },
                                                                  newOptions,
-                                                                 sendType,
-                                                                 validateConnectorCreation: true);
+                                                                 sendType);
             if (createResult.Item2.IsSuccess)
             {
                 Share = createResult.Item1;

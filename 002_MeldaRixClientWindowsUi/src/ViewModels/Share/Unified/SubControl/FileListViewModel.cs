@@ -241,7 +241,7 @@ namespace MeldaRix.Client.Windows.Ui.ViewModels.Share.Unified.SubControl
         /// </summary>
         public async Task<bool> ProcessUserSelectedFiles(IEnumerable<string> filePaths)
         {
-            AddItemDialogResult res = await AddMoreItemsActions.AddPathsAsync(filePaths);
+            AddItemDialogResult res = await AddMoreItemsActions.AddPathsAsync(filePaths, false);
             if (res.HasItemToAdd)
             {
                 if (res.NeedToAddExternal)
@@ -463,7 +463,7 @@ namespace MeldaRix.Client.Windows.Ui.ViewModels.Share.Unified.SubControl
             // is allowed, so the last item can never be removed from its slot.
             bool flag = base.ItemsToShare.Count > 1;
             flag = flag && addMoreItemsVisibility;
-            itemViewModel.SetItemInfo(item, flag);
+            itemViewModel.SetItemInfo(item, flag, true);
         }
 
         /// <summary>

@@ -193,7 +193,7 @@ namespace MeldaRix.Client.Windows.Ui.ViewModels.Share.Unified.SubControl
                 else
                 {
                     logger.Error($"{LogTag} Failed to create replacement share for {oldShareId}");
-                    showErrorIfNecessary?.Invoke(new ShareResult(ShareErrorType.ModifyFailed));
+                    showErrorIfNecessary?.Invoke(new ShareResult(ShareErrorType.ModifyFailed, null));
                 }
             });
         }

@@ -91,7 +91,7 @@ namespace MeldaRix.Client.Windows.Ui.ViewModels.Share.Unified.SubControl
             foreach (var item in items.OrderBy(x => x.FileName))
             {
                 var vm = new FileItemViewModel(this.AppService, this.MessengerInstance, this.DispatcherService, this.IdentityService);
-                vm.SetItemInfo(item, useLocusStyles: false, isOnShareDialog: true);
+                vm.SetItemInfo(item, canShowDelete: !isReadOnly && items.Count > 1, show: true);
                 this.ItemsList.Add(vm);
             }
 
