@@ -152,7 +152,7 @@ namespace MeldaRix.Client.Windows.Ui.ContextMenu
                 result = ipcListener.Start();
             }
 
-            if (result != SfResult.SfOk)
+            if (result != SfResult.SfSuccess)
             {
                 throw new IpcException(result, "IPC listener failed to start");
             }

@@ -17,6 +17,7 @@ namespace MeldaRix.Client.Windows.Ui.Controls
     using global::MeldaRix.Client.ViewModels;
     using global::MeldaRix.Client.Windows.Models.App;
     using global::MeldaRix.Client.Windows.Ui.Dialogs;
+    using global::MeldaRix.Client.Windows.Ui.Extensions;
     using global::MeldaRix.Client.Windows.Ui.Messages;
     using global::MeldaRix.Client.Windows.Ui.ViewModels;
     using Resources;

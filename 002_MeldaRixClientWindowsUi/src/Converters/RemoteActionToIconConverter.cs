@@ -5,7 +5,6 @@ using RemoteAction = MeldaRix.Client.Windows.Cbfs.RemoteAction;
 using MeldaRix.Client.Windows.Models.Types;
 using MeldaRix.Client.Windows.Ui.Helpers;
 using MeldaRix.Client.Windows.Ui.Resources;
-using RemoteAction = MeldaRix.Client.Windows.Cbfs.RemoteAction;
 
 namespace MeldaRix.Client.Windows.Ui.Converters
 {

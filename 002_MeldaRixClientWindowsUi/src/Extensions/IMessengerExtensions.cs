@@ -10,11 +10,25 @@ namespace MeldaRix.Client.Windows.Ui.Extensions
     {
         #region Opt-in Extensions
         /// <summary>
-        /// The fourth argument asks MvvmLight to deliver on the UI thread; the null token and false
-        /// mean no token filter and exact message type only.
+        /// Delivers each message on the UI thread; the null token and false mean no token filter
+        /// and exact message type only. The wrapping handler is kept alive until the recipient
+        /// unregisters, since nothing else holds it.
         /// </summary>
         public static void TryRegisterOnUIThread<TMessage>(this IMessenger messenger, object recipient, Action<TMessage> action) 
-            => messenger.Register<TMessage>(recipient, null, false, true, action);
+            => messenger.Register<TMessage>(recipient, null, false, message => OnUIThread(action, message), true);
+
+        private static void OnUIThread<TMessage>(Action<TMessage> action, TMessage message)
+        {
+            var dispatcher = System.Windows.Application.Current?.Dispatcher;
+            if (dispatcher == null || dispatcher.CheckAccess())
+            {
+                action(message);
+            }
+            else
+            {
+                dispatcher.BeginInvoke(action, message);
+            }
+        }
         #endregion
     }
 }

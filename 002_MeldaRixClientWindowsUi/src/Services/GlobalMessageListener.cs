@@ -513,7 +513,7 @@ namespace MeldaRix.Client.Windows.Ui.Services
             // The tray icon is marked not-mounted for every failure reason. Access-denied failures
             // get the run-as-admin text, and all others get the default text.
             this.SetSystemTrayIconState(SFIconState.DriveNotMounted);
-            if (msg.FailureReason == DriveMountFailure.AccessDenied)
+            if (msg.FailureReason == DriveMountFailureReason.AccessDenied)
             {
                 this.SendSystemTrayMessage(
                     AppResources.Notification_DriveMountFailureTitle,

@@ -147,7 +147,7 @@ namespace MeldaRix.Client.Windows.Ui.Services
             this.sentryHub.ConfigureScope(scope =>
             {
                 scope.Environment = this.sentryOptions.Environment;
-                scope.User = new User
+                scope.User = new SentryUser
                 {
                     Id = this.sentryOptions.SentryUserId
                 };

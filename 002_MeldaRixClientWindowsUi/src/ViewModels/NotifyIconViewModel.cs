@@ -22,6 +22,7 @@ using MeldaRix.Client.Windows.Cbfs.RemoteAction;
 using MeldaRix.Client.Windows.Cbfs.Services;
 using MeldaRix.Client.Windows.Ui;
 using MeldaRix.Client.Windows.Ui.Enums;
+using MeldaRix.Client.Windows.Ui.Extensions;
 using MeldaRix.Client.Windows.Ui.Helpers;
 using MeldaRix.Client.Windows.Ui.Messages;
 using MeldaRix.Client.Windows.Ui.Notifications;

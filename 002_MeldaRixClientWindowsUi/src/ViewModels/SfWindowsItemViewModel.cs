@@ -945,5 +945,10 @@ namespace MeldaRix.Client.Windows.Ui.ViewModels
         #endregion
 
         bool? IAutoCloseViewModel.IsVisible => IsVisible;
+
+        /// <summary>
+        /// Whether the app is connected now; read when the window handles a connection change.
+        /// </summary>
+        public bool? IsOnline => AppService?.ConnectionService?.IsConnected();
     }
 }

@@ -8,6 +8,7 @@ using MeldaRix.Client.Core.Services.Analytics;
 using MeldaRix.Client.Services;
 using MeldaRix.Client.ViewModels;
 using MeldaRix.Client.ViewModels.Messages;
+using MeldaRix.Client.Windows.Ui.Extensions;
 using MeldaRix.Client.Windows.Ui.Messages;
 using MeldaRix.Client.Windows.Ui.ViewModels;
 

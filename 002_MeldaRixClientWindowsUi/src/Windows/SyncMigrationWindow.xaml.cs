@@ -10,6 +10,7 @@ using MeldaRix.Client.Core.Services.Analytics;
 using MeldaRix.Client.Services;
 using MeldaRix.Client.Windows.Cbfs.SyncMigration;
 using MeldaRix.Client.Windows.Ui.Dialogs;
+using MeldaRix.Client.Windows.Ui.Extensions;
 using MeldaRix.Client.Windows.Ui.Messages;
 using MeldaRix.Client.Windows.Ui.Messages.SyncMigration;
 using MeldaRix.Client.Windows.Ui.Resources;

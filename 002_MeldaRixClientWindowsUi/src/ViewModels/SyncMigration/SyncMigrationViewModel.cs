@@ -5,6 +5,7 @@ using MeldaRix.Api.Client.Logging;
 using MeldaRix.Client.Services;
 using MeldaRix.Client.Windows.Cbfs.SyncMigration;
 using MeldaRix.Client.Windows.Cbfs.SyncMigration.Enum;
+using MeldaRix.Client.Windows.Ui.Extensions;
 using MeldaRix.Client.Windows.Ui.Messages.SyncMigration;
 using MeldaRix.Client.Windows.Ui.Resources;
 using MeldaRix.Client.Windows.Ui.Services.SyncMigration;
@@ -316,11 +317,11 @@ namespace MeldaRix.Client.Windows.Ui.ViewModels.SyncMigration
             // Replays a method saved earlier by running the matching home command.
             if (method == MigrationMethod.Move)
             {
-                MigrationHomeViewModel.MigrateCommand.Execute();
+                MigrationHomeViewModel.MigrateCommand.Execute(null);
             }
             else if (method == MigrationMethod.Copy)
             {
-                MigrationHomeViewModel.CopyCommand.Execute();
+                MigrationHomeViewModel.CopyCommand.Execute(null);
             }
             syncMigrationAnalyticsService.SendMigrationHomeViewShown();
         }

@@ -415,9 +415,9 @@ namespace MeldaRix.Client.Windows.Ui.ViewModels.Share.Unified
             var existingShares = await itemShareService.GetSharesForItemByStreamId(itemsToShare.First(), includeExpired: false);
             // A failed lookup is treated like "no links" and shows the create control; the failure
             // itself is not shown here.
-            if (existingShares.shareResult.IsSuccess)
+            if (existingShares.Result.IsSuccess)
             {
-                ExistingShares.AddRange(existingShares.shares);
+                ExistingShares.AddRange(existingShares.Shares);
                 if (ExistingShares.Any())
                 {
                     await AddExistingLinks(itemsToShare, parentFolder, sendType, shareActionType);
