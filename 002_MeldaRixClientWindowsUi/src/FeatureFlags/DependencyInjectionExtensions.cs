@@ -23,7 +23,8 @@ public static class DependencyInjectionExtensions
         // The shared process-wide default cache, so flag names must not collide with other keys
         // stored there.
         ioc.Register(() => MemoryCache.Default, key: "bffFeatureFlagMemoryCache");
-        ioc.Register<FeatureConfigurationProvider, BffProvider>("bffProviderKey");
+        ioc.Register<BffProvider>();
+        ioc.Register<FeatureConfigurationProvider>(() => ioc.GetInstance<BffProvider>(), "bffProviderKey");
 
         ioc.Register<IFeatureFlagCachingProvider, BffHybridProvider>();
 

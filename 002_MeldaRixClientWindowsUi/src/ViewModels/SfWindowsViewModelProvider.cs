@@ -96,7 +96,7 @@ public class SfWindowsViewModelProvider : IViewModelProvider
         ioc.Register<IFolderTreeViewModelFactory, FolderTreeViewModelFactory>();
         // The disk usage screen gets the cache path provider registered under the key
         // "rwDiskCache" rather than the default, unkeyed one.
-        ioc.Register<DiskUsageViewModel, DiskUsageViewModel>().WithParameter<IContentCachePathProvider>(i => i.GetInstance<IContentCachePathProvider>("rwDiskCache"));
+        ioc.Register(() => new DiskUsageViewModel(ioc.GetInstance<IAppService>(), ioc.GetInstance<IMessenger>(), ioc.GetInstance<IUIDispatcherService>(), ioc.GetInstance<MeldaRix.Client.Windows.Cbfs.Content.IFileContentService>(), ioc.GetInstance<IFileSystemHelper>(), ioc.GetInstance<IContentCachePathProvider>("rwDiskCache"), ioc.GetInstance<IIdentityService>(), ioc.GetInstance<SyncSelectionViewModel>()));
         ioc.Register<SyncSelectionViewModel, SyncSelectionViewModel>();
         ioc.Register<VacuumDatabasesViewModel, VacuumDatabasesViewModel>();
         ioc.Register<IRecentFileViewModelFactory, RecentFileViewModelFactory>();
