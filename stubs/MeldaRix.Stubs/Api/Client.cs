@@ -127,6 +127,7 @@ namespace MeldaRix.Api.Client
             Accounts = new AccountsEntity(this);
             Workflows = new WorkflowsEntity(this);
             EncryptedEmails = new EncryptedEmailsEntity(this);
+            ShareAccess = new ShareAccessEntity();
             UploadSpecificationFactory = new UploadSpecificationFactory(this);
         }
 
@@ -149,6 +150,9 @@ namespace MeldaRix.Api.Client
         public IWorkflowsEntity Workflows { get; }
 
         public IEncryptedEmailsEntity EncryptedEmails { get; }
+
+        /// <summary>The account's share-access search index (who can be found when sharing).</summary>
+        public IShareAccessEntity ShareAccess { get; }
 
         protected UploadSpecificationFactory UploadSpecificationFactory { get; }
 

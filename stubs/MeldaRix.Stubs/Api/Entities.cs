@@ -4,6 +4,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Net;
+using System.Threading.Tasks;
 using MeldaRix.Api.Client.Enums;
 using MeldaRix.Api.Client.Exceptions;
 using MeldaRix.Api.Client.Models;
@@ -26,6 +27,42 @@ namespace MeldaRix.Api.Client.Enums
 
 namespace MeldaRix.Api.Client.Entities
 {
+    /// <summary>
+    /// The account's index of people a share was given to, used by people search.
+    /// </summary>
+    public interface IShareAccessEntity
+    {
+        /// <summary>
+        /// Adds the principals of the given access controls to the search index.
+        /// </summary>
+        Task UpdateSearchUsers(IEnumerable<AccessControl> accessControls);
+    }
+
+    /// <summary>
+    /// Keeps the share-access search index of one API client in memory, by principal id.
+    /// </summary>
+    public class ShareAccessEntity : IShareAccessEntity
+    {
+        private readonly Dictionary<string, Principal> searchUsers =
+            new Dictionary<string, Principal>(StringComparer.OrdinalIgnoreCase);
+
+        public Task UpdateSearchUsers(IEnumerable<AccessControl> accessControls)
+        {
+            var principals = (accessControls ?? Enumerable.Empty<AccessControl>())
+                .Select(a => a?.Principal)
+                .Where(p => p != null && !string.IsNullOrEmpty(p.Id ?? p.Email));
+            lock (searchUsers)
+            {
+                foreach (var principal in principals)
+                {
+                    searchUsers[principal.Id ?? principal.Email] = principal;
+                }
+            }
+
+            return Task.CompletedTask;
+        }
+    }
+
     public interface IItemsEntity
     {
         Uri GetAlias(ItemAlias alias);

@@ -13,7 +13,7 @@ namespace MeldaRix.Client.Windows.Cbfs.Diff
         void EnqueueAddOrUpdate<T>(MeldaRix.Client.Windows.Models.Types.InternalPath path, T item) where T : class;
 
         /// <summary>Adds the item at the path, or, when one is known, replaces it by <paramref name="update"/> of it.</summary>
-        void EnqueueAddOrUpdate<T>(MeldaRix.Client.Windows.Models.Types.MountPointPath path, T item, System.Func<T, T> update) where T : class;
+        void EnqueueAddOrUpdate<T>(MeldaRix.Client.Windows.Models.Types.InternalPath path, T item, System.Func<T, T> update) where T : class;
     }
 
     /// <summary>The last known server state of a file.</summary>

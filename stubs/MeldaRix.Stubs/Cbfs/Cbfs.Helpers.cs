@@ -227,4 +227,21 @@ namespace MeldaRix.Client.Windows.Cbfs.Helpers
             return new MeldaRix.Client.Windows.Models.Types.InternalPath(semanticPath ?? string.Empty);
         }
     }
+
+    /// <summary>Byte counts in binary units (1 KB = 1024 bytes).</summary>
+    public static class Bytes
+    {
+        private const long KB = 1024;
+        private const long MB = KB * 1024;
+        private const long GB = MB * 1024;
+
+        public static long FromKB(long kilobytes) => kilobytes * KB;
+
+        public static long FromMB(long megabytes) => megabytes * MB;
+
+        public static long FromGB(long gigabytes) => gigabytes * GB;
+
+        /// <summary>Whole megabytes in the byte count (rounded down).</summary>
+        public static long ToMB(ulong bytes) => (long)(bytes / (ulong)MB);
+    }
 }

@@ -112,8 +112,16 @@ namespace MeldaRix.Client.Core.Extensions
         /// <summary>Makes the collection hold exactly the source's items, in the source's order.</summary>
         public static void SyncWith<T>(this IList<T> collection, IEnumerable<T>? source)
         {
+            collection.SyncWith(source, EqualityComparer<T>.Default);
+        }
+
+        /// <summary>
+        /// Makes the collection hold exactly the source's items, in the source's order; items the
+        /// comparer finds equal are kept in place.
+        /// </summary>
+        public static void SyncWith<T>(this IList<T> collection, IEnumerable<T>? source, IEqualityComparer<T> comparer)
+        {
             var items = source?.ToList() ?? new List<T>();
-            var comparer = EqualityComparer<T>.Default;
 
             for (var i = collection.Count - 1; i >= 0; i--)
             {
@@ -152,6 +160,40 @@ namespace MeldaRix.Client.Core.Extensions
             {
                 collection.RemoveAt(collection.Count - 1);
             }
+        }
+
+        /// <summary>Adds every item of a non-generic sequence (for instance Enum.GetValues) to the list.</summary>
+        public static void AddRange(this IList list, IEnumerable? items)
+        {
+            if (items == null)
+            {
+                return;
+            }
+
+            foreach (var item in items.Cast<object>().ToList())
+            {
+                list.Add(item);
+            }
+        }
+
+        /// <summary>Removes each of the given items once.</summary>
+        public static void RemoveRange<T>(this ICollection<T> collection, IEnumerable<T>? items)
+        {
+            if (items == null)
+            {
+                return;
+            }
+
+            foreach (var item in items.ToList())
+            {
+                collection.Remove(item);
+            }
+        }
+
+        /// <summary>Removes the items that match; returns how many were removed.</summary>
+        public static int Remove<T>(this IList<T> collection, Func<T, bool> match)
+        {
+            return collection.RemoveAll(item => match(item));
         }
 
         /// <summary>Removes the items that match; returns how many were removed.</summary>
@@ -282,25 +324,36 @@ namespace MeldaRix.Client.Core.Extensions
         }
 
         /// <summary>
-        /// The path inside the account of a semantic path: the leading root segment ("/Root" or
-        /// similar) is dropped, and an empty path is the root "/".
+        /// The drive path of a semantic path: the leading root segment ("/Root" or similar) is
+        /// dropped, and an empty path is the drive's root.
         /// </summary>
-        public static string GetInternalPath(this string? semanticPath)
+        public static MeldaRix.Client.Windows.Models.Types.InternalPath GetInternalPath(this string? semanticPath)
         {
             if (string.IsNullOrEmpty(semanticPath))
             {
-                return "/";
+                return MeldaRix.Client.Windows.Models.Types.InternalPath.Root;
             }
 
             var segments = semanticPath!.Replace('\\', '/').Split(new[] { '/' }, StringSplitOptions.RemoveEmptyEntries);
-            return segments.Length <= 1 ? "/" : "/" + string.Join("/", segments.Skip(1));
+            return segments.Length <= 1
+                ? MeldaRix.Client.Windows.Models.Types.InternalPath.Root
+                : new MeldaRix.Client.Windows.Models.Types.InternalPath(string.Join("\\", segments.Skip(1)));
+        }
+    }
+
+    /// <summary>Shorter forms of the SDK logger's calls.</summary>
+    public static class LoggerExtensions
+    {
+        /// <summary>Logs the exception as an error, with its message as the text.</summary>
+        public static void Error(this MeldaRix.Api.Client.Logging.ILogger logger, Exception exception)
+        {
+            logger.Error(exception, exception.Message);
         }
 
-        /// <summary>The value itself; throws when it is null.</summary>
-        public static T NotNull<T>(this T? value, string name)
-            where T : class
+        /// <summary>Logs an error with the exception, naming the type of the object that logs it.</summary>
+        public static void Error(this MeldaRix.Api.Client.Logging.ILogger logger, string message, object? source, Exception exception)
         {
-            return value ?? throw new ArgumentNullException(name);
+            logger.Error(exception, source == null ? message : $"[{source.GetType().Name}] {message}");
         }
     }
 

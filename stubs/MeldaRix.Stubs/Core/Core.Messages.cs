@@ -6,6 +6,32 @@ using System.Linq;
 
 namespace MeldaRix.Client.Core.Messages
 {
+    /// <summary>Asks for a web page of the account to be opened in the browser.</summary>
+    public class OpenInWebMessage
+    {
+        public OpenInWebMessage(Uri uri)
+        {
+            Uri = uri;
+        }
+
+        public Uri Uri { get; }
+    }
+
+    /// <summary>A file request was sent for a folder.</summary>
+    public class RequestFileCompleteMessage
+    {
+        public RequestFileCompleteMessage(MeldaRix.Api.Client.Models.Item folder, bool sentByEmail)
+        {
+            Folder = folder;
+            SentByEmail = sentByEmail;
+        }
+
+        public MeldaRix.Api.Client.Models.Item Folder { get; }
+
+        /// <summary>Whether the request went out as an e-mail from the service.</summary>
+        public bool SentByEmail { get; }
+    }
+
     /// <summary>A message that reports a finished operation.</summary>
     public interface IOperationMessage
     {

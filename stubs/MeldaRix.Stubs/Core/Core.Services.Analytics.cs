@@ -1,7 +1,39 @@
 // Stand-in for the product's shared client core library (MeldaRix.Client.Core.Services.Analytics), which is not in this repo.
 #nullable enable
+using System;
+using System.Reflection;
+
 namespace MeldaRix.Client.Core.Services.Analytics
 {
+    /// <summary>The name an enum value is reported under in analytics.</summary>
+    [AttributeUsage(AttributeTargets.Field)]
+    public class NameAttribute : Attribute
+    {
+        public NameAttribute(string name)
+        {
+            Name = name;
+        }
+
+        public string Name { get; }
+
+        /// <summary>
+        /// Returns the name given to an enum value by <see cref="NameAttribute"/>, or the fallback.
+        /// </summary>
+        public static string ReadName(Enum value, string fallback)
+        {
+            return value.GetType().GetField(value.ToString())?.GetCustomAttribute<NameAttribute>()?.Name ?? fallback;
+        }
+    }
+
+    public static class NameAttributeExtensions
+    {
+        /// <summary>The name given to the enum value by <see cref="NameAttribute"/>, or the value's own name.</summary>
+        public static string ReadName(this Enum value)
+        {
+            return NameAttribute.ReadName(value, value.ToString());
+        }
+    }
+
     /// <summary>The screen an analytics event belongs to.</summary>
     public enum AnalyticsPage
     {

@@ -7,6 +7,27 @@ using MeldaRix.Client.Core.Services;
 
 namespace MeldaRix.Client.Core
 {
+    /// <summary>Argument checks.</summary>
+    public static class Constraint
+    {
+        /// <summary>The value itself; throws <see cref="ArgumentNullException"/> when it is null.</summary>
+        public static T NotNull<T>(T? value, string name)
+            where T : class
+        {
+            return value ?? throw new ArgumentNullException(name);
+        }
+    }
+
+    public static class ConstraintExtensions
+    {
+        /// <summary>The value itself; throws <see cref="ArgumentNullException"/> when it is null.</summary>
+        public static T NotNull<T>(this T? value, string name)
+            where T : class
+        {
+            return Constraint.NotNull(value, name);
+        }
+    }
+
     /// <summary>The application's OAuth client settings.</summary>
     public class AppConfig
     {

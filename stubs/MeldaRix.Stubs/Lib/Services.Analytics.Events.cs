@@ -113,7 +113,7 @@ namespace MeldaRix.Client.Services.Analytics.Events
 
     public interface IShareEvents
     {
-        TrackEvent AddMoreItems(bool uploadFile);
+        TrackEvent AddMoreItems(bool addedExternalFilesFirst);
         TrackEvent GetLink(LinkAction action, IShareProperties options);
         TrackEvent EmailWithApp(MeldaRixType type);
         TrackEvent SendToPeople(IShareProperties options, bool encryption, bool rememberInfo, MeldaRixType meldaRixType);

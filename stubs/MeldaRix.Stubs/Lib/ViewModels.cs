@@ -469,6 +469,11 @@ namespace MeldaRix.Client.ViewModels
         protected ILocalUserService LocalUserService { get; }
 
         /// <summary>
+        /// The signed-in user's email: the account user's, else the local record's user name.
+        /// </summary>
+        public string Email => IdentityService?.AppUser?.Email ?? IdentityService?.LocalUser?.Username;
+
+        /// <summary>
         /// Reads the signed-in user's local record into the identity service.
         /// </summary>
         public async Task LoadAsync()
@@ -1090,7 +1095,7 @@ namespace MeldaRix.Client.ViewModels
     /// <summary>
     /// Adds people to folders: the chosen contacts get the rights of CommonAccessControl on each folder.
     /// </summary>
-    public class AddToFolderViewModel : SFViewModelBase
+    public class AddToFolderViewModel : ShareBaseViewModel
     {
         private bool? isOnline;
         private string message;
@@ -1103,8 +1108,6 @@ namespace MeldaRix.Client.ViewModels
             Contacts.CollectionChanged += (s, e) => AddToFolderCommand.RaiseCanExecuteChanged();
             Items.CollectionChanged += (s, e) => AddToFolderCommand.RaiseCanExecuteChanged();
         }
-
-        public System.Collections.ObjectModel.ObservableCollection<ContactViewModel> Contacts { get; } = new System.Collections.ObjectModel.ObservableCollection<ContactViewModel>();
 
         public System.Collections.ObjectModel.ObservableCollection<MeldaRix.Api.Client.Models.Item> Items { get; } = new System.Collections.ObjectModel.ObservableCollection<MeldaRix.Api.Client.Models.Item>();
 

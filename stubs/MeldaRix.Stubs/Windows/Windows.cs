@@ -28,10 +28,10 @@ namespace MeldaRix.Client.Windows
     /// </summary>
     public enum EnvironmentType
     {
-        [MeldaRix.Client.Windows.Cbfs.Helpers.Name("Desktop")]
+        [MeldaRix.Client.Core.Services.Analytics.Name("Desktop")]
         Desktop,
 
-        [MeldaRix.Client.Windows.Cbfs.Helpers.Name("VDA")]
+        [MeldaRix.Client.Core.Services.Analytics.Name("VDA")]
         Vda,
     }
 }
