@@ -324,7 +324,7 @@ namespace MeldaRix.Api.Client.Entities
         {
             return NewQuery<Share>("Request", q =>
             {
-                var folder = Store.GetItem(parameters.FolderId) as Folder;
+                var folder = Store.FindItem(parameters.FolderId) as Folder;
                 if (folder == null)
                 {
                     throw new ODataException(HttpStatusCode.BadRequest, ExceptionReason.BadRequest, "A request needs a folder.");

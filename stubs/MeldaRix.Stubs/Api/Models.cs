@@ -816,7 +816,8 @@ namespace MeldaRix.Api.Client.Models
 
     public class ShareRequestParams
     {
-        public Uri FolderId { get; set; }
+        /// <summary>The id of the folder the files are requested into.</summary>
+        public string FolderId { get; set; }
 
         public IEnumerable<string> Emails { get; set; }
 

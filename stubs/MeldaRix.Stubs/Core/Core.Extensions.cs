@@ -112,16 +112,17 @@ namespace MeldaRix.Client.Core.Extensions
         /// <summary>Makes the collection hold exactly the source's items, in the source's order.</summary>
         public static void SyncWith<T>(this IList<T> collection, IEnumerable<T>? source)
         {
-            collection.SyncWith(source, EqualityComparer<T>.Default);
+            collection.SyncWith(source, EqualityComparer<T>.Default.Equals);
         }
 
         /// <summary>
-        /// Makes the collection hold exactly the source's items, in the source's order; items the
-        /// comparer finds equal are kept in place.
+        /// Makes the collection hold exactly the source's items, in the source's order; items that
+        /// <paramref name="equals"/> finds equal are kept in place.
         /// </summary>
-        public static void SyncWith<T>(this IList<T> collection, IEnumerable<T>? source, IEqualityComparer<T> comparer)
+        public static void SyncWith<T>(this IList<T> collection, IEnumerable<T>? source, Func<T, T, bool> equals)
         {
             var items = source?.ToList() ?? new List<T>();
+            var comparer = new DelegateEqualityComparer<T>(equals);
 
             for (var i = collection.Count - 1; i >= 0; i--)
             {
@@ -339,6 +340,21 @@ namespace MeldaRix.Client.Core.Extensions
                 ? MeldaRix.Client.Windows.Models.Types.InternalPath.Root
                 : new MeldaRix.Client.Windows.Models.Types.InternalPath(string.Join("\\", segments.Skip(1)));
         }
+    }
+
+    /// <summary>Compares by a given function; no hash grouping, so only for linear searches.</summary>
+    internal sealed class DelegateEqualityComparer<T> : IEqualityComparer<T>
+    {
+        private readonly Func<T, T, bool> equals;
+
+        public DelegateEqualityComparer(Func<T, T, bool> equals)
+        {
+            this.equals = equals ?? throw new ArgumentNullException(nameof(equals));
+        }
+
+        public bool Equals(T x, T y) => equals(x, y);
+
+        public int GetHashCode(T obj) => 0;
     }
 
     /// <summary>Shorter forms of the SDK logger's calls.</summary>
