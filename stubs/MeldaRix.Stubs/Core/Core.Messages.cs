@@ -6,17 +6,6 @@ using System.Linq;
 
 namespace MeldaRix.Client.Core.Messages
 {
-    /// <summary>Asks for a web page of the account to be opened in the browser.</summary>
-    public class OpenInWebMessage
-    {
-        public OpenInWebMessage(Uri uri)
-        {
-            Uri = uri;
-        }
-
-        public Uri Uri { get; }
-    }
-
     /// <summary>A file request was sent for a folder.</summary>
     public class RequestFileCompleteMessage
     {

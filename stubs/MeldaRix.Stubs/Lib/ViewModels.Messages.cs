@@ -90,6 +90,19 @@ namespace MeldaRix.Client.ViewModels.Messages
     }
 
     /// <summary>
+    /// Asks for a web page of the account to be opened in the browser.
+    /// </summary>
+    public class OpenInWebMessage
+    {
+        public OpenInWebMessage(Uri uri)
+        {
+            Uri = uri;
+        }
+
+        public Uri Uri { get; }
+    }
+
+    /// <summary>
     /// Items were shared by e-mail.
     /// </summary>
     public class SendItemsCompleteMessage
