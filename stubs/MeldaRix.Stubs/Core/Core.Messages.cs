@@ -6,6 +6,21 @@ using System.Linq;
 
 namespace MeldaRix.Client.Core.Messages
 {
+    /// <summary>A file request was sent for a folder.</summary>
+    public class RequestFileCompleteMessage
+    {
+        public RequestFileCompleteMessage(MeldaRix.Api.Client.Models.Item folder, bool sentByEmail)
+        {
+            Folder = folder;
+            SentByEmail = sentByEmail;
+        }
+
+        public MeldaRix.Api.Client.Models.Item Folder { get; }
+
+        /// <summary>Whether the request went out as an e-mail from the service.</summary>
+        public bool SentByEmail { get; }
+    }
+
     /// <summary>A message that reports a finished operation.</summary>
     public interface IOperationMessage
     {
