@@ -201,8 +201,8 @@ namespace MeldaRix.Client.Windows.Cbfs.Permissions
 
         private static bool IsInfected(Item item)
         {
-            var status = (item as File)?.VirusStatus?.ToString();
-            return status == nameof(FileVirusStatus.Infected) || status == nameof(FileVirusStatus.VirusWarning);
+            FileVirusStatus? status = (item as File)?.VirusStatus?.Enum;
+            return status == FileVirusStatus.Infected || status == FileVirusStatus.VirusWarning;
         }
 
         private bool IsLockedByOther(Item item)
