@@ -8,6 +8,7 @@ using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
 using MeldaRix.Api.Client;
+using MeldaRix.Api.Client.Entities;
 using MeldaRix.Api.Client.Exceptions;
 using MeldaRix.Api.Client.Requests;
 using MeldaRix.Api.Client.Requests.Executors;

@@ -32,7 +32,7 @@ namespace MeldaRix.Client.Windows.Ui.Auth
         /// Call only after CanConvertToWebAuthenticationException returns true; the response is
         /// cast and used without a null check.
         /// </summary>
-        public static WebAuthenticationException ConvertToWebAuthenticationException(WebException webException)
+        public static WebAuthenticationException ConvertToWebAuthenticationException(this WebException webException)
         {
             var httpWebResponse = webException.Response as HttpWebResponse;
             return new WebAuthenticationException(
@@ -47,7 +47,7 @@ namespace MeldaRix.Client.Windows.Ui.Auth
         /// <summary>
         /// True only for a 401 reply; a null exception or a reply with no response gives false.
         /// </summary>
-        public static bool CanConvertToWebAuthenticationException(WebException webException)
+        public static bool CanConvertToWebAuthenticationException(this WebException webException)
         {
             if (webException?.Response == null)
             {

@@ -1,5 +1,6 @@
 using MeldaRix.Api.Client;
 using MeldaRix.Api.Client.Logging;
+using MeldaRix.Client.Core.Extensions;
 using MeldaRix.Client.Core.Services;
 using MeldaRix.Client.Core.Services.Connection;
 using MeldaRix.Client.Services;

@@ -46,7 +46,7 @@ using MeldaRix.Client.Windows.Ui.Views;
 using MeldaRix.Client.Windows.Ui.Windows;
 using AggregateMessage = MeldaRix.Client.Windows.Ui.Messages.AggregateMessage;
 using ConnectorAuthMessage = MeldaRix.Client.Windows.Cbfs.Messages.ConnectorAuthMessage;
-using OpenInWebMessage = MeldaRix.Client.Core.Messages.OpenInWebMessage;
+using OpenInWebMessage = MeldaRix.Client.ViewModels.Messages.OpenInWebMessage;
 using SpaceFreedNotificationMessage = MeldaRix.Client.Windows.Cbfs.Messages.SpaceFreedNotificationMessage;
 using StartWebPopAuthMessage = MeldaRix.Client.Windows.Cbfs.Auth.ObrotroFilesAuth.WebPop.StartWebPopAuthMessage;
 

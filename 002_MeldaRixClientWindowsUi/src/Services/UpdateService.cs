@@ -27,6 +27,7 @@ using MeldaRix.Client.Windows.Ui.Helpers;
 using MeldaRix.Client.Windows.Ui.Messages;
 using MeldaRix.Client.Windows.Ui.ViewModels;
 using MeldaRix.Client.Windows.Ui.Windows;
+using NameAttribute = MeldaRix.Client.Windows.Cbfs.Helpers.NameAttribute;
 
 namespace MeldaRix.Client.Windows.Ui.Services
 {

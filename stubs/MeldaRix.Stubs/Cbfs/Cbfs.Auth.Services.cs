@@ -35,6 +35,7 @@ namespace MeldaRix.Client.Windows.Cbfs.Auth.ObrotroFilesAuth
         private const string OAuthAuthenticationType = "Bearer";
 
         private readonly IMeldaRixClient meldaRixClient;
+        private readonly MeldaRix.Client.Core.AppConfig appConfig;
         private readonly IOAuthService oauthService;
         private readonly Lazy<IOIDCAuthClient> oidcAuthClientLazy;
         private readonly IMessenger messenger;
@@ -54,8 +55,10 @@ namespace MeldaRix.Client.Windows.Cbfs.Auth.ObrotroFilesAuth
             IIdentityService identityService,
             ILocalUserService localUserService,
             ICredentialStorageProvider credentialStorageProvider,
+            MeldaRix.Client.Core.AppConfig appConfig,
             ILogger logger)
         {
+            this.appConfig = appConfig;
             this.meldaRixClient = meldaRixClient ?? throw new ArgumentNullException(nameof(meldaRixClient));
             this.oauthService = oauthService ?? throw new ArgumentNullException(nameof(oauthService));
             this.oidcAuthClientLazy = oidcAuthClientLazy ?? throw new ArgumentNullException(nameof(oidcAuthClientLazy));
@@ -197,7 +200,7 @@ namespace MeldaRix.Client.Windows.Cbfs.Auth.ObrotroFilesAuth
 
             try
             {
-                messenger.Send(new StartWebPopAuthMessage());
+                messenger.Send(new StartWebPopAuthMessage(appConfig));
                 while (true)
                 {
                     await arrived.WaitAsync().ConfigureAwait(false);

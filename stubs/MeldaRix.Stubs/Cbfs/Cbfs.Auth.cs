@@ -195,9 +195,15 @@ namespace MeldaRix.Client.Windows.Cbfs.Auth.ObrotroFilesAuth.WebPop
     {
     }
 
-    /// <summary>Asks the UI to show the web sign-in page.</summary>
+    /// <summary>Asks the UI to show the web sign-in page for the given application settings.</summary>
     public class StartWebPopAuthMessage
     {
+        public StartWebPopAuthMessage(MeldaRix.Client.Core.AppConfig config)
+        {
+            Config = config;
+        }
+
+        public MeldaRix.Client.Core.AppConfig Config { get; }
     }
 }
 

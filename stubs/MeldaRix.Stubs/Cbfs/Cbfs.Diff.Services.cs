@@ -69,17 +69,12 @@ namespace MeldaRix.Client.Windows.Cbfs.Diff
             }
         }
 
-        public void EnqueueAddOrUpdate<T>(MountPointPath path, T item, Func<T, T> update)
+        public void EnqueueAddOrUpdate<T>(InternalPath path, T item, Func<T, T> update)
             where T : class
         {
-            if (!mountPointService.TryGetInternalPath(path, out InternalPath internalPath))
-            {
-                return;
-            }
-
             lock (gate)
             {
-                items[internalPath.Value] = items.TryGetValue(internalPath.Value, out object known) && known is T current ? update(current) : item;
+                items[path.Value] = items.TryGetValue(path.Value, out object known) && known is T current ? update(current) : item;
                 Save();
             }
         }

@@ -10,6 +10,13 @@ using MeldaRix.Client.Services.Capabilities;
 
 namespace MeldaRix.Client.Core.Actions
 {
+    /// <summary>The two tabs of the workflows screen.</summary>
+    public enum DashboardView
+    {
+        Initiated,
+        Shared
+    }
+
     /// <summary>Outcome of an action: success unless an exception was caught.</summary>
     public class ActionResult
     {

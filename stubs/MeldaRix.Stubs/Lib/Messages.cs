@@ -35,10 +35,6 @@ namespace MeldaRix.Client.Messages
         public MeldaRix.Api.Client.Models.WorkflowLink Link { get; }
     }
 
-    public class StartWebPopAuthMessage
-    {
-    }
-
     public class UploadFileCompleteMessage
     {
         public UploadFileCompleteMessage(string filePath)

@@ -4,6 +4,7 @@ using GalaSoft.MvvmLight.Messaging;
 using MeldaRix.Api.Client.Exceptions;
 using MeldaRix.Api.Client.Logging;
 using MeldaRix.Api.Client.Models;
+using MeldaRix.Client.Core.Extensions;
 using MeldaRix.Client.Core.Services;
 using MeldaRix.Client.ViewModels;
 using MeldaRix.Client.Windows.Cbfs.Diff;
