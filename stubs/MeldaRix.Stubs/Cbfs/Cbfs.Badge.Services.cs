@@ -57,7 +57,7 @@ namespace MeldaRix.Client.Windows.Cbfs.Badge
                 return Badges.None;
             }
 
-            if (item is MeldaRix.Api.Client.Models.File file && file.IsCheckedOut())
+            if (item is MeldaRix.Api.Client.Models.File file && MeldaRix.Api.Client.Models.ItemModelExtensions.IsCheckedOut(file))
             {
                 return Badges.CheckedOut;
             }
