@@ -233,6 +233,21 @@ namespace MeldaRix.Client.Windows.Ui
             ioc.Register<MeldaRix.Client.Windows.Ui.ViewModels.SyncMigration.IResultViewModelFactory, MeldaRix.Client.Windows.Ui.ViewModels.SyncMigration.ResultViewModelFactory>();
             ioc.Register<MeldaRix.Client.Windows.Ui.WebView2.IWebView2Service, MeldaRix.Client.Windows.Ui.WebView2.WebView2Service>();
 
+            ioc.Register<MeldaRix.Client.Windows.Cbfs.Auth.ConnectorAuth.IConnectorAuthInitiator, MeldaRix.Client.Windows.Cbfs.Auth.ConnectorAuth.ConnectorAuthInitiator>();
+            ioc.Register<MeldaRix.Client.Windows.Cbfs.Auth.ConnectorAuth.SSO.IConnectorSsoAuthService, MeldaRix.Client.Windows.Cbfs.Auth.ConnectorAuth.SSO.ConnectorSsoAuthService>();
+            ioc.Register<MeldaRix.Client.Windows.Cbfs.Auth.Logout.ILogoutActionFactory, MeldaRix.Client.Windows.Cbfs.Auth.Logout.LogoutActionFactory>();
+            ioc.Register<MeldaRix.Client.Windows.Cbfs.Auth.ObrotroFilesAuth.ICredentialsForSFClients, MeldaRix.Client.Windows.Cbfs.Auth.ObrotroFilesAuth.CredentialsForSFClients>();
+            ioc.Register<MeldaRix.Client.Windows.Cbfs.Badge.IBadgeService, MeldaRix.Client.Windows.Cbfs.Badge.BadgeService>();
+            ioc.Register<MeldaRix.Client.Windows.Cbfs.Conflict.IAutoConflictResolutionService, MeldaRix.Client.Windows.Cbfs.Conflict.AutoConflictResolutionService>();
+            ioc.Register<MeldaRix.Client.Windows.Cbfs.ConnectorAuth.IConnectorAuthCache, MeldaRix.Client.Windows.Cbfs.ConnectorAuth.ConnectorAuthCache>();
+            ioc.Register<MeldaRix.Client.Windows.Cbfs.Content.Cache.IContentCacheCapacity, MeldaRix.Client.Windows.Cbfs.Content.Cache.ContentCacheCapacity>();
+            ioc.Register<MeldaRix.Client.Windows.Cbfs.Explorer.IFileSystemNotifier, MeldaRix.Client.Windows.Cbfs.Explorer.FileSystemNotifier>();
+            ioc.Register<MeldaRix.Client.Windows.Cbfs.Helpers.IExplorerRegistryWrapper, MeldaRix.Client.Windows.Cbfs.Helpers.ExplorerRegistryWrapper>();
+            ioc.Register<MeldaRix.Client.Windows.Cbfs.Helpers.IFileRecoveryHelper, MeldaRix.Client.Windows.Cbfs.Helpers.FileRecoveryHelper>();
+            ioc.Register<MeldaRix.Client.Windows.Cbfs.Permissions.HardQuota.IUserOverQuotaDecider, MeldaRix.Client.Windows.Cbfs.Permissions.HardQuota.UserOverQuotaDecider>();
+            ioc.Register<MeldaRix.Client.Windows.Cbfs.Services.KnownFolderRedirection.IFolderBackupService, MeldaRix.Client.Windows.Cbfs.Services.KnownFolderRedirection.FolderBackupService>();
+            ioc.Register<MeldaRix.Client.Windows.Ui.ConnectorAuth.IConnectorAuthService, MeldaRix.Client.Windows.Ui.ConnectorAuth.ConnectorAuthService>();
+
             // Services taken as Lazy<T>, so that they are built on first use.
             RegisterLazy<GalaSoft.MvvmLight.Messaging.IMessenger>(ioc);
             RegisterLazy<MeldaRix.Api.Client.IMeldaRixClient>(ioc);
@@ -282,6 +297,9 @@ namespace MeldaRix.Client.Windows.Ui
             RegisterLazy<MeldaRix.Client.Windows.Ui.Services.IMessageAggregatorService>(ioc);
             RegisterLazy<MeldaRix.Client.Windows.Ui.Services.IRemoteReportingService>(ioc);
             RegisterLazy<MeldaRix.Client.Windows.Ui.Services.IUpdateService>(ioc);
+            RegisterLazy<MeldaRix.Client.Windows.Ui.ViewModels.VacuumDatabasesViewModel>(ioc);
+            RegisterLazy<MeldaRix.Client.Windows.Ui.Views.ILoginViewFactory>(ioc);
+            RegisterLazy<Obrotro.ContentCollaboration.Libraries.FluentFlags.IReadOnlyFlagRegistry<string>>(ioc);
 
             ioc.RegisterFeatureFlags();
 
