@@ -102,7 +102,7 @@ namespace MeldaRix.Client.Windows.Ui
             ioc.Register<MeldaRix.Client.Windows.Cbfs.Content.Cache.INonDisposableContentDatabase, MeldaRix.Client.Windows.Cbfs.Content.Cache.NonDisposableContentDatabase>();
             ioc.Register<MeldaRix.Client.Windows.Cbfs.Content.IFileContentService, MeldaRix.Client.Windows.Cbfs.Content.FileContentService>();
             ioc.Register<MeldaRix.Client.Windows.Cbfs.Database.IDbPathProvider, MeldaRix.Client.Windows.Ui.Services.DbPathProvider>();
-            ioc.Register<MeldaRix.Client.Windows.Cbfs.Database.ISFWindowsDatabaseManager, MeldaRix.Client.Windows.Ui.Services.SFWindowsDatabaseManager>();
+            ioc.Register<MeldaRix.Client.Windows.Cbfs.Database.ISFWindowsDatabaseManager>(() => (MeldaRix.Client.Windows.Ui.Services.SFWindowsDatabaseManager)ioc.GetInstance<MeldaRix.Client.SQLite.Services.IDatabaseManager>());
             ioc.Register<MeldaRix.Client.Windows.Cbfs.Database.Vacuum.IDbVacuumService, MeldaRix.Client.Windows.Cbfs.Database.Vacuum.DbVacuumService>();
             ioc.Register<MeldaRix.Client.Windows.Cbfs.DesktopNativeBff.IDesktopNativeBffClient, MeldaRix.Client.Windows.Ui.DesktopNativeBff.DesktopNativeBffClient>();
             ioc.Register<MeldaRix.Client.Windows.Cbfs.DesktopNativeBff.IEndOfLifeClient, MeldaRix.Client.Windows.Ui.DesktopNativeBff.EndOfLifeClient>();

@@ -41,8 +41,8 @@ namespace MeldaRix.Client.Windows.Ui.IPC
         {
             // Parsing happens in the constructor, so malformed JSON throws here. ClientWorker
             // turns that into an InvalidProtocol reply.
-            jsonObject = ParseJson(jsonString);
             this.logger = logger;
+            jsonObject = ParseJson(jsonString);
             this.contextMenuActionHandler = contextMenuActionHandler;
             this.connectionService = connectionService;
             this.autoConflictResolutionLazy = autoConflictResolutionLazy;

@@ -27,7 +27,7 @@ namespace MeldaRix.Client.Windows.Models.Enums
     public enum SyncReason
     {
         Unsynchronized = 0,
-        Cloud = 1,
+        Cloud = Unsynchronized,
         Sync = 2
     }
 
