@@ -21,7 +21,8 @@ namespace MeldaRix.Client.Windows.Cbfs.Configuration
     /// <summary>Where the error reports are sent.</summary>
     public class SentryErrorReportingOptions : MeldaRix.Client.Core.Services.ErrorReporting.ErrorReportingOptions
     {
-        public string? SentryDataSourceName { get; set; }
+        // No data source ships with this build: an empty name leaves Sentry off.
+        public string? SentryDataSourceName { get; set; } = string.Empty;
 
         public string? Environment { get; set; }
 

@@ -1,0 +1,60 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Threading;
+using System.Threading.Tasks;
+using GalaSoft.MvvmLight.Messaging;
+using MeldaRix.Client.Core.Services;
+using MeldaRix.Client.Services;
+using MeldaRix.Client.Windows.Cbfs.Mount;
+using MeldaRix.Client.Windows.Cbfs.Services;
+using MeldaRix.Client.Windows.Ui.Services;
+using MeldaRix.Client.Windows.Ui.ViewModels;
+using Xunit;
+
+namespace MeldaRix.Client.Windows.Ui.Tests
+{
+    /// <summary>The dashboard's open files, database compaction and the log copy through the service.</summary>
+    public class DriveAndServiceTests
+    {
+        [Fact]
+        public void OpenFilesListsTheDriveFilesThatAreOpenAndDropsThemWhenClosed()
+        {
+            var ioc = DriveAndServiceHelper.Container();
+            var drive = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString())).FullName;
+            File.WriteAllText(Path.Combine(drive, "closed.txt"), "x");
+            var openPath = Path.Combine(drive, "open.txt");
+            var runningFiles = new RunningFiles(new MountPointService(new[] { drive }));
+            var viewModel = new OpenFilesViewModel(ioc.GetInstance<IAppService>(), ioc.GetInstance<IMessenger>(), ioc.GetInstance<IUIDispatcherService>(), ioc.GetInstance<IIdentityService>(), runningFiles);
+
+            using (new FileStream(openPath, FileMode.Create, FileAccess.ReadWrite, FileShare.None))
+            {
+                viewModel.Load();
+                Assert.Equal(new[] { "open.txt" }, viewModel.CurrentOpenFiles.Select(p => Path.GetFileName(p.Value)));
+            }
+
+            // The next look at the drive finds the file closed, and the list follows.
+            runningFiles.GetCurrentOpenFiles();
+            Assert.Empty(viewModel.CurrentOpenFiles);
+        }
+
+        [Fact]
+        public async Task VacuumWithNoSignedInUserFindsNothingToDoAndStillFinishes()
+        {
+            var viewModel = DriveAndServiceHelper.Container().GetInstance<VacuumDatabasesViewModel>();
+
+            Assert.False(await viewModel.ShouldVacuum(CancellationToken.None));
+            Assert.Equal(0, await viewModel.VacuumDatabases(CancellationToken.None));
+            Assert.True(viewModel.VacuumDone);
+            Assert.Equal(100, viewModel.ProgressPercentage);
+        }
+
+        [Fact]
+        public async Task LogFilesCopyFailsWhenNoServiceAnswersOnThePipe()
+        {
+            var service = new FilesServiceLogFilesRequestService(new FilesServiceCommunicator("meldarix-test-" + Guid.NewGuid().ToString("N")));
+
+            await Assert.ThrowsAnyAsync<Exception>(() => service.RequestLogFilesCopy());
+        }
+    }
+}
