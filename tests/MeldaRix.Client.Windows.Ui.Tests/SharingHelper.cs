@@ -1,0 +1,53 @@
+using System;
+using GalaSoft.MvvmLight.Ioc;
+using MeldaRix.Api.Client;
+using MeldaRix.Api.Client.Models;
+using MeldaRix.Client.Services;
+using MeldaRix.Client.SQLite.DatabaseModel;
+using MeldaRix.Client.ViewModels;
+using MeldaRix.Client.Windows.Cbfs.AppLifecycle;
+using MeldaRix.Client.Windows.Cbfs.ViewModels;
+using MeldaRix.Client.Windows.Ui.ViewModels;
+
+namespace MeldaRix.Client.Windows.Ui.Tests
+{
+    /// <summary>The client's container as the program composes it, with the store's user signed in.</summary>
+    internal sealed class SharingHelper
+    {
+        private sealed class Notifier : IAppEventNotifier
+        {
+#pragma warning disable CS0067
+            public event EventHandler ApplicationActivated;
+            public event EventHandler ApplicationClosing;
+            public event EventHandler ApplicationDeactivated;
+            public event EventHandler ApplicationLaunching;
+            public event EventHandler<ExceptionEventArgs> ApplicationUnhandledException;
+            public event EventHandler<SessionCancelEventArgs> SessionIsEnding;
+#pragma warning restore CS0067
+        }
+
+        public SharingHelper()
+        {
+            Ioc = new SimpleIoc();
+            Ui.Ioc.ServiceLocator = Ioc;
+            new ServiceRegister().RegisterServices(Ioc, new Notifier(), new IViewModelProvider[] { new ViewModelProvider(), new SfWindowsViewModelProvider(), new FuseViewModelProvider() });
+            Client = (InternalMeldaRixClient)Ioc.GetInstance<IMeldaRixClient>();
+            var me = Client.Store.CurrentUser;
+            Get<IIdentityService>().LocalUser = new LocalUser { Id = me.Id, Username = me.Username, Email = me.Email, url = me.url };
+        }
+
+        public SimpleIoc Ioc { get; }
+
+        public InternalMeldaRixClient Client { get; }
+
+        public Folder Root => (Folder)Client.Store.FindItem("top");
+
+        public T Get<T>() => Ioc.GetInstance<T>();
+
+        public T Add<T>(string name, Folder parent = null)
+            where T : Item, new()
+        {
+            return (T)Client.Store.Add(new T { Name = name, FileName = name, Info = new ItemInfo { CanView = true, CanDownload = true, CanUpload = true, CanSend = true, CanManagePermissions = true } }, parent ?? Root);
+        }
+    }
+}
