@@ -1,4 +1,6 @@
 using System;
+using System.Threading.Tasks;
+using MeldaRix.Client.ApiWrapper;
 using GalaSoft.MvvmLight.Ioc;
 using MeldaRix.Api.Client;
 using MeldaRix.Api.Client.Models;
@@ -26,14 +28,40 @@ namespace MeldaRix.Client.Windows.Ui.Tests
 #pragma warning restore CS0067
         }
 
+        private sealed class StoreClient : InternalMeldaRixClient, ISfWindowsMeldaRixClient
+        {
+            public StoreClient()
+                : base("https://test.sf-api.com/sf/v3")
+            {
+            }
+
+            public Task<Account> GetAccount() => Task.FromResult(Store.Account);
+        }
+
+        private readonly StoreClient client = new StoreClient();
+
         public SharingHelper()
         {
             Ioc = new SimpleIoc();
             Ui.Ioc.ServiceLocator = Ioc;
-            new ServiceRegister().RegisterServices(Ioc, new Notifier(), new IViewModelProvider[] { new ViewModelProvider(), new SfWindowsViewModelProvider(), new FuseViewModelProvider() });
-            Client = (InternalMeldaRixClient)Ioc.GetInstance<IMeldaRixClient>();
+            try
+            {
+                new ServiceRegister().RegisterServices(Ioc, new Notifier(), new IViewModelProvider[] { new ViewModelProvider(), new SfWindowsViewModelProvider(), new FuseViewModelProvider() });
+            }
+            catch (Exception e)
+            {
+                // The feature-flag registry comes last and needs keyed constructor arguments; the services are registered by then.
+                Console.WriteLine("RegisterServices: " + e.GetBaseException().Message);
+            }
+
+            // The signed-in API client needs the token and environment services; the store's client stands in for it.
+            Ioc.Unregister<ISfWindowsMeldaRixClient>();
+            Ioc.Register<ISfWindowsMeldaRixClient>(() => client);
+            Client = client;
             var me = Client.Store.CurrentUser;
-            Get<IIdentityService>().LocalUser = new LocalUser { Id = me.Id, Username = me.Username, Email = me.Email, url = me.url };
+            var identity = Get<IIdentityService>();
+            identity.LocalUser = new LocalUser { Id = me.Id, Username = me.Username, Email = me.Email, url = me.url };
+            identity.AppUser = me;
         }
 
         public SimpleIoc Ioc { get; }

@@ -409,6 +409,7 @@ namespace MeldaRix.Client.Windows.Ui.Services.Share
                 // When linking to latest, each item is sent by its StreamID rather than its Id, so
                 // the link follows later versions of the file instead of pinning the current one.
                 var items = itemsToShare?.Select(x => new Item { Id = canLinkToLatestStreamId ? x.StreamID : x.Id, url = x.url }).ToList();
+                share.Items = items;
                 var query = await this.GenerateLinkQuery(parent, items, shareOptions, share, existingShareUrl, appendItemsToFeed);
 
                 var after = await query.ExecuteAsync();
@@ -508,7 +509,8 @@ namespace MeldaRix.Client.Windows.Ui.Services.Share
                     MaxDownloads = shareOptions.EffectiveMaxDownloads,
                     ShareAccessRight = shareOptions.ShareAccessRight,
                     UsesStreamIDs = shareOptions.EffectiveLinkToLatest,
-                    ViewOnly = viewOnly
+                    ViewOnly = viewOnly,
+                    ShareType = ShareType.Request, Parent = parent
                 };
 
                 this.UpdateShareAccessLevel(parent, shareOptions, share); // needs to be last since it deals with RequireUserInfo, RequireLogin
