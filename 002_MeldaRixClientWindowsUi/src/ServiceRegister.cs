@@ -67,7 +67,7 @@ namespace MeldaRix.Client.Windows.Ui
             ioc.Register<MeldaRix.Client.Pendo.IPendoClient, MeldaRix.Client.Pendo.PendoClient>();
             ioc.Register<MeldaRix.Client.SQLite.Helpers.IHashHelper, MeldaRix.Client.SQLite.Helpers.HashHelper>();
             ioc.Register<MeldaRix.Client.SQLite.Services.IDatabaseManager>(() => (MeldaRix.Client.Windows.Ui.Services.SFWindowsDatabaseManager)ioc.GetInstance<MeldaRix.Client.Windows.Cbfs.Database.ISFWindowsDatabaseManager>());
-            ioc.Register<MeldaRix.Client.Services.Analytics.IAnalyticsEvents, MeldaRix.Client.Windows.Ui.Services.Analytics.AnalyticsEvents>();
+            ioc.Register<MeldaRix.Client.Services.Analytics.IAnalyticsEvents, MeldaRix.Client.Windows.Ui.Services.Analytics.AnalyticsEventsStub>();
             ioc.Register<MeldaRix.Client.Services.Capabilities.DefaultClientCapabilities>();
             ioc.Register<MeldaRix.Client.Services.Capabilities.ICapabilityService, MeldaRix.Client.Services.Capabilities.CapabilityService>();
             ioc.Register<MeldaRix.Client.Services.IAccountStorageEnforcementService, MeldaRix.Client.Windows.Ui.Services.AccountStorageEnforcement.AccountStorageEnforcementService>();

@@ -1,6 +1,9 @@
 using System;
 using System.Threading.Tasks;
 using MeldaRix.Client.ApiWrapper;
+using Obrotro.ContentCollaboration.Libraries.FluentFlags;
+using MeldaRix.Client.Windows.Cbfs.FeatureFlags;
+using MeldaRix.Client.Windows.Ui.FeatureFlags;
 using GalaSoft.MvvmLight.Ioc;
 using MeldaRix.Api.Client;
 using MeldaRix.Api.Client.Models;
@@ -52,6 +55,14 @@ namespace MeldaRix.Client.Windows.Ui.Tests
             {
                 // The feature-flag registry comes last and needs keyed constructor arguments; the services are registered by then.
                 Console.WriteLine("RegisterServices: " + e.GetBaseException().Message);
+            }
+
+            if (!Ioc.IsRegistered<IReadOnlyFlagRegistry<string>>())
+            {
+                // The flags as the local configuration sets them.
+                Ioc.Register(() => (FeatureConfigurationProvider)Ioc.GetInstance<ILocalConfig>());
+                var flags = new FlagRegistryCreator().CreateRegistry(Ioc);
+                Ioc.Register<IReadOnlyFlagRegistry<string>>(() => flags);
             }
 
             // The signed-in API client needs the token and environment services; the store's client stands in for it.
