@@ -1,0 +1,79 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Threading.Tasks;
+using MeldaRix.Api.Client.Models;
+using MeldaRix.Client.Enums;
+using MeldaRix.Client.Windows.Ui.Services.Share;
+using MeldaRix.Client.Windows.Ui.Enums;
+using Xunit;
+
+namespace MeldaRix.Client.Windows.Ui.Tests
+{
+    public class SharingTests
+    {
+        private readonly SharingHelper app = new SharingHelper();
+
+        private IItemShareService Shares => app.Get<IItemShareService>();
+
+        [Fact]
+        public async Task ShareLinkIsCreatedForAFile()
+        {
+            var file = app.Add<File>("report.docx");
+            var options = await Shares.GetCurrentOptions(ShareActionType.Link);
+            var (share, result) = await Shares.CreateShare(app.Root, new List<Item> { file }, options, SendType.SendFile);
+
+            Assert.True(result.IsSuccess, result.ToString());
+            Assert.Same(share, app.Client.Store.GetShare(share.url));
+            Assert.Equal(new[] { file.StreamID }, share.Items.Select(i => i.Id));
+        }
+
+        [Fact]
+        public async Task SeveralItemsAreSharedAsOneBundleLink()
+        {
+            var items = new List<Item> { app.Add<File>("a.txt"), app.Add<Folder>("b") };
+            Assert.True(Shares.ShouldShareAsBundle(items));
+            Assert.False(Shares.ShouldShareAsBundle(new List<Item> { items[0] }));
+            Assert.Throws<InvalidOperationException>(() => Shares.ShouldShareAsBundle(new List<Item>()));
+
+            var (share, result) = await Shares.CreateShare(app.Root, items, await Shares.GetCurrentOptions(ShareActionType.Link), SendType.SendFile);
+            Assert.True(result.IsSuccess, result.ToString());
+            Assert.Equal(2, app.Client.Store.GetShare(share.url).Items.Count());
+        }
+
+        [Fact]
+        public async Task ShareServiceReportsTheApisRefusal()
+        {
+            var missing = new Share { Id = "gone", url = app.Client.Store.UriFor("Shares", "gone") };
+            var expired = await Shares.ExpireShare(missing);
+            Assert.Equal(ShareErrorType.DeleteFailed, expired.ErrorType);
+
+            var options = await Shares.GetCurrentOptions(ShareActionType.Link);
+            var (share, updated) = await Shares.UpdateShare(missing, app.Root, new List<Item> { app.Add<File>("c.txt") }, options, SendType.SendFile);
+            Assert.Null(share);
+            Assert.Equal(ShareErrorType.Unknown, updated.ErrorType);
+        }
+
+        [Fact]
+        public async Task RequestLinkIsCreatedForAFolder()
+        {
+            var folder = app.Add<Folder>("Uploads");
+            var options = await Shares.GetCurrentOptionsForRequest(ShareActionType.Link);
+            var (share, result) = await Shares.CreateRequest(folder, options, SendType.RequestItems);
+
+            Assert.True(result.IsSuccess, result.ToString());
+            var stored = app.Client.Store.GetShare(share.url);
+            Assert.Equal(ShareType.Request, stored.ShareType.Enum);
+            Assert.Equal(folder.Id, stored.Parent.Id);
+        }
+
+        [Fact]
+        public async Task RequestUpdateOfAMissingRequestFails()
+        {
+            var missing = new Share { Id = "gone", url = app.Client.Store.UriFor("Shares", "gone") };
+            var (share, result) = await Shares.UpdateRequest(missing, app.Add<Folder>("In"), await Shares.GetCurrentOptionsForRequest(ShareActionType.Link), SendType.RequestItems);
+            Assert.Null(share);
+            Assert.False(result.IsSuccess);
+        }
+    }
+}
