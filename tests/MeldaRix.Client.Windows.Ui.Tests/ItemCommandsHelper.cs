@@ -1,0 +1,71 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using GalaSoft.MvvmLight.Ioc;
+using GalaSoft.MvvmLight.Messaging;
+using MeldaRix.Api.Client;
+using MeldaRix.Api.Client.Models;
+using MeldaRix.Client.Windows.Cbfs.Mount;
+using MeldaRix.Client.Windows.Models.Types;
+using MeldaRix.Client.Windows.Ui.ContextMenu;
+using MeldaRix.Client.Windows.Ui.ContextMenu.Factory;
+using MeldaRix.Client.Windows.Ui.Services.Conflicts;
+using MeldaRix.Client.Windows.Ui.Messages;
+using File = MeldaRix.Api.Client.Models.File;
+
+namespace MeldaRix.Client.Windows.Ui.Tests
+{
+    /// <summary>
+    /// The container's Explorer command handler over the container's API store: a folder of its own
+    /// under the top folder, holding one file, and the error windows the commands ask for.
+    /// </summary>
+    internal sealed class ItemCommandsDrive : IDisposable
+    {
+        public readonly SimpleIoc Ioc = DriveAndServiceHelper.Container();
+        public readonly MeldaRixStore Store;
+        public readonly Folder Folder;
+        public readonly File File;
+        public readonly List<string> Errors = new List<string>();
+        private readonly string root;
+
+        public ItemCommandsDrive()
+        {
+            Store = ((InternalMeldaRixClient)Ioc.GetInstance<IMeldaRixClient>()).Store;
+            root = Ioc.GetInstance<IMountPointService>().GetMountPoints().First().LocalDirectory;
+            var info = new ItemInfo { CanView = true, CanDownload = true, CanUpload = true, CanAddFolder = true, CanDeleteCurrentItem = true };
+            var top = (Folder)Store.FindItem(Store.UriFor("Items", "top"));
+            Folder = (Folder)Store.Add(new Folder { Name = "Job-" + Guid.NewGuid().ToString("N"), Children = new List<Item>(), Info = info }, top);
+            Folder.FileName = Folder.Name;
+            File = (File)Store.Add(new File { Name = "a.txt", FileName = "a.txt", FileSizeBytes = 1, Info = info }, Folder);
+            Messenger.Default.Register<ShowErrorMessageWindowMessage>(this, m => Errors.Add(m.Message));
+        }
+
+        public MountPointPath PathOf(params string[] names) => new MountPointPath(Path.Combine(root, Path.Combine(names)));
+
+        /// <summary>
+        /// Runs a command as the IPC worker hands it to the container's handler. The container's
+        /// action factory also takes the conflict window manager, whose window field needs WPF, so
+        /// the factory and the action service are built from the container's parts without it.
+        /// </summary>
+        public string Run(string command, params MountPointPath[] paths)
+        {
+            var factory = Build<ContextMenuActionFactory>();
+            var service = Build<ContextMenuActionService>(factory);
+            var handler = Build<ContextMenuActionHandler>(new Lazy<IContextMenuActionService>(() => service));
+            return handler.ExecuteCommandFromExplorer(command, new List<MountPointPath>(paths)).GetAwaiter().GetResult();
+        }
+
+        /// <summary>Builds T as the container does, with the given parts in place of the container's.</summary>
+        public T Build<T>(params object[] parts)
+        {
+            ConstructorInfo constructor = typeof(T).GetConstructors().Single();
+            return (T)constructor.Invoke(constructor.GetParameters().Select(p =>
+                parts.FirstOrDefault(p.ParameterType.IsInstanceOfType)
+                ?? (p.ParameterType == typeof(IConflictResolutionWindowManager) ? null : Ioc.GetService(p.ParameterType))).ToArray());
+        }
+
+        public void Dispose() => Messenger.Default.Unregister(this);
+    }
+}
