@@ -3,6 +3,9 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Reflection;
+using System.Threading;
+using MeldaRix.Client.Services;
+using MeldaRix.Client.Windows.Cbfs.Helpers;
 using GalaSoft.MvvmLight.Ioc;
 using GalaSoft.MvvmLight.Messaging;
 using MeldaRix.Api.Client;
@@ -28,6 +31,7 @@ namespace MeldaRix.Client.Windows.Ui.Tests
         public readonly Folder Folder;
         public readonly File File;
         public readonly List<string> Errors = new List<string>();
+        public readonly Explorer ProcessHelper = new Explorer();
         private readonly string root;
 
         public ItemCommandsDrive()
@@ -51,7 +55,7 @@ namespace MeldaRix.Client.Windows.Ui.Tests
         /// </summary>
         public string Run(string command, params MountPointPath[] paths)
         {
-            var factory = Build<ContextMenuActionFactory>();
+            var factory = Build<ContextMenuActionFactory>(ProcessHelper);
             var service = Build<ContextMenuActionService>(factory);
             var handler = Build<ContextMenuActionHandler>(new Lazy<IContextMenuActionService>(() => service));
             return handler.ExecuteCommandFromExplorer(command, new List<MountPointPath>(paths)).GetAwaiter().GetResult();
@@ -66,6 +70,41 @@ namespace MeldaRix.Client.Windows.Ui.Tests
                 ?? (p.ParameterType == typeof(IConflictResolutionWindowManager) ? null : Ioc.GetService(p.ParameterType))).ToArray());
         }
 
-        public void Dispose() => Messenger.Default.Unregister(this);
+        /// <summary>Signs the store's user in for the commands that compare the lock owner with it.</summary>
+        public void SignIn() => Ioc.GetInstance<IIdentityService>().AppUser = Store.CurrentUser;
+
+        public static bool WaitFor(Func<bool> condition)
+        {
+            for (int i = 0; i < 100 && !condition(); i++)
+            {
+                Thread.Sleep(50);
+            }
+
+            return condition();
+        }
+
+        public void Dispose()
+        {
+            Messenger.Default.Unregister(this);
+            Ioc.GetInstance<IIdentityService>().AppUser = null;
+        }
+
+        /// <summary>Explorer as the action opens it: the paths it was asked to select.</summary>
+        internal sealed class Explorer : IProcessHelper
+        {
+            public readonly List<string> Selected = new List<string>();
+
+            public void SelectFileInExplorer(string path) => Selected.Add(path);
+
+            public void RestartExplorer()
+            {
+            }
+
+            public bool IsProcessRunning(string processName, bool currentUserOnly) => false;
+
+            public void KillProcess(string processName, bool currentUserOnly)
+            {
+            }
+        }
     }
 }

@@ -1,37 +1,80 @@
-using System;
-using System.Threading;
+using System.Linq;
+using MeldaRix.Api.Client.Models;
+using MeldaRix.Client.Windows.Cbfs.Local;
+using MeldaRix.Client.Windows.Cbfs.Local.ScopedUpdates;
+using MeldaRix.Client.Windows.Cbfs.Services;
+using MeldaRix.Client.Windows.Models.App;
+using MeldaRix.Client.Windows.Models.Types;
+using Newtonsoft.Json.Linq;
 using Xunit;
-using Xunit.Abstractions;
 
 namespace MeldaRix.Client.Windows.Ui.Tests
 {
+    /// <summary>The Explorer item commands (C4), workflows (C12), notes, details and help (C16) and the tray menu (C20).</summary>
     public class ItemCommandsTests
     {
-        private readonly ITestOutputHelper output;
-        public ItemCommandsTests(ITestOutputHelper output) => this.output = output;
+        private const string Success = "{\"response\":{\"SfResult\":0,\"SfResult_txt\":\"SfSuccess\"}}";
 
-        private void Try(string name, Func<string> f)
+        [Fact]
+        public void FavoriteCommandsMarkAndUnmarkTheServerItemOnce()
         {
-            try { output.WriteLine(name + ": " + f()); }
-            catch (Exception e) { output.WriteLine(name + " THREW " + e); }
+            using var drive = new ItemCommandsDrive();
+            MountPointPath file = drive.PathOf(drive.Folder.Name, "a.txt");
+
+            Assert.Equal(Success, drive.Run("AddFavorite", file));
+            Assert.NotNull(drive.File.Favorite);
+            // Adding again is no toggle back.
+            drive.Run("AddFavorite", file);
+            Assert.NotNull(drive.File.Favorite);
+            Assert.Equal(Success, drive.Run("RemoveFavorite", file));
+            Assert.Null(drive.File.Favorite);
+            Assert.Empty(drive.Errors);
         }
 
         [Fact]
-        public void Probe()
+        public void CheckInOfAnotherUsersLockOrCommandsOnUnknownFilesChangeNothing()
         {
-            using var d = new ItemCommandsDrive();
-            Try("AddFavorite", () => d.Run("AddFavorite", d.PathOf(d.Folder.Name, "a.txt")) + " fav=" + (d.File.Favorite != null));
-            Thread.Sleep(500);
-            Try("RemoveFavorite", () => d.Run("RemoveFavorite", d.PathOf(d.Folder.Name, "a.txt")) + " fav=" + (d.File.Favorite != null));
-            Try("AddFavorite missing", () => d.Run("AddFavorite", d.PathOf(d.Folder.Name, "nope.txt")) + " errors=" + string.Join("|", d.Errors));
-            Try("GetBadge", () => d.Run("GetBadge", d.PathOf(d.Folder.Name, "a.txt")));
-            Try("CheckIn", () => d.Run("CheckIn", d.PathOf(d.Folder.Name, "a.txt")));
-            Try("CheckOut", () => d.Run("CheckOut", d.PathOf(d.Folder.Name, "a.txt")));
-            Try("DiscardCheckOut", () => d.Run("DiscardCheckOut", d.PathOf(d.Folder.Name, "a.txt")));
-            Try("Download", () => d.Run("Download", d.PathOf(d.Folder.Name, "a.txt")));
-            Try("OpenOriginalLocation", () => d.Run("OpenOriginalLocation", d.PathOf(d.Folder.Name, "a.txt")));
-            Thread.Sleep(2000);
-            output.WriteLine("errors=" + string.Join("|", d.Errors));
+            using var drive = new ItemCommandsDrive();
+            drive.SignIn();
+            drive.Store.Account.Preferences.EnableFileLocking = true;
+            var other = new User { Id = "other" };
+            drive.File.LockedBy = other;
+
+            drive.Run("CheckIn", drive.PathOf(drive.Folder.Name, "a.txt"));
+            drive.Run("DiscardCheckOut", drive.PathOf(drive.Folder.Name, "a.txt"));
+            foreach (string command in new[] { "CheckIn", "CheckOut", "DiscardCheckOut", "AddFavorite", "Download" })
+            {
+                Assert.Equal(Success, drive.Run(command, drive.PathOf(drive.Folder.Name, "missing.txt")));
+            }
+
+            Assert.True(ItemCommandsDrive.WaitFor(() => drive.Errors.Count == 5));
+            Assert.All(drive.Errors, e => Assert.Equal("The action could not be completed.", e));
+            Assert.Same(other, drive.File.LockedBy);
+        }
+
+        [Fact]
+        public void GetBadgeShowsAFileTheDriveHoldsCheckedOut()
+        {
+            using var drive = new ItemCommandsDrive();
+            MountPointPath path = drive.PathOf(drive.Folder.Name, "a.txt");
+            var held = (FileSystemFile)drive.Ioc.GetInstance<IItemService>().GetAsync(path).GetAwaiter().GetResult();
+            held.LockedBy = drive.Store.CurrentUser;
+            drive.Ioc.GetInstance<ILocalItemService>().Update(new FileLockInfoUpdate(held.LocalId, held));
+
+            Assert.Equal("CheckedOut", ((MeldaRix.Client.Windows.Cbfs.Badge.Badges)(int)JObject.Parse(drive.Run("GetBadge", path))["badge"]).ToString());
+            Assert.Equal(0, (int)JObject.Parse(drive.Run("GetBadge", drive.PathOf(drive.Folder.Name, "missing.txt")))["badge"]);
+        }
+
+        [Fact]
+        public void OpenOriginalLocationSelectsTheFileOutsideFavorites()
+        {
+            using var drive = new ItemCommandsDrive();
+            drive.Run("AddFavorite", drive.PathOf(drive.Folder.Name, "a.txt"));
+
+            Assert.Equal(Success, drive.Run("OpenOriginalLocation", drive.PathOf("Favorites", "a.txt")));
+
+            Assert.True(ItemCommandsDrive.WaitFor(() => drive.ProcessHelper.Selected.Count == 1));
+            Assert.Equal(drive.PathOf(drive.Folder.Name, "a.txt").Value, drive.ProcessHelper.Selected.Single().Replace('\\', '/'));
         }
     }
 }

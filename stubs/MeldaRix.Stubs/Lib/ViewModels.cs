@@ -615,6 +615,12 @@ namespace MeldaRix.Client.ViewModels
                 }
 
                 change(File);
+                // The lock is the server's: the API store's copy of the file changes too.
+                if ((AppService?.MeldaRixClient as MeldaRix.Api.Client.InternalMeldaRixClient)?.Store.FindItem(File.url) is MeldaRix.Api.Client.Models.File stored && !ReferenceEquals(stored, File))
+                {
+                    change(stored);
+                }
+
                 MessengerInstance.Send(message(File));
             }
             catch (Exception ex)
