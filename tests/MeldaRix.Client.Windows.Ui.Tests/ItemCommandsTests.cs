@@ -1,0 +1,80 @@
+using System.Linq;
+using MeldaRix.Api.Client.Models;
+using MeldaRix.Client.Windows.Cbfs.Local;
+using MeldaRix.Client.Windows.Cbfs.Local.ScopedUpdates;
+using MeldaRix.Client.Windows.Cbfs.Services;
+using MeldaRix.Client.Windows.Models.App;
+using MeldaRix.Client.Windows.Models.Types;
+using Newtonsoft.Json.Linq;
+using Xunit;
+
+namespace MeldaRix.Client.Windows.Ui.Tests
+{
+    /// <summary>The Explorer item commands (C4), workflows (C12), notes, details and help (C16) and the tray menu (C20).</summary>
+    public class ItemCommandsTests
+    {
+        private const string Success = "{\"response\":{\"SfResult\":0,\"SfResult_txt\":\"SfSuccess\"}}";
+
+        [Fact]
+        public void FavoriteCommandsMarkAndUnmarkTheServerItemOnce()
+        {
+            using var drive = new ItemCommandsDrive();
+            MountPointPath file = drive.PathOf(drive.Folder.Name, "a.txt");
+
+            Assert.Equal(Success, drive.Run("AddFavorite", file));
+            Assert.NotNull(drive.File.Favorite);
+            // Adding again is no toggle back.
+            drive.Run("AddFavorite", file);
+            Assert.NotNull(drive.File.Favorite);
+            Assert.Equal(Success, drive.Run("RemoveFavorite", file));
+            Assert.Null(drive.File.Favorite);
+            Assert.Empty(drive.Errors);
+        }
+
+        [Fact]
+        public void CheckInOfAnotherUsersLockOrCommandsOnUnknownFilesChangeNothing()
+        {
+            using var drive = new ItemCommandsDrive();
+            drive.SignIn();
+            drive.Store.Account.Preferences.EnableFileLocking = true;
+            var other = new User { Id = "other" };
+            drive.File.LockedBy = other;
+
+            drive.Run("CheckIn", drive.PathOf(drive.Folder.Name, "a.txt"));
+            drive.Run("DiscardCheckOut", drive.PathOf(drive.Folder.Name, "a.txt"));
+            foreach (string command in new[] { "CheckIn", "CheckOut", "DiscardCheckOut", "AddFavorite", "Download" })
+            {
+                Assert.Equal(Success, drive.Run(command, drive.PathOf(drive.Folder.Name, "missing.txt")));
+            }
+
+            Assert.True(ItemCommandsDrive.WaitFor(() => drive.Errors.Count == 5));
+            Assert.All(drive.Errors, e => Assert.Equal("The action could not be completed.", e));
+            Assert.Same(other, drive.File.LockedBy);
+        }
+
+        [Fact]
+        public void GetBadgeShowsAFileTheDriveHoldsCheckedOut()
+        {
+            using var drive = new ItemCommandsDrive();
+            MountPointPath path = drive.PathOf(drive.Folder.Name, "a.txt");
+            var held = (FileSystemFile)drive.Ioc.GetInstance<IItemService>().GetAsync(path).GetAwaiter().GetResult();
+            held.LockedBy = drive.Store.CurrentUser;
+            drive.Ioc.GetInstance<ILocalItemService>().Update(new FileLockInfoUpdate(held.LocalId, held));
+
+            Assert.Equal("CheckedOut", ((MeldaRix.Client.Windows.Cbfs.Badge.Badges)(int)JObject.Parse(drive.Run("GetBadge", path))["badge"]).ToString());
+            Assert.Equal(0, (int)JObject.Parse(drive.Run("GetBadge", drive.PathOf(drive.Folder.Name, "missing.txt")))["badge"]);
+        }
+
+        [Fact]
+        public void OpenOriginalLocationSelectsTheFileOutsideFavorites()
+        {
+            using var drive = new ItemCommandsDrive();
+            drive.Run("AddFavorite", drive.PathOf(drive.Folder.Name, "a.txt"));
+
+            Assert.Equal(Success, drive.Run("OpenOriginalLocation", drive.PathOf("Favorites", "a.txt")));
+
+            Assert.True(ItemCommandsDrive.WaitFor(() => drive.ProcessHelper.Selected.Count == 1));
+            Assert.Equal(drive.PathOf(drive.Folder.Name, "a.txt").Value, drive.ProcessHelper.Selected.Single().Replace('\\', '/'));
+        }
+    }
+}
