@@ -25,7 +25,9 @@ namespace MeldaRix.Client.Windows.Ui.Tests
             File.WriteAllText(Path.Combine(drive, "closed.txt"), "x");
             var openPath = Path.Combine(drive, "open.txt");
             var runningFiles = new RunningFiles(new MountPointService(new[] { drive }));
-            var viewModel = new OpenFilesViewModel(ioc.GetInstance<IAppService>(), ioc.GetInstance<IMessenger>(), ioc.GetInstance<IUIDispatcherService>(), ioc.GetInstance<IIdentityService>(), runningFiles);
+            var uiThread = new UIDispatcherService(); // this test's thread is the view's UI thread, whichever test composed the container
+            uiThread.InitializeUiThread();
+            var viewModel = new OpenFilesViewModel(ioc.GetInstance<IAppService>(), ioc.GetInstance<IMessenger>(), uiThread, ioc.GetInstance<IIdentityService>(), runningFiles);
 
             using (new FileStream(openPath, FileMode.Create, FileAccess.ReadWrite, FileShare.None))
             {
