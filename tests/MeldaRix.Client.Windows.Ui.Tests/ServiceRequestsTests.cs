@@ -61,9 +61,9 @@ namespace MeldaRix.Client.Windows.Ui.Tests
         }
 
         [Fact]
-        public async Task InstallUpdateHasTheServiceDownloadTheInstallerAndStartIt()
+        public void InstallUpdateHasTheServiceDownloadTheInstallerAndStartIt()
         {
-            // The service allows versions up to 99.5, and the appcast offers 99.0 and 100.0.
+            // The service's registry allows versions up to 99.5 (the app's own build here is 0.0.0.0); the appcast offers 99.0 and 100.0.
             SetRegistry("MaxCanaryVersion", "99.5");
             StartService();
 
