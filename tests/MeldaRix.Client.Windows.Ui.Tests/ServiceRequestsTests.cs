@@ -53,7 +53,7 @@ namespace MeldaRix.Client.Windows.Ui.Tests
 
         public void Dispose()
         {
-            service?.Stop();
+            service?.End();
             messenger.Unregister(this);
             http.Close();
             Registry.LocalMachine.DeleteSubKeyTree(registryKey, false);
@@ -122,7 +122,7 @@ namespace MeldaRix.Client.Windows.Ui.Tests
         {
             // The client's container reaches the service on the default pipe, so the service serves that one.
             service = new Service(ServicePipe.Name, registryKey);
-            service.Start();
+            service.Run();
         }
 
         private void SetRegistry(string name, object value)
@@ -173,9 +173,9 @@ namespace MeldaRix.Client.Windows.Ui.Tests
             {
             }
 
-            public void Start() => OnStart(new string[0]);
+            public void Run() => OnStart(new string[0]);
 
-            public void Stop() => OnStop();
+            public void End() => OnStop();
         }
     }
 }
