@@ -23,6 +23,7 @@ namespace MeldaRix.Client.Windows.Ui
         public void RegisterServices(SimpleIoc ioc, IAppEventNotifier appEventNotifier, IEnumerable<IViewModelProvider> viewModelProviders)
         {
             ioc.Register<IServiceLocator>(() => ioc);
+            CommonServiceLocator.ServiceLocator.SetLocatorProvider(() => ioc);
             ioc.Register<IMessenger>(() => Messenger.Default);
             ioc.Register<IFileSystem>(() => new FileSystem());
             ioc.Register(() => appEventNotifier);

@@ -733,7 +733,7 @@ namespace MeldaRix.Api.Client
             {
                 if (string.IsNullOrEmpty(accessControl.Id))
                 {
-                    accessControl.Id = (accessControl.Item?.Id ?? string.Empty) + "_" + (accessControl.Principal?.Id ?? Guid.NewGuid().ToString("N"));
+                    accessControl.Id = (accessControl.Item?.Id ?? string.Empty) + "_" + (accessControl.Principal?.Id ?? accessControl.Principal?.Email ?? Guid.NewGuid().ToString("N"));
                 }
 
                 accessControl.url = UriFor("AccessControls", accessControl.Id);
@@ -751,9 +751,30 @@ namespace MeldaRix.Api.Client
                 {
                     return accessControl;
                 }
+
+                // "principalid=P,itemid=I" names the principal's rights on the item: its entry, else the signed-in user's own rights.
+                var parts = (id ?? string.Empty).Split(',').Select(p => p.Split('=')).Where(p => p.Length == 2).ToDictionary(p => p[0].Trim().ToLowerInvariant(), p => p[1].Trim('\''));
+                if (parts.TryGetValue("principalid", out var principalId) && parts.TryGetValue("itemid", out var itemId) && items.TryGetValue(itemId, out var item))
+                {
+                    var entry = accessControls.Values.FirstOrDefault(a => a.Item?.Id == itemId && a.Principal?.Id == principalId);
+                    if (entry != null || principalId == CurrentUser.Id)
+                    {
+                        return entry ?? new AccessControl { Id = id, url = uri, Item = item, Principal = CurrentUser, CanView = item.Info?.CanView, CanDownload = item.Info?.CanDownload, CanUpload = item.Info?.CanUpload, CanDelete = item.Info?.CanDeleteChildItems, CanManagePermissions = item.Info?.CanManagePermissions, IsOwner = item.Owner?.Id == principalId };
+                    }
+                }
             }
 
             throw new Exceptions.ODataException(HttpStatusCode.NotFound, ExceptionReason.NotFound, "The access control does not exist.");
+        }
+
+        public AccessControl RemoveAccessControl(Uri uri)
+        {
+            var accessControl = GetAccessControl(uri);
+            lock (sync)
+            {
+                accessControls.Remove(accessControl.Id);
+                return accessControl;
+            }
         }
 
         public IEnumerable<AccessControl> AccessControlsOf(Uri itemUri)

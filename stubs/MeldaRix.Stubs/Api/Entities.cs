@@ -111,6 +111,11 @@ namespace MeldaRix.Api.Client.Entities
         IQuery<AccessControl> Get(Uri url);
 
         IQuery<ODataFeed<AccessControl>> GetByItem(Uri url);
+
+        /// <summary>Gives the principal the entry's rights on the folder (and, with recursive, its subfolders); an existing entry of the principal is replaced.</summary>
+        IQuery<AccessControl> CreateByItem(Uri parentUrl, AccessControl accessControl, bool recursive = false, bool sendDefaultNotification = false, string message = null);
+
+        IQuery Delete(Uri url);
     }
 
     public interface IAccountsEntity
@@ -306,13 +311,21 @@ namespace MeldaRix.Api.Client.Entities
             });
         }
 
+        /// <summary>The file types the online viewer shows: only these can be shared view-only.</summary>
+        private static readonly HashSet<string> ViewOnlyTypes = new HashSet<string>(StringComparer.OrdinalIgnoreCase) { ".pdf", ".doc", ".docx", ".xls", ".xlsx", ".ppt", ".pptx", ".txt", ".rtf", ".jpg", ".jpeg", ".png", ".gif", ".bmp", ".tif", ".tiff" };
+
+        private static List<AccessControl> Recipients(IEnumerable<string> emails) => (emails ?? Enumerable.Empty<string>()).Select(e => new AccessControl { Principal = new Contact { Email = e } }).ToList();
+
         public IQuery<Share> CreateSend(ShareSendParams parameters)
         {
             return NewQuery<Share>("Send", q => Store.AddShare(new Share
             {
                 ShareType = ShareType.Send,
                 Title = parameters.Subject,
-                Items = (parameters.Items ?? Enumerable.Empty<string>()).Select(id => Store.FindItem(id)).Where(i => i != null).ToList(),
+                Items = (parameters.Items ?? Enumerable.Empty<string>()).Select(id => Store.FindItem(id)).Where(i => i != null).ToList()
+                    .Where(i => !parameters.IsViewOnly || !(i is Models.File) || ViewOnlyTypes.Contains(Path.GetExtension(i.FileName ?? i.Name ?? string.Empty)) ? true
+                        : throw new ODataException(HttpStatusCode.BadRequest, ExceptionReason.UnsupportedVosFileType, "This file type cannot be shared view-only.")).ToList(),
+                AccessControlList = Recipients(parameters.Emails),
                 RequireLogin = parameters.RequireLogin,
                 MaxDownloads = parameters.MaxDownloads,
                 IsViewOnly = parameters.IsViewOnly,
@@ -335,6 +348,7 @@ namespace MeldaRix.Api.Client.Entities
                     ShareType = ShareType.Request,
                     Title = parameters.Subject,
                     Parent = folder,
+                    AccessControlList = Recipients(parameters.Emails),
                     RequireLogin = parameters.RequireLogin,
                     ExpirationDate = parameters.ExpirationDays > 0 ? DateTime.UtcNow.AddDays(parameters.ExpirationDays) : (DateTime?)null
                 });
@@ -362,6 +376,18 @@ namespace MeldaRix.Api.Client.Entities
         public IQuery<AccessControl> Get(Uri url) => NewQuery<AccessControl>(null, q => Store.GetAccessControl(url), id: url);
 
         public IQuery<ODataFeed<AccessControl>> GetByItem(Uri url) => NewQuery<ODataFeed<AccessControl>>("AccessControls", q => Page(Store.AccessControlsOf(url), q), id: url);
+
+        public IQuery<AccessControl> CreateByItem(Uri parentUrl, AccessControl accessControl, bool recursive = false, bool sendDefaultNotification = false, string message = null)
+        {
+            return NewQuery<AccessControl>("AccessControls", q =>
+            {
+                var folder = Store.GetItem(parentUrl) as Folder ?? throw new ODataException(HttpStatusCode.BadRequest, ExceptionReason.BadRequest, "Access is given to folders only.");
+                IEnumerable<Folder> Tree(Folder f) => new[] { f }.Concat(recursive ? (f.Children ?? Enumerable.Empty<Item>()).OfType<Folder>().SelectMany(Tree) : Enumerable.Empty<Folder>());
+                return Tree(folder).Select(f => Store.AddAccessControl(new AccessControl { Item = f, Principal = accessControl.Principal, CanView = accessControl.CanView, CanDownload = accessControl.CanDownload, CanUpload = accessControl.CanUpload, CanDelete = accessControl.CanDelete, CanManagePermissions = accessControl.CanManagePermissions, NotifyOnUpload = accessControl.NotifyOnUpload, NotifyOnDownload = accessControl.NotifyOnDownload, IsOwner = accessControl.IsOwner })).ToList().First();
+            }, "POST", parentUrl);
+        }
+
+        public IQuery Delete(Uri url) => NewQuery<AccessControl>(null, q => Store.RemoveAccessControl(url), "DELETE", url);
     }
 
     public class AccountsEntity : EntityBase, IAccountsEntity

@@ -360,18 +360,24 @@ namespace MeldaRix.Client.ViewModels
             AppService?.LoggingService?.Info($"Notifying {AccessControl?.Principal?.Email} of access to {folder?.Name}");
         }
 
-        private void UpdateFolderOptions(MeldaRix.Api.Client.Models.Folder folder)
+        private async void UpdateFolderOptions(MeldaRix.Api.Client.Models.Folder folder)
         {
             AccessControl.Item = folder;
             Folder = folder;
-            AppService?.LoggingService?.Info($"Updated access of {AccessControl.Principal?.Email} to {folder.Name} (subfolders: {Recursive})");
-            MessengerInstance.Send(new MeldaRix.Client.ViewModels.Messages.UpdateAccessControlCompleteMessage(this));
+            if (await SafeActionExecute(async () => AccessControl = await AppService.MeldaRixClient.AccessControls.CreateByItem(folder.url, AccessControl, Recursive).ExecuteAsync(), null))
+            {
+                AppService?.LoggingService?.Info($"Updated access of {AccessControl.Principal?.Email} to {folder.Name} (subfolders: {Recursive})");
+                MessengerInstance.Send(new MeldaRix.Client.ViewModels.Messages.UpdateAccessControlCompleteMessage(this));
+            }
         }
 
-        private void DeleteAccessControl()
+        private async void DeleteAccessControl()
         {
-            MessengerInstance.Send(new MeldaRix.Client.ViewModels.Messages.AccessControlDeletedMessage(this));
-            ViewModelService?.Unregister(this);
+            if (await SafeActionExecute(() => AppService.MeldaRixClient.AccessControls.Delete(AccessControl.url).ExecuteAsync(), null))
+            {
+                MessengerInstance.Send(new MeldaRix.Client.ViewModels.Messages.AccessControlDeletedMessage(this));
+                ViewModelService?.Unregister(this);
+            }
         }
     }
 
@@ -1192,7 +1198,7 @@ namespace MeldaRix.Client.ViewModels
             IsVisible = false;
         }
 
-        private Task AddToFolderAsync()
+        private async Task AddToFolderAsync()
         {
             var template = CommonAccessControl.AccessControl;
             var folders = Items.OfType<MeldaRix.Api.Client.Models.Folder>().ToList();
@@ -1217,8 +1223,10 @@ namespace MeldaRix.Client.ViewModels
                 }
             }
 
-            MessengerInstance.Send(new MeldaRix.Client.ViewModels.Messages.AddToFolderCompleteMessage(folders, added, Message));
-            return Task.CompletedTask;
+            if (await SafeActionExecute(async () => { foreach (var ac in added) { await AppService.MeldaRixClient.AccessControls.CreateByItem(ac.Item.url, ac, false, CommonAccessControl.NotifyUser, Message).ExecuteAsync(); } }, null))
+            {
+                MessengerInstance.Send(new MeldaRix.Client.ViewModels.Messages.AddToFolderCompleteMessage(folders, added, Message));
+            }
         }
     }
 
