@@ -18,6 +18,9 @@ namespace MeldaRix.Client.Windows.Ui.Tests
                     Ioc.Setup(new Notifier());
                 }
 
+                // The calling test's thread stands for the UI thread (no dispatcher loop runs here).
+                typeof(MeldaRix.Client.Windows.Ui.Services.UIDispatcherService).GetField("dispatcher", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic)
+                    .SetValue(Ioc.DispatcherService, Type.GetType("System.Windows.Threading.Dispatcher, WindowsBase").GetProperty("CurrentDispatcher").GetValue(null));
                 return Ioc.ServiceLocator;
             }
         }

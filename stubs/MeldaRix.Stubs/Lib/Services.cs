@@ -159,7 +159,11 @@ namespace MeldaRix.Client.Services
                 var id = Tuple.Create(typeof(T), key);
                 if (!keyed.TryGetValue(id, out var viewModel))
                 {
-                    viewModel = serviceLocator.GetInstance<T>(key);
+                    // The key goes to the constructor parameter marked [ServiceKey]; the container gives the rest.
+                    var map = serviceLocator.GetType().GetField("_interfaceToClassMap", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic)?.GetValue(serviceLocator) as System.Collections.IDictionary;
+                    var type = (map != null && map.Contains(typeof(T)) ? map[typeof(T)] as Type : null) ?? typeof(T);
+                    var constructor = type.GetConstructors().OrderByDescending(c => c.GetParameters().Length).First();
+                    viewModel = constructor.Invoke(constructor.GetParameters().Select(p => p.GetCustomAttributes(false).Any(a => a.GetType().Name == "ServiceKeyAttribute") ? key : serviceLocator.GetService(p.ParameterType)).ToArray());
                     keyed[id] = viewModel;
                 }
 
