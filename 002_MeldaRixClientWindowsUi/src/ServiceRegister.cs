@@ -102,7 +102,7 @@ namespace MeldaRix.Client.Windows.Ui
             ioc.Register<MeldaRix.Client.Windows.Cbfs.Content.Cache.INonDisposableContentDatabase, MeldaRix.Client.Windows.Cbfs.Content.Cache.NonDisposableContentDatabase>();
             ioc.Register<MeldaRix.Client.Windows.Cbfs.Content.IFileContentService, MeldaRix.Client.Windows.Cbfs.Content.FileContentService>();
             ioc.Register<MeldaRix.Client.Windows.Cbfs.Database.IDbPathProvider, MeldaRix.Client.Windows.Ui.Services.DbPathProvider>();
-            ioc.Register<MeldaRix.Client.Windows.Cbfs.Database.ISFWindowsDatabaseManager, MeldaRix.Client.Windows.Ui.Services.SFWindowsDatabaseManager>();
+            ioc.Register<MeldaRix.Client.Windows.Cbfs.Database.ISFWindowsDatabaseManager>(() => (MeldaRix.Client.Windows.Ui.Services.SFWindowsDatabaseManager)ioc.GetInstance<MeldaRix.Client.SQLite.Services.IDatabaseManager>());
             ioc.Register<MeldaRix.Client.Windows.Cbfs.Database.Vacuum.IDbVacuumService, MeldaRix.Client.Windows.Cbfs.Database.Vacuum.DbVacuumService>();
             ioc.Register<MeldaRix.Client.Windows.Cbfs.DesktopNativeBff.IDesktopNativeBffClient, MeldaRix.Client.Windows.Ui.DesktopNativeBff.DesktopNativeBffClient>();
             ioc.Register<MeldaRix.Client.Windows.Cbfs.DesktopNativeBff.IEndOfLifeClient, MeldaRix.Client.Windows.Ui.DesktopNativeBff.EndOfLifeClient>();
@@ -117,10 +117,10 @@ namespace MeldaRix.Client.Windows.Ui
             ioc.Register<MeldaRix.Client.Windows.Cbfs.Helpers.IMeldaRixRegistryWrapper, MeldaRix.Client.Windows.Cbfs.Helpers.MeldaRixRegistryWrapper>();
             ioc.Register<MeldaRix.Client.Windows.Cbfs.Helpers.IPathHelper, MeldaRix.Client.Windows.Cbfs.Helpers.PathHelper>();
             ioc.Register<MeldaRix.Client.Windows.Cbfs.Helpers.IProcessHelper, MeldaRix.Client.Windows.Cbfs.Helpers.ProcessHelper>();
-            ioc.Register<MeldaRix.Client.Windows.Cbfs.Helpers.IUpdateServiceRegistryWrapper, MeldaRix.Client.Windows.Cbfs.Helpers.UpdateServiceRegistryWrapper>();
+            ioc.Register<MeldaRix.Client.Windows.Cbfs.Helpers.IUpdateServiceRegistryWrapper>(() => new MeldaRix.Client.Windows.Cbfs.Helpers.UpdateServiceRegistryWrapper());
             ioc.Register<MeldaRix.Client.Windows.Cbfs.Helpers.IVersionHelper, MeldaRix.Client.Windows.Cbfs.Helpers.VersionHelper>();
             ioc.Register<MeldaRix.Client.Windows.Cbfs.IDownloader, MeldaRix.Client.Windows.Cbfs.Downloader>();
-            ioc.Register<MeldaRix.Client.Windows.Cbfs.IFilesystemProvider, MeldaRix.Client.Windows.Cbfs.LocalFolderFilesystemProvider>();
+            ioc.Register<MeldaRix.Client.Windows.Cbfs.IFilesystemProvider>(() => new MeldaRix.Client.Windows.Cbfs.LocalFolderFilesystemProvider(ioc.GetInstance<MeldaRix.Client.Windows.Cbfs.Mount.IMountPointService>().GetMountPoints().First().LocalDirectory));
             ioc.Register<MeldaRix.Client.Windows.Cbfs.Local.DirectoryEntries.IDirectoryEntryDatabase, MeldaRix.Client.Windows.Cbfs.Local.DirectoryEntries.DirectoryEntryDatabase>();
             ioc.Register<MeldaRix.Client.Windows.Cbfs.Local.ILocalItemService, MeldaRix.Client.Windows.Cbfs.Local.LocalItemService>();
             ioc.Register<MeldaRix.Client.Windows.Cbfs.Local.ILocalPathFinder, MeldaRix.Client.Windows.Cbfs.Local.LocalPathFinder>();
@@ -139,7 +139,7 @@ namespace MeldaRix.Client.Windows.Ui
             ioc.Register<MeldaRix.Client.Windows.Cbfs.Services.IConnectionChangeHandler, MeldaRix.Client.Windows.Cbfs.Services.ConnectionChangeHandler>();
             ioc.Register<MeldaRix.Client.Windows.Cbfs.Services.IEndOfLifeClientService, MeldaRix.Client.Windows.Ui.Services.EndOfLife.EndOfLifeClientService>();
             ioc.Register<MeldaRix.Client.Windows.Cbfs.Services.IExceptionDatabase, MeldaRix.Client.Windows.Cbfs.Services.ExceptionDatabase>();
-            ioc.Register<MeldaRix.Client.Windows.Cbfs.Services.IFilesServiceCommunicator, MeldaRix.Client.Windows.Cbfs.Services.FilesServiceCommunicator>();
+            ioc.Register<MeldaRix.Client.Windows.Cbfs.Services.IFilesServiceCommunicator>(() => new MeldaRix.Client.Windows.Cbfs.Services.FilesServiceCommunicator());
             ioc.Register<MeldaRix.Client.Windows.Cbfs.Services.IInternalActionService, MeldaRix.Client.Windows.Cbfs.Services.InternalActionService>();
             ioc.Register<MeldaRix.Client.Windows.Cbfs.Services.IItemSearcher, MeldaRix.Client.Windows.Cbfs.Services.ItemSearcher>();
             ioc.Register<MeldaRix.Client.Windows.Cbfs.Services.IItemService, MeldaRix.Client.Windows.Cbfs.Services.ItemService>();
@@ -213,7 +213,7 @@ namespace MeldaRix.Client.Windows.Ui
             ioc.Register<MeldaRix.Client.Windows.Ui.Services.IUpdateService, MeldaRix.Client.Windows.Ui.Services.UpdateService>();
             ioc.Register<MeldaRix.Client.Windows.Ui.Services.OSIntegration.Abstraction.IPackageManager, MeldaRix.Client.Windows.Ui.Services.OSIntegration.Abstraction.PackageManagerWrapper>();
             ioc.Register<MeldaRix.Client.Windows.Ui.Services.OSIntegration.IPackageManagerService, MeldaRix.Client.Windows.Ui.Services.OSIntegration.PackageManagerService>();
-            ioc.Register<MeldaRix.Client.Windows.Ui.Services.Reporting.IOfflineErrorLogStore<Sentry.SentryEvent>, MeldaRix.Client.Windows.Ui.Services.Reporting.OfflineErrorLogStore<Sentry.SentryEvent>>();
+            ioc.Register<MeldaRix.Client.Windows.Ui.Services.Reporting.IOfflineErrorLogStore<Sentry.SentryEvent>>(() => new MeldaRix.Client.Windows.Ui.Services.Reporting.OfflineErrorLogStore<Sentry.SentryEvent>(ioc.GetInstance<MeldaRix.Api.Client.Logging.ILogger>(), ioc.GetInstance<IFileSystem>(), ioc.GetInstance<MeldaRix.Client.Services.ISettingsProvider>(), Globals.SentrySubFolder));
             ioc.Register<MeldaRix.Client.Windows.Ui.Services.Share.IItemShareService, MeldaRix.Client.Windows.Ui.Services.Share.ItemShareService>();
             ioc.Register<MeldaRix.Client.Windows.Ui.Services.SyncMigration.IPreMigrationAnalyzer, MeldaRix.Client.Windows.Ui.Services.SyncMigration.PreMigrationAnalyzer>();
             ioc.Register<MeldaRix.Client.Windows.Ui.Services.SyncMigration.ISyncAppExitHelper, MeldaRix.Client.Windows.Ui.Services.SyncMigration.SyncAppExitHelper>();
@@ -282,6 +282,24 @@ namespace MeldaRix.Client.Windows.Ui
             RegisterLazy<MeldaRix.Client.Windows.Ui.Services.IMessageAggregatorService>(ioc);
             RegisterLazy<MeldaRix.Client.Windows.Ui.Services.IRemoteReportingService>(ioc);
             RegisterLazy<MeldaRix.Client.Windows.Ui.Services.IUpdateService>(ioc);
+            RegisterLazy<MeldaRix.Client.Windows.Ui.ViewModels.VacuumDatabasesViewModel>(ioc);
+            RegisterLazy<Obrotro.ContentCollaboration.Libraries.FluentFlags.IReadOnlyFlagRegistry<string>>(ioc);
+            RegisterLazy<MeldaRix.Client.Windows.Ui.Views.ILoginViewFactory>(ioc);
+
+            // The analytics event sources, taken as Lazy<T> by AnalyticsEvents.
+            ioc.Register<MeldaRix.Client.Services.Analytics.Events.AnalyticsEventSources>();
+            RegisterEvents<MeldaRix.Client.Services.Analytics.Events.ILoginEvents>(ioc);
+            RegisterEvents<MeldaRix.Client.Services.Analytics.Events.IDashboardEvents>(ioc);
+            RegisterEvents<MeldaRix.Client.Services.Analytics.Events.IGpoEvents>(ioc);
+            RegisterEvents<MeldaRix.Client.Services.Analytics.Events.IContextMenuEvents>(ioc);
+            RegisterEvents<MeldaRix.Client.Services.Analytics.Events.IWorkflowEvents>(ioc);
+            RegisterEvents<MeldaRix.Client.Services.Analytics.Events.IViewDetailsEvents>(ioc);
+            RegisterEvents<MeldaRix.Client.Services.Analytics.Events.IRequestEvents>(ioc);
+            RegisterEvents<MeldaRix.Client.Services.Analytics.Events.IShareEvents>(ioc);
+            RegisterEvents<MeldaRix.Client.Services.Analytics.Events.IX86Events>(ioc);
+            RegisterEvents<MeldaRix.Client.Services.Analytics.Events.ICoEditingEvents>(ioc);
+            RegisterEvents<MeldaRix.Client.Services.Analytics.Events.IVersionUpgradeEvents>(ioc);
+            RegisterEvents<MeldaRix.Client.Services.Analytics.Events.IOakwoodEvents>(ioc);
 
             ioc.RegisterFeatureFlags();
 
@@ -295,6 +313,12 @@ namespace MeldaRix.Client.Windows.Ui
             where T : class
         {
             ioc.Register(() => new Lazy<T>(() => ioc.GetInstance<T>()));
+        }
+
+        private static void RegisterEvents<T>(SimpleIoc ioc)
+            where T : class
+        {
+            ioc.Register(() => new Lazy<T>(() => ioc.GetInstance<MeldaRix.Client.Services.Analytics.Events.AnalyticsEventSources>() as T));
         }
 
         private static MeldaRix.Client.Windows.Cbfs.Configuration.Cache.IContentCachePathProvider NewContentCachePathProvider(SimpleIoc ioc, string subFolder)

@@ -23,10 +23,10 @@ public static class DependencyInjectionExtensions
         // The shared process-wide default cache, so flag names must not collide with other keys
         // stored there.
         ioc.Register(() => MemoryCache.Default, key: "bffFeatureFlagMemoryCache");
-        ioc.Register<BffProvider>();
+        ioc.Register(() => new BffProvider(ioc.GetInstance<MeldaRix.Api.Client.Logging.ILogger>(), ioc.GetInstance<MeldaRix.Client.Windows.Cbfs.DesktopNativeBff.IDesktopNativeBffClient>(), ioc.GetInstance<MeldaRix.Client.Windows.Cbfs.Helpers.IEnvironmentHelper>(), ioc.GetInstance<MemoryCache>("bffFeatureFlagMemoryCache")));
         ioc.Register<FeatureConfigurationProvider>(() => ioc.GetInstance<BffProvider>(), "bffProviderKey");
 
-        ioc.Register<IFeatureFlagCachingProvider, BffHybridProvider>();
+        ioc.Register<IFeatureFlagCachingProvider>(() => new BffHybridProvider(ioc.GetInstance<FeatureConfigurationProvider>("bffProviderKey"), ioc.GetInstance<FeatureConfigurationProvider>("localConfig"), ioc.GetInstance<ILocalConfig>(), ioc.GetInstance<MeldaRix.Api.Client.Logging.ILogger>()));
 
         var hybridProvider = ioc.GetInstance<IFeatureFlagCachingProvider>();
         ioc.Register(() => hybridProvider as FeatureConfigurationProvider);

@@ -21,7 +21,8 @@ namespace MeldaRix.Client.Windows.Cbfs.Configuration
     /// <summary>Where the error reports are sent.</summary>
     public class SentryErrorReportingOptions : MeldaRix.Client.Core.Services.ErrorReporting.ErrorReportingOptions
     {
-        public string? SentryDataSourceName { get; set; }
+        /// <summary>The maker's DSN is not shipped: empty turns sending off.</summary>
+        public string? SentryDataSourceName { get; set; } = "";
 
         public string? Environment { get; set; }
 

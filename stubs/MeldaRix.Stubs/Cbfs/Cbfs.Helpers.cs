@@ -55,9 +55,10 @@ namespace MeldaRix.Client.Windows.Cbfs.Helpers
     {
         private readonly string environmentName;
 
-        public EnvironmentHelper(string environmentName)
+        /// <summary>The environment the program was started in (the API client's current one).</summary>
+        public EnvironmentHelper()
         {
-            this.environmentName = environmentName;
+            this.environmentName = MeldaRix.Client.SFEnvironment.CurrentEnvironment.Name;
         }
 
         public string GetOSName() => Environment.OSVersion.Platform + " " + Environment.OSVersion.VersionString;

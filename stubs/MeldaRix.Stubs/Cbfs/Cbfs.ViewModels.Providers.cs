@@ -9,7 +9,10 @@ namespace MeldaRix.Client.Windows.Cbfs.ViewModels
     {
         public void RegisterViewModels(SimpleIoc ioc)
         {
-            ioc.Register<IFuseSettingsViewModel, FuseSettingsViewModel>();
+            // The default mount point is the drive's first one; the cache sits under the cache root.
+            ioc.Register<IFuseSettingsViewModel>(() => new FuseSettingsViewModel(
+                System.Linq.Enumerable.First(ioc.GetInstance<MeldaRix.Client.Windows.Cbfs.Mount.IMountPointService>().GetMountPoints()).LocalDirectory,
+                ioc.GetInstance<MeldaRix.Client.Windows.Cbfs.Configuration.ICacheRootPathProvider>().ContentCacheRootPath));
         }
     }
 }

@@ -143,4 +143,106 @@ namespace MeldaRix.Client.Services.Analytics.Events
     {
         TrackEvent OakwoodEvent(MeldaRix.Client.Windows.Models.Database.Enums.ContainerType selectedContainerType, OakwoodActionType oakwoodActionType);
     }
+
+    /// <summary>
+    /// The analytics event sources: each event is a Pendo track event named after it, with its
+    /// arguments as properties.
+    /// </summary>
+    public class AnalyticsEventSources : ILoginEvents, IGpoEvents, IDashboardEvents, IContextMenuEvents, IWorkflowEvents, IViewDetailsEvents, IRequestEvents, IShareEvents, IX86Events, ICoEditingEvents, IVersionUpgradeEvents, IOakwoodEvents
+    {
+        private static TrackEvent Event(string name, params (string Key, object Value)[] properties)
+        {
+            var trackEvent = new TrackEvent { Name = name, Timestamp = DateTimeOffset.UtcNow };
+            foreach (var (key, value) in properties)
+            {
+                trackEvent.Properties[key] = value;
+            }
+
+            return trackEvent;
+        }
+
+        TrackEvent ILoginEvents.Login(OAuthTokenSource authType, bool? isOIDCAuth, bool newUser, bool isBffBaseUrl) => Event("Login", ("authType", authType), ("isOIDCAuth", isOIDCAuth), ("newUser", newUser), ("isBffBaseUrl", isBffBaseUrl));
+        TrackEvent IGpoEvents.Account => Event("Account");
+        TrackEvent IGpoEvents.AutoUpdate(string mode) => Event("AutoUpdate", ("mode", mode));
+        TrackEvent IGpoEvents.CacheLocation => Event("CacheLocation");
+        TrackEvent IGpoEvents.CacheMode(string mode) => Event("CacheMode", ("mode", mode));
+        TrackEvent IGpoEvents.CacheSize => Event("CacheSize");
+        TrackEvent IGpoEvents.ClearCacheOnLogout(bool value) => Event("ClearCacheOnLogout", ("value", value));
+        TrackEvent IGpoEvents.ConnectorRefreshFrequency => Event("ConnectorRefreshFrequency");
+        TrackEvent IGpoEvents.DeleteCacheOnExit(bool value) => Event("DeleteCacheOnExit", ("value", value));
+        TrackEvent IGpoEvents.DesktopCoEditing(bool value) => Event("DesktopCoEditing", ("value", value));
+        TrackEvent IGpoEvents.DisableTutorial(bool value) => Event("DisableTutorial", ("value", value));
+        TrackEvent IGpoEvents.EnableApp(bool value) => Event("EnableApp", ("value", value));
+        TrackEvent IGpoEvents.EnableOfflineAccess(bool value) => Event("EnableOfflineAccess", ("value", value));
+        TrackEvent IGpoEvents.EnableOnPremiseConnectors(bool value) => Event("EnableOnPremiseConnectors", ("value", value));
+        TrackEvent IGpoEvents.EnablePersonalConnectors(bool value) => Event("EnablePersonalConnectors", ("value", value));
+        TrackEvent IGpoEvents.ExcludeExtensionsFromUpload => Event("ExcludeExtensionsFromUpload");
+        TrackEvent IGpoEvents.ForcedOfflineSyncFolders => Event("ForcedOfflineSyncFolders");
+        TrackEvent IGpoEvents.LogSize => Event("LogSize");
+        TrackEvent IGpoEvents.MountPoints => Event("MountPoints");
+        TrackEvent IGpoEvents.PrefetchMetadata(bool value) => Event("PrefetchMetadata", ("value", value));
+        TrackEvent IGpoEvents.RecycleLocalData(bool value) => Event("RecycleLocalData", ("value", value));
+        TrackEvent IGpoEvents.RedirectFolder(string folderName) => Event("RedirectFolder", ("folderName", folderName));
+        TrackEvent IGpoEvents.RedirectionBackupRetentionPeriod => Event("RedirectionBackupRetentionPeriod");
+        TrackEvent IGpoEvents.RedirectionBackupRootFolder => Event("RedirectionBackupRootFolder");
+        TrackEvent IGpoEvents.RedirectionCleanupInterval => Event("RedirectionCleanupInterval");
+        TrackEvent IGpoEvents.UseCacheLocationForDB(bool value) => Event("UseCacheLocationForDB", ("value", value));
+        TrackEvent IDashboardEvents.Help(HelpOption helpOption, EventPropertyName eventPropertyName, object value) => Event("Help", ("helpOption", helpOption), ("eventPropertyName", eventPropertyName), ("value", value));
+        TrackEvent IDashboardEvents.Settings(SettingOption settingOption, EventPropertyName eventPropertyName, object value) => Event("Settings", ("settingOption", settingOption), ("eventPropertyName", eventPropertyName), ("value", value));
+        TrackEvent IDashboardEvents.Syncing(SyncingType type) => Event("Syncing", ("type", type));
+        TrackEvent IDashboardEvents.TaskListTabToggle(TaskListTab tab) => Event("TaskListTabToggle", ("tab", tab));
+        TrackEvent IDashboardEvents.OfflineSyncReset => Event("OfflineSyncReset");
+        TrackEvent IDashboardEvents.OfflineSyncSetting() => Event("OfflineSyncSetting");
+        TrackEvent IDashboardEvents.OpenDashboard => Event("OpenDashboard");
+        TrackEvent IDashboardEvents.OpenFileLocation => Event("OpenFileLocation");
+        TrackEvent IDashboardEvents.OpenFolder => Event("OpenFolder");
+        TrackEvent IDashboardEvents.LaunchWebsite => Event("LaunchWebsite");
+        TrackEvent IDashboardEvents.Exit => Event("Exit");
+        TrackEvent IDashboardEvents.ViewWorkflows => Event("ViewWorkflows");
+        TrackEvent IContextMenuEvents.AddFavorite(bool fromDashboard) => Event("AddFavorite", ("fromDashboard", fromDashboard));
+        TrackEvent IContextMenuEvents.CheckIn(bool fromDashboard) => Event("CheckIn", ("fromDashboard", fromDashboard));
+        TrackEvent IContextMenuEvents.CheckOut(bool fromDashboard) => Event("CheckOut", ("fromDashboard", fromDashboard));
+        TrackEvent IContextMenuEvents.DiscardCheckOut(bool fromDashboard) => Event("DiscardCheckOut", ("fromDashboard", fromDashboard));
+        TrackEvent IContextMenuEvents.Download(bool fromDashboard) => Event("Download", ("fromDashboard", fromDashboard));
+        TrackEvent IContextMenuEvents.InitiateWorkflow(bool fromDashboard) => Event("InitiateWorkflow", ("fromDashboard", fromDashboard));
+        TrackEvent IContextMenuEvents.MakeAvailableOffline(bool fromDashboard) => Event("MakeAvailableOffline", ("fromDashboard", fromDashboard));
+        TrackEvent IContextMenuEvents.MakeOnlineOnly(bool fromDashboard) => Event("MakeOnlineOnly", ("fromDashboard", fromDashboard));
+        TrackEvent IContextMenuEvents.OpenInWebsite(bool fromDashboard) => Event("OpenInWebsite", ("fromDashboard", fromDashboard));
+        TrackEvent IContextMenuEvents.RemoveFavorite(bool fromDashboard) => Event("RemoveFavorite", ("fromDashboard", fromDashboard));
+        TrackEvent IContextMenuEvents.ResolveConflict(bool fromDashboard) => Event("ResolveConflict", ("fromDashboard", fromDashboard));
+        TrackEvent IContextMenuEvents.SendForSignature(bool fromDashboard) => Event("SendForSignature", ("fromDashboard", fromDashboard));
+        TrackEvent IContextMenuEvents.ViewDetails(bool fromDashboard) => Event("ViewDetails", ("fromDashboard", fromDashboard));
+        TrackEvent IContextMenuEvents.Share(MeldaRixType shareType, bool fromDashboard) => Event("Share", ("shareType", shareType), ("fromDashboard", fromDashboard));
+        TrackEvent IContextMenuEvents.Upload => Event("Upload");
+        TrackEvent IContextMenuEvents.OpenOriginalLocation => Event("OpenOriginalLocation");
+        TrackEvent IContextMenuEvents.RefreshContent => Event("RefreshContent");
+        TrackEvent IContextMenuEvents.Request => Event("Request");
+        TrackEvent IContextMenuEvents.ManagePermissions => Event("ManagePermissions");
+        TrackEvent IContextMenuEvents.ConnectorSignIn => Event("ConnectorSignIn");
+        TrackEvent IWorkflowEvents.Approval(DateTime dueDate, bool restartOnNewVersion) => Event("Approval", ("dueDate", dueDate), ("restartOnNewVersion", restartOnNewVersion));
+        TrackEvent IWorkflowEvents.Feedback(DateTime dueDate) => Event("Feedback", ("dueDate", dueDate));
+        TrackEvent IWorkflowEvents.ViewInitiated => Event("ViewInitiated");
+        TrackEvent IWorkflowEvents.ViewShared => Event("ViewShared");
+        TrackEvent IViewDetailsEvents.DeleteVersion => Event("DeleteVersion");
+        TrackEvent IViewDetailsEvents.OpenVersion => Event("OpenVersion");
+        TrackEvent IRequestEvents.Email(bool? sendMeCopy, bool? requireLogin, int? expirationDays, bool? notify) => Event("Email", ("sendMeCopy", sendMeCopy), ("requireLogin", requireLogin), ("expirationDays", expirationDays), ("notify", notify));
+        TrackEvent IRequestEvents.EditEmailOptions(bool? sendMeCopy, bool? requireLogin, int? expirationDays, bool? notify) => Event("EditEmailOptions", ("sendMeCopy", sendMeCopy), ("requireLogin", requireLogin), ("expirationDays", expirationDays), ("notify", notify));
+        TrackEvent IRequestEvents.CopyLink => Event("CopyLink");
+        TrackEvent IRequestEvents.Link(string accessLevel, int? expirationDays, bool? notify) => Event("Link", ("accessLevel", accessLevel), ("expirationDays", expirationDays), ("notify", notify));
+        TrackEvent IRequestEvents.EditLinkOptions(string accessLevel, int? expirationDays, bool? notify) => Event("EditLinkOptions", ("accessLevel", accessLevel), ("expirationDays", expirationDays), ("notify", notify));
+        TrackEvent IRequestEvents.SendLinkWithMailApp => Event("SendLinkWithMailApp");
+        TrackEvent IShareEvents.AddMoreItems(bool addedExternalFilesFirst) => Event("AddMoreItems", ("addedExternalFilesFirst", addedExternalFilesFirst));
+        TrackEvent IShareEvents.GetLink(LinkAction action, IShareProperties options) => Event("GetLink", ("action", action), ("options", options));
+        TrackEvent IShareEvents.EmailWithApp(MeldaRixType type) => Event("EmailWithApp", ("type", type));
+        TrackEvent IShareEvents.SendToPeople(IShareProperties options, bool encryption, bool rememberInfo, MeldaRixType meldaRixType) => Event("SendToPeople", ("options", options), ("encryption", encryption), ("rememberInfo", rememberInfo), ("meldaRixType", meldaRixType));
+        TrackEvent IShareEvents.EditLinkOptions(IShareProperties options) => Event("EditLinkOptions", ("options", options));
+        TrackEvent IShareEvents.EditSendEmailOptions(IShareProperties options) => Event("EditSendEmailOptions", ("options", options));
+        TrackEvent IShareEvents.DeleteLink => Event("DeleteLink");
+        TrackEvent IShareEvents.ReplaceLink => Event("ReplaceLink");
+        TrackEvent IShareEvents.ViewItems => Event("ViewItems");
+        TrackEvent IX86Events.Running32Bit => Event("Running32Bit");
+        TrackEvent ICoEditingEvents.WopiSession => Event("WopiSession");
+        TrackEvent IVersionUpgradeEvents.Upgrade(string newVersion) => Event("Upgrade", ("newVersion", newVersion));
+        TrackEvent IOakwoodEvents.OakwoodEvent(MeldaRix.Client.Windows.Models.Database.Enums.ContainerType selectedContainerType, OakwoodActionType oakwoodActionType) => Event("OakwoodEvent", ("selectedContainerType", selectedContainerType), ("oakwoodActionType", oakwoodActionType));
+    }
 }
