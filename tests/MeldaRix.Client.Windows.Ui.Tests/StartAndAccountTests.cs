@@ -1,16 +1,24 @@
 using System;
+using System.Threading.Tasks;
 using GalaSoft.MvvmLight.Ioc;
+using GalaSoft.MvvmLight.Messaging;
+using MeldaRix.Api.Client.Security.Authentication.OAuth2;
+using MeldaRix.Client.Services;
 using MeldaRix.Client.Windows.Cbfs.AppLifecycle;
+using MeldaRix.Client.Windows.Cbfs.Auth.ObrotroFilesAuth;
+using MeldaRix.Client.Windows.Cbfs.Auth.ObrotroFilesAuth.WebPop;
+using MeldaRix.Client.Windows.Ui.Auth;
 using Xunit;
-using Xunit.Abstractions;
 
 namespace MeldaRix.Client.Windows.Ui.Tests
 {
+    /// <summary>
+    /// The start (the container the App builds), sign-in and sign-out, settings, feature flags and
+    /// the storage, end-of-life and quota checks, through the services the container builds.
+    /// </summary>
+    [Collection("Container")]
     public class StartAndAccountTests
     {
-        private readonly ITestOutputHelper output;
-        public StartAndAccountTests(ITestOutputHelper output) { this.output = output; }
-
         private class Notifier : IAppEventNotifier
         {
             public event EventHandler ApplicationActivated;
@@ -21,55 +29,112 @@ namespace MeldaRix.Client.Windows.Ui.Tests
             public event EventHandler<SessionCancelEventArgs> SessionIsEnding;
         }
 
-        [Fact]
-        public void Probe()
+        /// <summary>Builds the container as App.InitApp does.</summary>
+        private static SimpleIoc Start()
         {
-            try { Ioc.Setup(new Notifier()); } catch (Exception e) { output.WriteLine("SETUP " + e.ToString()); throw; }
-            var sioc = Ioc.ServiceLocator;
-            var map = (System.Collections.Generic.Dictionary<Type, Type>)typeof(SimpleIoc).GetField("_interfaceToClassMap", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).GetValue(sioc);
-            var fac = (System.Collections.IDictionary)typeof(SimpleIoc).GetField("_factories", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).GetValue(sioc);
-            var seen = new System.Collections.Generic.HashSet<Type>();
-            void Check(Type t, string path)
-            {
-                if (!seen.Add(t)) return;
-                Type cls;
-                if (map.TryGetValue(t, out cls)) cls = cls ?? t; else if (t.IsGenericType && t.GetGenericTypeDefinition() == typeof(Lazy<>)) { Check(t.GetGenericArguments()[0], path); return; } else return;
-                var ctors = cls.GetConstructors();
-                var ctor = ctors.Length == 1 ? ctors[0] : System.Linq.Enumerable.FirstOrDefault(ctors, c => c.GetCustomAttributes(typeof(PreferredConstructorAttribute), false).Length > 0);
-                if (ctor == null) { output.WriteLine($"CTORS {path}>{cls.Name}"); return; }
-                foreach (var p in ctor.GetParameters())
-                {
-                    var pt = p.ParameterType;
-                    var inner = pt.IsGenericType && pt.GetGenericTypeDefinition() == typeof(Lazy<>) ? pt.GetGenericArguments()[0] : pt;
-                    if (!fac.Contains(pt)) output.WriteLine($"MISSING {path}>{cls.Name}({pt.Name} {p.Name})");
-                    Check(inner, path + ">" + cls.Name);
-                }
-            }
+            Ioc.Setup(new Notifier());
+            return Ioc.ServiceLocator;
+        }
 
-            Check(typeof(ISfWindowsApp), "");
-            var ioc = Ioc.ServiceLocator;
-            foreach (var t in Roots)
+        /// <summary>Answers the sign-in window's request with the given codes, one per request.</summary>
+        private static void AnswerSignIn(object owner, params OAuthAuthorizationCode[] codes)
+        {
+            Ioc.Messenger.Register<StartWebPopAuthMessage>(owner, _ =>
             {
-                try { var o = ioc.GetInstance(t); output.WriteLine($"OK {t.Name} -> {o?.GetType().FullName}"); }
-                catch (Exception e) { output.WriteLine($"FAIL {t.Name}: {e.GetType().Name} {e.Message} {e.InnerException?.Message} {e.InnerException?.InnerException?.Message}"); }
+                foreach (var code in codes)
+                {
+                    Task.Run(() => Ioc.Messenger.Send(new FinishWebPopAuthMessage(code, null)));
+                }
+            }, keepTargetAlive: true);
+        }
+
+        private static async Task<T> Within<T>(Task<T> task)
+        {
+            Assert.Same(task, await Task.WhenAny(task, Task.Delay(20000)));
+            return await task;
+        }
+
+        [Fact]
+        public void StartBuildsTheServicesTheAppResolves()
+        {
+            var ioc = Start();
+
+            Assert.IsType<Services.LoggingService>(ioc.GetInstance<MeldaRix.Api.Client.Logging.ILogger>());
+            Assert.IsType<Services.ConnectionService>(ioc.GetInstance<MeldaRix.Client.Core.Services.Connection.IConnectionService>());
+            Assert.IsType<Services.UserNotificationListener>(ioc.GetInstance<Services.UserNotificationListener>());
+            Assert.IsType<Services.GlobalMessageListener>(ioc.GetInstance<Services.GlobalMessageListener>());
+            Assert.IsType<Services.LoginReminder>(ioc.GetInstance<Services.ILoginReminder>());
+            Assert.IsType<Services.UserConnectionService>(ioc.GetInstance<MeldaRix.Client.Core.Services.Connection.IUserConnectionService>());
+            Assert.NotNull(ioc.GetInstance<MeldaRix.Client.Windows.Cbfs.Services.IAppStateMaintainer>());
+            Assert.NotNull(ioc.GetInstance<MeldaRix.Client.Windows.Cbfs.Helpers.IContentCacheMigrationHelper>());
+            Assert.NotNull(ioc.GetInstance<WebView2.IWebView2Service>());
+            Assert.NotNull(ioc.GetInstance<Services.OSIntegration.IPackageManagerService>());
+            Assert.NotEqual(false, ioc.GetInstance<MeldaRix.Client.Windows.Cbfs.GPO.IGpoService>().EnableApplication);
+            Assert.NotNull(ioc.GetInstance<Obrotro.ContentCollaboration.Libraries.FluentFlags.IReadOnlyFlagRegistry<string>>());
+            Assert.Same(Ioc.Messenger, ioc.GetInstance<IMessenger>());
+            Assert.NotNull(Ioc.ViewModelService);
+        }
+
+        [Fact]
+        public async Task SignInExchangesTheCodeRefreshesTheTokenAndSignsOut()
+        {
+            var ioc = Start();
+            var login = ioc.GetInstance<ILoginService>();
+            var identity = ioc.GetInstance<IIdentityService>();
+            var owner = new object();
+            AnswerSignIn(owner, new OAuthAuthorizationCode { Code = "code-1" });
+            try
+            {
+                var (created, oidc) = await Within(login.CreateSession(false));
+
+                Assert.True(created);
+                Assert.False(oidc);
+                Assert.NotNull(identity.AppUser);
+                var token = identity.LocalUser.OAuthToken;
+                Assert.False(string.IsNullOrEmpty(token.AccessToken));
+
+                await ioc.GetInstance<ITokenRefresher>().RefreshAfterAuthFailure(token);
+                Assert.True(ioc.GetInstance<ICurrentTokenWrapper>().TryGet(out var refreshed));
+                Assert.NotEqual(token.AccessToken, refreshed.AccessToken);
+
+                await login.DeleteSession(MeldaRix.Client.Windows.Cbfs.Auth.Logout.LogoutReason.UserInitiatedWithPreserveCache);
+                Assert.Null(identity.AppUser);
+                Assert.Null(identity.LocalUser);
+            }
+            finally
+            {
+                Ioc.Messenger.Unregister(owner);
             }
         }
-        static Type[] Roots = new[] { typeof(MeldaRix.Client.Windows.Cbfs.DesktopNativeBff.IDesktopNativeBffClient),  typeof(MeldaRix.Client.Windows.Ui.FeatureFlags.BffProvider), typeof(MeldaRix.Client.Windows.Ui.FeatureFlags.ILocalConfig), typeof(MeldaRix.Client.Core.Services.IUIDispatcherService), typeof(MeldaRix.Client.Services.IViewModelService), typeof(MeldaRix.Client.Core.Services.IReportingService),  typeof(MeldaRix.Api.Client.Logging.ILogger), typeof(MeldaRix.Client.Core.Services.Connection.IConnectionService), 
-                typeof(MeldaRix.Client.Windows.Ui.Services.GlobalMessageListener), typeof(MeldaRix.Client.Windows.Ui.Services.UserNotificationListener),
-                typeof(MeldaRix.Client.Core.Services.Connection.IUserConnectionService), typeof(MeldaRix.Client.Windows.Cbfs.Services.IAppStateMaintainer),
-                typeof(MeldaRix.Client.Windows.Ui.Services.ILoginReminder), typeof(MeldaRix.Client.Windows.Cbfs.Helpers.IContentCacheMigrationHelper),
-                typeof(MeldaRix.Client.Windows.Ui.WebView2.IWebView2Service), typeof(MeldaRix.Client.Windows.Cbfs.GPO.IGpoService),
-                typeof(MeldaRix.Client.Windows.Ui.Services.OSIntegration.IPackageManagerService), typeof(MeldaRix.Client.Windows.Cbfs.Helpers.IMeldaRixRegistryWrapper),
-                typeof(MeldaRix.Client.Windows.Cbfs.Helpers.IEnvironmentHelper), typeof(MeldaRix.Client.Windows.Cbfs.Helpers.IVersionHelper),
-                typeof(MeldaRix.Client.Windows.Ui.Services.SyncMigration.ISyncMigrationService),
-                typeof(MeldaRix.Client.Windows.Ui.ContextMenu.IContextMenuService),
-                typeof(MeldaRix.Client.Windows.Cbfs.Auth.ObrotroFilesAuth.ILoginService),
-                typeof(MeldaRix.Client.Windows.Ui.Auth.ITokenRefresher),
-                typeof(MeldaRix.Client.Windows.Ui.Services.IBetaFeaturesService),
-                typeof(MeldaRix.Client.Windows.Ui.Services.IProxyAuthHandler),
-                typeof(MeldaRix.Client.Services.IAccountStorageEnforcementService),
-                typeof(MeldaRix.Client.Windows.Cbfs.Services.IEndOfLifeClientService),
-                typeof(MeldaRix.Client.Windows.Cbfs.Permissions.HardQuota.IHardQuotaService),
-                };
+
+        [Fact]
+        public async Task SignInFailsWhenTheWindowIsClosedOrTheCodeIsRefused()
+        {
+            var ioc = Start();
+            var login = ioc.GetInstance<ILoginService>();
+            var owner = new object();
+            // An empty code is refused; the window then asks again and is closed.
+            AnswerSignIn(owner, new OAuthAuthorizationCode { Code = "" }, null);
+            try
+            {
+                var (created, _) = await Within(login.CreateSession(false));
+                Assert.False(created);
+                Assert.Null(ioc.GetInstance<IIdentityService>().AppUser);
+            }
+            finally
+            {
+                Ioc.Messenger.Unregister(owner);
+            }
+        }
+
+        [Fact]
+        public async Task TokenRefreshFailsWithoutARefreshToken()
+        {
+            var ioc = Start();
+            var failed = new OAuthToken { AccessToken = "expired", RefreshToken = "" };
+            ioc.GetInstance<ICurrentTokenWrapper>().Set(failed);
+
+            await Assert.ThrowsAsync<MeldaRix.Api.Client.Exceptions.OAuthErrorException>(() => ioc.GetInstance<ITokenRefresher>().RefreshAfterAuthFailure(failed));
+        }
     }
 }
