@@ -8,6 +8,10 @@ using MeldaRix.Client.Windows.Cbfs.AppLifecycle;
 using MeldaRix.Client.Windows.Cbfs.Auth.ObrotroFilesAuth;
 using MeldaRix.Client.Windows.Cbfs.Auth.ObrotroFilesAuth.WebPop;
 using MeldaRix.Client.Windows.Ui.Auth;
+using MeldaRix.Api.Client.Models;
+using MeldaRix.Client.Windows.Ui.Enums;
+using MeldaRix.Client.Windows.Ui.Messages;
+using Obrotro.ContentCollaboration.Libraries.FluentFlags;
 using Xunit;
 
 namespace MeldaRix.Client.Windows.Ui.Tests
@@ -135,6 +139,46 @@ namespace MeldaRix.Client.Windows.Ui.Tests
             ioc.GetInstance<ICurrentTokenWrapper>().Set(failed);
 
             await Assert.ThrowsAsync<MeldaRix.Api.Client.Exceptions.OAuthErrorException>(() => ioc.GetInstance<ITokenRefresher>().RefreshAfterAuthFailure(failed));
+        }
+
+        [Fact]
+        public void FeatureFlagsTakeTheLocalConfigOverTheDefaultAndRegisterTheChosenSignIn()
+        {
+            var ioc = Start();
+            var flags = ioc.GetInstance<IReadOnlyFlagRegistry<string>>();
+
+            // Defined locally: the local value wins over the flag's default (off).
+            Assert.True(flags.Get<FeatureFlag<bool>>("handle-non-atomic-moves").Execute());
+            Assert.Equal(UploadMethod.CloudNativeMultiPart, flags.Get<FeatureFlag<UploadMethod>>("multi-part-upload-method").Execute());
+            // The OIDC switch registers its token provider on first use.
+            Assert.True(flags.Get<FeatureFlag<bool>>("sfwin_use_oidc").Execute());
+            Assert.IsType<MeldaRix.Client.Windows.Cbfs.Auth.ObrotroFilesAuth.WebPop.OIDCWebPopAuth.OIDCWebPopAuthTokenProvider>(ioc.GetInstance<IWebPopAuthTokenProvider>());
+            // Not defined locally: the backend provider's answer, here the caller's default.
+            Assert.True(ioc.GetInstance<FeatureConfigurationProvider>().IsEnabled("flag-only-in-bff", null, true));
+        }
+
+        [Fact]
+        public void StorageEnforcementFollowsTheAccountsDiskSpace()
+        {
+            var ioc = Start();
+            var storage = ioc.GetInstance<IAccountStorageEnforcementService>();
+            var owner = new object();
+            SFIconState? trayState = null;
+            Ioc.Messenger.Register<SetSystemTrayIconStateMessage>(owner, m => trayState = m.IconState, keepTargetAlive: true);
+            try
+            {
+                storage.UpdateAccountStorageEnforcementStatus(new User { Account = new Account { DiskSpace = new DiskSpace { EnforceStorageUsage = true } } });
+                Assert.True(storage.IsAccountStorageEnforcement);
+                Assert.Equal(SFIconState.AccountStorageEnforcement, trayState);
+
+                // A user without disk-space data leaves the state as it is.
+                storage.UpdateAccountStorageEnforcementStatus(new User { Account = new Account() });
+                Assert.True(storage.IsAccountStorageEnforcement);
+            }
+            finally
+            {
+                Ioc.Messenger.Unregister(owner);
+            }
         }
     }
 }
