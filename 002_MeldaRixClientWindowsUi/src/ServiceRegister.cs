@@ -68,7 +68,7 @@ namespace MeldaRix.Client.Windows.Ui
             ioc.Register<MeldaRix.Client.Pendo.IPendoClient, MeldaRix.Client.Pendo.PendoClient>();
             ioc.Register<MeldaRix.Client.SQLite.Helpers.IHashHelper, MeldaRix.Client.SQLite.Helpers.HashHelper>();
             ioc.Register<MeldaRix.Client.SQLite.Services.IDatabaseManager, MeldaRix.Client.Windows.Ui.Services.SFWindowsDatabaseManager>();
-            ioc.Register<MeldaRix.Client.Services.Analytics.IAnalyticsEvents, MeldaRix.Client.Windows.Ui.Services.Analytics.AnalyticsEventsStub>();
+            ioc.Register<MeldaRix.Client.Services.Analytics.IAnalyticsEvents, MeldaRix.Client.Windows.Ui.Services.Analytics.AnalyticsEvents>();
             ioc.Register<MeldaRix.Client.Services.Capabilities.DefaultClientCapabilities>();
             ioc.Register<MeldaRix.Client.Services.Capabilities.ICapabilityService, MeldaRix.Client.Services.Capabilities.CapabilityService>();
             ioc.Register<MeldaRix.Client.Services.IAccountStorageEnforcementService, MeldaRix.Client.Windows.Ui.Services.AccountStorageEnforcement.AccountStorageEnforcementService>();
@@ -113,7 +113,7 @@ namespace MeldaRix.Client.Windows.Ui
             ioc.Register<MeldaRix.Client.Windows.Cbfs.ENS.IEnsSubscriber, MeldaRix.Client.Windows.Cbfs.ENS.EnsSubscriber>();
             ioc.Register<MeldaRix.Client.Windows.Cbfs.Explorer.IExplorerNotifier, MeldaRix.Client.Windows.Cbfs.Explorer.ExplorerNotifier>();
             ioc.Register<MeldaRix.Client.Windows.Cbfs.GPO.IGpoService, MeldaRix.Client.Windows.Cbfs.GPO.GpoService>();
-            ioc.Register<MeldaRix.Client.Windows.Cbfs.Helpers.IEnvironmentHelper>(() => new MeldaRix.Client.Windows.Cbfs.Helpers.EnvironmentHelper("Production"));
+            ioc.Register<MeldaRix.Client.Windows.Cbfs.Helpers.IEnvironmentHelper>(() => new MeldaRix.Client.Windows.Cbfs.Helpers.EnvironmentHelper());
             ioc.Register<MeldaRix.Client.Windows.Cbfs.Helpers.IFileSystemHelper, MeldaRix.Client.Windows.Cbfs.Helpers.FileSystemHelper>();
             ioc.Register<MeldaRix.Client.Windows.Cbfs.Helpers.IMeldaRixRegistryWrapper, MeldaRix.Client.Windows.Cbfs.Helpers.MeldaRixRegistryWrapper>();
             ioc.Register<MeldaRix.Client.Windows.Cbfs.Helpers.IPathHelper, MeldaRix.Client.Windows.Cbfs.Helpers.PathHelper>();
@@ -214,7 +214,7 @@ namespace MeldaRix.Client.Windows.Ui
             ioc.Register<MeldaRix.Client.Windows.Ui.Services.IUpdateService, MeldaRix.Client.Windows.Ui.Services.UpdateService>();
             ioc.Register<MeldaRix.Client.Windows.Ui.Services.OSIntegration.Abstraction.IPackageManager, MeldaRix.Client.Windows.Ui.Services.OSIntegration.Abstraction.PackageManagerWrapper>();
             ioc.Register<MeldaRix.Client.Windows.Ui.Services.OSIntegration.IPackageManagerService, MeldaRix.Client.Windows.Ui.Services.OSIntegration.PackageManagerService>();
-            ioc.Register<MeldaRix.Client.Windows.Ui.Services.Reporting.IOfflineErrorLogStore<Sentry.SentryEvent>>(() => new MeldaRix.Client.Windows.Ui.Services.Reporting.OfflineErrorLogStore<Sentry.SentryEvent>(ioc.GetInstance<MeldaRix.Api.Client.Logging.ILogger>(), ioc.GetInstance<IFileSystem>(), ioc.GetInstance<MeldaRix.Client.Services.ISettingsProvider>(), "Sentry"));
+            ioc.Register<MeldaRix.Client.Windows.Ui.Services.Reporting.IOfflineErrorLogStore<Sentry.SentryEvent>>(() => new MeldaRix.Client.Windows.Ui.Services.Reporting.OfflineErrorLogStore<Sentry.SentryEvent>(ioc.GetInstance<MeldaRix.Api.Client.Logging.ILogger>(), ioc.GetInstance<IFileSystem>(), ioc.GetInstance<MeldaRix.Client.Services.ISettingsProvider>(), Globals.SentrySubFolder));
             ioc.Register<MeldaRix.Client.Windows.Ui.Services.Share.IItemShareService, MeldaRix.Client.Windows.Ui.Services.Share.ItemShareService>();
             ioc.Register<MeldaRix.Client.Windows.Ui.Services.SyncMigration.IPreMigrationAnalyzer, MeldaRix.Client.Windows.Ui.Services.SyncMigration.PreMigrationAnalyzer>();
             ioc.Register<MeldaRix.Client.Windows.Ui.Services.SyncMigration.ISyncAppExitHelper, MeldaRix.Client.Windows.Ui.Services.SyncMigration.SyncAppExitHelper>();
@@ -302,6 +302,21 @@ namespace MeldaRix.Client.Windows.Ui
             RegisterLazy<MeldaRix.Client.Windows.Ui.Views.ILoginViewFactory>(ioc);
             RegisterLazy<Obrotro.ContentCollaboration.Libraries.FluentFlags.IReadOnlyFlagRegistry<string>>(ioc);
 
+
+            // The analytics event sources, taken as Lazy<T> by AnalyticsEvents.
+            ioc.Register<MeldaRix.Client.Services.Analytics.Events.AnalyticsEventSources>();
+            RegisterEvents<MeldaRix.Client.Services.Analytics.Events.ILoginEvents>(ioc);
+            RegisterEvents<MeldaRix.Client.Services.Analytics.Events.IDashboardEvents>(ioc);
+            RegisterEvents<MeldaRix.Client.Services.Analytics.Events.IGpoEvents>(ioc);
+            RegisterEvents<MeldaRix.Client.Services.Analytics.Events.IContextMenuEvents>(ioc);
+            RegisterEvents<MeldaRix.Client.Services.Analytics.Events.IWorkflowEvents>(ioc);
+            RegisterEvents<MeldaRix.Client.Services.Analytics.Events.IViewDetailsEvents>(ioc);
+            RegisterEvents<MeldaRix.Client.Services.Analytics.Events.IRequestEvents>(ioc);
+            RegisterEvents<MeldaRix.Client.Services.Analytics.Events.IShareEvents>(ioc);
+            RegisterEvents<MeldaRix.Client.Services.Analytics.Events.IX86Events>(ioc);
+            RegisterEvents<MeldaRix.Client.Services.Analytics.Events.ICoEditingEvents>(ioc);
+            RegisterEvents<MeldaRix.Client.Services.Analytics.Events.IVersionUpgradeEvents>(ioc);
+            RegisterEvents<MeldaRix.Client.Services.Analytics.Events.IOakwoodEvents>(ioc);
             ioc.RegisterFeatureFlags();
 
             foreach (IViewModelProvider viewModelProvider in viewModelProviders)
@@ -314,6 +329,12 @@ namespace MeldaRix.Client.Windows.Ui
             where T : class
         {
             ioc.Register(() => new Lazy<T>(() => ioc.GetInstance<T>()));
+        }
+
+        private static void RegisterEvents<T>(SimpleIoc ioc)
+            where T : class
+        {
+            ioc.Register(() => new Lazy<T>(() => ioc.GetInstance<MeldaRix.Client.Services.Analytics.Events.AnalyticsEventSources>() as T));
         }
 
         private static MeldaRix.Client.Windows.Cbfs.Configuration.Cache.IContentCachePathProvider NewContentCachePathProvider(SimpleIoc ioc, string subFolder)

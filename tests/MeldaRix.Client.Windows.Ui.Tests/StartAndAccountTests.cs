@@ -1,0 +1,184 @@
+using System;
+using System.Threading.Tasks;
+using GalaSoft.MvvmLight.Ioc;
+using GalaSoft.MvvmLight.Messaging;
+using MeldaRix.Api.Client.Security.Authentication.OAuth2;
+using MeldaRix.Client.Services;
+using MeldaRix.Client.Windows.Cbfs.AppLifecycle;
+using MeldaRix.Client.Windows.Cbfs.Auth.ObrotroFilesAuth;
+using MeldaRix.Client.Windows.Cbfs.Auth.ObrotroFilesAuth.WebPop;
+using MeldaRix.Client.Windows.Ui.Auth;
+using MeldaRix.Api.Client.Models;
+using MeldaRix.Client.Windows.Ui.Enums;
+using MeldaRix.Client.Windows.Ui.Messages;
+using Obrotro.ContentCollaboration.Libraries.FluentFlags;
+using Xunit;
+
+namespace MeldaRix.Client.Windows.Ui.Tests
+{
+    /// <summary>
+    /// The start (the container the App builds), sign-in and sign-out, settings, feature flags and
+    /// the storage, end-of-life and quota checks, through the services the container builds.
+    /// </summary>
+    [Collection("Container")]
+    public class StartAndAccountTests
+    {
+        private class Notifier : IAppEventNotifier
+        {
+            public event EventHandler ApplicationActivated;
+            public event EventHandler ApplicationClosing;
+            public event EventHandler ApplicationDeactivated;
+            public event EventHandler ApplicationLaunching;
+            public event EventHandler<ExceptionEventArgs> ApplicationUnhandledException;
+            public event EventHandler<SessionCancelEventArgs> SessionIsEnding;
+        }
+
+        /// <summary>Builds the container as App.InitApp does.</summary>
+        private static SimpleIoc Start()
+        {
+            Ioc.Setup(new Notifier());
+            return Ioc.ServiceLocator;
+        }
+
+        /// <summary>Answers the sign-in window's request with the given codes, one per request.</summary>
+        private static void AnswerSignIn(object owner, params OAuthAuthorizationCode[] codes)
+        {
+            Ioc.Messenger.Register<StartWebPopAuthMessage>(owner, _ =>
+            {
+                foreach (var code in codes)
+                {
+                    Task.Run(() => Ioc.Messenger.Send(new FinishWebPopAuthMessage(code, null)));
+                }
+            }, keepTargetAlive: true);
+        }
+
+        private static async Task<T> Within<T>(Task<T> task)
+        {
+            Assert.Same(task, await Task.WhenAny(task, Task.Delay(20000)));
+            return await task;
+        }
+
+        [Fact]
+        public void StartBuildsTheServicesTheAppResolves()
+        {
+            var ioc = Start();
+
+            Assert.IsType<Services.LoggingService>(ioc.GetInstance<MeldaRix.Api.Client.Logging.ILogger>());
+            Assert.IsType<Services.ConnectionService>(ioc.GetInstance<MeldaRix.Client.Core.Services.Connection.IConnectionService>());
+            Assert.IsType<Services.UserNotificationListener>(ioc.GetInstance<Services.UserNotificationListener>());
+            Assert.IsType<Services.GlobalMessageListener>(ioc.GetInstance<Services.GlobalMessageListener>());
+            Assert.IsType<Services.LoginReminder>(ioc.GetInstance<Services.ILoginReminder>());
+            Assert.IsType<Services.UserConnectionService>(ioc.GetInstance<MeldaRix.Client.Core.Services.Connection.IUserConnectionService>());
+            Assert.NotNull(ioc.GetInstance<MeldaRix.Client.Windows.Cbfs.Services.IAppStateMaintainer>());
+            Assert.NotNull(ioc.GetInstance<MeldaRix.Client.Windows.Cbfs.Helpers.IContentCacheMigrationHelper>());
+            Assert.NotNull(ioc.GetInstance<WebView2.IWebView2Service>());
+            Assert.NotNull(ioc.GetInstance<Services.OSIntegration.IPackageManagerService>());
+            Assert.NotEqual(false, ioc.GetInstance<MeldaRix.Client.Windows.Cbfs.GPO.IGpoService>().EnableApplication);
+            Assert.NotNull(ioc.GetInstance<Obrotro.ContentCollaboration.Libraries.FluentFlags.IReadOnlyFlagRegistry<string>>());
+            Assert.Same(Ioc.Messenger, ioc.GetInstance<IMessenger>());
+            Assert.NotNull(Ioc.ViewModelService);
+        }
+
+        [Fact]
+        public async Task SignInExchangesTheCodeRefreshesTheTokenAndSignsOut()
+        {
+            var ioc = Start();
+            var login = ioc.GetInstance<ILoginService>();
+            var identity = ioc.GetInstance<IIdentityService>();
+            var owner = new object();
+            AnswerSignIn(owner, new OAuthAuthorizationCode { Code = "code-1" });
+            try
+            {
+                var (created, oidc) = await Within(login.CreateSession(false));
+
+                Assert.True(created);
+                Assert.False(oidc);
+                Assert.NotNull(identity.AppUser);
+                var token = identity.LocalUser.OAuthToken;
+                Assert.False(string.IsNullOrEmpty(token.AccessToken));
+
+                await ioc.GetInstance<ITokenRefresher>().RefreshAfterAuthFailure(token);
+                Assert.True(ioc.GetInstance<ICurrentTokenWrapper>().TryGet(out var refreshed));
+                Assert.NotEqual(token.AccessToken, refreshed.AccessToken);
+
+                await login.DeleteSession(MeldaRix.Client.Windows.Cbfs.Auth.Logout.LogoutReason.UserInitiatedWithPreserveCache);
+                Assert.Null(identity.AppUser);
+                Assert.Null(identity.LocalUser);
+            }
+            finally
+            {
+                Ioc.Messenger.Unregister(owner);
+            }
+        }
+
+        [Fact]
+        public async Task SignInFailsWhenTheWindowIsClosedOrTheCodeIsRefused()
+        {
+            var ioc = Start();
+            var login = ioc.GetInstance<ILoginService>();
+            var owner = new object();
+            // An empty code is refused; the window then asks again and is closed.
+            AnswerSignIn(owner, new OAuthAuthorizationCode { Code = "" }, null);
+            try
+            {
+                var (created, _) = await Within(login.CreateSession(false));
+                Assert.False(created);
+                Assert.Null(ioc.GetInstance<IIdentityService>().AppUser);
+            }
+            finally
+            {
+                Ioc.Messenger.Unregister(owner);
+            }
+        }
+
+        [Fact]
+        public async Task TokenRefreshFailsWithoutARefreshToken()
+        {
+            var ioc = Start();
+            var failed = new OAuthToken { AccessToken = "expired", RefreshToken = "" };
+            ioc.GetInstance<ICurrentTokenWrapper>().Set(failed);
+
+            await Assert.ThrowsAsync<MeldaRix.Api.Client.Exceptions.OAuthErrorException>(() => ioc.GetInstance<ITokenRefresher>().RefreshAfterAuthFailure(failed));
+        }
+
+        [Fact]
+        public void FeatureFlagsTakeTheLocalConfigOverTheDefaultAndRegisterTheChosenSignIn()
+        {
+            var ioc = Start();
+            var flags = ioc.GetInstance<IReadOnlyFlagRegistry<string>>();
+
+            // Defined locally: the local value wins over the flag's default (off).
+            Assert.True(flags.Get<FeatureFlag<bool>>("handle-non-atomic-moves").Execute());
+            Assert.Equal(UploadMethod.CloudNativeMultiPart, flags.Get<FeatureFlag<UploadMethod>>("multi-part-upload-method").Execute());
+            // The OIDC switch registers its token provider on first use.
+            Assert.True(flags.Get<FeatureFlag<bool>>("sfwin_use_oidc").Execute());
+            Assert.IsType<MeldaRix.Client.Windows.Cbfs.Auth.ObrotroFilesAuth.WebPop.OIDCWebPopAuth.OIDCWebPopAuthTokenProvider>(ioc.GetInstance<IWebPopAuthTokenProvider>());
+            // Not defined locally: the backend provider's answer, here the caller's default.
+            Assert.True(ioc.GetInstance<FeatureConfigurationProvider>().IsEnabled("flag-only-in-bff", null, true));
+        }
+
+        [Fact]
+        public void StorageEnforcementFollowsTheAccountsDiskSpace()
+        {
+            var ioc = Start();
+            var storage = ioc.GetInstance<IAccountStorageEnforcementService>();
+            var owner = new object();
+            SFIconState? trayState = null;
+            Ioc.Messenger.Register<SetSystemTrayIconStateMessage>(owner, m => trayState = m.IconState, keepTargetAlive: true);
+            try
+            {
+                storage.UpdateAccountStorageEnforcementStatus(new User { Account = new Account { DiskSpace = new DiskSpace { EnforceStorageUsage = true } } });
+                Assert.True(storage.IsAccountStorageEnforcement);
+                Assert.Equal(SFIconState.AccountStorageEnforcement, trayState);
+
+                // A user without disk-space data leaves the state as it is.
+                storage.UpdateAccountStorageEnforcementStatus(new User { Account = new Account() });
+                Assert.True(storage.IsAccountStorageEnforcement);
+            }
+            finally
+            {
+                Ioc.Messenger.Unregister(owner);
+            }
+        }
+    }
+}
