@@ -235,7 +235,7 @@ namespace MeldaRix.Client.Windows.Ui.ViewModels
             DispatcherService.CheckBeginInvokeOnUI(() =>
             {
                 ValidateRecipients();
-                StartWorkflowCommand.RaiseCanExecuteChanged();
+                StartWorkflowCommand?.RaiseCanExecuteChanged();
             });
         }
 

@@ -801,6 +801,14 @@ namespace MeldaRix.Api.Client
             }
         }
 
+        public List<Workflow> GetWorkflows()
+        {
+            lock (sync)
+            {
+                return workflows.Values.ToList();
+            }
+        }
+
         public Workflow GetWorkflow(Uri uri)
         {
             lock (sync)

@@ -736,12 +736,14 @@ namespace MeldaRix.Client.ViewModels
         }
 
         /// <summary>
-        /// One page of workflows, sorted as asked. The API client offers no workflow listing, so
-        /// only the workflows already known to this view model are kept.
+        /// One page of the account's workflows, sorted as asked: those the user takes part in are
+        /// the shared ones, the others were started by the user.
         /// </summary>
         protected virtual Task<IReadOnlyList<MeldaRix.Api.Client.Models.Workflow>> GetWorkflowsAsync(bool initiated, int skip, int top, string orderBy, bool ascending)
         {
-            IReadOnlyList<MeldaRix.Api.Client.Models.Workflow> page = Workflows.Select(w => w.Workflow)
+            var email = IdentityService?.AppUser?.Email;
+            IReadOnlyList<MeldaRix.Api.Client.Models.Workflow> page = ((MeldaRix.Api.Client.InternalMeldaRixClient)AppService.MeldaRixClient).Store.GetWorkflows()
+                .Where(w => initiated != (w.Participants ?? Enumerable.Empty<MeldaRix.Api.Client.Models.WorkflowParticipant>()).Any(p => string.Equals(p.Principal?.Email, email, StringComparison.OrdinalIgnoreCase)))
                 .Skip(skip)
                 .Take(top)
                 .ToList();
