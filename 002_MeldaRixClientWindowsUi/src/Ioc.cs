@@ -44,7 +44,6 @@ namespace MeldaRix.Client.Windows.Ui
 
             // All three view-model providers are registered together in one call.
             serviceRegister.RegisterServices(ServiceLocator, appEventNotifier, new IViewModelProvider[] { new ViewModelProvider(), new SfWindowsViewModelProvider(), new FuseViewModelProvider() });
-            CommonServiceLocator.ServiceLocator.SetLocatorProvider(() => ServiceLocator);
 
             // Runs during Setup, so Setup must be called on the thread that will serve as the UI
             // thread.
