@@ -1,0 +1,414 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.IO.Abstractions;
+using System.Linq;
+using System.Net;
+using System.Net.Http;
+using System.Reflection;
+using System.Threading;
+using System.Threading.Tasks;
+using GalaSoft.MvvmLight.Messaging;
+using MeldaRix.Api.Client;
+using MeldaRix.Api.Client.Logging;
+using MeldaRix.Api.Client.Models;
+using MeldaRix.Api.Client.Security.Authentication.OAuth2;
+using MeldaRix.Client.Core.Services.Connection;
+using MeldaRix.Client.Services;
+using MeldaRix.Client.ViewModels;
+using MeldaRix.Client.Windows.Cbfs.Auth.ObrotroFilesAuth;
+using MeldaRix.Client.Windows.Cbfs.DesktopNativeBff;
+using MeldaRix.Client.Windows.Cbfs.Local;
+using MeldaRix.Client.Windows.Cbfs.Mount;
+using MeldaRix.Client.Windows.Cbfs.Permissions.HardQuota;
+using MeldaRix.Client.Windows.Cbfs.Services;
+using MeldaRix.Client.Windows.Cbfs.SFHttpClient;
+using MeldaRix.Client.Windows.Models.App;
+using MeldaRix.Client.Windows.Models.Types;
+using MeldaRix.Client.Windows.Ui.ContextMenu;
+using MeldaRix.Client.Windows.Ui.Enums;
+using MeldaRix.Client.Windows.Ui.Messages;
+using MeldaRix.Client.Windows.Ui.Services;
+using MeldaRix.Client.Windows.Ui.Services.EndOfLife;
+using MeldaRix.Client.Windows.Ui.Settings;
+using MeldaRix.Client.Windows.Ui.ViewModels;
+using Xunit;
+
+namespace MeldaRix.Client.Windows.Ui.Tests
+{
+    /// <summary>
+    /// Settings, beta features, reset, proxy sign-in, end of life and the hard quota, through the
+    /// services the client's container builds.
+    /// </summary>
+    [Collection("Container")]
+    public class SettingsTests
+    {
+        private readonly SharingHelper app = new SharingHelper();
+
+        private MeldaRixStore Store => app.Client.Store;
+
+        /// <summary>The session the login service reports decides whether the user is connected, as at sign-in.</summary>
+        private void SetSignedIn(bool signedIn)
+        {
+            var connection = app.Get<IConnectionService>();
+            connection.GetType().GetProperty("ConnectionAvailable", BindingFlags.Instance | BindingFlags.NonPublic).SetValue(connection, true);
+            app.Get<IUserConnectionService>().Initialize();
+            var login = app.Get<ILoginService>();
+            login.GetType().GetMethod("OnCreateSessionFinished", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(login, new object[] { signedIn, false });
+            Assert.Equal(signedIn, app.Get<IUserConnectionService>().IsUserConnected);
+        }
+
+        private SettingsProvider ReadSettingsFile() =>
+            new SettingsProvider(app.Get<IDmSettingsMigrator>(), app.Get<IFileSystem>(), new Lazy<ILogger>(() => app.Get<ILogger>()));
+
+        private List<T> Collect<T>(object owner)
+            where T : class
+        {
+            var sent = new List<T>();
+            app.Get<IMessenger>().Register<T>(owner, m => sent.Add(m), keepTargetAlive: true);
+            return sent;
+        }
+
+        [Fact]
+        public void ASettingIsSavedToTheSettingsFileAndReadAgainAtTheNextStart()
+        {
+            var settings = (SfWindowsSettingsViewModel)app.Get<SettingsViewModel>();
+            settings.IsWopiCoEditingEnabled = false;
+            settings.IsWopiCoEditingEnabled = true;
+            try
+            {
+                Assert.True(Globals.IsWopiCoEditingEnabled);
+                Assert.True(ReadSettingsFile().TryGetValue("IsWopiCoEditingEnabled", out bool stored) && stored);
+            }
+            finally
+            {
+                settings.IsWopiCoEditingEnabled = false;
+            }
+
+            Assert.False(ReadSettingsFile().TryGetValue("IsWopiCoEditingEnabled", out bool cleared) && cleared);
+        }
+
+        [Fact]
+        public void AnUnreadableSettingsFileIsReadAsNoSettings()
+        {
+            var file = "t9-settings-" + Guid.NewGuid().ToString("N") + ".cfg";
+            var path = Path.Combine(app.Get<ISettingsProvider>().RoamingStorageRootDirectoryPath, file);
+            System.IO.File.WriteAllBytes(path, new byte[] { 0, 1, 2, 3, 4, 5, 6, 7, 8, 9 });
+            try
+            {
+                Assert.Empty(new SettingsProvider(file, app.Get<IFileSystem>(), new Lazy<ILogger>(() => app.Get<ILogger>())).Keys);
+            }
+            finally
+            {
+                System.IO.File.Delete(path);
+            }
+        }
+
+        private sealed class AppConfig : AppConfigSettingsProvider
+        {
+            private readonly string logLevel;
+
+            public AppConfig(string logLevel) => this.logLevel = logLevel;
+
+            protected override Dictionary<string, string> GetValuesFromConfig() =>
+                new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase) { [LogSettingsProvider.LogLevelKey] = logLevel };
+        }
+
+        [Fact]
+        public void TheLoggingLevelIsReadFromTheAppConfigAndAnUnreadableLevelGivesInfo()
+        {
+            LogLevel Level(string value) => new LogSettingsProvider(new AppConfig(value), app.Get<ISettingsProvider>(), app.Get<IFileSystem>()).LogLevel;
+
+            Assert.Equal(LogLevel.Fatal | LogLevel.Error, Level("2"));
+            Assert.Equal(Globals.TraceLevel, Level("6"));
+            Assert.Equal(LogLevel.None, Level("0"));
+            Assert.Equal(Globals.InfoLevel, Level("verbose"));
+        }
+
+        [Fact]
+        public async Task TheAdminsBetaSettingIsAppliedAndWithdrawingItTurnsTheUsersChoiceOff()
+        {
+            SetSignedIn(true);
+            var beta = app.Get<IBetaFeaturesService>();
+            var settingsFile = app.Get<ISettingsProvider>();
+            settingsFile.BetaFeaturesEnabledByAdmin = false;
+            Store.Account.Preferences.EnableObrotroFilesBetaFeatures = true;
+
+            await beta.ApplyUpdatedAdminSettingIfNeeded();
+            var settings = (SfWindowsSettingsViewModel)app.Get<SettingsViewModel>();
+            await settings.LoadAsync();
+            Assert.True(settings.CanUserToggleBetaFeatures);
+            Assert.True(ReadSettingsFile().BetaFeaturesEnabledByAdmin);
+
+            // The user turns beta features on, then cancels the restart: the choice goes back.
+            settings.BetaFeaturesEnabledByUser = true;
+            settings.CancelBetaFeaturesToggleCommand.Execute(null);
+            Assert.False(settings.BetaFeaturesEnabledByUser);
+            Assert.False(beta.IsBetaFeaturesEnabledByUser());
+
+            beta.SaveUserSetting(true);
+            var disabled = 0;
+            EventHandler onDisabled = (s, e) => disabled++;
+            beta.BetaFeaturesAdminSettingDisabled += onDisabled;
+            try
+            {
+                Store.Account.Preferences.EnableObrotroFilesBetaFeatures = false;
+                await beta.ApplyUpdatedAdminSettingIfNeeded();
+            }
+            finally
+            {
+                beta.BetaFeaturesAdminSettingDisabled -= onDisabled;
+            }
+
+            Assert.Equal(1, disabled);
+            Assert.False(beta.IsBetaFeaturesEnabledByAdmin());
+            Assert.False(ReadSettingsFile().BetaFeaturesEnabledByUser);
+        }
+
+        [Fact]
+        public async Task TheStoredBetaSettingIsKeptWhenSignedOutOrWhenTheAccountCannotBeRead()
+        {
+            var beta = app.Get<IBetaFeaturesService>();
+            app.Get<ISettingsProvider>().BetaFeaturesEnabledByAdmin = true;
+            Store.Account.Preferences.EnableObrotroFilesBetaFeatures = false;
+
+            SetSignedIn(false);
+            await beta.ApplyUpdatedAdminSettingIfNeeded();
+            Assert.True(beta.IsBetaFeaturesEnabledByAdmin());
+
+            SetSignedIn(true);
+            var preferences = Store.Account.Preferences;
+            Store.Account.Preferences = null;
+            try
+            {
+                await beta.ApplyUpdatedAdminSettingIfNeeded();
+            }
+            finally
+            {
+                Store.Account.Preferences = preferences;
+            }
+
+            Assert.True(beta.IsBetaFeaturesEnabledByAdmin());
+            app.Get<ISettingsProvider>().BetaFeaturesEnabledByAdmin = false;
+        }
+
+        [Fact]
+        public void TheResetDialogFollowsOpenFilesAndResetClearsTheUiSettings()
+        {
+            var folder = Path.Combine(app.Get<IMountPointService>().GetMountPoints().First().LocalDirectory, "t9-reset-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(folder);
+            var dialog = app.Ioc.GetInstanceWithoutCaching<ResetAppConfirmationViewModel>();
+            try
+            {
+                var file = Path.Combine(folder, "Plan.docx");
+                using (new FileStream(file, FileMode.Create, FileAccess.ReadWrite, FileShare.None))
+                {
+                    dialog.Load();
+                    Assert.True(dialog.FilesOpen);
+                }
+
+                // The next poll of the open files reports the file closed.
+                app.Get<IRunningFiles>().GetCurrentOpenFiles();
+                Assert.False(dialog.FilesOpen);
+            }
+            finally
+            {
+                dialog.Unload();
+                Directory.Delete(folder, true);
+            }
+
+            // The reset's first step: the window settings file is emptied.
+            SettingsProvider.UISettings.Add("SettingsWindowTop", 120.0);
+            SettingsProvider.UISettings.Save();
+            SettingsProvider.UISettings.ResetSettings();
+            var reread = new SettingsProvider("ui_settings.cfg", app.Get<IFileSystem>(), new Lazy<ILogger>(() => app.Get<ILogger>()));
+            Assert.Empty(reread.Keys);
+        }
+
+        [Fact]
+        public async Task ProxyCredentialsAreStoredEncryptedAndGiveTheClientTheProxy()
+        {
+            SetSignedIn(true);
+            var encryption = app.Get<MeldaRix.Client.Identity.IEncryptionProvider>();
+            encryption.ProtectSettings("Proxy-UserName", "proxy-user");
+            encryption.ProtectSettings("Proxy-Password", "s3cret!");
+            Assert.True(ReadSettingsFile().TryGetValue("Proxy-Password", out string stored));
+            Assert.DoesNotContain("s3cret!", stored);
+            var credential = new NetworkCredential(encryption.UnprotectSettings<string>("Proxy-UserName"), encryption.UnprotectSettings<string>("Proxy-Password"));
+
+            var owner = new object();
+            var changed = Collect<MeldaRixClientChangedMessage>(owner);
+            var proxy = new WebProxy("http://127.0.0.1:3128");
+            var handler = app.Get<IProxyAuthHandler>();
+            try
+            {
+                handler.FinishProxyAuth(proxy, credential);
+
+                Assert.Equal("s3cret!", ConnectionService.ProxyCredentials.Password);
+                Assert.Same(proxy, app.Get<IMeldaRixClient>().Configuration.ProxyConfiguration);
+                Assert.Single(changed);
+
+                // A proxy check with the same proxy changes nothing; a bypassed host goes back to no proxy.
+                var host = new Uri("https://acme.sf-api.example/");
+                handler.CheckAndUpdateCurrentProxy(proxy, host);
+                handler.CheckAndUpdateCurrentProxy(proxy, host);
+                Assert.Equal(2, changed.Count);
+                var direct = new WebProxy("http://127.0.0.1:3128", true, new[] { "acme\\.sf-api\\.example" });
+                handler.CheckAndUpdateCurrentProxy(direct, host);
+                Assert.Equal(3, changed.Count);
+            }
+            finally
+            {
+                app.Get<IMessenger>().Unregister(owner);
+                ConnectionService.ProxyCredentials = null;
+                encryption.ProtectSettings<string>("Proxy-Password", null);
+            }
+
+            await Task.CompletedTask;
+        }
+
+        [Fact]
+        public void NoProxyChangeIsAppliedWhileNoUserIsSignedIn()
+        {
+            var identity = app.Get<IIdentityService>();
+            var user = identity.AppUser;
+            identity.AppUser = null;
+            var owner = new object();
+            var changed = Collect<MeldaRixClientChangedMessage>(owner);
+            try
+            {
+                app.Ioc.GetInstanceWithoutCaching<IProxyAuthHandler>().CheckAndUpdateCurrentProxy(new WebProxy("http://127.0.0.1:3129"), new Uri("https://acme.sf-api.example/"));
+                Assert.Empty(changed);
+            }
+            finally
+            {
+                identity.AppUser = user;
+                app.Get<IMessenger>().Unregister(owner);
+            }
+        }
+
+        /// <summary>Stands in for the desktop back end: answers every request with the given status and body.</summary>
+        private sealed class Bff : HttpMessageHandler
+        {
+            private readonly HttpStatusCode status;
+            private readonly string body;
+
+            public Bff(HttpStatusCode status, string body)
+            {
+                this.status = status;
+                this.body = body;
+            }
+
+            public List<Uri> Requests { get; } = new List<Uri>();
+
+            protected override Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken cancellationToken)
+            {
+                Requests.Add(request.RequestUri);
+                return Task.FromResult(new HttpResponseMessage(status) { Content = new StringContent(body) });
+            }
+        }
+
+        private EndOfLifeClientService EndOfLifeAnsweredBy(Bff bff)
+        {
+            var factory = app.Get<ISFHttpClientFactory>();
+            factory.GetType().GetProperty("HttpClient", BindingFlags.Instance | BindingFlags.NonPublic).SetValue(factory, new HttpClient(bff));
+            app.Get<IDesktopNativeBffClient>().SetToken(new OAuthToken { AccessToken = "bff-token", Properties = new Dictionary<string, string> { ["id_token"] = "id" } });
+            return (EndOfLifeClientService)app.Ioc.GetInstanceWithoutCaching<IEndOfLifeClientService>();
+        }
+
+        [Fact]
+        public async Task AnUnsupportedVersionIsMarkedEndOfLifeAndTheClientGoesOffline()
+        {
+            var bff = new Bff(HttpStatusCode.OK, "true");
+            var endOfLife = EndOfLifeAnsweredBy(bff);
+            var owner = new object();
+            var notices = Collect<VersionEndOfLifeMessage>(owner);
+            var changed = 0;
+            endOfLife.StatusChanged += (s, e) => changed++;
+            var connection = (ConnectionService)app.Get<IConnectionService>();
+            try
+            {
+                var (isEndOfLife, message) = await endOfLife.CheckEndOfLife();
+
+                Assert.True(isEndOfLife);
+                Assert.Contains(typeof(EndOfLifeClientService).Assembly.GetName().Version.ToString(), message);
+                Assert.Contains("api/v1/eol?toolName=SFWindows", bff.Requests.Single().ToString());
+                Assert.True(endOfLife.IsClientEndOfLife);
+                Assert.True(connection.SimulateOfflineMode);
+                Assert.Equal(message, notices.Single().MessageText);
+                Assert.Equal(1, changed);
+            }
+            finally
+            {
+                app.Get<IMessenger>().Unregister(owner);
+                connection.SimulateOfflineMode = false;
+            }
+        }
+
+        [Fact]
+        public async Task ASupportedVersionOrAFailingBackEndLeavesTheClientSupported()
+        {
+            var supported = EndOfLifeAnsweredBy(new Bff(HttpStatusCode.OK, "false"));
+            Assert.False((await supported.CheckEndOfLife()).isEOL);
+            Assert.False(supported.IsClientEndOfLife);
+
+            // A back end that keeps failing is asked twice, then the version counts as supported.
+            var failing = new Bff(HttpStatusCode.InternalServerError, "");
+            var endOfLife = EndOfLifeAnsweredBy(failing);
+            var (isEndOfLife, message) = await endOfLife.CheckEndOfLife();
+            Assert.False(isEndOfLife);
+            Assert.Equal(string.Empty, message);
+            Assert.Equal(2, failing.Requests.Count);
+            Assert.False(endOfLife.IsClientEndOfLife);
+            Assert.False(app.Get<IConnectionService>().SimulateOfflineMode);
+        }
+
+        private async Task<(ContextMenuAction Personal, ContextMenuAction Other)> ActionsOnFoldersAsync(string mine, string team)
+        {
+            var permissions = app.Get<IContextMenuPermissionService>();
+            var items = app.Get<ILocalItemService>();
+            IFileSystemItemBase In(string top) => (IFileSystemItemBase)items.Get(new InternalPath().GetChildPath(new FileName(top)).GetChildPath(new FileName("sub")));
+            return (await permissions.GetAllowedActions(In(mine)), await permissions.GetAllowedActions(In(team)));
+        }
+
+        [Fact]
+        public async Task AnAccountOverItsHardQuotaCannotUploadOrRequestInItsOwnFolder()
+        {
+            SetSignedIn(true);
+            app.Get<GlobalMessageListener>();
+            var mine = app.Add<Folder>("My Files " + Guid.NewGuid().ToString("N"));
+            mine.Info.IsMyFolders = true;
+            app.Add<Folder>("sub", mine);
+            var team = app.Add<Folder>("Team " + Guid.NewGuid().ToString("N"));
+            app.Add<Folder>("sub", team);
+
+            var quota = app.Get<IHardQuotaService>();
+            var owner = new object();
+            var tray = Collect<ShowSystemTrayMessage>(owner);
+            var user = new User { Account = new Account { DiskSpace = new DiskSpace { EnforceStorageUsage = true, Max = 100, Used = 100 } } };
+            var sfApp = app.Get<ISfWindowsApp>();
+            var updateQuota = sfApp.GetType().GetMethod("UpdateHardQuotaState", BindingFlags.Instance | BindingFlags.NonPublic);
+            try
+            {
+                updateQuota.Invoke(sfApp, new object[] { user });
+                Assert.True(quota.UserIsOverQuota);
+                Assert.Contains(tray, m => m.Message == Resources.AppResources.Message_UserOverQuota);
+
+                var (personal, other) = await ActionsOnFoldersAsync(mine.FileName, team.FileName);
+                Assert.Equal(ContextMenuAction.Unspecified, personal & (ContextMenuAction.Upload | ContextMenuAction.Request));
+                Assert.Equal(ContextMenuAction.Upload, other & ContextMenuAction.Upload);
+
+                // Back under the quota (space freed), the own folder takes uploads again.
+                user.Account.DiskSpace.Used = 10;
+                updateQuota.Invoke(sfApp, new object[] { user });
+                Assert.False(quota.UserIsOverQuota);
+                Assert.Equal(ContextMenuAction.Upload, (await ActionsOnFoldersAsync(mine.FileName, team.FileName)).Personal & ContextMenuAction.Upload);
+            }
+            finally
+            {
+                app.Get<IMessenger>().Unregister(owner);
+                quota.UserIsOverQuota = false;
+            }
+        }
+    }
+}
