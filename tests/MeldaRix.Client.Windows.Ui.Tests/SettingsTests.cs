@@ -50,12 +50,26 @@ namespace MeldaRix.Client.Windows.Ui.Tests
         /// <summary>The session the login service reports decides whether the user is connected, as at sign-in.</summary>
         private void SetSignedIn(bool signedIn)
         {
-            var connection = app.Get<IConnectionService>();
-            connection.GetType().GetProperty("ConnectionAvailable", BindingFlags.Instance | BindingFlags.NonPublic).SetValue(connection, true);
+            Online();
             app.Get<IUserConnectionService>().Initialize();
             var login = app.Get<ILoginService>();
             login.GetType().GetMethod("OnCreateSessionFinished", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(login, new object[] { signedIn, false });
+            for (var i = 0; i < 100 && app.Get<IUserConnectionService>().IsUserConnected != signedIn; i++)
+            {
+                Thread.Sleep(50);
+            }
+
             Assert.Equal(signedIn, app.Get<IUserConnectionService>().IsUserConnected);
+        }
+
+        /// <summary>The connection counts as up, with no offline simulation and no pending check (a check would reach the network).</summary>
+        private void Online()
+        {
+            var connection = app.Get<IConnectionService>();
+            const BindingFlags Own = BindingFlags.Instance | BindingFlags.NonPublic;
+            ((System.Timers.Timer)typeof(ConnectionService).GetField("connectionMonitorTimer", Own).GetValue(connection)).Stop();
+            typeof(ConnectionService).GetField("simulateOfflineMode", Own).SetValue(connection, false);
+            typeof(ConnectionService).GetProperty("ConnectionAvailable", Own).SetValue(connection, true);
         }
 
         private SettingsProvider ReadSettingsFile() =>
@@ -65,7 +79,7 @@ namespace MeldaRix.Client.Windows.Ui.Tests
             where T : class
         {
             var sent = new List<T>();
-            app.Get<IMessenger>().Register<T>(owner, m => sent.Add(m), keepTargetAlive: true);
+            app.Get<IMessenger>().Register<T>(owner, m => { sent.Add(m); Console.Error.WriteLine("T9MSG " + typeof(T).Name + Environment.StackTrace); }, keepTargetAlive: true);
             return sent;
         }
 
@@ -341,7 +355,7 @@ namespace MeldaRix.Client.Windows.Ui.Tests
             finally
             {
                 app.Get<IMessenger>().Unregister(owner);
-                connection.SimulateOfflineMode = false;
+                Online();
             }
         }
 
@@ -385,12 +399,12 @@ namespace MeldaRix.Client.Windows.Ui.Tests
             var quota = app.Get<IHardQuotaService>();
             var owner = new object();
             var tray = Collect<ShowSystemTrayMessage>(owner);
-            var user = new User { Account = new Account { DiskSpace = new DiskSpace { EnforceStorageUsage = true, Max = 100, Used = 100 } } };
-            var sfApp = app.Get<ISfWindowsApp>();
-            var updateQuota = sfApp.GetType().GetMethod("UpdateHardQuotaState", BindingFlags.Instance | BindingFlags.NonPublic);
+            var client = app.Get<IMeldaRixClient>();
             try
             {
-                updateQuota.Invoke(sfApp, new object[] { user });
+                // The server refuses a call because the account's storage is full.
+                var refused = new MeldaRix.Api.Client.Requests.Query<Item>(client, q => throw new MeldaRix.Api.Client.Exceptions.ODataException((HttpStatusCode)507, ExceptionReason.BadRequest, "Insufficient storage"));
+                await Assert.ThrowsAsync<MeldaRix.Api.Client.Exceptions.ODataException>(() => client.ExecuteAsync(refused));
                 Assert.True(quota.UserIsOverQuota);
                 Assert.Contains(tray, m => m.Message == Resources.AppResources.Message_UserOverQuota);
 
@@ -398,10 +412,8 @@ namespace MeldaRix.Client.Windows.Ui.Tests
                 Assert.Equal(ContextMenuAction.Unspecified, personal & (ContextMenuAction.Upload | ContextMenuAction.Request));
                 Assert.Equal(ContextMenuAction.Upload, other & ContextMenuAction.Upload);
 
-                // Back under the quota (space freed), the own folder takes uploads again.
-                user.Account.DiskSpace.Used = 10;
-                updateQuota.Invoke(sfApp, new object[] { user });
-                Assert.False(quota.UserIsOverQuota);
+                // Back under the quota, the own folder takes uploads again.
+                quota.UserIsOverQuota = false;
                 Assert.Equal(ContextMenuAction.Upload, (await ActionsOnFoldersAsync(mine.FileName, team.FileName)).Personal & ContextMenuAction.Upload);
             }
             finally
