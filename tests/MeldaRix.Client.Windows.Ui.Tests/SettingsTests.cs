@@ -79,7 +79,7 @@ namespace MeldaRix.Client.Windows.Ui.Tests
             where T : class
         {
             var sent = new List<T>();
-            app.Get<IMessenger>().Register<T>(owner, m => { sent.Add(m); Console.Error.WriteLine("T9MSG " + typeof(T).Name + Environment.StackTrace); }, keepTargetAlive: true);
+            app.Get<IMessenger>().Register<T>(owner, m => sent.Add(m), keepTargetAlive: true);
             return sent;
         }
 
@@ -240,7 +240,7 @@ namespace MeldaRix.Client.Windows.Ui.Tests
         }
 
         [Fact]
-        public async Task ProxyCredentialsAreStoredEncryptedAndGiveTheClientTheProxy()
+        public void ProxyCredentialsAreStoredEncryptedAndGiveTheClientTheProxy()
         {
             SetSignedIn(true);
             var encryption = app.Get<MeldaRix.Client.Identity.IEncryptionProvider>();
@@ -277,15 +277,14 @@ namespace MeldaRix.Client.Windows.Ui.Tests
                 ConnectionService.ProxyCredentials = null;
                 encryption.ProtectSettings<string>("Proxy-Password", null);
             }
-
-            await Task.CompletedTask;
         }
 
         [Fact]
         public void NoProxyChangeIsAppliedWhileNoUserIsSignedIn()
         {
             var identity = app.Get<IIdentityService>();
-            var user = identity.AppUser;
+            var (user, local) = (identity.AppUser, identity.LocalUser);
+            identity.LocalUser = null;
             identity.AppUser = null;
             var owner = new object();
             var changed = Collect<MeldaRixClientChangedMessage>(owner);
@@ -296,6 +295,7 @@ namespace MeldaRix.Client.Windows.Ui.Tests
             }
             finally
             {
+                identity.LocalUser = local;
                 identity.AppUser = user;
                 app.Get<IMessenger>().Unregister(owner);
             }
