@@ -146,6 +146,7 @@ namespace MeldaRix.Client.Windows.Ui.Tests
             var beta = app.Get<IBetaFeaturesService>();
             var settingsFile = app.Get<ISettingsProvider>();
             settingsFile.BetaFeaturesEnabledByAdmin = false;
+            beta.SaveUserSetting(false);
             Store.Account.Preferences.EnableObrotroFilesBetaFeatures = true;
 
             await beta.ApplyUpdatedAdminSettingIfNeeded();
