@@ -24,13 +24,15 @@ namespace MeldaRix.Client.Windows.Cbfs.Transfer.Services
     {
         private readonly IMeldaRixClient client;
         private readonly IDownloader downloader;
+        private readonly GalaSoft.MvvmLight.Messaging.IMessenger messenger;
         private readonly ConcurrentDictionary<string, (TransferQueueItemTask Task, CancellationTokenSource Cancel)> running =
             new ConcurrentDictionary<string, (TransferQueueItemTask, CancellationTokenSource)>();
 
-        public TransferQueue(IMeldaRixClient client, IDownloader downloader)
+        public TransferQueue(IMeldaRixClient client, IDownloader downloader, GalaSoft.MvvmLight.Messaging.IMessenger messenger)
         {
             this.client = client;
             this.downloader = downloader;
+            this.messenger = messenger;
         }
 
         public void Cancel(TransferQueueItemTask task)
@@ -55,6 +57,7 @@ namespace MeldaRix.Client.Windows.Cbfs.Transfer.Services
         {
             var item = new ExternalUploadQueueItem(path, destinationUrl)
             {
+                Item = new FileSystemFile { Name = path.GetFileName() },
                 FileSizeBytes = System.IO.File.Exists(path.Value) ? new FileInfo(path.Value).Length : (long?)null,
             };
             return Start(item, async ct =>
@@ -93,23 +96,31 @@ namespace MeldaRix.Client.Windows.Cbfs.Transfer.Services
             var task = new TransferQueueItemTask(item);
             var cancel = new CancellationTokenSource();
             running[task.Id] = (task, cancel);
+            // Each change of the transfer's state is told to the app (the transfers screen listens).
+            void SetStatus(TransferStatus status)
+            {
+                task.Status = status;
+                messenger.Send(new Messages.TransferStatusMessage(item, status));
+            }
+
+            SetStatus(TransferStatus.Registered);
             Task.Run(async () =>
             {
                 try
                 {
-                    task.Status = TransferStatus.Active;
+                    SetStatus(TransferStatus.Active);
                     await work(cancel.Token).ConfigureAwait(false);
-                    task.Status = TransferStatus.Complete;
+                    SetStatus(TransferStatus.Complete);
                 }
                 catch (OperationCanceledException)
                 {
-                    task.Status = TransferStatus.Removed;
+                    SetStatus(TransferStatus.Removed);
                 }
                 catch (Exception e)
                 {
                     item.FailedAttempts++;
                     item.ODataExceptionReason = (e as Api.Client.Exceptions.ODataException)?.ExceptionReason?.Enum;
-                    task.Status = TransferStatus.Failed;
+                    SetStatus(TransferStatus.Failed);
                 }
                 finally
                 {

@@ -65,6 +65,7 @@ namespace MeldaRix.Client.SQLite.DatabaseModel
         public virtual async Task Create()
         {
             var connection = GetAsyncConnection();
+            await connection.ExecuteScalarAsync<int>("PRAGMA user_version").ConfigureAwait(false);
             foreach (var tableType in tableTypes)
             {
                 await connection.CreateTableAsync(tableType).ConfigureAwait(false);

@@ -1,0 +1,83 @@
+using System;
+using System.Linq;
+using System.Reflection;
+using System.Threading;
+using System.Threading.Tasks;
+using MeldaRix.Client.Core.Services.Connection;
+using MeldaRix.Client.Windows.Cbfs.Auth.Logout;
+
+namespace MeldaRix.Client.Windows.Ui.Tests
+{
+    /// <summary>
+    /// The dashboard, drive and tray screens built with the container's parts; the given parts
+    /// (and an app that records its calls) stand where the container can't build one here.
+    /// </summary>
+    internal sealed class DriveHelper
+    {
+        private static readonly Type Dispatcher = Type.GetType("System.Windows.Threading.Dispatcher, WindowsBase");
+        private static readonly Type Frame = Type.GetType("System.Windows.Threading.DispatcherFrame, WindowsBase");
+
+        public readonly ScreensHelper Screens = new ScreensHelper();
+        public readonly RecordingApp CurrentApp = new RecordingApp();
+
+        public SharingHelper App => Screens.App;
+
+        public T Get<T>() => App.Get<T>();
+
+        /// <summary>Builds T from the given parts, the recording app, the test's UI thread and the container.</summary>
+        public T Build<T>(params object[] parts)
+        {
+            ConstructorInfo constructor = typeof(T).GetConstructors().Single();
+            return (T)constructor.Invoke(constructor.GetParameters().Select(p =>
+                parts.FirstOrDefault(p.ParameterType.IsInstanceOfType)
+                ?? (p.ParameterType == typeof(ISfWindowsApp) ? CurrentApp
+                : p.ParameterType == typeof(Client.Core.Services.IUIDispatcherService) ? Screens.Ui
+                : App.Ioc.GetService(p.ParameterType))).ToArray());
+        }
+
+        /// <summary>Sets whether the app's connection check finds the server.</summary>
+        public void Online(bool online)
+        {
+            var connection = Get<IConnectionService>();
+            connection.GetType().GetProperty("ConnectionAvailable", BindingFlags.Instance | BindingFlags.NonPublic).SetValue(connection, online);
+        }
+
+        /// <summary>Runs the UI thread's queued work until the condition holds (10 s at most).</summary>
+        public static bool Until(Func<bool> condition)
+        {
+            var end = DateTime.UtcNow.AddSeconds(10);
+            while (!condition())
+            {
+                if (DateTime.UtcNow > end)
+                {
+                    return false;
+                }
+
+                object frame = Activator.CreateInstance(Frame);
+                Action stop = () => Frame.GetProperty("Continue").SetValue(frame, false);
+                object current = Dispatcher.GetProperty("CurrentDispatcher").GetValue(null);
+                Dispatcher.GetMethod("BeginInvoke", new[] { typeof(Delegate), typeof(object[]) }).Invoke(current, new object[] { stop, new object[0] });
+                Dispatcher.GetMethod("PushFrame").Invoke(null, new[] { frame });
+                Thread.Sleep(20);
+            }
+
+            return true;
+        }
+
+        internal sealed class RecordingApp : ISfWindowsApp
+        {
+            public int Logins;
+            public int Exits;
+            public event EventHandler<bool> LoginFinished { add { } remove { } }
+            public event EventHandler LogoutFinished { add { } remove { } }
+            public event EventHandler DriveMountStarted { add { } remove { } }
+            public Task LoginAtAppStartup(bool silent) => Task.CompletedTask;
+            public Task Login(bool silent = false) { Logins++; return Task.CompletedTask; }
+            public Task Logout(LogoutReason logoutReason) => Task.CompletedTask;
+            public Task RemountFuse() => Task.CompletedTask;
+            public Task HandleAuthFailure() => Task.CompletedTask;
+            public Task RestartApp(params string[] arguments) => Task.CompletedTask;
+            public Task ExitApp() { Exits++; return Task.CompletedTask; }
+        }
+    }
+}
