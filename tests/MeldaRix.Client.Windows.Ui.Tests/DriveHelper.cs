@@ -14,8 +14,8 @@ namespace MeldaRix.Client.Windows.Ui.Tests
     /// </summary>
     internal sealed class DriveHelper
     {
-        private static readonly Type Dispatcher = Type.GetType("System.Windows.Threading.Dispatcher, WindowsBase");
-        private static readonly Type Frame = Type.GetType("System.Windows.Threading.DispatcherFrame, WindowsBase");
+        private static readonly Type Dispatcher = typeof(Services.UIDispatcherService).GetField("dispatcher", BindingFlags.Instance | BindingFlags.NonPublic).FieldType;
+        private static readonly Type Frame = Dispatcher.Assembly.GetType("System.Windows.Threading.DispatcherFrame");
 
         public readonly ScreensHelper Screens = new ScreensHelper();
         public readonly RecordingApp CurrentApp = new RecordingApp();

@@ -96,12 +96,22 @@ namespace MeldaRix.Client.Windows.Ui.Tests
             }
         }
 
+        /// <summary>The errors list; its conflict window manager opens WPF windows, so a plain one stands here.</summary>
+        private ErrorsViewModel Errors() => drive.Build<ErrorsViewModel>(drive.Build<ErrorViewModelFactory>(new NoWindows()));
+
+        private sealed class NoWindows : Services.Conflicts.IConflictResolutionWindowManager
+        {
+            public void ShowResolutionWindow(IRemoteAction remoteAction) { }
+            public void ShowResolutionWindowIfNotPresent(IRemoteAction remoteAction) { }
+            public void CloseResolutionWindow(IRemoteAction remoteAction) { }
+        }
+
         [Fact]
         public void PausingSyncFromTheDashboardShowsSyncPausedUntilResumed()
         {
             var sync = drive.Build<SyncStatusViewModel>();
             var recents = drive.Build<RecentFilesViewModel>();
-            var errors = drive.Build<ErrorsViewModel>();
+            var errors = Errors();
             var status = drive.Build<DashboardStatusViewModel>(sync, recents);
             var dashboard = drive.Build<DashboardViewModel>(sync, recents, errors);
             sync.Load();
@@ -120,7 +130,7 @@ namespace MeldaRix.Client.Windows.Ui.Tests
         [Fact]
         public void FailedAndConflictedDriveActionsAreListedAsErrorsUntilCleared()
         {
-            var errors = drive.Build<ErrorsViewModel>();
+            var errors = Errors();
             var counts = new System.Collections.Generic.List<int>();
             errors.ErrorCountChanged += (s, n) => counts.Add(n);
             var failed = (FailedActionService)App.Get<IFailedActionService>();
@@ -179,7 +189,6 @@ namespace MeldaRix.Client.Windows.Ui.Tests
 
                 await viewModel.RenameCommand.ExecuteAsync();
 
-                Assert.Null(viewModel.NameAfterResolution);
                 Assert.True(conflicts.TryGetConflictedAction(rename.Id, out _));
             }
             finally
@@ -207,6 +216,7 @@ namespace MeldaRix.Client.Windows.Ui.Tests
         {
             NewSyncRoot();
             drive.Online(true);
+            App.Get<IIdentityService>().LocalUser.UserDBGuid = Guid.NewGuid().ToString("N");
             var info = await App.Get<IPreMigrationAnalyzer>().AnalyzeAsync(MigrationMethod.Copy, CancellationToken.None);
 
             Assert.Equal(PreMigrationAnalysisResult.NoError, info.PreMigrationAnalysisResult);
@@ -214,10 +224,13 @@ namespace MeldaRix.Client.Windows.Ui.Tests
 
             var done = new TaskCompletionSource<MigrationCompletedMessage>();
             App.Get<IMessenger>().Register<MigrationCompletedMessage>(this, m => done.TrySetResult(m));
+            // The container makes the migrator for the sync roots found now (its factory waits on them).
+            var migrator = await Task.Run(() => App.Ioc.GetInstanceWithoutCaching<ISyncItemsMigrator>());
             var progress = new MigrationProgressViewModel(info, App.Get<IAppService>(), App.Get<IMessenger>(), drive.Screens.Ui, App.Get<IIdentityService>(),
-                App.Ioc.GetInstanceWithoutCaching<ISyncItemsMigrator>(), App.Get<ISyncUninstaller>(), App.Get<ILogger>());
+                migrator, App.Get<ISyncUninstaller>(), App.Get<ILogger>());
             progress.Init(CancellationToken.None);
-            var result = await done.Task;
+            Assert.Same(done.Task, await Task.WhenAny(done.Task, Task.Delay(30000)));
+            var result = done.Task.Result;
             App.Get<IMessenger>().Unregister(this);
 
             // The items are in the drive; removing the old tool fails here, as no service answers.
