@@ -14,9 +14,6 @@ namespace MeldaRix.Client.Windows.Ui.Tests
     /// </summary>
     internal sealed class DriveHelper
     {
-        private static readonly Type Dispatcher = typeof(Services.UIDispatcherService).GetField("dispatcher", BindingFlags.Instance | BindingFlags.NonPublic).FieldType;
-        private static readonly Type Frame = Dispatcher.Assembly.GetType("System.Windows.Threading.DispatcherFrame");
-
         public readonly ScreensHelper Screens = new ScreensHelper();
         public readonly RecordingApp CurrentApp = new RecordingApp();
 
@@ -42,26 +39,17 @@ namespace MeldaRix.Client.Windows.Ui.Tests
             connection.GetType().GetProperty("ConnectionAvailable", BindingFlags.Instance | BindingFlags.NonPublic).SetValue(connection, online);
         }
 
-        /// <summary>Runs the UI thread's queued work until the condition holds (10 s at most).</summary>
-        public static bool Until(Func<bool> condition)
+        /// <summary>Takes the handlers of the given subscriber off the source's events (the container's parts outlive a test).</summary>
+        public static void Detach(object source, object subscriber)
         {
-            var end = DateTime.UtcNow.AddSeconds(10);
-            while (!condition())
+            for (var type = source.GetType(); type != null; type = type.BaseType)
             {
-                if (DateTime.UtcNow > end)
+                foreach (var field in type.GetFields(BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.DeclaredOnly).Where(f => typeof(Delegate).IsAssignableFrom(f.FieldType)))
                 {
-                    return false;
+                    var handlers = (Delegate)field.GetValue(source);
+                    field.SetValue(source, handlers?.GetInvocationList().Where(h => h.Target != subscriber).Aggregate((Delegate)null, Delegate.Combine));
                 }
-
-                object frame = Activator.CreateInstance(Frame);
-                Action stop = () => Frame.GetProperty("Continue").SetValue(frame, false);
-                object current = Dispatcher.GetProperty("CurrentDispatcher").GetValue(null);
-                Dispatcher.GetMethod("BeginInvoke", new[] { typeof(Delegate), typeof(object[]) }).Invoke(current, new object[] { stop, new object[0] });
-                Dispatcher.GetMethod("PushFrame").Invoke(null, new[] { frame });
-                Thread.Sleep(20);
             }
-
-            return true;
         }
 
         internal sealed class RecordingApp : ISfWindowsApp

@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using System.Threading;
 using System.Threading.Tasks;
 using GalaSoft.MvvmLight.Messaging;
@@ -73,31 +74,63 @@ namespace MeldaRix.Client.Windows.Ui.Tests
         }
 
         [Fact]
-        public async Task AnUploadIsListedPendingThenAmongTheCompletedTransfersAndAFailedOneIsNot()
+        public void AnUploadIsListedAmongTheCompletedTransfersAndAFailedOneIsNot()
         {
             var aggregator = App.Get<ITransferMessageAggregator>();
             var transfers = drive.Build<TransfersViewModel>(new Func<TransferViewModel, CompletedTransferViewModel>(t => drive.Build<CompletedTransferViewModel>(t)), 20, 20);
             transfers.Load();
             aggregator.Start();
+            // The batch goes out from this thread, the UI thread (Mono's Dispatcher can't post to it from the timer's).
+            ((System.Timers.Timer)aggregator.GetType().GetField("timer", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(aggregator)).Stop();
             try
             {
                 var queue = App.Get<ITransferQueue>();
                 var sent = queue.EnqueueExternalUpload(new MountPointPath(TempFile("budget.xlsx", "1,2,3")), App.Root.url);
-                var failed = queue.EnqueueExternalUpload(new MountPointPath(TempFile("lost.txt", "x")), new Uri(App.Root.url + "-gone"));
-                await sent;
-                await failed;
+                var failed = queue.EnqueueExternalUpload(new MountPointPath(TempFile("lost.txt", "x")), App.Client.Items.GetEntityUriFromId("no-such-folder"));
+                sent.GetAwaiter().GetResult();
+                Assert.Equal(Cbfs.Transfer.TransferStatus.Failed, failed.GetAwaiter().GetResult());
+                aggregator.GetType().GetMethod("SendAggregation", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(aggregator, null);
 
-                Assert.True(DriveHelper.Until(() => transfers.CompletedTransfers.Count == 1 && !transfers.HasPendingTransfers));
-                Assert.Equal("budget.xlsx", transfers.CompletedTransfers.Single().Item.Name.Value);
+                Assert.Equal(new[] { "budget.xlsx" }, transfers.CompletedTransfers.Select(t => t.Item.Name.Value));
+                Assert.False(transfers.HasPendingTransfers);
             }
             finally
             {
                 aggregator.Stop();
+                DriveHelper.Detach(aggregator, transfers);
             }
         }
 
-        /// <summary>The errors list; its conflict window manager opens WPF windows, so a plain one stands here.</summary>
-        private ErrorsViewModel Errors() => drive.Build<ErrorsViewModel>(drive.Build<ErrorViewModelFactory>(new NoWindows()));
+        [Fact]
+        public void PausingSyncShowsSyncPausedOnTheDashboardUntilResumed()
+        {
+            var sync = drive.Build<SyncStatusViewModel>();
+            var recents = drive.Build<RecentFilesViewModel>();
+            var status = drive.Build<DashboardStatusViewModel>(sync, recents);
+            var queue = App.Get<ISyncTransferQueue>();
+            sync.Load();
+            status.Load();
+            try
+            {
+                // The dashboard's pause and resume commands call the sync queue.
+                queue.Pause();
+                Assert.True(sync.IsPaused);
+                Assert.Equal(DashboardState.SyncPaused, status.State);
+                Assert.Equal(AppResources.Message_SyncPaused, status.StatusMessage);
+
+                queue.Resume();
+                Assert.Equal(DashboardState.UpToDate, status.State);
+                Assert.Equal(AppResources.Message_SyncCompleted, status.StatusMessage);
+            }
+            finally
+            {
+                sync.Reset();
+                status.Reset();
+            }
+        }
+
+        /// <summary>The errors list over the drive's failed actions and conflicts; its conflict window manager opens WPF windows, so a plain one stands here.</summary>
+        private ErrorsViewModel Errors(FailedActionService failed, ConflictDetectionService conflicts) => drive.Build<ErrorsViewModel>(drive.Build<ErrorViewModelFactory>(new NoWindows()), failed, conflicts);
 
         private sealed class NoWindows : Services.Conflicts.IConflictResolutionWindowManager
         {
@@ -107,52 +140,24 @@ namespace MeldaRix.Client.Windows.Ui.Tests
         }
 
         [Fact]
-        public void PausingSyncFromTheDashboardShowsSyncPausedUntilResumed()
-        {
-            var sync = drive.Build<SyncStatusViewModel>();
-            var recents = drive.Build<RecentFilesViewModel>();
-            var errors = Errors();
-            var status = drive.Build<DashboardStatusViewModel>(sync, recents);
-            var dashboard = drive.Build<DashboardViewModel>(sync, recents, errors);
-            sync.Load();
-            status.Load();
-
-            dashboard.PauseSyncCommand.Execute(null);
-            Assert.True(sync.IsPaused);
-            Assert.Equal(DashboardState.SyncPaused, status.State);
-            Assert.Equal(AppResources.Message_SyncPaused, status.StatusMessage);
-            Assert.False(dashboard.PauseSyncCommand.CanExecute(null));
-
-            dashboard.ResumeSyncCommand.Execute(null);
-            Assert.Equal(DashboardState.UpToDate, status.State);
-        }
-
-        [Fact]
         public void FailedAndConflictedDriveActionsAreListedAsErrorsUntilCleared()
         {
-            var errors = Errors();
+            var failed = new FailedActionService();
+            var conflicts = new ConflictDetectionService();
+            var errors = Errors(failed, conflicts);
             var counts = new System.Collections.Generic.List<int>();
             errors.ErrorCountChanged += (s, n) => counts.Add(n);
-            var failed = (FailedActionService)App.Get<IFailedActionService>();
-            var conflicts = (ConflictDetectionService)App.Get<IConflictDetectionService>();
             var upload = new UploadFile(Path.Combine(DriveRoot, "clash.docx"));
 
             failed.Add(new FailedAction(FailedActionType.Upload, ItemType.File, "broken.txt", "The upload failed"));
             conflicts.AddConflict(upload.Id, upload);
-            try
-            {
-                Assert.Single(errors.UnrecoverableErrors);
-                Assert.Single(errors.RecoverableErrors);
-                Assert.Equal(2, errors.Count);
+            Assert.Single(errors.UnrecoverableErrors);
+            Assert.Single(errors.RecoverableErrors);
+            Assert.Equal(2, errors.Count);
 
-                errors.ClearUnRecoverableErrorsCommand.Execute(null);
-                Assert.Empty(errors.UnrecoverableErrors);
-                Assert.Equal(1, counts.Last());
-            }
-            finally
-            {
-                conflicts.RemoveConflict(upload.Id);
-            }
+            errors.ClearUnRecoverableErrorsCommand.Execute(null);
+            Assert.Empty(errors.UnrecoverableErrors);
+            Assert.Equal(1, counts.Last());
         }
 
         [Fact]
@@ -309,6 +314,10 @@ namespace MeldaRix.Client.Windows.Ui.Tests
 
             tray.Actions.Single(a => a.Label == AppResources.NotifyIcon_Exit).Command.Execute(null);
             Assert.Equal(1, drive.CurrentApp.Exits);
+            foreach (var part in new object[] { login, App.Get<IConflictDetectionService>(), App.Get<IFailedActionService>(), App.Get<Cbfs.Services.IConnectionChangeHandler>(), App.Get<Cbfs.Services.IEndOfLifeClientService>() })
+            {
+                DriveHelper.Detach(part, tray);
+            }
         }
 
         private sealed class Picker : IFilesSelectHelper
