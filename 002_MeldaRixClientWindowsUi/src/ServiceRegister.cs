@@ -290,7 +290,6 @@ namespace MeldaRix.Client.Windows.Ui
             RegisterLazy<MeldaRix.Client.Windows.Cbfs.Transfer.Services.ITransferQueue>(ioc);
             RegisterLazy<MeldaRix.Client.Windows.Ui.ISfWindowsApp>(ioc);
             RegisterLazy<MeldaRix.Client.Windows.Ui.ConnectorAuth.IConnectorAuthService>(ioc);
-            RegisterLazy<MeldaRix.Client.Windows.Ui.ISfWindowsApp>(ioc);
             RegisterLazy<MeldaRix.Client.Windows.Ui.ContextMenu.IContextMenuActionService>(ioc);
             RegisterLazy<MeldaRix.Client.Windows.Ui.ContextMenu.IContextMenuService>(ioc);
             RegisterLazy<MeldaRix.Client.Windows.Ui.Helpers.ITransferMessageAggregator>(ioc);
