@@ -19,15 +19,7 @@ namespace MeldaRix.Client.Windows.Ui.Extensions
 
         private static void OnUIThread<TMessage>(Action<TMessage> action, TMessage message)
         {
-            var dispatcher = System.Windows.Application.Current?.Dispatcher;
-            if (dispatcher == null || dispatcher.CheckAccess())
-            {
-                action(message);
-            }
-            else
-            {
-                dispatcher.BeginInvoke(action, message);
-            }
+            Ioc.DispatcherService.CheckBeginInvokeOnUI(() => action(message));
         }
         #endregion
     }
