@@ -318,6 +318,8 @@ namespace MeldaRix.Client.Windows.Ui.Tests
             {
                 DriveHelper.Detach(part, tray);
             }
+
+            App.Get<IMessenger>().Unregister(tray);
         }
 
         private sealed class Picker : IFilesSelectHelper
