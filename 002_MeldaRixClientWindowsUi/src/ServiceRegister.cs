@@ -201,7 +201,8 @@ namespace MeldaRix.Client.Windows.Ui
             ioc.Register<MeldaRix.Client.Windows.Ui.Services.Conflicts.IConflictResolutionListener, MeldaRix.Client.Windows.Ui.Services.Conflicts.ConflictResolutionListener>();
             ioc.Register<MeldaRix.Client.Windows.Ui.Services.Conflicts.IConflictResolutionWindowManager, MeldaRix.Client.Windows.Ui.Services.Conflicts.ConflictResolutionWindowManager>();
             ioc.Register<MeldaRix.Client.Windows.Ui.Services.GlobalMessageListener>();
-            ioc.Register<MeldaRix.Client.Windows.Ui.Services.IAutoCheckOutService, MeldaRix.Client.Windows.Ui.Services.AutoCheckOutService>();
+            // Nothing in the program turns auto checkout on, so it is the no-op service.
+            ioc.Register<MeldaRix.Client.Windows.Ui.Services.IAutoCheckOutService, MeldaRix.Client.Windows.Ui.Services.AutoCheckOutServiceDisabled>();
             ioc.Register<MeldaRix.Client.Windows.Ui.Services.IBetaFeaturesService, MeldaRix.Client.Windows.Ui.Services.BetaFeaturesService>();
             ioc.Register<MeldaRix.Client.Windows.Ui.Services.ICompressionService, MeldaRix.Client.Windows.Ui.Services.CompressionService>();
             ioc.Register<MeldaRix.Client.Windows.Ui.Services.IFilesServiceLogFilesRequestService, MeldaRix.Client.Windows.Ui.Services.FilesServiceLogFilesRequestService>();
