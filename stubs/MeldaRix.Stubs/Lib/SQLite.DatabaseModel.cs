@@ -164,53 +164,8 @@ namespace MeldaRix.Client.SQLite.DatabaseModel
     /// <summary>
     /// The local record of a signed-in employee (an account user).
     /// </summary>
-    public class LocalAccountUser : MeldaRix.Api.Client.Models.AccountUser, MeldaRix.Client.Sync.AppModel.ILocalUser
+    public class LocalAccountUser : LocalUser
     {
         public bool? CanUseFileBox { get; set; }
-        public string Alias { get; set; }
-        public string Subdomain { get; set; }
-        public string AppControlPlane { get; set; }
-        public string ApiControlPlane { get; set; }
-        public string UserDBGuid { get; set; }
-        public string OAuthTokenPath { get; set; }
-        public string Pin { get; set; }
-        public long? PoisonPillInterval { get; set; }
-        public bool AdminCanCacheCredentials { get; set; }
-        public bool? AdminEnableOffilineCache { get; set; }
-        public bool? CanCacheCredentials { get; set; }
-        public bool EnableOpenExternal { get; set; }
-        public bool? EnableOfflineCache { get; set; }
-        public bool? RestrictModifiedDevices { get; set; }
-        public bool DisabledBySystem { get; set; }
-        public bool DisabledByUser { get; set; }
-        public bool ExcludeFromSync { get; set; }
-        public bool IsLocked { get; set; }
-        public bool IsStandalone { get; set; }
-        public bool PromptForPasscode { get; set; }
-        public DateTimeOffset? LastLogin { get; set; }
-        public DateTimeOffset LastTimestamp { get; set; }
-        public DateTimeOffset? CellularDataNotice { get; set; }
-        public bool CelluarDataTransferEnabled { get; set; }
-        public bool CellularSyncEnabled { get; set; }
-        public bool? Send_SendMeACopy { get; set; }
-        public bool? Send_NotifyMeOnDownload { get; set; }
-        public bool? Send_RequireRecipientLogin { get; set; }
-        public bool? Send_ViewOnly { get; set; }
-        public int? Send_Expiration { get; set; }
-        public int? Request_Expiration { get; set; }
-        public int? Send_MaxDownloads { get; set; }
-        public bool? Send_LinkToLatest { get; set; }
-        public bool? Send_EncryptEmail { get; set; }
-        public bool? Send_RememberEmailInformation { get; set; }
-        public string Send_Message { get; set; }
-        public string Send_Subject { get; set; }
-        public bool? Request_RememberEmailInformation { get; set; }
-        public string Request_Message { get; set; }
-        public string Request_Subject { get; set; }
-        public MeldaRix.Api.Client.Models.ShareAccessLevel? Send_ShareAccessLevel { get; set; }
-        public MeldaRix.Api.Client.Models.ShareAccessRight? Send_ShareAccessRight { get; set; }
-        public MeldaRix.Api.Client.Models.PinLockType AdminPinLockType { get; set; }
-        public MeldaRix.Api.Client.Models.PinLockType PinLockType { get; set; }
-        public MeldaRix.Api.Client.Security.Authentication.OAuth2.OAuthToken OAuthToken { get; set; }
     }
 }
