@@ -6,6 +6,7 @@ namespace MeldaRix.Client.Windows.Ui.Services.SyncMigration
     using GalaSoft.MvvmLight.Messaging;
     using MeldaRix.Api.Client.Logging;
     using MeldaRix.Client.Core.Extensions;
+    using MeldaRix.Client.Core.Services;
     using MeldaRix.Client.Windows.Cbfs.SyncMigration;
     using MeldaRix.Client.Windows.Cbfs.SyncMigration.Enum;
     using MeldaRix.Client.Windows.Ui.Helpers;
@@ -26,6 +27,7 @@ namespace MeldaRix.Client.Windows.Ui.Services.SyncMigration
         private readonly ISfWindowsApp sfWindowsApp;
         private readonly ISyncMigrationAnalyticsService syncMigrationAnalyticsService;
         private readonly IEnvironmentWrapper environmentWrapper;
+        private readonly IUIDispatcherService dispatcherService;
         private readonly ILogger logger;
         private Timer notificationTimer;
         private static readonly string LogTag = "[SyncMigrationService]";
@@ -41,6 +43,7 @@ namespace MeldaRix.Client.Windows.Ui.Services.SyncMigration
                 ISfWindowsApp sfWindowsApp,
                 ISyncMigrationAnalyticsService syncMigrationAnalyticsService,
                 IEnvironmentWrapper environmentWrapper,
+                IUIDispatcherService dispatcherService,
                 ILogger logger)
         {
             this.eligibilityValidatorService = eligibilityValidatorService;
@@ -50,6 +53,7 @@ namespace MeldaRix.Client.Windows.Ui.Services.SyncMigration
             this.sfWindowsApp = sfWindowsApp;
             this.syncMigrationAnalyticsService = syncMigrationAnalyticsService;
             this.environmentWrapper = environmentWrapper;
+            this.dispatcherService = dispatcherService;
             this.logger = logger;
         }
 
@@ -123,7 +127,9 @@ namespace MeldaRix.Client.Windows.Ui.Services.SyncMigration
             // Command-line options are written to settings before the window opens, so the
             // migration reads the method and exit flag given at launch.
             this.SetMigrationSettingsFromCommandLine();
-            WindowManager.Show<SyncMigrationWindow>().StartMigration();
+            // Called after sign-in from the thread that raised CreateSessionFinished, which may be a
+            // pool thread: the window is created on the UI thread, as the other windows are.
+            this.dispatcherService.CheckBeginInvokeOnUI(() => WindowManager.Show<SyncMigrationWindow>().StartMigration());
         }
 
         /// <inheritdoc />
