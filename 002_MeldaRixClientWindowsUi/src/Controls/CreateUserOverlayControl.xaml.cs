@@ -58,6 +58,18 @@ namespace MeldaRix.Client.Windows.Ui.Controls
         }
 
         /// <summary>
+        /// Creates the contact through the override that Load set, once the required fields are given.
+        /// </summary>
+        private void CreateButton_Click(object sender, RoutedEventArgs e)
+        {
+            ViewModel.ComputeRequiredInformationComplete();
+            if (ViewModel.IsRequiredInformationComplete)
+            {
+                ViewModel.CreateContactOverride?.Invoke();
+            }
+        }
+
+        /// <summary>
         /// Resets and detaches the view model and clears the error state, so the next Load starts
         /// clean.
         /// </summary>

@@ -70,5 +70,17 @@ namespace MeldaRix.Client.Windows.Ui.Windows
                 this.EmailTextBox.ShowErrorState = false;
             }
         }
+
+        /// <summary>
+        /// Creates the contact through the override that Load set, once the required fields are given.
+        /// </summary>
+        private void AddButton_Click(object sender, RoutedEventArgs e)
+        {
+            this.ViewModel.ComputeRequiredInformationComplete();
+            if (this.ViewModel.IsRequiredInformationComplete)
+            {
+                this.ViewModel.CreateContactOverride?.Invoke();
+            }
+        }
     }
 }

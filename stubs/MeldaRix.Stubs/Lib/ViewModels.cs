@@ -116,10 +116,19 @@ namespace MeldaRix.Client.ViewModels
 
         public string FullName => string.Join(" ", new[] { FirstName, LastName }).Trim();
 
+        /// <summary>
+        /// A change is announced with ContactSelectedMessage, which the windows that collect contacts listen to.
+        /// </summary>
         public bool IsSelected
         {
             get => isSelected;
-            set => Set(ref isSelected, value);
+            set
+            {
+                if (Set(ref isSelected, value))
+                {
+                    MessengerInstance.Send(new Messages.ContactSelectedMessage(this));
+                }
+            }
         }
 
         /// <summary>
