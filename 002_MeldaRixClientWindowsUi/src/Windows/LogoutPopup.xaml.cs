@@ -91,7 +91,7 @@ namespace MeldaRix.Client.Windows.Ui.Windows
 		}
 
 		public static readonly DependencyProperty OkCommandProperty =
-			DependencyProperty.Register("OkCommand", typeof(ICommand), typeof(MessageWindow));
+			DependencyProperty.Register("OkCommand", typeof(ICommand), typeof(LogoutPopup));
 
 		public ICommand OkCommand
 		{

@@ -15,11 +15,12 @@ namespace MeldaRix.Client.Windows.Ui.Windows
         public PathTooLongMessageWindow(IEnumerable<IFileSystemItemBase> source)
         {
             InitializeComponent();
-            // The window is its own binding source for ItemsSource.
-            DataContext = this;
             // The items are copied into a new collection, so later changes to the source sequence
             // are not shown here.
             ItemsSource = new ObservableCollection<IFileSystemItemBase>(source);
+            // The window is its own binding source for ItemsSource, set once the items are there
+            // since ItemsSource raises no change.
+            DataContext = this;
 
             Title = Globals.AppTitle;
             MessageTitleTextBlock.Text = AppResources.DownloadError_PathTooLong;
