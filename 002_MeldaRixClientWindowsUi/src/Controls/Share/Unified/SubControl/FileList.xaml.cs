@@ -1,6 +1,7 @@
 using System;
 using System.Windows;
 using System.Windows.Controls;
+using System.Windows.Input;
 using MeldaRix.Client.Windows.Ui.ViewModels.Share.Unified;
 using MeldaRix.Client.Windows.Ui.ViewModels.Share.Unified.SubControl;
 using MeldaRix.Client.Windows.Ui.Windows.Share.Unified;
@@ -16,9 +17,18 @@ namespace MeldaRix.Client.Windows.Ui.Controls.Share.Unified.SubControl {
         /// </summary>
         private readonly IOpenFileDialogActions openFileDialogActions;
 
+        /// <summary>
+        /// The view's "view all" and "add more" buttons. The kept FileList.g.cs wires no events, so the
+        /// buttons reach the click handlers below through these commands and their bindings.
+        /// </summary>
+        public static readonly RoutedCommand ViewAllItemsCommand = new RoutedCommand(nameof(ViewAllItemsCommand), typeof(FileList));
+        public static readonly RoutedCommand AddMoreItemsCommand = new RoutedCommand(nameof(AddMoreItemsCommand), typeof(FileList));
+
         public FileList() {
             InitializeComponent();
             openFileDialogActions = Ioc.ServiceLocator.GetInstance<IOpenFileDialogActions>();
+            CommandBindings.Add(new CommandBinding(ViewAllItemsCommand, ViewAllItems_Click));
+            CommandBindings.Add(new CommandBinding(AddMoreItemsCommand, AddMoreItems_Click));
         }
 
         /// <summary>
