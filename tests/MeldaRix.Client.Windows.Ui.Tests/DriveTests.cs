@@ -176,8 +176,7 @@ namespace MeldaRix.Client.Windows.Ui.Tests
 
             Assert.True(resolved);
             Assert.False(conflicts.TryGetConflictedAction(upload.Id, out _));
-            var onServer = App.Root.Children.Where(c => c.FileName == "plan.txt").ToList();
-            Assert.Equal(10, onServer.Last().FileSizeBytes);
+            Assert.Equal(10, App.Root.Children.Single(c => c.FileName == "plan.txt").FileSizeBytes);
         }
 
         [Fact]

@@ -192,6 +192,11 @@ namespace MeldaRix.Client.Windows.Ui.Tests
             Assert.NotNull(updated);
             Assert.True(Store.AccessControlsOf(folder.url).Single().CanUpload);
 
+            // The custom notification of the permissions window goes to the selected person.
+            row.Message = "Your rights changed";
+            row.NotifyUsersCommand.Execute(folder);
+            Assert.True(System.Threading.SpinWait.SpinUntil(() => Store.Notices().Any(n => n.Recipient.Id == bob.Id && n.Item.Id == folder.Id && n.Message == "Your rights changed"), 5000));
+
             var (deleted, _) = await Until<AccessControlDeletedMessage>(() => row.DeleteAccessControlCommand.Execute());
             Assert.NotNull(deleted);
             Assert.Empty(Store.AccessControlsOf(folder.url));
@@ -223,6 +228,8 @@ namespace MeldaRix.Client.Windows.Ui.Tests
             await add.LoadAsync(folder, ShareActionType.Link);
             add.Items.Add(folder);
             add.CommonAccessControl.CopyAccessControl(bobsRow);
+            add.CommonAccessControl.NotifyUser = true;
+            add.Message = "Welcome to the team";
             add.AddContact(Person("new.user@example.com"));
             Assert.True(add.AddToFolderCommand.CanExecute());
 
@@ -231,6 +238,9 @@ namespace MeldaRix.Client.Windows.Ui.Tests
             Assert.NotNull(done);
             var added = Store.AccessControlsOf(folder.url).Single(a => a.Principal.Email == "new.user@example.com");
             Assert.True(added.CanUpload);
+            var notice = Store.Notices().Single(n => n.Recipient.Email == "new.user@example.com");
+            Assert.Equal(folder.Id, notice.Item.Id);
+            Assert.Equal("Welcome to the team", notice.Message);
             await permissions.LoadAccessControlsAsync();
             Assert.Equal(2, permissions.AccessControls.Count);
         }

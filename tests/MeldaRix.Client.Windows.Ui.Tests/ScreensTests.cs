@@ -30,11 +30,10 @@ namespace MeldaRix.Client.Windows.Ui.Tests
             return viewModel;
         }
 
-        [Fact]
-        public async Task WorkflowStartedOnAFileIsListedAmongTheInitiatedWorkflows()
+        private async Task<WorkflowStartedMessage> StartWorkflowAsync(File file, DateTime due)
         {
-            var file = App.Add<File>("contract.docx");
             var viewModel = NewWorkflow(file, true);
+            viewModel.WorkflowOptions.Due = due;
             var finished = new TaskCompletionSource<bool>();
             viewModel.WorkFinished += (s, e) => finished.TrySetResult(true);
             WorkflowStartedMessage started = null;
@@ -44,13 +43,32 @@ namespace MeldaRix.Client.Windows.Ui.Tests
             viewModel.StartWorkflowCommand.Execute(null);
             await finished.Task;
             App.Get<IMessenger>().Unregister(this);
+            return started;
+        }
 
-            Assert.NotNull(started);
-            Assert.Equal("contract.docx", started.Workflow.Name);
-            Assert.Equal("reviewer@example.com", started.Workflow.Participants.Single().Principal.Email);
-            var list = new WorkflowsViewModel(viewModel.AppService, App.Get<IMessenger>(), App.Get<IViewModelService>(), screens.Ui, App.Get<IIdentityService>());
+        [Fact]
+        public async Task WorkflowsStartedOnFilesAreListedWithTheirDueDateAndMessageInTheOrderAsked()
+        {
+            var soonDue = DateTime.Now.AddDays(3);
+            var soon = await StartWorkflowAsync(App.Add<File>("contract.docx"), soonDue);
+            var late = await StartWorkflowAsync(App.Add<File>("budget.xlsx"), DateTime.Now.AddDays(9));
+
+            Assert.NotNull(soon);
+            Assert.Equal("contract.docx", soon.Workflow.Name);
+            Assert.Equal("reviewer@example.com", soon.Workflow.Participants.Single().Principal.Email);
+            var list = new WorkflowsViewModel(App.Get<IAppService>(), App.Get<IMessenger>(), App.Get<IViewModelService>(), screens.Ui, App.Get<IIdentityService>());
+            string[] Listed() => list.Workflows.Where(w => w.Workflow.url == soon.Workflow.url || w.Workflow.url == late.Workflow.url).Select(w => w.FileName).ToArray();
             await list.LoadAsync();
-            Assert.Contains(list.Workflows, w => w.Workflow.url == started.Workflow.url);
+            var listed = list.Workflows.Single(w => w.Workflow.url == soon.Workflow.url);
+            Assert.Equal(soonDue, listed.DueDate);
+            Assert.NotNull(listed.LastStatusUpdate);
+            Assert.Equal("Please review", listed.Workflow.Message);
+            // Newest status change first, then by due date, then oldest status change first.
+            Assert.Equal(new[] { "budget.xlsx", "contract.docx" }, Listed());
+            await list.SortAsync("Due");
+            Assert.Equal(new[] { "contract.docx", "budget.xlsx" }, Listed());
+            await list.SortAsync("LastStatusUpdate");
+            Assert.Equal(new[] { "contract.docx", "budget.xlsx" }, Listed());
         }
 
         [Fact]

@@ -1,4 +1,5 @@
 using System;
+using System.Linq;
 using System.Threading.Tasks;
 using GalaSoft.MvvmLight.Ioc;
 using GalaSoft.MvvmLight.Messaging;
@@ -7,6 +8,11 @@ using MeldaRix.Client.Services;
 using MeldaRix.Client.Windows.Cbfs.AppLifecycle;
 using MeldaRix.Client.Windows.Cbfs.Auth.ObrotroFilesAuth;
 using MeldaRix.Client.Windows.Cbfs.Auth.ObrotroFilesAuth.WebPop;
+using MeldaRix.Client.Windows.Cbfs.Permissions.HardQuota;
+using MeldaRix.Client.Windows.Cbfs.Transfer;
+using MeldaRix.Client.Windows.Cbfs.Transfer.Services;
+using MeldaRix.Client.Windows.Models.Types;
+using MeldaRix.Client.Core.Actions;
 using MeldaRix.Client.Windows.Ui.Auth;
 using MeldaRix.Api.Client.Models;
 using MeldaRix.Client.Windows.Ui.Enums;
@@ -155,6 +161,50 @@ namespace MeldaRix.Client.Windows.Ui.Tests
             Assert.IsType<MeldaRix.Client.Windows.Cbfs.Auth.ObrotroFilesAuth.WebPop.OIDCWebPopAuth.OIDCWebPopAuthTokenProvider>(ioc.GetInstance<IWebPopAuthTokenProvider>());
             // Not defined locally: the backend provider's answer, here the caller's default.
             Assert.True(ioc.GetInstance<FeatureConfigurationProvider>().IsEnabled("flag-only-in-bff", null, true));
+        }
+
+        [Fact]
+        public async Task AnUploadPastTheAccountsStorageLimitIsRefusedAndTheAccountThenEnforcesItsStorage()
+        {
+            Start();
+            var app = new SharingHelper();
+            var space = app.Client.Store.Account.DiskSpace;
+            var queue = app.Get<ITransferQueue>();
+            string Upload(string name, string content)
+            {
+                var path = System.IO.Path.Combine(System.IO.Directory.CreateDirectory(System.IO.Path.Combine(System.IO.Path.GetTempPath(), Guid.NewGuid().ToString("N"))).FullName, name);
+                System.IO.File.WriteAllText(path, content);
+                return path;
+            }
+
+            long before = space.Used ?? 0;
+            long? max = space.Max;
+            var quota = app.Get<IHardQuotaService>();
+            var storage = app.Get<IAccountStorageEnforcementService>();
+            try
+            {
+                Assert.Equal(TransferStatus.Complete, await queue.EnqueueExternalUpload(new MountPointPath(Upload("small.txt", "12345")), app.Root.url));
+                Assert.Equal(before + 5, space.Used);
+                space.Max = before + 10;
+
+                Assert.Equal(TransferStatus.Failed, await queue.EnqueueExternalUpload(new MountPointPath(Upload("large.txt", "1234567890")), app.Root.url));
+                Assert.True(quota.UserIsOverQuota);
+                Assert.True(await storage.GetAccountStorageEnforcementFromAPI());
+                Assert.DoesNotContain(app.Root.Children, c => c.FileName == "large.txt");
+
+                // Deleting the file frees its space, and the account no longer enforces its storage.
+                var small = app.Root.Children.Single(c => c.FileName == "small.txt");
+                Assert.Null((await app.Get<IActionService>().FolderActions.DeleteChildItemsAsync(app.Root, new[] { small }, true, null)).Exception);
+                Assert.Equal(before, space.Used);
+                Assert.Equal(10, space.Free);
+                Assert.False(await storage.GetAccountStorageEnforcementFromAPI());
+            }
+            finally
+            {
+                space.Max = max;
+                quota.UserIsOverQuota = false;
+                storage.UpdateAccountStorageEnforcementStatus(new User { Account = new Account { DiskSpace = new DiskSpace() } });
+            }
         }
 
         [Fact]

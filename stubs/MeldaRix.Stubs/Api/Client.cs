@@ -304,9 +304,19 @@ namespace MeldaRix.Api.Client
         }
     }
 
+    /// <summary>A notice the server mails to a person: to whom, about which item, with which message (null for the default text).</summary>
+    public class Notice
+    {
+        public Principal Recipient { get; set; }
+
+        public Item Item { get; set; }
+
+        public string Message { get; set; }
+    }
+
     /// <summary>
     /// The data an API client works on: items with their contents, shares, users, access controls,
-    /// workflows, encrypted emails and the account.
+    /// workflows, encrypted emails, the notices to mail and the account.
     /// </summary>
     public class MeldaRixStore
     {
@@ -320,6 +330,7 @@ namespace MeldaRix.Api.Client
         private readonly Dictionary<string, EncryptedEmail> encryptedEmails = new Dictionary<string, EncryptedEmail>(StringComparer.OrdinalIgnoreCase);
         private readonly Dictionary<string, Workflow> workflows = new Dictionary<string, Workflow>(StringComparer.OrdinalIgnoreCase);
         private readonly List<string> recentFileIds = new List<string>();
+        private readonly List<Notice> notices = new List<Notice>();
 
         public MeldaRixStore(InternalMeldaRixClient client)
         {
@@ -469,6 +480,7 @@ namespace MeldaRix.Api.Client
                 if (contents.TryGetValue(source.Id ?? string.Empty, out var data))
                 {
                     contents[copy.Id] = data;
+                    AddUsedSpace(data.LongLength);
                 }
 
                 if (source is Folder sourceFolder && copy is Folder copyFolder)
@@ -494,6 +506,11 @@ namespace MeldaRix.Api.Client
                     return false;
                 }
 
+                if (contents.TryGetValue(item.Id, out var data))
+                {
+                    AddUsedSpace(-data.LongLength);
+                }
+
                 contents.Remove(item.Id);
                 recentFileIds.Remove(item.Id);
                 if (item.Parent is Folder parent && parent.Children != null)
@@ -512,6 +529,18 @@ namespace MeldaRix.Api.Client
                 }
 
                 return true;
+            }
+        }
+
+        /// <summary>Changes the account's used space by the given bytes; space freed lifts the storage enforcement.</summary>
+        private void AddUsedSpace(long bytes)
+        {
+            var space = Account.DiskSpace;
+            space.Used = (space.Used ?? 0) + bytes;
+            space.Free = (space.Max ?? 0) - space.Used;
+            if (bytes < 0 && space.EnforceStorageUsage == true)
+            {
+                space.EnforceStorageUsage = false;
             }
         }
 
@@ -582,6 +611,15 @@ namespace MeldaRix.Api.Client
             lock (sync)
             {
                 var existing = parent.Children?.OfType<Models.File>().FirstOrDefault(f => string.Equals(f.FileName, request.FileName, StringComparison.OrdinalIgnoreCase));
+                // An overwrite frees the replaced file's space; an upload that would pass the limit is refused, and the account then enforces it.
+                var space = Account.DiskSpace;
+                var freed = existing != null && request.Overwrite ? GetContent(existing.Id).LongLength : 0;
+                if (space.Max > 0 && (space.Used ?? 0) - freed + data.LongLength > space.Max)
+                {
+                    space.EnforceStorageUsage = true;
+                    throw new Exceptions.ODataException((HttpStatusCode)507, ExceptionReason.NotAllowed, "Insufficient storage: the upload would pass the account's storage limit.");
+                }
+
                 var file = new Models.File
                 {
                     Name = request.Title ?? request.FileName,
@@ -595,8 +633,13 @@ namespace MeldaRix.Api.Client
                     Version = (existing?.Version ?? 0) + 1,
                     Info = new ItemInfo { CanView = true, CanDownload = true }
                 };
-                if (existing != null && !request.Overwrite)
+                if (existing != null && request.Overwrite)
                 {
+                    Remove(existing);
+                }
+                else if (existing != null)
+                {
+                    // The earlier file stays as an older version of the stream.
                     var children = parent.Children.ToList();
                     children.Remove(existing);
                     parent.Children = children;
@@ -606,9 +649,7 @@ namespace MeldaRix.Api.Client
                 contents[file.Id] = data;
                 recentFileIds.Remove(file.Id);
                 recentFileIds.Insert(0, file.Id);
-                var space = Account.DiskSpace;
-                space.Used = (space.Used ?? 0) + data.LongLength;
-                space.Free = (space.Max ?? 0) - space.Used;
+                AddUsedSpace(data.LongLength);
                 return file;
             }
         }
@@ -783,6 +824,26 @@ namespace MeldaRix.Api.Client
             lock (sync)
             {
                 return accessControls.Values.Where(a => a.Item != null && (a.Item.Id == id || a.Item.StreamID == id)).ToList();
+            }
+        }
+
+        /// <summary>Keeps a notice to be mailed to the principal about the item.</summary>
+        public Notice AddNotice(Principal recipient, Item item, string message)
+        {
+            lock (sync)
+            {
+                var notice = new Notice { Recipient = recipient, Item = item, Message = message };
+                notices.Add(notice);
+                return notice;
+            }
+        }
+
+        /// <summary>The notices asked for so far, oldest first.</summary>
+        public IEnumerable<Notice> Notices()
+        {
+            lock (sync)
+            {
+                return notices.ToList();
             }
         }
 

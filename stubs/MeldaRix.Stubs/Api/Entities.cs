@@ -116,6 +116,9 @@ namespace MeldaRix.Api.Client.Entities
         IQuery<AccessControl> CreateByItem(Uri parentUrl, AccessControl accessControl, bool recursive = false, bool sendDefaultNotification = false, string message = null);
 
         IQuery Delete(Uri url);
+
+        /// <summary>Tells the given people (each with an entry on the folder) that they have access to it.</summary>
+        IQuery NotifyUsers(Uri url, AccessControlsNotificationParams notificationParams);
     }
 
     public interface IAccountsEntity
@@ -383,11 +386,34 @@ namespace MeldaRix.Api.Client.Entities
             {
                 var folder = Store.GetItem(parentUrl) as Folder ?? throw new ODataException(HttpStatusCode.BadRequest, ExceptionReason.BadRequest, "Access is given to folders only.");
                 IEnumerable<Folder> Tree(Folder f) => new[] { f }.Concat(recursive ? (f.Children ?? Enumerable.Empty<Item>()).OfType<Folder>().SelectMany(Tree) : Enumerable.Empty<Folder>());
-                return Tree(folder).Select(f => Store.AddAccessControl(new AccessControl { Item = f, Principal = accessControl.Principal, CanView = accessControl.CanView, CanDownload = accessControl.CanDownload, CanUpload = accessControl.CanUpload, CanDelete = accessControl.CanDelete, CanManagePermissions = accessControl.CanManagePermissions, NotifyOnUpload = accessControl.NotifyOnUpload, NotifyOnDownload = accessControl.NotifyOnDownload, IsOwner = accessControl.IsOwner })).ToList().First();
+                var created = Tree(folder).Select(f => Store.AddAccessControl(new AccessControl { Item = f, Principal = accessControl.Principal, CanView = accessControl.CanView, CanDownload = accessControl.CanDownload, CanUpload = accessControl.CanUpload, CanDelete = accessControl.CanDelete, CanManagePermissions = accessControl.CanManagePermissions, NotifyOnUpload = accessControl.NotifyOnUpload, NotifyOnDownload = accessControl.NotifyOnDownload, IsOwner = accessControl.IsOwner })).ToList().First();
+                if (sendDefaultNotification)
+                {
+                    Store.AddNotice(accessControl.Principal, folder, message);
+                }
+
+                return created;
             }, "POST", parentUrl);
         }
 
         public IQuery Delete(Uri url) => NewQuery<AccessControl>(null, q => Store.RemoveAccessControl(url), "DELETE", url);
+
+        public IQuery NotifyUsers(Uri url, AccessControlsNotificationParams notificationParams)
+        {
+            return NewQuery<Item>("NotifyUsers", q =>
+            {
+                var folder = Store.GetItem(url);
+                var entries = Store.AccessControlsOf(url).ToList();
+                foreach (var id in notificationParams.UserIds ?? Enumerable.Empty<string>())
+                {
+                    var entry = entries.FirstOrDefault(a => string.Equals(a.Principal?.Id, id, StringComparison.OrdinalIgnoreCase) || string.Equals(a.Principal?.Email, id, StringComparison.OrdinalIgnoreCase))
+                        ?? throw new ODataException(HttpStatusCode.NotFound, ExceptionReason.NotFound, "The user has no access to this folder.");
+                    Store.AddNotice(entry.Principal, folder, notificationParams.CustomMessage);
+                }
+
+                return folder;
+            }, "POST", url);
+        }
     }
 
     public class AccountsEntity : EntityBase, IAccountsEntity

@@ -879,6 +879,14 @@ namespace MeldaRix.Api.Client.Models
         public string Breadcrumb { get; set; }
     }
 
+    /// <summary>Whom to tell that they have access to a folder, and the text to add to the default notice.</summary>
+    public class AccessControlsNotificationParams
+    {
+        public IEnumerable<string> UserIds { get; set; }
+
+        public string CustomMessage { get; set; }
+    }
+
     public enum WorkflowType
     {
         Approval,
@@ -897,6 +905,15 @@ namespace MeldaRix.Api.Client.Models
         public WorkflowStatus Status { get; set; }
 
         public string Link { get; set; }
+
+        public DateTime? DueDate { get; set; }
+
+        public string Message { get; set; }
+
+        public bool? RestartOnNewVersion { get; set; }
+
+        /// <summary>When the workflow's state last changed.</summary>
+        public DateTime? LastStatusUpdate { get; set; }
 
         protected override string EntityName => "Workflows";
     }

@@ -68,7 +68,8 @@ namespace MeldaRix.Api.Client.Transfers.Uploaders
     using MeldaRix.Api.Client.Transfers;
 
     /// <summary>
-    /// Uploads a stream as a new file into the folder the request names, in the client's store.
+    /// Uploads a stream as a new file into the folder the request names, in the client's store,
+    /// through the client's calls.
     /// </summary>
     public class FileUploader
     {
@@ -93,7 +94,10 @@ namespace MeldaRix.Api.Client.Transfers.Uploaders
         {
             var buffer = new MemoryStream();
             await stream.CopyToAsync(buffer, 81920, cancellationToken).ConfigureAwait(false);
-            var file = client.Store.AddUploadedFile(UploadSpecificationRequest, buffer.ToArray());
+            // The upload is a call of the client, so the client's handling of refused calls (e.g. storage full) sees it.
+            var upload = new Requests.Query<Models.File>(client, q => client.Store.AddUploadedFile(UploadSpecificationRequest, buffer.ToArray())) { Entity = "Items", Action = "Upload", HttpMethod = "POST" };
+            upload.Ids.Add(new Requests.ODataParameter("id", MeldaRixStore.IdFromUri(UploadSpecificationRequest.Parent)));
+            var file = await client.ExecuteAsync(upload, cancellationToken).ConfigureAwait(false);
             OnTransferProgress?.Invoke(this, new TransferProgress(buffer.Length, buffer.Length, Config.CorrelationID, true));
             return file;
         }

@@ -302,7 +302,11 @@ namespace MeldaRix.Client.Core.Actions
                     Name = stored.Name,
                     WorkflowType = new SafeEnum<WorkflowType>(workflowType),
                     Participants = participants?.ToList() ?? new List<WorkflowParticipant>(),
-                    Status = WorkflowStatus.InProgress
+                    Status = WorkflowStatus.InProgress,
+                    DueDate = due,
+                    Message = message,
+                    RestartOnNewVersion = restartOnNewVersion,
+                    LastStatusUpdate = DateTime.UtcNow
                 });
                 var baseUri = Client.BaseUri;
                 var link = new Uri($"{baseUri.Scheme}://{baseUri.Authority}/home/workflows/{workflow.Id}");

@@ -355,9 +355,14 @@ namespace MeldaRix.Client.ViewModels
             ContactViewModel = new ContactViewModel(principal.Id ?? Key, AppService, MessengerInstance, DispatcherService, IdentityService) { Contact = contact };
         }
 
-        private void NotifyUsers(MeldaRix.Api.Client.Models.Folder folder)
+        private async void NotifyUsers(MeldaRix.Api.Client.Models.Folder folder)
         {
-            AppService?.LoggingService?.Info($"Notifying {AccessControl?.Principal?.Email} of access to {folder?.Name}");
+            var principal = AccessControl.Principal;
+            var notification = new MeldaRix.Api.Client.Models.AccessControlsNotificationParams { UserIds = new List<string> { principal.Id ?? principal.Email }, CustomMessage = Message };
+            if (await SafeActionExecute(() => AppService.MeldaRixClient.AccessControls.NotifyUsers(folder.url, notification).ExecuteAsync(), null))
+            {
+                AppService?.LoggingService?.Info($"Notified {principal.Email} of access to {folder.Name}");
+            }
         }
 
         private async void UpdateFolderOptions(MeldaRix.Api.Client.Models.Folder folder)
@@ -742,14 +747,17 @@ namespace MeldaRix.Client.ViewModels
         }
 
         /// <summary>
-        /// One page of the account's workflows, sorted as asked: those the user takes part in are
-        /// the shared ones, the others were started by the user.
+        /// One page of the account's workflows, sorted as asked ("Due" by due date, otherwise by
+        /// the last status change): those the user takes part in are the shared ones, the others
+        /// were started by the user.
         /// </summary>
         protected virtual Task<IReadOnlyList<MeldaRix.Api.Client.Models.Workflow>> GetWorkflowsAsync(bool initiated, int skip, int top, string orderBy, bool ascending)
         {
             var email = IdentityService?.AppUser?.Email;
-            IReadOnlyList<MeldaRix.Api.Client.Models.Workflow> page = ((MeldaRix.Api.Client.InternalMeldaRixClient)AppService.MeldaRixClient).Store.GetWorkflows()
-                .Where(w => initiated != (w.Participants ?? Enumerable.Empty<MeldaRix.Api.Client.Models.WorkflowParticipant>()).Any(p => string.Equals(p.Principal?.Email, email, StringComparison.OrdinalIgnoreCase)))
+            Func<MeldaRix.Api.Client.Models.Workflow, DateTime?> key = orderBy == "Due" ? (Func<MeldaRix.Api.Client.Models.Workflow, DateTime?>)(w => w.DueDate) : w => w.LastStatusUpdate;
+            var workflows = ((MeldaRix.Api.Client.InternalMeldaRixClient)AppService.MeldaRixClient).Store.GetWorkflows()
+                .Where(w => initiated != (w.Participants ?? Enumerable.Empty<MeldaRix.Api.Client.Models.WorkflowParticipant>()).Any(p => string.Equals(p.Principal?.Email, email, StringComparison.OrdinalIgnoreCase)));
+            IReadOnlyList<MeldaRix.Api.Client.Models.Workflow> page = (ascending ? workflows.OrderBy(key) : workflows.OrderByDescending(key))
                 .Skip(skip)
                 .Take(top)
                 .ToList();
@@ -768,11 +776,7 @@ namespace MeldaRix.Client.ViewModels
             try
             {
                 var page = await GetWorkflowsAsync(showInitiated, skip, PageSize, SortField, SortAscending);
-                var models = page.Select(w => new WorkflowViewModel(w, AppService, MessengerInstance, DispatcherService, IdentityService));
-                models = SortField == "Due"
-                    ? (SortAscending ? models.OrderBy(w => w.DueDate) : models.OrderByDescending(w => w.DueDate))
-                    : (SortAscending ? models.OrderBy(w => w.LastStatusUpdate) : models.OrderByDescending(w => w.LastStatusUpdate));
-                var list = models.ToList();
+                var list = page.Select(w => new WorkflowViewModel(w, AppService, MessengerInstance, DispatcherService, IdentityService)).ToList();
                 if (skip == 0)
                 {
                     Workflows.Clear();
@@ -803,6 +807,8 @@ namespace MeldaRix.Client.ViewModels
             : base(appService, messenger, dispatcherService, identityService)
         {
             Workflow = workflow ?? throw new ArgumentNullException(nameof(workflow));
+            DueDate = workflow.DueDate;
+            LastStatusUpdate = workflow.LastStatusUpdate;
         }
 
         public MeldaRix.Api.Client.Models.Workflow Workflow { get; }
