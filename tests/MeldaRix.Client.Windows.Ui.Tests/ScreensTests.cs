@@ -30,7 +30,8 @@ namespace MeldaRix.Client.Windows.Ui.Tests
             return viewModel;
         }
 
-        private async Task<WorkflowStartedMessage> StartWorkflowAsync(File file, DateTime due)
+        /// <summary>Starts a workflow on the file and waits for it on this thread, the UI thread.</summary>
+        private WorkflowStartedMessage StartWorkflow(File file, DateTime due)
         {
             var viewModel = NewWorkflow(file, true);
             viewModel.WorkflowOptions.Due = due;
@@ -41,7 +42,7 @@ namespace MeldaRix.Client.Windows.Ui.Tests
 
             Assert.True(viewModel.StartWorkflowCommand.CanExecute(null));
             viewModel.StartWorkflowCommand.Execute(null);
-            await finished.Task;
+            Assert.True(finished.Task.Wait(10000));
             App.Get<IMessenger>().Unregister(this);
             return started;
         }
@@ -50,8 +51,8 @@ namespace MeldaRix.Client.Windows.Ui.Tests
         public async Task WorkflowsStartedOnFilesAreListedWithTheirDueDateAndMessageInTheOrderAsked()
         {
             var soonDue = DateTime.Now.AddDays(3);
-            var soon = await StartWorkflowAsync(App.Add<File>("contract.docx"), soonDue);
-            var late = await StartWorkflowAsync(App.Add<File>("budget.xlsx"), DateTime.Now.AddDays(9));
+            var soon = StartWorkflow(App.Add<File>("contract.docx"), soonDue);
+            var late = StartWorkflow(App.Add<File>("budget.xlsx"), DateTime.Now.AddDays(9));
 
             Assert.NotNull(soon);
             Assert.Equal("contract.docx", soon.Workflow.Name);
