@@ -185,6 +185,9 @@ public class SfWindowsApp : ClientApp, ISfWindowsApp
     public async Task LoginAtAppStartup(bool silent)
     {
         StartDbVacuumIfNeeded();
+        // A retired version is marked before sign-in is offered, so the login window shows its
+        // end-of-life state.
+        await ServiceLocator.Current.GetInstance<IEndOfLifeClientService>().CheckEndOfLife();
         await Login(silent);
     }
 

@@ -34,6 +34,7 @@ namespace MeldaRix.Client.Windows.Ui.DesktopNativeBff
         private readonly ISFHttpClientFactory sfHttpClientFactory;
         private readonly ILogger loggingService;
         private readonly IOIDCAnonymousTokenClient oidcAnonymousTokenClient;
+        private readonly HttpMessageInvoker bff;
 
         private const string LogTag = "[DesktopNativeBffClient]";
 
@@ -45,6 +46,10 @@ namespace MeldaRix.Client.Windows.Ui.DesktopNativeBff
             this.sfHttpClientFactory = sfHttpClientFactory;
             this.loggingService = logger;
             this.oidcAnonymousTokenClient = oidcAnonymousTokenClient;
+            // The BFF as the requests reach it: here the BFF SDK's stand-in, which answers the
+            // routes it serves and sends every other request on through the app's HTTP client.
+            this.bff = new HttpMessageInvoker(
+                new MeldaRixDesktopBffSDK.Client.DesktopBffHandler((request, ct) => this.sfHttpClientFactory.GetHttpClient().SendAsync(request, ct)));
         }
 
         public void SetToken(OAuthToken newToken)
@@ -75,7 +80,7 @@ namespace MeldaRix.Client.Windows.Ui.DesktopNativeBff
         public async Task<TResult> ExecuteQuery<TResult>(HttpMethod method, string url, bool needAnonToken, Dictionary<string, string> parameters = default, CancellationToken ct = default)
         {
             var environmentTld = OAuthHelper.GetDesktopNativeBffBaseUrl(SFEnvironment.CurrentEnvironment.Type);
-            var queryUrl = environmentTld + url;
+            var queryUrl = environmentTld.TrimEnd('/') + "/" + url;
 
             if (needAnonToken)
             {
@@ -135,7 +140,7 @@ namespace MeldaRix.Client.Windows.Ui.DesktopNativeBff
         {
             // Process 1: Revoke OIDC token
             var environmentTld = OAuthHelper.GetDesktopNativeBffBaseUrl(SFEnvironment.CurrentEnvironment.Type);
-            var logoutApi = environmentTld + LogoutPath;
+            var logoutApi = environmentTld.TrimEnd('/') + "/" + LogoutPath;
 
             using var request = new HttpRequestMessage(HttpMethod.Delete, logoutApi);
             // The revoke call uses the signed-in token, and a missing or non-OIDC token throws
@@ -227,8 +232,12 @@ namespace MeldaRix.Client.Windows.Ui.DesktopNativeBff
                 ? await GetAnonToken().ConfigureAwait(false)
                 : await GetTokenAsync();
 
-            // IsOidcToken is called before the null check, so it runs even on a null token.
-            var tokenToUseIsOidc = tokenToUse.IsOidcToken();
+            // IsOidcToken is called before the null check, so it runs even on a null token. The
+            // anonymous token is the identity provider's client-credentials token, which never
+            // carries an id token: it counts when it carries an access token.
+            var tokenToUseIsOidc = needAnonToken
+                ? !string.IsNullOrEmpty(tokenToUse?.AccessToken)
+                : tokenToUse.IsOidcToken();
             if (tokenToUse == null || !tokenToUseIsOidc)
             {
                 throw new OIDCTokenNotValidException($"token is not valid, token is null? {tokenToUse == null}, oidc token? {tokenToUseIsOidc}");
@@ -243,8 +252,7 @@ namespace MeldaRix.Client.Windows.Ui.DesktopNativeBff
                 request.Content = new FormUrlEncodedContent(parameters);
             }
 
-            var response = await sfHttpClientFactory.GetHttpClient()
-                .SendAsync(request, ct).ConfigureAwait(false);
+            var response = await bff.SendAsync(request, ct).ConfigureAwait(false);
             return response;
         }
 

@@ -50,6 +50,9 @@ namespace MeldaRix.Client.Windows.Cbfs.Services
 
         void SetClientAsEndOfLife(string message);
 
+        /// <summary>Asks the back end whether this version is retired, and marks it when it is.</summary>
+        Task<(bool isEOL, string message)> CheckEndOfLife();
+
         void OpenUpgradePage();
     }
 

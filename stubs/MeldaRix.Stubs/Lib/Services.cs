@@ -70,6 +70,8 @@ namespace MeldaRix.Client.Services
 
         void SetMeldaRixClient(MeldaRix.Client.ApiWrapper.ISfWindowsMeldaRixClient client);
 
+        void UpdateAccountStorageEnforcementStatus(bool isAccountStorageLimitExceeded);
+
         void UpdateAccountStorageEnforcementStatus(MeldaRix.Api.Client.Models.User user);
     }
 
