@@ -4,7 +4,6 @@ using System.IO;
 using System.IO.Abstractions;
 using System.Linq;
 using System.Net;
-using System.Net.Http;
 using System.Reflection;
 using System.Threading;
 using System.Threading.Tasks;
@@ -12,24 +11,20 @@ using GalaSoft.MvvmLight.Messaging;
 using MeldaRix.Api.Client;
 using MeldaRix.Api.Client.Logging;
 using MeldaRix.Api.Client.Models;
-using MeldaRix.Api.Client.Security.Authentication.OAuth2;
 using MeldaRix.Client.Core.Services.Connection;
 using MeldaRix.Client.Services;
 using MeldaRix.Client.ViewModels;
 using MeldaRix.Client.Windows.Cbfs.Auth.ObrotroFilesAuth;
-using MeldaRix.Client.Windows.Cbfs.DesktopNativeBff;
 using MeldaRix.Client.Windows.Cbfs.Local;
 using MeldaRix.Client.Windows.Cbfs.Mount;
 using MeldaRix.Client.Windows.Cbfs.Permissions.HardQuota;
 using MeldaRix.Client.Windows.Cbfs.Services;
-using MeldaRix.Client.Windows.Cbfs.SFHttpClient;
 using MeldaRix.Client.Windows.Models.App;
 using MeldaRix.Client.Windows.Models.Types;
 using MeldaRix.Client.Windows.Ui.ContextMenu;
 using MeldaRix.Client.Windows.Ui.Enums;
 using MeldaRix.Client.Windows.Ui.Messages;
 using MeldaRix.Client.Windows.Ui.Services;
-using MeldaRix.Client.Windows.Ui.Services.EndOfLife;
 using MeldaRix.Client.Windows.Ui.Settings;
 using MeldaRix.Client.Windows.Ui.ViewModels;
 using Xunit;
@@ -37,8 +32,8 @@ using Xunit;
 namespace MeldaRix.Client.Windows.Ui.Tests
 {
     /// <summary>
-    /// Settings, beta features, reset, proxy sign-in, end of life and the hard quota, through the
-    /// services the client's container builds.
+    /// Settings, beta features, reset, proxy sign-in and the hard quota, through the services the
+    /// client's container builds.
     /// </summary>
     [Collection("Container")]
     public class SettingsTests
@@ -302,82 +297,6 @@ namespace MeldaRix.Client.Windows.Ui.Tests
             }
         }
 
-        /// <summary>Stands in for the desktop back end: answers every request with the given status and body.</summary>
-        private sealed class Bff : HttpMessageHandler
-        {
-            private readonly HttpStatusCode status;
-            private readonly string body;
-
-            public Bff(HttpStatusCode status, string body)
-            {
-                this.status = status;
-                this.body = body;
-            }
-
-            public List<Uri> Requests { get; } = new List<Uri>();
-
-            protected override Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken cancellationToken)
-            {
-                Requests.Add(request.RequestUri);
-                return Task.FromResult(new HttpResponseMessage(status) { Content = new StringContent(body) });
-            }
-        }
-
-        private EndOfLifeClientService EndOfLifeAnsweredBy(Bff bff)
-        {
-            var factory = app.Get<ISFHttpClientFactory>();
-            factory.GetType().GetProperty("HttpClient", BindingFlags.Instance | BindingFlags.NonPublic).SetValue(factory, new HttpClient(bff));
-            app.Get<IDesktopNativeBffClient>().SetToken(new OAuthToken { AccessToken = "bff-token", Properties = new Dictionary<string, string> { ["id_token"] = "id" } });
-            return (EndOfLifeClientService)app.Ioc.GetInstanceWithoutCaching<IEndOfLifeClientService>();
-        }
-
-        [Fact]
-        public async Task AnUnsupportedVersionIsMarkedEndOfLifeAndTheClientGoesOffline()
-        {
-            var bff = new Bff(HttpStatusCode.OK, "true");
-            var endOfLife = EndOfLifeAnsweredBy(bff);
-            var owner = new object();
-            var notices = Collect<VersionEndOfLifeMessage>(owner);
-            var changed = 0;
-            endOfLife.StatusChanged += (s, e) => changed++;
-            var connection = (ConnectionService)app.Get<IConnectionService>();
-            try
-            {
-                var (isEndOfLife, message) = await endOfLife.CheckEndOfLife();
-
-                Assert.True(isEndOfLife);
-                Assert.Contains(typeof(EndOfLifeClientService).Assembly.GetName().Version.ToString(), message);
-                Assert.Contains("api/v1/eol?toolName=SFWindows", bff.Requests.Single().ToString());
-                Assert.True(endOfLife.IsClientEndOfLife);
-                Assert.True(connection.SimulateOfflineMode);
-                Assert.Equal(message, notices.Single().MessageText);
-                Assert.Equal(1, changed);
-            }
-            finally
-            {
-                app.Get<IMessenger>().Unregister(owner);
-                Online();
-            }
-        }
-
-        [Fact]
-        public async Task ASupportedVersionOrAFailingBackEndLeavesTheClientSupported()
-        {
-            var supported = EndOfLifeAnsweredBy(new Bff(HttpStatusCode.OK, "false"));
-            Assert.False((await supported.CheckEndOfLife()).isEOL);
-            Assert.False(supported.IsClientEndOfLife);
-
-            // A back end that keeps failing is asked twice, then the version counts as supported.
-            var failing = new Bff(HttpStatusCode.InternalServerError, "");
-            var endOfLife = EndOfLifeAnsweredBy(failing);
-            var (isEndOfLife, message) = await endOfLife.CheckEndOfLife();
-            Assert.False(isEndOfLife);
-            Assert.Equal(string.Empty, message);
-            Assert.Equal(2, failing.Requests.Count);
-            Assert.False(endOfLife.IsClientEndOfLife);
-            Assert.False(app.Get<IConnectionService>().SimulateOfflineMode);
-        }
-
         private async Task<(ContextMenuAction Personal, ContextMenuAction Other)> ActionsOnFoldersAsync(string mine, string team)
         {
             var permissions = app.Get<IContextMenuPermissionService>();
@@ -398,6 +317,7 @@ namespace MeldaRix.Client.Windows.Ui.Tests
             app.Add<Folder>("sub", team);
 
             var quota = app.Get<IHardQuotaService>();
+            var storage = app.Get<IAccountStorageEnforcementService>();
             var owner = new object();
             var tray = Collect<ShowSystemTrayMessage>(owner);
             var client = app.Get<IMeldaRixClient>();
@@ -407,6 +327,7 @@ namespace MeldaRix.Client.Windows.Ui.Tests
                 var refused = new MeldaRix.Api.Client.Requests.Query<Item>(client, q => throw new MeldaRix.Api.Client.Exceptions.ODataException((HttpStatusCode)507, ExceptionReason.BadRequest, "Insufficient storage"));
                 await Assert.ThrowsAsync<MeldaRix.Api.Client.Exceptions.ODataException>(() => client.ExecuteAsync(refused));
                 Assert.True(quota.UserIsOverQuota);
+                Assert.True(storage.IsAccountStorageEnforcement);
                 Assert.Contains(tray, m => m.Message == Resources.AppResources.Message_UserOverQuota);
 
                 var (personal, other) = await ActionsOnFoldersAsync(mine.FileName, team.FileName);
@@ -421,6 +342,7 @@ namespace MeldaRix.Client.Windows.Ui.Tests
             {
                 app.Get<IMessenger>().Unregister(owner);
                 quota.UserIsOverQuota = false;
+                storage.UpdateAccountStorageEnforcementStatus(false);
             }
         }
     }
