@@ -80,7 +80,7 @@ namespace MeldaRix.Client.Windows.Ui.DesktopNativeBff
         public async Task<TResult> ExecuteQuery<TResult>(HttpMethod method, string url, bool needAnonToken, Dictionary<string, string> parameters = default, CancellationToken ct = default)
         {
             var environmentTld = OAuthHelper.GetDesktopNativeBffBaseUrl(SFEnvironment.CurrentEnvironment.Type);
-            var queryUrl = environmentTld.TrimEnd('/') + "/" + url;
+            var queryUrl = environmentTld + url;
 
             if (needAnonToken)
             {
@@ -140,7 +140,7 @@ namespace MeldaRix.Client.Windows.Ui.DesktopNativeBff
         {
             // Process 1: Revoke OIDC token
             var environmentTld = OAuthHelper.GetDesktopNativeBffBaseUrl(SFEnvironment.CurrentEnvironment.Type);
-            var logoutApi = environmentTld.TrimEnd('/') + "/" + LogoutPath;
+            var logoutApi = environmentTld + LogoutPath;
 
             using var request = new HttpRequestMessage(HttpMethod.Delete, logoutApi);
             // The revoke call uses the signed-in token, and a missing or non-OIDC token throws
@@ -232,12 +232,8 @@ namespace MeldaRix.Client.Windows.Ui.DesktopNativeBff
                 ? await GetAnonToken().ConfigureAwait(false)
                 : await GetTokenAsync();
 
-            // IsOidcToken is called before the null check, so it runs even on a null token. The
-            // anonymous token is the identity provider's client-credentials token, which never
-            // carries an id token: it counts when it carries an access token.
-            var tokenToUseIsOidc = needAnonToken
-                ? !string.IsNullOrEmpty(tokenToUse?.AccessToken)
-                : tokenToUse.IsOidcToken();
+            // IsOidcToken is called before the null check, so it runs even on a null token.
+            var tokenToUseIsOidc = tokenToUse.IsOidcToken();
             if (tokenToUse == null || !tokenToUseIsOidc)
             {
                 throw new OIDCTokenNotValidException($"token is not valid, token is null? {tokenToUse == null}, oidc token? {tokenToUseIsOidc}");

@@ -455,7 +455,7 @@ namespace MeldaRix.Client
         public static string GetDesktopNativeBffBaseUrl(SFEnvironmentType environmentType)
         {
             var environment = SFEnvironment.Environments.Find(e => e.Type == environmentType) ?? SFEnvironment.CurrentEnvironment;
-            return "https://" + environment.BFFHostName;
+            return "https://" + environment.BFFHostName + "/";
         }
 
         private static string Sign(string value)
