@@ -545,11 +545,12 @@ namespace MeldaRix.Client.ViewModels
         }
 
         /// <summary>
-        /// Raises the change of everything that is read from the local user.
+        /// Writes the shared settings into the local user. The shared settings hold none of their
+        /// own (the e-mail is read from the user), so only the subclasses' values are written; the
+        /// settings window calls this on every change, so it raises none.
         /// </summary>
         public void UpdateLocalUserProperties()
         {
-            RaisePropertyChanged(string.Empty);
         }
     }
 
