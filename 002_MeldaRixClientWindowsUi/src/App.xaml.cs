@@ -164,8 +164,9 @@ namespace MeldaRix.Client.Windows.Ui
             }
             else
             {
-                // The application ends when its last window closes.
-                ShutdownMode = ShutdownMode.OnLastWindowClose;
+                // The application ends when its main window, the hidden MainWindow that OnStartup
+                // creates, closes: the tray's Exit closes it. Other windows may stay open or hidden.
+                ShutdownMode = ShutdownMode.OnMainWindowClose;
 
                 // InitApp builds the container, so it must run before anything below that resolves
                 // services through ServiceLocator or Ioc.
@@ -477,8 +478,11 @@ namespace MeldaRix.Client.Windows.Ui
                         ioc.GetInstance<SettingsViewModel>() as SfWindowsSettingsViewModel
                     );
 
-                    // When we receive a remote action, we need to open this window so initialize it now
-                    (Current.MainWindow as MainWindow)?.Init(
+                    // When we receive a remote action, we need to open this window so initialize it now.
+                    // It is created here, hidden, as the application's main window (no StartupUri).
+                    var mainWindow = new MainWindow();
+                    MainWindow = mainWindow;
+                    mainWindow.Init(
                         ioc.GetInstance<IRemoteActionQueue>(),
                         ioc.GetInstance<ILogger>(),
                         ioc.GetInstance<IKnownFolderService>(), 

@@ -196,7 +196,7 @@ namespace MeldaRix.Client.Windows.Ui
             ioc.Register<MeldaRix.Client.Windows.Ui.Helpers.ITransferMessageAggregator, MeldaRix.Client.Windows.Ui.Helpers.TransferMessageAggregator>();
             ioc.Register<MeldaRix.Client.Windows.Ui.Helpers.IZipFileWrapper, MeldaRix.Client.Windows.Ui.Helpers.ZipFileWrapper>();
             ioc.Register<MeldaRix.Client.Windows.Ui.ISfWindowsApp, MeldaRix.Client.Windows.Ui.SfWindowsApp>();
-            ioc.Register<MeldaRix.Client.Windows.Ui.Notifications.INotificationManagerWrapper, MeldaRix.Client.Windows.Ui.Notifications.NotificationManagerWrapper>();
+            // INotificationManagerWrapper is not registered here: it needs the tray icon, so App.OnStartup registers it.
             ioc.Register<MeldaRix.Client.Windows.Ui.Services.Conflicts.IConflictMessageDecider, MeldaRix.Client.Windows.Ui.Services.Conflicts.ConflictMessageDecider>();
             ioc.Register<MeldaRix.Client.Windows.Ui.Services.Conflicts.IConflictResolutionListener, MeldaRix.Client.Windows.Ui.Services.Conflicts.ConflictResolutionListener>();
             ioc.Register<MeldaRix.Client.Windows.Ui.Services.Conflicts.IConflictResolutionWindowManager, MeldaRix.Client.Windows.Ui.Services.Conflicts.ConflictResolutionWindowManager>();

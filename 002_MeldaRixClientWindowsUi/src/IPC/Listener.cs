@@ -269,6 +269,26 @@ namespace MeldaRix.Client.Windows.Ui.IPC
 		}
 
 		/// <summary>
+		/// The SID of the user the client runs as. Mono has no Windows SIDs (WindowsIdentity.User is
+		/// not implemented there): the DACL then names the owner (OW); the IPC stand-in under Mono
+		/// reads no DACL and keeps its socket to its user.
+		/// </summary>
+		private static string CurrentUserSid()
+		{
+			using (WindowsIdentity wi = WindowsIdentity.GetCurrent())
+			{
+				try
+				{
+					return wi.User.ToString();
+				}
+				catch (NotImplementedException)
+				{
+					return "OW";
+				}
+			}
+		}
+
+		/// <summary>
 		/// Builds the IPC DACL (SDDL) that grants access to interactive users
 		/// and to the current user
 		/// </summary>
@@ -279,10 +299,7 @@ namespace MeldaRix.Client.Windows.Ui.IPC
 			string myUserSid = string.Empty;
 
 
-			using (WindowsIdentity wi = WindowsIdentity.GetCurrent())
-			{
-				myUserSid = wi.User.ToString();
-			}
+			myUserSid = CurrentUserSid();
 
 			// "D:P" starts a protected DACL, so entries inherited from a parent do not apply.
 			retVal = "D:P";
@@ -312,10 +329,7 @@ namespace MeldaRix.Client.Windows.Ui.IPC
 			string retVal = string.Empty;
 			string myUserSid = string.Empty;
 
-			using (WindowsIdentity wi = WindowsIdentity.GetCurrent())
-			{
-				myUserSid = wi.User.ToString();
-			}
+			myUserSid = CurrentUserSid();
 
 			retVal = "D:P";
 			// Unlike the service variant, this DACL names SY instead of IU, so the IPC endpoint is

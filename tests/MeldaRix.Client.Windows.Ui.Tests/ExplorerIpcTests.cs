@@ -1,0 +1,96 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using System.Text;
+using MeldaRix.Client.Windows.Ui.ContextMenu;
+using MeldaRix.Client.Windows.Ui.ContextMenu.Factory;
+using Newtonsoft.Json.Linq;
+using Xunit;
+
+namespace MeldaRix.Client.Windows.Ui.Tests
+{
+    /// <summary>
+    /// The file explorer's requests (C4) through the native IPC stand-in (stubs/native/ipc.c): the
+    /// client's Listener serves them, and the test connects and asks as the shell extension does,
+    /// through the client's WindowsIpc.
+    /// </summary>
+    public class ExplorerIpcTests
+    {
+        /// <summary>Calls a function of the client's (internal) WindowsIpc; out values come back in args.</summary>
+        private static uint Ipc(string function, params object[] args)
+        {
+            Type ipc = typeof(ContextMenuService).Assembly.GetType("MeldaRix.Client.Windows.Ui.Interop.WindowsIpc");
+            MethodInfo method = Array.Find(ipc.GetMethods(BindingFlags.Static | BindingFlags.NonPublic), m => m.Name == function && m.GetParameters().Length == args.Length);
+            return Convert.ToUInt32(method.Invoke(null, args));
+        }
+
+        private static string Receive(int handle)
+        {
+            var args = new object[] { handle, null };
+            Assert.Equal(0u, Ipc("WinIpcReceiveString", args));
+            return (string)args[1];
+        }
+
+        private static void Send(int handle, string text) => Assert.Equal(0u, Ipc("WinIpcSend", handle, Encoding.UTF8.GetBytes(text + "\0")));
+
+        private static int Connect()
+        {
+            var created = new object[] { 0 };
+            Assert.Equal(0u, Ipc("WinIpcCreate", created));
+            int handle = (int)created[0];
+            uint result = Ipc("WinIpcConnect", handle, Encoding.UTF8.GetBytes("SFWindowsIPC\0"));
+            if (result != 0)
+            {
+                Ipc("WinIpcDestroy", handle);
+                return 0;
+            }
+
+            return handle;
+        }
+
+        [Fact]
+        public void AnExplorerRequestThroughTheIpcStandInReachesItsActionAndIsAnswered()
+        {
+            // The socket lives in a folder of the test's own, so no running client or other test run shares it.
+            string folder = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "mrx-ipc-" + Guid.NewGuid().ToString("N").Substring(0, 8))).FullName;
+            Environment.SetEnvironmentVariable("MELDARIX_IPC_DIR", folder);
+            using var drive = new ItemCommandsDrive();
+            // The container's parts, as ItemCommandsDrive.Run builds the handler (without the conflict window).
+            var actions = drive.Build<ContextMenuActionService>(drive.Build<ContextMenuActionFactory>(drive.ProcessHelper));
+            var lazyActions = new Lazy<IContextMenuActionService>(() => actions);
+            // ContextMenuService.Start first hooks the console's end events (kernel32's SetConsoleCtrlHandler,
+            // which Mono lacks), then starts its Listener with its own parts: the Listener is started so here.
+            Type listenerType = typeof(ContextMenuService).Assembly.GetType("MeldaRix.Client.Windows.Ui.IPC.Listener");
+            ConstructorInfo constructor = listenerType.GetConstructors().Single();
+            object[] parts = { drive.Build<ContextMenuActionHandler>(lazyActions), lazyActions };
+            var listener = (IDisposable)constructor.Invoke(constructor.GetParameters()
+                .Select(p => parts.FirstOrDefault(p.ParameterType.IsInstanceOfType) ?? drive.Ioc.GetService(p.ParameterType)).ToArray());
+            Assert.Equal("SfSuccess", listenerType.GetMethod("Start").Invoke(listener, null).ToString());
+            try
+            {
+                int handle = Connect();
+                Assert.NotEqual(0, handle);
+                // The handshake, then one request as the shell extension sends it: NUL-terminated JSON.
+                Assert.Equal("HOST.EXAMPLE", Receive(handle));
+                Send(handle, "PEER.EXAMPLE");
+                string file = drive.PathOf(drive.Folder.Name, "a.txt").Value;
+                Send(handle, new JObject { ["command"] = "AddFavorite", ["localPath"] = file }.ToString(Newtonsoft.Json.Formatting.None));
+
+                JObject answer = JObject.Parse(Receive(handle));
+                Assert.Equal("SfSuccess", (string)answer["response"]["SfResult_txt"]);
+                Assert.NotNull(drive.File.Favorite);
+                Ipc("WinIpcDestroy", handle);
+            }
+            finally
+            {
+                // As ContextMenuService disposes it when App_Exit stops the service: the name no longer answers.
+                listener.Dispose();
+            }
+
+            Assert.True(ItemCommandsDrive.WaitFor(() => Connect() == 0));
+            Environment.SetEnvironmentVariable("MELDARIX_IPC_DIR", null);
+            Directory.Delete(folder, true);
+        }
+    }
+}
