@@ -139,6 +139,9 @@ namespace MeldaRix.Client.Windows.Ui.Windows
 			if (!eventArgs.IsSessionCreated &&
 				eventArgs.ShouldRetry)
 			{
+				// The login page asks again, so closing the window from here on must release the
+				// waiting login once more.
+				webPopLoginFinished = false;
 				ShowWebPop();
 			}
 			else

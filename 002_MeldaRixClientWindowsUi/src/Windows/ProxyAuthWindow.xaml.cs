@@ -31,10 +31,11 @@ namespace MeldaRix.Client.Windows.Ui.Windows
         public override void Show()
         {
             // Credentials are tried before the window is displayed; if that succeeds, the window
-            // is closed.
+            // reports completion and closes without being shown.
             if (ProxyAuthControl.TryAddProxyCredentials())
             {
-                Close();
+                ProxyAuthControl_ProxyAuthCompleted(this, EventArgs.Empty);
+                return;
             }
             base.Show();
         }
