@@ -83,6 +83,20 @@ namespace MeldaRix.Client.Windows.Ui.Tests
             Assert.NotNull(ioc.GetInstance<Obrotro.ContentCollaboration.Libraries.FluentFlags.IReadOnlyFlagRegistry<string>>());
             Assert.Same(Ioc.Messenger, ioc.GetInstance<IMessenger>());
             Assert.NotNull(Ioc.ViewModelService);
+            // What OnStartup takes for the tray's view model and MainWindow.Init.
+            foreach (Type type in new[]
+            {
+                typeof(ILoginService), typeof(MeldaRix.Client.Windows.Cbfs.Conflict.IConflictDetectionService), typeof(MeldaRix.Client.Windows.Cbfs.RemoteAction.IFailedActionService),
+                typeof(MeldaRix.Client.Windows.Cbfs.Permissions.IFeaturePermissionService), typeof(MeldaRix.Client.Windows.Cbfs.Services.IConnectionChangeHandler),
+                typeof(MeldaRix.Client.Windows.Cbfs.Services.IEndOfLifeClientService), typeof(MeldaRix.Client.ViewModels.SettingsViewModel), typeof(MeldaRix.Client.Windows.Cbfs.RemoteAction.IRemoteActionQueue),
+                typeof(MeldaRix.Client.Windows.Cbfs.Services.KnownFolderRedirection.IKnownFolderService), typeof(MeldaRix.Client.Core.Services.IUIDispatcherService),
+            })
+            {
+                Assert.NotNull(ioc.GetService(type));
+            }
+
+            // The notification manager needs the tray icon, so App registers it itself once the icon exists.
+            Assert.False(ioc.IsRegistered<Notifications.INotificationManagerWrapper>());
         }
 
         [Fact]
