@@ -19,7 +19,9 @@ namespace MeldaRix.Client.Windows.Ui.Dialogs
         public MessageDialog(string message) : base(null)
         {
             InitializeComponent();
-            DataContext = this;
+            // The checkbox properties are plain and set by the caller's initializer after this
+            // constructor, so the bindings read them only once the dialog is loaded.
+            Loaded += (_, _) => DataContext = this;
             MessageText.Text = message;
             // The one-line form hides the second line so it takes no space.
             MessageLine2Text.Visibility = Visibility.Collapsed;
@@ -28,7 +30,7 @@ namespace MeldaRix.Client.Windows.Ui.Dialogs
         public MessageDialog(string message, string message2) : base(null)
         {
             InitializeComponent();
-            DataContext = this;
+            Loaded += (_, _) => DataContext = this;
             MessageText.Text = message;
             MessageLine2Text.Text = message2;
             MessageLine2Text.Visibility = Visibility.Visible;

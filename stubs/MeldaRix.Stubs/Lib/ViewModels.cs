@@ -241,6 +241,17 @@ namespace MeldaRix.Client.ViewModels
             }
         }
 
+        /// <summary>
+        /// The entry's rights, edited in place on AccessControl; each change is announced under its own name.
+        /// </summary>
+        public bool? CanView { get => AccessControl?.CanView; set { AccessControl.CanView = value; RaisePropertyChanged(); } }
+        public bool? CanDownload { get => AccessControl?.CanDownload; set { AccessControl.CanDownload = value; RaisePropertyChanged(); } }
+        public bool? CanUpload { get => AccessControl?.CanUpload; set { AccessControl.CanUpload = value; RaisePropertyChanged(); } }
+        public bool? CanDelete { get => AccessControl?.CanDelete; set { AccessControl.CanDelete = value; RaisePropertyChanged(); } }
+        public bool? CanManagePermissions { get => AccessControl?.CanManagePermissions; set { AccessControl.CanManagePermissions = value; RaisePropertyChanged(); } }
+        public bool? NotifyOnUpload { get => AccessControl?.NotifyOnUpload; set { AccessControl.NotifyOnUpload = value; RaisePropertyChanged(); } }
+        public bool? NotifyOnDownload { get => AccessControl?.NotifyOnDownload; set { AccessControl.NotifyOnDownload = value; RaisePropertyChanged(); } }
+
         public ContactViewModel ContactViewModel
         {
             get => contactViewModel;
