@@ -81,6 +81,8 @@ namespace MeldaRix.Client.Windows.Ui.Tests
                 Assert.Equal("SfSuccess", (string)answer["response"]["SfResult_txt"]);
                 Assert.NotNull(drive.File.Favorite);
                 Ipc("WinIpcDestroy", handle);
+                // Favorites are the user's: another test's a.txt must not meet this one there.
+                drive.Run("RemoveFavorite", drive.PathOf(drive.Folder.Name, "a.txt"));
             }
             finally
             {

@@ -155,7 +155,7 @@ namespace MeldaRix.Client.Windows.Ui.Tests
         public async Task TokenRefreshFailsWithoutARefreshToken()
         {
             var ioc = Start();
-            var failed = new OAuthToken { AccessToken = "expired", RefreshToken = "" };
+            var failed = new OAuthToken { AccessToken = "expired", RefreshToken = "", Subdomain = "meldarix-example" };
             ioc.GetInstance<ICurrentTokenWrapper>().Set(failed);
 
             await Assert.ThrowsAsync<MeldaRix.Api.Client.Exceptions.OAuthErrorException>(() => ioc.GetInstance<ITokenRefresher>().RefreshAfterAuthFailure(failed));

@@ -75,6 +75,26 @@ namespace ObdaVik.Tests
         }
 
         [Fact]
+        public async Task S1_Restart_WhileAClientOfTheStoppedServiceIsConnected_ServesTheNextRequest()
+        {
+            Start();
+            using (var waiting = new System.IO.Pipes.NamedPipeClientStream(".", pipeName))
+            {
+                // A client still being served when the service stops (it has sent nothing yet), while the
+                // server waits for its next one.
+                waiting.Connect(5000);
+                Thread.Sleep(500);
+                service.StopService();
+                service = null;
+
+                var send = Send(new CopyLogFilesRequest());
+
+                Assert.Same(send, await Task.WhenAny(send, Task.Delay(10000)));
+                Assert.Equal(CommandResult.Success, (await send).Result);
+            }
+        }
+
+        [Fact]
         public async Task S2_CopyLogFiles_CopiesServiceLogsIntoCallersTempLogFiles()
         {
             var response = await Send(new CopyLogFilesRequest());

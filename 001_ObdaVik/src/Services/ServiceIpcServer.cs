@@ -45,6 +45,17 @@ namespace ObdaVik.Services
                 await Task.WhenAny(connection, Task.Delay(Timeout.Infinite, ct));
                 if (ct.IsCancellationRequested)
                 {
+                    if (!OnWindows && !connection.IsCompleted)
+                    {
+                        // Off Windows the wait ignores its cancellation and, while a client of this name is still
+                        // being served, takes the next connection, even one meant for a later server: it is ended
+                        // with a connection of its own.
+                        using (var wake = new NamedPipeClientStream(".", pipeName))
+                        {
+                            wake.Connect(1000);
+                        }
+                    }
+
                     pipe.Dispose();
                     break;
                 }

@@ -3,6 +3,7 @@ using System.Net.Http;
 using System.Threading.Tasks;
 using MeldaRix.Api.Client.Logging;
 using MeldaRix.Client.Windows.Cbfs.DesktopNativeBff;
+using MeldaRix.Client.Windows.Cbfs.Extensions;
 
 namespace MeldaRix.Client.Windows.Ui.DesktopNativeBff
 {
@@ -30,8 +31,10 @@ namespace MeldaRix.Client.Windows.Ui.DesktopNativeBff
             try
             {
                 // Any failure, including the retry limit, a bad token or cancellation, is caught
-                // below and reported as not end-of-life.
-                return await this.bffClient.ExecuteQuery<bool>(HttpMethod.Get, url, false);
+                // below and reported as not end-of-life. Before sign-in there is no user token, so
+                // the query then goes with the anonymous token.
+                var signedIn = (await this.bffClient.GetTokenAsync()).IsOidcToken();
+                return await this.bffClient.ExecuteQuery<bool>(HttpMethod.Get, url, !signedIn);
             }
             catch (Exception e)
             {

@@ -13,10 +13,14 @@ namespace MeldaRix.Client.Windows.Cbfs.Extensions
         /// <summary>A token counts as almost expired this long before its end.</summary>
         public static readonly TimeSpan ExpiryMargin = TimeSpan.FromMinutes(5);
 
-        /// <summary>An OIDC token came with an id token.</summary>
+        /// <summary>
+        /// An OIDC token came with an id token, or is the identity provider's client token (the
+        /// anonymous one): an access token that names no account.
+        /// </summary>
         public static bool IsOidcToken(this OAuthToken token)
         {
-            return token?.Properties != null && token.Properties.TryGetValue("id_token", out string idToken) && !string.IsNullOrEmpty(idToken);
+            return (token?.Properties != null && token.Properties.TryGetValue("id_token", out string idToken) && !string.IsNullOrEmpty(idToken))
+                || (!string.IsNullOrEmpty(token?.AccessToken) && string.IsNullOrEmpty(token.Subdomain));
         }
 
         /// <summary>
