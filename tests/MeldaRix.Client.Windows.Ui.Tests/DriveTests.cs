@@ -89,10 +89,11 @@ namespace MeldaRix.Client.Windows.Ui.Tests
                 var failed = queue.EnqueueExternalUpload(new MountPointPath(TempFile("lost.txt", "x")), App.Client.Items.GetEntityUriFromId("no-such-folder"));
                 sent.GetAwaiter().GetResult();
                 Assert.Equal(Cbfs.Transfer.TransferStatus.Failed, failed.GetAwaiter().GetResult());
-                aggregator.GetType().GetMethod("SendAggregation", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(aggregator, null);
+                var sendAggregation = aggregator.GetType().GetMethod("SendAggregation", BindingFlags.Instance | BindingFlags.NonPublic);
 
+                // The queue may report a transfer's end just after its task has completed: batches go out until none is pending.
+                Assert.True(ItemCommandsDrive.WaitFor(() => sendAggregation.Invoke(aggregator, null) == null && !transfers.HasPendingTransfers));
                 Assert.Equal(new[] { "budget.xlsx" }, transfers.CompletedTransfers.Select(t => t.Item.Name.Value));
-                Assert.False(transfers.HasPendingTransfers);
             }
             finally
             {

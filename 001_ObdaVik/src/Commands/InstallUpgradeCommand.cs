@@ -29,7 +29,18 @@ namespace ObdaVik.Commands
         public async Task<CommandResponse> Execute(uint callerSessionId, NamedPipeServerStream pipeServerStream, TextWriter writer)
         {
             var installComplete = new TaskCompletionSource<InstallCompleteEventArgs>();
-            EventHandler<int> onProgress = (sender, percent) => writer.WriteLine($"Progress: {percent}");
+            // The download may still report progress after it has completed: nothing follows the completion line.
+            var completed = false;
+            EventHandler<int> onProgress = (sender, percent) =>
+            {
+                lock (installComplete)
+                {
+                    if (!completed)
+                    {
+                        writer.WriteLine($"Progress: {percent}");
+                    }
+                }
+            };
             EventHandler<InstallCompleteEventArgs> onComplete = (sender, args) => installComplete.TrySetResult(args);
             updateService.DownloadProgressChangedEvent += onProgress;
             updateService.InstallCompleteEvent += onComplete;
@@ -43,7 +54,11 @@ namespace ObdaVik.Commands
                 }
 
                 var complete = await installComplete.Task;
-                writer.WriteLine($"InstallComplete: {(complete.Success ? "Success" : "Failed")}");
+                lock (installComplete)
+                {
+                    completed = true;
+                    writer.WriteLine($"InstallComplete: {(complete.Success ? "Success" : "Failed")}");
+                }
                 return complete.Success ? new CommandResponse() : new CommandResponse(complete.Exception ?? new Exception("Update failed"));
             }
             catch (Exception exception)
