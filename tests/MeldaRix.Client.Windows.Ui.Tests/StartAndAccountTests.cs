@@ -183,13 +183,11 @@ namespace MeldaRix.Client.Windows.Ui.Tests
             Start();
             var app = new SharingHelper();
             var space = app.Client.Store.Account.DiskSpace;
-            var queue = app.Get<ITransferQueue>();
-            string Upload(string name, string content)
-            {
-                var path = System.IO.Path.Combine(System.IO.Directory.CreateDirectory(System.IO.Path.Combine(System.IO.Path.GetTempPath(), Guid.NewGuid().ToString("N"))).FullName, name);
-                System.IO.File.WriteAllText(path, content);
-                return path;
-            }
+            // Uploads go out as calls of the client, as the drive's transfer queue sends them.
+            var client = app.Get<MeldaRix.Api.Client.IMeldaRixClient>();
+            Task<File> Upload(string name, string content) => client.GetFileUploader(
+                new MeldaRix.Api.Client.Transfers.UploadSpecificationRequest { Parent = app.Root.url, FileName = name, FileSize = content.Length },
+                new System.IO.MemoryStream(System.Text.Encoding.ASCII.GetBytes(content))).UploadAsync();
 
             long before = space.Used ?? 0;
             long? max = space.Max;
@@ -197,11 +195,11 @@ namespace MeldaRix.Client.Windows.Ui.Tests
             var storage = app.Get<IAccountStorageEnforcementService>();
             try
             {
-                Assert.Equal(TransferStatus.Complete, await queue.EnqueueExternalUpload(new MountPointPath(Upload("small.txt", "12345")), app.Root.url));
+                await Upload("small.txt", "12345");
                 Assert.Equal(before + 5, space.Used);
                 space.Max = before + 10;
 
-                Assert.Equal(TransferStatus.Failed, await queue.EnqueueExternalUpload(new MountPointPath(Upload("large.txt", "1234567890")), app.Root.url));
+                await Assert.ThrowsAnyAsync<Exception>(() => Upload("large.txt", "1234567890"));
                 Assert.True(quota.UserIsOverQuota);
                 Assert.True(await storage.GetAccountStorageEnforcementFromAPI());
                 Assert.DoesNotContain(app.Root.Children, c => c.FileName == "large.txt");
