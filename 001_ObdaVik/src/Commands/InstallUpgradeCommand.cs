@@ -30,12 +30,11 @@ namespace ObdaVik.Commands
         {
             var installComplete = new TaskCompletionSource<InstallCompleteEventArgs>();
             // The download may still report progress after it has completed: nothing follows the completion line.
-            var completed = false;
             EventHandler<int> onProgress = (sender, percent) =>
             {
                 lock (installComplete)
                 {
-                    if (!completed)
+                    if (!installComplete.Task.IsCompleted)
                     {
                         writer.WriteLine($"Progress: {percent}");
                     }
@@ -56,7 +55,6 @@ namespace ObdaVik.Commands
                 var complete = await installComplete.Task;
                 lock (installComplete)
                 {
-                    completed = true;
                     writer.WriteLine($"InstallComplete: {(complete.Success ? "Success" : "Failed")}");
                 }
                 return complete.Success ? new CommandResponse() : new CommandResponse(complete.Exception ?? new Exception("Update failed"));
