@@ -18,9 +18,8 @@ namespace MeldaRix.Client.Windows.Ui.Tests
 {
     /// <summary>
     /// The Explorer command path built from the client's own classes over the real stand-ins: an
-    /// API store with one folder under the top folder, and a drive folder under the temp folder.
-    /// The container cannot build these yet (no IFileSystemNotifier, IConnectorAuthInitiator or
-    /// analytics events implementation), so each class is built here with what exists.
+    /// API store with one folder under the top folder, and a drive folder under the temp folder,
+    /// each class built here over them with only the parts these commands use.
     /// </summary>
     internal sealed class ExplorerCommandsDrive
     {

@@ -1,17 +1,16 @@
 // Stand-in for the product's sync engine and drive (MeldaRix.Client.Windows.Cbfs.Services.NameMigration), which is not in this repo.
 using System;
 using System.Collections.Concurrent;
-using System.Collections.Generic;
 using System.IO.Abstractions;
-using System.Linq;
 using MeldaRix.Api.Client.Logging;
 
 namespace MeldaRix.Client.Windows.Cbfs.Services.NameMigration
 {
     /// <summary>
-    /// Moves the app's data folders (under the local and the roaming application data) from a former
-    /// product name to the current one: the folder names run from oldest to current, and when the
-    /// current folder is missing, the newest former folder that exists is moved to it.
+    /// Moves the app's data folder from the former company and product names to the current ones, under the
+    /// local and the roaming application data. The names are: the former and the current company folder, the
+    /// former and the current product folder; the folder moves only when the former one exists and the current
+    /// one does not.
     /// </summary>
     public class AppDataMigrationService
     {
@@ -26,14 +25,13 @@ namespace MeldaRix.Client.Windows.Cbfs.Services.NameMigration
 
         public void MigrateFoldersIfNecessary(string[] folderNames)
         {
-            if (folderNames == null || folderNames.Length < 2)
-            {
-                return;
-            }
-
             foreach (var root in new[] { Environment.SpecialFolder.LocalApplicationData, Environment.SpecialFolder.ApplicationData })
             {
-                MigrateUnder(Environment.GetFolderPath(root), folderNames);
+                string rootPath = Environment.GetFolderPath(root);
+                if (!string.IsNullOrEmpty(rootPath))
+                {
+                    Migrate(fileSystem.Path.Combine(rootPath, folderNames[0], folderNames[2]), fileSystem.Path.Combine(rootPath, folderNames[1], folderNames[3]));
+                }
             }
         }
 
@@ -46,28 +44,15 @@ namespace MeldaRix.Client.Windows.Cbfs.Services.NameMigration
             }
         }
 
-        private void MigrateUnder(string root, string[] folderNames)
+        private void Migrate(string former, string current)
         {
-            if (string.IsNullOrEmpty(root))
-            {
-                return;
-            }
-
-            string current = fileSystem.Path.Combine(root, folderNames[folderNames.Length - 1]);
-            if (fileSystem.Directory.Exists(current))
-            {
-                return;
-            }
-
-            string? former = folderNames.Take(folderNames.Length - 1).Reverse()
-                .Select(name => fileSystem.Path.Combine(root, name))
-                .FirstOrDefault(path => fileSystem.Directory.Exists(path));
-            if (former == null)
+            if (!fileSystem.Directory.Exists(former) || fileSystem.Directory.Exists(current))
             {
                 return;
             }
 
             logger.Info($"[AppDataMigrationService] Moving {former} to {current}");
+            fileSystem.Directory.CreateDirectory(fileSystem.Path.GetDirectoryName(current));
             fileSystem.Directory.Move(former, current);
         }
     }
