@@ -1,7 +1,9 @@
-/* Stand-in for the few kernel32.dll functions the service calls that Mono lacks (built as libkernel32.so).
+/* Stand-in for the few kernel32.dll functions the service and the client call that Mono lacks (built as libkernel32.so).
    A pipe handle here is the Unix socket of the pipe; a session is the Unix user id of the peer. */
 #define _GNU_SOURCE
 #include <errno.h>
+#include <pthread.h>
+#include <stdint.h>
 #include <string.h>
 #include <sys/socket.h>
 
@@ -13,6 +15,53 @@ int GetShortPathName(const char *longPath, char *shortPath, int size)
         return length + 1;
     memcpy(shortPath, longPath, length + 1);
     return length;
+}
+
+/* The same for a UTF-16 path (the client's GetShortPathNameW). */
+int GetShortPathNameW(const uint16_t *longPath, uint16_t *shortPath, int size)
+{
+    int length = 0;
+    while (longPath[length] != 0)
+        length++;
+    if (length + 1 > size)
+        return length + 1;
+    memcpy(shortPath, longPath, (length + 1) * sizeof(uint16_t));
+    return length;
+}
+
+/* The console's control handler routines: added ones are kept, in order, until removed. */
+typedef int (*HandlerRoutine)(unsigned int ctrlType);
+#define MAX_HANDLER_ROUTINES 64
+static HandlerRoutine handlerRoutines[MAX_HANDLER_ROUTINES];
+static int handlerRoutineCount;
+static pthread_mutex_t handlerRoutineLock = PTHREAD_MUTEX_INITIALIZER;
+
+int SetConsoleCtrlHandler(HandlerRoutine routine, int add)
+{
+    int done = 0;
+    pthread_mutex_lock(&handlerRoutineLock);
+    if (add)
+    {
+        if (handlerRoutineCount < MAX_HANDLER_ROUTINES)
+        {
+            handlerRoutines[handlerRoutineCount++] = routine;
+            done = 1;
+        }
+    }
+    else
+    {
+        for (int i = handlerRoutineCount - 1; i >= 0 && !done; i--)
+        {
+            if (handlerRoutines[i] == routine)
+            {
+                memmove(&handlerRoutines[i], &handlerRoutines[i + 1], (handlerRoutineCount - i - 1) * sizeof(HandlerRoutine));
+                handlerRoutineCount--;
+                done = 1;
+            }
+        }
+    }
+    pthread_mutex_unlock(&handlerRoutineLock);
+    return done;
 }
 
 int GetNamedPipeClientSessionId(void *pipe, unsigned int *clientSessionId)

@@ -74,6 +74,23 @@ namespace MeldaRix.Client.Windows.Ui.Tests
         }
 
         [Fact]
+        public async Task APathOnTheDriveResolvesRightAfterTheDriveIsLoaded()
+        {
+            var file = App.Add<MeldaRix.Api.Client.Models.File>("loaded-" + Guid.NewGuid().ToString("N") + ".txt");
+            var provider = App.Get<Cbfs.IFilesystemProvider>();
+            // As SfWindowsApp.InitFuse loads the drive after sign-in.
+            if (!provider.IsMounted())
+            {
+                await provider.LoadAsync();
+            }
+
+            // A lookup on a drive that is not mounted waits 20 s for the mount.
+            var resolve = Task.Run(() => App.Get<IPathResolver>().Resolve(file));
+            Assert.Same(resolve, await Task.WhenAny(resolve, Task.Delay(5000)));
+            Assert.Equal(Path.Combine(DriveRoot, file.FileName), (await resolve).Value);
+        }
+
+        [Fact]
         public void AnUploadIsListedAmongTheCompletedTransfersAndAFailedOneIsNot()
         {
             var aggregator = App.Get<ITransferMessageAggregator>();

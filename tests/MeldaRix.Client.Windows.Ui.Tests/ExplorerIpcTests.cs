@@ -1,6 +1,5 @@
 using System;
 using System.IO;
-using System.Linq;
 using System.Reflection;
 using System.Text;
 using MeldaRix.Client.Windows.Ui.ContextMenu;
@@ -12,8 +11,8 @@ namespace MeldaRix.Client.Windows.Ui.Tests
 {
     /// <summary>
     /// The file explorer's requests (C4) through the native IPC stand-in (stubs/native/ipc.c): the
-    /// client's Listener serves them, and the test connects and asks as the shell extension does,
-    /// through the client's WindowsIpc.
+    /// Listener that ContextMenuService starts serves them, and the test connects and asks as the
+    /// shell extension does, through the client's WindowsIpc.
     /// </summary>
     public class ExplorerIpcTests
     {
@@ -50,7 +49,7 @@ namespace MeldaRix.Client.Windows.Ui.Tests
         }
 
         [Fact]
-        public void AnExplorerRequestThroughTheIpcStandInReachesItsActionAndIsAnswered()
+        public void AnExplorerRequestIsAnsweredByTheListenerThatTheContextMenuServiceStarts()
         {
             // The socket lives in a folder of the test's own, so no running client or other test run shares it.
             string folder = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "mrx-ipc-" + Guid.NewGuid().ToString("N").Substring(0, 8))).FullName;
@@ -59,14 +58,9 @@ namespace MeldaRix.Client.Windows.Ui.Tests
             // The container's parts, as ItemCommandsDrive.Run builds the handler (without the conflict window).
             var actions = drive.Build<ContextMenuActionService>(drive.Build<ContextMenuActionFactory>(drive.ProcessHelper));
             var lazyActions = new Lazy<IContextMenuActionService>(() => actions);
-            // ContextMenuService.Start first hooks the console's end events (kernel32's SetConsoleCtrlHandler,
-            // which Mono lacks), then starts its Listener with its own parts: the Listener is started so here.
-            Type listenerType = typeof(ContextMenuService).Assembly.GetType("MeldaRix.Client.Windows.Ui.IPC.Listener");
-            ConstructorInfo constructor = listenerType.GetConstructors().Single();
-            object[] parts = { drive.Build<ContextMenuActionHandler>(lazyActions), lazyActions };
-            var listener = (IDisposable)constructor.Invoke(constructor.GetParameters()
-                .Select(p => parts.FirstOrDefault(p.ParameterType.IsInstanceOfType) ?? drive.Ioc.GetService(p.ParameterType)).ToArray());
-            Assert.Equal("SfSuccess", listenerType.GetMethod("Start").Invoke(listener, null).ToString());
+            var service = drive.Build<ContextMenuService>(drive.Build<ContextMenuActionHandler>(lazyActions), lazyActions);
+            // As AppStateService starts it: the console's end events (kernel32's SetConsoleCtrlHandler), then its Listener.
+            service.Start();
             try
             {
                 int handle = Connect();
@@ -86,8 +80,8 @@ namespace MeldaRix.Client.Windows.Ui.Tests
             }
             finally
             {
-                // As ContextMenuService disposes it when App_Exit stops the service: the name no longer answers.
-                listener.Dispose();
+                // As App_Exit stops the service: its Listener is disposed and the name no longer answers.
+                service.Stop();
             }
 
             Assert.True(ItemCommandsDrive.WaitFor(() => Connect() == 0));

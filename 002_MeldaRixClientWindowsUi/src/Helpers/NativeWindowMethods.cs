@@ -46,7 +46,7 @@ namespace MeldaRix.Client.Windows.Ui.Helpers
         /// <returns>If the function succeeds, the return value is <b>the length,
         ///     in chars, of the string received by buffer lpszShortPath,</b>
         ///     not including the terminating null character.</returns>
-        [DllImport("kernel32.dll", EntryPoint = "GetShortPathNameW", CharSet = CharSet.Unicode, SetLastError = true)]
+        [DllImport("kernel32", EntryPoint = "GetShortPathNameW", CharSet = CharSet.Unicode, SetLastError = true)]
         internal static extern int GetShortPathName(string pathName, StringBuilder shortName, int cbShortName);
     }
 }

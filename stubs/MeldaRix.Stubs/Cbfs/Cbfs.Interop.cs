@@ -18,7 +18,7 @@ namespace MeldaRix.Client.Windows.Cbfs.Interop
             CTRL_SHUTDOWN_EVENT = 6,
         }
 
-        [DllImport("kernel32.dll", SetLastError = true)]
+        [DllImport("kernel32", SetLastError = true)]
         public static extern bool SetConsoleCtrlHandler(IntPtr handlerRoutine, bool add);
     }
 }

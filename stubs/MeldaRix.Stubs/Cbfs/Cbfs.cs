@@ -61,11 +61,10 @@ namespace MeldaRix.Client.Windows.Cbfs
         Task UnloadAsync(FileSystemUnloadMode mode);
     }
 
-    /// <summary>A drive over a local folder: the mount point is a local directory.</summary>
+    /// <summary>A drive over a local folder: the mount point is a local directory; loading the drive mounts it.</summary>
     public class LocalFolderFilesystemProvider : IFilesystemProvider
     {
         private readonly string mountPoint;
-        private bool loaded;
         private bool mounted;
 
         public LocalFolderFilesystemProvider(string mountPoint)
@@ -76,19 +75,11 @@ namespace MeldaRix.Client.Windows.Cbfs
         public Task LoadAsync()
         {
             Directory.CreateDirectory(mountPoint);
-            loaded = true;
+            mounted = true;
             return Task.CompletedTask;
         }
 
-        public async Task Mount()
-        {
-            if (!loaded)
-            {
-                await LoadAsync().ConfigureAwait(false);
-            }
-
-            mounted = Directory.Exists(mountPoint);
-        }
+        public Task Mount() => LoadAsync();
 
         public bool IsMounted() => mounted && Directory.Exists(mountPoint);
 
@@ -97,7 +88,6 @@ namespace MeldaRix.Client.Windows.Cbfs
         public Task UnloadAsync(FileSystemUnloadMode mode)
         {
             mounted = false;
-            loaded = false;
             if (mode == FileSystemUnloadMode.ClearDiskCache && Directory.Exists(mountPoint))
             {
                 Directory.Delete(mountPoint, true);
