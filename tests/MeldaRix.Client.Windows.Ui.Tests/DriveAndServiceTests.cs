@@ -6,9 +6,13 @@ using System.Threading.Tasks;
 using GalaSoft.MvvmLight.Messaging;
 using MeldaRix.Client.Core.Services;
 using MeldaRix.Client.Services;
+using MeldaRix.Client.SQLite.DatabaseModel;
+using MeldaRix.Client.Sync.Services;
+using MeldaRix.Client.Windows.Cbfs.Database;
 using MeldaRix.Client.Windows.Cbfs.Mount;
 using MeldaRix.Client.Windows.Cbfs.Services;
 using MeldaRix.Client.Windows.Ui.Services;
+using MeldaRix.Client.Windows.Ui.Users;
 using MeldaRix.Client.Windows.Ui.ViewModels;
 using Xunit;
 
@@ -41,7 +45,46 @@ namespace MeldaRix.Client.Windows.Ui.Tests
         }
 
         [Fact]
-        public async Task VacuumWithNoSignedInUserFindsNothingToDoAndStillFinishes()
+        public async Task VacuumAtStartBeforeSignInShrinksTheLastSignedInUsersDatabase()
+        {
+            var ioc = DriveAndServiceHelper.Container();
+            var identity = ioc.GetInstance<IIdentityService>();
+            identity.AppUser = null;
+            identity.LocalUser = null;
+            var users = (RoamingLocalUserService)ioc.GetInstance<ILocalUserService>();
+            var user = new LocalUser { Id = "vacuum-" + Guid.NewGuid().ToString("N"), UserDBGuid = Guid.NewGuid().ToString("N"), LastLogin = DateTimeOffset.Now };
+            await users.UpdateUserAsync(user);
+            string folder = Directory.CreateDirectory(Path.Combine(ioc.GetInstance<IDbPathProvider>().DbFolderPath, user.UserDBGuid)).FullName;
+            string file = Path.Combine(folder, "items.db");
+            using (var database = new global::SQLite.SQLiteConnection(file))
+            {
+                database.Execute("CREATE TABLE t (x BLOB)");
+                for (int i = 0; i < 20; i++)
+                {
+                    database.Execute("INSERT INTO t VALUES (zeroblob(50000))");
+                }
+
+                database.Execute("DELETE FROM t");
+            }
+
+            long before = new FileInfo(file).Length;
+            try
+            {
+                // As SfWindowsApp.StartDbVacuumIfNeeded runs it when the app restarts with /vacuumdb, before sign-in.
+                var viewModel = ioc.GetInstance<VacuumDatabasesViewModel>();
+                Assert.True(await viewModel.ShouldVacuum(CancellationToken.None));
+                Assert.True(await viewModel.VacuumDatabases(CancellationToken.None) > 0);
+                Assert.True(new FileInfo(file).Length < before);
+            }
+            finally
+            {
+                await users.DeleteUser(user.Id);
+                Directory.Delete(folder, true);
+            }
+        }
+
+        [Fact]
+        public async Task VacuumFindingNoDatabasesDoesNothingAndStillFinishes()
         {
             var viewModel = DriveAndServiceHelper.Container().GetInstance<VacuumDatabasesViewModel>();
 

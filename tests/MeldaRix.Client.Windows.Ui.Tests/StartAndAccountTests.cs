@@ -1,11 +1,13 @@
 using System;
 using System.Linq;
+using System.Threading;
 using System.Threading.Tasks;
 using GalaSoft.MvvmLight.Ioc;
 using GalaSoft.MvvmLight.Messaging;
 using MeldaRix.Api.Client.Security.Authentication.OAuth2;
 using MeldaRix.Client.Services;
 using MeldaRix.Client.Windows.Cbfs.AppLifecycle;
+using MeldaRix.Client.Windows.Cbfs.Enums;
 using MeldaRix.Client.Windows.Cbfs.Auth.ObrotroFilesAuth;
 using MeldaRix.Client.Windows.Cbfs.Auth.ObrotroFilesAuth.WebPop;
 using MeldaRix.Client.Windows.Cbfs.Permissions.HardQuota;
@@ -124,6 +126,43 @@ namespace MeldaRix.Client.Windows.Ui.Tests
             }
             finally
             {
+                Ioc.Messenger.Unregister(owner);
+            }
+        }
+
+        [Fact]
+        public async Task TheAppStateFollowsTheSessionAndAfterSignOutTheReminderAsksToSignInWhileActionsWait()
+        {
+            var ioc = Start();
+            new DriveHelper().Online(true);
+            // As App.InitApp starts them.
+            var state = ioc.GetInstance<MeldaRix.Client.Windows.Cbfs.Services.IAppStateMaintainer>();
+            state.Start();
+            ioc.GetInstance<Services.ILoginReminder>().Start();
+            var login = ioc.GetInstance<ILoginService>();
+            var queue = (MeldaRix.Client.Windows.Cbfs.RemoteAction.RemoteActionQueue)ioc.GetInstance<MeldaRix.Client.Windows.Cbfs.RemoteAction.IRemoteActionQueue>();
+            var action = new MeldaRix.Client.Windows.Cbfs.RemoteAction.Actions.RenameItem("/report.docx", "report2.docx", MeldaRix.Client.Windows.Cbfs.RemoteAction.ItemType.File);
+            var owner = new object();
+            ShowSystemTrayMessage reminder = null;
+            Ioc.Messenger.Register<ShowSystemTrayMessage>(owner, m => reminder = m, keepTargetAlive: true);
+            AnswerSignIn(owner, new OAuthAuthorizationCode { Code = "code-3" });
+            var all = AppState.UserAuthenticated | AppState.DriveMounted | AppState.NetworkAvailable | AppState.HasPendingActions;
+            try
+            {
+                Assert.True((await Within(login.CreateSession(false))).IsSessionCreated);
+                // As SfWindowsApp mounts the drive after sign-in.
+                await ioc.GetInstance<MeldaRix.Client.Windows.Cbfs.IFilesystemProvider>().LoadAsync();
+                queue.Enqueue(action);
+                Assert.True(SpinWait.SpinUntil(() => state.GetAppState() == all, 10000));
+                Assert.Null(reminder);
+
+                await login.DeleteSession(MeldaRix.Client.Windows.Cbfs.Auth.Logout.LogoutReason.UserInitiatedWithPreserveCache);
+                Assert.Equal(all & ~AppState.UserAuthenticated, state.GetAppState());
+                Assert.Equal(Resources.AppResources.Login_Reminder_Title, reminder?.Title);
+            }
+            finally
+            {
+                queue.Complete(action);
                 Ioc.Messenger.Unregister(owner);
             }
         }

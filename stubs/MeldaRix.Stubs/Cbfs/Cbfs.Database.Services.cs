@@ -5,17 +5,27 @@ using System.IO;
 using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
+using MeldaRix.Client.Services;
+using MeldaRix.Client.Sync.AppModel;
+using MeldaRix.Client.Sync.Services;
 
 namespace MeldaRix.Client.Windows.Cbfs.Database.Vacuum
 {
-    /// <summary>Compacts the SQLite files in the signed-in user's database folder with VACUUM.</summary>
+    /// <summary>
+    /// Compacts the SQLite files in the signed-in user's database folder with VACUUM; before sign-in (the vacuum at
+    /// start), in the last signed-in user's.
+    /// </summary>
     public class DbVacuumService : IDbVacuumService
     {
-        private readonly ISFWindowsDatabaseManager databaseManager;
+        private readonly IIdentityService identityService;
+        private readonly ILocalUserService localUserService;
+        private readonly IDbPathProvider dbPathProvider;
 
-        public DbVacuumService(ISFWindowsDatabaseManager databaseManager)
+        public DbVacuumService(IIdentityService identityService, ILocalUserService localUserService, IDbPathProvider dbPathProvider)
         {
-            this.databaseManager = databaseManager;
+            this.identityService = identityService;
+            this.localUserService = localUserService;
+            this.dbPathProvider = dbPathProvider;
         }
 
         public Progress<float> ProgressInFraction { get; } = new Progress<float>();
@@ -33,13 +43,13 @@ namespace MeldaRix.Client.Windows.Cbfs.Database.Vacuum
             var names = dbFileNames.ToList();
             return Task.Run(() =>
             {
-                string folder = databaseManager.GetCurrentUserDatabasePath();
+                string? folder = DatabaseFolder();
                 long freed = 0;
                 for (int i = 0; i < names.Count; i++)
                 {
                     cancellationToken.ThrowIfCancellationRequested();
-                    string path = Path.Combine(folder, Path.GetFileName(names[i]));
-                    if (System.IO.File.Exists(path))
+                    string path = Path.Combine(folder ?? string.Empty, Path.GetFileName(names[i]));
+                    if (folder != null && System.IO.File.Exists(path))
                     {
                         long before = new FileInfo(path).Length;
                         using (var connection = new global::SQLite.SQLiteConnection(path))
@@ -57,9 +67,15 @@ namespace MeldaRix.Client.Windows.Cbfs.Database.Vacuum
             }, cancellationToken);
         }
 
+        private string? DatabaseFolder()
+        {
+            ILocalUser user = identityService.LocalUser ?? localUserService.GetLastLoggedInUserAsync().GetAwaiter().GetResult();
+            return string.IsNullOrEmpty(user?.UserDBGuid) ? null : Path.Combine(dbPathProvider.DbFolderPath, user.UserDBGuid);
+        }
+
         private IEnumerable<string> DatabaseFiles()
         {
-            string folder = databaseManager.GetCurrentUserDatabasePath();
+            string? folder = DatabaseFolder();
             return string.IsNullOrEmpty(folder) || !Directory.Exists(folder)
                 ? Enumerable.Empty<string>()
                 : Directory.EnumerateFiles(folder, "*.db");

@@ -182,18 +182,61 @@ namespace MeldaRix.Client.Windows.Cbfs.Services
         AppState GetAppState();
     }
 
-    /// <summary>Keeps the app's state flags in memory and raises a change event.</summary>
+    /// <summary>
+    /// Keeps the app's state flags from what the engine knows: the session (created, deleted), the drive (mounted,
+    /// unmounted), the connection service's network state and the remote action queue's count; once started, it
+    /// follows them and raises a change event.
+    /// </summary>
     public class AppStateMaintainer : IAppStateMaintainer
     {
         private readonly object gate = new object();
+        private readonly MeldaRix.Client.Windows.Cbfs.Auth.ObrotroFilesAuth.ILoginService loginService;
+        private readonly IFilesystemProvider drive;
+        private readonly MeldaRix.Client.Core.Services.Connection.IConnectionService connectionService;
+        private readonly MeldaRix.Client.Windows.Cbfs.RemoteAction.IRemoteActionQueue actionQueue;
         private AppState state;
         private bool started;
+
+        public AppStateMaintainer(
+            MeldaRix.Client.Windows.Cbfs.Auth.ObrotroFilesAuth.ILoginService loginService,
+            IFilesystemProvider drive,
+            MeldaRix.Client.Core.Services.Connection.IConnectionService connectionService,
+            MeldaRix.Client.Windows.Cbfs.RemoteAction.IRemoteActionQueue actionQueue)
+        {
+            this.loginService = loginService;
+            this.drive = drive;
+            this.connectionService = connectionService;
+            this.actionQueue = actionQueue;
+        }
 
         public event EventHandler<AppStatesEventArgs>? AppStateChanged;
 
         public void Start()
         {
-            started = true;
+            lock (gate)
+            {
+                if (started)
+                {
+                    return;
+                }
+
+                started = true;
+            }
+
+            loginService.CreateSessionFinished += (sender, e) =>
+            {
+                if (e.IsSessionCreated)
+                {
+                    Set(AppState.UserAuthenticated, true);
+                }
+            };
+            loginService.DeleteSessionFinished += (sender, e) => Set(AppState.UserAuthenticated, false);
+            drive.MountChanged += (sender, mounted) => Set(AppState.DriveMounted, mounted);
+            connectionService.ConnectionChanged += (sender, e) => Set(AppState.NetworkAvailable, e.IsConnected);
+            actionQueue.ActionCountChanged += (sender, count) => Set(AppState.HasPendingActions, count > 0);
+            Set(AppState.DriveMounted, drive.IsMounted());
+            Set(AppState.NetworkAvailable, connectionService.IsConnected());
+            Set(AppState.HasPendingActions, actionQueue.State.HasFlag(MeldaRix.Client.Windows.Cbfs.RemoteAction.QueueState.HasRunnableActions));
         }
 
         public AppState GetAppState()
@@ -204,7 +247,7 @@ namespace MeldaRix.Client.Windows.Cbfs.Services
             }
         }
 
-        public void Set(AppState flags, bool on)
+        private void Set(AppState flags, bool on)
         {
             AppState previous;
             AppState current;
@@ -215,7 +258,7 @@ namespace MeldaRix.Client.Windows.Cbfs.Services
                 current = state;
             }
 
-            if (started && previous != current)
+            if (previous != current)
             {
                 AppStateChanged?.Invoke(this, new AppStatesEventArgs(previous, current));
             }

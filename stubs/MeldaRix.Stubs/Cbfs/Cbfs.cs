@@ -50,6 +50,9 @@ namespace MeldaRix.Client.Windows.Cbfs
     /// <summary>The drive: mounts a root folder and serves it.</summary>
     public interface IFilesystemProvider
     {
+        /// <summary>Raised when the drive is mounted (true) or unmounted (false).</summary>
+        event EventHandler<bool> MountChanged;
+
         Task LoadAsync();
 
         Task Mount();
@@ -72,10 +75,12 @@ namespace MeldaRix.Client.Windows.Cbfs
             this.mountPoint = mountPoint;
         }
 
+        public event EventHandler<bool>? MountChanged;
+
         public Task LoadAsync()
         {
             Directory.CreateDirectory(mountPoint);
-            mounted = true;
+            SetMounted(true);
             return Task.CompletedTask;
         }
 
@@ -87,13 +92,22 @@ namespace MeldaRix.Client.Windows.Cbfs
 
         public Task UnloadAsync(FileSystemUnloadMode mode)
         {
-            mounted = false;
+            SetMounted(false);
             if (mode == FileSystemUnloadMode.ClearDiskCache && Directory.Exists(mountPoint))
             {
                 Directory.Delete(mountPoint, true);
             }
 
             return Task.CompletedTask;
+        }
+
+        private void SetMounted(bool value)
+        {
+            if (mounted != value)
+            {
+                mounted = value;
+                MountChanged?.Invoke(this, value);
+            }
         }
     }
 }
