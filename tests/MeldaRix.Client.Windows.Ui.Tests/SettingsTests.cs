@@ -98,6 +98,33 @@ namespace MeldaRix.Client.Windows.Ui.Tests
         }
 
         [Fact]
+        public async Task StartWithWindowsIsKeptInTheUsersRunKeyForTheNextStart()
+        {
+            var settings = (SfWindowsSettingsViewModel)app.Get<SettingsViewModel>();
+            settings.LaunchOnStartup = true;
+            settings.UpdateLocalUserProperties();
+            try
+            {
+                // What the next start reads: App's --autostart check, then the settings screen.
+                using (var run = Microsoft.Win32.Registry.CurrentUser.OpenSubKey(@"SOFTWARE\Microsoft\Windows\CurrentVersion\Run"))
+                {
+                    Assert.EndsWith(Globals.LaunchOnStartupCommandLineArg, run?.GetValue(MeldaRix.Client.Windows.Cbfs.Globals.AppName) as string);
+                }
+
+                settings.SetLaunchOnStartupWithoutAnalytics(false);
+                await settings.LoadAsync();
+                Assert.True(settings.LaunchOnStartup);
+            }
+            finally
+            {
+                settings.LaunchOnStartup = false;
+                settings.UpdateLocalUserProperties();
+            }
+
+            Assert.False(MeldaRix.Client.Windows.Cbfs.Helpers.MeldaRixRegistryWrapper.ShouldLaunchOnStartup());
+        }
+
+        [Fact]
         public void AnUnreadableSettingsFileIsReadAsNoSettings()
         {
             var file = "t9-settings-" + Guid.NewGuid().ToString("N") + ".cfg";

@@ -99,6 +99,42 @@ namespace MeldaRix.Client.Windows.Ui.Tests
         }
 
         [Fact]
+        public void GroupPolicyValuesAreReadFromThePolicyKeyAndAbsentOnesKeepTheirDefaults()
+        {
+            var ioc = Start();
+            var gpo = ioc.GetInstance<MeldaRix.Client.Windows.Cbfs.GPO.IGpoService>();
+            string[] names = { "EnableApplication", "Account", "AutoUpdateMode" };
+            using (var policy = Microsoft.Win32.Registry.CurrentUser.CreateSubKey(MeldaRix.Client.Windows.Cbfs.GPO.GpoService.PolicyKeyPath))
+            {
+                policy.SetValue(names[0], 0, Microsoft.Win32.RegistryValueKind.DWord);
+                policy.SetValue(names[1], "acme.sf-api.example");
+                policy.SetValue(names[2], "Disabled");
+            }
+
+            try
+            {
+                // The admin's block at App start, the account the sign-in views and the connection check take, the updater's mode.
+                Assert.False(gpo.EnableApplication);
+                Assert.Equal(new MeldaRix.Client.Windows.Cbfs.GPO.MeldaRixAccount("acme", "sf-api.example"), gpo.Account);
+                Assert.False(ioc.GetInstance<MeldaRix.Client.Windows.Cbfs.Services.IAppUpdateRequestService>().ShouldRequestServiceForUpdate);
+                Assert.Equal(100, gpo.LogsFolderSizeInMB);
+                Assert.Empty(gpo.MountPoints);
+            }
+            finally
+            {
+                using (var policy = Microsoft.Win32.Registry.CurrentUser.OpenSubKey(MeldaRix.Client.Windows.Cbfs.GPO.GpoService.PolicyKeyPath, true))
+                {
+                    foreach (string name in names)
+                    {
+                        policy.DeleteValue(name, false);
+                    }
+                }
+            }
+
+            Assert.Null(gpo.EnableApplication);
+        }
+
+        [Fact]
         public async Task SignInExchangesTheCodeRefreshesTheTokenAndSignsOut()
         {
             var ioc = Start();

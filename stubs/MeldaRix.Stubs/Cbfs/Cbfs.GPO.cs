@@ -1,5 +1,9 @@
 // Stand-in for the product's sync engine and drive (MeldaRix.Client.Windows.Cbfs.GPO), which is not in this repo.
+using System;
 using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using Microsoft.Win32;
 
 namespace MeldaRix.Client.Windows.Cbfs.GPO
 {
@@ -86,33 +90,71 @@ namespace MeldaRix.Client.Windows.Cbfs.GPO
         IReadOnlyList<GpoMountPoint> MountPoints { get; }
     }
 
-    /// <summary>Group policy settings held in memory; with none set, every value is the default.</summary>
+    /// <summary>
+    /// Group policy settings, read at each use from <see cref="PolicyKeyPath"/>, the machine's key first, then the
+    /// user's: each member reads the value named after it (flags and numbers as DWORD, <see cref="AutoUpdateMode"/> by
+    /// name or number, <see cref="Account"/> as "subdomain.controlplane", <see cref="MountPoints"/> as a multi-string)
+    /// and keeps its default when neither key holds one. The configuration is valid unless a cache location is set
+    /// that is not a full path.
+    /// </summary>
     public class GpoService : IGpoService
     {
-        public bool HasValidGpoConfig { get; set; } = true;
+        public const string PolicyKeyPath = @"SOFTWARE\Policies\MeldaRix\MeldaRix for Windows";
 
-        public bool? EnableApplication { get; set; }
+        public bool HasValidGpoConfig => CacheLocation == null || Path.IsPathRooted(CacheLocation);
 
-        public MeldaRixAccount? Account { get; set; }
+        public bool? EnableApplication => Flag(nameof(EnableApplication));
 
-        public bool AlwaysRestartOnLogout { get; set; }
+        public MeldaRixAccount? Account
+        {
+            get
+            {
+                string account = Value(nameof(Account)) as string ?? string.Empty;
+                int dot = account.IndexOf('.');
+                return dot > 0 ? new MeldaRixAccount(account.Substring(0, dot), account.Substring(dot + 1)) : (MeldaRixAccount?)null;
+            }
+        }
 
-        public bool? ClearCacheOnLogout { get; set; }
+        public bool AlwaysRestartOnLogout => Flag(nameof(AlwaysRestartOnLogout)) ?? false;
 
-        public int? CacheSizeInMB { get; set; }
+        public bool? ClearCacheOnLogout => Flag(nameof(ClearCacheOnLogout));
 
-        public string? CacheLocation { get; set; }
+        public int? CacheSizeInMB => (int?)Number(nameof(CacheSizeInMB));
 
-        public bool UseCacheLocationForDatabases { get; set; }
+        public string? CacheLocation => Value(nameof(CacheLocation)) as string;
 
-        public long LogsFolderSizeInMB { get; set; } = 100;
+        public bool UseCacheLocationForDatabases => Flag(nameof(UseCacheLocationForDatabases)) ?? false;
 
-        public bool DisableTutorial { get; set; }
+        public long LogsFolderSizeInMB => Number(nameof(LogsFolderSizeInMB)) ?? 100;
 
-        public UpdateMode AutoUpdateMode { get; set; } = UpdateMode.Automatic;
+        public bool DisableTutorial => Flag(nameof(DisableTutorial)) ?? false;
 
-        public List<GpoMountPoint> MountPointList { get; } = new List<GpoMountPoint>();
+        public UpdateMode AutoUpdateMode => Value(nameof(AutoUpdateMode)) is object mode
+            ? (UpdateMode)Enum.Parse(typeof(UpdateMode), mode.ToString(), true)
+            : UpdateMode.Automatic;
 
-        public IReadOnlyList<GpoMountPoint> MountPoints => MountPointList;
+        public IReadOnlyList<GpoMountPoint> MountPoints =>
+            ((Value(nameof(MountPoints)) as string[]) ?? new string[0]).Select(path => new GpoMountPoint(path)).ToList();
+
+        private static object? Value(string name)
+        {
+            foreach (RegistryKey root in new[] { Registry.LocalMachine, Registry.CurrentUser })
+            {
+                using (RegistryKey? key = root.OpenSubKey(PolicyKeyPath))
+                {
+                    object? value = key?.GetValue(name);
+                    if (value != null)
+                    {
+                        return value;
+                    }
+                }
+            }
+
+            return null;
+        }
+
+        private static long? Number(string name) => Value(name) is object value ? Convert.ToInt64(value) : (long?)null;
+
+        private static bool? Flag(string name) => Number(name) is long value ? value != 0 : (bool?)null;
     }
 }

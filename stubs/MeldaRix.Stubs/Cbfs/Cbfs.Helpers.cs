@@ -5,6 +5,7 @@ using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Threading.Tasks;
+using Microsoft.Win32;
 
 namespace MeldaRix.Client.Windows.Cbfs.Helpers
 {
@@ -18,25 +19,66 @@ namespace MeldaRix.Client.Windows.Cbfs.Helpers
         string? GetDefaultEmailClient();
     }
 
-    /// <summary>Keeps the registry settings in memory for the running process.</summary>
+    /// <summary>
+    /// The app's settings in the registry: start with Windows (the current user's Run key), the embedded browser's
+    /// emulation (the current user's FEATURE_BROWSER_EMULATION key) and the default mail client (SOFTWARE\Clients\Mail,
+    /// the current user's, else the machine's).
+    /// </summary>
     public class MeldaRixRegistryWrapper : IMeldaRixRegistryWrapper
     {
-        private static bool launchOnStartup;
+        private const string RunKeyPath = @"SOFTWARE\Microsoft\Windows\CurrentVersion\Run";
+        private const string BrowserEmulationKeyPath = @"SOFTWARE\Microsoft\Internet Explorer\Main\FeatureControl\FEATURE_BROWSER_EMULATION";
+        private const string MailClientsKeyPath = @"SOFTWARE\Clients\Mail";
 
-        private readonly Dictionary<string, int> browserEmulation = new Dictionary<string, int>();
+        /// <summary>Whether the app starts with Windows: the current user's Run key names it.</summary>
+        public static bool ShouldLaunchOnStartup()
+        {
+            using (RegistryKey? run = Registry.CurrentUser.OpenSubKey(RunKeyPath))
+            {
+                return run?.GetValue(Globals.AppName) != null;
+            }
+        }
 
-        public bool LaunchOnStartup => launchOnStartup;
+        public void SetIEBrowserEmulation(string exeName, int version)
+        {
+            using (RegistryKey key = Registry.CurrentUser.CreateSubKey(BrowserEmulationKeyPath))
+            {
+                key.SetValue(exeName, version, RegistryValueKind.DWord);
+            }
+        }
 
-        /// <summary>Whether the app is set to start with Windows (the last value set in this process).</summary>
-        public static bool ShouldLaunchOnStartup() => launchOnStartup;
+        /// <summary>Adds the program, started with --autostart, to the current user's Run key, or takes it off.</summary>
+        public void SetLaunchOnStartup(bool launchOnStartup)
+        {
+            using (RegistryKey run = Registry.CurrentUser.CreateSubKey(RunKeyPath))
+            using (Process process = Process.GetCurrentProcess())
+            {
+                if (launchOnStartup)
+                {
+                    run.SetValue(Globals.AppName, $"\"{process.MainModule.FileName}\" --autostart");
+                }
+                else
+                {
+                    run.DeleteValue(Globals.AppName, false);
+                }
+            }
+        }
 
-        public string? DefaultEmailClient { get; set; }
+        public string? GetDefaultEmailClient()
+        {
+            foreach (RegistryKey root in new[] { Registry.CurrentUser, Registry.LocalMachine })
+            {
+                using (RegistryKey? mail = root.OpenSubKey(MailClientsKeyPath))
+                {
+                    if (mail?.GetValue(string.Empty) is string name && name.Length > 0)
+                    {
+                        return name;
+                    }
+                }
+            }
 
-        public void SetIEBrowserEmulation(string exeName, int version) => browserEmulation[exeName] = version;
-
-        public void SetLaunchOnStartup(bool launchOnStartup) => MeldaRixRegistryWrapper.launchOnStartup = launchOnStartup;
-
-        public string? GetDefaultEmailClient() => DefaultEmailClient;
+            return null;
+        }
     }
 
     /// <summary>Facts about the machine and the configured environment.</summary>
