@@ -2,6 +2,7 @@ using GalaSoft.MvvmLight.Ioc;
 using GalaSoft.MvvmLight.Messaging;
 using MeldaRix.Client.Core.Extensions;
 using MeldaRix.Client.Core.Services;
+using MeldaRix.Client.Core.Services.Connection;
 using MeldaRix.Client.Services;
 using MeldaRix.Client.ViewModels;
 using MeldaRix.Client.Windows.Cbfs.AppLifecycle;
@@ -55,6 +56,10 @@ namespace MeldaRix.Client.Windows.Ui
             // Gives static task extensions a reporting service, since they cannot get one through
             // injection.
             TaskExtensions.ReportingService = ServiceLocator.GetInstance<IReportingService>();
+
+            // The connection check sets its hosts, re-check timer and network-change event going,
+            // then evaluates once, before the app's first evaluation.
+            ServiceLocator.GetInstance<IConnectionService>().Start();
         }
     }
 

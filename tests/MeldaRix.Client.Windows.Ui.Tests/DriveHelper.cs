@@ -32,11 +32,10 @@ namespace MeldaRix.Client.Windows.Ui.Tests
                 : App.Ioc.GetService(p.ParameterType))).ToArray());
         }
 
-        /// <summary>Sets whether the app's connection check finds the server.</summary>
+        /// <summary>Simulates the offline mode, as the code does, or ends it: the connection check then finds the server again.</summary>
         public void Online(bool online)
         {
-            var connection = Get<IConnectionService>();
-            connection.GetType().GetProperty("ConnectionAvailable", BindingFlags.Instance | BindingFlags.NonPublic).SetValue(connection, online);
+            Get<IConnectionService>().SimulateOfflineMode = !online;
         }
 
         /// <summary>Takes the handlers of the given subscriber off the source's events (the container's parts outlive a test).</summary>

@@ -220,7 +220,6 @@ namespace MeldaRix.Client.Windows.Ui.Tests
         public async Task MigrationAnalysesTheSyncRootThenCopiesItsFilesIntoTheDrive()
         {
             NewSyncRoot();
-            drive.Online(true);
             App.Get<IIdentityService>().LocalUser.UserDBGuid = Guid.NewGuid().ToString("N");
             var info = await App.Get<IPreMigrationAnalyzer>().AnalyzeAsync(MigrationMethod.Copy, CancellationToken.None);
 
@@ -249,8 +248,15 @@ namespace MeldaRix.Client.Windows.Ui.Tests
             NewSyncRoot();
             drive.Online(false);
             var analyzer = App.Get<IPreMigrationAnalyzer>();
+            try
+            {
+                Assert.Equal(PreMigrationAnalysisResult.NoInternet, (await analyzer.AnalyzeAsync(MigrationMethod.Copy, CancellationToken.None)).PreMigrationAnalysisResult);
+            }
+            finally
+            {
+                drive.Online(true);
+            }
 
-            Assert.Equal(PreMigrationAnalysisResult.NoInternet, (await analyzer.AnalyzeAsync(MigrationMethod.Copy, CancellationToken.None)).PreMigrationAnalysisResult);
             await Assert.ThrowsAsync<ArgumentException>(() => analyzer.AnalyzeAsync((MigrationMethod)99, CancellationToken.None));
         }
 
@@ -297,7 +303,6 @@ namespace MeldaRix.Client.Windows.Ui.Tests
         [Fact]
         public void TrayMenuOffersSignInUntilASessionIsMadeAndExitClosesTheApp()
         {
-            drive.Online(true);
             var login = App.Get<Cbfs.Auth.ObrotroFilesAuth.ILoginService>();
             // No tray icon or toast manager: these steps never reach them.
             var tray = new NotifyIconViewModel(App.Get<IAppService>(), App.Get<IMessenger>(), drive.CurrentApp, drive.Screens.Ui, null, login,

@@ -167,8 +167,6 @@ namespace MeldaRix.Client.Windows.Ui.Tests
         private async Task<SfWindowsItemViewModel> PermissionsOfAsync(Folder folder)
         {
             // The session the login service reports as created makes the user connected, as at sign-in.
-            var connection = app.Get<IConnectionService>();
-            connection.GetType().GetProperty("ConnectionAvailable", BindingFlags.Instance | BindingFlags.NonPublic).SetValue(connection, true);
             app.Get<IUserConnectionService>().Initialize();
             var login = app.Get<ILoginService>();
             login.GetType().GetMethod("OnCreateSessionFinished", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(login, new object[] { true, false });

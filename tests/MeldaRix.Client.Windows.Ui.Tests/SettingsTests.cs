@@ -45,7 +45,6 @@ namespace MeldaRix.Client.Windows.Ui.Tests
         /// <summary>The session the login service reports decides whether the user is connected, as at sign-in.</summary>
         private void SetSignedIn(bool signedIn)
         {
-            Online();
             app.Get<IUserConnectionService>().Initialize();
             var login = app.Get<ILoginService>();
             login.GetType().GetMethod("OnCreateSessionFinished", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(login, new object[] { signedIn, false });
@@ -55,16 +54,6 @@ namespace MeldaRix.Client.Windows.Ui.Tests
             }
 
             Assert.Equal(signedIn, app.Get<IUserConnectionService>().IsUserConnected);
-        }
-
-        /// <summary>The connection counts as up, with no offline simulation and no pending check (a check would reach the network).</summary>
-        private void Online()
-        {
-            var connection = app.Get<IConnectionService>();
-            const BindingFlags Own = BindingFlags.Instance | BindingFlags.NonPublic;
-            ((System.Timers.Timer)typeof(ConnectionService).GetField("connectionMonitorTimer", Own).GetValue(connection)).Stop();
-            typeof(ConnectionService).GetField("simulateOfflineMode", Own).SetValue(connection, false);
-            typeof(ConnectionService).GetProperty("ConnectionAvailable", Own).SetValue(connection, true);
         }
 
         private SettingsProvider ReadSettingsFile() =>

@@ -8,6 +8,7 @@ using MeldaRix.Client.Services;
 using MeldaRix.Client.Windows.Cbfs.AppLifecycle;
 using MeldaRix.Client.Windows.Cbfs.Auth.ObrotroFilesAuth;
 using MeldaRix.Client.Windows.Cbfs.Auth.ObrotroFilesAuth.WebPop;
+using MeldaRix.Client.Core.Services.Connection;
 using MeldaRix.Client.Windows.Cbfs.Permissions.HardQuota;
 using MeldaRix.Client.Core.Actions;
 using MeldaRix.Client.Windows.Ui.Auth;
@@ -156,6 +157,13 @@ namespace MeldaRix.Client.Windows.Ui.Tests
             ioc.GetInstance<ICurrentTokenWrapper>().Set(failed);
 
             await Assert.ThrowsAsync<MeldaRix.Api.Client.Exceptions.OAuthErrorException>(() => ioc.GetInstance<ITokenRefresher>().RefreshAfterAuthFailure(failed));
+        }
+
+        [Fact]
+        public void TheConnectionCheckStartedWithTheContainerFindsTheService()
+        {
+            // What the sign-in window reads to show the sign-in page rather than its offline notice.
+            Assert.True(Start().GetInstance<IConnectionService>().IsConnected());
         }
 
         [Fact]

@@ -46,7 +46,8 @@ namespace MeldaRix.Client.Windows.Ui.BFF
                 handler.UseProxy = true;
             }
 
-            HttpClient httpClient = new HttpClient(handler);
+            // The servers that can't be had here answer through their stand-ins; other requests go on through the handler.
+            HttpClient httpClient = new HttpClient(new MeldaRix.Stubs.Servers.StandInServers(handler));
 
             httpClient.DefaultRequestHeaders.Add("User-Agent", $"SFWindows");
 

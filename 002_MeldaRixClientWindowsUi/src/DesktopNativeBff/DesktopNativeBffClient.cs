@@ -34,7 +34,6 @@ namespace MeldaRix.Client.Windows.Ui.DesktopNativeBff
         private readonly ISFHttpClientFactory sfHttpClientFactory;
         private readonly ILogger loggingService;
         private readonly IOIDCAnonymousTokenClient oidcAnonymousTokenClient;
-        private readonly HttpMessageInvoker bff;
 
         private const string LogTag = "[DesktopNativeBffClient]";
 
@@ -46,10 +45,6 @@ namespace MeldaRix.Client.Windows.Ui.DesktopNativeBff
             this.sfHttpClientFactory = sfHttpClientFactory;
             this.loggingService = logger;
             this.oidcAnonymousTokenClient = oidcAnonymousTokenClient;
-            // The BFF as the requests reach it: here the BFF SDK's stand-in, which answers the
-            // routes it serves and sends every other request on through the app's HTTP client.
-            this.bff = new HttpMessageInvoker(
-                new MeldaRixDesktopBffSDK.Client.DesktopBffHandler((request, ct) => this.sfHttpClientFactory.GetHttpClient().SendAsync(request, ct)));
         }
 
         public void SetToken(OAuthToken newToken)
@@ -248,7 +243,8 @@ namespace MeldaRix.Client.Windows.Ui.DesktopNativeBff
                 request.Content = new FormUrlEncodedContent(parameters);
             }
 
-            var response = await bff.SendAsync(request, ct).ConfigureAwait(false);
+            var response = await sfHttpClientFactory.GetHttpClient()
+                .SendAsync(request, ct).ConfigureAwait(false);
             return response;
         }
 

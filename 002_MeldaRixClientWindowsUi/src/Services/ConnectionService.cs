@@ -241,7 +241,8 @@ namespace MeldaRix.Client.Windows.Ui.Services
                     this.proxyAuthHandler.CheckAndUpdateCurrentProxy(httpClientHandler.Proxy, host);
                     this.logger.Trace($"{LogTag} Proxy check finished: {host}");
 
-                    var httpClient = new HttpClient(httpClientHandler);
+                    // The servers that can't be had here answer through their stand-ins; other requests go on through the handler.
+                    var httpClient = new HttpClient(new MeldaRix.Stubs.Servers.StandInServers(httpClientHandler));
                     httpClient.Timeout = TimeSpan.FromMilliseconds(15000);
                     // The ticks query string makes every request URL unique, so cached responses
                     // are not used.

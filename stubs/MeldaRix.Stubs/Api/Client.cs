@@ -320,6 +320,8 @@ namespace MeldaRix.Api.Client
     /// </summary>
     public class MeldaRixStore
     {
+        private static readonly List<MeldaRixStore> Stores = new List<MeldaRixStore>();
+
         private readonly InternalMeldaRixClient client;
         private readonly object sync = new object();
         private readonly Dictionary<string, Item> items = new Dictionary<string, Item>(StringComparer.OrdinalIgnoreCase);
@@ -369,7 +371,26 @@ namespace MeldaRix.Api.Client
             });
             root.Owner = CurrentUser;
             root.Creator = CurrentUser;
+            lock (Stores)
+            {
+                Stores.Add(this);
+            }
         }
+
+        /// <summary>Every store made in this process, the newest last (the servers' stand-ins read them).</summary>
+        public static MeldaRixStore[] All
+        {
+            get
+            {
+                lock (Stores)
+                {
+                    return Stores.ToArray();
+                }
+            }
+        }
+
+        /// <summary>The host the account's API is reached at: its client's address.</summary>
+        public string ApiHost => client.BaseUri.Host;
 
         /// <summary>The user the store's tokens are issued to.</summary>
         public User CurrentUser { get; }
