@@ -7,9 +7,7 @@ using GalaSoft.MvvmLight.Messaging;
 using MeldaRix.Api.Client;
 using MeldaRix.Api.Client.Exceptions;
 using MeldaRix.Api.Client.Models;
-using MeldaRix.Api.Client.Security.Authentication.OAuth2;
 using MeldaRix.Client.Core.Services.Connection;
-using MeldaRix.Client.Windows.Cbfs.DesktopNativeBff;
 using MeldaRix.Client.Windows.Cbfs.Services;
 using MeldaRix.Client.Windows.Ui.Messages;
 using MeldaRix.Client.Windows.Ui.Resources;
@@ -50,9 +48,8 @@ namespace MeldaRix.Client.Windows.Ui.Tests
         [InlineData(false)]
         public async Task TheStartUpCheckHoldsARetiredVersionToItsEndOfLifeAndLeavesASupportedOneAlone(bool retired)
         {
+            // Before sign-in the BFF client asks the identity provider for an anonymous token.
             var endOfLife = app.Get<IEndOfLifeClientService>();
-            // The BFF client holds an OIDC token (before sign-in it asks the identity provider for an anonymous one).
-            app.Get<IDesktopNativeBffClient>().SetToken(new OAuthToken { AccessToken = "bff-token", Properties = new Dictionary<string, string> { ["id_token"] = "id" } });
             var notices = new List<VersionEndOfLifeMessage>();
             app.Get<IMessenger>().Register<VersionEndOfLifeMessage>(this, notices.Add, keepTargetAlive: true);
             // The tray icon reads the flag when the status changes.

@@ -7,7 +7,11 @@ using MeldaRix.Api.Client.Security.Authentication.OAuth2;
 using MeldaRix.Client.Services;
 using MeldaRix.Client.Windows.Cbfs.AppLifecycle;
 using MeldaRix.Client.Windows.Cbfs.Auth.ObrotroFilesAuth;
+using MeldaRix.Client.Windows.Cbfs.Auth.Logout;
 using MeldaRix.Client.Windows.Cbfs.Auth.ObrotroFilesAuth.WebPop;
+using MeldaRix.Client.Windows.Cbfs.Auth.ObrotroFilesAuth.WebPop.OIDCWebPopAuth;
+using MeldaRix.Client.Windows.Cbfs.Extensions;
+using MeldaRix.Client.Windows.Cbfs.SFHttpClient;
 using MeldaRix.Client.Core.Services.Connection;
 using MeldaRix.Client.Windows.Cbfs.Permissions.HardQuota;
 using MeldaRix.Client.Core.Actions;
@@ -54,6 +58,63 @@ namespace MeldaRix.Client.Windows.Ui.Tests
                     Task.Run(() => Ioc.Messenger.Send(new FinishWebPopAuthMessage(code, null)));
                 }
             }, keepTargetAlive: true);
+        }
+
+        /// <summary>
+        /// Signs in as the OIDC view does once the window opens: the code that the step gives goes
+        /// to the window, which hands it on. When the sign-in page is asked again, the window is
+        /// closed instead; whether it was asked again comes back with the sign-in's result.
+        /// </summary>
+        private static async Task<(bool Created, bool Oidc, bool AskedAgain)> SignInWithOidc(SimpleIoc ioc, Func<Task<string>> step)
+        {
+            var login = ioc.GetInstance<ILoginService>();
+            var askedAgain = false;
+            EventHandler<CreateSessionFinishedEventArgs> finished = (_, e) =>
+            {
+                askedAgain |= e.ShouldRetry;
+                if (e.ShouldRetry)
+                {
+                    Ioc.Messenger.Send(new FinishWebPopAuthMessage(null, null));
+                }
+            };
+            var owner = new object();
+            Ioc.Messenger.Register<StartWebPopAuthMessage>(owner, _ => Task.Run(async () =>
+            {
+                string code = null;
+                try
+                {
+                    code = await step();
+                }
+                finally
+                {
+                    Ioc.Messenger.Send(new FinishWebPopAuthMessage(null, code == null ? null : new OIDCAuthCodeParameters(code)));
+                }
+            }), keepTargetAlive: true);
+            login.CreateSessionFinished += finished;
+            try
+            {
+                var (created, oidc) = await Within(login.CreateSession(false));
+                return (created, oidc, askedAgain);
+            }
+            finally
+            {
+                login.CreateSessionFinished -= finished;
+                Ioc.Messenger.Unregister(owner);
+            }
+        }
+
+        /// <summary>
+        /// The OIDC view's steps up to the code: its sign-in parameters, the authorize URI sent
+        /// through the factory's client as the browser sends it, the code and state read from the redirect.
+        /// </summary>
+        private static async Task<string> OidcCode(SimpleIoc ioc)
+        {
+            var oidc = ioc.GetInstance<IOIDCAuthClient>();
+            oidc.InitAuthParameters(SFEnvironment.CurrentEnvironment);
+            using (var redirect = await ioc.GetInstance<ISFHttpClientFactory>().GetHttpClient().GetAsync(oidc.GetAuthCodeUri(oidc.GetRedirectUri(5909))))
+            {
+                return oidc.GetCodeFromResponse(redirect.Headers.Location?.ToString());
+            }
         }
 
         private static async Task<T> Within<T>(Task<T> task)
@@ -164,6 +225,70 @@ namespace MeldaRix.Client.Windows.Ui.Tests
         {
             // What the sign-in window reads to show the sign-in page rather than its offline notice.
             Assert.True(Start().GetInstance<IConnectionService>().IsConnected());
+        }
+
+        [Fact]
+        public async Task OidcSignInGivesASessionWithAnOidcTokenForTheStoresUserWhoIsThenConnected()
+        {
+            var ioc = Start();
+            var users = ioc.GetInstance<IUserConnectionService>();
+            users.Initialize();
+            try
+            {
+                Assert.Equal((true, true, false), await SignInWithOidc(ioc, () => OidcCode(ioc)));
+
+                Assert.Equal(((MeldaRix.Api.Client.InternalMeldaRixClient)ioc.GetInstance<MeldaRix.Api.Client.IMeldaRixClient>()).Store.CurrentUser.Id, ioc.GetInstance<IIdentityService>().AppUser.Id);
+                Assert.True(users.IsUserConnected);
+            }
+            finally
+            {
+                await ioc.GetInstance<ILoginService>().DeleteSession(LogoutReason.UserInitiatedWithPreserveCache);
+            }
+        }
+
+        [Fact]
+        public async Task AnOidcCodeUsedTwiceOrSentWithAnotherVerifierGivesNoSessionAndTheSignInPageAgain()
+        {
+            var ioc = Start();
+            var oidc = ioc.GetInstance<IOIDCAuthClient>();
+
+            // A code that was exchanged once already.
+            Assert.Equal((false, false, true), await SignInWithOidc(ioc, async () =>
+            {
+                var code = await OidcCode(ioc);
+                Assert.Equal(ResultType.Success, (await oidc.Authenticate(code)).Result);
+                return code;
+            }));
+            // A code asked for with one verifier, sent after another sign-in began with another.
+            Assert.Equal((false, false, true), await SignInWithOidc(ioc, async () =>
+            {
+                var code = await OidcCode(ioc);
+                oidc.InitAuthParameters(SFEnvironment.CurrentEnvironment);
+                oidc.GetAuthCodeUri(oidc.GetRedirectUri(5909));
+                return code;
+            }));
+            Assert.Null(ioc.GetInstance<IIdentityService>().AppUser);
+        }
+
+        [Fact]
+        public async Task AnOidcTokenIsRefreshedByTheIdentityProvider()
+        {
+            var ioc = Start();
+            try
+            {
+                Assert.Equal((true, true, false), await SignInWithOidc(ioc, () => OidcCode(ioc)));
+                var token = ioc.GetInstance<IIdentityService>().LocalUser.OAuthToken;
+
+                await ioc.GetInstance<ITokenRefresher>().RefreshAfterAuthFailure(token);
+
+                Assert.True(ioc.GetInstance<ICurrentTokenWrapper>().TryGet(out var refreshed));
+                Assert.NotEqual(token.AccessToken, refreshed.AccessToken);
+                Assert.True(refreshed.IsOidcToken());
+            }
+            finally
+            {
+                await ioc.GetInstance<ILoginService>().DeleteSession(LogoutReason.UserInitiatedWithPreserveCache);
+            }
         }
 
         [Fact]

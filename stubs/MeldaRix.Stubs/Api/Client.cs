@@ -340,6 +340,8 @@ namespace MeldaRix.Api.Client
             Account = new Account
             {
                 Id = "account",
+                // The account's subdomain: the first label of the address its client was made for.
+                Subdomain = client.BaseUri.Host.Split('.')[0],
                 Preferences = new AccountPreferences { Id = "preferences" },
                 MobileSecuritySettings = new MobileSecuritySettings { Id = "mobilesecurity", PinLockType = new SafeEnum<PinLockType>(PinLockType.NoPinLock) },
                 DiskSpace = new DiskSpace { Id = "diskspace", Max = 10L * 1024 * 1024 * 1024, Used = 0, Free = 10L * 1024 * 1024 * 1024 }

@@ -237,12 +237,15 @@ namespace MeldaRix.Client.Windows.Cbfs.Auth.ObrotroFilesAuth.WebPop.OIDCWebPopAu
         public string AuthCode { get; }
     }
 
+    /// <summary>One sign-in's parameters: each instance holds a PKCE code verifier and a state of its own.</summary>
     public class AuthParameters
     {
         public AuthParameters(string tld, string clientId)
         {
             Tld = tld;
             ClientId = clientId;
+            CodeVerifier = NewRandomValue();
+            ExpectedState = NewRandomValue();
         }
 
         public string Tld { get; }
@@ -259,34 +262,57 @@ namespace MeldaRix.Client.Windows.Cbfs.Auth.ObrotroFilesAuth.WebPop.OIDCWebPopAu
 
         public string? Scopes { get; set; }
 
-        public string? CodeVerifier { get; set; }
+        public string CodeVerifier { get; }
 
-        public string? ExpectedState { get; set; }
+        public string ExpectedState { get; }
 
         public string? Subdomain { get; set; }
+
+        /// <summary>32 random bytes, base64url without padding (43 characters, as PKCE asks of a verifier).</summary>
+        private static string NewRandomValue()
+        {
+            var bytes = new byte[32];
+            using (var random = System.Security.Cryptography.RandomNumberGenerator.Create())
+            {
+                random.GetBytes(bytes);
+            }
+
+            return Convert.ToBase64String(bytes).TrimEnd('=').Replace('+', '-').Replace('/', '_');
+        }
     }
 
+    /// <summary>The identity provider's token response (OpenID Connect's field names).</summary>
     public class TokenResponse
     {
+        [Newtonsoft.Json.JsonProperty("access_token")]
         public string? AccessToken { get; set; }
 
+        [Newtonsoft.Json.JsonProperty("refresh_token")]
         public string? RefreshToken { get; set; }
 
+        [Newtonsoft.Json.JsonProperty("token_type")]
         public string? TokenType { get; set; }
 
+        [Newtonsoft.Json.JsonProperty("expires_in")]
         public int? ExpiresIn { get; set; }
 
+        [Newtonsoft.Json.JsonProperty("id_token")]
         public string? IdToken { get; set; }
     }
 
+    /// <summary>The identity provider's user information (OpenID Connect's field names).</summary>
     public class UserInformation
     {
+        [Newtonsoft.Json.JsonProperty("sub")]
         public string? Subject { get; set; }
 
+        [Newtonsoft.Json.JsonProperty("email")]
         public string? Email { get; set; }
 
+        [Newtonsoft.Json.JsonProperty("name")]
         public string? Name { get; set; }
 
+        [Newtonsoft.Json.JsonProperty("subdomain")]
         public string? Subdomain { get; set; }
     }
 

@@ -48,9 +48,9 @@ namespace MeldaRixDesktopBffSDK.Client
     /// <summary>
     /// The BFF as the client's HTTP requests reach it, behind the servers' stand-in handler. It
     /// answers requests to a BFF host (one of the service environments' BFF host names) for a route
-    /// it serves; these need a bearer token (401 otherwise). Route served:
-    /// GET api/v1/eol?toolName=NAME&amp;toolVersion=VERSION, whose answer is the JSON boolean "is this
-    /// tool version retired".
+    /// it serves; these need a bearer token that the identity provider's stand-in issued and has not
+    /// revoked (401 otherwise). Route served: GET api/v1/eol?toolName=NAME&amp;toolVersion=VERSION,
+    /// whose answer is the JSON boolean "is this tool version retired".
     /// </summary>
     internal static class DesktopBff
     {
@@ -68,7 +68,7 @@ namespace MeldaRixDesktopBffSDK.Client
             var token = request.Headers.Authorization != null && string.Equals(request.Headers.Authorization.Scheme, "Bearer", StringComparison.OrdinalIgnoreCase)
                 ? request.Headers.Authorization.Parameter
                 : null;
-            if (string.IsNullOrEmpty(token))
+            if (!IdentityProvider.IsValid(token))
             {
                 return StandInServers.Answer(HttpStatusCode.Unauthorized, null);
             }

@@ -1,5 +1,5 @@
-// Stand-in for the servers the client reaches over HTTP that can't be had here: the service-status pages
-// and the desktop BFF. One handler answers their hosts and hands every other request
+// Stand-in for the servers the client reaches over HTTP that can't be had here: the service-status pages,
+// the identity provider and the desktop BFF. One handler answers their hosts and hands every other request
 // on, unchanged, to the handler it wraps.
 using System;
 using System.Collections.Generic;
@@ -16,7 +16,8 @@ namespace MeldaRix.Stubs.Servers
     /// <summary>
     /// Answers the requests of the servers' stand-ins: GET server/status (body "MeldaRix") on the
     /// service-status hosts and on the API hosts of the accounts that the API stand-in's stores hold,
-    /// and the desktop BFF. Every other request goes to the wrapped handler.
+    /// the identity provider (<see cref="IdentityProvider"/>) and the desktop BFF. Every other
+    /// request goes to the wrapped handler.
     /// </summary>
     public sealed class StandInServers : DelegatingHandler
     {
@@ -30,7 +31,9 @@ namespace MeldaRix.Stubs.Servers
         protected override async Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken cancellationToken)
         {
             cancellationToken.ThrowIfCancellationRequested();
-            var answer = ServiceStatus(request) ?? MeldaRixDesktopBffSDK.Client.DesktopBff.Answer(request);
+            var answer = ServiceStatus(request)
+                ?? MeldaRixDesktopBffSDK.Client.DesktopBff.Answer(request)
+                ?? await IdentityProvider.Answer(request).ConfigureAwait(false);
             if (answer == null)
             {
                 return await base.SendAsync(request, cancellationToken).ConfigureAwait(false);
