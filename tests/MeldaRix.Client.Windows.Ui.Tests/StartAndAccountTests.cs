@@ -292,6 +292,19 @@ namespace MeldaRix.Client.Windows.Ui.Tests
         }
 
         [Fact]
+        public async Task SigningOutOfAnOidcSessionRevokesItsTokensSoTheRefreshIsRefused()
+        {
+            var ioc = Start();
+            Assert.Equal((true, true, false), await SignInWithOidc(ioc, () => OidcCode(ioc)));
+            var token = ioc.GetInstance<IIdentityService>().LocalUser.OAuthToken;
+
+            await ioc.GetInstance<ILoginService>().DeleteSession(LogoutReason.UserInitiatedWithPreserveCache);
+
+            Assert.Null(ioc.GetInstance<IIdentityService>().AppUser);
+            Assert.Null(await ioc.GetInstance<IOIDCAuthClient>().RefreshToken(token));
+        }
+
+        [Fact]
         public void FeatureFlagsTakeTheLocalConfigOverTheDefaultAndRegisterTheChosenSignIn()
         {
             var ioc = Start();

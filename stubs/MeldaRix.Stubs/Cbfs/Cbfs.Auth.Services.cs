@@ -15,6 +15,7 @@ using MeldaRix.Client.Sync.Services;
 using MeldaRix.Client.Windows.Cbfs.Auth.Logout;
 using MeldaRix.Client.Windows.Cbfs.Auth.ObrotroFilesAuth.WebPop;
 using MeldaRix.Client.Windows.Cbfs.Auth.ObrotroFilesAuth.WebPop.OIDCWebPopAuth;
+using MeldaRix.Client.Windows.Cbfs.DesktopNativeBff;
 using MeldaRix.Client.Windows.Cbfs.Extensions;
 
 namespace MeldaRix.Client.Windows.Cbfs.Auth.ObrotroFilesAuth
@@ -27,7 +28,8 @@ namespace MeldaRix.Client.Windows.Cbfs.Auth.ObrotroFilesAuth
     /// (<see cref="FinishWebPopAuthMessage"/>) is exchanged for a token; a failed exchange lets
     /// the window show the sign-in page again, and closing the window ends the sign-in. With a
     /// token, the API client gets it as its credential, the user is read from the API, and the
-    /// signed-in user's local record (which keeps the token) is saved.
+    /// signed-in user's local record (which keeps the token) is saved; the desktop BFF client gets the
+    /// token too. Signing out of an OIDC session first revokes its tokens through the BFF.
     /// </summary>
     public class LoginService : ILoginService
     {
@@ -42,6 +44,7 @@ namespace MeldaRix.Client.Windows.Cbfs.Auth.ObrotroFilesAuth
         private readonly IIdentityService identityService;
         private readonly ILocalUserService localUserService;
         private readonly ICredentialStorageProvider credentialStorageProvider;
+        private readonly IDesktopNativeBffClient bffClient;
         private readonly ILogger logger;
 
         // One sign-in or sign-out at a time.
@@ -55,6 +58,7 @@ namespace MeldaRix.Client.Windows.Cbfs.Auth.ObrotroFilesAuth
             IIdentityService identityService,
             ILocalUserService localUserService,
             ICredentialStorageProvider credentialStorageProvider,
+            IDesktopNativeBffClient bffClient,
             MeldaRix.Client.Core.AppConfig appConfig,
             ILogger logger)
         {
@@ -66,6 +70,7 @@ namespace MeldaRix.Client.Windows.Cbfs.Auth.ObrotroFilesAuth
             this.identityService = identityService ?? throw new ArgumentNullException(nameof(identityService));
             this.localUserService = localUserService ?? throw new ArgumentNullException(nameof(localUserService));
             this.credentialStorageProvider = credentialStorageProvider ?? throw new ArgumentNullException(nameof(credentialStorageProvider));
+            this.bffClient = bffClient ?? throw new ArgumentNullException(nameof(bffClient));
             this.logger = logger ?? throw new ArgumentNullException(nameof(logger));
         }
 
@@ -115,7 +120,20 @@ namespace MeldaRix.Client.Windows.Cbfs.Auth.ObrotroFilesAuth
             {
                 logger.Info($"{LogTag} Deleting the session. Reason: {logoutReason}");
                 var record = identityService.LocalUser;
+                if (record?.OAuthToken.IsOidcToken() == true)
+                {
+                    try
+                    {
+                        await bffClient.LogoutAsync().ConfigureAwait(false);
+                    }
+                    catch (Exception ex)
+                    {
+                        logger.Error(ex, $"{LogTag} Revoking the OIDC session failed; signing out goes on.");
+                    }
+                }
+
                 meldaRixClient.ClearCredentialsAndCookies();
+                bffClient.SetToken(null);
 
                 if (record != null)
                 {
@@ -313,6 +331,7 @@ namespace MeldaRix.Client.Windows.Cbfs.Auth.ObrotroFilesAuth
                 record.LastTimestamp = DateTimeOffset.Now;
 
                 credentialStorageProvider.StoreOAuthToken(token, record.OAuthTokenPath);
+                bffClient.SetToken(token);
                 identityService.LocalUser = record;
                 identityService.AppUser = apiUser;
 

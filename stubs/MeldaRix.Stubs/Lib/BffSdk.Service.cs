@@ -49,8 +49,9 @@ namespace MeldaRixDesktopBffSDK.Client
     /// The BFF as the client's HTTP requests reach it, behind the servers' stand-in handler. It
     /// answers requests to a BFF host (one of the service environments' BFF host names) for a route
     /// it serves; these need a bearer token that the identity provider's stand-in issued and has not
-    /// revoked (401 otherwise). Route served: GET api/v1/eol?toolName=NAME&amp;toolVersion=VERSION,
-    /// whose answer is the JSON boolean "is this tool version retired".
+    /// revoked (401 otherwise). Routes served: GET api/v1/eol?toolName=NAME&amp;toolVersion=VERSION,
+    /// whose answer is the JSON boolean "is this tool version retired"; DELETE api/v1/Logout, which
+    /// revokes the caller's tokens.
     /// </summary>
     internal static class DesktopBff
     {
@@ -60,7 +61,8 @@ namespace MeldaRixDesktopBffSDK.Client
             var uri = request.RequestUri;
             var path = uri.AbsolutePath.TrimEnd('/');
             bool eol = request.Method == HttpMethod.Get && string.Equals(path, "/api/v1/eol", StringComparison.OrdinalIgnoreCase);
-            if (!SFEnvironment.Environments.Any(e => string.Equals(e.BFFHostName, uri.Host, StringComparison.OrdinalIgnoreCase)) || !eol)
+            bool logout = request.Method == HttpMethod.Delete && string.Equals(path, "/api/v1/Logout", StringComparison.OrdinalIgnoreCase);
+            if (!SFEnvironment.Environments.Any(e => string.Equals(e.BFFHostName, uri.Host, StringComparison.OrdinalIgnoreCase)) || !(eol || logout))
             {
                 return null;
             }
@@ -71,6 +73,12 @@ namespace MeldaRixDesktopBffSDK.Client
             if (!IdentityProvider.IsValid(token))
             {
                 return StandInServers.Answer(HttpStatusCode.Unauthorized, null);
+            }
+
+            if (logout)
+            {
+                IdentityProvider.Revoke(token);
+                return StandInServers.Answer(HttpStatusCode.OK, null);
             }
 
             var query = StandInServers.ParseQuery(uri.Query);

@@ -41,6 +41,15 @@ namespace MeldaRix.Stubs.Servers
             return accessToken != null && AccessTokens.TryGetValue(accessToken, out var session) && !session.Revoked;
         }
 
+        /// <summary>Revokes the session of the access token: its access and refresh tokens are refused from now on.</summary>
+        public static void Revoke(string accessToken)
+        {
+            if (AccessTokens.TryGetValue(accessToken, out var session))
+            {
+                session.Revoked = true;
+            }
+        }
+
         /// <summary>The identity provider's answer, or null for a request it does not serve.</summary>
         internal static async Task<HttpResponseMessage> Answer(HttpRequestMessage request)
         {
