@@ -90,15 +90,16 @@ namespace MeldaRix.Client.Windows.Ui.Tests
             {
                 DriveAndServiceHelper.Container().GetInstance<IUpdateService>().InstallUpdate();
 
-                // The service read the appcast, then the update window was told to close.
-                Assert.True(SpinWait.SpinUntil(() => events.SkipWhile(e => !"/appcast.xml".Equals(e)).Any(e => e is CloseUpdateAvailableWindowMessage), 30000));
+                // The service read the appcast and refused, then the update window was told to close (the
+                // request of an earlier install may end meanwhile, so the wait is for this refusal).
+                Assert.True(SpinWait.SpinUntil(() => reported.Any(e => e.Exception is AppUpdateInstallException && e.Exception.Message.Contains("NoUpdateAvailable"))
+                    && events.SkipWhile(e => !"/appcast.xml".Equals(e)).Any(e => e is CloseUpdateAvailableWindowMessage), 30000));
             }
             finally
             {
                 Log.Logger = log;
             }
 
-            Assert.Contains(reported, e => e.Exception is AppUpdateInstallException && e.Exception.Message.Contains("NoUpdateAvailable"));
             Assert.DoesNotContain("/Setup-99.0.exe", events);
         }
 
