@@ -320,6 +320,8 @@ namespace MeldaRix.Api.Client
     /// </summary>
     public class MeldaRixStore
     {
+        private static readonly List<MeldaRixStore> Stores = new List<MeldaRixStore>();
+
         private readonly InternalMeldaRixClient client;
         private readonly object sync = new object();
         private readonly Dictionary<string, Item> items = new Dictionary<string, Item>(StringComparer.OrdinalIgnoreCase);
@@ -338,6 +340,8 @@ namespace MeldaRix.Api.Client
             Account = new Account
             {
                 Id = "account",
+                // The account's subdomain: the first label of the address its client was made for.
+                Subdomain = client.BaseUri.Host.Split('.')[0],
                 Preferences = new AccountPreferences { Id = "preferences" },
                 MobileSecuritySettings = new MobileSecuritySettings { Id = "mobilesecurity", PinLockType = new SafeEnum<PinLockType>(PinLockType.NoPinLock) },
                 DiskSpace = new DiskSpace { Id = "diskspace", Max = 10L * 1024 * 1024 * 1024, Used = 0, Free = 10L * 1024 * 1024 * 1024 }
@@ -369,7 +373,26 @@ namespace MeldaRix.Api.Client
             });
             root.Owner = CurrentUser;
             root.Creator = CurrentUser;
+            lock (Stores)
+            {
+                Stores.Add(this);
+            }
         }
+
+        /// <summary>Every store made in this process, the newest last (the servers' stand-ins read them).</summary>
+        public static MeldaRixStore[] All
+        {
+            get
+            {
+                lock (Stores)
+                {
+                    return Stores.ToArray();
+                }
+            }
+        }
+
+        /// <summary>The host the account's API is reached at: its client's address.</summary>
+        public string ApiHost => client.BaseUri.Host;
 
         /// <summary>The user the store's tokens are issued to.</summary>
         public User CurrentUser { get; }
