@@ -166,10 +166,8 @@ namespace MeldaRix.Client.Windows.Ui.Tests
 
         private async Task<SfWindowsItemViewModel> PermissionsOfAsync(Folder folder)
         {
-            // The session the login service reports as created makes the user connected, as at sign-in.
-            app.Get<IUserConnectionService>().Initialize();
-            var login = app.Get<ILoginService>();
-            login.GetType().GetMethod("OnCreateSessionFinished", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(login, new object[] { true, false });
+            // The session made at sign-in makes the user connected.
+            app.SignIn(true);
             Assert.True(app.Get<IUserConnectionService>().IsUserConnected);
             var item = app.Get<ISfWindowsItemViewModelFactory>().GetInstance((FileSystemFolder)folder);
             await item.LoadAccessControlsAsync();

@@ -4,7 +4,6 @@ using System.IO;
 using System.IO.Abstractions;
 using System.Linq;
 using System.Net;
-using System.Reflection;
 using System.Threading;
 using System.Threading.Tasks;
 using GalaSoft.MvvmLight.Messaging;
@@ -45,9 +44,7 @@ namespace MeldaRix.Client.Windows.Ui.Tests
         /// <summary>The session the login service reports decides whether the user is connected, as at sign-in.</summary>
         private void SetSignedIn(bool signedIn)
         {
-            app.Get<IUserConnectionService>().Initialize();
-            var login = app.Get<ILoginService>();
-            login.GetType().GetMethod("OnCreateSessionFinished", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(login, new object[] { signedIn, false });
+            app.SignIn(signedIn);
             for (var i = 0; i < 100 && app.Get<IUserConnectionService>().IsUserConnected != signedIn; i++)
             {
                 Thread.Sleep(50);

@@ -1,9 +1,16 @@
+using System.Threading.Tasks;
 using MeldaRix.Client.ApiWrapper;
 using GalaSoft.MvvmLight.Ioc;
+using GalaSoft.MvvmLight.Messaging;
 using MeldaRix.Api.Client;
 using MeldaRix.Api.Client.Models;
+using MeldaRix.Api.Client.Security.Authentication.OAuth2;
+using MeldaRix.Client.Core.Services.Connection;
 using MeldaRix.Client.Services;
 using MeldaRix.Client.SQLite.DatabaseModel;
+using MeldaRix.Client.Windows.Cbfs.Auth.Logout;
+using MeldaRix.Client.Windows.Cbfs.Auth.ObrotroFilesAuth;
+using MeldaRix.Client.Windows.Cbfs.Auth.ObrotroFilesAuth.WebPop;
 
 namespace MeldaRix.Client.Windows.Ui.Tests
 {
@@ -27,6 +34,34 @@ namespace MeldaRix.Client.Windows.Ui.Tests
         public Folder Root => (Folder)Client.Store.FindItem("top");
 
         public T Get<T>() => Ioc.GetInstance<T>();
+
+        /// <summary>
+        /// Signs the store's user in through the login service, the sign-in window handing on the code it is given,
+        /// or signs out; the user connection service follows the login service's events.
+        /// </summary>
+        public void SignIn(bool signedIn)
+        {
+            Get<IUserConnectionService>().Initialize();
+            var login = Get<ILoginService>();
+            if (!signedIn)
+            {
+                login.DeleteSession(LogoutReason.UserInitiatedWithPreserveCache).Wait();
+                return;
+            }
+
+            var messenger = Get<IMessenger>();
+            messenger.Register<StartWebPopAuthMessage>(this, _ =>
+                Task.Run(() => messenger.Send(new FinishWebPopAuthMessage(new OAuthAuthorizationCode { Code = "code" }, null))), keepTargetAlive: true);
+            try
+            {
+                var session = login.CreateSession(false);
+                Xunit.Assert.True(session.Wait(20000) && session.Result.IsSessionCreated);
+            }
+            finally
+            {
+                messenger.Unregister<StartWebPopAuthMessage>(this);
+            }
+        }
 
         public T Add<T>(string name, Folder parent = null)
             where T : Item, new()
