@@ -84,7 +84,17 @@ namespace MeldaRix.Client.Windows.Ui.Tests
                 service.Stop();
             }
 
-            Assert.True(ItemCommandsDrive.WaitFor(() => Connect() == 0));
+            // Stop ends the listener on its own thread: until then a probe may still connect, and is closed again.
+            Assert.True(ItemCommandsDrive.WaitFor(() =>
+            {
+                int probe = Connect();
+                if (probe != 0)
+                {
+                    Ipc("WinIpcDestroy", probe);
+                }
+
+                return probe == 0;
+            }));
             Environment.SetEnvironmentVariable("MELDARIX_IPC_DIR", null);
             Directory.Delete(folder, true);
         }

@@ -71,7 +71,7 @@ namespace MeldaRix.Client.Windows.Ui.Tests
 
             Assert.True(SpinWait.SpinUntil(() => File.Exists(marker) && File.ReadAllText(marker).Length > 0, 30000));
             Assert.StartsWith("/norestart /log ", File.ReadAllText(marker));
-            Assert.Contains("/Setup-99.0.exe", events);
+            Assert.Contains("/ClientSetup-99.0.exe", events);
             Assert.Contains(events, e => e is UpdateDownloadProgressMessage);
 
             // The app then hands its shutdown to the UI thread, which Mono's Dispatcher cannot take from
@@ -100,7 +100,7 @@ namespace MeldaRix.Client.Windows.Ui.Tests
                 Log.Logger = log;
             }
 
-            Assert.DoesNotContain("/Setup-99.0.exe", events);
+            Assert.DoesNotContain("/ClientSetup-99.0.exe", events);
         }
 
         [Fact]
@@ -136,9 +136,10 @@ namespace MeldaRix.Client.Windows.Ui.Tests
 
         private async Task Serve()
         {
+            // The installers are named apart from the service tests' ones: both test runs download into the same temp folder.
             var appCast = Encoding.UTF8.GetBytes(
                 "<rss version=\"2.0\" xmlns:sparkle=\"http://www.andymatuschak.org/xml-namespaces/sparkle\"><channel>" +
-                string.Concat(new[] { "99.0", "100.0" }.Select(v => $"<item><enclosure url=\"{baseUrl}Setup-{v}.exe\" sparkle:version=\"{v}\" length=\"1\" sparkle:dsaSignature=\"AA==\" type=\"application/octet-stream\"/></item>")) +
+                string.Concat(new[] { "99.0", "100.0" }.Select(v => $"<item><enclosure url=\"{baseUrl}ClientSetup-{v}.exe\" sparkle:version=\"{v}\" length=\"1\" sparkle:dsaSignature=\"AA==\" type=\"application/octet-stream\"/></item>")) +
                 "</channel></rss>");
             var installer = Encoding.ASCII.GetBytes($"echo \"$@\" > '{marker}'\n" + new string('#', 200000));
             while (http.IsListening)
@@ -148,7 +149,7 @@ namespace MeldaRix.Client.Windows.Ui.Tests
                     var context = await http.GetContextAsync();
                     var path = context.Request.Url.AbsolutePath;
                     events.Enqueue(path);
-                    var body = path == "/appcast.xml" ? appCast : path == "/Setup-99.0.exe" ? installer : new byte[0];
+                    var body = path == "/appcast.xml" ? appCast : path == "/ClientSetup-99.0.exe" ? installer : new byte[0];
                     context.Response.StatusCode = body.Length > 0 ? 200 : 404;
                     context.Response.ContentLength64 = body.Length;
                     context.Response.OutputStream.Write(body, 0, body.Length);
