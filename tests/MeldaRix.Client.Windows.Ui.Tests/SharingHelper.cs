@@ -49,9 +49,7 @@ namespace MeldaRix.Client.Windows.Ui.Tests
                 return;
             }
 
-            var messenger = Get<IMessenger>();
-            messenger.Register<StartWebPopAuthMessage>(this, _ =>
-                Task.Run(() => messenger.Send(new FinishWebPopAuthMessage(new OAuthAuthorizationCode { Code = "code" }, null))), keepTargetAlive: true);
+            AnswerSignIn(this, new OAuthAuthorizationCode { Code = "code" });
             try
             {
                 var session = login.CreateSession(false);
@@ -59,8 +57,20 @@ namespace MeldaRix.Client.Windows.Ui.Tests
             }
             finally
             {
-                messenger.Unregister<StartWebPopAuthMessage>(this);
+                Get<IMessenger>().Unregister<StartWebPopAuthMessage>(this);
             }
+        }
+
+        /// <summary>Answers the sign-in window's request with the given codes, one per request.</summary>
+        public static void AnswerSignIn(object owner, params OAuthAuthorizationCode[] codes)
+        {
+            MeldaRix.Client.Windows.Ui.Ioc.Messenger.Register<StartWebPopAuthMessage>(owner, _ =>
+            {
+                foreach (var code in codes)
+                {
+                    Task.Run(() => MeldaRix.Client.Windows.Ui.Ioc.Messenger.Send(new FinishWebPopAuthMessage(code, null)));
+                }
+            }, keepTargetAlive: true);
         }
 
         public T Add<T>(string name, Folder parent = null)

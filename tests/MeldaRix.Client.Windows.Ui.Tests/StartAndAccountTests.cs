@@ -50,18 +50,6 @@ namespace MeldaRix.Client.Windows.Ui.Tests
             return Ioc.ServiceLocator;
         }
 
-        /// <summary>Answers the sign-in window's request with the given codes, one per request.</summary>
-        private static void AnswerSignIn(object owner, params OAuthAuthorizationCode[] codes)
-        {
-            Ioc.Messenger.Register<StartWebPopAuthMessage>(owner, _ =>
-            {
-                foreach (var code in codes)
-                {
-                    Task.Run(() => Ioc.Messenger.Send(new FinishWebPopAuthMessage(code, null)));
-                }
-            }, keepTargetAlive: true);
-        }
-
         /// <summary>
         /// Signs in as the OIDC view does once the window opens: the code that the step gives goes
         /// to the window, which hands it on. When the sign-in page is asked again, the window is
@@ -203,7 +191,7 @@ namespace MeldaRix.Client.Windows.Ui.Tests
             var login = ioc.GetInstance<ILoginService>();
             var identity = ioc.GetInstance<IIdentityService>();
             var owner = new object();
-            AnswerSignIn(owner, new OAuthAuthorizationCode { Code = "code-1" });
+            SharingHelper.AnswerSignIn(owner, new OAuthAuthorizationCode { Code = "code-1" });
             try
             {
                 var (created, oidc) = await Within(login.CreateSession(false));
@@ -242,7 +230,7 @@ namespace MeldaRix.Client.Windows.Ui.Tests
             var owner = new object();
             ShowSystemTrayMessage reminder = null;
             Ioc.Messenger.Register<ShowSystemTrayMessage>(owner, m => reminder = m, keepTargetAlive: true);
-            AnswerSignIn(owner, new OAuthAuthorizationCode { Code = "code-3" });
+            SharingHelper.AnswerSignIn(owner, new OAuthAuthorizationCode { Code = "code-3" });
             var all = AppState.UserAuthenticated | AppState.DriveMounted | AppState.NetworkAvailable | AppState.HasPendingActions;
             try
             {
@@ -271,7 +259,7 @@ namespace MeldaRix.Client.Windows.Ui.Tests
             var login = ioc.GetInstance<ILoginService>();
             var owner = new object();
             // An empty code is refused; the window then asks again and is closed.
-            AnswerSignIn(owner, new OAuthAuthorizationCode { Code = "" }, null);
+            SharingHelper.AnswerSignIn(owner, new OAuthAuthorizationCode { Code = "" }, null);
             try
             {
                 var (created, _) = await Within(login.CreateSession(false));
