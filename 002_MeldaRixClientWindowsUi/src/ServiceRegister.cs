@@ -37,11 +37,11 @@ namespace MeldaRix.Client.Windows.Ui
             ioc.Register<MeldaRix.Api.Client.Logging.ILogger, MeldaRix.Client.Windows.Ui.Services.LoggingService>();
             ioc.Register<MeldaRix.Client.Core.Services.Connection.IUserConnectionService, MeldaRix.Client.Windows.Ui.Services.UserConnectionService>();
 
-            // The drive is the folder MeldaRix in the user's profile; its caches live under the cache root.
+            // The drive is the folder MeldaRix in the user's profile; its caches live under the cache root, the content cache in its PartCache folder.
             ioc.Register<MeldaRix.Client.Windows.Cbfs.Mount.IMountPointService>(() => new MeldaRix.Client.Windows.Cbfs.Mount.MountPointService(new[] { System.IO.Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), "MeldaRix") }));
             ioc.Register<MeldaRix.Client.Windows.Cbfs.Helpers.IContentCacheMigrationHelper>(() => new MeldaRix.Client.Windows.Cbfs.Helpers.ContentCacheMigrationHelper(
-                ioc.GetInstance<MeldaRix.Client.Services.ISettingsProvider>().LocalStorageRootDirectoryPath,
-                ioc.GetInstance<MeldaRix.Client.Windows.Cbfs.Configuration.ICacheRootPathProvider>().ContentCacheRootPath));
+                System.IO.Path.Combine(ioc.GetInstance<MeldaRix.Client.Services.ISettingsProvider>().LocalStorageRootDirectoryPath, "PartCache"),
+                System.IO.Path.Combine(ioc.GetInstance<MeldaRix.Client.Windows.Cbfs.Configuration.ICacheRootPathProvider>().ContentCacheRootPath, "PartCache")));
             ioc.Register<MeldaRix.Client.Windows.Cbfs.SyncMigration.ISyncItemsMigrator>(() => new MeldaRix.Client.Windows.Cbfs.SyncMigration.SyncItemsMigrator(
                 ioc.GetInstance<MeldaRix.Client.Windows.Cbfs.SyncMigration.ISyncRootFolderFetcher>().GetSyncRoots(System.Threading.CancellationToken.None).Result,
                 ioc.GetInstance<MeldaRix.Client.Windows.Cbfs.Mount.IMountPointService>().GetMountPoints().First().LocalDirectory));

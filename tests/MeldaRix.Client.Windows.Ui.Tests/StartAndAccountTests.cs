@@ -447,5 +447,66 @@ namespace MeldaRix.Client.Windows.Ui.Tests
                 Ioc.Messenger.Unregister(owner);
             }
         }
+
+        [Fact]
+        public void TheDeviceIdSetOnceIsReadBackAtTheNextStart()
+        {
+            string before = Start().GetInstance<IDeviceIdProvider>().DeviceId;
+            string deviceId = Guid.NewGuid().ToString();
+            Start().GetInstance<IDeviceIdProvider>().DeviceId = deviceId;
+            try
+            {
+                Assert.Equal(deviceId, Start().GetInstance<IDeviceIdProvider>().DeviceId);
+            }
+            finally
+            {
+                if (before != null)
+                {
+                    Start().GetInstance<IDeviceIdProvider>().DeviceId = before;
+                }
+            }
+        }
+
+        [Fact]
+        public async Task WithAPolicyCacheLocationTheStartsMigrationMovesThePartCacheThereAndLeavesTheLogs()
+        {
+            string cacheLocation = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "PolicyCache-" + Guid.NewGuid().ToString("N"));
+            using (var policy = Microsoft.Win32.Registry.CurrentUser.CreateSubKey(MeldaRix.Client.Windows.Cbfs.GPO.GpoService.PolicyKeyPath))
+            {
+                policy.SetValue("CacheLocation", cacheLocation);
+            }
+
+            var ioc = Start();
+            string root = ioc.GetInstance<ISettingsProvider>().LocalStorageRootDirectoryPath;
+            string partCache = System.IO.Path.Combine(root, "PartCache");
+            string logs = System.IO.Path.Combine(root, "Logs");
+            System.IO.Directory.CreateDirectory(partCache);
+            System.IO.Directory.CreateDirectory(logs);
+            string cached = System.IO.Path.Combine(partCache, Guid.NewGuid().ToString("N"));
+            System.IO.File.WriteAllText(cached, "part");
+            try
+            {
+                // As App.MigrateContentCacheIfNeeded runs it at start.
+                await ioc.GetInstance<MeldaRix.Client.Windows.Cbfs.Helpers.IContentCacheMigrationHelper>().RunMigrationIfNeeded();
+
+                Assert.Equal("part", System.IO.File.ReadAllText(System.IO.Path.Combine(cacheLocation, "PartCache", System.IO.Path.GetFileName(cached))));
+                Assert.False(System.IO.Directory.Exists(partCache));
+                Assert.True(System.IO.Directory.Exists(logs));
+            }
+            finally
+            {
+                using (var policy = Microsoft.Win32.Registry.CurrentUser.OpenSubKey(MeldaRix.Client.Windows.Cbfs.GPO.GpoService.PolicyKeyPath, true))
+                {
+                    policy.DeleteValue("CacheLocation", false);
+                }
+
+                if (System.IO.Directory.Exists(System.IO.Path.Combine(cacheLocation, "PartCache")) && !System.IO.Directory.Exists(partCache))
+                {
+                    System.IO.Directory.Move(System.IO.Path.Combine(cacheLocation, "PartCache"), partCache);
+                }
+
+                System.IO.File.Delete(cached);
+            }
+        }
     }
 }

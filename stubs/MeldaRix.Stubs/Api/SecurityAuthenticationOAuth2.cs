@@ -1,4 +1,5 @@
-// Stand-in for the product's API SDK (MeldaRix.Api.Client.Security.Authentication.OAuth2), which is not in this repo.
+// Stand-in for the product's API SDK (MeldaRix.Api.Client.Security.Authentication.OAuth2) and for the shared client
+// library's environments and sign-in settings (MeldaRix.Client.SFEnvironment, MeldaRix.Client.OAuthHelper), which are not in this repo.
 using System;
 using MeldaRix.Client;
 using System.Collections.Generic;

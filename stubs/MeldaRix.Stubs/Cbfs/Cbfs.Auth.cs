@@ -3,6 +3,7 @@ using System;
 using System.Collections.Generic;
 using System.Threading;
 using System.Threading.Tasks;
+using Microsoft.Win32;
 
 namespace MeldaRix.Client.Windows.Cbfs.Auth
 {
@@ -14,14 +15,27 @@ namespace MeldaRix.Client.Windows.Cbfs.Auth
         void SetDeviceId(string deviceId);
     }
 
-    /// <summary>Keeps the device id in memory for the running process.</summary>
+    /// <summary>Keeps the device id in the current user's app key (value "DeviceId"), so the next start reads it back.</summary>
     public class AuthRegistryWrapper : IAuthRegistryWrapper
     {
-        private string? deviceId;
+        public const string AppKeyPath = @"SOFTWARE\MeldaRix\MeldaRix for Windows";
+        public const string DeviceIdValueName = "DeviceId";
 
-        public string? GetDeviceId() => deviceId;
+        public string? GetDeviceId()
+        {
+            using (RegistryKey? key = Registry.CurrentUser.OpenSubKey(AppKeyPath))
+            {
+                return key?.GetValue(DeviceIdValueName) as string;
+            }
+        }
 
-        public void SetDeviceId(string deviceId) => this.deviceId = deviceId;
+        public void SetDeviceId(string deviceId)
+        {
+            using (RegistryKey key = Registry.CurrentUser.CreateSubKey(AppKeyPath))
+            {
+                key.SetValue(DeviceIdValueName, deviceId);
+            }
+        }
     }
 }
 
