@@ -489,6 +489,10 @@ namespace MeldaRix.Client.Windows.Ui
                         ioc.GetInstance<IKnownFolderService>(), 
                         ioc.GetInstance<IUIDispatcherService>()
                     );
+                    // The dashboard's view models (the sync status one comes with the dashboard) follow
+                    // the app's sign-in from their constructors, so they are made before it starts.
+                    ioc.GetInstance<DashboardViewModel>();
+                    ioc.GetInstance<TransfersViewModel>();
 
                     // When a proxy login is needed, login starts only from ProxyAuthCompleted. If
                     // that event never fires, StartAuth is never called.

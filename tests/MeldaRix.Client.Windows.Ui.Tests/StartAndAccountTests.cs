@@ -207,8 +207,7 @@ namespace MeldaRix.Client.Windows.Ui.Tests
                 Assert.NotEqual(token.AccessToken, refreshed.AccessToken);
 
                 await login.DeleteSession(MeldaRix.Client.Windows.Cbfs.Auth.Logout.LogoutReason.UserInitiatedWithPreserveCache);
-                Assert.Null(identity.AppUser);
-                Assert.Null(identity.LocalUser);
+                Assert.Null(identity.LocalUser.OAuthToken);
             }
             finally
             {
@@ -362,8 +361,41 @@ namespace MeldaRix.Client.Windows.Ui.Tests
 
             await ioc.GetInstance<ILoginService>().DeleteSession(LogoutReason.UserInitiatedWithPreserveCache);
 
-            Assert.Null(ioc.GetInstance<IIdentityService>().AppUser);
+            Assert.Null(ioc.GetInstance<IIdentityService>().LocalUser.OAuthToken);
             Assert.Null(await ioc.GetInstance<IOIDCAuthClient>().RefreshToken(token));
+        }
+
+        [Fact]
+        public async Task SigningOutAndInAsASecondUserOfTheStoreIsSeenAsTheUserSwitchThatRestartsTheApp()
+        {
+            var ioc = Start();
+            var login = ioc.GetInstance<ILoginService>();
+            var identity = ioc.GetInstance<IIdentityService>();
+            var store = ((MeldaRix.Api.Client.InternalMeldaRixClient)ioc.GetInstance<MeldaRix.Api.Client.IMeldaRixClient>()).Store;
+            var first = store.CurrentUser;
+            var second = store.AddUser(new User { Id = "second-" + Guid.NewGuid().ToString("N"), Email = "second@meldarix.example", Username = "second", Account = store.Account });
+            var owner = new object();
+            SharingHelper.AnswerSignIn(owner, new OAuthAuthorizationCode { Code = "code-4" });
+            try
+            {
+                Assert.True((await Within(login.CreateSession(false))).IsSessionCreated);
+                await login.DeleteSession(LogoutReason.UserInitiatedWithPreserveCache);
+                store.CurrentUser = second;
+
+                // As SfWindowsApp.Login keeps the user before the new session; HandleUserSwitchIfNeeded then
+                // restarts the app when the new session's user is another.
+                var previous = identity.AppUser;
+                Assert.True((await Within(login.CreateSession(false))).IsSessionCreated);
+                Assert.Equal(first.Id, previous?.Id);
+                Assert.Equal(second.Id, identity.AppUser.Id);
+            }
+            finally
+            {
+                store.CurrentUser = first;
+                await login.DeleteSession(LogoutReason.UserInitiatedWithPreserveCache);
+                Ioc.Messenger.Unregister(owner);
+                await ((Users.RoamingLocalUserService)ioc.GetInstance<MeldaRix.Client.Sync.Services.ILocalUserService>()).DeleteUser(second.Id);
+            }
         }
 
         [Fact]

@@ -198,8 +198,8 @@ namespace MeldaRix.Client.Windows.Ui.Windows
 
             if (confirmationDialog.CanLogout)
             {
-                // Unchecking ClearCache maps to NoCache; checking it maps to User.
-                LogoutReason logoutReason = confirmationDialog.ClearCache ? LogoutReason.User : LogoutReason.NoCache;
+                // Checking ClearCache maps to NoCache, which clears the cache; unchecking it maps to User, which keeps it.
+                LogoutReason logoutReason = confirmationDialog.ClearCache ? LogoutReason.NoCache : LogoutReason.User;
                 ExecuteLogout(logoutReason);
             }
         }

@@ -394,8 +394,8 @@ namespace MeldaRix.Api.Client
         /// <summary>The host the account's API is reached at: its client's address.</summary>
         public string ApiHost => client.BaseUri.Host;
 
-        /// <summary>The user the store's tokens are issued to.</summary>
-        public User CurrentUser { get; }
+        /// <summary>The user the store's tokens are issued to: the one who signs in on the sign-in page.</summary>
+        public User CurrentUser { get; set; }
 
         public Account Account { get; }
 

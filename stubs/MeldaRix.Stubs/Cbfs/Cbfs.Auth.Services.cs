@@ -147,8 +147,8 @@ namespace MeldaRix.Client.Windows.Cbfs.Auth.ObrotroFilesAuth
                     await localUserService.UpdateUserAsync(record).ConfigureAwait(false);
                 }
 
-                identityService.AppUser = null;
-                identityService.LocalUser = null;
+                // The signed-out user stays the identity's user, without a token: the next sign-in
+                // compares it with its own user to see a switch of user.
             }
             catch (Exception ex)
             {

@@ -11,7 +11,7 @@ namespace MeldaRix.Client.Core
     /// <summary>
     /// Base of the running client: holds the reporting and connection services and follows the
     /// application's lifecycle events. The closing work runs once, whether the application closes
-    /// or the Windows session ends.
+    /// or the Windows session ends; an unhandled exception is reported as fatal.
     /// </summary>
     public abstract class ClientApp
     {
@@ -39,6 +39,9 @@ namespace MeldaRix.Client.Core
                     OnSessionClosing(args);
                 }
             };
+            // An exception that reached the UI thread unhandled is reported as fatal while the
+            // application still holds its reporting service.
+            appEventNotifier.ApplicationUnhandledException += (sender, args) => this.reportingService.HandledException(args.Exception, true);
         }
 
         protected IAppEventNotifier AppEventNotifier { get; }
