@@ -1,10 +1,15 @@
+using System.Collections.Generic;
 using System.Linq;
+using GalaSoft.MvvmLight.Messaging;
 using MeldaRix.Api.Client.Models;
 using MeldaRix.Client.Windows.Cbfs.Local;
 using MeldaRix.Client.Windows.Cbfs.Local.ScopedUpdates;
 using MeldaRix.Client.Windows.Cbfs.Services;
 using MeldaRix.Client.Windows.Models.App;
 using MeldaRix.Client.Windows.Models.Types;
+using MeldaRix.Client.Windows.Ui.ContextMenu;
+using MeldaRix.Client.Windows.Ui.Enums;
+using MeldaRix.Client.ViewModels.Messages;
 using Newtonsoft.Json.Linq;
 using Xunit;
 
@@ -63,6 +68,38 @@ namespace MeldaRix.Client.Windows.Ui.Tests
 
             Assert.Equal("CheckedOut", ((MeldaRix.Client.Windows.Cbfs.Badge.Badges)(int)JObject.Parse(drive.Run("GetBadge", path))["badge"]).ToString());
             Assert.Equal(0, (int)JObject.Parse(drive.Run("GetBadge", drive.PathOf(drive.Folder.Name, "missing.txt")))["badge"]);
+        }
+
+        [Fact]
+        public void SendForSignatureIsOfferedOnlyWithTheAccountsESignatureAndOpensTheDocumentsPage()
+        {
+            using var drive = new ItemCommandsDrive();
+            MountPointPath path = drive.PathOf(drive.Folder.Name, "a.txt");
+            // The Explorer menu offers actions to a connected user only.
+            var app = new SharingHelper();
+            app.SignIn(true);
+            var menu = drive.Ioc.GetInstance<IContextMenuPermissionService>();
+            bool Offered() => menu.GetAllowedActions(drive.Ioc.GetInstance<IItemService>().GetAsync(path).GetAwaiter().GetResult()).GetAwaiter().GetResult().HasFlag(ContextMenuAction.SendForSignature);
+            var opened = new List<System.Uri>();
+            Messenger.Default.Register<OpenInWebMessage>(opened, m => opened.Add(m.Uri));
+            try
+            {
+                Assert.False(Offered());
+
+                drive.Store.HasESignature = true;
+                Assert.True(Offered());
+                Assert.Equal(Success, drive.Run("SendForSignature", path));
+
+                Assert.True(ItemCommandsDrive.WaitFor(() => opened.Count == 1));
+                Assert.Equal($"https://{drive.Store.ApiHost}/home/esignature/{drive.File.ESignatureDocument.Id}", opened[0].ToString());
+                Assert.Empty(drive.Errors);
+            }
+            finally
+            {
+                drive.Store.HasESignature = false;
+                Messenger.Default.Unregister(opened);
+                app.SignIn(false);
+            }
         }
 
         [Fact]

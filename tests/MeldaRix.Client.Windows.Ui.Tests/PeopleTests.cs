@@ -242,6 +242,29 @@ namespace MeldaRix.Client.Windows.Ui.Tests
         }
 
         [Fact]
+        public async Task APersonAddedToAFolderIsFoundByTheContactSearch()
+        {
+            var folder = app.Add<Folder>("Partners");
+            var add = app.Get<IViewModelService>().AddToFolder;
+            await add.LoadAsync(folder, ShareActionType.Link);
+            add.Items.Add(folder);
+            var carol = Person("carol.quill@example.com");
+            carol.Contact.FirstName = "Carol";
+            carol.Contact.LastName = "Quill";
+            add.AddContact(carol);
+            var (done, _) = await Until<AddToFolderCompleteMessage>(() => add.AddToFolderCommand.Execute(null));
+            Assert.NotNull(done);
+
+            var found = await (await RequestEmailFormAsync(folder)).FilterContactsAsync("Quill");
+
+            Assert.Equal(new[] { "carol.quill@example.com" }, found.Select(c => c.Contact.Email));
+            var book = (WindowsAddressBookViewModel)app.Get<AddressBookViewModel>();
+            book.Reset();
+            await book.LoadAsync();
+            Assert.Contains(book.CurrentCollection, c => c.Contact.Email == "carol.quill@example.com");
+        }
+
+        [Fact]
         public async Task AddressBookListsPersonalContactsThenTheCompanys()
         {
             var (folder, bob) = TeamFolder();

@@ -1,12 +1,23 @@
 using System;
 using System.Collections.Generic;
+using System.IO;
 using System.Linq;
 using System.Threading.Tasks;
+using GalaSoft.MvvmLight.Messaging;
+using MeldaRix.Api.Client.Logging;
 using MeldaRix.Api.Client.Models;
+using MeldaRix.Client.Core.Actions;
+using MeldaRix.Client.Core.Services;
 using MeldaRix.Client.Enums;
+using MeldaRix.Client.Services;
+using MeldaRix.Client.Services.Capabilities;
+using MeldaRix.Client.Windows.Cbfs.Services;
+using MeldaRix.Client.Windows.Cbfs.Transfer.Services;
+using MeldaRix.Client.Windows.Ui.ViewModels.Share.Unified.SubControl;
 using MeldaRix.Client.Windows.Ui.Services.Share;
 using MeldaRix.Client.Windows.Ui.Enums;
 using Xunit;
+using File = MeldaRix.Api.Client.Models.File;
 
 namespace MeldaRix.Client.Windows.Ui.Tests
 {
@@ -52,6 +63,32 @@ namespace MeldaRix.Client.Windows.Ui.Tests
             var (share, updated) = await Shares.UpdateShare(missing, app.Root, new List<Item> { app.Add<File>("c.txt") }, options, SendType.SendFile);
             Assert.Null(share);
             Assert.Equal(ShareErrorType.Unknown, updated.ErrorType);
+        }
+
+        [Fact]
+        public async Task AFileUploadedIntoTheFileBoxIsListedInIt()
+        {
+            var me = app.Client.Store.CurrentUser;
+            var local = Path.Combine(Path.GetTempPath(), "box-" + Guid.NewGuid().ToString("N") + ".txt");
+            System.IO.File.WriteAllText(local, "for the box");
+            me.Roles.Add(UserRole.CanUseFileBox);
+            try
+            {
+                var list = new FileListViewModel(app.Get<IAppService>(), app.Get<IMessenger>(), app.Get<IUIDispatcherService>(), app.Get<IIdentityService>(), app.Get<ITransferQueue>(),
+                    app.Get<IInternalActionService>(), app.Get<ICapabilityService>(), app.Get<IActionService>(), app.Get<ILogger>(), _ => { });
+                list.LoadFileList(new List<Item> { app.Add<File>("brief.docx") }, true);
+                Assert.True(await list.ProcessUserSelectedFiles(new[] { local }));
+
+                await list.AddMoreItemsActions.UploadAsync();
+
+                var box = (Folder)await app.Client.ExecuteAsync(app.Client.Items.Get(list.GetBox().url));
+                Assert.Contains(box.Children, c => c.FileName == Path.GetFileName(local));
+            }
+            finally
+            {
+                me.Roles.Remove(UserRole.CanUseFileBox);
+                System.IO.File.Delete(local);
+            }
         }
 
         [Fact]

@@ -399,6 +399,9 @@ namespace MeldaRix.Api.Client
 
         public Account Account { get; }
 
+        /// <summary>Whether the account has the e-signature add-on: off unless it is given the account.</summary>
+        public bool HasESignature { get; set; }
+
         public Uri UriFor(string entity, string id) => new Uri(client.BaseUri, $"{entity}({id})");
 
         public static string IdFromUri(Uri uri)
@@ -741,6 +744,14 @@ namespace MeldaRix.Api.Client
             }
         }
 
+        public IEnumerable<Share> Shares()
+        {
+            lock (sync)
+            {
+                return shares.Values.ToList();
+            }
+        }
+
         public IEnumerable<Share> SharesOf(Item item, bool includeExpired)
         {
             lock (sync)
@@ -870,6 +881,16 @@ namespace MeldaRix.Api.Client
             }
         }
 
+        /// <summary>The signed-in user's file box: a folder outside the top folder under the box alias's id, made on first use.</summary>
+        public Folder FileBox()
+        {
+            lock (sync)
+            {
+                return FindItem("box") as Folder ?? (Folder)Add(new Folder { Id = "box", Name = "File Box", FileName = "File Box", Path = "/box", CreationDate = DateTime.UtcNow, Owner = CurrentUser, Creator = CurrentUser, Children = new List<Item>(), Info = new ItemInfo { CanView = true, CanDownload = true, CanUpload = true, CanSend = true, CanDeleteChildItems = true } });
+            }
+        }
+
+        /// <summary>Keeps the encrypted email with a folder of the same id that holds its attachments (what is uploaded to its url).</summary>
         public EncryptedEmail AddEncryptedEmail(EncryptedEmail email)
         {
             lock (sync)
@@ -877,6 +898,7 @@ namespace MeldaRix.Api.Client
                 email.Id = email.Id ?? Guid.NewGuid().ToString("N");
                 email.url = UriFor("EncryptedEmails", email.Id);
                 encryptedEmails[email.Id] = email;
+                Add(new Folder { Id = email.Id, Name = email.Subject, FileName = email.Subject, CreationDate = DateTime.UtcNow, Children = new List<Item>() });
                 return email;
             }
         }

@@ -196,7 +196,7 @@ namespace MeldaRix.Api.Client.Entities
         {
         }
 
-        public Uri GetAlias(ItemAlias alias) => GetAlias(alias.ToString().ToLowerInvariant());
+        public Uri GetAlias(ItemAlias alias) => alias == ItemAlias.Box ? Store.FileBox().url : GetAlias(alias.ToString().ToLowerInvariant());
 
         public Uri GetAlias(string alias) => Store.UriFor(Entity, alias);
 

@@ -98,7 +98,7 @@ namespace MeldaRix.Client.Windows.Cbfs.Permissions
 
         public Task<bool> CanSendForSignatureAsync(Item item, Folder? parent)
         {
-            return Task.FromResult(item is File file && file.ESignatureDocument == null && !IsInfected(file) && Allowed(file, parent, x => x.CanDownload));
+            return Task.FromResult((client as InternalMeldaRixClient)?.Store.HasESignature == true && item is File file && file.ESignatureDocument == null && !IsInfected(file) && Allowed(file, parent, x => x.CanDownload));
         }
 
         public async Task<bool> CanCheckOutAsync(File file, Folder? parent)

@@ -326,15 +326,32 @@ namespace MeldaRix.Client.Core.Actions
             return folder != null && folder.Info?.CanManagePermissions == true;
         }
 
-        /// <summary>Sending for signature needs the e-signature add-on, which the account does not have.</summary>
+        /// <summary>Sending for signature needs the account's e-signature add-on.</summary>
         RightSignatureStatus IRightSignatureActions.CanSendForSignature(IItemCapabilities capabilities)
         {
-            return RightSignatureStatus.NotAllowed;
+            return Store.HasESignature ? RightSignatureStatus.Allowed : RightSignatureStatus.NotAllowed;
         }
 
+        /// <summary>Records one signature document for the files; the result is the document's page.</summary>
         Task<ActionResult<RightSignatureResponse>> IRightSignatureActions.SendForSignatureAsync(IEnumerable<Item> items)
         {
-            return Task.FromResult(new ActionResult<RightSignatureResponse>(new RightSignatureResponse(RightSignatureStatus.NotAllowed, null), null));
+            return RunAsync(() =>
+            {
+                var store = Store;
+                if (!store.HasESignature)
+                {
+                    return new RightSignatureResponse(RightSignatureStatus.NotAllowed, null);
+                }
+
+                var document = new ESignatureDocument { Id = Guid.NewGuid().ToString("N") };
+                foreach (var item in items)
+                {
+                    ((store.FindItem(item.url) as File) ?? throw NotFound(item)).ESignatureDocument = document;
+                }
+
+                var baseUri = Client.BaseUri;
+                return new RightSignatureResponse(RightSignatureStatus.DocumentsSentForSignature, new Uri($"{baseUri.Scheme}://{baseUri.Authority}/home/esignature/{document.Id}"));
+            });
         }
 
         private MeldaRix.Api.Client.IMeldaRixClient Client

@@ -13,8 +13,9 @@ namespace MeldaRix.Client.ViewModels.Services
     /// <summary>
     /// The account's contacts, taken from the people the API store knows: the signed-in user, the
     /// owners and creators of its items, the principals of the items' access controls and the
-    /// creators of its shares. Employees make the shared (company) address book, everyone else the
-    /// personal one; groups found in access controls make the group list.
+    /// creators and recipients of its shares. Employees make the shared (company) address book,
+    /// everyone else (the contacts the user added too) the personal one; groups found in access
+    /// controls make the group list.
     /// </summary>
     public class ContactService : IContactService
     {
@@ -37,7 +38,7 @@ namespace MeldaRix.Client.ViewModels.Services
         {
             // The store is in memory, so the list is made on the caller's thread, where its view
             // models are used.
-            var people = KnownPrincipals().OfType<User>();
+            var people = KnownPrincipals().Where(p => p is User || p is Contact);
             IEnumerable<ContactViewModel> contacts = Filter(people, contactFilter)
                 .Skip(Math.Max(0, skip))
                 .Take(top > 0 ? top : int.MaxValue)
@@ -53,7 +54,7 @@ namespace MeldaRix.Client.ViewModels.Services
             switch (addressListType)
             {
                 case AddressListType.Personal:
-                    list = principals.OfType<User>().Where(u => u.IsEmployee != true);
+                    list = principals.Where(p => p is User u ? u.IsEmployee != true : p is Contact c && !c.IsDistributionGroup());
                     break;
                 case AddressListType.Shared:
                     list = principals.OfType<User>().Where(u => u.IsEmployee == true);
@@ -142,7 +143,7 @@ namespace MeldaRix.Client.ViewModels.Services
                 }
             }
 
-            foreach (var share in store.PersistentShares())
+            foreach (var share in store.Shares())
             {
                 Add(share.Creator);
                 foreach (var accessControl in share.AccessControlList ?? new List<AccessControl>())
@@ -174,6 +175,12 @@ namespace MeldaRix.Client.ViewModels.Services
                 fields.Add(user.LastName);
                 fields.Add(user.FullName);
                 fields.Add(user.Company);
+            }
+            else if (principal is Contact contact)
+            {
+                fields.Add(contact.FirstName);
+                fields.Add(contact.LastName);
+                fields.Add(contact.Company);
             }
 
             return fields.Any(f => f != null && f.IndexOf(text, StringComparison.CurrentCultureIgnoreCase) >= 0);
