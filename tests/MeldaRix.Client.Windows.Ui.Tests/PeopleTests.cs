@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.Linq;
-using System.Reflection;
 using System.Threading.Tasks;
 using GalaSoft.MvvmLight.Messaging;
 using MeldaRix.Api.Client;
@@ -40,8 +39,6 @@ namespace MeldaRix.Client.Windows.Ui.Tests
         private IMessenger Messenger => app.Get<IMessenger>();
 
         private MeldaRixStore Store => app.Client.Store;
-
-        private IEnumerable<Share> AllShares => ((Dictionary<string, Share>)typeof(MeldaRixStore).GetField("shares", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(Store)).Values.ToList();
 
         private ContactViewModel Person(string email) =>
             new ContactViewModel(email, app.Get<IAppService>(), Messenger, app.Get<IUIDispatcherService>(), app.Get<IIdentityService>()) { Contact = new Contact { Email = email } };
@@ -134,7 +131,7 @@ namespace MeldaRix.Client.Windows.Ui.Tests
 
             Assert.NotNull(done);
             Assert.Empty(errors);
-            var request = AllShares.Single(s => s.Parent?.Id == folder.Id);
+            var request = Store.Shares().Single(s => s.Parent?.Id == folder.Id);
             Assert.Equal(ShareType.Request, request.ShareType.Enum);
             Assert.Equal("Send me the invoices", request.Title);
             Assert.Equal(new[] { "bob@example.com" }, request.AccessControlList.Select(a => a.Principal.Email));
@@ -152,7 +149,7 @@ namespace MeldaRix.Client.Windows.Ui.Tests
 
             Assert.Null(done);
             Assert.Single(errors);
-            Assert.DoesNotContain(AllShares, s => s.Parent?.Id == folder.Id);
+            Assert.DoesNotContain(Store.Shares(), s => s.Parent?.Id == folder.Id);
         }
 
         private (FileSystemFolder Folder, User Bob) TeamFolder()

@@ -18,12 +18,11 @@ namespace MeldaRix.Client.Windows.Cbfs.Auth
     /// <summary>Keeps the device id in the current user's app key (value "DeviceId"), so the next start reads it back.</summary>
     public class AuthRegistryWrapper : IAuthRegistryWrapper
     {
-        public const string AppKeyPath = @"SOFTWARE\MeldaRix\MeldaRix for Windows";
         public const string DeviceIdValueName = "DeviceId";
 
         public string? GetDeviceId()
         {
-            using (RegistryKey? key = Registry.CurrentUser.OpenSubKey(AppKeyPath))
+            using (RegistryKey? key = Registry.CurrentUser.OpenSubKey(Helpers.ExplorerRegistryWrapper.AppKeyPath))
             {
                 return key?.GetValue(DeviceIdValueName) as string;
             }
@@ -31,7 +30,7 @@ namespace MeldaRix.Client.Windows.Cbfs.Auth
 
         public void SetDeviceId(string deviceId)
         {
-            using (RegistryKey key = Registry.CurrentUser.CreateSubKey(AppKeyPath))
+            using (RegistryKey key = Registry.CurrentUser.CreateSubKey(Helpers.ExplorerRegistryWrapper.AppKeyPath))
             {
                 key.SetValue(DeviceIdValueName, deviceId);
             }
