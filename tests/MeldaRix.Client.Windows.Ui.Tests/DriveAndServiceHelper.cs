@@ -15,7 +15,7 @@ namespace MeldaRix.Client.Windows.Ui.Tests
             {
                 if (Ioc.ServiceLocator == null)
                 {
-                    Ioc.Setup(new Notifier());
+                    Setup(new Notifier());
                 }
 
                 // The calling test's thread stands for the UI thread (no dispatcher loop runs here).
@@ -23,6 +23,19 @@ namespace MeldaRix.Client.Windows.Ui.Tests
                     .SetValue(Ioc.DispatcherService, Type.GetType("System.Windows.Threading.Dispatcher, WindowsBase").GetProperty("CurrentDispatcher").GetValue(null));
                 return Ioc.ServiceLocator;
             }
+        }
+
+        /// <summary>
+        /// Ioc.Setup, after the faulted tasks of earlier tests are finalized. The reporting service that Setup
+        /// builds subscribes to TaskScheduler.UnobservedTaskException while the container holds its lock, and an
+        /// earlier container's handler, which the finalizer runs under the scheduler's lock, resolves from the
+        /// container: without this the two can wait on each other.
+        /// </summary>
+        public static void Setup(IAppEventNotifier notifier)
+        {
+            GC.Collect();
+            GC.WaitForPendingFinalizers();
+            Ioc.Setup(notifier);
         }
 
         private sealed class Notifier : IAppEventNotifier

@@ -136,7 +136,6 @@ namespace MeldaRix.Client.Windows.Ui.Tests
 
         private async Task Serve()
         {
-            // The installers are named apart from the service tests' ones: both test runs download into the same temp folder.
             var appCast = Encoding.UTF8.GetBytes(
                 "<rss version=\"2.0\" xmlns:sparkle=\"http://www.andymatuschak.org/xml-namespaces/sparkle\"><channel>" +
                 string.Concat(new[] { "99.0", "100.0" }.Select(v => $"<item><enclosure url=\"{baseUrl}ClientSetup-{v}.exe\" sparkle:version=\"{v}\" length=\"1\" sparkle:dsaSignature=\"AA==\" type=\"application/octet-stream\"/></item>")) +

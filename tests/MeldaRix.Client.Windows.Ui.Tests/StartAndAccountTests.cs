@@ -46,7 +46,7 @@ namespace MeldaRix.Client.Windows.Ui.Tests
         /// <summary>Builds the container as App.InitApp does.</summary>
         private static SimpleIoc Start()
         {
-            Ioc.Setup(new Notifier());
+            DriveAndServiceHelper.Setup(new Notifier());
             return Ioc.ServiceLocator;
         }
 
@@ -483,18 +483,20 @@ namespace MeldaRix.Client.Windows.Ui.Tests
         [Fact]
         public void TheDeviceIdSetOnceIsReadBackAtTheNextStart()
         {
-            string before = Start().GetInstance<IDeviceIdProvider>().DeviceId;
+            var provider = Start().GetInstance<IDeviceIdProvider>();
+            string before = provider.DeviceId;
             string deviceId = Guid.NewGuid().ToString();
-            Start().GetInstance<IDeviceIdProvider>().DeviceId = deviceId;
+            provider.DeviceId = deviceId;
+            var next = Start().GetInstance<IDeviceIdProvider>();
             try
             {
-                Assert.Equal(deviceId, Start().GetInstance<IDeviceIdProvider>().DeviceId);
+                Assert.Equal(deviceId, next.DeviceId);
             }
             finally
             {
                 if (before != null)
                 {
-                    Start().GetInstance<IDeviceIdProvider>().DeviceId = before;
+                    next.DeviceId = before;
                 }
             }
         }
