@@ -9,6 +9,9 @@ using MeldaRix.Client.Windows.Models.App;
 using MeldaRix.Client.Windows.Models.Types;
 using MeldaRix.Client.Windows.Ui.ContextMenu;
 using MeldaRix.Client.Windows.Ui.Enums;
+using MeldaRix.Client.Windows.Ui.Messages;
+using MeldaRix.Client.Services;
+using MeldaRix.Client.SQLite.Services;
 using MeldaRix.Client.ViewModels.Messages;
 using Newtonsoft.Json.Linq;
 using Xunit;
@@ -98,6 +101,39 @@ namespace MeldaRix.Client.Windows.Ui.Tests
             {
                 drive.Store.HasESignature = false;
                 Messenger.Default.Unregister(opened);
+                app.SignIn(false);
+            }
+        }
+
+        [Fact]
+        public void ACheckOutThroughTheExplorersActionShowsItsTrayNotice()
+        {
+            using var drive = new ItemCommandsDrive();
+            drive.Store.Account.Preferences.EnableFileLocking = true;
+            var app = new SharingHelper();
+            app.SignIn(true);
+            var listener = drive.Ioc.GetInstance<Services.GlobalMessageListener>();
+            listener.RegisterMessageListeners();
+            // The app opens the signed-in user's databases after sign-in; the action records the lock in them.
+            var user = drive.Ioc.GetInstance<IIdentityService>().LocalUser;
+            user.UserDBGuid = System.Guid.NewGuid().ToString("N");
+            drive.Ioc.GetInstance<IDatabaseManager>().InitializeUserDatabases(user).Wait();
+            var notices = new List<ShowSystemTrayMessage>();
+            Messenger.Default.Register<ShowSystemTrayMessage>(notices, notices.Add);
+            try
+            {
+                var file = (FileSystemFile)drive.Ioc.GetInstance<IItemService>().GetAsync(drive.PathOf(drive.Folder.Name, "a.txt")).GetAwaiter().GetResult();
+                drive.Build<ContextMenu.Factory.ContextMenuActionFactory>(drive.ProcessHelper).GetSilentCheckOut(file).Execute().GetAwaiter().GetResult();
+
+                Assert.Same(drive.Store.CurrentUser, drive.File.LockedBy);
+                Assert.Equal(new[] { Resources.AppResources.Notification_CheckOut_Title }, notices.Select(n => n.Title));
+                Assert.Empty(drive.Errors);
+            }
+            finally
+            {
+                Messenger.Default.Unregister(notices);
+                Messenger.Default.Unregister(listener);
+                drive.Ioc.GetInstance<Cbfs.Database.ISFWindowsDatabaseManager>().DeleteDatabases().Wait();
                 app.SignIn(false);
             }
         }

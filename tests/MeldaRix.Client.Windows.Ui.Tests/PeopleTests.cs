@@ -312,6 +312,32 @@ namespace MeldaRix.Client.Windows.Ui.Tests
         }
 
         [Fact]
+        public async Task AVersionsNoteSavedFromItsRowIsStoredOnTheVersionAndReported()
+        {
+            var (current, old, _) = TwoVersions();
+            var versions = Versions(current);
+            await versions.LoadAsync();
+            var edited = new TaskCompletionSource<IOperationMessage>();
+            Messenger.Register<IOperationMessage>(edited, true, m => edited.TrySetResult(m));
+            try
+            {
+                var note = (INoteProvider)versions.V3ItemVersions[1];
+                await note.LoadAsync();
+                note.Description = "first draft";
+                Assert.True(note.EditDescriptionCommand.CanExecute());
+                note.EditDescriptionCommand.Execute();
+
+                Assert.Same(edited.Task, await Task.WhenAny(edited.Task, Task.Delay(5000)));
+                Assert.Equal(MeldaRix.Client.Core.MeldaRixOperation.EditNote, edited.Task.Result.Operation);
+                Assert.Equal("first draft", Store.FindItem(old.Id).Description);
+            }
+            finally
+            {
+                Messenger.Unregister(edited);
+            }
+        }
+
+        [Fact]
         public async Task VersionsStayWhenTheFolderRefusesDeletes()
         {
             var (current, old, parent) = TwoVersions();

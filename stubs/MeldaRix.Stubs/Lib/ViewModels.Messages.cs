@@ -59,7 +59,7 @@ namespace MeldaRix.Client.ViewModels.Messages
         public AccessControlViewModel AccessControl { get; }
     }
 
-    public class CheckInCompleteMessage
+    public class CheckInCompleteMessage : MeldaRix.Client.Core.Messages.IOperationMessage
     {
         public CheckInCompleteMessage(MeldaRix.Api.Client.Models.File file)
         {
@@ -67,9 +67,11 @@ namespace MeldaRix.Client.ViewModels.Messages
         }
 
         public MeldaRix.Api.Client.Models.File File { get; }
+
+        public MeldaRix.Client.Core.MeldaRixOperation Operation => MeldaRix.Client.Core.MeldaRixOperation.CheckIn;
     }
 
-    public class CheckOutCompleteMessage
+    public class CheckOutCompleteMessage : MeldaRix.Client.Core.Messages.IOperationMessage
     {
         public CheckOutCompleteMessage(MeldaRix.Api.Client.Models.File file)
         {
@@ -77,9 +79,11 @@ namespace MeldaRix.Client.ViewModels.Messages
         }
 
         public MeldaRix.Api.Client.Models.File File { get; }
+
+        public MeldaRix.Client.Core.MeldaRixOperation Operation => MeldaRix.Client.Core.MeldaRixOperation.CheckOut;
     }
 
-    public class DiscardCheckOutCompleteMessage
+    public class DiscardCheckOutCompleteMessage : MeldaRix.Client.Core.Messages.IOperationMessage
     {
         public DiscardCheckOutCompleteMessage(MeldaRix.Api.Client.Models.File file)
         {
@@ -87,6 +91,16 @@ namespace MeldaRix.Client.ViewModels.Messages
         }
 
         public MeldaRix.Api.Client.Models.File File { get; }
+
+        public MeldaRix.Client.Core.MeldaRixOperation Operation => MeldaRix.Client.Core.MeldaRixOperation.DiscardCheckOut;
+    }
+
+    /// <summary>
+    /// A note was saved on an item.
+    /// </summary>
+    public class EditNoteCompleteMessage : MeldaRix.Client.Core.Messages.IOperationMessage
+    {
+        public MeldaRix.Client.Core.MeldaRixOperation Operation => MeldaRix.Client.Core.MeldaRixOperation.EditNote;
     }
 
     /// <summary>

@@ -5,6 +5,7 @@ using System.Linq;
 using System.Net;
 using System.Threading.Tasks;
 using MeldaRix.Client.Commands;
+using MeldaRix.Client.Core.Extensions;
 using GalaSoft.MvvmLight.Messaging;
 using MeldaRix.Client.Services;
 using MeldaRix.Client.Services.Capabilities;
@@ -622,20 +623,20 @@ namespace MeldaRix.Client.ViewModels
                 }
 
                 f.LockedBy = IdentityService?.AppUser;
-            }, CheckOutComplete, f => new MeldaRix.Client.ViewModels.Messages.CheckOutCompleteMessage(f));
+            }, CheckOutComplete);
         }
 
         private Task CheckInAsync()
         {
-            return RunAsync(f => f.LockedBy = null, CheckInComplete, f => new MeldaRix.Client.ViewModels.Messages.CheckInCompleteMessage(f));
+            return RunAsync(f => f.LockedBy = null, CheckInComplete);
         }
 
         private Task DiscardCheckOutAsync()
         {
-            return RunAsync(f => f.LockedBy = null, DiscardCheckOutComplete, f => new MeldaRix.Client.ViewModels.Messages.DiscardCheckOutCompleteMessage(f));
+            return RunAsync(f => f.LockedBy = null, DiscardCheckOutComplete);
         }
 
-        private Task RunAsync(Action<MeldaRix.Api.Client.Models.File> change, EventHandler<MeldaRix.Client.Core.Actions.ActionResult<MeldaRix.Api.Client.Models.File>> done, Func<MeldaRix.Api.Client.Models.File, object> message)
+        private Task RunAsync(Action<MeldaRix.Api.Client.Models.File> change, EventHandler<MeldaRix.Client.Core.Actions.ActionResult<MeldaRix.Api.Client.Models.File>> done)
         {
             Exception error = null;
             IsBusy = true;
@@ -652,8 +653,6 @@ namespace MeldaRix.Client.ViewModels
                 {
                     change(stored);
                 }
-
-                MessengerInstance.Send(message(File));
             }
             catch (Exception ex)
             {
@@ -1329,30 +1328,72 @@ namespace MeldaRix.Client.ViewModels
         }
     }
 
-    public class ItemVersionViewModel : CheckInCheckOutViewModel
+    /// <summary>
+    /// A version in the versions list; it is also the version's note provider: the note is edited
+    /// in <see cref="Description"/> and saved on the version by <see cref="EditDescriptionCommand"/>.
+    /// </summary>
+    public class ItemVersionViewModel : CheckInCheckOutViewModel, INoteProvider
     {
         private bool isCurrent;
+        private bool isSelected;
+        private bool canEditNotes;
+        private string description;
 
         public ItemVersionViewModel(IAppService appService, IMessenger messenger, MeldaRix.Client.Core.Services.IUIDispatcherService dispatcherService, ICapabilityService capabilityService, IIdentityService identityService, MeldaRix.Api.Client.Models.File version)
             : base(appService, messenger, dispatcherService, capabilityService, identityService)
         {
             Version = version;
+            description = version?.Description;
+            EditDescriptionCommand = new RelayCommand(() => EditDescriptionAsync().Forget(), () => !IsBusy && canEditNotes);
         }
 
         public MeldaRix.Api.Client.Models.File Version { get; }
 
         public MeldaRix.Api.Client.Models.Item Item => Version;
 
+        /// <summary>
+        /// The note as it is being edited; the version keeps the saved one.
+        /// </summary>
         public string Description
         {
-            get => Version?.Description;
-            set
+            get => description;
+            set => Set(ref description, value);
+        }
+
+        /// <summary>
+        /// Saves <see cref="Description"/> as the version's note, then reports the EditNote operation.
+        /// </summary>
+        public RelayCommand EditDescriptionCommand { get; }
+
+        public bool IsSelected
+        {
+            get => isSelected;
+            set => Set(ref isSelected, value);
+        }
+
+        /// <summary>
+        /// Loads the version and whether its note may be edited.
+        /// </summary>
+        public async Task LoadAsync()
+        {
+            await LoadAsync(Version);
+            var permissionService = CommonServiceLocator.ServiceLocator.IsLocationProviderSet ? CommonServiceLocator.ServiceLocator.Current.GetInstance<MeldaRix.Client.Windows.Cbfs.Permissions.IPermissionService>() : null;
+            canEditNotes = permissionService != null && await permissionService.CanEditNotes(Version);
+            EditDescriptionCommand.RaiseCanExecuteChanged();
+        }
+
+        private async Task EditDescriptionAsync()
+        {
+            IsBusy = true;
+            var result = await ActionService.ItemActions.EditNotesAsync(Version, Description);
+            IsBusy = false;
+            if (result.Success)
             {
-                if (Version != null && Version.Description != value)
-                {
-                    Version.Description = value;
-                    RaisePropertyChanged();
-                }
+                MessengerInstance.Send(new Messages.EditNoteCompleteMessage());
+            }
+            else
+            {
+                Description = Version.Description;
             }
         }
 
@@ -1369,6 +1410,7 @@ namespace MeldaRix.Client.ViewModels
     public class OakwoodItemVersionViewModel : SFViewModelBase
     {
         private bool isCurrent;
+        private bool isSelected;
 
         public OakwoodItemVersionViewModel(IAppService appService, IMessenger messenger, MeldaRix.Client.Core.Services.IUIDispatcherService dispatcherService, MeldaRix.Client.Windows.Models.App.FileSystemOakwoodFile version)
             : base(appService, messenger, dispatcherService, null)
@@ -1382,6 +1424,12 @@ namespace MeldaRix.Client.ViewModels
         {
             get => isCurrent;
             set => Set(ref isCurrent, value);
+        }
+
+        public bool IsSelected
+        {
+            get => isSelected;
+            set => Set(ref isSelected, value);
         }
     }
 }

@@ -44,7 +44,7 @@ namespace MeldaRix.Client.Windows.Ui.ContextMenu.Actions
         private readonly IFolderSelectHelper folderSelectHelper;
         private readonly IFileSystem fileSystem;
         private readonly ITransferQueue transferQueue;
-        private readonly ImmutableArray<IFileSystemItemBase> itemsToDownload;
+        private ImmutableArray<IFileSystemItemBase> itemsToDownload;
         private readonly IUIDispatcherService dispatcherService;
         private readonly IPathLengthUtils pathLengthUtils;
         private readonly IFileSystemFolderBase parent;
@@ -122,7 +122,7 @@ namespace MeldaRix.Client.Windows.Ui.ContextMenu.Actions
 
         protected override async Task<IEnumerable<string>> GetItemsToTransfer()
         {
-            await GetItemsToBeDownloaded(itemsToDownload, destinationPath);
+            itemsToDownload = (await GetItemsToBeDownloaded(itemsToDownload, destinationPath)).ToImmutableArray();
             return itemsToDownload.Select(item => item.LocalPath.ToString());
         }
 
