@@ -66,5 +66,13 @@ namespace MeldaRix.Client.Windows.Ui.Tests
             public Task RestartApp(params string[] arguments) => Task.CompletedTask;
             public Task ExitApp() { Exits++; return Task.CompletedTask; }
         }
+
+        /// <summary>The conflict window manager opens WPF windows, so a plain one stands in the errors list's factory.</summary>
+        internal sealed class NoWindows : Services.Conflicts.IConflictResolutionWindowManager
+        {
+            public void ShowResolutionWindow(Cbfs.RemoteAction.IRemoteAction remoteAction) { }
+            public void ShowResolutionWindowIfNotPresent(Cbfs.RemoteAction.IRemoteAction remoteAction) { }
+            public void CloseResolutionWindow(Cbfs.RemoteAction.IRemoteAction remoteAction) { }
+        }
     }
 }

@@ -147,15 +147,8 @@ namespace MeldaRix.Client.Windows.Ui.Tests
             }
         }
 
-        /// <summary>The errors list over the drive's failed actions and conflicts; its conflict window manager opens WPF windows, so a plain one stands here.</summary>
-        private ErrorsViewModel Errors(FailedActionService failed, ConflictDetectionService conflicts) => drive.Build<ErrorsViewModel>(drive.Build<ErrorViewModelFactory>(new NoWindows()), failed, conflicts);
-
-        private sealed class NoWindows : Services.Conflicts.IConflictResolutionWindowManager
-        {
-            public void ShowResolutionWindow(IRemoteAction remoteAction) { }
-            public void ShowResolutionWindowIfNotPresent(IRemoteAction remoteAction) { }
-            public void CloseResolutionWindow(IRemoteAction remoteAction) { }
-        }
+        /// <summary>The errors list over the drive's failed actions and conflicts.</summary>
+        private ErrorsViewModel Errors(FailedActionService failed, ConflictDetectionService conflicts) => drive.Build<ErrorsViewModel>(drive.Build<ErrorViewModelFactory>(new DriveHelper.NoWindows()), failed, conflicts);
 
         [Fact]
         public void FailedAndConflictedDriveActionsAreListedAsErrorsUntilCleared()

@@ -71,6 +71,21 @@ namespace MeldaRix.Client.Windows.Ui.Tests
         }
 
         [Fact]
+        public async Task TheDashboardOpenedAfterTheStartUpCheckRetiredTheVersionShowsTheEndOfLifeNotice()
+        {
+            Bff.RetireToolVersion(Tool, version);
+            await app.Get<IEndOfLifeClientService>().CheckEndOfLife();
+
+            // The dashboard's parts that take the app are built with the plain one, as SfWindowsApp can't load here.
+            var drive = new DriveHelper();
+            var dashboard = drive.Build<ViewModels.DashboardViewModel>(drive.Build<ViewModels.SyncStatusViewModel>(), drive.Build<ViewModels.RecentFilesViewModel>(),
+                drive.Build<ViewModels.ErrorsViewModel>(drive.Build<ViewModels.ErrorViewModelFactory>(new DriveHelper.NoWindows())), drive.Build<Services.SyncMigration.SyncMigrationService>());
+            dashboard.Init();
+
+            Assert.True(dashboard.IsEndOfLife);
+        }
+
+        [Fact]
         public async Task AnApiCallRefusedForTheToolsVersionMarksTheClientEndOfLife()
         {
             var client = app.Get<IMeldaRixClient>();

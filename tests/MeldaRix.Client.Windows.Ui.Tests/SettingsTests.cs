@@ -323,8 +323,10 @@ namespace MeldaRix.Client.Windows.Ui.Tests
         {
             SetSignedIn(true);
             app.Get<GlobalMessageListener>();
-            var mine = app.Add<Folder>("My Files " + Guid.NewGuid().ToString("N"));
-            mine.Info.IsMyFolders = true;
+            // The user's personal folders, looked up as the dashboard's "Personal folders" button does.
+            var (found, folders) = await app.Get<IItemSearcher>().TryGetItemStartingWithId("foh");
+            Assert.True(found);
+            var mine = (Folder)Store.FindItem(((Item)folders).Id);
             app.Add<Folder>("sub", mine);
             var team = app.Add<Folder>("Team " + Guid.NewGuid().ToString("N"));
             app.Add<Folder>("sub", team);

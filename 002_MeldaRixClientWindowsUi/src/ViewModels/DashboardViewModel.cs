@@ -561,6 +561,7 @@ namespace MeldaRix.Client.Windows.Ui.ViewModels
             // state have been refreshed.
             OnCommandsChanged();
             this.HasExceededStorageQuota = hardQuotaService.UserIsOverQuota;
+            this.IsEndOfLife = this.endOfLifeClientService.IsClientEndOfLife;
             this.SetOfflineBetaBannerVisibility();
             // The backing field is written directly so the reset to the first tab sends no tab
             // analytics event; going through the property setter would report a tab change the

@@ -373,6 +373,18 @@ namespace MeldaRix.Api.Client
             });
             root.Owner = CurrentUser;
             root.Creator = CurrentUser;
+            // The user's personal folders, a folder of the top folder under an id that starts with foh, as the account's server has them.
+            Add(new Folder
+            {
+                Id = "foh" + CurrentUser.Id,
+                Name = "Personal Folders",
+                FileName = "Personal Folders",
+                CreationDate = DateTime.UtcNow,
+                Owner = CurrentUser,
+                Creator = CurrentUser,
+                Children = new List<Item>(),
+                Info = new ItemInfo { IsMyFolders = true, CanView = true, CanDownload = true, CanUpload = true, CanAddFolder = true, CanSend = true, CanManagePermissions = true, CanDeleteChildItems = true }
+            }, root);
             lock (Stores)
             {
                 Stores.Add(this);
