@@ -198,6 +198,24 @@ namespace MeldaRix.Client.Windows.Ui.Tests
         }
 
         [Fact]
+        public async Task RenamingAConflictedFolderMovesItToTheAnnouncedNameAndClearsTheConflict()
+        {
+            string name = "Team-" + Guid.NewGuid().ToString("N");
+            Directory.CreateDirectory(Path.Combine(DriveRoot, name));
+            var conflicts = (ConflictDetectionService)App.Get<IConflictDetectionService>();
+            var create = new CreateFolder(Path.Combine(DriveRoot, name));
+            conflicts.AddConflict(create.Id, create);
+            var viewModel = (FolderCreateConflictResolutionViewModel)App.Get<IConflictResolutionViewModelFactory>().GetViewModel(create);
+
+            await viewModel.RenameCommand.ExecuteAsync();
+
+            Assert.True(Directory.Exists(Path.Combine(DriveRoot, viewModel.NameAfterResolution.Value)));
+            Assert.False(Directory.Exists(Path.Combine(DriveRoot, name)));
+            Assert.False(conflicts.TryGetConflictedAction(create.Id, out _));
+            Directory.Delete(Path.Combine(DriveRoot, viewModel.NameAfterResolution.Value));
+        }
+
+        [Fact]
         public async Task AConflictWhoseFolderIsNotOnTheServerStaysHeld()
         {
             Directory.CreateDirectory(Path.Combine(DriveRoot, "Gone"));

@@ -2,8 +2,10 @@ using System.Collections.Generic;
 using System.Linq;
 using GalaSoft.MvvmLight.Messaging;
 using MeldaRix.Api.Client.Models;
+using MeldaRix.Client.Windows.Cbfs.Conflict;
 using MeldaRix.Client.Windows.Cbfs.Local;
 using MeldaRix.Client.Windows.Cbfs.Local.ScopedUpdates;
+using MeldaRix.Client.Windows.Cbfs.RemoteAction.Actions;
 using MeldaRix.Client.Windows.Cbfs.Services;
 using MeldaRix.Client.Windows.Models.App;
 using MeldaRix.Client.Windows.Models.Types;
@@ -98,6 +100,36 @@ namespace MeldaRix.Client.Windows.Ui.Tests
             {
                 drive.Store.HasESignature = false;
                 Messenger.Default.Unregister(opened);
+                app.SignIn(false);
+            }
+        }
+
+        [Fact]
+        public void AConflictOnTheFourthFileOfAFolderOffersResolveOnThatFileAndNotOnTheFirst()
+        {
+            using var drive = new ItemCommandsDrive();
+            string[] names = { "a.txt", "b.txt", "c.txt", "d.txt" };
+            foreach (string name in names.Skip(1))
+            {
+                drive.Store.Add(new File { Name = name, FileName = name, FileSizeBytes = 1, Info = drive.File.Info }, drive.Folder);
+            }
+
+            var app = new SharingHelper();
+            app.SignIn(true);
+            var menu = drive.Ioc.GetInstance<IContextMenuPermissionService>();
+            bool Resolve(string name) => menu.GetAllowedActions(drive.Ioc.GetInstance<IItemService>().GetAsync(drive.PathOf(drive.Folder.Name, name)).GetAwaiter().GetResult()).GetAwaiter().GetResult().HasFlag(ContextMenuAction.Resolve);
+            var conflicts = (ConflictDetectionService)drive.Ioc.GetInstance<IConflictDetectionService>();
+            Assert.DoesNotContain(names, Resolve);
+            var upload = new UploadFile(drive.PathOf(drive.Folder.Name, "d.txt").Value);
+            conflicts.AddConflict(upload.Id, upload);
+            try
+            {
+                Assert.True(Resolve("d.txt"));
+                Assert.False(Resolve("a.txt"));
+            }
+            finally
+            {
+                conflicts.RemoveConflict(upload.Id);
                 app.SignIn(false);
             }
         }

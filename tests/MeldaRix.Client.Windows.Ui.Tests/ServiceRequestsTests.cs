@@ -8,11 +8,13 @@ using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
 using GalaSoft.MvvmLight.Messaging;
+using MeldaRix.Client.Core.Services;
 using MeldaRix.Client.Windows.Cbfs.Exceptions;
 using MeldaRix.Client.Windows.Models.Types.ServiceCommands;
 using MeldaRix.Client.Windows.Ui.Messages;
 using MeldaRix.Client.Windows.Ui.Services;
 using MeldaRix.Client.Windows.Ui.Settings;
+using MeldaRix.Stubs.Servers;
 using Microsoft.Win32;
 using ObdaVik;
 using Serilog;
@@ -23,7 +25,7 @@ using Xunit;
 namespace MeldaRix.Client.Windows.Ui.Tests
 {
     /// <summary>
-    /// The app update and the log copy, from the client's classes as its container builds them, over the
+    /// The app update, the log copy and the log upload, from the client's classes as its container builds them, over the
     /// service's default pipe to the service started in this process (with an appcast served on 127.0.0.1).
     /// </summary>
     public class ServiceRequestsTests : IDisposable
@@ -117,6 +119,17 @@ namespace MeldaRix.Client.Windows.Ui.Tests
             copies = Directory.GetFiles(tempLogFiles, "CFWinService*");
             Assert.NotEmpty(copies);
             Array.ForEach(copies, File.Delete);
+        }
+
+        [Fact]
+        public async Task SentLogsAreKeptOnTheLogsServersShareUnderTheReceiptsName()
+        {
+            StartService();
+            string share = "logs-" + Guid.NewGuid().ToString("N");
+
+            string receipt = await new SharingHelper().Get<IReportingService>().SendLogsAsync(share, false, "Logs sent by the user", "1.0");
+
+            Assert.StartsWith(receipt + "_", LogsServer.FilesOf(share).Keys.Single());
         }
 
         private void StartService()

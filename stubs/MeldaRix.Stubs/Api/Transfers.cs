@@ -66,10 +66,11 @@ namespace MeldaRix.Api.Client.Transfers
 namespace MeldaRix.Api.Client.Transfers.Uploaders
 {
     using MeldaRix.Api.Client.Transfers;
+    using MeldaRix.Stubs.Servers;
 
     /// <summary>
-    /// Uploads a stream as a new file into the folder the request names, in the client's store,
-    /// through the client's calls.
+    /// Uploads a stream as a new file into the folder the request names, in the client's store (or
+    /// into the share of the logs host it names, on the logs server), through the client's calls.
     /// </summary>
     public class FileUploader
     {
@@ -95,7 +96,8 @@ namespace MeldaRix.Api.Client.Transfers.Uploaders
             var buffer = new MemoryStream();
             await stream.CopyToAsync(buffer, 81920, cancellationToken).ConfigureAwait(false);
             // The upload is a call of the client, so the client's handling of refused calls (e.g. storage full) sees it.
-            var upload = new Requests.Query<Models.File>(client, q => client.Store.AddUploadedFile(UploadSpecificationRequest, buffer.ToArray())) { Entity = "Items", Action = "Upload", HttpMethod = "POST" };
+            // An upload to the logs host goes to the logs server, every other one to the client's store.
+            var upload = new Requests.Query<Models.File>(client, q => LogsServer.Serves(UploadSpecificationRequest.Parent) ? LogsServer.Upload(UploadSpecificationRequest, buffer.ToArray()) : client.Store.AddUploadedFile(UploadSpecificationRequest, buffer.ToArray())) { Entity = "Items", Action = "Upload", HttpMethod = "POST" };
             upload.Ids.Add(new Requests.ODataParameter("id", MeldaRixStore.IdFromUri(UploadSpecificationRequest.Parent)));
             var file = await client.ExecuteAsync(upload, cancellationToken).ConfigureAwait(false);
             OnTransferProgress?.Invoke(this, new TransferProgress(buffer.Length, buffer.Length, Config.CorrelationID, true));

@@ -16,8 +16,8 @@ namespace MeldaRix.Client.Windows.Cbfs.Conflict
     /// <summary>
     /// Resolves a conflicted file: keep both (the local file goes up as a copy), overwrite (the local
     /// file replaces the server's), discard (the server's file replaces the local one) or rename
-    /// (the local file gets a free name and the server's file takes its place). The conflict and its
-    /// action are then done.
+    /// (the local file or folder gets a free name and the server's file takes its place). The conflict
+    /// and its action are then done.
     /// </summary>
     public class ConflictResolutionService : IConflictResolutionService
     {
@@ -65,6 +65,10 @@ namespace MeldaRix.Client.Windows.Cbfs.Conflict
             if (System.IO.File.Exists(localPath))
             {
                 System.IO.File.Move(localPath, newLocalPath);
+            }
+            else if (Directory.Exists(localPath))
+            {
+                Directory.Move(localPath, newLocalPath);
             }
 
             await DownloadServerVersion(path, localPath).ConfigureAwait(false);

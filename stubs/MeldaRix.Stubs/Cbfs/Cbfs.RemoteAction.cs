@@ -2,6 +2,8 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using CommonServiceLocator;
+using MeldaRix.Client.Windows.Cbfs.Mount;
 
 namespace MeldaRix.Client.Windows.Cbfs.RemoteAction
 {
@@ -55,12 +57,14 @@ namespace MeldaRix.Client.Windows.Cbfs.RemoteAction
     /// <summary>A remote action over one local path.</summary>
     public abstract class RemoteActionBase : IRemoteAction
     {
-        private static int lastId;
-
-        /// <summary>An action about the item with the given local id; a new id is taken when none is given.</summary>
+        /// <summary>
+        /// An action about the item with the given local id; when none is given, the drive's local id of its
+        /// path (a full local path under a mount point of the app's drive, or a drive path), or a new number
+        /// for a path outside the drive.
+        /// </summary>
         protected RemoteActionBase(string path, ItemType itemType, MeldaRix.Client.Windows.Models.Types.LocalId? id = null)
         {
-            Id = id ?? new MeldaRix.Client.Windows.Models.Types.LocalId((uint)System.Threading.Interlocked.Increment(ref lastId));
+            Id = id ?? (ServiceLocator.IsLocationProviderSet && DriveStore.TryGetInternalPath(ServiceLocator.Current.GetInstance<IMountPointService>(), path, out var internalPath) ? DriveLocalIds.For(internalPath) : DriveLocalIds.New());
             Path = path;
             ItemType = itemType;
         }

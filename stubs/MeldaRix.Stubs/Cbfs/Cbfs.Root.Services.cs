@@ -71,6 +71,9 @@ namespace MeldaRix.Client.Windows.Cbfs
         }
 
         public static bool TryGetPath(LocalId id, out InternalPath path) => ById.TryGetValue(id, out path);
+
+        /// <summary>A number of the same count that names no path.</summary>
+        public static LocalId New() => new LocalId((uint)System.Threading.Interlocked.Increment(ref last));
     }
 
     /// <summary>
