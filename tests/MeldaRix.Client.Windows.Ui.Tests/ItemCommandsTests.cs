@@ -135,7 +135,9 @@ namespace MeldaRix.Client.Windows.Ui.Tests
             {
                 Messenger.Default.Unregister(notices);
                 Messenger.Default.Unregister(listener);
-                drive.Ioc.GetInstance<Cbfs.Database.ISFWindowsDatabaseManager>().DeleteDatabases().Wait();
+                var databases = drive.Ioc.GetInstance<Cbfs.Database.ISFWindowsDatabaseManager>();
+                databases.DeleteDatabases().Wait();
+                databases.UninitializeCurrentUserDatabases().Wait();
                 app.SignIn(false);
             }
         }
