@@ -11,9 +11,12 @@ using GalaSoft.MvvmLight.Messaging;
 using MeldaRix.Api.Client;
 using MeldaRix.Api.Client.Models;
 using MeldaRix.Client.Windows.Cbfs.Mount;
+using MeldaRix.Client.Windows.Cbfs.Services;
+using MeldaRix.Client.Windows.Models.App;
 using MeldaRix.Client.Windows.Models.Types;
 using MeldaRix.Client.Windows.Ui.ContextMenu;
 using MeldaRix.Client.Windows.Ui.ContextMenu.Factory;
+using MeldaRix.Client.Windows.Ui.Enums;
 using MeldaRix.Client.Windows.Ui.Services.Conflicts;
 using MeldaRix.Client.Windows.Ui.Messages;
 using File = MeldaRix.Api.Client.Models.File;
@@ -47,6 +50,12 @@ namespace MeldaRix.Client.Windows.Ui.Tests
         }
 
         public MountPointPath PathOf(params string[] names) => new MountPointPath(Path.Combine(root, Path.Combine(names)));
+
+        /// <summary>The drive's item at the path, as the Explorer's commands get it.</summary>
+        public IFileSystemItemBase ItemAt(MountPointPath path) => Ioc.GetInstance<IItemService>().GetAsync(path).GetAwaiter().GetResult();
+
+        /// <summary>The actions the Explorer menu allows on the drive's item at the path.</summary>
+        public ContextMenuAction AllowedActions(MountPointPath path) => Ioc.GetInstance<IContextMenuPermissionService>().GetAllowedActions(ItemAt(path)).GetAwaiter().GetResult();
 
         /// <summary>
         /// Runs a command as the IPC worker hands it to the container's handler. The container's

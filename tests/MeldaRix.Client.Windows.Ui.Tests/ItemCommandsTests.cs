@@ -67,7 +67,7 @@ namespace MeldaRix.Client.Windows.Ui.Tests
         {
             using var drive = new ItemCommandsDrive();
             MountPointPath path = drive.PathOf(drive.Folder.Name, "a.txt");
-            var held = (FileSystemFile)drive.Ioc.GetInstance<IItemService>().GetAsync(path).GetAwaiter().GetResult();
+            var held = (FileSystemFile)drive.ItemAt(path);
             held.LockedBy = drive.Store.CurrentUser;
             drive.Ioc.GetInstance<ILocalItemService>().Update(new FileLockInfoUpdate(held.LocalId, held));
 
@@ -83,8 +83,7 @@ namespace MeldaRix.Client.Windows.Ui.Tests
             // The Explorer menu offers actions to a connected user only.
             var app = new SharingHelper();
             app.SignIn(true);
-            var menu = drive.Ioc.GetInstance<IContextMenuPermissionService>();
-            bool Offered() => menu.GetAllowedActions(drive.Ioc.GetInstance<IItemService>().GetAsync(path).GetAwaiter().GetResult()).GetAwaiter().GetResult().HasFlag(ContextMenuAction.SendForSignature);
+            bool Offered() => drive.AllowedActions(path).HasFlag(ContextMenuAction.SendForSignature);
             var opened = new List<System.Uri>();
             Messenger.Default.Register<OpenInWebMessage>(opened, m => opened.Add(m.Uri));
             try
@@ -124,7 +123,7 @@ namespace MeldaRix.Client.Windows.Ui.Tests
             Messenger.Default.Register<ShowSystemTrayMessage>(notices, notices.Add);
             try
             {
-                var file = (FileSystemFile)drive.Ioc.GetInstance<IItemService>().GetAsync(drive.PathOf(drive.Folder.Name, "a.txt")).GetAwaiter().GetResult();
+                var file = (FileSystemFile)drive.ItemAt(drive.PathOf(drive.Folder.Name, "a.txt"));
                 drive.Build<ContextMenu.Factory.ContextMenuActionFactory>(drive.ProcessHelper).GetSilentCheckOut(file).Execute().GetAwaiter().GetResult();
 
                 Assert.Same(drive.Store.CurrentUser, drive.File.LockedBy);
@@ -154,8 +153,7 @@ namespace MeldaRix.Client.Windows.Ui.Tests
 
             var app = new SharingHelper();
             app.SignIn(true);
-            var menu = drive.Ioc.GetInstance<IContextMenuPermissionService>();
-            bool Resolve(string name) => menu.GetAllowedActions(drive.Ioc.GetInstance<IItemService>().GetAsync(drive.PathOf(drive.Folder.Name, name)).GetAwaiter().GetResult()).GetAwaiter().GetResult().HasFlag(ContextMenuAction.Resolve);
+            bool Resolve(string name) => drive.AllowedActions(drive.PathOf(drive.Folder.Name, name)).HasFlag(ContextMenuAction.Resolve);
             var conflicts = (ConflictDetectionService)drive.Ioc.GetInstance<IConflictDetectionService>();
             Assert.DoesNotContain(names, Resolve);
             var upload = new UploadFile(drive.PathOf(drive.Folder.Name, "d.txt").Value);
