@@ -43,7 +43,7 @@ namespace MeldaRix.Client.Windows.Ui
                 System.IO.Path.Combine(ioc.GetInstance<MeldaRix.Client.Services.ISettingsProvider>().LocalStorageRootDirectoryPath, "PartCache"),
                 System.IO.Path.Combine(ioc.GetInstance<MeldaRix.Client.Windows.Cbfs.Configuration.ICacheRootPathProvider>().ContentCacheRootPath, "PartCache")));
             ioc.Register<MeldaRix.Client.Windows.Cbfs.SyncMigration.ISyncItemsMigrator>(() => new MeldaRix.Client.Windows.Cbfs.SyncMigration.SyncItemsMigrator(
-                ioc.GetInstance<MeldaRix.Client.Windows.Cbfs.SyncMigration.ISyncRootFolderFetcher>().GetSyncRoots(System.Threading.CancellationToken.None).Result,
+                ioc.GetInstance<MeldaRix.Client.Windows.Cbfs.SyncMigration.ISyncRootFolderFetcher>(),
                 ioc.GetInstance<MeldaRix.Client.Windows.Cbfs.Mount.IMountPointService>().GetMountPoints().First().LocalDirectory));
             ioc.Register<MeldaRix.Client.Windows.Cbfs.Configuration.Cache.IContentCachePathProvider>(() => NewContentCachePathProvider(ioc, "ContentCache"));
             ioc.Register<MeldaRix.Client.Windows.Cbfs.Configuration.Cache.IContentCachePathProvider>(() => NewContentCachePathProvider(ioc, DiskCacheKey), DiskCacheKey);

@@ -94,7 +94,8 @@ namespace MeldaRix.Client.Windows.Ui.Tests
         public void AnUploadIsListedAmongTheCompletedTransfersAndAFailedOneIsNot()
         {
             var aggregator = App.Get<ITransferMessageAggregator>();
-            var transfers = drive.Build<TransfersViewModel>(new Func<TransferViewModel, CompletedTransferViewModel>(t => drive.Build<CompletedTransferViewModel>(t)), 20, 20);
+            TransferViewModel row = null;
+            var transfers = drive.Build<TransfersViewModel>(new Func<TransferViewModel, CompletedTransferViewModel>(t => drive.Build<CompletedTransferViewModel>(row = t)), 20, 20);
             transfers.Load();
             aggregator.Start();
             // The batch goes out from this thread, the UI thread (Mono's Dispatcher can't post to it from the timer's).
@@ -111,6 +112,8 @@ namespace MeldaRix.Client.Windows.Ui.Tests
                 // The queue may report a transfer's end just after its task has completed: batches go out until none is pending.
                 Assert.True(ItemCommandsDrive.WaitFor(() => sendAggregation.Invoke(aggregator, null) == null && !transfers.HasPendingTransfers));
                 Assert.Equal(new[] { "budget.xlsx" }, transfers.CompletedTransfers.Select(t => t.Item.Name.Value));
+                Assert.Equal("5 bytes", row.ProgressForDisplay);
+                Assert.Equal(1, row.PercentageComplete);
             }
             finally
             {
@@ -230,34 +233,38 @@ namespace MeldaRix.Client.Windows.Ui.Tests
             }
         }
 
+        /// <summary>A sync root with one folder of a new name (a move can't replace a file that an earlier run left in the drive); returns that name.</summary>
         private static string NewSyncRoot()
         {
             var root = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "mrx-sync-" + Guid.NewGuid().ToString("N"))).FullName;
-            Directory.CreateDirectory(Path.Combine(root, "Projects", "Q3"));
-            File.WriteAllText(Path.Combine(root, "Projects", "brief.txt"), "brief");
-            File.WriteAllText(Path.Combine(root, "Projects", "Q3", "numbers.csv"), "1,2");
+            var folder = "Projects-" + Guid.NewGuid().ToString("N");
+            Directory.CreateDirectory(Path.Combine(root, folder, "Q3"));
+            File.WriteAllText(Path.Combine(root, folder, "brief.txt"), "brief");
+            File.WriteAllText(Path.Combine(root, folder, "Q3", "numbers.csv"), "1,2");
             using (var key = Registry.CurrentUser.CreateSubKey(@"SOFTWARE\MeldaRix\Sync"))
             {
                 key.SetValue("SyncRoot", root);
             }
 
-            return root;
+            return folder;
         }
 
-        [Fact]
-        public async Task MigrationAnalysesTheSyncRootThenCopiesItsFilesIntoTheDrive()
+        [Theory]
+        [InlineData(MigrationMethod.Copy)]
+        [InlineData(MigrationMethod.Move)]
+        public async Task MigrationAnalysesTheSyncRootThenCopiesOrMovesItsFilesIntoTheDrive(MigrationMethod method)
         {
-            NewSyncRoot();
+            var folder = NewSyncRoot();
             App.Get<IIdentityService>().LocalUser.UserDBGuid = Guid.NewGuid().ToString("N");
-            var info = await App.Get<IPreMigrationAnalyzer>().AnalyzeAsync(MigrationMethod.Copy, CancellationToken.None);
+            // As the migration window does, the migrator is made before the analysis, which moves the sync root for a Move.
+            var migrator = App.Ioc.GetInstanceWithoutCaching<ISyncItemsMigrator>();
+            var info = await App.Get<IPreMigrationAnalyzer>().AnalyzeAsync(method, CancellationToken.None);
 
             Assert.Equal(PreMigrationAnalysisResult.NoError, info.PreMigrationAnalysisResult);
             Assert.Equal(2, info.ItemsToMigrateCount);
 
             var done = new TaskCompletionSource<MigrationCompletedMessage>();
             App.Get<IMessenger>().Register<MigrationCompletedMessage>(this, m => done.TrySetResult(m));
-            // The container makes the migrator for the sync roots found now (its factory waits on them).
-            var migrator = await Task.Run(() => App.Ioc.GetInstanceWithoutCaching<ISyncItemsMigrator>());
             var progress = new MigrationProgressViewModel(info, App.Get<IAppService>(), App.Get<IMessenger>(), drive.Screens.Ui, App.Get<IIdentityService>(),
                 migrator, App.Get<ISyncUninstaller>(), App.Get<ILogger>());
             progress.Init(CancellationToken.None);
@@ -267,7 +274,7 @@ namespace MeldaRix.Client.Windows.Ui.Tests
 
             // The items are in the drive; removing the old tool fails here, as no service answers.
             Assert.Equal(MigrationResult.SyncUninstallError, result.MigrationResult);
-            Assert.Equal("1,2", File.ReadAllText(Path.Combine(DriveRoot, "Projects", "Q3", "numbers.csv")));
+            Assert.Equal("1,2", File.ReadAllText(Path.Combine(DriveRoot, folder, "Q3", "numbers.csv")));
         }
 
         [Fact]

@@ -102,6 +102,7 @@ namespace MeldaRix.Client.Windows.Ui.Windows
                 return;
             }
             logger.Info($"{LogTag} Need not cancel close.");
+            Ioc.Messenger.Unregister(viewModel);
 
             // Reached only when the close goes ahead; in migration mode the app is restarted
             // instead of simply left running.

@@ -73,15 +73,15 @@ namespace MeldaRix.Client.Windows.Cbfs.SyncMigration
         Task<SyncItemsMigrationResult> Migrate(bool moveSyncItems, CancellationToken cancellationToken);
     }
 
-    /// <summary>Copies or moves the files of the sync root folders into the drive, reporting progress.</summary>
+    /// <summary>Copies or moves the files of the sync root folders into the drive, reporting progress; the sync roots are fetched when the migration runs.</summary>
     public class SyncItemsMigrator : ISyncItemsMigrator
     {
-        private readonly IEnumerable<SyncRootFolder> syncRoots;
+        private readonly ISyncRootFolderFetcher syncRootFolderFetcher;
         private readonly string destinationRoot;
 
-        public SyncItemsMigrator(IEnumerable<SyncRootFolder> syncRoots, string destinationRoot)
+        public SyncItemsMigrator(ISyncRootFolderFetcher syncRootFolderFetcher, string destinationRoot)
         {
-            this.syncRoots = syncRoots.ToList();
+            this.syncRootFolderFetcher = syncRootFolderFetcher;
             this.destinationRoot = destinationRoot;
         }
 
@@ -89,12 +89,12 @@ namespace MeldaRix.Client.Windows.Cbfs.SyncMigration
 
         public Task<SyncItemsMigrationResult> Migrate(bool moveSyncItems, CancellationToken cancellationToken)
         {
-            return Task.Run(() =>
+            return Task.Run(async () =>
             {
                 var failed = new List<string>();
                 int files = 0;
                 long bytes = 0;
-                foreach (SyncRootFolder root in syncRoots)
+                foreach (SyncRootFolder root in await syncRootFolderFetcher.GetSyncRoots(cancellationToken).ConfigureAwait(false))
                 {
                     cancellationToken.ThrowIfCancellationRequested();
                     try

@@ -96,11 +96,14 @@ namespace MeldaRix.Client.Windows.Cbfs.Transfer.Services
             var task = new TransferQueueItemTask(item);
             var cancel = new CancellationTokenSource();
             running[task.Id] = (task, cancel);
-            // Each change of the transfer's state is told to the app (the transfers screen listens).
+            // Each change of the transfer's state is told to the app (the transfers screen listens), with its progress:
+            // the item's size, none of it done until the transfer is complete.
             void SetStatus(TransferStatus status)
             {
                 task.Status = status;
-                messenger.Send(new Messages.TransferStatusMessage(item, status));
+                long size = item.FileSizeBytes ?? 0;
+                bool complete = status == TransferStatus.Complete;
+                messenger.Send(new Messages.TransferStatusMessage(item, status) { TransferProgress = new TransferProgress(complete ? size : 0, size, item.Id, complete) });
             }
 
             SetStatus(TransferStatus.Registered);
