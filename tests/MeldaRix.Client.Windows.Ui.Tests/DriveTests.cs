@@ -386,6 +386,20 @@ namespace MeldaRix.Client.Windows.Ui.Tests
         }
 
         [Fact]
+        public async Task AFileUploadedFromTheContextMenuShowsTheSignedInUserAsItsCreatorInTheDetails()
+        {
+            var folder = App.Add<FileSystemFolder>("Outbox");
+            await drive.Build<TransferActionFactory>(new Picker(TempFile("memo.txt", "memo"))).GetUpload(folder).Execute();
+            Assert.True(SpinWait.SpinUntil(() => folder.Children?.Any(c => c.FileName == "memo.txt") == true, 10000));
+
+            var details = App.Get<ISfWindowsItemViewModelFactory>().GetInstance(await App.Get<Cbfs.Services.IItemService>().GetAsync(new InternalPath("Outbox\\memo.txt")));
+            await details.LoadAsync(CancellationToken.None);
+
+            var me = App.Client.Store.CurrentUser;
+            Assert.Equal(me.FirstName + " " + me.LastName, details.CreatorName);
+        }
+
+        [Fact]
         public async Task UploadToAFolderWithoutUploadRightsAsksForNoFiles()
         {
             var folder = App.Add<FileSystemFolder>("Archive");

@@ -310,6 +310,27 @@ namespace MeldaRix.Client.Windows.Ui.Tests
             }
         }
 
+        [Fact]
+        public async Task AFolderUploadedWithItsFilesCanBePickedToSyncAndAddsTheTotalOfItsFiles()
+        {
+            var local = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"), "Plans")).FullName;
+            System.IO.File.WriteAllText(Path.Combine(local, "a.txt"), "12345");
+            System.IO.File.WriteAllText(Path.Combine(Directory.CreateDirectory(Path.Combine(local, "old")).FullName, "b.txt"), "123");
+            Assert.Equal(Cbfs.Transfer.TransferStatus.Complete, await app.Get<Cbfs.Transfer.Services.ITransferQueue>().EnqueueExternalUpload(new MountPointPath(local), app.Root.url));
+
+            // The Manage sync window's tree, from the settings' root folder.
+            var selection = app.Get<SyncSelectionViewModel>();
+            await selection.LoadTempStateAsync();
+            var tree = app.Get<IFolderTreeViewModelFactory>().GetViewModel(new FileSystemFolder { LocalId = new LocalId(0u), ParentPath = InternalPath.Root }, false);
+            await tree.LoadAsync();
+            var plans = tree.Children.Single(c => c.Name == "Plans");
+
+            Assert.True(plans.CanSelect);
+            plans.IsSelected = true;
+            SpinWait.SpinUntil(() => selection.TempSyncSelectionSize == 8, 10000);
+            Assert.Equal(8, selection.TempSyncSelectionSize);
+        }
+
         private async Task<(ContextMenuAction Personal, ContextMenuAction Other)> ActionsOnFoldersAsync(string mine, string team)
         {
             var permissions = app.Get<IContextMenuPermissionService>();

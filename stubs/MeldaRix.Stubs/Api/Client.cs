@@ -467,7 +467,39 @@ namespace MeldaRix.Api.Client
                     parent.FileCount = children.Count;
                 }
 
+                // As the server gives an item made in a folder: the signed-in user as its creator and the folder's rights.
+                item.Creator = item.Creator ?? CurrentUser;
+                item.CreatorFirstName = item.CreatorFirstName ?? item.Creator?.FirstName;
+                item.CreatorLastName = item.CreatorLastName ?? item.Creator?.LastName;
+                item.Info = item.Info ?? RightsOf(parent?.Info);
+                UpdateSizes(item as Folder ?? parent);
                 return item;
+            }
+        }
+
+        /// <summary>The rights (the Can flags) of a folder's info, for an item made in the folder.</summary>
+        private static ItemInfo RightsOf(ItemInfo info)
+        {
+            if (info == null)
+            {
+                return null;
+            }
+
+            var rights = new ItemInfo();
+            foreach (var property in typeof(ItemInfo).GetProperties().Where(p => p.Name.StartsWith("Can")))
+            {
+                property.SetValue(rights, property.GetValue(info));
+            }
+
+            return rights;
+        }
+
+        /// <summary>Gives the folder and each folder above it the total size of the files below it, as the server reports a folder's size.</summary>
+        private static void UpdateSizes(Folder folder)
+        {
+            for (; folder != null; folder = folder.Parent as Folder)
+            {
+                folder.FileSizeBytes = folder.Children?.Sum(c => c.FileSizeBytes ?? 0) ?? 0;
             }
         }
 
@@ -556,6 +588,7 @@ namespace MeldaRix.Api.Client
                     var children = parent.Children.Where(c => !string.Equals(c.Id, item.Id, StringComparison.OrdinalIgnoreCase)).ToList();
                     parent.Children = children;
                     parent.FileCount = children.Count;
+                    UpdateSizes(parent);
                 }
 
                 if (item is Folder folder)
