@@ -355,7 +355,7 @@ namespace MeldaRix.Client.Windows.Ui.Tests
             App.Get<IMessenger>().Unregister(tray);
         }
 
-        private sealed class Picker : IFilesSelectHelper
+        internal sealed class Picker : IFilesSelectHelper
         {
             private readonly string[] files;
 

@@ -72,13 +72,14 @@ namespace MeldaRix.Client.Windows.Ui.Tests
         {
             var drive = new ExplorerCommandsDrive();
             var paths = new List<MountPointPath> { drive.PathOf("Reports") };
+            var reports = new InternalPath("Reports");
 
             drive.Actions.Sync(paths).GetAwaiter().GetResult();
-            Assert.True(WaitFor(() => drive.SyncService.SyncRoots.Any(r => r.Path.ToString() == "Reports" && r.SyncReason == SyncReason.Sync)));
+            Assert.True(WaitFor(() => drive.SyncService.SyncRoots.Any(r => r.Path == reports && r.SyncReason == SyncReason.Sync)));
 
             drive.Actions.Unsync(paths).GetAwaiter().GetResult();
-            Assert.True(WaitFor(() => !drive.SyncService.SyncRoots.Any(r => r.Path.ToString() == "Reports" && r.SyncReason == SyncReason.Sync)));
-            Assert.True(WaitFor(() => drive.Notified.Any(p => p.ToString() == "Reports")));
+            Assert.True(WaitFor(() => !drive.SyncService.SyncRoots.Any(r => r.Path == reports && r.SyncReason == SyncReason.Sync)));
+            Assert.True(WaitFor(() => drive.Notified.Any(p => p == reports)));
         }
 
         [Fact]

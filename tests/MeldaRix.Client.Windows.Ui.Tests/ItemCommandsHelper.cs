@@ -17,6 +17,7 @@ using MeldaRix.Client.Windows.Models.Types;
 using MeldaRix.Client.Windows.Ui.ContextMenu;
 using MeldaRix.Client.Windows.Ui.ContextMenu.Factory;
 using MeldaRix.Client.Windows.Ui.Enums;
+using MeldaRix.Client.Windows.Ui.Helpers;
 using MeldaRix.Client.Windows.Ui.Services.Conflicts;
 using MeldaRix.Client.Windows.Ui.Messages;
 using File = MeldaRix.Api.Client.Models.File;
@@ -35,6 +36,8 @@ namespace MeldaRix.Client.Windows.Ui.Tests
         public readonly File File;
         public readonly List<string> Errors = new List<string>();
         public readonly Explorer ProcessHelper = new Explorer();
+        /// <summary>The files the Explorer's Upload is given when it asks the user, once a test sets them.</summary>
+        public IFilesSelectHelper Files;
         private readonly string root;
 
         public ItemCommandsDrive()
@@ -54,21 +57,23 @@ namespace MeldaRix.Client.Windows.Ui.Tests
         /// <summary>The drive's item at the path, as the Explorer's commands get it.</summary>
         public IFileSystemItemBase ItemAt(MountPointPath path) => Ioc.GetInstance<IItemService>().GetAsync(path).GetAwaiter().GetResult();
 
-        /// <summary>The actions the Explorer menu allows on the drive's item at the path.</summary>
-        public ContextMenuAction AllowedActions(MountPointPath path) => Ioc.GetInstance<IContextMenuPermissionService>().GetAllowedActions(ItemAt(path)).GetAwaiter().GetResult();
+        /// <summary>The actions the Explorer menu allows on the drive's item at the path, asked as the IPC worker asks.</summary>
+        public ContextMenuAction AllowedActions(MountPointPath path) => Actions().GetAllowedActions(new[] { path }).GetAwaiter().GetResult();
 
-        /// <summary>
-        /// Runs a command as the IPC worker hands it to the container's handler. The container's
-        /// action factory also takes the conflict window manager, whose window field needs WPF, so
-        /// the factory and the action service are built from the container's parts without it.
-        /// </summary>
+        /// <summary>Runs a command as the IPC worker hands it to the container's handler.</summary>
         public string Run(string command, params MountPointPath[] paths)
         {
-            var factory = Build<ContextMenuActionFactory>(ProcessHelper);
-            var service = Build<ContextMenuActionService>(factory);
+            var service = Actions();
             var handler = Build<ContextMenuActionHandler>(new Lazy<IContextMenuActionService>(() => service));
             return handler.ExecuteCommandFromExplorer(command, new List<MountPointPath>(paths)).GetAwaiter().GetResult();
         }
+
+        /// <summary>
+        /// The container's action service. Its action factory also takes the conflict window manager,
+        /// whose window field needs WPF, so the factories and the service are built from the
+        /// container's parts without it, with the files picker of this drive.
+        /// </summary>
+        private ContextMenuActionService Actions() => Build<ContextMenuActionService>(Build<ContextMenuActionFactory>(ProcessHelper, Build<TransferActionFactory>(Files)));
 
         /// <summary>Builds T as the container does, with the given parts in place of the container's.</summary>
         public T Build<T>(params object[] parts)

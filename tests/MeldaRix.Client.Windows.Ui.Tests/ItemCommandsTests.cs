@@ -181,5 +181,108 @@ namespace MeldaRix.Client.Windows.Ui.Tests
             Assert.True(ItemCommandsDrive.WaitFor(() => drive.ProcessHelper.Selected.Count == 1));
             Assert.Equal(drive.PathOf(drive.Folder.Name, "a.txt").Value, drive.ProcessHelper.Selected.Single().Replace('\\', '/'));
         }
+
+        [Fact]
+        public void AFavoriteIsListedInTheDrivesFavoritesFolderWhereItsMenuOffersRemoveAndTheOriginalLocation()
+        {
+            using var drive = new ItemCommandsDrive();
+            var app = new SharingHelper();
+            app.SignIn(true);
+            drive.Run("AddFavorite", drive.PathOf(drive.Folder.Name, "a.txt"));
+            try
+            {
+                var listed = drive.Ioc.GetInstance<IItemService>().TryGetChildren(new InternalPath("Favorites")).GetAwaiter().GetResult().Children;
+                Assert.Contains(listed, i => i.FileName.ToString() == "a.txt");
+                // The toggle's refresh of the folder by its id writes it to the drive.
+                Assert.True(ItemCommandsDrive.WaitFor(() => System.IO.Directory.Exists(drive.PathOf("Favorites").Value)));
+                ContextMenuAction actions = drive.AllowedActions(drive.PathOf("Favorites", "a.txt"));
+                Assert.True(actions.HasFlag(ContextMenuAction.RemoveFavorite) && actions.HasFlag(ContextMenuAction.OpenOriginalLocation), actions.ToString());
+            }
+            finally
+            {
+                drive.Run("RemoveFavorite", drive.PathOf(drive.Folder.Name, "a.txt"));
+                app.SignIn(false);
+            }
+        }
+
+        [Fact]
+        public void AFolderIsOfferedSyncAtStartThenUnsyncAndUnsyncingItLeavesNoSyncRootBelowIt()
+        {
+            using var drive = new ItemCommandsDrive();
+            drive.Store.Add(new Folder { Name = "Sub", FileName = "Sub", Children = new List<Item>(), Info = drive.File.Info }, drive.Folder);
+            var app = new SharingHelper();
+            app.SignIn(true);
+            MountPointPath folder = drive.PathOf(drive.Folder.Name);
+            try
+            {
+                Assert.True(drive.AllowedActions(folder).HasFlag(ContextMenuAction.Sync));
+                drive.Run("Sync", drive.PathOf(drive.Folder.Name, "Sub"));
+                drive.Run("Sync", folder);
+                Assert.True(drive.AllowedActions(folder).HasFlag(ContextMenuAction.Unsync));
+                drive.Run("Unsync", folder);
+
+                var below = drive.Ioc.GetInstance<Cbfs.Sync.ISyncService>().SyncRoots.Where(r => r.Path.IsDescendantOfExclusive(new InternalPath(drive.Folder.Name)));
+                Assert.Empty(below);
+            }
+            finally
+            {
+                app.SignIn(false);
+            }
+        }
+
+        [Fact]
+        public void AFileOfTheDrivePickedForAnUploadIntoAnotherOfItsFoldersIsCopiedThereOnTheServerWithTheCopyNotices()
+        {
+            using var drive = new ItemCommandsDrive();
+            var target = (Folder)drive.Store.Add(new Folder { Name = "Target", FileName = "Target", Children = new List<Item>(), Info = drive.File.Info }, drive.Folder);
+            // The file as Windows' picker writes it: under Mono a path that starts with '/' reads as an internal path to TransferAction.
+            drive.Files = new DriveTests.Picker(drive.PathOf(drive.Folder.Name, "a.txt").Value.Replace('/', '\\'));
+            var app = new SharingHelper();
+            app.SignIn(true);
+            var listener = drive.Ioc.GetInstance<Services.GlobalMessageListener>();
+            listener.RegisterMessageListeners();
+            var notices = new List<ShowSystemTrayMessage>();
+            Messenger.Default.Register<ShowSystemTrayMessage>(notices, notices.Add);
+            try
+            {
+                Assert.Equal(Success, drive.Run("Upload", drive.PathOf(drive.Folder.Name, "Target")));
+
+                Assert.True(ItemCommandsDrive.WaitFor(() => notices.Count == 2));
+                Assert.Equal(new[] { Resources.AppResources.Notification_CopyOnSF_Title, Resources.AppResources.Notification_CopyOnSFComplete_Title }, notices.Select(n => n.Title));
+                Assert.Contains(target.Children, c => c.FileName == "a.txt");
+            }
+            finally
+            {
+                Messenger.Default.Unregister(notices);
+                Messenger.Default.Unregister(listener);
+                app.SignIn(false);
+            }
+        }
+
+        [Fact]
+        public void ConnectorSignInIsOfferedOnAConnectorFolderWhereItsSignInStartsAndNotOnItsGroup()
+        {
+            using var drive = new ItemCommandsDrive();
+            Folder Add(string id, string name, Folder parent) => (Folder)drive.Store.Add(new Folder { Id = id, Name = name, FileName = name, Children = new List<Item>(), Info = drive.File.Info }, parent);
+            Folder group = Add(null, "Group", Add("connectors", "Connectors", drive.Folder));
+            Add(null, "Share", group).url = new System.Uri("https://files.example/cifs/Items(share)");
+            var app = new SharingHelper();
+            app.SignIn(true);
+            var sent = new List<Cbfs.Messages.ConnectorAuthMessage>();
+            Messenger.Default.Register<Cbfs.Messages.ConnectorAuthMessage>(sent, sent.Add);
+            try
+            {
+                Assert.False(drive.AllowedActions(drive.PathOf(drive.Folder.Name, "Connectors", "Group")).HasFlag(ContextMenuAction.ConnectorSignIn));
+                MountPointPath share = drive.PathOf(drive.Folder.Name, "Connectors", "Group", "Share");
+                Assert.True(drive.AllowedActions(share).HasFlag(ContextMenuAction.ConnectorSignIn));
+                drive.Run("ConnectorSignIn", share);
+                Assert.True(ItemCommandsDrive.WaitFor(() => sent.Count == 1));
+            }
+            finally
+            {
+                Messenger.Default.Unregister(sent);
+                app.SignIn(false);
+            }
+        }
     }
 }

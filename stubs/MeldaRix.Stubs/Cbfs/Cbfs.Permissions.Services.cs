@@ -81,7 +81,7 @@ namespace MeldaRix.Client.Windows.Cbfs.Permissions
 
         public bool CanOpenItemInWeb(Item item) => item?.url != null && !item.IsConnectorRoot() && !item.IsFavorites() && Allowed(item, null, x => x.CanView);
 
-        public bool CanSignInToConnector(Folder folder) => folder != null && (folder.IsConnectorGroup() || folder.Parent.IsConnectorGroup());
+        public bool CanSignInToConnector(Folder folder) => folder != null && folder.Parent.IsConnectorGroup();
 
         public bool CanRefreshContent(Folder folder) => folder != null && !string.IsNullOrEmpty(folder.Id) && Allowed(folder, null, x => x.CanView);
 

@@ -78,20 +78,42 @@ namespace MeldaRix.Client.Windows.Cbfs
 
     /// <summary>
     /// The drive's view of the server: the items of the API store by drive path (names under the top
-    /// folder; the "Favorites" folder shows the favourite items), and the drive folder on disk.
+    /// folder; the "Favorites" folder, id "favorites", holds the favourite items), and the drive folder on disk.
     /// </summary>
     internal static class DriveStore
     {
         public const string FavoritesFolderName = "Favorites";
+        public const string FavoritesId = "favorites";
 
         public static async Task<Folder> GetTopAsync(IMeldaRixClient client)
         {
             return (Folder)await client.ExecuteAsync(client.Items.Get(client.Items.GetAlias(ItemAlias.Top))).ConfigureAwait(false);
         }
 
-        public static Task<Item?> FindByIdAsync(IMeldaRixClient client, string id)
+        /// <summary>The Favorites folder: the account's favourite items, each keeping its own parent.</summary>
+        public static async Task<Folder> GetFavoritesAsync(IMeldaRixClient client)
         {
-            return string.IsNullOrEmpty(id) ? Task.FromResult<Item?>(null) : FindByUriAsync(client, client.Items.GetEntityUriFromId(id));
+            Folder top = await GetTopAsync(client).ConfigureAwait(false);
+            return new Folder
+            {
+                Id = FavoritesId,
+                Name = FavoritesFolderName,
+                FileName = FavoritesFolderName,
+                url = client.Items.GetEntityUriFromId(FavoritesId),
+                Parent = top,
+                Info = new ItemInfo { CanView = true },
+                Children = Descendants(top).Where(i => i.Favorite != null).ToList(),
+            };
+        }
+
+        public static async Task<Item?> FindByIdAsync(IMeldaRixClient client, string id)
+        {
+            if (string.Equals(id, FavoritesId, StringComparison.OrdinalIgnoreCase))
+            {
+                return await GetFavoritesAsync(client).ConfigureAwait(false);
+            }
+
+            return string.IsNullOrEmpty(id) ? null : await FindByUriAsync(client, client.Items.GetEntityUriFromId(id)).ConfigureAwait(false);
         }
 
         public static async Task<Item?> FindByUriAsync(IMeldaRixClient client, Uri uri)
@@ -148,18 +170,14 @@ namespace MeldaRix.Client.Windows.Cbfs
 
             IEnumerable<Item> children = ChildrenOf(top);
             int start = 0;
+            Item? current = null;
             if (segments[0] == FavoritesFolderName && !children.Any(c => new FileName(NameOf(c)) == segments[0]))
             {
-                if (segments.Count == 1)
-                {
-                    return null;
-                }
-
-                children = Descendants(top).Where(i => i.Favorite != null).ToList();
+                current = await GetFavoritesAsync(client).ConfigureAwait(false);
+                children = ChildrenOf(current);
                 start = 1;
             }
 
-            Item? current = null;
             for (int i = start; i < segments.Count; i++)
             {
                 current = children.FirstOrDefault(c => new FileName(NameOf(c)) == segments[i]);

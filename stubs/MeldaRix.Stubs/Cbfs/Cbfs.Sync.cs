@@ -41,9 +41,8 @@ namespace MeldaRix.Client.Windows.Cbfs.Sync
         /// and roots below it go too, as the new reason covers them.</summary>
         public IEnumerable<SyncRoot> Recalculate(InternalPath path, LocalId? id, SyncReason syncReason)
         {
-            string prefix = path.Value.TrimEnd('\\', '/') + System.IO.Path.DirectorySeparatorChar;
             var roots = Array
-                .Where(r => r.Path != path && !r.Path.Value.StartsWith(prefix, StringComparison.OrdinalIgnoreCase))
+                .Where(r => r.Path != path && !r.Path.IsDescendantOfExclusive(path))
                 .ToList();
             roots.Add(new SyncRoot(path, id, syncReason));
             return roots;
@@ -62,11 +61,14 @@ namespace MeldaRix.Client.Windows.Cbfs.Sync
         void UnsyncItem(IFileSystemItem item);
     }
 
-    /// <summary>Keeps the sync roots in memory; syncing an item sets its root's reason.</summary>
+    /// <summary>
+    /// Keeps the sync roots in memory; syncing an item sets its root's reason. The drive starts
+    /// online-only: one Cloud root at its root path.
+    /// </summary>
     public class SyncService : ISyncService
     {
         private readonly object gate = new object();
-        private SyncRootSet roots = new SyncRootSet(Enumerable.Empty<SyncRoot>());
+        private SyncRootSet roots = new SyncRootSet(new[] { new SyncRoot(InternalPath.Root, DriveLocalIds.For(InternalPath.Root), SyncReason.Cloud) });
 
         public event EventHandler? SyncRootsChanged;
 

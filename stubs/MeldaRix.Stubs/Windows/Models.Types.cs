@@ -59,7 +59,8 @@ namespace MeldaRix.Client.Windows.Models.Types
 
     /// <summary>
     /// A path inside the drive, relative to its root, with '\' between segments. The default
-    /// value is the root.
+    /// value is the root. Its string form starts with the system's directory separator
+    /// ("\a\b" on Windows), and is empty for the root.
     /// </summary>
     public readonly struct InternalPath : IEquatable<InternalPath>
     {
@@ -137,7 +138,7 @@ namespace MeldaRix.Client.Windows.Models.Types
 
         public override string ToString()
         {
-            return this.Value;
+            return this.IsRoot ? string.Empty : Path.DirectorySeparatorChar + this.Value;
         }
 
         public static bool operator ==(InternalPath left, InternalPath right)
