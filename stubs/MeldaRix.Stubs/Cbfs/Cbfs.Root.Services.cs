@@ -90,10 +90,9 @@ namespace MeldaRix.Client.Windows.Cbfs
             return (Folder)await client.ExecuteAsync(client.Items.Get(client.Items.GetAlias(ItemAlias.Top))).ConfigureAwait(false);
         }
 
-        /// <summary>The Favorites folder: the account's favourite items, each keeping its own parent.</summary>
-        public static async Task<Folder> GetFavoritesAsync(IMeldaRixClient client)
+        /// <summary>The Favorites folder under the top folder: the account's favourite items, each keeping its own parent.</summary>
+        public static Folder GetFavorites(IMeldaRixClient client, Folder top)
         {
-            Folder top = await GetTopAsync(client).ConfigureAwait(false);
             return new Folder
             {
                 Id = FavoritesId,
@@ -110,7 +109,7 @@ namespace MeldaRix.Client.Windows.Cbfs
         {
             if (string.Equals(id, FavoritesId, StringComparison.OrdinalIgnoreCase))
             {
-                return await GetFavoritesAsync(client).ConfigureAwait(false);
+                return GetFavorites(client, await GetTopAsync(client).ConfigureAwait(false));
             }
 
             return string.IsNullOrEmpty(id) ? null : await FindByUriAsync(client, client.Items.GetEntityUriFromId(id)).ConfigureAwait(false);
@@ -173,7 +172,7 @@ namespace MeldaRix.Client.Windows.Cbfs
             Item? current = null;
             if (segments[0] == FavoritesFolderName && !children.Any(c => new FileName(NameOf(c)) == segments[0]))
             {
-                current = await GetFavoritesAsync(client).ConfigureAwait(false);
+                current = GetFavorites(client, top);
                 children = ChildrenOf(current);
                 start = 1;
             }
