@@ -331,6 +331,30 @@ namespace MeldaRix.Client.Windows.Ui.Tests
             Assert.Equal(8, selection.TempSyncSelectionSize);
         }
 
+        [Fact]
+        public async Task DiskUsageCountsTheCachedContentAndExitClearsItKeepingTheLogsAndDatabases()
+        {
+            var user = app.Get<IIdentityService>().LocalUser;
+            user.UserDBGuid = Guid.NewGuid().ToString("N");
+            await app.Get<SQLite.Services.IDatabaseManager>().InitializeUserDatabases(user);
+            var databases = app.Get<Cbfs.Database.ISFWindowsDatabaseManager>();
+            string cached = Path.Combine(app.Get<Cbfs.Configuration.Cache.IContentCachePathProvider>().CachePath, Guid.NewGuid().ToString("N"));
+            string logs = Directory.CreateDirectory(Path.Combine(app.Get<ISettingsProvider>().LocalStorageRootDirectoryPath, "Logs")).FullName;
+            var usage = app.Get<DiskUsageViewModel>();
+            usage.Load();
+            long before = usage.SpaceUsedByObrotroFiles;
+            System.IO.File.WriteAllText(cached, "1234567");
+            usage.Load();
+            Assert.Equal(before + 7, usage.SpaceUsedByObrotroFiles);
+
+            // As AppStateService.StopServices clears the disposable cache on exit.
+            app.Get<Cbfs.ViewModels.IFuseSettingsViewModel>().DeleteCacheOnExit();
+            Assert.False(System.IO.File.Exists(cached));
+            Assert.True(Directory.Exists(logs));
+            Assert.NotEmpty(Directory.EnumerateFiles(databases.GetCurrentUserDatabasePath()));
+            await databases.DeleteDatabases();
+        }
+
         private async Task<(ContextMenuAction Personal, ContextMenuAction Other)> ActionsOnFoldersAsync(string mine, string team)
         {
             var permissions = app.Get<IContextMenuPermissionService>();

@@ -104,6 +104,7 @@ namespace MeldaRix.Client.Windows.Ui.Windows
 		/// </summary>
 		private void OkButton_OnClick(object sender, RoutedEventArgs e)
 		{
+			timer.Stop();
 			OkCommand?.Execute(null);
 			Close();
 		}

@@ -2,7 +2,6 @@
 using System;
 using System.IO;
 using System.Linq;
-using System.Threading;
 using System.Threading.Tasks;
 using MeldaRix.Client.Windows.Cbfs.Configuration.Cache;
 using MeldaRix.Client.Windows.Cbfs.Enums;
@@ -16,22 +15,27 @@ namespace MeldaRix.Client.Windows.Cbfs.Content
     public class FileContentService : IFileContentService
     {
         private readonly IContentCachePathProvider cachePathProvider;
-        private long totalBytesUsed;
 
         public FileContentService(IContentCachePathProvider cachePathProvider)
         {
             this.cachePathProvider = cachePathProvider;
         }
 
-        public long TotalBytesUsed => Interlocked.Read(ref totalBytesUsed);
+        /// <summary>The cache folder's current total.</summary>
+        public long TotalBytesUsed
+        {
+            get
+            {
+                string path = cachePathProvider.CachePath;
+                return Directory.Exists(path)
+                    ? new DirectoryInfo(path).EnumerateFiles("*", SearchOption.AllDirectories).Sum(f => f.Length)
+                    : 0;
+            }
+        }
 
         public Task Load()
         {
-            return Task.Run(() =>
-            {
-                Directory.CreateDirectory(cachePathProvider.CachePath);
-                Recount();
-            });
+            return Task.Run(() => Directory.CreateDirectory(cachePathProvider.CachePath));
         }
 
         public Task<long> ClearDisposable()
@@ -56,7 +60,6 @@ namespace MeldaRix.Client.Windows.Cbfs.Content
                     }
                 }
 
-                Recount();
                 return freed;
             });
         }
@@ -67,17 +70,6 @@ namespace MeldaRix.Client.Windows.Cbfs.Content
             {
                 Directory.Delete(cachePathProvider.CachePath, true);
             }
-
-            Recount();
-        }
-
-        private void Recount()
-        {
-            string path = cachePathProvider.CachePath;
-            long total = Directory.Exists(path)
-                ? new DirectoryInfo(path).EnumerateFiles("*", SearchOption.AllDirectories).Sum(f => f.Length)
-                : 0;
-            Interlocked.Exchange(ref totalBytesUsed, total);
         }
     }
 }

@@ -9,10 +9,10 @@ namespace MeldaRix.Client.Windows.Cbfs.ViewModels
     {
         public void RegisterViewModels(SimpleIoc ioc)
         {
-            // The default mount point is the drive's first one; the cache sits under the cache root.
+            // The default mount point is the drive's first one; the content copies are the file content service's.
             ioc.Register<IFuseSettingsViewModel>(() => new FuseSettingsViewModel(
                 System.Linq.Enumerable.First(ioc.GetInstance<MeldaRix.Client.Windows.Cbfs.Mount.IMountPointService>().GetMountPoints()).LocalDirectory,
-                ioc.GetInstance<MeldaRix.Client.Windows.Cbfs.Configuration.ICacheRootPathProvider>().ContentCacheRootPath));
+                ioc.GetInstance<MeldaRix.Client.Windows.Cbfs.Content.IFileContentService>()));
         }
     }
 }

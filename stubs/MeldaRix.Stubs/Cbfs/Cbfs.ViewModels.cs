@@ -1,5 +1,6 @@
 // Stand-in for the product's sync engine and drive (MeldaRix.Client.Windows.Cbfs.ViewModels), which is not in this repo.
 using System.IO;
+using MeldaRix.Client.Windows.Cbfs.Content;
 
 namespace MeldaRix.Client.Windows.Cbfs.ViewModels
 {
@@ -25,21 +26,19 @@ namespace MeldaRix.Client.Windows.Cbfs.ViewModels
     public class FuseSettingsViewModel : IFuseSettingsViewModel
     {
         private readonly string defaultMountPoint;
-        private bool deleteCacheOnExit;
+        private readonly IFileContentService fileContentService;
 
-        public FuseSettingsViewModel(string defaultMountPoint, string cacheFolder)
+        public FuseSettingsViewModel(string defaultMountPoint, IFileContentService fileContentService)
         {
             this.defaultMountPoint = defaultMountPoint;
             CurrentMountPoint = defaultMountPoint;
-            CacheFolder = cacheFolder;
+            this.fileContentService = fileContentService;
         }
 
         public string CurrentMountPoint { get; set; }
 
         /// <summary>The mount point last saved; a revert goes back to it.</summary>
         public string SavedMountPoint { get; private set; } = string.Empty;
-
-        public string CacheFolder { get; }
 
         public void Load()
         {
@@ -69,16 +68,12 @@ namespace MeldaRix.Client.Windows.Cbfs.ViewModels
         public void ResetDefaultForUser()
         {
             CurrentMountPoint = defaultMountPoint;
-            deleteCacheOnExit = false;
         }
 
+        /// <summary>Clears the disposable cache: the content copies that no program holds open.</summary>
         public void DeleteCacheOnExit()
         {
-            deleteCacheOnExit = true;
-            if (deleteCacheOnExit && Directory.Exists(CacheFolder))
-            {
-                Directory.Delete(CacheFolder, true);
-            }
+            fileContentService.ClearDisposable().Wait();
         }
     }
 }
