@@ -1,4 +1,7 @@
 using System;
+using System.Collections.Concurrent;
+using System.Threading;
+using System.Threading.Tasks;
 using GalaSoft.MvvmLight.Ioc;
 using MeldaRix.Client.Windows.Cbfs.AppLifecycle;
 
@@ -26,6 +29,34 @@ namespace MeldaRix.Client.Windows.Ui.Tests
         }
 
         /// <summary>
+        /// Runs the step on the calling thread, the UI thread, with a loop like the dispatcher's: what the step
+        /// awaits comes back to this thread, as it does in the app, until the step is done.
+        /// </summary>
+        public static T OnUiThread<T>(Func<Task<T>> step)
+        {
+            var previous = SynchronizationContext.Current;
+            var loop = new UiLoop();
+            SynchronizationContext.SetSynchronizationContext(loop);
+            try
+            {
+                var task = step();
+                task.ContinueWith(_ => loop.Queue.CompleteAdding(), TaskScheduler.Default);
+                foreach (var work in loop.Queue.GetConsumingEnumerable())
+                {
+                    work();
+                }
+
+                return task.GetAwaiter().GetResult();
+            }
+            finally
+            {
+                SynchronizationContext.SetSynchronizationContext(previous);
+            }
+        }
+
+        public static void OnUiThread(Func<Task> step) => OnUiThread(async () => { await step(); return true; });
+
+        /// <summary>
         /// Ioc.Setup, after the faulted tasks of earlier tests are finalized. The reporting service that Setup
         /// builds subscribes to TaskScheduler.UnobservedTaskException while the container holds its lock, and an
         /// earlier container's handler, which the finalizer runs under the scheduler's lock, resolves from the
@@ -36,6 +67,26 @@ namespace MeldaRix.Client.Windows.Ui.Tests
             GC.Collect();
             GC.WaitForPendingFinalizers();
             Ioc.Setup(notifier);
+        }
+
+        /// <summary>The UI thread's queue; what comes back once the step is done runs on the thread pool.</summary>
+        private sealed class UiLoop : SynchronizationContext
+        {
+            public readonly BlockingCollection<Action> Queue = new BlockingCollection<Action>();
+
+            public override void Post(SendOrPostCallback d, object state)
+            {
+                try
+                {
+                    Queue.Add(() => d(state));
+                }
+                catch (InvalidOperationException)
+                {
+                    ThreadPool.QueueUserWorkItem(_ => d(state));
+                }
+            }
+
+            public override SynchronizationContext CreateCopy() => this;
         }
 
         private sealed class Notifier : IAppEventNotifier

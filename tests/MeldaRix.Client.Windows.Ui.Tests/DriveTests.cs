@@ -381,13 +381,13 @@ namespace MeldaRix.Client.Windows.Ui.Tests
         }
 
         [Fact]
-        public async Task UploadFromTheContextMenuSendsThePickedFilesToTheFolder()
+        public void UploadFromTheContextMenuSendsThePickedFilesToTheFolder()
         {
             var folder = App.Add<FileSystemFolder>("Inbox");
             var picker = new Picker(TempFile("scan.pdf", "pdf"));
             var upload = drive.Build<TransferActionFactory>(picker).GetUpload(folder);
 
-            await upload.Execute();
+            DriveAndServiceHelper.OnUiThread(upload.Execute);
 
             Assert.True(SpinWait.SpinUntil(() => folder.Children?.Any(c => c.FileName == "scan.pdf") == true, 10000));
         }
@@ -396,7 +396,7 @@ namespace MeldaRix.Client.Windows.Ui.Tests
         public async Task AFileUploadedFromTheContextMenuShowsTheSignedInUserAsItsCreatorInTheDetails()
         {
             var folder = App.Add<FileSystemFolder>("Outbox");
-            await drive.Build<TransferActionFactory>(new Picker(TempFile("memo.txt", "memo"))).GetUpload(folder).Execute();
+            DriveAndServiceHelper.OnUiThread(drive.Build<TransferActionFactory>(new Picker(TempFile("memo.txt", "memo"))).GetUpload(folder).Execute);
             Assert.True(SpinWait.SpinUntil(() => folder.Children?.Any(c => c.FileName == "memo.txt") == true, 10000));
 
             var details = App.Get<ISfWindowsItemViewModelFactory>().GetInstance(await App.Get<Cbfs.Services.IItemService>().GetAsync(new InternalPath("Outbox\\memo.txt")));

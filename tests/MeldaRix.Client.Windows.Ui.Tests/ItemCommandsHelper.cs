@@ -60,12 +60,12 @@ namespace MeldaRix.Client.Windows.Ui.Tests
         /// <summary>The actions the Explorer menu allows on the drive's item at the path, asked as the IPC worker asks.</summary>
         public ContextMenuAction AllowedActions(MountPointPath path) => Actions().GetAllowedActions(new[] { path }).GetAwaiter().GetResult();
 
-        /// <summary>Runs a command as the IPC worker hands it to the container's handler.</summary>
+        /// <summary>Runs a command as the IPC worker hands it to the container's handler, what it awaits coming back to the UI thread.</summary>
         public string Run(string command, params MountPointPath[] paths)
         {
             var service = Actions();
             var handler = Build<ContextMenuActionHandler>(new Lazy<IContextMenuActionService>(() => service));
-            return handler.ExecuteCommandFromExplorer(command, new List<MountPointPath>(paths)).GetAwaiter().GetResult();
+            return DriveAndServiceHelper.OnUiThread(() => handler.ExecuteCommandFromExplorer(command, new List<MountPointPath>(paths)));
         }
 
         /// <summary>

@@ -180,7 +180,9 @@ namespace MeldaRix.Client.Windows.Ui.Tests
             Assert.Equal(bob.Id, row.ContactViewModel.Contact.Id);
             Assert.True(row.CanEditPermissions);
 
-            row.AccessControl.CanUpload = true;
+            // The row's Upload box ticked: the stored right changes only once saved.
+            row.CanUpload = true;
+            Assert.False(Store.AccessControlsOf(folder.url).Single().CanUpload);
             var (updated, errors) = await Until<UpdateAccessControlCompleteMessage>(() => row.UpdateFolderOptionsCommand.Execute(folder));
             Assert.NotNull(updated);
             Assert.True(Store.AccessControlsOf(folder.url).Single().CanUpload);

@@ -13,6 +13,7 @@ using MeldaRix.Client.Services;
 using MeldaRix.Client.Services.Capabilities;
 using MeldaRix.Client.Windows.Cbfs.Services;
 using MeldaRix.Client.Windows.Cbfs.Transfer.Services;
+using MeldaRix.Client.Windows.Ui.ViewModels.Share.Unified;
 using MeldaRix.Client.Windows.Ui.ViewModels.Share.Unified.SubControl;
 using MeldaRix.Client.Windows.Ui.Services.Share;
 using MeldaRix.Client.Windows.Ui.Enums;
@@ -27,16 +28,57 @@ namespace MeldaRix.Client.Windows.Ui.Tests
 
         private IItemShareService Shares => app.Get<IItemShareService>();
 
+        /// <summary>The link options window's view model, loaded as a link's "Link options" loads it with the options read from the link.</summary>
+        private async Task<ShareLinkOptionsOverlayViewModel> LinkOptionsAsync(Share share, List<Item> items, bool persistent)
+        {
+            var window = new ShareLinkOptionsWindowViewModel(app.Get<IAppService>(), app.Get<IMessenger>(), app.Get<IUIDispatcherService>(), app.Get<IIdentityService>(), Shares, _ => false);
+            window.ShareLinkOptionsOverlayViewModel.Load(app.Root, items, SendType.SendFile, ShareActionType.Link, UIAction.Edit, await Shares.GetOptionsFromShare(share), persistent, share);
+            return window.ShareLinkOptionsOverlayViewModel;
+        }
+
         [Fact]
         public async Task ShareLinkIsCreatedForAFile()
         {
             var file = app.Add<File>("report.docx");
+            var items = new List<Item> { file };
             var options = await Shares.GetCurrentOptions(ShareActionType.Link);
-            var (share, result) = await Shares.CreateShare(app.Root, new List<Item> { file }, options, SendType.SendFile);
+            var (share, result) = await Shares.CreateShare(app.Root, items, options, SendType.SendFile);
 
             Assert.True(result.IsSuccess, result.ToString());
             Assert.Same(share, app.Client.Store.GetShare(share.url));
             Assert.Equal(new[] { file.StreamID }, share.Items.Select(i => i.Id));
+
+            // Share on the file again: the window looks its links up and reads their options (its link controls hold WPF windows, so they are not built here).
+            var (found, _) = await Shares.GetSharesForItemByStreamId(file, false);
+            var link = Assert.Single(found);
+            Assert.Equal(share.Id, link.Id);
+            var linkOptions = (await LinkOptionsAsync(link, items, true)).ShareOptionsViewModel;
+            Assert.Equal(app.Client.Store.Account.Preferences.SharePreferences.DefaultShareLinkAccessLevel, linkOptions.SelectedAccessLevel);
+            Assert.Equal(new List<ShareAccessLevel> { ShareAccessLevel.Anonymous, ShareAccessLevel.RequireUserInfo, ShareAccessLevel.RequireLoginEmployeesAndClients, ShareAccessLevel.RequireLoginEmployeesOnly }, linkOptions.AccessLevels);
+        }
+
+        [Fact]
+        public async Task ALinksAccessRightChangedToViewOnlyWithNotifyOnIsStoredAndReadBackByItsOptions()
+        {
+            var items = new List<Item> { app.Add<File>("terms.pdf") };
+            var (share, _) = await Shares.CreateShare(app.Root, items, await Shares.GetCurrentOptions(ShareActionType.Link), SendType.SendFile, false);
+
+            // A link made as the bundle link control makes it; its "Link options": view only, notify me, Save; the link is then updated with the options saved.
+            var linkOptions = await LinkOptionsAsync(share, items, false);
+            linkOptions.ShareOptionsViewModel.SelectedAccessRight = linkOptions.ShareOptionsViewModel.DisplayAccessRights.Single(r => r.IsViewOnly == true);
+            linkOptions.ShareOptionsViewModel.NotifyMe = true;
+            ShareOptions saved = null;
+            linkOptions.CloseRequestRaised += (_, e) => saved = e.UpdatedOptions;
+            await linkOptions.SaveCommand.ExecuteAsync();
+            var (updated, result) = await Shares.UpdateShare(share, app.Root, items, saved, SendType.SendFile);
+
+            Assert.True(result.IsSuccess, result.ToString());
+            var stored = app.Client.Store.GetShare(share.url);
+            Assert.Equal(ShareAccessRightType.ViewOnline, stored.ShareAccessRight.AccessRightType.Enum);
+            Assert.True(stored.Settings.NotifyOnDownload);
+            var next = (await LinkOptionsAsync(updated, items, false)).ShareOptionsViewModel;
+            Assert.Equal(ShareAccessRightType.ViewOnline, next.SelectedAccessRight.AccessRightType.Enum);
+            Assert.True(next.NotifyMe);
         }
 
         [Fact]

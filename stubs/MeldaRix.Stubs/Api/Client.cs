@@ -107,7 +107,8 @@ namespace MeldaRix.Api.Client
 
     /// <summary>
     /// The API client. It keeps its items, shares, users, access controls and account in an
-    /// in-memory store that its queries read and change; it opens no connection.
+    /// in-memory store that its queries read and change; it opens no connection. A query is answered as a
+    /// network call is, after the caller's current step: it runs on the thread pool.
     /// </summary>
     public class InternalMeldaRixClient : IInternalMeldaRixClient
     {
@@ -169,7 +170,7 @@ namespace MeldaRix.Api.Client
             if (query is QueryBase queryBase)
             {
                 Configuration.Logger?.Trace($"[MeldaRixClient] {queryBase}");
-                queryBase.EvaluateUntyped();
+                return Task.Run(() => queryBase.EvaluateUntyped());
             }
 
             return Task.CompletedTask;
@@ -182,7 +183,7 @@ namespace MeldaRix.Api.Client
             if (query is QueryBase queryBase)
             {
                 Configuration.Logger?.Trace($"[MeldaRixClient] {queryBase}");
-                return Task.FromResult((T)queryBase.EvaluateUntyped());
+                return Task.Run(() => (T)queryBase.EvaluateUntyped());
             }
 
             return Task.FromResult<T>(null);
@@ -342,7 +343,19 @@ namespace MeldaRix.Api.Client
                 Id = "account",
                 // The account's subdomain: the first label of the address its client was made for.
                 Subdomain = client.BaseUri.Host.Split('.')[0],
-                Preferences = new AccountPreferences { Id = "preferences" },
+                // Links may be given every access level; a new one asks for the recipient's name and e-mail unless another is sent.
+                Preferences = new AccountPreferences
+                {
+                    Id = "preferences",
+                    SharePreferences = new SharePreferences
+                    {
+                        Id = "sharepreferences",
+                        DefaultShareLinkAccessLevel = ShareAccessLevel.RequireUserInfo,
+                        DefaultRequestLinkAccessLevel = ShareAccessLevel.RequireUserInfo,
+                        SendShareLinkShareAccessLevels = ShareAccessLevels.Anonymous | ShareAccessLevels.RequireUserInfo | ShareAccessLevels.RequireLoginEmployeesAndClients | ShareAccessLevels.RequireLoginEmployeesOnly,
+                        RequestShareLinkShareAccessLevels = ShareAccessLevels.Anonymous | ShareAccessLevels.RequireUserInfo | ShareAccessLevels.RequireLoginEmployeesAndClients | ShareAccessLevels.RequireLoginEmployeesOnly
+                    }
+                },
                 MobileSecuritySettings = new MobileSecuritySettings { Id = "mobilesecurity", PinLockType = new SafeEnum<PinLockType>(PinLockType.NoPinLock) },
                 DiskSpace = new DiskSpace { Id = "diskspace", Max = 10L * 1024 * 1024 * 1024, Used = 0, Free = 10L * 1024 * 1024 * 1024 }
             };
@@ -753,6 +766,11 @@ namespace MeldaRix.Api.Client
                 share.url = UriFor("Shares", share.Id);
                 share.Uri = share.Uri ?? new Uri(client.BaseUri, "d-" + share.Id);
                 share.CreationDate = share.CreationDate ?? DateTime.UtcNow;
+                // As the server keeps a share: a link unless sent by e-mail, with the access level asked for, else the account's default.
+                var preferences = Account.Preferences?.SharePreferences;
+                var level = share.ShareType?.Enum == ShareType.Request ? preferences?.DefaultRequestLinkAccessLevel : preferences?.DefaultShareLinkAccessLevel;
+                share.ShareSubType = share.ShareSubType ?? ShareSubType.Link;
+                share.ShareAccessLevel = share.ShareAccessLevel ?? (level.HasValue ? new SafeEnum<ShareAccessLevel>(level.Value) : null);
                 shares[share.Id] = share;
                 return share;
             }

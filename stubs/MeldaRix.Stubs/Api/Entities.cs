@@ -279,6 +279,10 @@ namespace MeldaRix.Api.Client.Entities
                 existing.RequireUserInfo = share.RequireUserInfo ?? existing.RequireUserInfo;
                 existing.MaxDownloads = share.MaxDownloads ?? existing.MaxDownloads;
                 existing.IsViewOnly = share.IsViewOnly ?? existing.IsViewOnly;
+                existing.ShareAccessRight = share.ShareAccessRight ?? existing.ShareAccessRight;
+                existing.ShareAccessLevel = share.ShareAccessLevel ?? existing.ShareAccessLevel;
+                existing.Settings = share.Settings ?? existing.Settings;
+                existing.UsesStreamIDs = share.UsesStreamIDs ?? existing.UsesStreamIDs;
                 return existing;
             }, "PATCH", url);
         }
@@ -324,6 +328,7 @@ namespace MeldaRix.Api.Client.Entities
             return NewQuery<Share>("Send", q => Store.AddShare(new Share
             {
                 ShareType = ShareType.Send,
+                ShareSubType = ShareSubType.Email,
                 Title = parameters.Subject,
                 Items = (parameters.Items ?? Enumerable.Empty<string>()).Select(id => Store.FindItem(id)).Where(i => i != null).ToList()
                     .Where(i => !parameters.IsViewOnly || !(i is Models.File) || ViewOnlyTypes.Contains(Path.GetExtension(i.FileName ?? i.Name ?? string.Empty)) ? true
@@ -349,6 +354,7 @@ namespace MeldaRix.Api.Client.Entities
                 return Store.AddShare(new Share
                 {
                     ShareType = ShareType.Request,
+                    ShareSubType = ShareSubType.Email,
                     Title = parameters.Subject,
                     Parent = folder,
                     AccessControlList = Recipients(parameters.Emails),
@@ -376,9 +382,10 @@ namespace MeldaRix.Api.Client.Entities
         {
         }
 
-        public IQuery<AccessControl> Get(Uri url) => NewQuery<AccessControl>(null, q => Store.GetAccessControl(url), id: url);
+        // As a server's answer, the entries handed out are copies: what the caller changes on them is kept only once sent back.
+        public IQuery<AccessControl> Get(Uri url) => NewQuery<AccessControl>(null, q => (AccessControl)Store.GetAccessControl(url).ShallowCopy(), id: url);
 
-        public IQuery<ODataFeed<AccessControl>> GetByItem(Uri url) => NewQuery<ODataFeed<AccessControl>>("AccessControls", q => Page(Store.AccessControlsOf(url), q), id: url);
+        public IQuery<ODataFeed<AccessControl>> GetByItem(Uri url) => NewQuery<ODataFeed<AccessControl>>("AccessControls", q => Page(Store.AccessControlsOf(url).Select(a => (AccessControl)a.ShallowCopy()), q), id: url);
 
         public IQuery<AccessControl> CreateByItem(Uri parentUrl, AccessControl accessControl, bool recursive = false, bool sendDefaultNotification = false, string message = null)
         {
@@ -392,7 +399,7 @@ namespace MeldaRix.Api.Client.Entities
                     Store.AddNotice(accessControl.Principal, folder, message);
                 }
 
-                return created;
+                return (AccessControl)created.ShallowCopy();
             }, "POST", parentUrl);
         }
 
