@@ -354,7 +354,6 @@ namespace MeldaRix.Api.Client.Entities
                 return Store.AddShare(new Share
                 {
                     ShareType = ShareType.Request,
-                    ShareSubType = ShareSubType.Email,
                     Title = parameters.Subject,
                     Parent = folder,
                     AccessControlList = Recipients(parameters.Emails),
