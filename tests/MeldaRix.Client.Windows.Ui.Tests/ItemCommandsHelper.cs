@@ -61,11 +61,26 @@ namespace MeldaRix.Client.Windows.Ui.Tests
         public ContextMenuAction AllowedActions(MountPointPath path) => Actions().GetAllowedActions(new[] { path }).GetAwaiter().GetResult();
 
         /// <summary>Runs a command as the IPC worker hands it to the container's handler, what it awaits coming back to the UI thread.</summary>
-        public string Run(string command, params MountPointPath[] paths)
+        public string Run(string command, params MountPointPath[] paths) => Run(command, null, paths);
+
+        /// <summary>
+        /// As above; the UI thread keeps running until <paramref name="until"/> holds, for an action that the
+        /// handler starts without waiting for it and that comes back to the UI thread (the upload's file picker).
+        /// </summary>
+        public string Run(string command, Func<bool> until, params MountPointPath[] paths)
         {
             var service = Actions();
             var handler = Build<ContextMenuActionHandler>(new Lazy<IContextMenuActionService>(() => service));
-            return DriveAndServiceHelper.OnUiThread(() => handler.ExecuteCommandFromExplorer(command, new List<MountPointPath>(paths)));
+            return DriveAndServiceHelper.OnUiThread(async () =>
+            {
+                string result = await handler.ExecuteCommandFromExplorer(command, new List<MountPointPath>(paths));
+                if (until != null)
+                {
+                    await System.Threading.Tasks.Task.Run(() => WaitFor(until));
+                }
+
+                return result;
+            });
         }
 
         /// <summary>

@@ -245,9 +245,8 @@ namespace MeldaRix.Client.Windows.Ui.Tests
             Messenger.Default.Register<ShowSystemTrayMessage>(notices, notices.Add);
             try
             {
-                Assert.Equal(Success, drive.Run("Upload", drive.PathOf(drive.Folder.Name, "Target")));
+                Assert.Equal(Success, drive.Run("Upload", () => notices.Count == 2, drive.PathOf(drive.Folder.Name, "Target")));
 
-                Assert.True(ItemCommandsDrive.WaitFor(() => notices.Count == 2));
                 Assert.Equal(new[] { Resources.AppResources.Notification_CopyOnSF_Title, Resources.AppResources.Notification_CopyOnSFComplete_Title }, notices.Select(n => n.Title));
                 Assert.Contains(target.Children, c => c.FileName == "a.txt");
             }
