@@ -4,6 +4,7 @@ using System.IO;
 using System.Linq;
 using System.Reflection;
 using System.Threading;
+using System.Threading.Tasks;
 using MeldaRix.Client.Services;
 using MeldaRix.Client.Windows.Cbfs.Helpers;
 using GalaSoft.MvvmLight.Ioc;
@@ -76,7 +77,7 @@ namespace MeldaRix.Client.Windows.Ui.Tests
                 string result = await handler.ExecuteCommandFromExplorer(command, new List<MountPointPath>(paths));
                 if (until != null)
                 {
-                    await System.Threading.Tasks.Task.Run(() => WaitFor(until));
+                    await Task.Run(() => WaitFor(until));
                 }
 
                 return result;
