@@ -37,8 +37,9 @@ namespace MeldaRix.Client.Windows.Ui
             ioc.Register<MeldaRix.Api.Client.Logging.ILogger, MeldaRix.Client.Windows.Ui.Services.LoggingService>();
             ioc.Register<MeldaRix.Client.Core.Services.Connection.IUserConnectionService, MeldaRix.Client.Windows.Ui.Services.UserConnectionService>();
 
-            // The drive is the folder MeldaRix in the user's profile; its caches live under the cache root, the content cache in its PartCache folder.
-            ioc.Register<MeldaRix.Client.Windows.Cbfs.Mount.IMountPointService>(() => new MeldaRix.Client.Windows.Cbfs.Mount.MountPointService(new[] { System.IO.Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), "MeldaRix") }));
+            // The drive is at the mount points that group policy names, else the folder MeldaRix in the user's profile; its caches live under the cache root, the content cache in its PartCache folder.
+            ioc.Register<MeldaRix.Client.Windows.Cbfs.Mount.IMountPointService>(() => new MeldaRix.Client.Windows.Cbfs.Mount.MountPointService(ioc.GetInstance<MeldaRix.Client.Windows.Cbfs.GPO.IGpoService>().MountPoints
+                .Select(m => m.MountPointPath).DefaultIfEmpty(System.IO.Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), "MeldaRix"))));
             ioc.Register<MeldaRix.Client.Windows.Cbfs.Helpers.IContentCacheMigrationHelper>(() => new MeldaRix.Client.Windows.Cbfs.Helpers.ContentCacheMigrationHelper(
                 System.IO.Path.Combine(ioc.GetInstance<MeldaRix.Client.Services.ISettingsProvider>().LocalStorageRootDirectoryPath, "PartCache"),
                 System.IO.Path.Combine(ioc.GetInstance<MeldaRix.Client.Windows.Cbfs.Configuration.ICacheRootPathProvider>().ContentCacheRootPath, "PartCache")));
@@ -94,7 +95,8 @@ namespace MeldaRix.Client.Windows.Ui
             ioc.Register<MeldaRix.Client.Windows.Cbfs.CNS.Cache.IDeltaTokenDatabase, MeldaRix.Client.Windows.Cbfs.CNS.Cache.DeltaTokenDatabase>();
             ioc.Register<MeldaRix.Client.Windows.Cbfs.CNS.ICnsEventReceiver, MeldaRix.Client.Windows.Cbfs.CNS.CnsEventReceiver>();
             ioc.Register<MeldaRix.Client.Windows.Cbfs.Capabilities.ICapabilityDatabase, MeldaRix.Client.Windows.Cbfs.Capabilities.CapabilityDatabase>();
-            ioc.Register<MeldaRix.Client.Windows.Cbfs.Configuration.FileRecoveryOptions>();
+            // Files that could not be uploaded are kept in the Recovery folder of the local storage root.
+            ioc.Register(() => new MeldaRix.Client.Windows.Cbfs.Configuration.FileRecoveryOptions { RecoveryPath = System.IO.Path.Combine(ioc.GetInstance<MeldaRix.Client.Services.ISettingsProvider>().LocalStorageRootDirectoryPath, "Recovery") });
             ioc.Register<MeldaRix.Client.Windows.Cbfs.Configuration.ICacheRootPathProvider, MeldaRix.Client.Windows.Ui.Services.CacheRootPathProvider>();
             ioc.Register<MeldaRix.Client.Windows.Cbfs.Configuration.SentryErrorReportingOptions>();
             ioc.Register<MeldaRix.Client.Windows.Cbfs.Conflict.IConflictDetectionService, MeldaRix.Client.Windows.Cbfs.Conflict.ConflictDetectionService>();

@@ -399,6 +399,47 @@ namespace MeldaRix.Client.Windows.Ui.Tests
         }
 
         [Fact]
+        public async Task TheSignOutsCleanUpStopsTheTransferNoticesThatTheSignInStarted()
+        {
+            var ioc = Start();
+            // Onboarding opens a window and the updater asks its server: both are left to their policies here.
+            using (var policy = Microsoft.Win32.Registry.CurrentUser.CreateSubKey(MeldaRix.Client.Windows.Cbfs.GPO.GpoService.PolicyKeyPath))
+            {
+                policy.SetValue("DisableTutorial", 1, Microsoft.Win32.RegistryValueKind.DWord);
+                policy.SetValue("AutoUpdateMode", "Disabled");
+            }
+
+            int aggregated = 0;
+            ioc.GetInstance<Helpers.ITransferMessageAggregator>().AggregationAvailable += (_, e) => Interlocked.Add(ref aggregated, e.Items.Length);
+            void Transfer() => Ioc.Messenger.Send(new MeldaRix.Client.Windows.Cbfs.Transfer.Messages.TransferStatusMessage(
+                new MeldaRix.Client.Windows.Cbfs.Transfer.Models.TransferQueueItem(MeldaRix.Client.Windows.Cbfs.Transfer.Models.TransferType.Upload), MeldaRix.Client.Windows.Cbfs.Transfer.TransferStatus.Complete));
+            try
+            {
+                // As SfWindowsApp starts the services after the sign-in, and cleans up on sign-out before the session is deleted.
+                var start = Record.Exception(() => ioc.GetInstance<IAppStateService>().StartServices());
+                Transfer();
+                Assert.True(SpinWait.SpinUntil(() => aggregated == 1, 5000));
+                var cleanUp = await Record.ExceptionAsync(() => ioc.GetInstance<ILogoutActionFactory>().GetLogoutAction(LogoutReason.UserInitiatedWithPreserveCache).ExecuteAsync());
+                Transfer();
+                await Task.Delay(1500);
+
+                Assert.Equal(1, aggregated);
+                // Each ends at a step that needs WPF, which does not load here: the conflict listener's windows, the closing of the open windows.
+                Assert.IsType<TypeLoadException>(start.GetBaseException());
+                Assert.IsType<TypeLoadException>(cleanUp);
+            }
+            finally
+            {
+                ioc.GetInstance<ContextMenu.IContextMenuService>().Stop();
+                using (var policy = Microsoft.Win32.Registry.CurrentUser.OpenSubKey(MeldaRix.Client.Windows.Cbfs.GPO.GpoService.PolicyKeyPath, true))
+                {
+                    policy.DeleteValue("DisableTutorial", false);
+                    policy.DeleteValue("AutoUpdateMode", false);
+                }
+            }
+        }
+
+        [Fact]
         public void FeatureFlagsTakeTheLocalConfigOverTheDefaultAndRegisterTheChosenSignIn()
         {
             var ioc = Start();
@@ -477,6 +518,52 @@ namespace MeldaRix.Client.Windows.Ui.Tests
             finally
             {
                 Ioc.Messenger.Unregister(owner);
+            }
+        }
+
+        [Fact]
+        public void TheStorageNoticesOpenFolderMakesTheRecoveryFolderUnderTheLocalStorageRoot()
+        {
+            var ioc = Start();
+            // As the share windows build their storage notice.
+            var notice = new ViewModels.Share.Unified.SubControl.AccountStorageErrorViewModel(ioc.GetInstance<IAppService>(), Ioc.Messenger, ioc.GetInstance<MeldaRix.Client.Core.Services.IUIDispatcherService>(), ioc.GetInstance<IIdentityService>(), ioc.GetInstance<MeldaRix.Api.Client.Logging.ILogger>());
+            var opened = Record.Exception(notice.ExecuteOpenRecoverFolderCommand);
+            string recovery = ioc.GetInstance<MeldaRix.Client.Windows.Cbfs.Configuration.FileRecoveryOptions>().RecoveryPath;
+
+            Assert.True(System.IO.Directory.Exists(recovery));
+            Assert.Equal(ioc.GetInstance<ISettingsProvider>().LocalStorageRootDirectoryPath, System.IO.Path.GetDirectoryName(recovery));
+            // The shell that opens it is the host's; this machine has none.
+            Assert.IsType<System.ComponentModel.Win32Exception>(opened);
+            // As the sign-out's clean-up deletes it.
+            ioc.GetInstance<MeldaRix.Client.Windows.Cbfs.Helpers.IFileRecoveryHelper>().DeleteRecoveryFolder();
+            Assert.False(System.IO.Directory.Exists(recovery));
+        }
+
+        [Fact]
+        public void WithAPolicyMountPointTheDriveIsThere()
+        {
+            string mountPoint = System.IO.Directory.CreateDirectory(System.IO.Path.Combine(System.IO.Path.GetTempPath(), "PolicyDrive-" + Guid.NewGuid().ToString("N"))).FullName;
+            using (var policy = Microsoft.Win32.Registry.CurrentUser.CreateSubKey(MeldaRix.Client.Windows.Cbfs.GPO.GpoService.PolicyKeyPath))
+            {
+                policy.SetValue("MountPoints", new[] { mountPoint }, Microsoft.Win32.RegistryValueKind.MultiString);
+            }
+
+            try
+            {
+                var ioc = Start();
+
+                // The folder that Open folder opens is the one the drive's items are in.
+                Assert.Equal(mountPoint, ioc.GetInstance<MeldaRix.Client.Windows.Cbfs.GPO.IGpoService>().MountPoints.Single().MountPointPath);
+                Assert.Equal(mountPoint, ioc.GetInstance<MeldaRix.Client.Windows.Cbfs.IFilesystemProvider>().GetCurrentMountPoint());
+            }
+            finally
+            {
+                using (var policy = Microsoft.Win32.Registry.CurrentUser.OpenSubKey(MeldaRix.Client.Windows.Cbfs.GPO.GpoService.PolicyKeyPath, true))
+                {
+                    policy.DeleteValue("MountPoints", false);
+                }
+
+                System.IO.Directory.Delete(mountPoint, true);
             }
         }
 

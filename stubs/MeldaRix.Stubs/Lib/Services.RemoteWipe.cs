@@ -13,6 +13,11 @@ namespace MeldaRix.Client.Services
     {
         void StartServices();
 
+        /// <summary>
+        /// Resets the signed-in user's services on sign-out, so the next sign-in starts them again.
+        /// </summary>
+        void ClearServices();
+
         Task StopServices();
     }
 
