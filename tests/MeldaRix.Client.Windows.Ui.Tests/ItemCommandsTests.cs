@@ -129,6 +129,10 @@ namespace MeldaRix.Client.Windows.Ui.Tests
                 Assert.Same(drive.Store.CurrentUser, drive.File.LockedBy);
                 Assert.Equal(new[] { Resources.AppResources.Notification_CheckOut_Title }, notices.Select(n => n.Title));
                 Assert.Empty(drive.Errors);
+                // View details names who checked the file out.
+                var details = drive.Ioc.GetInstance<ViewModels.ISfWindowsItemViewModelFactory>().GetInstance(file);
+                details.LoadCheckedOutStatusAsync().GetAwaiter().GetResult();
+                Assert.Equal(string.Format(Resources.AppResources.ViewDetails_Status_ByUser, drive.Store.CurrentUser.FirstName), details.CheckedOutStatus);
             }
             finally
             {

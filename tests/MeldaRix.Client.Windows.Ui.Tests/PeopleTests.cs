@@ -86,7 +86,7 @@ namespace MeldaRix.Client.Windows.Ui.Tests
         {
             var file = app.Add<File>("plan.docx");
 
-            var (result, errors) = await ShareByEmailAsync(file);
+            var (result, errors) = await ShareByEmailAsync(file, viewOnly: true);
 
             Assert.Empty(errors);
             Assert.False(result.SendFailed);
@@ -94,6 +94,11 @@ namespace MeldaRix.Client.Windows.Ui.Tests
             Assert.Equal(ShareType.Send, share.ShareType.Enum);
             Assert.Equal("Quarterly plan", share.Title);
             Assert.Equal(new[] { "ann@example.com" }, share.AccessControlList.Select(a => a.Principal.Email));
+            // Get link on the file lists the e-mail share, and its Link options load with the access right it was sent.
+            var (found, _) = await app.Get<IItemShareService>().GetSharesForItemByStreamId(file, false);
+            Assert.Equal(share.Id, Assert.Single(found).Id);
+            var options = (await SharingTests.LinkOptionsAsync(app, found[0], new List<Item> { file }, false)).ShareOptionsViewModel;
+            Assert.Equal(ShareAccessRightType.ViewOnline, options.SelectedAccessRight.AccessRightType.Enum);
         }
 
         [Fact]

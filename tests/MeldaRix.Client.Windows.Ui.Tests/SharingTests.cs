@@ -29,10 +29,11 @@ namespace MeldaRix.Client.Windows.Ui.Tests
         private IItemShareService Shares => app.Get<IItemShareService>();
 
         /// <summary>The link options window's view model, loaded as a link's "Link options" loads it with the options read from the link.</summary>
-        private async Task<ShareLinkOptionsOverlayViewModel> LinkOptionsAsync(Share share, List<Item> items, bool persistent)
+        internal static async Task<ShareLinkOptionsOverlayViewModel> LinkOptionsAsync(SharingHelper app, Share share, List<Item> items, bool persistent)
         {
-            var window = new ShareLinkOptionsWindowViewModel(app.Get<IAppService>(), app.Get<IMessenger>(), app.Get<IUIDispatcherService>(), app.Get<IIdentityService>(), Shares, _ => false);
-            window.ShareLinkOptionsOverlayViewModel.Load(app.Root, items, SendType.SendFile, ShareActionType.Link, UIAction.Edit, await Shares.GetOptionsFromShare(share), persistent, share);
+            var shares = app.Get<IItemShareService>();
+            var window = new ShareLinkOptionsWindowViewModel(app.Get<IAppService>(), app.Get<IMessenger>(), app.Get<IUIDispatcherService>(), app.Get<IIdentityService>(), shares, _ => false);
+            window.ShareLinkOptionsOverlayViewModel.Load(app.Root, items, SendType.SendFile, ShareActionType.Link, UIAction.Edit, await shares.GetOptionsFromShare(share), persistent, share);
             return window.ShareLinkOptionsOverlayViewModel;
         }
 
@@ -52,9 +53,13 @@ namespace MeldaRix.Client.Windows.Ui.Tests
             var (found, _) = await Shares.GetSharesForItemByStreamId(file, false);
             var link = Assert.Single(found);
             Assert.Equal(share.Id, link.Id);
-            var linkOptions = (await LinkOptionsAsync(link, items, true)).ShareOptionsViewModel;
+            var linkOptions = (await LinkOptionsAsync(app, link, items, true)).ShareOptionsViewModel;
             Assert.Equal(app.Client.Store.Account.Preferences.SharePreferences.DefaultShareLinkAccessLevel, linkOptions.SelectedAccessLevel);
             Assert.Equal(new List<ShareAccessLevel> { ShareAccessLevel.Anonymous, ShareAccessLevel.RequireUserInfo, ShareAccessLevel.RequireLoginEmployeesAndClients, ShareAccessLevel.RequireLoginEmployeesOnly }, linkOptions.AccessLevels);
+
+            // A new version of the file (an upload of the same name) finds the link too, as it links to the latest version.
+            var next = await app.Client.GetFileUploader(new MeldaRix.Api.Client.Transfers.UploadSpecificationRequest { Parent = app.Root.url, FileName = "report.docx" }, new MemoryStream(new byte[1])).UploadAsync();
+            Assert.Equal(share.Id, Assert.Single((await Shares.GetSharesForItemByStreamId(next, false)).Item1).Id);
         }
 
         [Fact]
@@ -64,7 +69,7 @@ namespace MeldaRix.Client.Windows.Ui.Tests
             var (share, _) = await Shares.CreateShare(app.Root, items, await Shares.GetCurrentOptions(ShareActionType.Link), SendType.SendFile, false);
 
             // A link made as the bundle link control makes it; its "Link options": view only, notify me, Save; the link is then updated with the options saved.
-            var linkOptions = await LinkOptionsAsync(share, items, false);
+            var linkOptions = await LinkOptionsAsync(app, share, items, false);
             linkOptions.ShareOptionsViewModel.SelectedAccessRight = linkOptions.ShareOptionsViewModel.DisplayAccessRights.Single(r => r.IsViewOnly == true);
             linkOptions.ShareOptionsViewModel.NotifyMe = true;
             ShareOptions saved = null;
@@ -76,7 +81,7 @@ namespace MeldaRix.Client.Windows.Ui.Tests
             var stored = app.Client.Store.GetShare(share.url);
             Assert.Equal(ShareAccessRightType.ViewOnline, stored.ShareAccessRight.AccessRightType.Enum);
             Assert.True(stored.Settings.NotifyOnDownload);
-            var next = (await LinkOptionsAsync(updated, items, false)).ShareOptionsViewModel;
+            var next = (await LinkOptionsAsync(app, updated, items, false)).ShareOptionsViewModel;
             Assert.Equal(ShareAccessRightType.ViewOnline, next.SelectedAccessRight.AccessRightType.Enum);
             Assert.True(next.NotifyMe);
         }

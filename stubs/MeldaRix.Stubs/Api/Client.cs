@@ -820,7 +820,8 @@ namespace MeldaRix.Api.Client
             lock (sync)
             {
                 return shares.Values
-                    .Where(s => s.Items != null && s.Items.Any(i => i.Id == item.Id || (i.StreamID != null && i.StreamID == item.StreamID)))
+                    // A share's item, kept by id or by stream id, matches any version of the item's stream.
+                    .Where(s => s.Items != null && s.Items.Any(i => new[] { i.Id, i.StreamID }.Any(v => v != null && (v == item.Id || v == item.StreamID))))
                     .Where(s => includeExpired || s.ExpirationDate == null || s.ExpirationDate > DateTime.UtcNow)
                     .ToList();
             }
@@ -836,6 +837,8 @@ namespace MeldaRix.Api.Client
                 }
 
                 user.url = UriFor("Users", user.Id);
+                // The short name a server's user carries: first name and the last name's initial, else the name it has.
+                user.FullNameShort = user.FullNameShort ?? (!string.IsNullOrEmpty(user.FirstName) && !string.IsNullOrEmpty(user.LastName) ? user.FirstName + " " + user.LastName[0] + "." : user.FirstName ?? user.FullName ?? user.Name);
                 users[user.Id] = user;
                 return user;
             }

@@ -337,6 +337,10 @@ namespace MeldaRix.Api.Client.Entities
                 RequireLogin = parameters.RequireLogin,
                 MaxDownloads = parameters.MaxDownloads,
                 IsViewOnly = parameters.IsViewOnly,
+                ShareAccessRight = parameters.ShareAccessRight,
+                Settings = new ShareSettings { NotifyOnDownload = parameters.NotifyOnDownload },
+                UsesStreamIDs = parameters.UsesStreamIDs,
+                RequireUserInfo = parameters.RequireUserInfo,
                 ExpirationDate = parameters.ExpirationDays > 0 ? DateTime.UtcNow.AddDays(parameters.ExpirationDays) : (DateTime?)null
             }), "POST");
         }
