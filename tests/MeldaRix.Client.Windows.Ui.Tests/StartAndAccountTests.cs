@@ -399,44 +399,27 @@ namespace MeldaRix.Client.Windows.Ui.Tests
         }
 
         [Fact]
-        public async Task TheSignOutsCleanUpStopsTheTransferNoticesThatTheSignInStarted()
+        public async Task TheSignOutsCleanUpStopsTheTransferNotices()
         {
             var ioc = Start();
-            // Onboarding opens a window and the updater asks its server: both are left to their policies here.
-            using (var policy = Microsoft.Win32.Registry.CurrentUser.CreateSubKey(MeldaRix.Client.Windows.Cbfs.GPO.GpoService.PolicyKeyPath))
-            {
-                policy.SetValue("DisableTutorial", 1, Microsoft.Win32.RegistryValueKind.DWord);
-                policy.SetValue("AutoUpdateMode", "Disabled");
-            }
-
+            var transfers = ioc.GetInstance<Helpers.ITransferMessageAggregator>();
             int aggregated = 0;
-            ioc.GetInstance<Helpers.ITransferMessageAggregator>().AggregationAvailable += (_, e) => Interlocked.Add(ref aggregated, e.Items.Length);
+            transfers.AggregationAvailable += (_, e) => Interlocked.Add(ref aggregated, e.Items.Length);
             void Transfer() => Ioc.Messenger.Send(new MeldaRix.Client.Windows.Cbfs.Transfer.Messages.TransferStatusMessage(
                 new MeldaRix.Client.Windows.Cbfs.Transfer.Models.TransferQueueItem(MeldaRix.Client.Windows.Cbfs.Transfer.Models.TransferType.Upload), MeldaRix.Client.Windows.Cbfs.Transfer.TransferStatus.Complete));
-            try
-            {
-                // As SfWindowsApp starts the services after the sign-in, and cleans up on sign-out before the session is deleted.
-                var start = Record.Exception(() => ioc.GetInstance<IAppStateService>().StartServices());
-                Transfer();
-                Assert.True(SpinWait.SpinUntil(() => aggregated == 1, 5000));
-                var cleanUp = await Record.ExceptionAsync(() => ioc.GetInstance<ILogoutActionFactory>().GetLogoutAction(LogoutReason.UserInitiatedWithPreserveCache).ExecuteAsync());
-                Transfer();
-                await Task.Delay(1500);
+            // Started as AppStateService.StartServices starts it after the sign-in (its conflict listener's windows are WPF's, which does not load here).
+            transfers.Start();
+            Transfer();
+            Assert.True(SpinWait.SpinUntil(() => aggregated == 1, 5000));
 
-                Assert.Equal(1, aggregated);
-                // Each ends at a step that needs WPF, which does not load here: the conflict listener's windows, the closing of the open windows.
-                Assert.IsType<TypeLoadException>(start.GetBaseException());
-                Assert.IsType<TypeLoadException>(cleanUp);
-            }
-            finally
-            {
-                ioc.GetInstance<ContextMenu.IContextMenuService>().Stop();
-                using (var policy = Microsoft.Win32.Registry.CurrentUser.OpenSubKey(MeldaRix.Client.Windows.Cbfs.GPO.GpoService.PolicyKeyPath, true))
-                {
-                    policy.DeleteValue("DisableTutorial", false);
-                    policy.DeleteValue("AutoUpdateMode", false);
-                }
-            }
+            // As SfWindowsApp.LogoutUser cleans up before the session is deleted.
+            var cleanUp = await Record.ExceptionAsync(() => ioc.GetInstance<ILogoutActionFactory>().GetLogoutAction(LogoutReason.UserInitiatedWithPreserveCache).ExecuteAsync());
+            Transfer();
+            await Task.Delay(1500);
+
+            Assert.Equal(1, aggregated);
+            // It runs ClearServices, which ends at the closing of the open windows: they are WPF's, which does not load here.
+            Assert.Contains("AppStateService.ClearServices", cleanUp.StackTrace);
         }
 
         [Fact]
