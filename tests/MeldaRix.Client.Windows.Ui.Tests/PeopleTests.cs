@@ -23,6 +23,7 @@ using MeldaRix.Client.Windows.Cbfs.Permissions;
 using MeldaRix.Client.Windows.Cbfs.Services;
 using MeldaRix.Client.Windows.Cbfs.Transfer.Services;
 using MeldaRix.Client.Windows.Models.App;
+using MeldaRix.Client.Windows.Ui.Extensions;
 using MeldaRix.Client.Windows.Ui.Services.Share;
 using MeldaRix.Client.Windows.Ui.ViewModels;
 using MeldaRix.Client.Windows.Ui.ViewModels.Request.Unified;
@@ -214,6 +215,56 @@ namespace MeldaRix.Client.Windows.Ui.Tests
 
             Assert.Null(updated);
             Assert.Single(errors);
+        }
+
+        [Fact]
+        public void SaveAndRemoveSelectedOnTwoPeopleSendEveryRow()
+        {
+            var (folder, bob) = TeamFolder();
+            var carol = Store.AddUser(new User { Email = "carol@example.com", FirstName = "Carol", LastName = "Quill", FullName = "Carol Quill", IsEmployee = false });
+            for (int round = 0; round < 5; round++)
+            {
+                foreach (var person in round == 0 ? new[] { carol } : new[] { bob, carol })
+                {
+                    Store.AddAccessControl(new AccessControl { Item = folder, Principal = person, CanView = true, CanDownload = true, CanUpload = false });
+                }
+
+                DriveAndServiceHelper.OnUiThread(async () =>
+                {
+                    var item = await PermissionsOfAsync(folder);
+                    var rows = item.AccessControls.OfType<SfWindowsAccessControlViewModel>().ToList();
+                    Assert.Equal(2, rows.Count);
+                    var window = new object();
+                    // As the permissions window handles the answers: the first save closes it, and its
+                    // Closing clears the selection; a removal takes its row out of the selection.
+                    Messenger.TryRegisterOnUIThread<UpdateAccessControlCompleteMessage>(window, _ => rows.ForEach(r => { r.IsSelected = false; item.SelectedUsers.Remove(r); }));
+                    Messenger.TryRegisterOnUIThread<AccessControlDeletedMessage>(window, m => item.SelectedUsers.Remove(m.AccessControl));
+                    try
+                    {
+                        // Upload ticked for both selects both; Save's loop sends the selected rows.
+                        rows.ForEach(r => { r.CanUpload = true; r.IsSelected = true; item.SelectedUsers.Add(r); });
+                        foreach (var row in rows.Where(r => r.IsSelected))
+                        {
+                            row.UpdateFolderOptionsCommand.Execute(folder);
+                        }
+
+                        Assert.True(await Task.Run(() => ItemCommandsDrive.WaitFor(() => Store.AccessControlsOf(folder.url).Count(a => a.CanUpload == true) == 2)));
+
+                        // Both selected again, Remove selected's loop.
+                        rows.ForEach(r => { r.IsSelected = true; item.SelectedUsers.Add(r); });
+                        foreach (var row in item.SelectedUsers)
+                        {
+                            row.DeleteAccessControlCommand.Execute();
+                        }
+
+                        Assert.True(await Task.Run(() => ItemCommandsDrive.WaitFor(() => !Store.AccessControlsOf(folder.url).Any())));
+                    }
+                    finally
+                    {
+                        Messenger.Unregister(window);
+                    }
+                });
+            }
         }
 
         [Fact]

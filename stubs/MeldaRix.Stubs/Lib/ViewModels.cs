@@ -388,6 +388,9 @@ namespace MeldaRix.Client.ViewModels
 
         private async void UpdateFolderOptions(MeldaRix.Api.Client.Models.Folder folder)
         {
+            // The call and its message go after the caller's current step, as a server's answer comes,
+            // so a window's loop over its rows sends every row before it handles the first answer.
+            await Task.Yield();
             AccessControl.Item = folder;
             Folder = folder;
             if (await SafeActionExecute(async () => AccessControl = await AppService.MeldaRixClient.AccessControls.CreateByItem(folder.url, AccessControl, Recursive).ExecuteAsync(), null))
@@ -399,6 +402,7 @@ namespace MeldaRix.Client.ViewModels
 
         private async void DeleteAccessControl()
         {
+            await Task.Yield();
             if (await SafeActionExecute(() => AppService.MeldaRixClient.AccessControls.Delete(AccessControl.url).ExecuteAsync(), null))
             {
                 MessengerInstance.Send(new MeldaRix.Client.ViewModels.Messages.AccessControlDeletedMessage(this));
