@@ -107,8 +107,9 @@ namespace MeldaRix.Api.Client
 
     /// <summary>
     /// The API client. It keeps its items, shares, users, access controls and account in an
-    /// in-memory store that its queries read and change; it opens no connection. A query is answered as a
-    /// network call is, after the caller's current step: it runs on the thread pool.
+    /// in-memory store that its queries read and change; it opens no connection. A query is answered on the
+    /// thread pool, off the caller's thread as a network call is; an answer that is already there when the caller
+    /// awaits it goes on within the caller's step.
     /// </summary>
     public class InternalMeldaRixClient : IInternalMeldaRixClient
     {
