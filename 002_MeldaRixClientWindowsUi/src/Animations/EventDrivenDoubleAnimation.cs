@@ -22,7 +22,8 @@ namespace MeldaRix.Client.Windows.Ui.Animations
         /// </summary>
         public EventDrivenDoubleAnimation(double fromValue)
         {
-            // fromValue is not used; From stays unset.
+            // The animation starts from fromValue.
+            From = fromValue;
             Proxy = new AnimatedPropertyProxy<double>();
 
             // The animation targets the proxy's Value, so a running storyboard pushes each frame's
