@@ -339,7 +339,13 @@ namespace MeldaRix.Client.Windows.Ui
 
             // This blocks the UI thread until the migration finishes. The migration's own await
             // uses ConfigureAwait(false), so its continuation does not need this blocked thread.
-            MigrateContentCacheIfNeeded().GetAwaiter().GetResult();
+            if (!MigrateContentCacheIfNeeded().GetAwaiter().GetResult())
+            {
+                // There's no advantage to staying open if the migration fails.
+                // Shutting down the app is safer than continuing with a possibly-corrupt file name cache.
+                // Shutdown runs here, on the UI thread, so OnStartup is skipped.
+                Current.Shutdown();
+            }
 
             Logger.Info($"{LogTag} Starting to clear cached data for WebView2");
             // The WebView2 cache is cleared on every start of the first instance.
@@ -397,22 +403,20 @@ namespace MeldaRix.Client.Windows.Ui
         }
 
         /// <summary>
-        /// Failures are logged and the app is asked to shut down instead of rethrowing, so the
-        /// exception does not escape InitApp.
+        /// Failures are logged and false is returned instead of rethrowing, so the exception does
+        /// not escape InitApp. The catch may run on a pool thread, where Shutdown would throw.
         /// </summary>
-        private async Task MigrateContentCacheIfNeeded()
+        private async Task<bool> MigrateContentCacheIfNeeded()
         {
             try
             {
                 await Ioc.ServiceLocator.GetInstance<IContentCacheMigrationHelper>().RunMigrationIfNeeded().ConfigureAwait(false);
+                return true;
             }
             catch (Exception e)
             {
                 Logger.Error(e, $"{LogTag} Error during content-cache migration.");
-
-                // There's no advantage to staying open if the migration fails.
-                // Shutting down the app is safer than continuing with a possibly-corrupt file name cache.
-                Current.Shutdown();
+                return false;
             }
         }
 
