@@ -113,6 +113,11 @@ namespace MeldaRix.Client.Windows.Ui.Controls
 				TokenControl.KeyUp += TokenControl_KeyUp;
 				TokenControl.TextChanged += TokenControl_TextChanged;
 				TokenControl.TokensChanged += TokenControl_TokensChanged;
+
+				if (ItemsSource is INotifyCollectionChanged)
+				{
+					ItemsSourceChanged(this, new NotifyCollectionChangedEventArgs(NotifyCollectionChangedAction.Add, ItemsSource));
+				}
 			}
 		}
 
@@ -210,10 +215,12 @@ namespace MeldaRix.Client.Windows.Ui.Controls
 		/// </summary>
 		private void ItemsSourceChanged(object sender, NotifyCollectionChangedEventArgs e)
 		{
-			if (TokenControl != null)
+			if (TokenControl == null)
 			{
-				TokenControl.TokensChanged -= TokenControl_TokensChanged;
+				return;
 			}
+
+			TokenControl.TokensChanged -= TokenControl_TokensChanged;
 
 			if (e.Action == NotifyCollectionChangedAction.Reset)
 			{
