@@ -17,10 +17,10 @@ namespace MeldaRix.Client.Windows.Ui.Controls.Automation
 
 		public override object GetPattern(PatternInterface patternInterface)
 		{
-			// Returns itself for the Text pattern.
+			// Returns itself for the Text pattern when it implements the text provider.
 			if (patternInterface == PatternInterface.Text)
 			{
-				return this;
+				return this as ITextProvider;
 			}
 			return base.GetPattern(patternInterface);
 		}
