@@ -247,6 +247,10 @@ namespace MeldaRix.Client.Windows.Ui.Controls
                 PressedImageControl.Visibility = Visibility.Hidden;
                 DisabledImageControl.Visibility = Visibility.Hidden;
             }
+            if (!IsEnabled)
+            {
+                OnIsEnabledChanged();
+            }
         }
 
         /// <summary>
