@@ -94,6 +94,7 @@ namespace MeldaRix.Client.Windows.Ui.Controls
 			if (scrollChangedEventArgs.VerticalChange != 0 && IsScrolling == false)
 			{
 				IsScrolling = true;
+				ApplyScrollOffset();
 
 				var offset = scrollViewer.VerticalOffset;
 
@@ -107,7 +108,7 @@ namespace MeldaRix.Client.Windows.Ui.Controls
 					await Task.Delay(ScrollIncrementCheckDelay);
 				}
 
-				IsScrolling = false;
+				ResetScrollOffset();
 			}
 		}
 
