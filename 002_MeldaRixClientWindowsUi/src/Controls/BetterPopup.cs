@@ -254,7 +254,7 @@ namespace MeldaRix.Client.Windows.Ui.Controls
                 var targetTopLeftPoint = PlacementTarget.PointToScreen(new Point(0, 0));
                 var popupRectTop = popupPosition.Y;
                 var popupRectBottom = popupPosition.Y + ((FrameworkElement)Child).ActualHeight;
-                var placementTargetRectBottom = targetTopLeftPoint.Y + ((FrameworkElement)PlacementTarget).ActualHeight;
+                var placementTargetRectBottom = targetTopLeftPoint.Y / WindowPositioner.DpiScaleFactor.Y + ((FrameworkElement)PlacementTarget).ActualHeight;
 
                 switch (Placement)
                 {
