@@ -28,7 +28,7 @@ namespace MeldaRix.Client.Windows.Ui.Controls
         public BetterRichTextBox()
         {
             CreateTextRun();
-            Document = new FlowDocument(new Paragraph());
+            Document = new FlowDocument(new Paragraph(textRun));
             VerticalScrollBarVisibility = ScrollBarVisibility.Auto;
             AcceptsReturn = true;
             IsDocumentEnabled = true;
@@ -205,7 +205,7 @@ namespace MeldaRix.Client.Windows.Ui.Controls
         private bool EnsureRunsCreated()
         {
             // Returns false when the run had to be re-added; this clears every other inline in the
-            // paragraph.
+            // paragraph and removes every later block.
             isInternal = true;
             if (Paragraph == null)
             {
@@ -216,6 +216,8 @@ namespace MeldaRix.Client.Windows.Ui.Controls
             {
                 Paragraph.Inlines.Clear();
                 Paragraph.Inlines.Add(textRun);
+                while (Document.Blocks.Count > 1)
+                    Document.Blocks.Remove(Document.Blocks.LastBlock);
                 isInternal = false;
                 return false;
             }
