@@ -135,13 +135,13 @@ namespace MeldaRix.Client.Windows.Ui.Controls {
         }
 
         /// <summary>
-        /// When either string is empty, nothing is split. Inlines are reset only if HighlightText
-        /// previously held a non-null value, so the first null-to-empty change leaves them alone.
+        /// When either string is empty, nothing is split. With empty Text, Inlines are reset only if
+        /// HighlightText previously held a non-null value, so the first null-to-empty change leaves them alone.
         /// </summary>
         private static void HighlightText_Changed(DependencyObject d, DependencyPropertyChangedEventArgs e) {
             BetterTextBlock instance = (BetterTextBlock)d;
 
-            if (string.IsNullOrEmpty(instance.Text) || string.IsNullOrEmpty(instance.HighlightText)) {
+            if (string.IsNullOrEmpty(instance.Text)) {
                 if (e.OldValue != null) {
                     instance.Inlines = null;
                 }
