@@ -64,7 +64,7 @@ namespace MeldaRix.Client.Windows.Ui.Controls {
             nameof(LabelFontWeight),
             typeof(FontWeight),
             typeof(BetterTextBox),
-            new PropertyMetadata(null)
+            new PropertyMetadata(FontWeights.Normal)
             );
 
         public FontWeight LabelFontWeight {
