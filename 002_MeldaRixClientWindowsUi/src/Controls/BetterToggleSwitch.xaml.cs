@@ -168,10 +168,14 @@ namespace MeldaRix.Client.Windows.Ui.Controls
         }
 
         /// <summary>
-        /// Serves both storyboards. Until one finishes, further AnimateSlider calls are ignored.
+        /// Serves both storyboards. Until one finishes, further AnimateSlider calls are ignored; a
+        /// change of IsChecked made meanwhile is animated once it finishes.
         /// </summary>
         private void Animation_OnCompleted(object sender, EventArgs e) {
             isInternal = false;
+            if ((InternalSlider.Value >= .5) != IsChecked) {
+                AnimateSlider();
+            }
         }
         #endregion
 
