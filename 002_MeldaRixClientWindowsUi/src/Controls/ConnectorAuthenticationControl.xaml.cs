@@ -58,8 +58,8 @@ public partial class ConnectorAuthenticationControl : UserControl
     }
 
     /// <summary>
-    /// Watches the sign-in page's navigations for the token URL. Only AbsolutePath is compared, so
-    /// a different host, query or fragment still matches. Any other navigation passes through.
+    /// Watches the sign-in page's navigations for the token URL. Scheme, host, port and AbsolutePath
+    /// are compared, so a different query or fragment still matches. Any other navigation passes through.
     /// </summary>
     private async void FormsAuthControl_Navigating(object sender, System.Windows.Navigation.NavigatingCancelEventArgs e)
     {
@@ -68,7 +68,9 @@ public partial class ConnectorAuthenticationControl : UserControl
             return;
         }
 
-        if (e.Uri.AbsolutePath != ViewModel.FormsTokenUrl.AbsolutePath)
+        if (e.Uri.AbsolutePath != ViewModel.FormsTokenUrl.AbsolutePath
+            || Uri.Compare(e.Uri, ViewModel.FormsTokenUrl, UriComponents.SchemeAndServer,
+                UriFormat.SafeUnescaped, StringComparison.OrdinalIgnoreCase) != 0)
         {
             return;
         }
