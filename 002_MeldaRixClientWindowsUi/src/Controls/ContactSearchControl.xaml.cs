@@ -317,8 +317,6 @@ namespace MeldaRix.Client.Windows.Ui.Controls
                     }
                 }
 
-                internalChange = false;
-                IsBusyOverride = false;
             }
             catch(Exception e)
             {
@@ -328,6 +326,11 @@ namespace MeldaRix.Client.Windows.Ui.Controls
                 {
                     appService.Value.ReportingService.HandledException(e);
                 }
+            }
+            finally
+            {
+                internalChange = false;
+                IsBusyOverride = false;
             }
         }
 
