@@ -67,6 +67,13 @@ namespace MeldaRix.Client.Windows.Ui.Controls
             // Remove before add so a repeated Loaded event never leaves two subscriptions.
             ViewModel.PropertyChanged -= ViewModel_PropertyChanged;
             ViewModel.PropertyChanged += ViewModel_PropertyChanged;
+            if (Contacts != null)
+            {
+                Contacts.CollectionChanged -= ShareContacts_CollectionChanged;
+                Contacts.CollectionChanged += ShareContacts_CollectionChanged;
+            }
+            ItemsControl.SelectionChanged -= ItemsControl_OnSelectionChanged;
+            ItemsControl.SelectionChanged += ItemsControl_OnSelectionChanged;
         }
 
         private void ContactSelectorControl_Unloaded(object sender, RoutedEventArgs e)
@@ -232,23 +239,28 @@ namespace MeldaRix.Client.Windows.Ui.Controls
             IsBusyOverride = true;
             internalChange = true;
 
-            var contacts = await ViewModel.ContactService.GetMeldaRixContactsAsync(SelectedAddressListType, SearchField.Text);
-
-            // Results from a query that finished after CancelSearch are thrown away, so they can't
-            // overwrite the restored address book.
-            if (!searchCancelled)
+            try
             {
-                ViewModel.CurrentCollection = new ObservableCollection<ContactViewModel>(contacts);
+                var contacts = await ViewModel.ContactService.GetMeldaRixContactsAsync(SelectedAddressListType, SearchField.Text);
 
-                // The "no matches" prompt shows only for a completed, non-cancelled search with
-                // zero results.
-                NoResultsContainer.Visibility = ViewModel.CurrentCollection.Count == 0 ? Visibility.Visible : Visibility.Collapsed;
+                // Results from a query that finished after CancelSearch are thrown away, so they can't
+                // overwrite the restored address book.
+                if (!searchCancelled)
+                {
+                    ViewModel.CurrentCollection = new ObservableCollection<ContactViewModel>(contacts);
 
-                ResyncSelectedItems();
+                    // The "no matches" prompt shows only for a completed, non-cancelled search with
+                    // zero results.
+                    NoResultsContainer.Visibility = ViewModel.CurrentCollection.Count == 0 ? Visibility.Visible : Visibility.Collapsed;
+
+                    ResyncSelectedItems();
+                }
             }
-
-            internalChange = false;
-            IsBusyOverride = false;
+            finally
+            {
+                internalChange = false;
+                IsBusyOverride = false;
+            }
         }
 
         private void CancelSearch()
@@ -257,12 +269,23 @@ namespace MeldaRix.Client.Windows.Ui.Controls
             searchCancelled = true;
             searchTask.CancelExisting();
             VisualStateManager.GoToState(this, Normal.Name, true);
+            // Reloads the current address book in the background, to undo the search filter.
+            ReloadAddressBookAsync().Forget();
+        }
+
+        private async Task ReloadAddressBookAsync()
+        {
             internalChange = true;
-            // Reloads the current address book without awaiting, to undo the search filter.
-            ViewModel.SwitchAddressBookAsync(ViewModel.SelectedAddressBook.AddressBookType).Forget();
-            RemoveDistributionGroupsAddressBook();
-            ResyncSelectedItems();
-            internalChange = false;
+            try
+            {
+                await ViewModel.SwitchAddressBookAsync(ViewModel.SelectedAddressBook.AddressBookType);
+                RemoveDistributionGroupsAddressBook();
+                ResyncSelectedItems();
+            }
+            finally
+            {
+                internalChange = false;
+            }
         }
 
         private void ClearButton_Click(object sender, RoutedEventArgs e)
@@ -390,6 +413,11 @@ namespace MeldaRix.Client.Windows.Ui.Controls
         private static void HideGroups_PropertyChanged(DependencyObject d, DependencyPropertyChangedEventArgs e)
         {
             var control = (ContactSelectorControl)d;
+
+            if (control.ViewModel == null)
+            {
+                return;
+            }
 
             if ((bool)e.NewValue)
             {
