@@ -164,7 +164,7 @@ namespace MeldaRix.Client.Windows.Ui.Controls
             {
                 // IsOpen follows the popup's own IsOpen through this binding. Whenever the popup
                 // opens or closes, IsOpen_Changed runs and plays the arrow animation.
-                this.SetBinding(IsOpenProperty, new System.Windows.Data.Binding("IsOpen") { Source = this.ItemsPopup });
+                this.SetBinding(IsOpenProperty, new System.Windows.Data.Binding("IsOpen") { Source = this.ItemsPopup, Mode = System.Windows.Data.BindingMode.TwoWay });
                 this.ItemsPopup.Opened += this.ItemsPopup_Opened;
                 this.ItemsPopup.Closed += this.ItemsPopup_Closed;
             }
@@ -208,7 +208,10 @@ namespace MeldaRix.Client.Windows.Ui.Controls
         /// </summary>
         private void Items_MouseLeftButtonUp(object sender, System.Windows.Input.MouseButtonEventArgs e)
         {
-            this.ItemsPopup.IsOpen = false;
+            if (this.ItemsPopup != null)
+            {
+                this.ItemsPopup.IsOpen = false;
+            }
         }
 
         /// <summary>
@@ -290,7 +293,8 @@ namespace MeldaRix.Client.Windows.Ui.Controls
         /// <summary>
         /// Runs whenever the popup opens or closes through the binding set in OnApplyTemplate. On
         /// open, the container's mouse-up handler is detached. CloseStoryboard_Completed attaches
-        /// it again only after the 200 ms close animation ends. In that window a mouse-up on the
+        /// it again only after the 200 ms close animation ends, or at once when there is no
+        /// ExpandButton to animate. In that window a mouse-up on the
         /// container cannot set IsOpen back to true.
         /// </summary>
         private static void IsOpen_Changed(DependencyObject d, DependencyPropertyChangedEventArgs e)
@@ -298,7 +302,10 @@ namespace MeldaRix.Client.Windows.Ui.Controls
             var d2 = d as DropdownControl;
             if (d2.IsOpen)
             {
-                d2.OpenStoryboard.Begin();
+                if (d2.ExpandButton != null)
+                {
+                    d2.OpenStoryboard.Begin();
+                }
 
                 if (d2.SelectedItemContainer != null)
                 {
@@ -307,7 +314,14 @@ namespace MeldaRix.Client.Windows.Ui.Controls
             }
             else
             {
-                d2.CloseStoryboard.Begin();
+                if (d2.ExpandButton != null)
+                {
+                    d2.CloseStoryboard.Begin();
+                }
+                else
+                {
+                    d2.CloseStoryboard_Completed(d2, EventArgs.Empty);
+                }
             }
         }
 
