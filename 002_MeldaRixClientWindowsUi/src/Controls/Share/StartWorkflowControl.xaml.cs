@@ -83,12 +83,11 @@ namespace MeldaRix.Client.Windows.Ui.Controls.Share
         }
 
         /// <summary>
-        /// Reflects only the box that raised the event, so the flag follows whichever list was
-        /// edited last.
+        /// Reflects both boxes, so the flag stays set while either list has errors.
         /// </summary>
         private void TokenControl_TextChanged(object sender, TextChangedEventArgs e)
         {
-            ViewModel.HasInvalidAddress = ((AutoCompleteTextBox)sender).HasErrors;
+            ViewModel.HasInvalidAddress = ActiveContacts.AutoCompleteTextBox.HasErrors || PassiveContacts.AutoCompleteTextBox.HasErrors;
         }
 
         protected InitiateWorkflowViewModel ViewModel { get { return this.DataContext as InitiateWorkflowViewModel; } set { this.DataContext = value; } }
