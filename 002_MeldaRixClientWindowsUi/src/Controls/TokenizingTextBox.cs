@@ -288,7 +288,7 @@ namespace MeldaRix.Client.Windows.Ui.Controls
                 {
                     var prev = GetPreviousInline(run) as Run;
                     var next = GetNextInline(run) as Run;
-                    if (prev != null)
+                    if (prev != null && !runsToRemove.Contains(prev))
                     {
                         run.Text = prev.Text + run.Text;
                         runsToRemove.Add(prev);
@@ -385,9 +385,10 @@ namespace MeldaRix.Client.Windows.Ui.Controls
         private void ReplaceTextWithToken(string inputText, object token, bool hasError)
         {
             var paragraph = base.CaretPosition.Paragraph;
-            // Takes the first Run ending with the input. Any text after the first match is kept as
+            // Takes the Run at the caret when it ends with the input. Any text after the first match is kept as
             // a new Run, e.g. "abc" with input "ab" leaves "c".
-            var run = paragraph.Inlines.FirstOrDefault(inline => { var r = inline as Run; return r != null && r.Text.EndsWith(inputText); }) as Run;
+            var caretRun = base.CaretPosition.Parent;
+            var run = paragraph.Inlines.FirstOrDefault(inline => { var r = inline as Run; return r != null && r == caretRun && r.Text.EndsWith(inputText); }) as Run;
             if (run != null)
             {
                 var tokenContainer = CreateTokenContainer(token, hasError);
@@ -482,8 +483,8 @@ namespace MeldaRix.Client.Windows.Ui.Controls
             }
             var result = ValidateText(text);
             // A null or empty result turns the text into an error token and raises InvalidText. An
-            // enumerable result adds each item that CanAddToken allows.
-            if (result == null || (result as IEnumerable).IsNullOrEmpty())
+            // enumerable result other than a string adds each item that CanAddToken allows.
+            if (result == null || (result is IEnumerable && (result as IEnumerable).IsNullOrEmpty()))
             {
                 ReplaceTextWithToken(text, text, true);
                 if (this.InvalidText != null)
@@ -492,7 +493,7 @@ namespace MeldaRix.Client.Windows.Ui.Controls
                 }
                 return false;
             }
-            if (result is IEnumerable)
+            if (result is IEnumerable && !(result is string))
             {
                 foreach (var item in (IEnumerable)result)
                 {
