@@ -194,8 +194,7 @@ namespace MeldaRix.Client.Windows.Ui.Dialogs {
         #region Properties: Dependency Callbacks
 
         /// <summary>
-        /// Unloaded disposes the event, and Close can still run after that, so Set is only called
-        /// while the handle is open and valid.
+        /// Set is only called while the handle is open and valid.
         /// </summary>
         private bool IsDialogWaiterValid() {
             return dialogWaiter != null && !dialogWaiter.SafeWaitHandle.IsClosed && !dialogWaiter.SafeWaitHandle.IsInvalid;
@@ -380,8 +379,8 @@ namespace MeldaRix.Client.Windows.Ui.Dialogs {
         }
 
         private void OnUnloaded(object sender, RoutedEventArgs routedEventArgs) {
-            // After this the event is closed, and Close checks for that before setting it.
-            if (dialogWaiter != null) dialogWaiter.Dispose();
+            // Releases any caller still awaiting; the event stays open so a later show can reset it.
+            if (IsDialogWaiterValid()) dialogWaiter.Set();
         }
 
         private void ContentContainer_MouseLeftButtonDown(object sender, MouseButtonEventArgs e) {
