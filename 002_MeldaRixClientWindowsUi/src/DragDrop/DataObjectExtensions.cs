@@ -42,6 +42,11 @@ namespace MeldaRix.Client.Windows.Ui.DragDrop
                         string filePath;
                         try
                         {
+                            // A rooted name or a parent-folder step would lead out of the temp folder.
+                            if (Path.IsPathRooted(fileDescriptor.cFileName) || fileDescriptor.cFileName.Split('\\', '/').Contains(".."))
+                            {
+                                throw new ArgumentException("Invalid file name.", "cFileName");
+                            }
                             filePath = Path.Combine(tempFolderPath, fileDescriptor.cFileName);
                         }
                         catch (ArgumentException x)
@@ -142,7 +147,32 @@ namespace MeldaRix.Client.Windows.Ui.DragDrop
                 System.Runtime.InteropServices.ComTypes.STATSTG stat;
                 datStream.Stat(out stat, 0);
                 bytes = new byte[stat.cbSize];
-                datStream.Read(bytes, bytes.Length, IntPtr.Zero);
+                IntPtr readPtr = Marshal.AllocHGlobal(sizeof(int));
+                try
+                {
+                    int total = 0;
+                    var buffer = new byte[bytes.Length];
+                    while (total < bytes.Length)
+                    {
+                        Marshal.WriteInt32(readPtr, 0);
+                        datStream.Read(buffer, bytes.Length - total, readPtr);
+                        int read = Marshal.ReadInt32(readPtr);
+                        if (read <= 0)
+                        {
+                            break;
+                        }
+                        Array.Copy(buffer, 0, bytes, total, read);
+                        total += read;
+                    }
+                    if (total < bytes.Length)
+                    {
+                        bytes = null;
+                    }
+                }
+                finally
+                {
+                    Marshal.FreeHGlobal(readPtr);
+                }
             }
             finally
             {
