@@ -102,10 +102,11 @@ namespace MeldaRix.Client.Windows.Ui.DragDrop
             Marshal.Copy(data, 0, pt, data.Length);
             var fgd = (FILEGROUPDESCRIPTOR)Marshal.PtrToStructure(pt, typeof(FILEGROUPDESCRIPTOR));
 
-            var fds = new FILEDESCRIPTOR[fgd.cItems];
+            var count = (int)Math.Min((long)fgd.cItems, Math.Max(0, (data.Length - Marshal.SizeOf(typeof(uint))) / Marshal.SizeOf(typeof(FILEDESCRIPTOR))));
+            var fds = new FILEDESCRIPTOR[count];
 
             var fdPtr = IntPtr.Add(pt, Marshal.SizeOf(typeof(uint)));
-            for (int i = 0; i < fgd.cItems; i++)
+            for (int i = 0; i < count; i++)
             {
                 var fd = (FILEDESCRIPTOR)Marshal.PtrToStructure(fdPtr, typeof(FILEDESCRIPTOR));
                 fds[i] = fd;
