@@ -34,6 +34,11 @@ namespace MeldaRix.Client.Windows.Ui.Extensions
         public static T FindVisualChild<T>(this DependencyObject obj, int childOccurance = 1) where T : DependencyObject
         {
             int delay = 0;
+            return FindVisualChild<T>(obj, childOccurance, ref delay);
+        }
+
+        private static T FindVisualChild<T>(DependencyObject obj, int childOccurance, ref int delay) where T : DependencyObject
+        {
             for (int i = 0; i < VisualTreeHelper.GetChildrenCount(obj); i++)
             {
                 DependencyObject child = VisualTreeHelper.GetChild(obj, i);
@@ -48,7 +53,7 @@ namespace MeldaRix.Client.Windows.Ui.Extensions
                 }
                 else
                 {
-                    T childOfChild = FindVisualChild<T>(child, childOccurance);
+                    T childOfChild = FindVisualChild<T>(child, childOccurance, ref delay);
                     if (childOfChild != null)
                     {
                         return childOfChild;
@@ -166,8 +171,10 @@ namespace MeldaRix.Client.Windows.Ui.Extensions
                 if(generator != null)
                 {
                     GeneratorPosition itemPosition = generator.GeneratorPositionFromIndex(itemIndex);
-                    generator.StartAt(itemPosition, GeneratorDirection.Forward, true);
-                    item = generator.GenerateNext() as ListBoxItem;
+                    using (generator.StartAt(itemPosition, GeneratorDirection.Forward, true))
+                    {
+                        item = generator.GenerateNext() as ListBoxItem;
+                    }
 
                     generator.PrepareItemContainer(item);
                 }
