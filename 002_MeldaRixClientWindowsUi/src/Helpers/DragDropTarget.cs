@@ -157,6 +157,7 @@ namespace MeldaRix.Client.Windows.Ui.Helpers
                     dragDropTarget.UnregisterControl(dragDropTarget.DragAdorner);
                 }
 
+                dragDropTarget.UnregisterControl(dragDropTarget.Target);
                 dragDropTarget.RegisterControl(dragDropTarget.Target);
             }
         }
