@@ -67,6 +67,7 @@ namespace MeldaRix.Client.Windows.Ui.Helpers
 			// Handlers are added on every change of the watermark, so setting it more than once
 			// subscribes the same handlers again.
 			control.Loaded += Control_Loaded;
+			control.Unloaded += Control_Unloaded;
 
 			if (d is ComboBox || d is TextBox || d is PasswordBox || d is AutoCompleteTextBox || d is BetterTextBox)
 			{
@@ -83,8 +84,8 @@ namespace MeldaRix.Client.Windows.Ui.Helpers
 				// for Items property  
 				itemsControl.ItemContainerGenerator.ItemsChanged += ItemsChanged;
 				// Keyed by the generator because ItemsChanged reports the generator as sender, not
-				// the control; Add throws if the same control gets the watermark set twice.
-				ItemsControls.Add(itemsControl.ItemContainerGenerator, itemsControl);
+				// the control; setting the watermark again replaces the same entry.
+				ItemsControls[itemsControl.ItemContainerGenerator] = itemsControl;
 
 				// for ItemsSource property  
 				var prop = DependencyPropertyDescriptor.FromProperty(ItemsControl.ItemsSourceProperty, itemsControl.GetType());
@@ -104,6 +105,14 @@ namespace MeldaRix.Client.Windows.Ui.Helpers
 		{
 			var control = (Control)sender;
 			var isHidden = false;
+
+			if (control is ItemsControl itemsControl && !(control is ComboBox))
+			{
+				ItemsControls[itemsControl.ItemContainerGenerator] = itemsControl;
+				var prop = DependencyPropertyDescriptor.FromProperty(ItemsControl.ItemsSourceProperty, itemsControl.GetType());
+				prop.RemoveValueChanged(itemsControl, ItemsSourceChanged);
+				prop.AddValueChanged(itemsControl, ItemsSourceChanged);
+			}
 
 			if (control is AutoCompleteTextBox)
 			{
@@ -126,6 +135,16 @@ namespace MeldaRix.Client.Windows.Ui.Helpers
 			if (ShouldShowWatermark(control) && !isHidden)
 			{
 				ShowWatermark(control);
+			}
+		}
+
+		private static void Control_Unloaded(object sender, RoutedEventArgs e)
+		{
+			if (sender is ItemsControl itemsControl && !(sender is ComboBox))
+			{
+				ItemsControls.Remove(itemsControl.ItemContainerGenerator);
+				DependencyPropertyDescriptor.FromProperty(ItemsControl.ItemsSourceProperty, itemsControl.GetType())
+					.RemoveValueChanged(itemsControl, ItemsSourceChanged);
 			}
 		}
 
