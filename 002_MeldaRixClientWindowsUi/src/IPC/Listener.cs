@@ -225,6 +225,7 @@ namespace MeldaRix.Client.Windows.Ui.IPC
 				{
 					logger.Error(logPrefix + " Failed to listen libSfIpc.dll. Result = " + res);
 					listenFailedEvent.Set();
+					break;
 				}
 
 				logger.Trace(logPrefix + " Server started listening.");
@@ -251,12 +252,13 @@ namespace MeldaRix.Client.Windows.Ui.IPC
 					logger.Trace(logPrefix + " Client connected.");
 					ClientWorker worker = new ClientWorker(connectionHandle, this, logger, reportingService, contextMenuActionHandler, connectionService, autoConflictResolutionLazy, actionServiceLazy);
 					Thread clientThread = new Thread(new ThreadStart(worker.ThreadMain));
-					clientThread.Start();
 					lock (clientThreadsLock)
 					{
 						// Connection handles must be unique among live workers, because
-						// Dictionary.Add throws on a duplicate key.
+						// Dictionary.Add throws on a duplicate key. The thread starts after it is added,
+						// and under the lock, so Dispose never joins a thread that has not started.
 						clientThreads.Add(connectionHandle, clientThread);
+						clientThread.Start();
 					}
 				}
 				else
