@@ -25,6 +25,7 @@ namespace MeldaRix.Client.Windows.Ui.Logging
         protected bool disposed;
         private readonly ITextFormatter textFormatter;
         private readonly IFileSystem fileSystem;
+        private DateTime lastFileTime = DateTime.MinValue;
 
         public RollingLogFileWriter(
             string logPath,
@@ -150,8 +151,13 @@ namespace MeldaRix.Client.Windows.Ui.Logging
         private string CreateLogFileName()
         {
             // Names have one-second resolution. FileMode.Create overwrites any existing file with
-            // the same name.
-            string date = DateTime.Now.ToString("yyyy-MM-dd_HH-mm-ss");
+            // the same name, so a second roll within one second takes the next second's name.
+            DateTime now = DateTime.Now;
+            now = now.AddTicks(-(now.Ticks % TimeSpan.TicksPerSecond));
+            if (now <= lastFileTime)
+                now = lastFileTime.AddSeconds(1);
+            lastFileTime = now;
+            string date = now.ToString("yyyy-MM-dd_HH-mm-ss");
 
             // Named like this for LogCollectorApp to be able to find and access this log file.
             string filename = $"{application}{Process.GetCurrentProcess().Id}_{date}.log";
