@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Concurrent;
+using System.Threading;
 using System.Windows;
 using Obrotro.ContentCollaboration.Libraries.FluentFlags;
 using Microsoft.Toolkit.Uwp.Notifications;
@@ -29,6 +30,11 @@ namespace MeldaRix.Client.Windows.Ui.Notifications
         private readonly ConcurrentDictionary<string, Action> clickHandlers = new ConcurrentDictionary<string, Action>();
 
         private readonly ITaskbarIconHelper taskBarIconHelper;
+
+        /// <summary>
+        /// Click action of the most recent balloon tip, if it is still attached.
+        /// </summary>
+        private RoutedEventHandler balloonClickHandler;
 
         private readonly ILogger logger;
 
@@ -114,6 +120,7 @@ namespace MeldaRix.Client.Windows.Ui.Notifications
             else
             {
                 // Delegate to TaskBarIconHelper
+                ReplaceBalloonClickHandler(null);
                 taskBarIconHelper.ShowBalloonTip(title, message);
             }
         }
@@ -151,6 +158,7 @@ namespace MeldaRix.Client.Windows.Ui.Notifications
                 {
                     handler = (sender, args) =>
                     {
+                        Interlocked.CompareExchange(ref balloonClickHandler, null, handler);
                         taskBarIconHelper.TrayBalloonTipClicked -= handler;
                         dispatcherService.CheckBeginInvokeOnUI(() => clickHandler?.Invoke());
                     };
@@ -159,6 +167,8 @@ namespace MeldaRix.Client.Windows.Ui.Notifications
                     taskBarIconHelper.TrayBalloonTipClicked += handler;
                 }
 
+                // A handler left from an earlier balloon tip that was never clicked is detached here.
+                ReplaceBalloonClickHandler(handler);
                 taskBarIconHelper.ShowBalloonTip(title, message);
             }
         }
@@ -173,6 +183,15 @@ namespace MeldaRix.Client.Windows.Ui.Notifications
                 {
                     dispatcherService.CheckBeginInvokeOnUI(() => handler?.Invoke());
                 }
+            }
+        }
+
+        private void ReplaceBalloonClickHandler(RoutedEventHandler next)
+        {
+            var previous = Interlocked.Exchange(ref balloonClickHandler, next);
+            if (previous != null)
+            {
+                taskBarIconHelper.TrayBalloonTipClicked -= previous;
             }
         }
 
