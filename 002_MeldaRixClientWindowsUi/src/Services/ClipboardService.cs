@@ -27,24 +27,24 @@ namespace MeldaRix.Client.Windows.Ui.Services
 
         public void SetText(string text)
         {
-            InnerOperation(() =>
+            dispatcherService.CheckBeginInvokeOnUI(() =>
             {
-                dispatcherService.CheckBeginInvokeOnUI(() =>
+                InnerOperation(() =>
                 {
                     System.Windows.Clipboard.SetDataObject(text);
-                });
-            }).Forget(reportingService);
+                }).Forget(reportingService);
+            });
         }
 
         public void SetUri(Uri uri)
         {
-            InnerOperation(() =>
+            dispatcherService.CheckBeginInvokeOnUI(() =>
             {
-                dispatcherService.CheckBeginInvokeOnUI(() =>
+                InnerOperation(() =>
                 {
                     System.Windows.Clipboard.SetDataObject(uri.ToString());
-                });
-            }).Forget(reportingService);
+                }).Forget(reportingService);
+            });
         }
 
         /// <summary>
@@ -59,8 +59,6 @@ namespace MeldaRix.Client.Windows.Ui.Services
             {
                 try
                 {
-                    // When the action dispatches to the UI thread asynchronously, exceptions from
-                    // SetDataObject are not seen here and get no retry.
                     clipboardAction();
                     break;
                 }
@@ -70,7 +68,7 @@ namespace MeldaRix.Client.Windows.Ui.Services
                     ServiceLocator.Current.GetInstance<ILogger>().Error(ex, "[ClipboardService] Copy to Clipboard failed.");
                 }
                 count++;
-                await Task.Delay(100); // It is intentional to switch into the threadpool here.
+                await Task.Delay(100); // Resumes on the captured UI context so the next attempt runs there.
             }
         }
     }
