@@ -374,7 +374,8 @@ namespace MeldaRix.Client.Windows.Ui.Services
             if (type.HasFlag(ConnectionType.Lan))
             {
                 return networkInterfaces.Any(x =>
-                    x.NetworkInterfaceType.HasFlag(NetworkInterfaceType.Ethernet));
+                    x.NetworkInterfaceType == NetworkInterfaceType.Ethernet ||
+                    x.NetworkInterfaceType == NetworkInterfaceType.GigabitEthernet);
             }
 
             return false;
