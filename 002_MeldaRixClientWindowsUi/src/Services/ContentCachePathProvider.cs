@@ -48,7 +48,7 @@ namespace MeldaRix.Client.Windows.Ui.Services
                     }
                 }
 
-                string userCachePath = this.fileSystem.Path.Combine(this.cacheRootPath.Value, this.currentUserDBGuid);
+                string userCachePath = this.fileSystem.Path.Combine(this.cacheRootPath.Value, this.currentUserDBGuid ?? string.Empty);
                 this.fileSystem.Directory.CreateDirectory(userCachePath);
                 return userCachePath;
             }
