@@ -28,7 +28,7 @@ namespace MeldaRix.Client.Windows.Ui.Services.EventLog
         {
             this.logger.Info($"{LogTag} LogName: {logName}, HowOld: {howOld}, EventSources: {eventSources}");
             var providerNames = eventSources.GetDescriptions(true).ToArray();
-            var query = GetQuery(howOld, providerNames, eventLevels);
+            var query = GetQuery(howOld, providerNames, eventLevels).Replace("\"Application\"", $"\"{logName}\"");
 
             // Reverse direction returns the newest events first.
             var eventLogQuery = new EventLogQuery(logName, PathType.LogName, query)
