@@ -105,6 +105,7 @@ namespace MeldaRix.Client.Windows.Ui.Services.Share
             int maxItemExpiration = !request ? accountPreferences?.ShareIDMaxExpirationDays ?? DefaultMaxShareExpirationDays : accountPreferences?.RequestIDMaxExpirationDays ?? DefaultMaxShareExpirationDays;
             var expirationOptions =
                     ShareExpiration.GetExpirationOptions(maxItemExpiration);
+            options.ShareExpireOptions.Clear();
             options.ShareExpireOptions.AddRange(expirationOptions.Item1);
             var defaultExpirationDays = expirationOptions.Item2.ExpirationDays;
             options.ExpirationDays = defaultExpirationDays;
@@ -122,8 +123,8 @@ namespace MeldaRix.Client.Windows.Ui.Services.Share
 
             options.UserAccountPreferences = user.Account?.Preferences;
             options.ShareAccessLevel = options.UserAccountPreferences?.SharePreferences?.DefaultRequestLinkAccessLevel;
-            // Replaces the share expiration limit with the request limit. The options are appended
-            // to the share options added earlier, not put in their place.
+            // Replaces the share expiration limit with the request limit. The options take the
+            // place of the share options added earlier.
             GetExpiration(options.UserAccountPreferences, options, true);
             SetExpirationDaysAsLastSelection(options, user.Request_Expiration);
             return options;
@@ -435,7 +436,7 @@ namespace MeldaRix.Client.Windows.Ui.Services.Share
 
                 return (after, ShareResult.Success);
             }
-            catch (Exception e)
+            catch (Exception e) when (!(e is TooManyObjectsException) || existingShareUrl == null || isPersistenLink != true)
             {
                 // A 409 response is retried exactly once, with identical arguments and isRetry set
                 // to true. A second 409 is logged and returned as an unknown error, so the
