@@ -206,7 +206,8 @@ namespace MeldaRix.Client.Windows.Ui.Services.SyncMigration
             // than the stored interval, for example just under 7 days.
             TimeSpan timerDuration = nextPromptTimeUtc - DateTime.UtcNow;
 
-            this.notificationTimer = new Timer(timerDuration.TotalMilliseconds);
+            // The timer accepts at most int.MaxValue milliseconds; a capped wait re-arms when it fires.
+            this.notificationTimer = new Timer(Math.Min(timerDuration.TotalMilliseconds, int.MaxValue));
             // The timer fires once; the next timer is armed by the next call into
             // ShowPromptNotification or the dismiss handler.
             this.notificationTimer.AutoReset = false;
