@@ -64,8 +64,18 @@ namespace MeldaRix.Client.Windows.Ui.Services
 			
 			// Come back to the async context
 			var waiter = new TaskCompletionSource<bool>();
-			invokeOperation.Aborted += (s, e) => waiter.SetResult(false);
-			invokeOperation.Completed += (s, e) => waiter.SetResult(true);
+			invokeOperation.Aborted += (s, e) => waiter.TrySetResult(false);
+			invokeOperation.Completed += (s, e) => waiter.TrySetResult(true);
+
+			// The operation may have finished before the handlers were attached
+			if (invokeOperation.Status == DispatcherOperationStatus.Completed)
+			{
+				waiter.TrySetResult(true);
+			}
+			else if (invokeOperation.Status == DispatcherOperationStatus.Aborted)
+			{
+				waiter.TrySetResult(false);
+			}
 
 			return waiter.Task;
 		}
