@@ -27,6 +27,7 @@ namespace MeldaRix.Client.Windows.Ui.Users
         private readonly string filePath;
 
         private ConcurrentDictionary<string, ILocalUser> users = new ConcurrentDictionary<string, ILocalUser>();
+        private bool lockFailed;
         private static readonly JsonSerializerSettings SerializationSettings = new JsonSerializerSettings()
         {
             TypeNameHandling = TypeNameHandling.All,
@@ -146,7 +147,7 @@ namespace MeldaRix.Client.Windows.Ui.Users
                 {
                     user.Account = localUser.Account;
                 }
-                if (!(remoteUser.Account.MobileSecuritySettings.EnableAutoLogin ?? true))
+                if (!(remoteUser.Account?.MobileSecuritySettings?.EnableAutoLogin ?? true))
                 {
                     user.OAuthTokenPath = null;
                 }
@@ -180,6 +181,13 @@ namespace MeldaRix.Client.Windows.Ui.Users
 
         private void Save()
         {
+            // The users held by another process's lock were never read, so they are not overwritten.
+            if (lockFailed)
+            {
+                logger.Warn($"{LogTag} User file was not loaded; skipping save.");
+                return;
+            }
+
             try
             {
                 var serialized = JsonConvert.SerializeObject(users, RoamingLocalUserService.SerializationSettings);
@@ -225,6 +233,7 @@ namespace MeldaRix.Client.Windows.Ui.Users
             }
             catch (RoamingFileLockException ex)
             {
+                lockFailed = true;
                 logger.Warn($"{LogTag} {ex.Message}: {ex.InnerException?.GetType()}");
             }
             catch (Exception ex)
