@@ -490,12 +490,14 @@ namespace MeldaRix.Client.Windows.Ui.ViewModels
                     case "IdentityService":
                         ViewWorkflowsCommand?.RaiseCanExecuteChanged();
                         break;
-                    // Pause and resume both require a logged-in user, so a change in IsLoggedIn
-                    // must refresh both commands. The null checks cover events raised before the
-                    // commands below are assigned.
+                    // Pause, resume, open-explorer and open-settings all require a logged-in user,
+                    // so a change in IsLoggedIn must refresh them. The null checks cover events
+                    // raised before the commands below are assigned.
                     case "IsLoggedIn":
                         PauseSyncCommand?.RaiseCanExecuteChanged();
                         ResumeSyncCommand?.RaiseCanExecuteChanged();
+                        OpenFileExplorerCommand?.RaiseCanExecuteChanged();
+                        OpenSettingsWindowCommand?.RaiseCanExecuteChanged();
                         break;
                 }
             };
