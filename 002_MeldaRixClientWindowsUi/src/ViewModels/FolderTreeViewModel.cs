@@ -254,6 +254,7 @@ namespace MeldaRix.Client.Windows.Ui.ViewModels
                     if (typedItem is null)
                     {
                         logger.Error($"{LogTag} Couldn't get non-favorite item {item.LocalId} from path {path}");
+                        continue;
                     }
                     actualChildren.Add(typedItem);
                 }
