@@ -791,7 +791,7 @@ namespace MeldaRix.Client.Windows.Ui.ViewModels
         /// </summary>
         protected bool CanExecuteGenerateOpenInWebLinkCommand()
         {
-            return !this.IsBusy && this.permissionService.CanOpenItemInWeb((Item) this.Item);
+            return !this.IsBusy && this.Item is Item item && this.permissionService.CanOpenItemInWeb(item);
         }
 
         protected void ExecuteGenerateOpenInWebLinkCommand()
@@ -821,11 +821,13 @@ namespace MeldaRix.Client.Windows.Ui.ViewModels
             {
                 this.MessengerInstance.Send(new ShowErrorMessageWindowMessage(
                     string.Format(AppResources.Message_ConnectionUnavailableNoAction, AppResources.Action_SendForSignature)));
+                return false;
             }
 
             if (this.ItemCapabilities == null)
             {
-                this.ItemCapabilities = this.capabilityService.GetCapabilitiesAsync((Item) this.Item, removable: false).GetAwaiter().GetResult();
+                // Loaded on the thread pool, so blocking here does not wait on the UI thread.
+                this.ItemCapabilities = Task.Run(() => this.capabilityService.GetCapabilitiesAsync((Item) this.Item, removable: false)).GetAwaiter().GetResult();
             }
 
             return !this.IsBusy && this.actionService.RightSignatureActions.CanSendForSignature(this.ItemCapabilities) == RightSignatureStatus.Allowed;
@@ -834,8 +836,15 @@ namespace MeldaRix.Client.Windows.Ui.ViewModels
         protected async Task ExecuteGenerateSendForSignatureLinkCommand()
         {
             this.IsBusy = true;
-            var response = await this.actionService.RightSignatureActions.SendForSignatureAsync(new Collection<Item> { (Item) this.Item });
-            this.IsBusy = false;
+            ActionResult<RightSignatureResponse> response;
+            try
+            {
+                response = await this.actionService.RightSignatureActions.SendForSignatureAsync(new Collection<Item> { (Item) this.Item });
+            }
+            finally
+            {
+                this.IsBusy = false;
+            }
 
             // Any result other than "sent" with a URL, including a missing URL, shows the generic
             // not-completed error.
