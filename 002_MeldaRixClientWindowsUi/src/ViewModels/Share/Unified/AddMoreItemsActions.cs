@@ -545,8 +545,8 @@ namespace MeldaRix.Client.Windows.Ui.ViewModels.Share.Unified
         }
 
         /// <summary>
-        /// Must be called while the lock is held. The tracked-upload removal is keyed by the item's
-        /// Id, while trackedUploads is keyed by transfer queue item id.
+        /// Must be called while the lock is held. The tracked-upload removal is keyed by the row's
+        /// transfer queue item id, as trackedUploads is.
         /// </summary>
         private void RemoveItem(ItemToDisplay displayItem)
         {
@@ -556,7 +556,7 @@ namespace MeldaRix.Client.Windows.Ui.ViewModels.Share.Unified
             }
             SelectedToAddItems.Remove(displayItem);
 
-            if (trackedUploads.TryRemove(displayItem.Item.Id, out TransferQueueItemTask value))
+            if (displayItem.TransferQueueItemId != null && trackedUploads.TryRemove(displayItem.TransferQueueItemId, out TransferQueueItemTask value))
             {
                 transferQueue.Cancel(value);
                 if (!trackedUploads.Any())
