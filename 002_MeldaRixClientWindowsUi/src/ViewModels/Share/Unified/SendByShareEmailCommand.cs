@@ -152,10 +152,9 @@ namespace MeldaRix.Client.Windows.Ui.ViewModels.Share.Unified
                         // Attachments are re-pointed at item aliases built from their ids, so the
                         // send request references them by id rather than by their original URLs.
                         var itemsWithEEMessageAttached = itemsToShare.Select(i => new Item() { Id = i.Id, url = MeldaRixClient?.Items?.GetAlias(i.Id), FileName = i.FileName }).ToList();
-                        var encryptedEmailItem = new Item() { Id = EncryptEmailItem.Id, url = MeldaRixClient?.Items?.GetAlias(EncryptEmailItem.Id), FileName = EncryptEmailItem.FileName };
-
                         if (CanSendEncryptedEmail(EncryptEmailItem))
                         {
+                            var encryptedEmailItem = new Item() { Id = EncryptEmailItem.Id, url = MeldaRixClient?.Items?.GetAlias(EncryptEmailItem.Id), FileName = EncryptEmailItem.FileName };
                             await SendEncryptedEmailAsync(itemsWithEEMessageAttached, encryptedEmailItem);
                         }
                     }
@@ -382,6 +381,7 @@ namespace MeldaRix.Client.Windows.Ui.ViewModels.Share.Unified
             // the count reaches zero, or the send never finishes.
             if (TrackedUploads.Count == 0)
             {
+                messenger.Unregister<QueueItemCompleteMessage>(this);
                 // Fire-and-forget: any exception thrown inside the completion action is never
                 // observed here.
                 UploadCompleteAsync().ConfigureAwait(false);
