@@ -100,7 +100,7 @@ namespace MeldaRix.Client.Windows.Ui.ViewModels.Share.Unified.SubControl
         /// </summary>
         public bool ShowRecipientLoginOption =>
             ShareActionType != ShareActionType.Link
-            && (SendType != SendType.RequestItems || ! UserAccountPreferences.RequireLoginOnUpload.GetValueOrDefault());
+            && (SendType != SendType.RequestItems || !(UserAccountPreferences?.RequireLoginOnUpload ?? false));
 
         public string RequireRecipientLoginHeader
         {
@@ -496,7 +496,7 @@ namespace MeldaRix.Client.Windows.Ui.ViewModels.Share.Unified.SubControl
 
             // Each right goes into exactly one list, depending on whether it is watermarked. A
             // null IsWatermarked counts as not watermarked.
-            accessRights.ForEach(x =>
+            accessRights?.ForEach(x =>
             {
                 if (x.IsWatermarked.GetValueOrDefault())
                 {
