@@ -13,8 +13,8 @@ using System.Collections.Specialized;
 namespace MeldaRix.Client.Windows.Ui.ViewModels.Share.Unified
 {
     /// <summary>
-    /// List of items to add and upload. Every member that reads AddMoreItemsActions assumes
-    /// LoadFileList has set it, and throws before then.
+    /// List of items to add and upload. Every member other than Reset that reads AddMoreItemsActions
+    /// assumes LoadFileList has set it, and throws before then.
     /// </summary>
     public class UploadItemsControlViewModel : ScrollingViewModelBase
     {
@@ -258,16 +258,19 @@ namespace MeldaRix.Client.Windows.Ui.ViewModels.Share.Unified
         }
 
         /// <summary>
-        /// Assumes LoadFileList has set AddMoreItemsActions; the collection handler is detached so
+        /// Skips AddMoreItemsActions when LoadFileList has not set it; the collection handler is detached so
         /// a later load does not subscribe a second time.
         /// </summary>
         public override void Reset()
         {
             base.Reset();
-            this.AddMoreItemsActions.ResetForUpload();
+            this.AddMoreItemsActions?.ResetForUpload();
             this.HasZoneViolation = false;
             this.HasItemUploading = false;
-            this.SelectedToAddItems.CollectionChanged -= this.SelectedToAddItems_CollectionChanged;
+            if (this.AddMoreItemsActions != null)
+            {
+                this.SelectedToAddItems.CollectionChanged -= this.SelectedToAddItems_CollectionChanged;
+            }
             this.IsBusy = false;
             this.IsLoaded = false;
         }
