@@ -457,7 +457,13 @@ namespace MeldaRix.Client.Windows.Ui.ViewModels
         {
             // Copied with ToList so the loop is not enumerating the dictionary while the queue
             // handles cancellations.
-            foreach (var child in children.Values.ToList())
+            List<TransferStatusMessage> snapshot;
+            lock (children)
+            {
+                snapshot = children.Values.ToList();
+            }
+
+            foreach (var child in snapshot)
             {
                 transferQueue.Cancel(new TransferQueueItemTask(child.TransferQueueItem as TransferQueueItem));
             }
