@@ -296,10 +296,12 @@ namespace MeldaRix.Client.Windows.Ui.ViewModels
 				}
 				// Only children whose ids were recorded in TrackedUploads are handled, so other
 				// transfers finishing on the same queue leave this dialog alone.
+				bool tracked = false;
 				foreach (TransferStatusMessage item in from i in msg.Children
 					where TrackedUploads.ContainsKey(i.TransferQueueItem.Id)
 					select i)
 				{
+					tracked = true;
 					TrackedUploads.Remove(item.TransferQueueItem.Id);
 					// The completed-file status is taken from the parent message, so one failed
 					// status marks every tracked child in it as failed.
@@ -319,10 +321,11 @@ namespace MeldaRix.Client.Windows.Ui.ViewModels
 				}
 				// UploadComplete runs once, when the last tracked upload has reported either
 				// success or failure.
-				if (TrackedUploads.Count != 0)
+				if (!tracked || TrackedUploads.Count != 0)
 				{
 					return;
 				}
+				MessengerInstance.Unregister<QueueItemCompleteMessage>(this);
 				UploadComplete();
 			}
 		}
@@ -644,20 +647,25 @@ namespace MeldaRix.Client.Windows.Ui.ViewModels
 			// Unregistering first keeps a repeated upload from registering the handler twice and
 			// finishing twice.
 			MessengerInstance.Unregister<QueueItemCompleteMessage>(this);
+			// Handled off the sender's thread: the sender holds the transfer aggregator's lock,
+			// which enqueueing below needs while LockObject is held.
 			MessengerInstance.Register(this, delegate(QueueItemCompleteMessage msg)
 			{
-				HandleQueueItemComplete(msg);
+				Task.Run(() => HandleQueueItemComplete(msg));
 			});
 			List<TransferQueueItemTask> tasks = new List<TransferQueueItemTask>();
-			foreach (MountPointPath key in ItemsToUpload.Keys)
+			lock (LockObject)
 			{
-				TransferQueueItemTask item = transferQueue.EnqueueExternalUpload(key, Destination.url);
-				tasks.Add(item);
+				foreach (MountPointPath key in ItemsToUpload.Keys)
+				{
+					TransferQueueItemTask item = transferQueue.EnqueueExternalUpload(key, Destination.url);
+					tasks.Add(item);
+				}
+				// TrackedUploads is filled under the lock before any completion is handled, so a
+				// completion arriving during enqueueing waits and then finds its match.
+				TrackedUploads.Clear();
+				TrackedUploads.AddRange(tasks.Select((TransferQueueItemTask i) => new KeyValuePair<string, TransferQueueItemTask>(i.TransferQueueItem.Id, i)));
 			}
-			// TrackedUploads is filled only after every upload is enqueued, so a completion
-			// arriving during enqueueing finds no match. It does not finish the batch early.
-			TrackedUploads.Clear();
-			TrackedUploads.AddRange(tasks.Select((TransferQueueItemTask i) => new KeyValuePair<string, TransferQueueItemTask>(i.TransferQueueItem.Id, i)));
 			foreach (TransferQueueItemTask item2 in tasks)
 			{
 				await item2;
