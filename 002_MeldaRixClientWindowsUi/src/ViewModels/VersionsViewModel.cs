@@ -333,7 +333,15 @@ namespace MeldaRix.Client.Windows.Ui.ViewModels
                 // download happens only on the first open.
                 if (!System.IO.File.Exists(path))
                 {
-                    await DownloadFile(path);
+                    try
+                    {
+                        await DownloadFile(path);
+                    }
+                    catch
+                    {
+                        System.IO.File.Delete(path);
+                        throw;
+                    }
                 }
 
                 OpenFile(path);
@@ -558,9 +566,9 @@ namespace MeldaRix.Client.Windows.Ui.ViewModels
             {
                 // The page size is fixed at 20 here, and numberOfVersionsToLoad is ignored for
                 // Oakwood.
-                oakwoodFileVersions = await oakwoodResourceService.GetFileVersions(oakwoodItem, skip, 20);
+                var oakwoodPage = await oakwoodResourceService.GetFileVersions(oakwoodItem, skip, 20);
 
-                if (oakwoodFileVersions == null)
+                if (oakwoodPage == null)
                 {
                     IsBusy = false;
                     return;
@@ -570,7 +578,10 @@ namespace MeldaRix.Client.Windows.Ui.ViewModels
                 // is reset.
                 OakwoodSelectedVersions.Clear();
 
-                foreach (var version in oakwoodFileVersions)
+                oakwoodFileVersions = oakwoodFileVersions ?? new List<OakwoodItem>();
+                oakwoodFileVersions.AddRange(oakwoodPage);
+
+                foreach (var version in oakwoodPage)
                 {
                     OakwoodItemVersions.Add(new OakwoodItemVersionViewModel(AppService, MessengerInstance, DispatcherService, MapFromOakwoodItem(version)));
                 }
