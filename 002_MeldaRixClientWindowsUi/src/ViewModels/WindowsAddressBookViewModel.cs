@@ -68,42 +68,46 @@ namespace MeldaRix.Client.Windows.Ui.ViewModels
 		public async Task SwitchAddressBookAsync(AddressListType type)
 		{
 			IsBusy = true;
-
-			// The dropdown lists only the books other than the current one, so picking an entry
-			// always means a switch.
-			AddressBooks.SyncWith(AvailableAddressBooks.Where(i => i.AddressBookType != type));
-
-			// Null when the type is not one of the three entries.
-			SelectedAddressBook = AvailableAddressBooks.FirstOrDefault(i => i.AddressBookType == type);
-
-			switch (type)
+			try
 			{
-				case AddressListType.Personal:
-					// An empty list counts as not loaded, so a book that really has no entries is
-					// fetched again on each switch.
-					if (PersonalContacts.IsNullOrEmpty())
-						await ExecuteLoadPersonalContactsAsync(CancellationToken.None);
-					CurrentCollection = PersonalContacts;
-					break;
-				case AddressListType.Shared:
-					if (SharedContacts.IsNullOrEmpty())
-						await ExecuteLoadSharedContactsAsync(CancellationToken.None);
-					CurrentCollection = SharedContacts;
-					break;
-				case AddressListType.Group:
-					if (DistributionGroups.IsNullOrEmpty())
-						await ExecuteLoadDistributionGroupsAsync(CancellationToken.None);
-					CurrentCollection = DistributionGroups;
-					break;
-				// Unknown types empty the current collection in place, which could also empty the
-				// list it points at.
-				default:
-					CurrentCollection.Clear();
-					break;
-			}
+				// The dropdown lists only the books other than the current one, so picking an entry
+				// always means a switch.
+				AddressBooks.SyncWith(AvailableAddressBooks.Where(i => i.AddressBookType != type));
 
-			// Only reached without an exception; a failed load leaves IsBusy set.
-			IsBusy = false;
+				// Null when the type is not one of the three entries.
+				SelectedAddressBook = AvailableAddressBooks.FirstOrDefault(i => i.AddressBookType == type);
+
+				switch (type)
+				{
+					case AddressListType.Personal:
+						// An empty list counts as not loaded, so a book that really has no entries is
+						// fetched again on each switch.
+						if (PersonalContacts.IsNullOrEmpty())
+							await ExecuteLoadPersonalContactsAsync(CancellationToken.None);
+						CurrentCollection = PersonalContacts;
+						break;
+					case AddressListType.Shared:
+						if (SharedContacts.IsNullOrEmpty())
+							await ExecuteLoadSharedContactsAsync(CancellationToken.None);
+						CurrentCollection = SharedContacts;
+						break;
+					case AddressListType.Group:
+						if (DistributionGroups.IsNullOrEmpty())
+							await ExecuteLoadDistributionGroupsAsync(CancellationToken.None);
+						CurrentCollection = DistributionGroups;
+						break;
+					// Unknown types empty the current collection in place, which could also empty the
+					// list it points at.
+					default:
+						CurrentCollection.Clear();
+						break;
+				}
+			}
+			finally
+			{
+				// Cleared whether the load succeeds or throws.
+				IsBusy = false;
+			}
 		}
 
 		public override void Reset()
