@@ -615,6 +615,7 @@ namespace MeldaRix.Client.Windows.Ui.Windows
         {
             ClearSelection();
 
+            appService.ConnectionService.ConnectionChanged -= ConnectionChanged;
             ViewModel.PropertyChanged -= this.ViewModel_PropertyChanged;
             ViewModel.CloseWindow -= ViewModel_CloseWindow;
             ViewModel.IsVisible = false;
