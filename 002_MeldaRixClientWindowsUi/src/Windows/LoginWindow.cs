@@ -85,7 +85,8 @@ namespace MeldaRix.Client.Windows.Ui.Windows
 		{
 			// Counts the open dialogs. While it is above zero, GoToOnlineState defers navigation
 			// and sets showWebPopNext instead.
-			visibleDialogs++;
+			if (!LayoutRoot.Children.Contains(dialog))
+				visibleDialogs++;
 			dialog.DialogWidth = 330;
 			// Removing before adding keeps a dialog that is shown twice from being added to
 			// LayoutRoot twice, which would throw.
