@@ -3,6 +3,7 @@ using System.Threading;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Interop;
+using System.Windows.Threading;
 using MeldaRix.Api.Client.Logging;
 using MeldaRix.Client.Core;
 using MeldaRix.Client.Windows.Cbfs.RemoteAction;
@@ -243,9 +244,12 @@ namespace MeldaRix.Client.Windows.Ui.Windows
 				if (msg == WM_ENDSESSION)
 				{
 					logger?.Info($"{LogTag}Ending session before waiting");
-					// Blocks the UI thread until the pending work clears. The event is set from
-					// RemoveShutdownBlockReason.
-					blockingEvent.WaitOne();
+					// Keeps the UI thread processing dispatched work until the pending work clears.
+					// The event is set from RemoveShutdownBlockReason.
+					var frame = new DispatcherFrame();
+					var registration = ThreadPool.RegisterWaitForSingleObject(blockingEvent, (state, timedOut) => frame.Continue = false, null, Timeout.Infinite, true);
+					Dispatcher.PushFrame(frame);
+					registration.Unregister(null);
 					logger?.Info($"{LogTag}Ending session after waiting");
 					handled = true;
 				}
