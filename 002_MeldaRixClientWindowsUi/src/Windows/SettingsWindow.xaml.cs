@@ -175,6 +175,7 @@ namespace MeldaRix.Client.Windows.Ui.Windows
                 // Detached before the final save so changes raised while saving do not reopen
                 // dialogs.
                 ViewModel.PropertyChanged -= ViewModel_PropertyChanged;
+                ViewModel.DisposableContentFreed -= ViewModel_DisposableContentFreed;
                 await ViewModel.SaveSettingsAsync();
             }
 
