@@ -193,7 +193,7 @@ namespace MeldaRix.Client.Windows.Ui.Windows
             // The window closes only if cancellation completes normally; if it faults or is
             // cancelled the window stays open.
             viewModel.CancelMigration().ContinueWith(
-                task => { CloseWindow(); },
+                task => { Dispatcher.BeginInvoke(new Action(CloseWindow)); },
                 TaskContinuationOptions.OnlyOnRanToCompletion
             );
 
