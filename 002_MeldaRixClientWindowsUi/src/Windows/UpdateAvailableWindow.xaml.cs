@@ -23,8 +23,9 @@ namespace MeldaRix.Client.Windows.Ui.Windows
         {
             ViewModel = viewModel;
 
-            // NavigateToString is given an empty string when there are no release notes.
-            ReleaseNotesWebBrowser.NavigateToString(ViewModel.ReleaseNotes ?? string.Empty);
+            // NavigateToString is called only when there are release notes.
+            if (!string.IsNullOrEmpty(ViewModel.ReleaseNotes))
+                ReleaseNotesWebBrowser.NavigateToString(ViewModel.ReleaseNotes);
 
             Ioc.Messenger.Register<CloseUpdateAvailableWindowMessage>(this,
                 (CloseUpdateAvailableWindowMessage message) =>
