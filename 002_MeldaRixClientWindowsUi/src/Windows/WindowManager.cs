@@ -47,7 +47,12 @@ namespace MeldaRix.Client.Windows.Ui.Windows
             if (Windows.TryGetValue(GetKey(typeof(TWindow)), out var window))
             {
                 var instance = createOrUpdateFactory(window as TWindow);
-                ShowWindow((TWindow) instance, alreadyExists: true);
+                var replaced = !ReferenceEquals(instance, window);
+                if (replaced)
+                {
+                    Windows[GetKey(typeof(TWindow))] = instance;
+                }
+                ShowWindow((TWindow) instance, alreadyExists: !replaced);
             }
             else
             {
