@@ -170,10 +170,15 @@ namespace MeldaRix.Client.Windows.Ui.Windows
             {
                 AppService.LoggingService.Error(ex, "Could not get approvals view link");
             }
-
-            // Reached after success and after a swallowed error. A connection error isn't caught
-            // here, so it propagates out of this async void handler and IsBusy stays true.
-            ViewModel.IsBusy = false;
+            catch (Exception)
+            {
+                // Connection errors are not logged; the link simply isn't opened.
+            }
+            finally
+            {
+                // Reached after success and after any error, so IsBusy is always cleared.
+                ViewModel.IsBusy = false;
+            }
         }
 
         private static readonly Lazy<IAppService> AppServiceLazy = new Lazy<IAppService>(() =>
