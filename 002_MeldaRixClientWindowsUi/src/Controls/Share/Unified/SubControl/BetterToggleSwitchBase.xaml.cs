@@ -98,8 +98,14 @@ namespace MeldaRix.Client.Windows.Ui.Controls.Share.Unified.SubControl {
 			}
 		}
 	
+		/// <summary>
+		/// A change of IsChecked made while the slide ran was ignored, so it is animated now.
+		/// </summary>
 		public void Animation_OnCompleted(object sender, EventArgs e) {
 			this.isInternal = false;
+			if (Slider.Value >= .5 != this.IsChecked) {
+				this.AnimateSlider();
+			}
 		}
 		
 		/// <summary>
