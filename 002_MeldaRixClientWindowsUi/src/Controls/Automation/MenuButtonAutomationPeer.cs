@@ -17,10 +17,10 @@ namespace MeldaRix.Client.Windows.Ui.Controls.Automation
 
 		public override object GetPattern(PatternInterface patternInterface)
 		{
-			// Returns itself for the Invoke pattern.
+			// Returns itself for the Invoke pattern when it implements the invoke provider.
 			if (patternInterface == PatternInterface.Invoke)
 			{
-				return this;
+				return this as IInvokeProvider;
 			}
 			return base.GetPattern(patternInterface);
 		}
