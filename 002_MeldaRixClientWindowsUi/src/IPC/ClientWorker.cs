@@ -47,9 +47,10 @@ namespace MeldaRix.Client.Windows.Ui.IPC
             if (!ValidateHandShake(ref login))
             {
                 logger.Trace(LogTag + " ValidateHandShake failed.");
-                // On this path the connection is destroyed, but RemoveClientWorker is not called,
-                // unlike on the normal loop exit.
+                // As on the normal loop exit, the connection is destroyed and the owner drops this
+                // worker by its handle.
                 WindowsIpc.WinIpcDestroy(ConnectionHandle);
+                owner.RemoveClientWorker(ConnectionHandle);
                 return;
             }
 
