@@ -2,6 +2,7 @@ using System;
 using System.IO;
 using System.IO.Abstractions;
 using System.Linq;
+using System.Threading;
 using MeldaRix.Client.Windows.Ui.Logging;
 using Serilog.Events;
 using Serilog.Formatting.Display;
@@ -44,6 +45,23 @@ namespace MeldaRix.Client.Windows.Ui.Tests
             var contents = fileSystem.Directory.GetFiles(folder).Select(fileSystem.File.ReadAllText).ToList();
             Assert.NotEmpty(contents);
             Assert.DoesNotContain(contents, c => c.Contains("12345678abcdef"));
+        }
+
+        [Fact]
+        public void FilesStartedWithinOneSecondKeepEachMessage()
+        {
+            var fileSystem = new FileSystem();
+            var folder = fileSystem.Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString())).FullName;
+            using (var writer = new RollingLogFileWriter(folder, "CFWin", 10, new MessageTemplateTextFormatter("{Message}"), fileSystem))
+            {
+                writer.WriteMessageToLogFile(new[] { Event("first"), Event("second"), Event("third") });
+            }
+
+            // Each roll opens a file of its own name; none empties the one before. A file left by a
+            // roll is flushed and closed in the background.
+            string[] Contents() => fileSystem.Directory.GetFiles(folder).Select(fileSystem.File.ReadAllText).OrderBy(c => c).ToArray();
+            SpinWait.SpinUntil(() => Contents().All(c => c.Length > 0), 5000);
+            Assert.Equal(new[] { "first", "second", "third" }, Contents());
         }
     }
 }
