@@ -296,6 +296,24 @@ namespace MeldaRix.Client.Windows.Ui.Tests
         }
 
         [Fact]
+        public void DismissingTheMigrationPromptWithAThirtyDayPromptFrequencyPromptsAgainInThirtyDays()
+        {
+            var settings = new SyncMigrationSettings(App.Get<ISettingsProvider>(), new PromptFrequencyConfig(), App.Get<ILogger>());
+
+            // As the dashboard's dismiss button does.
+            drive.Build<SyncMigrationService>(settings).DismissMigrationPrompt();
+
+            Assert.True(settings.GetNextPromptTimeUtc() > DateTime.UtcNow.AddDays(29));
+        }
+
+        /// <summary>The app config with a prompt frequency of 30 days.</summary>
+        private sealed class PromptFrequencyConfig : Settings.AppConfigSettingsProvider
+        {
+            protected override System.Collections.Generic.Dictionary<string, string> GetValuesFromConfig() =>
+                new System.Collections.Generic.Dictionary<string, string> { ["SyncMigrationPromptFrequencyDays"] = "30" };
+        }
+
+        [Fact]
         public async Task NotesEditedInTheDetailsAreTrimmedAndStoredOnTheServerItem()
         {
             var folder = App.Add<FileSystemFolder>("Contracts");
