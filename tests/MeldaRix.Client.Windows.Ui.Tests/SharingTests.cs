@@ -139,6 +139,40 @@ namespace MeldaRix.Client.Windows.Ui.Tests
         }
 
         [Fact]
+        public async Task ClearingTheUploadListWhileItsFilesUploadTakesThemAllOff()
+        {
+            var me = app.Client.Store.CurrentUser;
+            var locals = new[] { "a", "b" }.Select(n => Path.Combine(Path.GetTempPath(), n + "-" + Guid.NewGuid().ToString("N") + ".txt")).ToArray();
+            foreach (var local in locals)
+            {
+                System.IO.File.WriteAllText(local, "for the box");
+            }
+            me.Roles.Add(UserRole.CanUseFileBox);
+            try
+            {
+                var list = new FileListViewModel(app.Get<IAppService>(), app.Get<IMessenger>(), app.Get<IUIDispatcherService>(), app.Get<IIdentityService>(), app.Get<ITransferQueue>(),
+                    app.Get<IInternalActionService>(), app.Get<ICapabilityService>(), app.Get<IActionService>(), app.Get<ILogger>(), _ => { });
+                list.LoadFileList(new List<Item> { app.Add<File>("memo.docx") }, true);
+                Assert.True(await list.ProcessUserSelectedFiles(locals));
+
+                // The upload window lists the picked files and starts their upload; "Clear all" while they upload.
+                var window = new UploadItemsControlViewModel(app.Get<IAppService>(), app.Get<IMessenger>(), app.Get<IUIDispatcherService>(), app.Get<IIdentityService>());
+                window.LoadFileList(list.AddMoreItemsActions);
+                window.ClearAllItemsCommand.Execute();
+
+                Assert.True(ItemCommandsDrive.WaitFor(() => window.SelectedItemCount == 0 && window.ContinueCommand.CanExecute()));
+            }
+            finally
+            {
+                me.Roles.Remove(UserRole.CanUseFileBox);
+                foreach (var local in locals)
+                {
+                    System.IO.File.Delete(local);
+                }
+            }
+        }
+
+        [Fact]
         public async Task RequestLinkIsCreatedForAFolder()
         {
             var folder = app.Add<Folder>("Uploads");
