@@ -335,7 +335,7 @@ namespace MeldaRix.Client.Windows.Ui.Tests
             Assert.Equal(new[] { Store.CurrentUser.Id }, book.CurrentCollection.Select(c => c.Contact.Id));
         }
 
-        private VersionsViewModel Versions(FileSystemFile file) =>
+        private VersionsViewModel Versions(IFileSystemItemBase file) =>
             new VersionsViewModel(file, app.Get<IAppService>(), app.Get<IPermissionService>(), app.Get<ICapabilityService>(), Messenger, app.Get<IUIDispatcherService>(),
                 app.Get<IIdentityService>(), app.Get<ISettingsProvider>(), app.Get<IOakwoodResourceService>(), app.Get<ILocalItemService>());
 
@@ -408,6 +408,24 @@ namespace MeldaRix.Client.Windows.Ui.Tests
 
             Assert.NotNull(Store.FindItem(old.Id));
             Assert.Equal(2, versions.V3ItemVersions.Count);
+        }
+
+        [Fact]
+        public async Task AnOakwoodVersionOfTheFirstPageIsDeletedAfterTheNextPageLoads()
+        {
+            var parent = app.Add<Folder>("Docs");
+            var files = Enumerable.Range(0, 25).Select(i => Store.Add(new File { Name = "a.txt", FileName = "a.txt", StreamID = "st-" + parent.Id, CreationDate = DateTime.UtcNow.AddDays(-i) }, parent)).ToList();
+            var versions = Versions(new FileSystemOakwoodFile { Rid = files[0].Id, Name = new MeldaRix.Client.Windows.Models.Types.FileName("a.txt"), ParentPath = new MeldaRix.Client.Windows.Models.Types.InternalPath("Docs") });
+            await versions.LoadAsync();
+            // As the list asks when scrolled to its end: the next 20 after the 20 shown.
+            await versions.LoadVersionsAsync(40, 20);
+            Assert.Equal(25, versions.OakwoodItemVersions.Count);
+
+            versions.OakwoodSelectedVersions.Add(versions.OakwoodItemVersions[1]);
+            await versions.DeleteVersionConfirmationCommand.ExecuteAsync();
+
+            Assert.Null(Store.FindItem(files[1].Id));
+            Assert.Equal(24, versions.OakwoodItemVersions.Count);
         }
     }
 }
