@@ -411,6 +411,23 @@ namespace MeldaRix.Client.Windows.Ui.Tests
         }
 
         [Fact]
+        public async Task AVersionThatFailsToDownloadLeavesNoCopyToOpenNextTime()
+        {
+            var (current, old, _) = TwoVersions();
+            old.Hash = "h-" + old.Id;
+            var versions = Versions(current);
+            await versions.LoadAsync();
+            versions.V3SelectedVersions.Add(versions.V3ItemVersions[1]);
+            // The version is gone from the server by the time it is opened, so its download fails.
+            Store.Remove(old);
+
+            var (error, _) = await Until<ErrorMessage>(() => versions.OpenVersionCommand.ExecuteAsync());
+
+            Assert.NotNull(error);
+            Assert.False(System.IO.File.Exists(System.IO.Path.Combine(app.Get<ISettingsProvider>().LocalStorageRootDirectoryPath, "Versions", old.Hash, "a.txt")));
+        }
+
+        [Fact]
         public async Task AnOakwoodVersionOfTheFirstPageIsDeletedAfterTheNextPageLoads()
         {
             var parent = app.Add<Folder>("Docs");
