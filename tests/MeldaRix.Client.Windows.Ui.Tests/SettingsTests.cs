@@ -359,7 +359,7 @@ namespace MeldaRix.Client.Windows.Ui.Tests
         {
             var permissions = app.Get<IContextMenuPermissionService>();
             var items = app.Get<ILocalItemService>();
-            IFileSystemItemBase In(string top) => (IFileSystemItemBase)items.Get(new InternalPath().GetChildPath(new FileName(top)).GetChildPath(new FileName("sub")));
+            IFileSystemItemBase In(string top) => items.Get(new InternalPath().GetChildPath(new FileName(top)).GetChildPath(new FileName("sub")));
             return (await permissions.GetAllowedActions(In(mine)), await permissions.GetAllowedActions(In(team)));
         }
 

@@ -115,13 +115,13 @@ namespace MeldaRix.Client.Windows.Ui.Windows
                 int num = 0;
                 // The window being placed is excluded, otherwise it would always collide with
                 // itself.
-                List<BaseWindow> list = WindowManager.GetAllWindows().Where<BaseWindow>((Func<BaseWindow, bool>)(i => i != window)).ToList<BaseWindow>();
+                List<BaseWindow> list = WindowManager.GetAllWindows().Where<BaseWindow>(i => i != window).ToList<BaseWindow>();
                 // The count is checked after the overlap test, so at most four shifts happen even
                 // if every position still collides.
-                while (list.Any<BaseWindow>((Func<BaseWindow, bool>)(i => WindowPositioner.IsApproximately(i.Left, window.Left, 10.0))) && num++ < 4)
+                while (list.Any<BaseWindow>(i => WindowPositioner.IsApproximately(i.Left, window.Left, 10.0)) && num++ < 4)
                     window.Left += 30.0;
                 int num1 = 0;
-                for (; list.Any<BaseWindow>((Func<BaseWindow, bool>)(i => WindowPositioner.IsApproximately(i.Top, window.Top, 10.0))) && num1++ < 4; window.Top += 30.0)
+                for (; list.Any<BaseWindow>(i => WindowPositioner.IsApproximately(i.Top, window.Top, 10.0)) && num1++ < 4; window.Top += 30.0)
                     ;
             }
         }
@@ -134,14 +134,14 @@ namespace MeldaRix.Client.Windows.Ui.Windows
         {
             IFileSystem instance1 = Ioc.ServiceLocator.GetInstance<IFileSystem>();
             ILogger instance2 = Ioc.ServiceLocator.GetInstance<ILogger>();
-            (new SettingsProvider(window.GetType().Name + ".cfg", instance1, new Lazy<ILogger>((Func<ILogger>)(() => instance2)))
+            (new SettingsProvider(window.GetType().Name + ".cfg", instance1, new Lazy<ILogger>(() => instance2))
             {
                 // These key names must match the ones read in LoadWindowInfo.
-                ["TopPosition"] = (object) window.Top,
-                ["LeftPosition"] = (object) window.Left,
-                ["WindowWidth"] = (object) window.Width,
-                ["WindowHeight"] = (object) window.Height,
-                ["WindowState"] = (object) (int) state
+                ["TopPosition"] = window.Top,
+                ["LeftPosition"] = window.Left,
+                ["WindowWidth"] = window.Width,
+                ["WindowHeight"] = window.Height,
+                ["WindowState"] = (int) state
             }).Save();
             WindowPositioner.Windows[window.GetType()] = new WindowPositioner.WindowInfo(state, window.Left, window.Top, (double)window.Width, (double)window.Height);
         }
@@ -154,7 +154,7 @@ namespace MeldaRix.Client.Windows.Ui.Windows
                 return windowInfo;
             IFileSystem instance1 = Ioc.ServiceLocator.GetInstance<IFileSystem>();
             ILogger instance2 = Ioc.ServiceLocator.GetInstance<ILogger>();
-            SettingsProvider settingsProvider = new SettingsProvider(windowType.Name + ".cfg", instance1, new Lazy<ILogger>((Func<ILogger>)(() => instance2)));
+            SettingsProvider settingsProvider = new SettingsProvider(windowType.Name + ".cfg", instance1, new Lazy<ILogger>(() => instance2));
             WindowState state;
             // A saved position is recognized only by the WindowState key; if another key is absent
             // its value stays 0.
@@ -208,7 +208,7 @@ namespace MeldaRix.Client.Windows.Ui.Windows
             // Windows Forms reports screens in physical pixels, so areas are divided by the DPI
             // factor to match WPF units; e.g. 3840 pixels at 192 DPI gives 1920.
             System.Drawing.Rectangle workingArea = (currentInfo.NoPositionSaved ? System.Windows.Forms.Screen.FromPoint(new System.Drawing.Point(0, 0)) : WindowPositioner.GetBestScreenForRectangle(currentInfo.Area)).WorkingArea;
-            return new Rect((double)workingArea.Left / WindowPositioner.DpiScaleFactor.X, (double)workingArea.Top / WindowPositioner.DpiScaleFactor.Y, (double)workingArea.Width / WindowPositioner.DpiScaleFactor.X, (double)workingArea.Height / WindowPositioner.DpiScaleFactor.Y);
+            return new Rect(workingArea.Left / WindowPositioner.DpiScaleFactor.X, workingArea.Top / WindowPositioner.DpiScaleFactor.Y, workingArea.Width / WindowPositioner.DpiScaleFactor.X, workingArea.Height / WindowPositioner.DpiScaleFactor.Y);
         }
 
         private static System.Windows.Forms.Screen GetBestScreenForRectangle(Rect rect)
@@ -220,7 +220,7 @@ namespace MeldaRix.Client.Windows.Ui.Windows
             for (int index2 = 0; index2 < System.Windows.Forms.Screen.AllScreens.Length; ++index2)
             {
                 System.Drawing.Rectangle workingArea = System.Windows.Forms.Screen.AllScreens[index2].WorkingArea;
-                Rect rect1 = new Rect((double)workingArea.X, (double)workingArea.Y, (double)workingArea.Width, (double)workingArea.Height);
+                Rect rect1 = new Rect(workingArea.X, workingArea.Y, workingArea.Width, workingArea.Height);
                 rect1.X = rect1.X / WindowPositioner.DpiScaleFactor.X;
                 rect1.Y = rect1.Y / WindowPositioner.DpiScaleFactor.Y;
                 rect1.Width = rect1.Width / WindowPositioner.DpiScaleFactor.X;
@@ -259,7 +259,7 @@ namespace MeldaRix.Client.Windows.Ui.Windows
                     return nullable.GetValueOrDefault();
                 PropertyInfo property1 = typeof(SystemParameters).GetProperty("DpiX", BindingFlags.Static | BindingFlags.NonPublic);
                 PropertyInfo property2 = typeof(SystemParameters).GetProperty("Dpi", BindingFlags.Static | BindingFlags.NonPublic);
-                if (property1 == (PropertyInfo)null || property2 == (PropertyInfo)null)
+                if (property1 == null || property2 == null)
                 {
                     ref Point? local = ref WindowPositioner.dpi;
                     Point point1 = new Point(1.0, 1.0);
@@ -268,7 +268,7 @@ namespace MeldaRix.Client.Windows.Ui.Windows
                     return nullable1.GetValueOrDefault();
                 }
                 ref Point? local1 = ref WindowPositioner.dpi;
-                Point point2 = new Point((double)(int)property1.GetValue((object)null, (object[])null) / 96.0, (double)(int)property2.GetValue((object)null, (object[])null) / 96.0);
+                Point point2 = new Point((int)property1.GetValue(null, null) / 96.0, (int)property2.GetValue(null, null) / 96.0);
                 Point? nullable2 = new Point?(point2);
                 local1 = nullable2;
                 return nullable2.GetValueOrDefault();

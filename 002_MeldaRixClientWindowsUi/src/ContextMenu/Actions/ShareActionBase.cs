@@ -110,7 +110,7 @@ namespace MeldaRix.Client.Windows.Ui.ContextMenu.Actions
 
             if (items.Count > 1)
             {
-                message = string.Format(AppResources.Confirmation_Action_CheckedOutMultiples, (object)AppResources.Share);
+                message = string.Format(AppResources.Confirmation_Action_CheckedOutMultiples, AppResources.Share);
             }
             else
             {

@@ -75,7 +75,7 @@ namespace MeldaRix.Client.Windows.Ui.Controls.DragDrop
 				}
 				// Each icon sits 5 units further right and down than the previous one: the third
 				// is offset by (10, 10).
-				frameworkElement.Margin = new Thickness((double)(i * 5), (double)(i * 5), 0.0, 0.0);
+				frameworkElement.Margin = new Thickness(i * 5, i * 5, 0.0, 0.0);
 				this.iconStack.Children.Add(frameworkElement);
 			}
 		}

@@ -73,10 +73,10 @@ namespace MeldaRix.Client.Windows.Ui.Controls.Share.Unified.SubControl {
         /// </summary>
         public static readonly System.Windows.DependencyProperty LabelBackgroundProperty = System.Windows.DependencyProperty.Register(
             "LabelBackground", typeof (System.Windows.Media.SolidColorBrush), typeof (RecipientsControl), new PropertyMetadata(
-                (System.Windows.Media.SolidColorBrush) new System.Windows.Media.SolidColorBrush(System.Windows.Media.Colors.White)));
+                new System.Windows.Media.SolidColorBrush(System.Windows.Media.Colors.White)));
 
         public static readonly DependencyProperty ShowAddressBookProperty = System.Windows.DependencyProperty.Register(
             "ShowAddressBook", typeof (bool), typeof (RecipientsControl), new PropertyMetadata(
-                (bool) true));
+                true));
     }
 }

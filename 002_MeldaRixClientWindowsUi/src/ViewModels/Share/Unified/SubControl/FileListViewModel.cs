@@ -32,7 +32,7 @@ namespace MeldaRix.Client.Windows.Ui.ViewModels.Share.Unified.SubControl
             }
             private set
             {
-                if (!((object)fileItemOne == (object)value))
+                if (!(fileItemOne == value))
                 {
                     fileItemOne = value;
                     OnPropertyChanged("FileItemOne");
@@ -50,7 +50,7 @@ namespace MeldaRix.Client.Windows.Ui.ViewModels.Share.Unified.SubControl
             }
             private set
             {
-                if (!((object)fileItemTwo == (object)value))
+                if (!(fileItemTwo == value))
                 {
                     fileItemTwo = value;
                     OnPropertyChanged("FileItemTwo");
@@ -68,7 +68,7 @@ namespace MeldaRix.Client.Windows.Ui.ViewModels.Share.Unified.SubControl
             }
             private set
             {
-                if (!((object)fileItemThree == (object)value))
+                if (!(fileItemThree == value))
                 {
                     fileItemThree = value;
                     OnPropertyChanged("FileItemThree");
@@ -86,7 +86,7 @@ namespace MeldaRix.Client.Windows.Ui.ViewModels.Share.Unified.SubControl
             }
             private set
             {
-                if (!((object)fileItemFour == (object)value))
+                if (!(fileItemFour == value))
                 {
                     fileItemFour = value;
                     OnPropertyChanged("FileItemFour");
@@ -104,7 +104,7 @@ namespace MeldaRix.Client.Windows.Ui.ViewModels.Share.Unified.SubControl
             }
             private set
             {
-                if (!((object)addMoreItemsActions == (object)value))
+                if (!(addMoreItemsActions == value))
                 {
                     addMoreItemsActions = value;
                     OnPropertyChanged("AddMoreItemsActions");

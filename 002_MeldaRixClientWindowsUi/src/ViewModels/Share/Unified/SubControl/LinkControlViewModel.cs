@@ -118,7 +118,7 @@ namespace MeldaRix.Client.Windows.Ui.ViewModels.Share.Unified.SubControl
             }
             private set
             {
-                if (!((object)deleteLinkCommand == (object)value))
+                if (!(deleteLinkCommand == value))
                 {
                     deleteLinkCommand = value;
                     OnPropertyChanged("DeleteLinkCommand");
@@ -136,7 +136,7 @@ namespace MeldaRix.Client.Windows.Ui.ViewModels.Share.Unified.SubControl
             }
             private set
             {
-                if (!((object)replaceLinkCommand == (object)value))
+                if (!(replaceLinkCommand == value))
                 {
                     replaceLinkCommand = value;
                     OnPropertyChanged("ReplaceLinkCommand");
