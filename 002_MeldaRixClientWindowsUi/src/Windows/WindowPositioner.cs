@@ -254,24 +254,17 @@ namespace MeldaRix.Client.Windows.Ui.Windows
         {
             get
             {
-                Point? nullable = WindowPositioner.dpi;
-                if (nullable.HasValue)
-                    return nullable.GetValueOrDefault();
+                if (WindowPositioner.dpi.HasValue)
+                    return WindowPositioner.dpi.GetValueOrDefault();
                 PropertyInfo property1 = typeof(SystemParameters).GetProperty("DpiX", BindingFlags.Static | BindingFlags.NonPublic);
                 PropertyInfo property2 = typeof(SystemParameters).GetProperty("Dpi", BindingFlags.Static | BindingFlags.NonPublic);
                 if (property1 == null || property2 == null)
                 {
-                    ref Point? local = ref WindowPositioner.dpi;
-                    Point point1 = new Point(1.0, 1.0);
-                    Point? nullable1 = new Point?(point1);
-                    local = nullable1;
-                    return nullable1.GetValueOrDefault();
+                    WindowPositioner.dpi = new Point(1.0, 1.0);
+                    return WindowPositioner.dpi.GetValueOrDefault();
                 }
-                ref Point? local1 = ref WindowPositioner.dpi;
-                Point point2 = new Point((int)property1.GetValue(null, null) / 96.0, (int)property2.GetValue(null, null) / 96.0);
-                Point? nullable2 = new Point?(point2);
-                local1 = nullable2;
-                return nullable2.GetValueOrDefault();
+                WindowPositioner.dpi = new Point((int)property1.GetValue(null, null) / 96.0, (int)property2.GetValue(null, null) / 96.0);
+                return WindowPositioner.dpi.GetValueOrDefault();
             }
         }
 

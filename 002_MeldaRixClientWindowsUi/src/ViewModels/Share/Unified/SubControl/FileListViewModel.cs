@@ -160,8 +160,7 @@ namespace MeldaRix.Client.Windows.Ui.ViewModels.Share.Unified.SubControl
             {
                 // The setter takes the raw count and stores the formatted label, so the getter
                 // never returns what was assigned.
-                string value2 = string.Format(AppResources.Share_ViewAllItems, value);
-                Set("ViewAllItems", ref viewAllItems, value2);
+                Set("ViewAllItems", ref viewAllItems, string.Format(AppResources.Share_ViewAllItems, value));
             }
         }
 
@@ -356,8 +355,7 @@ namespace MeldaRix.Client.Windows.Ui.ViewModels.Share.Unified.SubControl
             }
             else if (AddMoreItemsActions == null)
             {
-                AddMoreItemsActions addMoreItemsActions2 = new AddMoreItemsActions(AppService, MessengerInstance, transferQueue, internalActionService, capabilityService, actionService, base.IdentityService, logger, base.ItemsToShare, GetBox());
-                AddMoreItemsActions = addMoreItemsActions2;
+                AddMoreItemsActions = new AddMoreItemsActions(AppService, MessengerInstance, transferQueue, internalActionService, capabilityService, actionService, base.IdentityService, logger, base.ItemsToShare, GetBox());
             }
         }
 

@@ -250,8 +250,7 @@ namespace MeldaRix.Client.Windows.Ui.ViewModels.Share.Unified.SubControl
         {
             // A missing confirm delegate counts as "no", so nothing is deleted without an explicit
             // yes.
-            bool? flag = confirmChoice?.Invoke(AppResources.Share_ReplaceLink, AppResources.Share_ReplaceConfirmation, AppResources.Share_ReplaceLink);
-            return flag == true;
+            return confirmChoice?.Invoke(AppResources.Share_ReplaceLink, AppResources.Share_ReplaceConfirmation, AppResources.Share_ReplaceLink) == true;
         }
 
         private bool ConfirmDelete()
