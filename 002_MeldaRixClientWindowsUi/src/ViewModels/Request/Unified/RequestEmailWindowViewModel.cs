@@ -30,20 +30,20 @@ namespace MeldaRix.Client.Windows.Ui.ViewModels.Request.Unified
 		private readonly ICapabilityService capabilityService;
 		#endregion Services
 
-		private RequestByEmailControlViewModel cps;
-		private RequestByEmailOptionsOverlayViewModel cpt;
-		private ShareOptions cpu;
-		private Folder cpv;
+		private RequestByEmailControlViewModel requestByEmailControlViewModel;
+		private RequestByEmailOptionsOverlayViewModel requestByEmailOptionsOverlayViewModel;
+		private ShareOptions currentShareOptions;
+		private Folder parentFolder;
 		private SendType sendType;
 
 		public RequestByEmailControlViewModel RequestByEmailControlViewModel
 		{
-			get => cps;
+			get => requestByEmailControlViewModel;
 			private set
 			{
-				if (cps != value)
+				if (requestByEmailControlViewModel != value)
 				{
-					cps = value;
+					requestByEmailControlViewModel = value;
 					OnPropertyChanged(() => RequestByEmailControlViewModel);
 				}
 			}
@@ -51,12 +51,12 @@ namespace MeldaRix.Client.Windows.Ui.ViewModels.Request.Unified
 
 		public RequestByEmailOptionsOverlayViewModel RequestByEmailOptionsOverlayViewModel
 		{
-			get => cpt;
+			get => requestByEmailOptionsOverlayViewModel;
 			private set
 			{
-				if (cpt != value)
+				if (requestByEmailOptionsOverlayViewModel != value)
 				{
-					cpt = value;
+					requestByEmailOptionsOverlayViewModel = value;
 					OnPropertyChanged(() => RequestByEmailOptionsOverlayViewModel);
 				}
 			}
@@ -64,13 +64,13 @@ namespace MeldaRix.Client.Windows.Ui.ViewModels.Request.Unified
 
 		public ShareOptions CurrentShareOptions
 		{
-			get => cpu;
+			get => currentShareOptions;
 
 			set
 			{
-				if (cpu != value)
+				if (currentShareOptions != value)
 				{
-					cpu = value;
+					currentShareOptions = value;
 					OnPropertyChanged(() => CurrentShareOptions);
 				}
 			}
@@ -80,12 +80,12 @@ namespace MeldaRix.Client.Windows.Ui.ViewModels.Request.Unified
 
 		public Folder ParentFolder
 		{
-			get => cpv;
+			get => parentFolder;
 			set
 			{
-				if (cpv != value)
+				if (parentFolder != value)
 				{
-					cpv = value;
+					parentFolder = value;
 					OnPropertyChanged(() => ParentFolder);
 				}
 			}

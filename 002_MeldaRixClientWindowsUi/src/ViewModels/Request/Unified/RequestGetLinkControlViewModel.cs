@@ -19,16 +19,16 @@ namespace MeldaRix.Client.Windows.Ui.ViewModels.Request.Unified
 	/// </summary>
 	public class RequestGetLinkControlViewModel : RequestViewModelBase
 	{
-		private RequestLinkControlViewModel cqe;
+		private RequestLinkControlViewModel requestLinkControlViewModel;
 
 		public RequestLinkControlViewModel RequestLinkControlViewModel
 		{
-			get => cqe;
+			get => requestLinkControlViewModel;
 			private set
 			{
-				if (cqe != value)
+				if (requestLinkControlViewModel != value)
 				{
-					cqe = value;
+					requestLinkControlViewModel = value;
 					OnPropertyChanged(() => RequestLinkControlViewModel);
 				}
 			}

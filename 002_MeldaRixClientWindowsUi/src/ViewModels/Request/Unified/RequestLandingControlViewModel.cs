@@ -13,8 +13,8 @@ namespace MeldaRix.Client.Windows.Ui.ViewModels.Request.Unified
 	/// </summary>
 	public class RequestLandingControlViewModel : RequestViewModelBase
 	{
-		private RelayCommand cqj;
-		private RelayCommand cqk;
+		private RelayCommand getLinkCommand;
+		private RelayCommand sendEmailCommand;
 
 		private SendType sendType;
 
@@ -23,12 +23,12 @@ namespace MeldaRix.Client.Windows.Ui.ViewModels.Request.Unified
 
 		public RelayCommand GetLinkCommand
 		{
-			get => cqj;
+			get => getLinkCommand;
 			private set
 			{
-				if (cqj != value)
+				if (getLinkCommand != value)
 				{
-					cqj = value;
+					getLinkCommand = value;
 					OnPropertyChanged(() => GetLinkCommand);
 				}
 			}
@@ -36,12 +36,12 @@ namespace MeldaRix.Client.Windows.Ui.ViewModels.Request.Unified
 
 		public RelayCommand SendEmailCommand
 		{
-			get => cqk;
+			get => sendEmailCommand;
 			private set
 			{
-				if (cqk != value)
+				if (sendEmailCommand != value)
 				{
-					cqk = value;
+					sendEmailCommand = value;
 					OnPropertyChanged(() => SendEmailCommand);
 				}
 			}

@@ -12,16 +12,16 @@ namespace MeldaRix.Client.Windows.Ui.ViewModels.Request.Unified
 	/// </summary>
 	public class RequestLandingWindowViewModel : RequestViewModelBase
 	{
-		private RequestLandingControlViewModel cqu;
+		private RequestLandingControlViewModel requestLandingControlViewModel;
 
 		public RequestLandingControlViewModel RequestLandingControlViewModel
 		{
-			get => cqu;
+			get => requestLandingControlViewModel;
 			private set
 			{
-				if (cqu != value)
+				if (requestLandingControlViewModel != value)
 				{
-					cqu = value;
+					requestLandingControlViewModel = value;
 					OnPropertyChanged(() => RequestLandingControlViewModel);
 				}
 			}

@@ -21,21 +21,21 @@ namespace MeldaRix.Client.Windows.Ui.ViewModels.Request.Unified
 	public class RequestLinkOptionsOverlayViewModel : SFViewModelBase
 	{
 		private readonly IItemShareService itemShareService;
-		private ShareLinkOptionsViewModel cqv;
-		private AsyncRelayCommand cqw;
-		private RelayCommand cqx;
-		private RelayCommand cqy;
-		private Folder cqz;
+		private ShareLinkOptionsViewModel linkOptionsViewModel;
+		private AsyncRelayCommand saveCommand;
+		private RelayCommand cancelCommand;
+		private RelayCommand windowCloseCommand;
+		private Folder folder;
 
 		#region properties
 		public ShareLinkOptionsViewModel LinkOptionsViewModel
 		{
-			get => cqv;
+			get => linkOptionsViewModel;
 			private set
 			{
-				if (cqv != value)
+				if (linkOptionsViewModel != value)
 				{
-					cqv = value;
+					linkOptionsViewModel = value;
 					OnPropertyChanged(() => LinkOptionsViewModel);
 				}
 			}
@@ -43,12 +43,12 @@ namespace MeldaRix.Client.Windows.Ui.ViewModels.Request.Unified
 
 		public AsyncRelayCommand SaveCommand
 		{
-			get => cqw;
+			get => saveCommand;
 			private set
 			{
-				if (cqw != value)
+				if (saveCommand != value)
 				{
-					cqw = value;
+					saveCommand = value;
 					OnPropertyChanged(() => SaveCommand);
 				}
 			}
@@ -56,12 +56,12 @@ namespace MeldaRix.Client.Windows.Ui.ViewModels.Request.Unified
 
 		public RelayCommand CancelCommand
 		{
-			get => cqx;
+			get => cancelCommand;
 			private set
 			{
-				if (cqx != value)
+				if (cancelCommand != value)
 				{
-					cqx = value;
+					cancelCommand = value;
 					OnPropertyChanged(() => CancelCommand);
 				}
 			}
@@ -69,12 +69,12 @@ namespace MeldaRix.Client.Windows.Ui.ViewModels.Request.Unified
 
 		public RelayCommand WindowCloseCommand
 		{
-			get => cqy;
+			get => windowCloseCommand;
 			private set
 			{
-				if (cqy != value)
+				if (windowCloseCommand != value)
 				{
-					cqy = value;
+					windowCloseCommand = value;
 					OnPropertyChanged(() => WindowCloseCommand);
 				}
 			}
@@ -96,12 +96,12 @@ namespace MeldaRix.Client.Windows.Ui.ViewModels.Request.Unified
 
 		public Folder Folder
 		{
-			get => cqz;
+			get => folder;
 			private set
 			{
-				if (cqz != value)
+				if (folder != value)
 				{
-					cqz = value;
+					folder = value;
 					OnPropertyChanged(() => Folder);
 				}
 			}

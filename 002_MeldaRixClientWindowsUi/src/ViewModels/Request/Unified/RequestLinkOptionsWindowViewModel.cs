@@ -15,17 +15,17 @@ namespace MeldaRix.Client.Windows.Ui.ViewModels.Request.Unified
     /// </summary>
     public class RequestLinkOptionsWindowViewModel : SFViewModelBase
     {
-        private RequestLinkOptionsOverlayViewModel crf;
-        private RelayCommand crg;
+        private RequestLinkOptionsOverlayViewModel requestLinkOptionsOverlayViewModel;
+        private RelayCommand onCloseWindowCommand;
 
         public RequestLinkOptionsOverlayViewModel RequestLinkOptionsOverlayViewModel
         {
-            get => crf;
+            get => requestLinkOptionsOverlayViewModel;
             private set
             {
-                if (crf != value)
+                if (requestLinkOptionsOverlayViewModel != value)
                 {
-                    crf = value;
+                    requestLinkOptionsOverlayViewModel = value;
                     OnPropertyChanged(() => RequestLinkOptionsOverlayViewModel);
                 }
             }
@@ -33,12 +33,12 @@ namespace MeldaRix.Client.Windows.Ui.ViewModels.Request.Unified
 
         public RelayCommand OnCloseWindowCommand
         {
-            get => crg;
+            get => onCloseWindowCommand;
             private set
             {
-                if (crg != value)
+                if (onCloseWindowCommand != value)
                 {
-                    crg = value;
+                    onCloseWindowCommand = value;
                     OnPropertyChanged(() => OnCloseWindowCommand);
                 }
             }
