@@ -233,12 +233,12 @@ namespace MeldaRix.Client.Windows.Ui.Extensions
         /// <returns>Returns the <see cref="BitmapSource"/> representation of the UI element.</returns>
         public static BitmapSource GetBitmapRepresentation(this FrameworkElement parent, Transform renderTransformOverride = null, double renderOpacity = -1)
         {
-            double num = WindowPositioner.DpiScaleFactor.X * 96.0;
-            double num2 = WindowPositioner.DpiScaleFactor.Y * 96.0;
+            double dpiX = WindowPositioner.DpiScaleFactor.X * 96.0;
+            double dpiY = WindowPositioner.DpiScaleFactor.Y * 96.0;
             RenderTargetBitmap source;
             try
             {
-                source = new RenderTargetBitmap((int)parent.ActualWidth, (int)parent.ActualHeight, num, num2, PixelFormats.Default);
+                source = new RenderTargetBitmap((int)parent.ActualWidth, (int)parent.ActualHeight, dpiX, dpiY, PixelFormats.Default);
             }
             catch (System.Runtime.InteropServices.COMException)
             {

@@ -308,11 +308,11 @@ namespace MeldaRix.Client.Windows.Ui.ViewModels
 					if (msg.Status == TransferStatus.Complete)
 					{
 						MeldaRix.Api.Client.Models.File uploadedFile = ((ExternalUploadQueueItem)(object)item.TransferQueueItem).UploadedFile;
-						LocalFile item2 = CreateFileFromUploadedItem(Destination, uploadedFile);
-						meldaRixItems.Add(item2);
+						LocalFile createdFile = CreateFileFromUploadedItem(Destination, uploadedFile);
+						meldaRixItems.Add(createdFile);
 						// This maps each uploaded cloud item back to its local path, so removing
 						// the local file later also removes the item created from it.
-						uploadedItemsSource.Add(item2, ((ExternalUploadQueueItem)(object)item.TransferQueueItem).PathToUpload.ToString());
+						uploadedItemsSource.Add(createdFile, ((ExternalUploadQueueItem)(object)item.TransferQueueItem).PathToUpload.ToString());
 					}
 					else
 					{
@@ -374,8 +374,8 @@ namespace MeldaRix.Client.Windows.Ui.ViewModels
 					uploadedItemsSource.TryGetValue(meldaRixItem, out var value);
 					// A LocalFile added from disk matches the uploaded item created from the same
 					// path through uploadedItemsSource, so both views lose it together.
-					bool flag = !string.IsNullOrEmpty(value) && itemToRemove is LocalFile && value == ((LocalFile)(object)itemToRemove).LocalFilePath;
-					if (meldaRixItem == itemToRemove || flag)
+					bool madeFromRemovedFile = !string.IsNullOrEmpty(value) && itemToRemove is LocalFile && value == ((LocalFile)(object)itemToRemove).LocalFilePath;
+					if (meldaRixItem == itemToRemove || madeFromRemovedFile)
 					{
 						meldaRixItems.Remove(meldaRixItem);
 						// Break right after Remove is required, because continuing to enumerate a
@@ -666,9 +666,9 @@ namespace MeldaRix.Client.Windows.Ui.ViewModels
 				TrackedUploads.Clear();
 				TrackedUploads.AddRange(tasks.Select((TransferQueueItemTask i) => new KeyValuePair<string, TransferQueueItemTask>(i.TransferQueueItem.Id, i)));
 			}
-			foreach (TransferQueueItemTask item2 in tasks)
+			foreach (TransferQueueItemTask task in tasks)
 			{
-				await item2;
+				await task;
 			}
 		}
 
@@ -942,11 +942,11 @@ namespace MeldaRix.Client.Windows.Ui.ViewModels
 			}
 			// When IsEncryptedEmail is set, the tracked count is reduced by one before the
 			// position is worked out.
-			int num = (IsEncryptedEmail ? (TrackedUploads.Count - 1) : TrackedUploads.Count);
+			int remainingUploads = (IsEncryptedEmail ? (TrackedUploads.Count - 1) : TrackedUploads.Count);
 			// Position of the file now in flight: with 5 files and 2 still tracked this gives 5 -
 			// 2 + 1 = 4, shown as "4 of 5". When nothing is tracked, the last number, TotalFiles,
 			// is shown.
-			int num2 = ((num <= 0) ? TotalFiles : (TotalFiles - num + 1));
+			int currentFileNumber = ((remainingUploads <= 0) ? TotalFiles : (TotalFiles - remainingUploads + 1));
 			long bytesTransferred = msg.TransferProgress.BytesTransferred;
 			if (msg.TransferStatus == TransferStatus.Complete)
 			{
@@ -955,10 +955,10 @@ namespace MeldaRix.Client.Windows.Ui.ViewModels
 			// A completed file's bytes were already added to totalBytesUploaded just above, so
 			// they are not added again. For a running file, its partial bytes are added to the
 			// finished total only for display.
-			long num3 = ((msg.TransferStatus != TransferStatus.Complete) ? (totalBytesUploaded + bytesTransferred) : totalBytesUploaded);
+			long uploadedBytes = ((msg.TransferStatus != TransferStatus.Complete) ? (totalBytesUploaded + bytesTransferred) : totalBytesUploaded);
 			// Once every byte is counted, the bar holds at 99 rather than 100, and the subclass
 			// message from GetGeneratingStatusMessage replaces the per-file counter.
-			if (num3 >= TotalBytes)
+			if (uploadedBytes >= TotalBytes)
 			{
 				UploadingItemsString = GetGeneratingStatusMessage();
 				PercentUploaded = 99;
@@ -966,11 +966,11 @@ namespace MeldaRix.Client.Windows.Ui.ViewModels
 			}
 			else
 			{
-				UploadingItemsString = string.Format(AppResources.Upload_TransferredCountLabel, num2, TotalFiles);
+				UploadingItemsString = string.Format(AppResources.Upload_TransferredCountLabel, currentFileNumber, TotalFiles);
 				// Integer truncation: 512 of 2048 bytes gives 25. A TotalBytes of zero would
 				// divide by zero, so that case reports 100 instead.
-				PercentUploaded = ((TotalBytes > 0) ? ((int)(100.0 * ((double)num3 / (double)TotalBytes))) : 100);
-				TransferredSize = string.Format(AppResources.Upload_TransferredSizeLabel, num3.GetFileSizeStringFromBytes(), TotalBytes.GetFileSizeStringFromBytes());
+				PercentUploaded = ((TotalBytes > 0) ? ((int)(100.0 * ((double)uploadedBytes / (double)TotalBytes))) : 100);
+				TransferredSize = string.Format(AppResources.Upload_TransferredSizeLabel, uploadedBytes.GetFileSizeStringFromBytes(), TotalBytes.GetFileSizeStringFromBytes());
 			}
 			PercentString = PercentUploaded.ToString() + "%";
 		}

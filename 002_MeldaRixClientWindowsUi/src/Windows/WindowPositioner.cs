@@ -54,10 +54,10 @@ namespace MeldaRix.Client.Windows.Ui.Windows
         public static void RelativePlacement(BaseWindow window, BaseWindow target = null)
         {
             // The main window's saved info is used as the anchor when no explicit target is given.
-            WindowPositioner.WindowInfo windowInfo1 = WindowPositioner.LoadWindowInfo(WindowPositioner.MainWindowType);
+            WindowPositioner.WindowInfo mainWindowInfo = WindowPositioner.LoadWindowInfo(WindowPositioner.MainWindowType);
             WindowPositioner.WindowInfo currentInfo;
             if (target == null)
-                currentInfo = windowInfo1;
+                currentInfo = mainWindowInfo;
             else
                 currentInfo = new WindowPositioner.WindowInfo(WindowState.Normal, target.Left, target.Top, (double)target.Width, (double)target.Height);
             // With nothing saved for the anchor there is no rectangle to place beside, so the
@@ -72,33 +72,33 @@ namespace MeldaRix.Client.Windows.Ui.Windows
             }
             else
             {
-                bool flag = false;
+                bool cascade = false;
                 switch (window.PlacementMode)
                 {
                     case WindowPlacementMode.Right:
                     case WindowPlacementMode.RightNoCascade:
                         // Placed 20 units right of the anchor's right edge, top-aligned, then
                         // clamped into the working area of the screen it falls on.
-                        Rect restrictToWindowSize1 = new Rect(currentInfo.Area.Left + currentInfo.Area.Width + 20.0, currentInfo.Area.Top, window.Width, window.Height);
-                        restrictToWindowSize1 = WindowPositioner.RestrictToWindowSize(restrictToWindowSize1, WindowPositioner.GetCurrentWorkingArea(new WindowPositioner.WindowInfo(restrictToWindowSize1), false));
-                        window.Left = restrictToWindowSize1.Left;
-                        window.Top = restrictToWindowSize1.Top;
-                        window.Width = restrictToWindowSize1.Width;
-                        window.Height = restrictToWindowSize1.Height;
+                        Rect besideAnchor = new Rect(currentInfo.Area.Left + currentInfo.Area.Width + 20.0, currentInfo.Area.Top, window.Width, window.Height);
+                        besideAnchor = WindowPositioner.RestrictToWindowSize(besideAnchor, WindowPositioner.GetCurrentWorkingArea(new WindowPositioner.WindowInfo(besideAnchor), false));
+                        window.Left = besideAnchor.Left;
+                        window.Top = besideAnchor.Top;
+                        window.Width = besideAnchor.Width;
+                        window.Height = besideAnchor.Height;
                         // Only Right cascades; RightNoCascade keeps the exact spot even if another
                         // window is there.
-                        flag = window.PlacementMode == WindowPlacementMode.Right;
+                        cascade = window.PlacementMode == WindowPlacementMode.Right;
                         break;
                     case WindowPlacementMode.RightOverlap:
                         // Overlaps the anchor so the new window's right edge sits 70 units past
                         // the anchor's right edge and 40 units lower.
-                        Rect restrictToWindowSize2 = new Rect(currentInfo.Area.Left + currentInfo.Area.Width - window.Width + 70.0, currentInfo.Area.Top + 40.0, window.Width, window.Height);
-                        restrictToWindowSize2 = WindowPositioner.RestrictToWindowSize(restrictToWindowSize2, WindowPositioner.GetCurrentWorkingArea(new WindowPositioner.WindowInfo(restrictToWindowSize2), false));
-                        window.Left = restrictToWindowSize2.Left;
-                        window.Top = restrictToWindowSize2.Top;
-                        window.Width = restrictToWindowSize2.Width;
-                        window.Height = restrictToWindowSize2.Height;
-                        flag = true;
+                        Rect overlappingAnchor = new Rect(currentInfo.Area.Left + currentInfo.Area.Width - window.Width + 70.0, currentInfo.Area.Top + 40.0, window.Width, window.Height);
+                        overlappingAnchor = WindowPositioner.RestrictToWindowSize(overlappingAnchor, WindowPositioner.GetCurrentWorkingArea(new WindowPositioner.WindowInfo(overlappingAnchor), false));
+                        window.Left = overlappingAnchor.Left;
+                        window.Top = overlappingAnchor.Top;
+                        window.Width = overlappingAnchor.Width;
+                        window.Height = overlappingAnchor.Height;
+                        cascade = true;
                         break;
                     case WindowPlacementMode.CenterOfParent:
                         window.Width = Math.Min(currentInfo.Area.Width, window.Width);
@@ -107,21 +107,21 @@ namespace MeldaRix.Client.Windows.Ui.Windows
                         window.Top = currentInfo.Area.Y + (currentInfo.Area.Height - window.Height) / 2.0;
                         break;
                 }
-                if (!flag)
+                if (!cascade)
                     return;
                 // Shift right, then down, by 30 units at most four times each, while any other
                 // window's left or top edge lies within 10 units, so cascaded windows don't land
                 // exactly on one another.
-                int num = 0;
+                int leftShifts = 0;
                 // The window being placed is excluded, otherwise it would always collide with
                 // itself.
                 List<BaseWindow> list = WindowManager.GetAllWindows().Where<BaseWindow>(i => i != window).ToList<BaseWindow>();
                 // The count is checked after the overlap test, so at most four shifts happen even
                 // if every position still collides.
-                while (list.Any<BaseWindow>(i => WindowPositioner.IsApproximately(i.Left, window.Left, 10.0)) && num++ < 4)
+                while (list.Any<BaseWindow>(i => WindowPositioner.IsApproximately(i.Left, window.Left, 10.0)) && leftShifts++ < 4)
                     window.Left += 30.0;
-                int num1 = 0;
-                for (; list.Any<BaseWindow>(i => WindowPositioner.IsApproximately(i.Top, window.Top, 10.0)) && num1++ < 4; window.Top += 30.0)
+                int topShifts = 0;
+                for (; list.Any<BaseWindow>(i => WindowPositioner.IsApproximately(i.Top, window.Top, 10.0)) && topShifts++ < 4; window.Top += 30.0)
                     ;
             }
         }
@@ -132,9 +132,9 @@ namespace MeldaRix.Client.Windows.Ui.Windows
         /// </summary>
         public static void StorePosition(BaseWindow window, WindowState state)
         {
-            IFileSystem instance1 = Ioc.ServiceLocator.GetInstance<IFileSystem>();
-            ILogger instance2 = Ioc.ServiceLocator.GetInstance<ILogger>();
-            (new SettingsProvider(window.GetType().Name + ".cfg", instance1, new Lazy<ILogger>(() => instance2))
+            IFileSystem fileSystem = Ioc.ServiceLocator.GetInstance<IFileSystem>();
+            ILogger logger = Ioc.ServiceLocator.GetInstance<ILogger>();
+            (new SettingsProvider(window.GetType().Name + ".cfg", fileSystem, new Lazy<ILogger>(() => logger))
             {
                 // These key names must match the ones read in LoadWindowInfo.
                 ["TopPosition"] = window.Top,
@@ -152,9 +152,9 @@ namespace MeldaRix.Client.Windows.Ui.Windows
             WindowPositioner.Windows.TryGetValue(windowType, out windowInfo);
             if (windowInfo != null)
                 return windowInfo;
-            IFileSystem instance1 = Ioc.ServiceLocator.GetInstance<IFileSystem>();
-            ILogger instance2 = Ioc.ServiceLocator.GetInstance<ILogger>();
-            SettingsProvider settingsProvider = new SettingsProvider(windowType.Name + ".cfg", instance1, new Lazy<ILogger>(() => instance2));
+            IFileSystem fileSystem = Ioc.ServiceLocator.GetInstance<IFileSystem>();
+            ILogger logger = Ioc.ServiceLocator.GetInstance<ILogger>();
+            SettingsProvider settingsProvider = new SettingsProvider(windowType.Name + ".cfg", fileSystem, new Lazy<ILogger>(() => logger));
             WindowState state;
             // A saved position is recognized only by the WindowState key; if another key is absent
             // its value stays 0.
@@ -215,30 +215,30 @@ namespace MeldaRix.Client.Windows.Ui.Windows
         {
             // Screen 0 is returned when the rectangle intersects no screen, since only an area
             // larger than zero replaces the default.
-            int index1 = 0;
-            double num1 = 0.0;
-            for (int index2 = 0; index2 < System.Windows.Forms.Screen.AllScreens.Length; ++index2)
+            int bestIndex = 0;
+            double bestArea = 0.0;
+            for (int index = 0; index < System.Windows.Forms.Screen.AllScreens.Length; ++index)
             {
-                System.Drawing.Rectangle workingArea = System.Windows.Forms.Screen.AllScreens[index2].WorkingArea;
-                Rect rect1 = new Rect(workingArea.X, workingArea.Y, workingArea.Width, workingArea.Height);
-                rect1.X = rect1.X / WindowPositioner.DpiScaleFactor.X;
-                rect1.Y = rect1.Y / WindowPositioner.DpiScaleFactor.Y;
-                rect1.Width = rect1.Width / WindowPositioner.DpiScaleFactor.X;
-                rect1.Height = rect1.Height / WindowPositioner.DpiScaleFactor.Y;
+                System.Drawing.Rectangle workingArea = System.Windows.Forms.Screen.AllScreens[index].WorkingArea;
+                Rect screenArea = new Rect(workingArea.X, workingArea.Y, workingArea.Width, workingArea.Height);
+                screenArea.X = screenArea.X / WindowPositioner.DpiScaleFactor.X;
+                screenArea.Y = screenArea.Y / WindowPositioner.DpiScaleFactor.Y;
+                screenArea.Width = screenArea.Width / WindowPositioner.DpiScaleFactor.X;
+                screenArea.Height = screenArea.Height / WindowPositioner.DpiScaleFactor.Y;
                 // The screen sharing the largest overlap area with the rectangle is chosen, so a
                 // window straddling two monitors goes to the one holding most of it.
-                Rect rect2 = System.Windows.Rect.Intersect(rect1, rect);
-                if (!rect2.IsEmpty)
+                Rect overlap = System.Windows.Rect.Intersect(screenArea, rect);
+                if (!overlap.IsEmpty)
                 {
-                    double num2 = rect2.Width * rect2.Height;
-                    if (num2 > num1)
+                    double area = overlap.Width * overlap.Height;
+                    if (area > bestArea)
                     {
-                        num1 = num2;
-                        index1 = index2;
+                        bestArea = area;
+                        bestIndex = index;
                     }
                 }
             }
-            return System.Windows.Forms.Screen.AllScreens[index1];
+            return System.Windows.Forms.Screen.AllScreens[bestIndex];
         }
 
         private static bool IsApproximately(double value1, double value2, double precision)
@@ -256,14 +256,14 @@ namespace MeldaRix.Client.Windows.Ui.Windows
             {
                 if (WindowPositioner.dpi.HasValue)
                     return WindowPositioner.dpi.GetValueOrDefault();
-                PropertyInfo property1 = typeof(SystemParameters).GetProperty("DpiX", BindingFlags.Static | BindingFlags.NonPublic);
-                PropertyInfo property2 = typeof(SystemParameters).GetProperty("Dpi", BindingFlags.Static | BindingFlags.NonPublic);
-                if (property1 == null || property2 == null)
+                PropertyInfo dpiXProperty = typeof(SystemParameters).GetProperty("DpiX", BindingFlags.Static | BindingFlags.NonPublic);
+                PropertyInfo dpiProperty = typeof(SystemParameters).GetProperty("Dpi", BindingFlags.Static | BindingFlags.NonPublic);
+                if (dpiXProperty == null || dpiProperty == null)
                 {
                     WindowPositioner.dpi = new Point(1.0, 1.0);
                     return WindowPositioner.dpi.GetValueOrDefault();
                 }
-                WindowPositioner.dpi = new Point((int)property1.GetValue(null, null) / 96.0, (int)property2.GetValue(null, null) / 96.0);
+                WindowPositioner.dpi = new Point((int)dpiXProperty.GetValue(null, null) / 96.0, (int)dpiProperty.GetValue(null, null) / 96.0);
                 return WindowPositioner.dpi.GetValueOrDefault();
             }
         }

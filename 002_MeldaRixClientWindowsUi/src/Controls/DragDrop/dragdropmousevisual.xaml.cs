@@ -54,10 +54,10 @@ namespace MeldaRix.Client.Windows.Ui.Controls.DragDrop
 			List<string> list = this.DragData.GetExternalFileNames().Take(3).ToList<string>();
 			for (int i = 0; i < list.Count; i++)
 			{
-				object obj = list[i];
+				object fileName = list[i];
 				// The converter is handed a file name string and its result is cast to
 				// DrawingImage; any other result type throws here.
-				DrawingImage drawingImage = (DrawingImage)DragDropMouseVisual.IconConverter.Convert(obj, null, null, null);
+				DrawingImage drawingImage = (DrawingImage)DragDropMouseVisual.IconConverter.Convert(fileName, null, null, null);
 				FrameworkElement frameworkElement;
 				if (this.IconTemplate == null)
 				{

@@ -175,8 +175,8 @@ namespace MeldaRix.Client.Windows.Ui.ViewModels.Share.Unified
 			{
 				// A null item list counts as empty, so the command is disabled until items are
 				// loaded.
-				bool? flag = (base.ItemsToShare != null) ? new bool?(System.Linq.Enumerable.Any<Item>(base.ItemsToShare)) : null;
-				return flag.GetValueOrDefault();
+				bool? hasItems = (base.ItemsToShare != null) ? new bool?(System.Linq.Enumerable.Any<Item>(base.ItemsToShare)) : null;
+				return hasItems.GetValueOrDefault();
 			}
 			return false;
 		}
@@ -202,8 +202,8 @@ namespace MeldaRix.Client.Windows.Ui.ViewModels.Share.Unified
 		{
 			if (!base.IsBusy)
 			{
-				bool? flag = (base.ItemsToShare != null) ? new bool?(System.Linq.Enumerable.Any<Item>(base.ItemsToShare)) : null;
-				return flag.GetValueOrDefault();
+				bool? hasItems = (base.ItemsToShare != null) ? new bool?(System.Linq.Enumerable.Any<Item>(base.ItemsToShare)) : null;
+				return hasItems.GetValueOrDefault();
 			}
 			return false;
 		}

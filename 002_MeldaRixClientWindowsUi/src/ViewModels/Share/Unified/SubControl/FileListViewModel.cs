@@ -459,9 +459,9 @@ namespace MeldaRix.Client.Windows.Ui.ViewModels.Share.Unified.SubControl
         {
             // Per-item remove is offered only when more than one item is shared and adding items
             // is allowed, so the last item can never be removed from its slot.
-            bool flag = base.ItemsToShare.Count > 1;
-            flag = flag && addMoreItemsVisibility;
-            itemViewModel.SetItemInfo(item, flag, true);
+            bool canShowDelete = base.ItemsToShare.Count > 1;
+            canShowDelete = canShowDelete && addMoreItemsVisibility;
+            itemViewModel.SetItemInfo(item, canShowDelete, true);
         }
 
         /// <summary>

@@ -75,9 +75,9 @@ namespace MeldaRix.Client.Windows.Ui.ViewModels.Share.Unified.SubControl
                 }
                 // Date and time come from separate culture formats ("d" and "t") and fill the two
                 // placeholders of the resource string.
-                string arg = ItemVersionCreationDate.Value.ToString("d", CultureInfo.CurrentCulture);
-                string arg2 = ItemVersionCreationDate.Value.ToString("t", CultureInfo.CurrentCulture);
-                return string.Format(AppResources.Share_LinkToFileVersion, arg, arg2);
+                string date = ItemVersionCreationDate.Value.ToString("d", CultureInfo.CurrentCulture);
+                string time = ItemVersionCreationDate.Value.ToString("t", CultureInfo.CurrentCulture);
+                return string.Format(AppResources.Share_LinkToFileVersion, date, time);
             }
         }
 
