@@ -299,28 +299,28 @@ namespace MeldaRix.Client.Windows.Ui.Controls
         /// </summary>
         private static void IsOpen_Changed(DependencyObject d, DependencyPropertyChangedEventArgs e)
         {
-            var d2 = d as DropdownControl;
-            if (d2.IsOpen)
+            var dropdown = d as DropdownControl;
+            if (dropdown.IsOpen)
             {
-                if (d2.ExpandButton != null)
+                if (dropdown.ExpandButton != null)
                 {
-                    d2.OpenStoryboard.Begin();
+                    dropdown.OpenStoryboard.Begin();
                 }
 
-                if (d2.SelectedItemContainer != null)
+                if (dropdown.SelectedItemContainer != null)
                 {
-                    d2.SelectedItemContainer.MouseLeftButtonUp -= d2.DockPanel_MouseLeftButtonUp;
+                    dropdown.SelectedItemContainer.MouseLeftButtonUp -= dropdown.DockPanel_MouseLeftButtonUp;
                 }
             }
             else
             {
-                if (d2.ExpandButton != null)
+                if (dropdown.ExpandButton != null)
                 {
-                    d2.CloseStoryboard.Begin();
+                    dropdown.CloseStoryboard.Begin();
                 }
                 else
                 {
-                    d2.CloseStoryboard_Completed(d2, EventArgs.Empty);
+                    dropdown.CloseStoryboard_Completed(dropdown, EventArgs.Empty);
                 }
             }
         }
