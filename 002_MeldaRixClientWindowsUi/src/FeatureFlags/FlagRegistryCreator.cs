@@ -3,6 +3,7 @@ using Obrotro.ContentCollaboration.Libraries.FluentFlags;
 using GalaSoft.MvvmLight.Ioc;
 using MeldaRix.Client.Windows.Cbfs.GPO;
 using MeldaRix.Client.Windows.Cbfs.Services;
+using MeldaRix.Client.Windows.Ui.Settings;
 using MeldaRix.Client.Windows.Ui.Views;
 using MeldaRix.Client.Windows.Ui.WebView2;
 using MeldaRix.Api.Client;
@@ -50,7 +51,7 @@ namespace MeldaRix.Client.Windows.Ui.FeatureFlags
                 provider,
                 "cloud-native-standard-upload-threshold",
                 "cloud-native-standard-upload-threshold-bytes",
-                8388608L
+                FileUploaderSettings.DefaultStandardUploadThreshold
             );
 
             // The feature name and the flag key differ here, so lookups in the registry use the

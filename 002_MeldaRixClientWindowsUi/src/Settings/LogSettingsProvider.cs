@@ -78,17 +78,17 @@ namespace MeldaRix.Client.Windows.Ui.Settings
 
         private int GetMaxFileLogSizeMB()
         {
-            return GetIntValue(MaxFileLogSizeMBKey, 10);
+            return GetIntValue(MaxFileLogSizeMBKey, Globals.MaxFileLogSizeMB);
         }
 
         private int GetMaxNumZipFiles()
         {
-            return GetIntValue(MaxNumZipFilesKey, 15);
+            return GetIntValue(MaxNumZipFilesKey, Globals.MaxZippedLogFiles);
         }
 
         private int GetMaxLogFiles()
         {
-            return GetIntValue(MaxLogFilesKey, 8);
+            return GetIntValue(MaxLogFilesKey, Globals.MaxLogFiles);
         }
 
         private int GetIntValue(string key, int defaultValue)
@@ -104,7 +104,7 @@ namespace MeldaRix.Client.Windows.Ui.Settings
         {
             // Each level includes all the more severe ones; for example 3 gives Fatal, Error and
             // Warn. 4 and any unlisted value, such as 7 or -1, fall to the default of up to Info.
-            var level = this.appConfigSettingsProvider.GetValueOrDefault(LogLevelKey, 4);
+            var level = this.appConfigSettingsProvider.GetValueOrDefault(LogLevelKey, Globals.DefaultLogLevel);
             switch (level)
             {
                 case 0:

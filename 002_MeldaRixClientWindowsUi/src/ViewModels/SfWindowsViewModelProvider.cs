@@ -87,7 +87,7 @@ public class SfWindowsViewModelProvider : IViewModelProvider
             // Each completed transfer gets its own view model, sharing the services resolved once
             // for this transfers screen.
             Func<TransferViewModel, CompletedTransferViewModel> completedTransferFactory = (t) => new CompletedTransferViewModel(appService, messenger, dispatcherService, pathResolver, mountPointService, logger, identityService, t);
-            return new TransfersViewModel(appService, messenger, viewModelService, settingsProvider, dispatcherService, currentApp, transferMessageAggregator, fileSystem, identityService, fileRecoveryOptions, processHelper, completedTransferFactory, 20, 20);
+            return new TransfersViewModel(appService, messenger, viewModelService, settingsProvider, dispatcherService, currentApp, transferMessageAggregator, fileSystem, identityService, fileRecoveryOptions, processHelper, completedTransferFactory, Globals.MaxPendingTransfersToShow, Globals.MaxCompletedTransferToShow);
         });
         // One per transfer group, taken by key; the container cannot fill the [ServiceKey] string, which nothing reads.
         ioc.Register(() => new TransferViewModel(null, ioc.GetInstance<IAppService>(), ioc.GetInstance<IMessenger>(), ioc.GetInstance<IUIDispatcherService>(), ioc.GetInstance<MeldaRix.Client.Windows.Cbfs.Transfer.Services.ITransferQueue>(), ioc.GetInstance<MeldaRix.Client.Windows.Cbfs.Transfer.TransferConfig>(), ioc.GetInstance<IPathResolver>(), ioc.GetInstance<ILogger>(), ioc.GetInstance<IIdentityService>()));

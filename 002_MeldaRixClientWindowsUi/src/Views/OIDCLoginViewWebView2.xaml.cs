@@ -275,7 +275,7 @@ namespace MeldaRix.Client.Windows.Ui.Views
             Browser.NavigationStarting += Browser_NavigationStarting;
             // Port 5909 sets the redirect URI. The embedded browser never reaches it, because
             // NavigationStarting catches it first.
-            completeUrl = oidcAuthClient.GetRedirectUri(5909);
+            completeUrl = oidcAuthClient.GetRedirectUri(Globals.AuthenticationPort);
 
             var url = oidcAuthClient.GetAuthCodeUri(completeUrl);
             if (string.IsNullOrEmpty(url))

@@ -64,7 +64,7 @@ namespace MeldaRix.Client.Windows.Ui.Views
                     try
                     {
                         listener = new HttpListener();
-                        completeUrl = InitializeHttpListener((retryCount == 0 ? 5909 : (int?)null));
+                        completeUrl = InitializeHttpListener((retryCount == 0 ? Globals.AuthenticationPort : (int?)null));
                         listener.Start();
                         break;
                     }

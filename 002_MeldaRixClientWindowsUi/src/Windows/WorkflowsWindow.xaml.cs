@@ -78,7 +78,7 @@ namespace MeldaRix.Client.Windows.Ui.Windows
         {
             // Below 580 pixels of width the window switches to the compact list. The change
             // callback only fires when the value actually flips.
-            IsCompact = e.NewSize.Width < 580;
+            IsCompact = e.NewSize.Width < Globals.CompactModeWidth;
         }
 
         private async void WorkflowHeader_TabChanged(object sender, DashboardView e)

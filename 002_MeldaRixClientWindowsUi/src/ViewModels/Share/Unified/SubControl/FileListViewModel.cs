@@ -319,7 +319,7 @@ namespace MeldaRix.Client.Windows.Ui.ViewModels.Share.Unified.SubControl
         /// </summary>
         private void AddDisplayItem(Item item)
         {
-            if (countShow >= 4)
+            if (countShow >= MaxDisplayItems)
             {
                 return;
             }
@@ -382,13 +382,13 @@ namespace MeldaRix.Client.Windows.Ui.ViewModels.Share.Unified.SubControl
             {
                 // At most four items go into the fixed slots; the rest are reached only through
                 // the "view all" window, whose label shows the full count.
-                for (int i = 0; i < Math.Min(base.ItemsToShare.Count, 4); i++)
+                for (int i = 0; i < Math.Min(base.ItemsToShare.Count, MaxDisplayItems); i++)
                 {
                     AddDisplayItem(base.ItemsToShare[i]);
                 }
                 // With five items the view-all link shows "5" through the Share_ViewAllItems
                 // format; with four or fewer it is hidden.
-                if (base.ItemsToShare.Count > 4)
+                if (base.ItemsToShare.Count > MaxDisplayItems)
                 {
                     ViewAllItemsVisibility = true;
                     ViewAllItems = base.ItemsToShare.Count.ToString();
