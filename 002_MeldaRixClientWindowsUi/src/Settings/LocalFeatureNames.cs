@@ -39,7 +39,7 @@ namespace MeldaRix.Client.Windows.Ui.Settings
 
         /// <summary>
         /// Calls sync actions with force-refresh=true when received a 404 in sync engine.
-        /// While SFWIN-12640 fixes some cases when we receive a 404, it does not resolve all of them. We've decided to
+        /// While an earlier fix covers some cases when we receive a 404, it does not resolve all of them. We've decided to
         /// release a feature flag so we can determine how well this works for the rest of the cases.
         /// </summary>
         public const string EnableForceRefreshENS404 = "sfwin_enable_force_refresh_on_ens_404";
