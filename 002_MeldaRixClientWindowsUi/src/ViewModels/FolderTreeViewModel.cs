@@ -94,8 +94,8 @@ namespace MeldaRix.Client.Windows.Ui.ViewModels
 
             if (IsGpoManaged)
             {
-                // Policy-managed folders are forced to deselected, and SetIsSelected(false) still
-                // writes that to the sync selection because IsGpoManaged is true.
+                // The argument says this is no user's click; a policy-managed folder's state is
+                // still written to the sync selection because IsGpoManaged is true.
                 SetIsSelected(false);
             }
         }
