@@ -115,34 +115,38 @@ namespace MeldaRix.Client.Windows.Ui.Tests
         [Fact]
         public async Task AFileUploadedIntoTheFileBoxIsListedInIt()
         {
-            var me = app.Client.Store.CurrentUser;
-            var local = Path.Combine(Path.GetTempPath(), "box-" + Guid.NewGuid().ToString("N") + ".txt");
-            System.IO.File.WriteAllText(local, "for the box");
-            me.Roles.Add(UserRole.CanUseFileBox);
-            try
+            await WithFilesPickedForTheBox(new[] { "box" }, async (list, locals) =>
             {
-                var list = new FileListViewModel(app.Get<IAppService>(), app.Get<IMessenger>(), app.Get<IUIDispatcherService>(), app.Get<IIdentityService>(), app.Get<ITransferQueue>(),
-                    app.Get<IInternalActionService>(), app.Get<ICapabilityService>(), app.Get<IActionService>(), app.Get<ILogger>(), _ => { });
-                list.LoadFileList(new List<Item> { app.Add<File>("brief.docx") }, true);
-                Assert.True(await list.ProcessUserSelectedFiles(new[] { local }));
-
                 await list.AddMoreItemsActions.UploadAsync();
 
                 var box = (Folder)await app.Client.ExecuteAsync(app.Client.Items.Get(list.GetBox().url));
-                Assert.Contains(box.Children, c => c.FileName == Path.GetFileName(local));
-            }
-            finally
-            {
-                me.Roles.Remove(UserRole.CanUseFileBox);
-                System.IO.File.Delete(local);
-            }
+                Assert.Contains(box.Children, c => c.FileName == Path.GetFileName(locals[0]));
+            });
         }
 
         [Fact]
         public async Task ClearingTheUploadListWhileItsFilesUploadTakesThemAllOff()
         {
+            await WithFilesPickedForTheBox(new[] { "a", "b" }, (list, _) =>
+            {
+                // The upload window lists the picked files and starts their upload; "Clear all" while they upload.
+                var window = new UploadItemsControlViewModel(app.Get<IAppService>(), app.Get<IMessenger>(), app.Get<IUIDispatcherService>(), app.Get<IIdentityService>());
+                window.LoadFileList(list.AddMoreItemsActions);
+                window.ClearAllItemsCommand.Execute();
+
+                Assert.True(ItemCommandsDrive.WaitFor(() => window.SelectedItemCount == 0 && window.ContinueCommand.CanExecute()));
+                return Task.CompletedTask;
+            });
+        }
+
+        /// <summary>
+        /// New local files picked in a file's share window, as its file list takes them for the
+        /// File Box when the user may use it; the files and the role are taken away afterwards.
+        /// </summary>
+        private async Task WithFilesPickedForTheBox(string[] names, Func<FileListViewModel, string[], Task> step)
+        {
             var me = app.Client.Store.CurrentUser;
-            var locals = new[] { "a", "b" }.Select(n => Path.Combine(Path.GetTempPath(), n + "-" + Guid.NewGuid().ToString("N") + ".txt")).ToArray();
+            var locals = names.Select(n => Path.Combine(Path.GetTempPath(), n + "-" + Guid.NewGuid().ToString("N") + ".txt")).ToArray();
             foreach (var local in locals)
             {
                 System.IO.File.WriteAllText(local, "for the box");
@@ -152,15 +156,10 @@ namespace MeldaRix.Client.Windows.Ui.Tests
             {
                 var list = new FileListViewModel(app.Get<IAppService>(), app.Get<IMessenger>(), app.Get<IUIDispatcherService>(), app.Get<IIdentityService>(), app.Get<ITransferQueue>(),
                     app.Get<IInternalActionService>(), app.Get<ICapabilityService>(), app.Get<IActionService>(), app.Get<ILogger>(), _ => { });
-                list.LoadFileList(new List<Item> { app.Add<File>("memo.docx") }, true);
+                list.LoadFileList(new List<Item> { app.Add<File>("brief.docx") }, true);
                 Assert.True(await list.ProcessUserSelectedFiles(locals));
 
-                // The upload window lists the picked files and starts their upload; "Clear all" while they upload.
-                var window = new UploadItemsControlViewModel(app.Get<IAppService>(), app.Get<IMessenger>(), app.Get<IUIDispatcherService>(), app.Get<IIdentityService>());
-                window.LoadFileList(list.AddMoreItemsActions);
-                window.ClearAllItemsCommand.Execute();
-
-                Assert.True(ItemCommandsDrive.WaitFor(() => window.SelectedItemCount == 0 && window.ContinueCommand.CanExecute()));
+                await step(list, locals);
             }
             finally
             {
