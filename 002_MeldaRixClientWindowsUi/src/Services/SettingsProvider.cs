@@ -186,7 +186,7 @@ namespace MeldaRix.Client.Windows.Ui.Services
 		{
 			try
 			{
-				var binaryFormatter = new BinaryFormatter();
+				var binaryFormatter = new BinaryFormatter { Binder = new SettingsFileBinder() };
 
 				var settingsFilePath = Path.Combine(path, settingsFile);
 				using (RoamingFileLock.Acquire(settingsFilePath, fileSystem))
@@ -266,6 +266,24 @@ namespace MeldaRix.Client.Windows.Ui.Services
 			Add(AnalyticsIdKey, analyticsId);
 			Save();
 			return analyticsId;
+		}
+
+		/// <summary>
+		/// Lets the settings file name only the types that a roaming file may hold. Any other type
+		/// throws SerializationException, so the file loads as a corrupt one does.
+		/// </summary>
+		private sealed class SettingsFileBinder : SerializationBinder
+		{
+			public override Type BindToType(string assemblyName, string typeName)
+			{
+				var type = Type.GetType($"{typeName}, {assemblyName}");
+				if (type != null && RoamingFileTypes.IsAllowed(type))
+				{
+					return type;
+				}
+
+				throw new SerializationException($"Unexpected type {typeName} in settings file");
+			}
 		}
 	}
 }

@@ -9,6 +9,7 @@ using MeldaRix.Client.Sync.Services;
 using MeldaRix.Client.Windows.Ui.Exceptions;
 using MeldaRix.Client.Windows.Ui.Helpers;
 using Newtonsoft.Json;
+using Newtonsoft.Json.Serialization;
 
 using ILogger = MeldaRix.Api.Client.Logging.ILogger;
 using System.IO.Abstractions;
@@ -31,6 +32,7 @@ namespace MeldaRix.Client.Windows.Ui.Users
         private static readonly JsonSerializerSettings SerializationSettings = new JsonSerializerSettings()
         {
             TypeNameHandling = TypeNameHandling.All,
+            SerializationBinder = new UsersFileBinder(),
             Error = (se, ev) => { ev.ErrorContext.Handled = true; }
         };
         public RoamingLocalUserService(IFileSystem fileSystem, ISettingsProvider settingsProvider, ILogger logger, IGlobalDatabase globalDatabase)
@@ -274,6 +276,23 @@ namespace MeldaRix.Client.Windows.Ui.Users
             {
                 logger.Warn($"{LogTag} Unable to get users from global.db: {ex.Message}.");
                 return new List<ILocalUser>();
+            }
+        }
+
+        /// <summary>
+        /// Lets the users file name only the types that a roaming file may hold.
+        /// </summary>
+        private sealed class UsersFileBinder : DefaultSerializationBinder
+        {
+            public override Type BindToType(string assemblyName, string typeName)
+            {
+                var type = base.BindToType(assemblyName, typeName);
+                if (RoamingFileTypes.IsAllowed(type))
+                {
+                    return type;
+                }
+
+                throw new JsonSerializationException($"Unexpected type {typeName} in users file");
             }
         }
     }
