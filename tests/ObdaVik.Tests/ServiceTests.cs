@@ -196,6 +196,25 @@ namespace ObdaVik.Tests
         }
 
         [Fact]
+        public async Task InstallUpgrade_AfterAnUnreachableFeedOrAnInstallerThatCannotBeFetched_StartsTheNextUpdate()
+        {
+            SetRegistry("DisableDsaCheck", 1);
+            var unreachable = await Send(new InstallUpgradeRequest());
+            ServeAppCast(("99.0.0", "Setup-99.0.exe"));
+            served["/appcast.xml"] = Encoding.UTF8.GetBytes(Encoding.UTF8.GetString(served["/appcast.xml"]).Replace(baseUrl, ""));
+            var relativeLink = Send(new InstallUpgradeRequest());
+            Assert.Same(relativeLink, await Task.WhenAny(relativeLink, Task.Delay(30000)));
+            ServeAppCast(("99.0.0", "Setup-99.0.exe"));
+            served["/Setup-99.0.exe"] = Encoding.ASCII.GetBytes("exit 0\n");
+
+            var response = await Send(new InstallUpgradeRequest());
+
+            Assert.IsType<WebException>(unreachable.Exception);
+            Assert.IsType<UriFormatException>((await relativeLink).Exception);
+            Assert.Equal(CommandResult.Success, response.Result);
+        }
+
+        [Fact]
         public async Task S4_UninstallSync_UninstallsEachProductOfTheUpgradeCodeAndReportsExitCodes()
         {
             var products = Path.Combine(root, "msi", Commands.UninstallSyncCommand.SyncUpgradeCode);

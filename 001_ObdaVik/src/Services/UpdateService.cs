@@ -68,12 +68,20 @@ namespace ObdaVik.Services
             }
 
             updateInProgress = true;
-            InitNetSparkle(canaryVersionOverride ?? canaryVersion);
-            if (!netSparkle.IsUpdateRequired(out appCastItem))
+            try
             {
-                logger.Warning(LogPrefix + " No update found");
+                InitNetSparkle(canaryVersionOverride ?? canaryVersion);
+                if (!netSparkle.IsUpdateRequired(out appCastItem))
+                {
+                    logger.Warning(LogPrefix + " No update found");
+                    updateInProgress = false;
+                    return StartUpdateResult.NoUpdateAvailable;
+                }
+            }
+            catch
+            {
                 updateInProgress = false;
-                return StartUpdateResult.NoUpdateAvailable;
+                throw;
             }
 
             // Store clientSessionId here so that we can install in the correct user session
@@ -238,6 +246,8 @@ namespace ObdaVik.Services
             catch (Exception e)
             {
                 logger.Warning(e, LogPrefix + " Error downloading update installation package");
+                updateInProgress = false;
+                InstallCompleteEvent?.Invoke(this, new InstallCompleteEventArgs(false, e));
             }
         }
 
