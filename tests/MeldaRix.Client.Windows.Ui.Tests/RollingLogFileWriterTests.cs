@@ -4,6 +4,7 @@ using System.IO.Abstractions;
 using System.Linq;
 using System.Threading;
 using MeldaRix.Client.Windows.Ui.Logging;
+using Serilog;
 using Serilog.Events;
 using Serilog.Formatting.Display;
 using Serilog.Parsing;
@@ -62,6 +63,18 @@ namespace MeldaRix.Client.Windows.Ui.Tests
             string[] Contents() => fileSystem.Directory.GetFiles(folder).Select(fileSystem.File.ReadAllText).OrderBy(c => c).ToArray();
             SpinWait.SpinUntil(() => Contents().All(c => c.Length > 0), 5000);
             Assert.Equal(new[] { "first", "second", "third" }, Contents());
+        }
+
+        [Fact]
+        public void TheSinkConfiguredWithoutAFileSystemWritesToTheDisk()
+        {
+            var folder = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString())).FullName;
+            using (var logger = new LoggerConfiguration().WriteTo.QueuedRollingFileLogEventSink(folder, "CFWin", outputTemplate: "{Message}").CreateLogger())
+            {
+                logger.Information("written");
+            }
+
+            Assert.Equal("written", File.ReadAllText(Directory.GetFiles(folder).Single()));
         }
     }
 }

@@ -17,7 +17,7 @@ namespace MeldaRix.Client.Windows.Ui.Logging
         const string DefaultOutputTemplate = "{Timestamp:yyyy-MM-dd HH:mm:ss.fff}|{Message}{NewLine}{Exception}";
         /// <summary>
         /// The defaults allow 10,000 queued events and 10 * 1024 * 1024 = 10,485,760 characters per
-        /// file. fileSystem and formatProvider are passed on unchanged.
+        /// file. Without a fileSystem the machine's own is used; formatProvider is passed on unchanged.
         /// </summary>
         public static LoggerConfiguration QueuedRollingFileLogEventSink(
             this LoggerSinkConfiguration loggerConfiguration,
@@ -30,7 +30,7 @@ namespace MeldaRix.Client.Windows.Ui.Logging
             IFormatProvider formatProvider = null)
         {
             var textFormatter = new MessageTemplateTextFormatter(outputTemplate, formatProvider);
-            var fileWriter = new RollingLogFileWriter(logPath, application, maxFileSize, textFormatter, fileSystem);
+            var fileWriter = new RollingLogFileWriter(logPath, application, maxFileSize, textFormatter, fileSystem ?? new FileSystem());
             return loggerConfiguration.Sink(new QueuedRollingFileLogEventSink(capacity, fileWriter));
         }
     }
