@@ -916,7 +916,8 @@ namespace MeldaRix.Client.Windows.Ui.ViewModels
         /// </summary>
         private bool CanExecuteEditDescriptionCommand()
         {
-            return !this.IsBusy && this.permissionService.CanEditNotes(this.Item as Item).Result;
+            // Checked on the thread pool, so blocking here does not wait on the UI thread.
+            return !this.IsBusy && Task.Run(() => this.permissionService.CanEditNotes(this.Item as Item)).Result;
         }
 
         private async Task ExecuteEditDescriptionCommand()
