@@ -8,7 +8,7 @@ namespace MeldaRix.Client.Windows.Ui.Controls.Automation
 	/// <summary>
 	/// Reports a MenuButton as a button, with its Label as the name.
 	/// </summary>
-	public class MenuButtonAutomationPeer : UIElementAutomationPeer
+	public class MenuButtonAutomationPeer : UIElementAutomationPeer, IInvokeProvider
 	{
 		public MenuButtonAutomationPeer(MenuButton owner)
 			: base(owner)
@@ -17,12 +17,18 @@ namespace MeldaRix.Client.Windows.Ui.Controls.Automation
 
 		public override object GetPattern(PatternInterface patternInterface)
 		{
-			// Returns itself for the Invoke pattern when it implements the invoke provider.
+			// Returns itself for the Invoke pattern.
 			if (patternInterface == PatternInterface.Invoke)
 			{
-				return this as IInvokeProvider;
+				return this;
 			}
 			return base.GetPattern(patternInterface);
+		}
+
+		void IInvokeProvider.Invoke()
+		{
+			// Clicked as a button's own peer clicks it: the Click event and the command.
+			((IInvokeProvider)new ButtonAutomationPeer((MenuButton)base.Owner)).Invoke();
 		}
 
 		protected override string GetClassNameCore()
